@@ -11,7 +11,6 @@ namespace WorkShop_Services
     using System.ServiceModel.Web;
 
 
-    using AndroidPushNotificationsNS;
     
 
 

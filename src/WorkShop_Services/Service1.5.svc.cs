@@ -9,7 +9,6 @@ using System.Data.SqlTypes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq.Expressions;
-using System.Linq.Dynamic;
 using System.Security.Cryptography;
 using System.Security.AccessControl;
 

@@ -13,9 +13,11 @@ using System.Net.Mail;
 
 namespace WorkShop_Services
 {
-    public class Service1 : IService1
+    public partial class Service1 : IService1
     {
         string cs = @"Data Source=.\SQLEXPRESS;Initial Catalog=seed3; User ID=sa; Password=<password>";
+        string payroll_cs = @"Data Source=.\SQLEXPRESS;Initial Catalog=payroll; User ID=sa; Password=<password>";
+        string app_key = "WorkShop_Services-app-key";
 
         SqlConnection con;
         SqlCommand cm;

@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
+using Accounts;
 using System.Security.Cryptography;
 using System.Web.Configuration;
 using System.Web.Hosting;

@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 
 namespace WorkShop_Services
 {
-    public class Service1 : IService1
+    public partial class Service1 : IService1
     {
         private static string sql_text(string value)
         {

@@ -550,10 +550,6 @@ namespace WorkShop_Services
             }
             return data;
         }
-        private static string SqlText(object value)
-        {
-            return value == null ? "" : value.ToString().Replace("'", "''");
-        }
         private static string SqlNumber(object value)
         {
             string text = value == null ? "" : value.ToString().Trim();

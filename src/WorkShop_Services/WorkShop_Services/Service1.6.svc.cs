@@ -1,11 +1,9 @@
-using CrystalDecisions.CrystalReports.Engine;
 using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.ServiceModel.Web;
 using System.Web;
-using CrystalDecisions.Shared;
 using System.Xml;
 
 using Newtonsoft.Json;

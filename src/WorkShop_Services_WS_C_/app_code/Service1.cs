@@ -310,6 +310,50 @@ namespace WorkShop_Services
             }
             return valid.ToString();
         }
+        //// Voucher: Parts Book ByEntry
+        public string Voucher_PartsBook_ByEntry(string json)
+        {
+            JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
+            int id = Convert.ToInt32(json_Parse["id"].ToString()); string edate = EscapeSqlLiteral(Convert.ToString(json_Parse["edate"])), data = "", sql = "";
+            if (id > 0)
+            {
+                sql = " select * from partsbook where id=" + id + "; select * from partsbook_detail where pid=" + id + " order by sno;  select top 1 id from partsbook where id > " + id;
+            }
+            else { sql = " select * from partsbook where cast(edate as date)='" + edate + "'; select pd.* from partsbook pb inner join partsbook_detail pd on pd.pid=pb.id where cast(pb.edate as date)='" + edate + "' order by sno; "; }
+            data = IList_GetDataSet(sql);
+            return data;
+        }
+
+        //// Voucher: Parts Book Print
+        public string Voucher_PartsBook_Print(string json)
+        {
+            JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
+            int id = Convert.ToInt32(json_Parse["id"].ToString());
+            string data = "", sql;
+            sql = "select pb.id,pb.vno,pb.edate,pb.users,pb.tally,pd.*,u.USERS_NAME from partsbook pb  inner join partsbook_detail pd on pb.id=pd.pid  left join USERS u on u.USERS=pb.users  where pb.id=" + id + " order by sno;  select * from companysetup;";
+            data = IList_GetDataSet(sql);
+            return data;
+        }
+
+        //// Voucher: Parts Book Report
+        public string Voucher_PartsBook_Report(string json)
+        {
+            JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
+            int index = Convert.ToInt32(json_Parse["index"].ToString());
+            string from = EscapeSqlLiteral(Convert.ToString(json_Parse["from"].ToString())), to = EscapeSqlLiteral(Convert.ToString(json_Parse["to"].ToString())), data = "", sql = "", where = " where pb.tally=1";
+            if (from != "") { where += " and cast(pb.edate as date)>='" + from + "'"; }
+            if (to != "") { where += " and cast(pb.edate as date)<='" + to + "'"; }
+            if (index == 0)
+            {
+                sql = " select pb.id,pb.vno,pb.edate,SUM(pd.qty) as qty,SUM(pd.qty*pd.rate) as amount from partsbook pb  inner join partsbook_detail pd on pd.pid=pb.id " + where + " group by pb.id,pb.vno,pb.edate order by pb.id";
+            }
+            if (index == 1)
+            {
+                sql = " select pb.id,pb.vno,pb.edate,pd.sno,pd.partno,pd.descrp,pd.qty,pd.rate,pd.qty*pd.rate as amount,pd.v_name,pd.v_inv,pd.v_return,pd.remarks from partsbook pb  inner join partsbook_detail pd on pd.pid=pb.id " + where + " order by pb.id,pd.sno";
+            }
+            data = IList_GetTable(sql);
+            return data;
+        }
         //// Voucher: Parts Book Delete
         public string Voucher_PartsBook_Delete(string json)
         {
