@@ -46,7 +46,7 @@ GO
 -- RoleReg inserts Role_Name and reads SCOPE_IDENTITY()
 CREATE TABLE ROLEMASTER (
     ROLE_ID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    ROLE_NAME varchar(100) NULL
+    Role_Name varchar(100) NULL
 )
 GO
 
@@ -1227,7 +1227,7 @@ GO
 CREATE TABLE employee_category (
     id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     code varchar(20) NULL,
-    name varchar(100) NULL,
+    Name varchar(100) NULL,
     active bit NULL
 )
 GO
@@ -1389,7 +1389,7 @@ GO
 CREATE TABLE inspection_parameter_type (
     id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     code varchar(20) NULL,
-    name varchar(100) NULL,
+    Name varchar(100) NULL,
     active bit NULL
 )
 GO
@@ -1813,6 +1813,8 @@ GO
 
 -- The module rows that update() adds on its way to 1.9.
 INSERT INTO MODULE (MODULE_TYPE, MODULE_NAME, MODULE_DESC, PARENT_MODULE) VALUES ('hoc', 'Head Of Customer', '', NULL)
+GO
 INSERT INTO MODULE (MODULE_TYPE, MODULE_NAME, MODULE_DESC, PARENT_MODULE) VALUES ('hos', 'Head Of Supplier', '', NULL)
+GO
 INSERT INTO MODULE (MODULE_TYPE, MODULE_NAME, MODULE_DESC, PARENT_MODULE) VALUES ('kpt_place', 'Kept Place For Items', '', NULL)
 GO
