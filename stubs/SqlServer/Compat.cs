@@ -10,7 +10,7 @@ namespace SqlServerStandIn;
 
 static class Compat
 {
-    const int Version = 1;
+    const int Version = 3;
     static readonly object gate = new();
 
     public static void Ensure(NpgsqlConnection conn)
@@ -198,6 +198,40 @@ CREATE OR REPLACE FUNCTION tsql.isnumeric(s text) RETURNS integer LANGUAGE sql I
 $$ SELECT CASE WHEN s ~ '^\s*[-+]?([0-9]+\.?[0-9]*|\.[0-9]+)([eE][-+]?[0-9]+)?\s*$' THEN 1 ELSE 0 END $$;
 CREATE OR REPLACE FUNCTION tsql.isdate(s text) RETURNS integer LANGUAGE plpgsql STABLE AS $$
 BEGIN PERFORM s::timestamp; RETURN 1; EXCEPTION WHEN others THEN RETURN 0; END $$;
+
+-- ISNULL(a, b): the type of a wins, as in SQL Server
+CREATE OR REPLACE FUNCTION tsql.isnull(a text, b text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a text, b numeric) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b::text) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a integer, b integer) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a integer, b text) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN a IS NOT NULL THEN a WHEN b IS NULL THEN NULL WHEN btrim(b) = '' THEN 0 ELSE b::integer END $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a bigint, b bigint) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a numeric, b numeric) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a numeric, b text) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b::numeric) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a double precision, b double precision) RETURNS double precision LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a timestamp, b timestamp) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a date, b date) RETURNS date LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a bytea, b bytea) RETURNS bytea LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a boolean, b boolean) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
+
+
+-- comparing a string with a number compares numbers, as SQL Server converts the string
+CREATE OR REPLACE FUNCTION tsql.num(s text) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN btrim(s) = '' THEN 0 ELSE btrim(s)::numeric END $$;
+DO $$
+DECLARE op text; fn text; l text; r text; pair text[];
+BEGIN
+  FOREACH pair SLICE 1 IN ARRAY ARRAY[['text','integer'],['integer','text'],['text','numeric'],['numeric','text']] LOOP
+    l := pair[1]; r := pair[2];
+    FOREACH op IN ARRAY ARRAY['=','<>','<','>','<=','>='] LOOP
+      fn := 'cmp_' || l || '_' || r || '_' || CASE op WHEN '=' THEN 'eq' WHEN '<>' THEN 'ne' WHEN '<' THEN 'lt' WHEN '>' THEN 'gt' WHEN '<=' THEN 'le' ELSE 'ge' END;
+      EXECUTE format('CREATE OR REPLACE FUNCTION tsql.%s(a %s, b %s) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT %s %s %s $f$',
+        fn, l, r, CASE WHEN l = 'text' THEN 'tsql.num(a)' ELSE 'a' END, op, CASE WHEN r = 'text' THEN 'tsql.num(b)' ELSE 'b' END);
+      IF NOT EXISTS (SELECT 1 FROM pg_operator o JOIN pg_namespace n ON n.oid = o.oprnamespace
+                     WHERE n.nspname = 'tsql' AND o.oprname = op AND o.oprleft = l::regtype AND o.oprright = r::regtype) THEN
+        EXECUTE format('CREATE OPERATOR tsql.%s (LEFTARG = %s, RIGHTARG = %s, FUNCTION = tsql.%s)', op, l, r, fn);
+      END IF;
+    END LOOP;
+  END LOOP;
+END $$;
 
 -- object_id / object_name / object_schema_name / quotename
 CREATE OR REPLACE FUNCTION tsql.object_id(name text) RETURNS integer LANGUAGE sql STABLE AS $$

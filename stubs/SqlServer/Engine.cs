@@ -140,7 +140,7 @@ class Engine : IDisposable
                 foreach (var d in dv.Declarations)
                 {
                     string type = Translator.TsqlTypeName(d.DataType);
-                    var v = new TVal(type, null, Scale(d.DataType));
+                    var v = new TVal(type, null, Scale(d.DataType)) { PgType = Translator.PgType(d.DataType) };
                     ctx.Vars[d.VariableName.Value] = v;
                     if (d.Value != null) Assign(v, d.DataType, d.Value, b);
                     else ctx.Vars[d.VariableName.Value] = v;
@@ -167,7 +167,7 @@ class Engine : IDisposable
                         string op = sv.AssignmentKind switch { AssignmentKind.AddEquals => "+", AssignmentKind.SubtractEquals => "-", AssignmentKind.MultiplyEquals => "*", _ => "/" };
                         var tr = new Translator(e, ctx);
                         var val = ScalarSql($"({Translator.Literal(v)}) {op} ({tr.Emit(e)})", dtr, v.Type, b);
-                        ctx.Vars[n] = new TVal(v.Type, val, v.Scale);
+                        ctx.Vars[n] = new TVal(v.Type, val, v.Scale) { PgType = v.PgType };
                     }
                     else Assign(v, dtr, e, b, n);
                     return;
@@ -335,7 +335,7 @@ class Engine : IDisposable
             for (int i = 0; i < items.Count; i++)
             {
                 var v = b.Ctx.Vars[items[i].var];
-                b.Ctx.Vars[items[i].var] = new TVal(v.Type, Normalize(last[i], v.Type), v.Scale);
+                b.Ctx.Vars[items[i].var] = new TVal(v.Type, Normalize(last[i], v.Type), v.Scale) { PgType = v.PgType };
             }
         }
         b.Ctx.RowCount = rs.Rows.Count;

@@ -537,6 +537,7 @@ class TVal
     public string Type; // T-SQL type name, lower case: int, bigint, decimal, money, bit, float, datetime, date, nvarchar, varchar, varbinary, ...
     public object Value; // null for NULL
     public int Scale;
+    public string PgType; // declared PostgreSQL type of a DECLAREd variable, e.g. char(34)
     public TVal(string type, object value, int scale = 0) { Type = type; Value = value is DBNull ? null : value; Scale = scale; }
 }
 

@@ -213,7 +213,9 @@ class Translator
             return v.Type is "nvarchar" or "varchar" or "char" or "nchar" or "text" or "ntext" ? "NULL" : $"CAST(NULL AS {PgTypeOf(v.Type)})";
         switch (v.Value)
         {
-            case string s: return StrLit(s);
+            case string s:
+                // char(n) variables compare ignoring trailing blanks, as in SQL Server
+                return v.PgType != null && v.PgType.StartsWith("char") ? StrLit(s.TrimEnd(' ')) : StrLit(s);
             case int or long or short or byte:
                 {
                     long l = Convert.ToInt64(v.Value);
@@ -440,7 +442,7 @@ class Translator
         if (userFn) return Ident(fc.FunctionName.Value) + "(" + all + ")" + over;
         switch (name)
         {
-            case "isnull": return $"coalesce({A(0)}, {A(1)})";
+            case "isnull": return $"tsql.isnull({A(0)}, {A(1)})";
             case "getdate": case "sysdatetime": case "current_timestamp": return "tsql.getdate()";
             case "getutcdate": case "sysutcdatetime": return "(now() AT TIME ZONE 'UTC')::timestamp(3)";
             case "scope_identity": case "ident_current": return "tsql.scope_identity()";
