@@ -10,7 +10,7 @@ namespace SqlServerStandIn;
 
 static class Compat
 {
-    const int Version = 3;
+    const int Version = 4;
     static readonly object gate = new();
 
     public static void Ensure(NpgsqlConnection conn)
@@ -230,6 +230,28 @@ BEGIN
         EXECUTE format('CREATE OPERATOR tsql.%s (LEFTARG = %s, RIGHTARG = %s, FUNCTION = tsql.%s)', op, l, r, fn);
       END IF;
     END LOOP;
+  END LOOP;
+END $$;
+
+
+-- arithmetic between a string and a number converts the string, as SQL Server does
+CREATE OR REPLACE FUNCTION tsql.add_ti(a text, b integer) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT btrim(a)::integer + b $$;
+CREATE OR REPLACE FUNCTION tsql.add_it(a integer, b text) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT a + btrim(b)::integer $$;
+CREATE OR REPLACE FUNCTION tsql.sub_ti(a text, b integer) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT btrim(a)::integer - b $$;
+CREATE OR REPLACE FUNCTION tsql.sub_it(a integer, b text) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT a - btrim(b)::integer $$;
+CREATE OR REPLACE FUNCTION tsql.add_tn(a text, b numeric) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT tsql.num(a) + b $$;
+CREATE OR REPLACE FUNCTION tsql.add_nt(a numeric, b text) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT a + tsql.num(b) $$;
+CREATE OR REPLACE FUNCTION tsql.sub_tn(a text, b numeric) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT tsql.num(a) - b $$;
+CREATE OR REPLACE FUNCTION tsql.sub_nt(a numeric, b text) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT a - tsql.num(b) $$;
+DO $$
+DECLARE d text[];
+BEGIN
+  FOREACH d SLICE 1 IN ARRAY ARRAY[['+','text','integer','add_ti'],['+','integer','text','add_it'],['-','text','integer','sub_ti'],['-','integer','text','sub_it'],
+                                   ['+','text','numeric','add_tn'],['+','numeric','text','add_nt'],['-','text','numeric','sub_tn'],['-','numeric','text','sub_nt']] LOOP
+    IF NOT EXISTS (SELECT 1 FROM pg_operator o JOIN pg_namespace n ON n.oid = o.oprnamespace
+                   WHERE n.nspname = 'tsql' AND o.oprname = d[1] AND o.oprleft = d[2]::regtype AND o.oprright = d[3]::regtype) THEN
+      EXECUTE format('CREATE OPERATOR tsql.%s (LEFTARG = %s, RIGHTARG = %s, FUNCTION = tsql.%s)', d[1], d[2], d[3], d[4]);
+    END IF;
   END LOOP;
 END $$;
 

@@ -371,6 +371,7 @@ class Engine : IDisposable
             sb.Append($"INSERT INTO tsql.columns(tbl, col, name, type) VALUES ({Translator.StrLit(rel)}, {Translator.StrLit(n.ToLowerInvariant())}, {Translator.StrLit(n)}, {Translator.StrLit(t)}) ON CONFLICT (tbl, col) DO UPDATE SET name = EXCLUDED.name, type = EXCLUDED.type;");
         Pg(sb.ToString(), b, null, quiet: true);
         declCache.Clear();
+        allDeclared = null;
     }
 
     void AlterAdd(AlterTableAddTableElementStatement aa, Batch b)

@@ -51,7 +51,7 @@ class Translator
     static bool IsSpecial(TSqlFragment n) => n switch
     {
         FunctionCall or CastCall or ConvertCall or TryCastCall or TryConvertCall or LeftFunctionCall or RightFunctionCall => true,
-        IIfCall or NullIfExpression or CoalesceExpression => false,
+        IIfCall => true,
         QuerySpecification q => q.TopRowFilter != null,
         SchemaObjectName => true,
         SqlDataTypeReference or UserDataTypeReference => true,
@@ -355,6 +355,8 @@ class Translator
                 }
             case ColumnDefinition cd:
                 return ColumnDef(cd);
+            case IIfCall iif:
+                return $"(CASE WHEN {Emit(iif.Predicate)} THEN {Emit(iif.ThenExpression)} ELSE {Emit(iif.ElseExpression)} END)";
             case ExistsPredicate ep: // ScriptDom's range for it leaves out the EXISTS keyword
                 return "EXISTS " + Emit(ep.Subquery);
             case SelectScalarExpression sse:
