@@ -372,6 +372,7 @@ class Engine : IDisposable
         Pg(sb.ToString(), b, null, quiet: true);
         declCache.Clear();
         allDeclared = null;
+        fnNames = null;
     }
 
     void AlterAdd(AlterTableAddTableElementStatement aa, Batch b)
@@ -501,9 +502,33 @@ class Engine : IDisposable
         return l;
     }
 
-    static Dictionary<string, string> Spellings(TSqlFragment f)
+    // spellings for result columns that are not table columns: the output columns of the
+    // table-valued functions the statement calls, then the identifiers as written in it
+    Dictionary<string, string> Spellings(TSqlFragment f)
     {
         var d = new Dictionary<string, string>();
+        var fns = new List<string>();
+        for (int i = f.FirstTokenIndex; i + 1 <= f.LastTokenIndex; i++)
+        {
+            var t = f.ScriptTokenStream[i];
+            if (t.TokenType is TSqlTokenType.Identifier or TSqlTokenType.QuotedIdentifier && f.ScriptTokenStream[i + 1].TokenType == TSqlTokenType.LeftParenthesis)
+                fns.Add(Translator.Unquote(t.Text).ToLowerInvariant() + "()");
+        }
+        if (fnNames == null)
+        {
+            fnNames = new();
+            using var c = new NpgsqlCommand("SELECT DISTINCT tbl FROM tsql.columns WHERE tbl LIKE '%()'", conn, tx);
+            using var r = c.ExecuteReader();
+            while (r.Read()) fnNames.Add(r.GetString(0));
+        }
+        fns.RemoveAll(x => !fnNames.Contains(x));
+        if (fns.Count > 0)
+        {
+            using var c = new NpgsqlCommand("SELECT col, name FROM tsql.columns WHERE tbl = ANY(@t)", conn, tx);
+            c.Parameters.AddWithValue("t", fns.Distinct().ToArray());
+            using var r = c.ExecuteReader();
+            while (r.Read()) d.TryAdd(r.GetString(0), r.GetString(1));
+        }
         for (int i = f.FirstTokenIndex; i <= f.LastTokenIndex; i++)
         {
             var t = f.ScriptTokenStream[i];
@@ -624,6 +649,7 @@ class Engine : IDisposable
     }
 
     Dictionary<string, string> allDeclared;
+    HashSet<string> fnNames;
     string AnyDeclared(string lower)
     {
         if (allDeclared == null)
