@@ -74,8 +74,17 @@ static class Program
             using var c = new NpgsqlCommand("SELECT 1 FROM pg_database WHERE datname = @n", admin);
             c.Parameters.AddWithValue("n", name);
             if (c.ExecuteScalar() != null) { Console.WriteLine($"database {name} exists"); return true; }
-            using var cr = new NpgsqlCommand($"CREATE DATABASE {Translator.Ident(name)}", admin);
-            cr.ExecuteNonQuery();
+            // ICU ordering of strings is closer to SQL Server's than byte order
+            try
+            {
+                using var cr = new NpgsqlCommand($"CREATE DATABASE {Translator.Ident(name)} TEMPLATE template0 ENCODING 'UTF8' LOCALE_PROVIDER icu ICU_LOCALE 'en-US' LOCALE 'C'", admin);
+                cr.ExecuteNonQuery();
+            }
+            catch (PostgresException)
+            {
+                using var cr = new NpgsqlCommand($"CREATE DATABASE {Translator.Ident(name)} TEMPLATE template0 ENCODING 'UTF8'", admin);
+                cr.ExecuteNonQuery();
+            }
         }
         string script;
         try { script = File.ReadAllText(file); }

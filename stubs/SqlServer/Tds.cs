@@ -578,10 +578,14 @@ class TdsReader
     {
         bool pos = b[0] == 1;
         var mag = new BigInteger(b.AsSpan(1), isUnsigned: true, isBigEndian: false);
+        if (mag.GetBitLength() <= 96 && scale <= 28)
+        {
+            var bytes = new byte[12];
+            mag.TryWriteBytes(bytes, out _, isUnsigned: true);
+            return new decimal(BitConverter.ToInt32(bytes, 0), BitConverter.ToInt32(bytes, 4), BitConverter.ToInt32(bytes, 8), !pos, (byte)scale);
+        }
         decimal v = (decimal)mag;
-        v /= (decimal)Math.Pow(10, scale);
-        // keep exact scale
-        v = Math.Round(v, scale);
+        for (int i = 0; i < scale; i++) v /= 10m;
         return pos ? v : -v;
     }
 
