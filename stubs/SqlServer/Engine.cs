@@ -82,6 +82,7 @@ class Engine : IDisposable
         var b = new Batch { Sink = sink, Ctx = new TransContext() };
         if (pars != null) foreach (var kv in pars) b.Ctx.Vars[kv.Key] = kv.Value;
         b.Ctx.ColumnsOf = ColumnsOf;
+        b.Ctx.ColType = ColType;
         try
         {
             foreach (var batch in ((TSqlScript)frag).Batches)
@@ -373,6 +374,7 @@ class Engine : IDisposable
         declCache.Clear();
         allDeclared = null;
         fnNames = null;
+        colTypes = null;
     }
 
     void AlterAdd(AlterTableAddTableElementStatement aa, Batch b)
@@ -646,6 +648,20 @@ class Engine : IDisposable
         }
         declCache[oid] = d;
         return d;
+    }
+
+    Dictionary<(string, string), string> colTypes;
+    string ColType(string table, string col)
+    {
+        if (tempDecl.TryGetValue(table, out var td)) return td.TryGetValue(col, out var x) ? x.type : null;
+        if (colTypes == null)
+        {
+            colTypes = new();
+            using var c = new NpgsqlCommand("SELECT tbl, col, type FROM tsql.columns", conn, tx);
+            using var r = c.ExecuteReader();
+            while (r.Read()) colTypes[(r.GetString(0), r.GetString(1))] = r.GetString(2);
+        }
+        return colTypes.TryGetValue((table, col), out var t) ? t : null;
     }
 
     Dictionary<string, string> allDeclared;

@@ -15,6 +15,7 @@ class TransContext
     public Dictionary<string, string> FuncParams; // @name -> $n (inside CREATE FUNCTION)
     public long RowCount;
     public Func<string, List<string>> ColumnsOf; // column names of a PostgreSQL query (for PIVOT)
+    public Func<string, string, string> ColType; // declared T-SQL type of table.column (lower case), or null
 }
 
 class Translator
@@ -52,6 +53,7 @@ class Translator
     {
         FunctionCall or CastCall or ConvertCall or TryCastCall or TryConvertCall or LeftFunctionCall or RightFunctionCall => true,
         IIfCall => true,
+        BooleanComparisonExpression bc => IsBlank(bc.FirstExpression) || IsBlank(bc.SecondExpression),
         QuerySpecification q => q.TopRowFilter != null,
         SchemaObjectName => true,
         SqlDataTypeReference or UserDataTypeReference => true,
@@ -355,6 +357,14 @@ class Translator
                 }
             case ColumnDefinition cd:
                 return ColumnDef(cd);
+            case BooleanComparisonExpression bc:
+                {
+                    // x = '': a number compares with 0, a string with '' (through the text comparison operators)
+                    string a = IsBlank(bc.FirstExpression) ? "CAST('' AS text)" : Emit(bc.FirstExpression);
+                    string c = IsBlank(bc.SecondExpression) ? "CAST('' AS text)" : Emit(bc.SecondExpression);
+                    string op = EmitRange(bc.FirstExpression.LastTokenIndex + 1, bc.SecondExpression.FirstTokenIndex - 1).Trim();
+                    return $"{a} {op} {c}";
+                }
             case IIfCall iif:
                 return $"(CASE WHEN {Emit(iif.Predicate)} THEN {Emit(iif.ThenExpression)} ELSE {Emit(iif.ElseExpression)} END)";
             case ExistsPredicate ep: // ScriptDom's range for it leaves out the EXISTS keyword
@@ -552,6 +562,10 @@ class Translator
         string target = TargetName(us.Target, out string tableName);
         if (us.FromClause == null)
         {
+            if (tableName != null && ctx.ColType != null)
+                sets = string.Join(", ", us.SetClauses.Select(sc => sc is AssignmentSetClause a && a.Column != null && a.AssignmentKind == AssignmentKind.Equals
+                    && Blank(a.NewValue, ctx.ColType(tableName.ToLowerInvariant(), a.Column.MultiPartIdentifier.Identifiers[^1].Value.ToLowerInvariant())) is string bl
+                    ? Ident(a.Column.MultiPartIdentifier.Identifiers[^1].Value) + " = " + bl : Emit(sc)));
             return $"UPDATE {Emit(us.Target)} SET {sets}{where}";
         }
         var refTable = FindInFrom(us.FromClause, target);
@@ -596,8 +610,32 @@ class Translator
         sb.Append(Emit(ins.Target));
         if (ins.Columns.Count > 0)
             sb.Append(" (").Append(string.Join(", ", ins.Columns.Select(c => Ident(c.MultiPartIdentifier.Identifiers[^1].Value)))).Append(')');
-        sb.Append(' ').Append(Emit(ins.InsertSource));
+        sb.Append(' ');
+        string table = TargetName(ins.Target, out var tn) != null ? tn : null;
+        if (ins.Target is VariableTableReference vtr && ctx.TableVars.TryGetValue(vtr.Variable.Name, out var tvName)) table = tvName;
+        if (ins.InsertSource is ValuesInsertSource vs && ins.Columns.Count > 0 && table != null && ctx.ColType != null)
+        {
+            var cols = ins.Columns.Select(c => c.MultiPartIdentifier.Identifiers[^1].Value.ToLowerInvariant()).ToList();
+            sb.Append("VALUES ");
+            sb.Append(string.Join(", ", vs.RowValues.Select(rv => "(" + string.Join(", ", rv.ColumnValues.Select((v, i) =>
+                i < cols.Count ? Blank(v, ctx.ColType(table.ToLowerInvariant(), cols[i])) ?? Emit(v) : Emit(v))) + ")")));
+        }
+        else sb.Append(Emit(ins.InsertSource));
         return sb.ToString();
+    }
+
+    static bool IsBlank(ScalarExpression e) => e is StringLiteral sl && sl.Value.Trim().Length == 0;
+
+    // SQL Server converts '' to 0 for numbers and to 1900-01-01 for dates; PostgreSQL rejects it
+    static string Blank(ScalarExpression v, string type)
+    {
+        if (v is not StringLiteral sl || sl.Value.Trim().Length > 0 || type == null) return null;
+        return type switch
+        {
+            "int" or "bigint" or "smallint" or "tinyint" or "bit" or "float" or "real" or "money" or "smallmoney" => "0",
+            "datetime" or "smalldatetime" or "date" or "datetime2" => "'1900-01-01'",
+            _ => null
+        };
     }
 
     static string TargetName(TableReference t, out string tableName)
