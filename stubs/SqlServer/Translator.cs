@@ -53,6 +53,7 @@ class Translator
     {
         FunctionCall or CastCall or ConvertCall or TryCastCall or TryConvertCall or LeftFunctionCall or RightFunctionCall => true,
         IIfCall => true,
+        LikePredicate => true,
         BooleanComparisonExpression bc => IsBlank(bc.FirstExpression) || IsBlank(bc.SecondExpression),
         QuerySpecification q => q.TopRowFilter != null,
         SchemaObjectName => true,
@@ -365,6 +366,9 @@ class Translator
                     string op = EmitRange(bc.FirstExpression.LastTokenIndex + 1, bc.SecondExpression.FirstTokenIndex - 1).Trim();
                     return $"{a} {op} {c}";
                 }
+            case LikePredicate lp: // SQL Server's default collation is case-insensitive
+                return $"CAST({Emit(lp.FirstExpression)} AS text) {(lp.NotDefined ? "NOT " : "")}ILIKE {Emit(lp.SecondExpression)}" +
+                       (lp.EscapeExpression != null ? " ESCAPE " + Emit(lp.EscapeExpression) : "");
             case IIfCall iif:
                 return $"(CASE WHEN {Emit(iif.Predicate)} THEN {Emit(iif.ThenExpression)} ELSE {Emit(iif.ElseExpression)} END)";
             case ExistsPredicate ep: // ScriptDom's range for it leaves out the EXISTS keyword
