@@ -506,9 +506,19 @@ class Engine : IDisposable
 
     // spellings for result columns that are not table columns: the output columns of the
     // table-valued functions the statement calls, then the identifiers as written in it
+    class AliasVisitor : TSqlFragmentVisitor
+    {
+        public Dictionary<string, string> D;
+        public override void Visit(SelectScalarExpression node)
+        {
+            if (node.ColumnName != null) D.TryAdd("as " + node.ColumnName.Value.ToLowerInvariant(), node.ColumnName.Value);
+        }
+    }
+
     Dictionary<string, string> Spellings(TSqlFragment f)
     {
         var d = new Dictionary<string, string>();
+        f.Accept(new AliasVisitor { D = d });
         var fns = new List<string>();
         for (int i = f.FirstTokenIndex; i + 1 <= f.LastTokenIndex; i++)
         {
@@ -723,7 +733,8 @@ class Engine : IDisposable
             string name = final[i];
             if (name == null)
             {
-                if (decl.name != null) name = decl.name;
+                if (spellings != null && spellings.TryGetValue("as " + pgName, out var al)) name = al; // an alias written in the query
+                else if (decl.name != null) name = decl.name;
                 else if (spellings != null && spellings.TryGetValue(pgName, out var sp)) name = sp;
                 else if (pgName == "?column?") name = "";
                 else name = AnyDeclared(pgName) ?? pgName;
