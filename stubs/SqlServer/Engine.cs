@@ -319,7 +319,7 @@ class Engine : IDisposable
         int firstEl = qs.SelectElements[0].FirstTokenIndex, lastEl = qs.SelectElements[^1].LastTokenIndex;
         string head = tr.EmitRange(sel.FirstTokenIndex, firstEl - 1);
         if (qs.TopRowFilter != null) head = tr.EmitRange(sel.FirstTokenIndex, qs.TopRowFilter.FirstTokenIndex - 1) + " " + (qs.TopRowFilter.FirstTokenIndex > 0 ? tr.EmitRange(qs.TopRowFilter.LastTokenIndex + 1, firstEl - 1) : "");
-        string tail = tr.EmitRange(lastEl + 1, sel.LastTokenIndex);
+        string tail = tr.EmitRange(lastEl + 1, sel.LastTokenIndex).TrimEnd().TrimEnd(';');
         string list = string.Join(", ", items.Select((it, i) =>
         {
             var v = b.Ctx.Vars.TryGetValue(it.var, out var tv) ? tv : throw new TsqlException($"Must declare the scalar variable \"{it.var}\".", 137);
