@@ -192,8 +192,7 @@ class Engine : IDisposable
                 {
                     string name = ct.SchemaObjectName.BaseIdentifier.Value;
                     bool temp = name.StartsWith("#");
-                    CreateTable(name, ct.Definition, b, temp);
-                    if (temp) b.TempTables.Add(Translator.Ident(name));
+                    CreateTable(name, ct.Definition, b, temp); // #tables live until the connection is reset or closed
                     return;
                 }
             case CreateFunctionStatement cf: CreateFunction(cf, b); return;
