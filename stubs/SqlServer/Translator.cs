@@ -53,6 +53,7 @@ class Translator
     {
         FunctionCall or CastCall or ConvertCall or TryCastCall or TryConvertCall or LeftFunctionCall or RightFunctionCall => true,
         IIfCall => true,
+        ExpressionWithSortOrder => true,
         LikePredicate => true,
         BooleanComparisonExpression bc => IsBlank(bc.FirstExpression) || IsBlank(bc.SecondExpression),
         QuerySpecification q => q.TopRowFilter != null,
@@ -369,6 +370,8 @@ class Translator
             case LikePredicate lp: // SQL Server's default collation is case-insensitive
                 return $"CAST({Emit(lp.FirstExpression)} AS text) {(lp.NotDefined ? "NOT " : "")}ILIKE {Emit(lp.SecondExpression)}" +
                        (lp.EscapeExpression != null ? " ESCAPE " + Emit(lp.EscapeExpression) : "");
+            case ExpressionWithSortOrder eso: // SQL Server sorts NULL as the smallest value
+                return Emit(eso.Expression) + (eso.SortOrder == SortOrder.Descending ? " DESC NULLS LAST" : " ASC NULLS FIRST");
             case IIfCall iif:
                 return $"(CASE WHEN {Emit(iif.Predicate)} THEN {Emit(iif.ThenExpression)} ELSE {Emit(iif.ElseExpression)} END)";
             case ExistsPredicate ep: // ScriptDom's range for it leaves out the EXISTS keyword
@@ -633,7 +636,10 @@ class Translator
     // SQL Server converts '' to 0 for numbers and to 1900-01-01 for dates; PostgreSQL rejects it
     static string Blank(ScalarExpression v, string type)
     {
-        if (v is not StringLiteral sl || sl.Value.Trim().Length > 0 || type == null) return null;
+        if (v is not StringLiteral sl || type == null) return null;
+        if (type == "bit" && sl.Value.Trim().Equals("true", StringComparison.OrdinalIgnoreCase)) return "1";
+        if (type == "bit" && sl.Value.Trim().Equals("false", StringComparison.OrdinalIgnoreCase)) return "0";
+        if (sl.Value.Trim().Length > 0) return null;
         return type switch
         {
             "int" or "bigint" or "smallint" or "tinyint" or "bit" or "float" or "real" or "money" or "smallmoney" => "0",
