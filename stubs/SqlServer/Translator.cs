@@ -634,12 +634,19 @@ class Translator
     static bool IsBlank(ScalarExpression e) => e is StringLiteral sl && sl.Value.Trim().Length == 0;
 
     // SQL Server converts '' to 0 for numbers and to 1900-01-01 for dates; PostgreSQL rejects it
-    static string Blank(ScalarExpression v, string type)
+    string Blank(ScalarExpression v, string type)
     {
-        if (v is not StringLiteral sl || type == null) return null;
-        if (type == "bit" && sl.Value.Trim().Equals("true", StringComparison.OrdinalIgnoreCase)) return "1";
-        if (type == "bit" && sl.Value.Trim().Equals("false", StringComparison.OrdinalIgnoreCase)) return "0";
-        if (sl.Value.Trim().Length > 0) return null;
+        if (type == null) return null;
+        string str = v switch
+        {
+            StringLiteral sl => sl.Value,
+            VariableReference vr when ctx.Vars.TryGetValue(vr.Name, out var tv) && tv.Value is string sv => sv,
+            _ => null
+        };
+        if (str == null) return null;
+        if (type == "bit" && str.Trim().Equals("true", StringComparison.OrdinalIgnoreCase)) return "1";
+        if (type == "bit" && str.Trim().Equals("false", StringComparison.OrdinalIgnoreCase)) return "0";
+        if (str.Trim().Length > 0) return null;
         return type switch
         {
             "int" or "bigint" or "smallint" or "tinyint" or "bit" or "float" or "real" or "money" or "smallmoney" => "0",
