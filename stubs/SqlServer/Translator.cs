@@ -31,6 +31,7 @@ class Translator
         this.ctx = ctx;
         var c = new Collector();
         root.Accept(c);
+        foreach (var n in c.TempInto) tempInto.Add(n);
         foreach (var n in c.Nodes)
         {
             if (n.FirstTokenIndex < 0) continue;
@@ -40,12 +41,16 @@ class Translator
         foreach (var l in specials.Values) l.Sort((a, b) => a.LastTokenIndex != b.LastTokenIndex ? b.LastTokenIndex.CompareTo(a.LastTokenIndex) : Rank(b).CompareTo(Rank(a)));
     }
 
+    readonly HashSet<TSqlFragment> tempInto = new();
+
     class Collector : TSqlFragmentVisitor
     {
         public List<TSqlFragment> Nodes = new();
+        public List<TSqlFragment> TempInto = new();
         public override void Visit(TSqlFragment node)
         {
             if (IsSpecial(node)) Nodes.Add(node);
+            if (node is SelectStatement ss && ss.Into?.BaseIdentifier?.Value?.StartsWith("#") == true) TempInto.Add(ss.Into);
         }
     }
 
@@ -55,7 +60,7 @@ class Translator
         IIfCall => true,
         ExpressionWithSortOrder => true,
         LikePredicate => true,
-        BooleanComparisonExpression bc => IsBlank(bc.FirstExpression) || IsBlank(bc.SecondExpression),
+        BooleanComparisonExpression bc => bc.FirstExpression is StringLiteral or VariableReference || bc.SecondExpression is StringLiteral or VariableReference,
         QuerySpecification q => q.TopRowFilter != null,
         SchemaObjectName => true,
         SqlDataTypeReference or UserDataTypeReference => true,
@@ -294,7 +299,7 @@ class Translator
         switch (n)
         {
             case SchemaObjectName so:
-                return so.BaseIdentifier == null ? Emit(so) : Ident(BaseName(so));
+                return so.BaseIdentifier == null ? Emit(so) : (tempInto.Contains(so) ? "TEMP " : "") + Ident(BaseName(so));
             case SqlDataTypeReference or UserDataTypeReference:
                 return PgType((DataTypeReference)n, true);
             case GlobalVariableExpression g:
@@ -631,7 +636,12 @@ class Translator
         return sb.ToString();
     }
 
-    static bool IsBlank(ScalarExpression e) => e is StringLiteral sl && sl.Value.Trim().Length == 0;
+    bool IsBlank(ScalarExpression e) => e switch
+    {
+        StringLiteral sl => sl.Value.Trim().Length == 0,
+        VariableReference vr => ctx.Vars.TryGetValue(vr.Name, out var tv) && tv.Value is string s && s.Trim().Length == 0,
+        _ => false
+    };
 
     // SQL Server converts '' to 0 for numbers and to 1900-01-01 for dates; PostgreSQL rejects it
     string Blank(ScalarExpression v, string type)
