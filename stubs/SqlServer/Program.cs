@@ -51,9 +51,19 @@ static class Program
             if (!CreateDatabase(pg, name, file)) return 1;
         }
 
-        var tcp = new TcpListener(IPAddress.Loopback, port);
-        tcp.Start();
-        var udpThread = new Thread(() => Ssrp(port)) { IsBackground = true };
+        TcpListener tcp; UdpClient udp;
+        try
+        {
+            tcp = new TcpListener(IPAddress.Loopback, port);
+            tcp.Start();
+            udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
+        }
+        catch (SocketException e)
+        {
+            Console.WriteLine($"cannot listen on 127.0.0.1 TCP {port} / UDP 1434: {e.Message}");
+            return 1;
+        }
+        var udpThread = new Thread(() => Ssrp(udp, port)) { IsBackground = true };
         udpThread.Start();
         Console.WriteLine("ready");
         Console.Out.Flush();
@@ -128,24 +138,23 @@ static class Program
     }
 
     /// <summary>SQL Server Resolution Protocol: tells clients the TCP port of instance SQLEXPRESS.</summary>
-    static void Ssrp(int port)
+    static void Ssrp(UdpClient udp, int port)
     {
-        try
+        while (true)
         {
-            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
-            while (true)
+            try
             {
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 byte[] d = udp.Receive(ref from);
                 if (d.Length == 0) continue;
                 bool answer = false;
-                if (d[0] == 0x04 || d[0] == 0x03 && d.Length > 1)
+                if (d[0] == 0x04) // CLNT_UCAST_INST: instance name, zero-terminated
                 {
                     int end = Array.IndexOf(d, (byte)0, 1);
                     string inst = Encoding.ASCII.GetString(d, 1, (end < 0 ? d.Length : end) - 1);
                     answer = inst.Equals("SQLEXPRESS", StringComparison.OrdinalIgnoreCase);
                 }
-                else if (d[0] == 0x02 || d[0] == 0x03) answer = true;
+                else if (d[0] == 0x02 || d[0] == 0x03) answer = true; // CLNT_BCAST_EX, CLNT_UCAST_EX
                 if (!answer) continue;
                 string resp = $"ServerName;{Environment.MachineName};InstanceName;SQLEXPRESS;IsClustered;No;Version;16.0.1000.6;tcp;{port};;";
                 var rb = Encoding.ASCII.GetBytes(resp);
@@ -154,7 +163,7 @@ static class Program
                 rb.CopyTo(pkt, 3);
                 udp.Send(pkt, pkt.Length, from);
             }
+            catch (Exception e) { Log("SSRP: " + e.Message); Thread.Sleep(100); }
         }
-        catch (Exception e) { Log("SSRP listener stopped: " + e.Message); }
     }
 }
