@@ -10,7 +10,7 @@ namespace SqlServerStandIn;
 
 static class Compat
 {
-    const int Version = 4;
+    const int Version = 5;
     static readonly object gate = new();
 
     public static void Ensure(NpgsqlConnection conn)
@@ -253,6 +253,17 @@ BEGIN
       EXECUTE format('CREATE OPERATOR tsql.%s (LEFTARG = %s, RIGHTARG = %s, FUNCTION = tsql.%s)', d[1], d[2], d[3], d[4]);
     END IF;
   END LOOP;
+END $$;
+
+
+-- datetime + n / datetime - n: n days, as in SQL Server
+CREATE OR REPLACE FUNCTION tsql.ts_add(a timestamp, n numeric) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$ SELECT a + n * interval '1 day' $$;
+CREATE OR REPLACE FUNCTION tsql.ts_sub(a timestamp, n numeric) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$ SELECT a - n * interval '1 day' $$;
+DO $$ BEGIN
+  IF NOT EXISTS (SELECT 1 FROM pg_operator o JOIN pg_namespace n ON n.oid = o.oprnamespace WHERE n.nspname = 'tsql' AND o.oprname = '+' AND o.oprleft = 'timestamp'::regtype) THEN
+    CREATE OPERATOR tsql.+ (LEFTARG = timestamp, RIGHTARG = numeric, FUNCTION = tsql.ts_add);
+    CREATE OPERATOR tsql.- (LEFTARG = timestamp, RIGHTARG = numeric, FUNCTION = tsql.ts_sub);
+  END IF;
 END $$;
 
 -- object_id / object_name / object_schema_name / quotename
