@@ -154,7 +154,7 @@ CREATE TABLE ac (
     RATELIST int NULL,
     SOUL int NULL,
     COM decimal(18,2) NULL,
-    ACTIVE bit NULL
+    ACTIVE bit NULL DEFAULT 1
 )
 GO
 
