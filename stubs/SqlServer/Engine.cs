@@ -83,6 +83,7 @@ class Engine : IDisposable
         if (pars != null) foreach (var kv in pars) b.Ctx.Vars[kv.Key] = kv.Value;
         b.Ctx.ColumnsOf = ColumnsOf;
         b.Ctx.ColType = ColType;
+        b.Ctx.Identity = Identity;
         try
         {
             foreach (var batch in ((TSqlScript)frag).Batches)
@@ -657,6 +658,14 @@ class Engine : IDisposable
         }
         declCache[oid] = d;
         return d;
+    }
+
+    // SCOPE_IDENTITY() as it stands before the statement (an INSERT's own identity default must not count)
+    string Identity()
+    {
+        using var c = new NpgsqlCommand("SELECT tsql.scope_identity()", conn, tx);
+        object v = c.ExecuteScalar();
+        return "CAST(" + (v is null or DBNull ? "NULL" : Convert.ToString(v, CultureInfo.InvariantCulture)) + " AS numeric(38,0))";
     }
 
     Dictionary<(string, string), string> colTypes;

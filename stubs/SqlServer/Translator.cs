@@ -16,6 +16,7 @@ class TransContext
     public long RowCount;
     public Func<string, List<string>> ColumnsOf; // column names of a PostgreSQL query (for PIVOT)
     public Func<string, string, string> ColType; // declared T-SQL type of table.column (lower case), or null
+    public Func<string> Identity; // SCOPE_IDENTITY() before the statement, as a literal
 }
 
 class Translator
@@ -195,7 +196,7 @@ class Translator
     string Global(string name) => name.ToLowerInvariant() switch
     {
         "@@rowcount" => ctx.RowCount.ToString(CultureInfo.InvariantCulture),
-        "@@identity" => "tsql.scope_identity()",
+        "@@identity" => ctx.Identity?.Invoke() ?? "tsql.scope_identity()",
         "@@error" => "0",
         "@@trancount" => "0",
         "@@version" => "'Microsoft SQL Server 2022 (stand-in on PostgreSQL)'",
@@ -469,7 +470,7 @@ class Translator
             case "isnull": return $"tsql.isnull({A(0)}, {A(1)})";
             case "getdate": case "sysdatetime": case "current_timestamp": return "tsql.getdate()";
             case "getutcdate": case "sysutcdatetime": return "(now() AT TIME ZONE 'UTC')::timestamp(3)";
-            case "scope_identity": case "ident_current": return "tsql.scope_identity()";
+            case "scope_identity": case "ident_current": return ctx.Identity?.Invoke() ?? "tsql.scope_identity()";
             case "len": return $"tsql.len({T(0)})";
             case "datalength": return $"octet_length({T(0)})";
             case "charindex": return ps.Count > 2 ? $"tsql.charindex({T(0)}, {T(1)}, {A(2)})" : $"tsql.charindex({T(0)}, {T(1)})";
