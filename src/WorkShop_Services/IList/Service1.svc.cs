@@ -244,7 +244,7 @@ namespace WorkShop_Services
                         master_entry = Convert.ToInt32(cm.ExecuteScalar());
                     }
 
-                    using (cm = new SqlCommand("select top 1 isnull(ent_no,0)+1 from Ledger order by ent_no desc", con, trans))
+                    using (cm = new SqlCommand("select top 1 isnull(entryno,0)+1 from Ledger order by entryno desc", con, trans))
                     {
                         led_ent_no = Convert.ToInt32(cm.ExecuteScalar());
                     }
