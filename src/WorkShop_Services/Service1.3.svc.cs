@@ -288,7 +288,7 @@ namespace WorkShop_Services
                             if (check > 0)
                             {
                                 transaction.Commit();
-                                Update_Stock(dt);
+                                Update_Stock(dt_child);
                                 _return_result = key;
                             }
                             else
