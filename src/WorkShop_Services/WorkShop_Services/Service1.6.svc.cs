@@ -90,7 +90,7 @@ public string Report_Quotation(string json)
             }
             if (all["invoice_no"].ToString() != string.Empty)
             {
-                condition += " and sales.invoice_no=" + Convert.ToInt32(all["invoice_no"].ToString().Trim());
+                condition += " and sm.key_pk in (select quotation_no from Sales_Master where invoice_no=" + Convert.ToInt32(all["invoice_no"].ToString().Trim()) + ")";
             }
             if (all["entry_no"] != null)
             {
@@ -110,7 +110,7 @@ public string Report_Quotation(string json)
             }
             else if(index==1)
             {
-                query = " select distinct sm.key_pk as [Computrized No],sm.invoice_no as [Quot_no],sales.invoice_no as [Inv.no],sm.contactno as [Contact_Number],sm.vn_number as [Vin_Number],sm.reg_number as [Reg_Number],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Quot_Date],ac.title as [Party], count(*) as [],sum(sd.amt) as [Amount],sum(sd.disc) as [DiscAmount], sum(sm.gsta) as [GstAmount],sum(sd.amt-sd.disc+sm.gsta) as [NetAmount],Case when isnull(sm.closed,0)=0 then case when sales.invoice_no is null then 'Pending' else 'Completed' end else 'Closed'  end as Status from "+
+                query = " select distinct sm.key_pk as [Computrized No],sm.invoice_no as [Quot_no],sales.invoice_no as [Inv.no],sm.contactno as [Contact_Number],sm.vn_number as [Vin_Number],sm.reg_number as [Reg_Number],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Quot_Date],ac.title as [Party], count(*) as [Qty],sum(sd.amt) as [Amount],sum(sd.disc) as [DiscAmount], sum(sm.gsta) as [GstAmount],sum(sd.amt-sd.disc+sm.gsta) as [NetAmount],Case when isnull(sm.closed,0)=0 then case when sales.invoice_no is null then 'Pending' else 'Completed' end else 'Closed'  end as Status from "+
                     Master + " sm inner join " + Child + " sd on sm.key_pk=sd.key_fk   inner join ac on ac.code=sm.acode left join city on city.code=ac.city_code  left join itemlinked im on im.idno=sd.acitno  left  join origin on origin.code=im.origin  left join brand on brand.code=im.brnad left join item on item.code=im.part  left join model on model.id=im.model_maker  left join maker on maker.code=model.maker left join reference rf on rf.code=item.reference  left join (select * from Sales_Master where quotation_no is not null)sales on sales.quotation_no=sm.key_pk " +
                     condition + "  group by sm.key_pk,sm.invoice_no,sales.invoice_no,sm.clkdate,city.name,ac.title,sm.contactno,sm.vn_number,sm.reg_number,sm.closed  order by [Quot_no],[Quot_Date]";
             }
