@@ -1,3 +1,5 @@
+using System.Linq;
+using Xunit;
 using static WorkShop_Services.Tests.Client;
 
 namespace WorkShop_Services.Tests
@@ -5,5 +7,24 @@ namespace WorkShop_Services.Tests
     // Records that several areas' tests need, created through the service's own operations.
     public static class Fixtures
     {
+        // A parent head of the chart of accounts (IList_Json_Insert "subhead"); returns its code.
+        public static string Head()
+        {
+            string code = Unique("H");
+            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, action = "add", code, name = code, head = "", nat = "Assets" })), ("table", "subhead")));
+            return code;
+        }
+
+        // A child account (AddAc) under head (a new head if null); returns its code (head-00001, -00002 ...).
+        public static string Account(string title = null, string head = null, decimal? limit = null, string city = null)
+        {
+            head = head ?? Head();
+            title = title ?? Unique("Ac ");
+            var ac = new { token = Token, action = "add", parent = head, name = title, date = "2020-01-01", balance = "0", type = "Customer",
+                iden = city == null ? "OTAC" : "CUST", nat = "Assets", limit = limit?.ToString() ?? "", person = "Tester", bank = "",
+                city = city ?? "", market = "null", s_user = "test", User = "test", UserId = "1" };
+            Assert.True(int.Parse(Get("AddAc", ("json", Json(ac)))) > 0);
+            return Table("GetAccount", ("token", Token), ("json", "")).Single(r => (string)r["title"] == title)["code"].ToString().Trim();
+        }
     }
 }
