@@ -411,11 +411,26 @@ class Translator
     string Convert_(DataTypeReference dt, ScalarExpression p, ScalarExpression style)
     {
         string t = TsqlTypeName(dt);
+        if (style is IntegerLiteral sl && t is "varchar" or "nvarchar" or "char" or "nchar" && TimeFormat(p, sl.Value) is string tf)
+            return $"CAST(to_char(TIMESTAMP '1900-01-01' + CAST({Emit(p)} AS time), '{tf}') AS {PgType(dt, true)})";
         if (style != null && t is "varchar" or "nvarchar" or "char" or "nchar")
             return $"CAST(tsql.datestr(CAST({Emit(p)} AS timestamp), {Emit(style)}) AS {PgType(dt, true)})";
         if (style != null && t is "datetime" or "date" or "smalldatetime" or "datetime2")
             return $"CAST(tsql.parsedate(CAST({Emit(p)} AS text), {Emit(style)}) AS {PgType(dt, true)})";
         return CastTo(Emit(p), dt);
+    }
+
+    // CONVERT(varchar, <a time value>, style): SQL Server writes only the time part of the style
+    static string TimeFormat(ScalarExpression p, string style)
+    {
+        var dt = p is CastCall cc ? cc.DataType : p is ConvertCall cv ? cv.DataType : null;
+        if (dt == null || TsqlTypeName(dt) != "time") return null;
+        return style switch
+        {
+            "0" or "100" => "FMHH12:MIAM", "9" or "109" => "FMHH12:MI:SS:MSAM",
+            "13" or "113" or "14" or "114" => "HH24:MI:SS:MS", "21" or "121" or "126" => "HH24:MI:SS.MS",
+            _ => "HH24:MI:SS"
+        };
     }
 
     static string DatePart(ScalarExpression e)
