@@ -358,7 +358,7 @@ namespace WorkShop_Services
                         + "  left join users u on u.users=sm.usrno__ "
                         + "  left join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad "
                         + "  left join origin org on org.code=it.origin "
-                        + "  where sm.key_pd=" + jInput["idno"].ToString() + " order by sn;";
+                        + "  where sm.key_pk=" + jInput["idno"].ToString() + " order by sn;";
             }
             else
             {
