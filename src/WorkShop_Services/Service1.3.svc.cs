@@ -402,7 +402,7 @@ namespace WorkShop_Services
         {
             var join = JObject.Parse(json);
             String _return_result = "";
-            String dsQuery = " select id,name from warehouse order by name; select distinct vn_number from Quotation_Master ; select distinct reg_number from Quotation_Master ;  select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; Select  1 key_pk,invoice_no from "+ join["Master"] + " Order By Key_pk desc; select count(key_pk) from "+ join["Master"] + "; select  title,code,iden from ac where type='Child'  order by title; select  idno,partno,linkno from itemlinked ;";
+            String dsQuery = " select id,name from warehouse order by name; select distinct vn_number from Quotation_Master ; select distinct reg_number from Quotation_Master ;  select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; Select  top 1 key_pk,invoice_no from "+ join["Master"] + " Order By Key_pk desc; select count(key_pk) from "+ join["Master"] + "; select  title,code,iden from ac where type='Child'  order by title; select  idno,partno,linkno from itemlinked ;";
             _return_result = IList_GetDataSet(dsQuery);
             return _return_result;
         }

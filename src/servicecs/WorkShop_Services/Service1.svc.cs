@@ -394,7 +394,7 @@ namespace WorkShop_Services
                         + "  inner join ac on ac.code=sm.acode left join City c on c.code=ac.city_code "
                         + "  left join users u on u.users=sm.usrno__ "
                         + "  left join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad "
-                        + "  where sm.key_pd=" + jInput["idno"].ToString() + " order by sn;";
+                        + "  where sm.key_pk=" + jInput["idno"].ToString() + " order by sn;";
             }
             else
             {
