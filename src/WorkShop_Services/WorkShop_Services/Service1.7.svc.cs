@@ -271,7 +271,7 @@ namespace WorkShop_Services
                 str = str + " and sm.closed=1 ";
             }
             qry = @"  select distinct sm.key_pk as [Computrized No],sm.invoice_no as [Invoice.no],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Date],count(*) as [Qty],Case when isnull(sm.closed,0)=0 then 'Pending' else 'Closed' end as Status,sm.prtclar as Remarks   from " + Master +
-                      " sm inner join " + Child + @" sd on sm.key_pk=sd.key_fk     left join itemlinked im on im.idno=sd.acitno  left  join origin on origin.code=im.origin  left join brand on brand.code=im.brnad left join item on item.code=im.part  left join model on model.id=im.model_maker  left join maker on maker.code=model.maker left join reference rf on rf.code=item.reference "
+                      " sm inner join " + Child + @" sd on sm.key_pk=sd.key_fk     left join itemlinked im on im.idno=sd.acitno left join ac on ac.code=sm.acode left join city on city.code=ac.city_code  left  join origin on origin.code=im.origin  left join brand on brand.code=im.brnad left join item on item.code=im.part  left join model on model.id=im.model_maker  left join maker on maker.code=model.maker left join reference rf on rf.code=item.reference "
                       + str + @" group by sm.key_pk,sm.invoice_no,sm.clkdate,sm.closed,sm.prtclar order by [Invoice.no],[Date]";
             return IList_GetTable(qry);
         }
@@ -343,7 +343,7 @@ namespace WorkShop_Services
                 str = str + " and sm.closed=1 ";
             }
             qry = @"  select distinct sm.key_pk as [Computrized No],sm.invoice_no as [Invoice.no],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Date],ac.Title,count(*) as [Qty], sm.amtgrs as [Gross_Amount],sm.dscr_p as[Disc_Per],sm.disc as [Discount],sm.expmnininv as [Freight],sm.courier as[Courier],sm.gsta as [Gst_Amount],sm.ita as[IT_Amount],sm.ttlamtnet as[Net_Amount] ,Case when isnull(sm.closed,0)=0 then 'Pending' else 'Closed' end as Status   from " + Master +
-                      " sm inner join " + Child + @" sd on sm.key_pk=sd.key_fk     left join itemlinked im on im.idno=sd.acitno inner join ac on ac.code=sm.acode  left  join origin on origin.code=im.origin  left join brand on brand.code=im.brnad left join item on item.code=im.part  left join model on model.id=im.model_maker  left join maker on maker.code=model.maker left join reference rf on rf.code=item.reference "
+                      " sm inner join " + Child + @" sd on sm.key_pk=sd.key_fk     left join itemlinked im on im.idno=sd.acitno inner join ac on ac.code=sm.acode left join city on city.code=ac.city_code  left  join origin on origin.code=im.origin  left join brand on brand.code=im.brnad left join item on item.code=im.part  left join model on model.id=im.model_maker  left join maker on maker.code=model.maker left join reference rf on rf.code=item.reference "
                       + str + @" group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.closed,sm.amtgrs,sm.dscr_p,sm.disc,sm.expmnininv,sm.courier,sm.gsta,sm.ita,sm.ttlamtnet order by [Invoice.no],[Date]";
             return IList_GetTable(qry);
         }
