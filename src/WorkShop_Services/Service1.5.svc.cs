@@ -272,13 +272,13 @@ namespace WorkShop_Services
                 string query = " select top 1 isnull(Code,0) from bank  order by CAST(Code AS INT) desc";
                 string code = IList_ExecuteScalerValue_String(query);
 
-                if (code==null)
+                if (code==String.Empty)
                 {
                     code = "00001";
                 }
                 else
                 {
-                    code = (Convert.ToInt32(cm.ExecuteScalar()) + 1).ToString().PadLeft(5, '0');
+                    code = (Convert.ToInt32(code) + 1).ToString().PadLeft(5, '0');
                 }
                 sql = "Insert Into bank(Code,Name) values('" + code + "','" + o["data"] + "');";
                 count = IList_execute(sql);          

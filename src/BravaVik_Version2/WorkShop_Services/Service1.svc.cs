@@ -48,6 +48,7 @@ namespace WorkShop_Services
                 var table_name = o["table"].ToString().Trim();
                 var inspection_id = Convert.ToInt32(o["inspect_id"].ToString().Trim());
                 qry = " select prtno from " + table_name + " where inspection_id=" + inspection_id;
+                collection = IList_GetTable(qry);
             }
             if (table == "Vehicle")
             {
@@ -560,6 +561,7 @@ namespace WorkShop_Services
                     + " as sm left join ac on ac.code=sm.acode left join warehouse wh on wh.id=sm.warehouse "
                     + " inner join " + table_child + " sd on sm.key_pk=sd.key_fk   where sm.key_pk is not null " + extra + "" +
                     "  group by sm.key_pk,sm.invoice_no,sm.mrdminv_no ,ac.title,ac.code,sm.invtype,sm.date ,wh.name order by sm.invoice_no desc";
+                collection = IList_GetTable(qry);
             }
 
             // --------------------------------------------------------------------------------------- end

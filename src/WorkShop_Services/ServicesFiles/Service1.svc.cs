@@ -53,7 +53,7 @@ namespace WorkShop_Services
                 string str_id = IList_ExecuteScalerValue_String(sql);
                 if (str_id != string.Empty)
                 {
-                    sql = "Update USERS set USERS_PASS='" + SqlText(jsonData["pass"]) + "' where USERS=" + id;
+                    sql = "Update USERS set USERS_PASS='" + SqlText(pass) + "' where USERS=" + id;
                     multiquery = IList_execute(sql);
                 }
                 else
