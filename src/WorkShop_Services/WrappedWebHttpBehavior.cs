@@ -7,6 +7,7 @@ using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
+using System.Web;
 
 namespace WorkShop_Services
 {
@@ -20,7 +21,45 @@ namespace WorkShop_Services
             var invoke = operationDescription.Behaviors.Find<WebInvokeAttribute>();
             if (invoke != null && invoke.BodyStyle == WebMessageBodyStyle.WrappedRequest)
                 return new WrappedRequestFormatter(operationDescription);
+            if (operationDescription.Behaviors.Find<WebGetAttribute>() != null)
+                return new QueryRequestFormatter(operationDescription, base.GetRequestDispatchFormatter(operationDescription, endpoint), GetQueryStringConverter(operationDescription));
             return base.GetRequestDispatchFormatter(operationDescription, endpoint);
+        }
+
+        // Mono's UriTemplate unescapes the query before it splits it at '&' and '=', so a value holding an escaped
+        // '=' or '&' (a where clause, a JSON text) comes cut short; this reads each query parameter again, split
+        // first and then unescaped, as .NET's webHttp does.
+        class QueryRequestFormatter : IDispatchMessageFormatter
+        {
+            readonly MessageDescription input;
+            readonly IDispatchMessageFormatter inner;
+            readonly QueryStringConverter converter;
+
+            public QueryRequestFormatter(OperationDescription operation, IDispatchMessageFormatter inner, QueryStringConverter converter)
+            {
+                input = operation.Messages.First(m => m.Direction == MessageDirection.Input);
+                this.inner = inner;
+                this.converter = converter;
+            }
+
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                inner.DeserializeRequest(message, parameters);
+                foreach (string pair in message.Headers.To.Query.TrimStart('?').Split('&'))
+                {
+                    int eq = pair.IndexOf('=');
+                    if (eq < 0) continue;
+                    string name = HttpUtility.UrlDecode(pair.Substring(0, eq));
+                    var part = input.Body.Parts.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+                    if (part != null)
+                        parameters[part.Index] = converter.ConvertStringToValue(HttpUtility.UrlDecode(pair.Substring(eq + 1)), part.Type);
+                }
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                return inner.SerializeReply(messageVersion, parameters, result);
+            }
         }
 
         class WrappedRequestFormatter : IDispatchMessageFormatter
