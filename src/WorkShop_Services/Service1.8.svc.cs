@@ -205,9 +205,9 @@ namespace WorkShop_Services
             int Status=0;
             try
             {
-                string folderPath = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath + "images" + "\\Inspection\\" + order.insp_id.Trim();
+                string folderPath = (System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath + "images" + "\\Inspection\\" + order.insp_id.Trim()).Replace('\\', Path.DirectorySeparatorChar);
                 excp(folderPath);
-                string filePath = folderPath.Trim() + "\\" + order.name + ".png";
+                string filePath = (folderPath.Trim() + "\\" + order.name + ".png").Replace('\\', Path.DirectorySeparatorChar);
                 string filePath1 = "images" + "\\Inspection\\" + order.insp_id.Trim() + "\\" + order.name + ".png";
                 if (!Directory.Exists(folderPath))
                 {
