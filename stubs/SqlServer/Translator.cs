@@ -177,6 +177,10 @@ class Translator
                 return " ";
             case TSqlTokenType.Money:
                 return t.Text.TrimStart('$', '£', '€');
+            case TSqlTokenType.Integer:
+            case TSqlTokenType.Numeric:
+                // SQL Server reads "id=1and ..." as "1 and"; PostgreSQL wants the space
+                return i + 1 < toks.Count && toks[i + 1].Text is { Length: > 0 } n && char.IsLetter(n[0]) ? t.Text + " " : t.Text;
             case TSqlTokenType.EndOfFile:
                 return "";
             default:
