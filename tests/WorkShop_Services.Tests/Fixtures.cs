@@ -26,5 +26,17 @@ namespace WorkShop_Services.Tests
             Assert.True(int.Parse(Get("AddAc", ("json", Json(ac)))) > 0);
             return Table("GetAccount", ("token", Token), ("json", "")).Single(r => (string)r["title"] == title)["code"].ToString().Trim();
         }
+
+        // An item (IList_Json_Insert "itemlinked") with an opening stock of opQty at opCost; returns its idno.
+        public static int Item(decimal opQty = 0, decimal opCost = 0)
+        {
+            string partno = Unique("P");
+            var it = new { token = Token, id = "", partno, linkno = partno, User = "test", System = "test", origin = "", maker = "", model = "null", brand = "",
+                part = "", desc1 = partno, desc2 = "", desc_cr = partno, model_cr = "", op_qty = opQty, op_cost = opCost, op_amount = opQty * opCost, unit = "",
+                re_qty = 0, re_level = 0, kept_place = "", pu_max = 0, pu_min = 0, pu_qty = 0, sa_max = 0, sa_min = 0, sa_qty = 0, itemcode = "", modelyear = "",
+                package = "", weight_gross = 0, weight_net = 0, oem = "", misc1 = "", misc2 = "", size = "", engine = "", profit = "0" };
+            Assert.True(int.Parse(Get("IList_Json_Insert", ("json", Json(it)), ("table", "itemlinked"))) > 0);
+            return (int)Table("GetProduct", ("token", Token)).Single(r => (string)r["partno"] == partno)["idno"];
+        }
     }
 }
