@@ -32,18 +32,6 @@ namespace WorkShop_Services.Tests
 
         static JObject Loads() => DataSet("LoadStockInvoices", ("json", Json(new { Master = TransferM })));
 
-        // A customer account (AddAc, iden CUST); returns its code.
-        static string Account(string name)
-        {
-            string parent = Unique("S");
-            Get("AddAc", ("json", Json(new
-            {
-                token = Token, parent, name, date = "2025-01-01", balance = "0", type = "", iden = "CUST", nat = "", limit = "", person = "",
-                action = "add", bank = "", market = "", city = "", s_user = "t", User = "t", UserId = "1"
-            })));
-            return parent + "-00001";
-        }
-
         static object Line(int item, decimal qty, decimal rate, decimal disc) => new
         {
             sno = 1, item, partno = "p" + item, brand = "", maker = "", model = "", desc = "d" + item, sub = "", qty, rate, amount = qty * rate,
@@ -201,7 +189,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal(5, DataSet("Rectification_Stocks_Load").Count);
             string partno = Unique("RA");
             int item = Item(partno, 10, 5);
-            string ac = Account(Unique("Rect"));
+            string ac = Fixtures.Account();
             Quotation(ac, "2026-03-05", Line(item, 2, 9, 0));
             Sale(ac, "2026-03-06", 0, Line(item, 3, 12, 0));
 
@@ -215,7 +203,7 @@ namespace WorkShop_Services.Tests
         [Fact]
         public void Job23_sales_and_quotation_reports()
         {
-            string name = Unique("Rep"), ac = Account(name);
+            string name = Unique("Rep "), ac = Fixtures.Account(name, city: "");   // iden CUST
             int a = Item(Unique("SA"), 10, 5), b = Item(Unique("SB"), 10, 5);
             Sale(ac, "2025-03-06", 2, Line(a, 2, 10, 0), Line(b, 1, 20, 1));
             Sale(ac, "2025-04-06", 2, Line(a, 3, 10, 0));
