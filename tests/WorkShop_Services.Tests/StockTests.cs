@@ -11,19 +11,6 @@ namespace WorkShop_Services.Tests
     {
         const string TransferM = "Stock_Transfer_Master", TransferD = "Stock_Transfer_Detail";
 
-        // An item (itemlinked) with an opening stock of qty at cost; returns its idno.
-        static int Item(string partno, int qty, int cost)
-        {
-            Assert.Equal("3", Get("IList_Json_Insert", ("table", "itemlinked"), ("json", Json(new
-            {
-                token = Token, id = "", linkno = partno, partno, User = "t", System = "t", origin = "", maker = "", model = 0, brand = "",
-                part = "", desc1 = "d " + partno, desc2 = "", desc_cr = partno, model_cr = "", op_qty = qty, op_cost = cost, op_amount = qty * cost,
-                unit = "PCS", re_qty = 0, re_level = 0, kept_place = "", pu_max = 0, pu_min = 0, pu_qty = 0, sa_max = 0, sa_min = 0, sa_qty = 0,
-                itemcode = "", modelyear = "", package = "", weight_gross = 0, weight_net = 0, oem = "", misc1 = "", misc2 = "", size = "", engine = "", profit = 0
-            }))));
-            return (int)Loads()["Table3"].Single(r => (string)r["partno"] == partno)["idno"];
-        }
-
         static int Warehouse(string name)
         {
             Get("IList_Json_Insert", ("table", "warehouse"), ("json", Json(new { token = Token, data = name })));
@@ -131,7 +118,7 @@ namespace WorkShop_Services.Tests
         [Fact]
         public void Job20_stock_transfer_between_warehouses()
         {
-            int a = Item(Unique("TA"), 10, 5), b = Item(Unique("TB"), 4, 7);
+            int a = Fixtures.Item(10, 5), b = Fixtures.Item(4, 7);
             int w1 = Warehouse(Unique("W")), w2 = Warehouse(Unique("W"));
 
             int inv = int.Parse(Get("Stock_Transfer_Insert", ("json", Json(Transfer(0, 0, "V1", Move(a, 3, w1, w2), Move(b, 2, w1, w2))))));
@@ -152,7 +139,7 @@ namespace WorkShop_Services.Tests
         [Fact]
         public void Job21_stock_verification_insert_reverify_and_reset()
         {
-            int item = Item(Unique("VA"), 4, 7);
+            int item = Fixtures.Item(4, 7);
             int w1 = Warehouse(Unique("W")), w2 = Warehouse(Unique("W"));
             object Verify(string key, params object[] child) => Json(new { User = "t", System = "t", Type = "VS", edate = "2026-12-08", product = item, key, Child = child });
             object Row(int id, int adjust_qty, int op_qty, decimal rate) => new { id, stock_qty = 3, adjust_qty, op_qty, remarks = "v", rate, amount = op_qty * rate };
@@ -187,8 +174,8 @@ namespace WorkShop_Services.Tests
         public void Job22_rectification_shows_cost_last_rates_and_pending_quotations()
         {
             Assert.Equal(5, DataSet("Rectification_Stocks_Load").Count);
-            string partno = Unique("RA");
-            int item = Item(partno, 10, 5);
+            int item = Fixtures.Item(10, 5);
+            string partno = (string)Rect(item)["PartNumber"];
             string ac = Fixtures.Account();
             Quotation(ac, "2026-03-05", Line(item, 2, 9, 0));
             Sale(ac, "2026-03-06", 0, Line(item, 3, 12, 0));
@@ -204,7 +191,7 @@ namespace WorkShop_Services.Tests
         public void Job23_sales_and_quotation_reports()
         {
             string name = Unique("Rep "), ac = Fixtures.Account(name, city: "");   // iden CUST
-            int a = Item(Unique("SA"), 10, 5), b = Item(Unique("SB"), 10, 5);
+            int a = Fixtures.Item(10, 5), b = Fixtures.Item(10, 5);
             Sale(ac, "2025-03-06", 2, Line(a, 2, 10, 0), Line(b, 1, 20, 1));
             Sale(ac, "2025-04-06", 2, Line(a, 3, 10, 0));
             Quotation(ac, "2025-03-05", Line(a, 2, 10, 0), Line(b, 1, 20, 1));
