@@ -270,13 +270,13 @@ namespace WorkShop_Services
                 {
                     if (jObj["status"].ToString() == "Paid")
                     {
-                        cla = cla + " and ( (isnull(im.balance,0))+(isnull(sale.Invoice_Amount,0))-(isnull(gj.cramt,0)) )=0";
-                        having = " having( sum(isnull(im.balance,0))+sum(isnull(sale.Invoice_Amount,0))-sum(isnull(gj.cramt,0)) )=0";
+                        cla = cla + " and ( (isnull(im.balance,0))+(isnull(sale.amtgrs,0))-(isnull(gj.cramt,0)) )=0";
+                        having = " having( sum(isnull(im.balance,0))+sum(isnull(sale.amtgrs,0))-sum(isnull(gj.cramt,0)) )=0";
                     }
                     if (jObj["status"].ToString() == "Unpaid")
                     {
-                        cla = cla + " and ((isnull(im.balance,0))+(isnull(sale.Invoice_Amount,0))-(isnull(gj.cramt,0)) )!=0";
-                        having = " having ( sum(isnull(im.balance,0))+sum(isnull(sale.Invoice_Amount,0))-sum(isnull(gj.cramt,0)) )!=0";
+                        cla = cla + " and ((isnull(im.balance,0))+(isnull(sale.amtgrs,0))-(isnull(gj.cramt,0)) )!=0";
+                        having = " having ( sum(isnull(im.balance,0))+sum(isnull(sale.amtgrs,0))-sum(isnull(gj.cramt,0)) )!=0";
                     }
                 }
                 if (jObj["acode"].ToString() != string.Empty)
