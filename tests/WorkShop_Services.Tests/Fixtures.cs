@@ -38,5 +38,14 @@ namespace WorkShop_Services.Tests
             Assert.True(int.Parse(Get("IList_Json_Insert", ("json", Json(it)), ("table", "itemlinked"))) > 0);
             return (int)Table("GetProduct", ("token", Token)).Single(r => (string)r["partno"] == partno)["idno"];
         }
+
+        // A vehicle (Vehicle_Add) with a fresh VIN; returns the VIN.
+        public static string Vehicle()
+        {
+            string vin = Unique("VIN");
+            Assert.Equal("1", Get("Vehicle_Add", ("json", Json(new { token = Token, id = "", vin, maker = "Toyota", model = "Corolla", colour = "White", mileage = "12000",
+                fuel_type = "Petrol", year = "2020", engno = "E-" + vin, regno = "R-" + vin, customer = "Owner", phone = "1", mobile = "2", address = "Street", trans = "Auto" }))));
+            return vin;
+        }
     }
 }
