@@ -21,7 +21,7 @@ namespace WorkShop_Services.Tests
             head = head ?? Head();
             title = title ?? Unique("Ac ");
             var ac = new { token = Token, action = "add", parent = head, name = title, date = "2020-01-01", balance = "0", type = "Customer",
-                iden = city == null ? "OTAC" : "CUST", nat = "Assets", limit = limit?.ToString() ?? "", person = "Tester", bank = "",
+                iden = city == null ? "OTAC" : "CUST", nat = "Assets", limit = limit?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "", person = "Tester", bank = "",
                 city = city ?? "", market = "null", s_user = "test", User = "test", UserId = "1" };
             Assert.True(int.Parse(Get("AddAc", ("json", Json(ac)))) > 0);
             return Table("GetAccount", ("token", Token), ("json", "")).Single(r => (string)r["title"] == title)["code"].ToString().Trim();
