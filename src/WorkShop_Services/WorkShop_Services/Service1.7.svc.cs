@@ -417,7 +417,7 @@ namespace WorkShop_Services
             }
             if (jarray["invoice_no"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sales.invoice_no=" + Convert.ToInt32(jarray["invoice_no"].ToString().Trim());
+                str = str + " and sm.key_pk in (select quotation_no from Sales_Master where invoice_no=" + Convert.ToInt32(jarray["invoice_no"].ToString().Trim()) + ")";
             }
             if (jarray["entry_no"] != null)
             {
