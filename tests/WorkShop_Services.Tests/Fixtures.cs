@@ -27,11 +27,11 @@ namespace WorkShop_Services.Tests
             return Table("GetAccount", ("token", Token), ("json", "")).Single(r => (string)r["title"] == title)["code"].ToString().Trim();
         }
 
-        // An item (IList_Json_Insert "itemlinked") with an opening stock of opQty at opCost; returns its idno.
-        public static int Item(decimal opQty = 0, decimal opCost = 0)
+        // An item (IList_Json_Insert "itemlinked") with an opening stock of opQty at opCost and a brand code; returns its idno.
+        public static int Item(decimal opQty = 0, decimal opCost = 0, string brand = "")
         {
             string partno = Unique("P");
-            var it = new { token = Token, id = "", partno, linkno = partno, User = "test", System = "test", origin = "", maker = "", model = "null", brand = "",
+            var it = new { token = Token, id = "", partno, linkno = partno, User = "test", System = "test", origin = "", maker = "", model = "null", brand,
                 part = "", desc1 = partno, desc2 = "", desc_cr = partno, model_cr = "", op_qty = opQty, op_cost = opCost, op_amount = opQty * opCost, unit = "",
                 re_qty = 0, re_level = 0, kept_place = "", pu_max = 0, pu_min = 0, pu_qty = 0, sa_max = 0, sa_min = 0, sa_qty = 0, itemcode = "", modelyear = "",
                 package = "", weight_gross = 0, weight_net = 0, oem = "", misc1 = "", misc2 = "", size = "", engine = "", profit = "0" };
@@ -46,6 +46,14 @@ namespace WorkShop_Services.Tests
             Assert.Equal("1", Get("Vehicle_Add", ("json", Json(new { token = Token, id = "", vin, maker = "Toyota", model = "Corolla", colour = "White", mileage = "12000",
                 fuel_type = "Petrol", year = "2020", engno = "E-" + vin, regno = "R-" + vin, customer = "Owner", phone = "1", mobile = "2", address = "Street", trans = "Auto" }))));
             return vin;
+        }
+
+        // A brand (IList_Json_Insert "brand", numbered by the code); returns its code.
+        public static string Brand()
+        {
+            string name = Unique("B");
+            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { code = "", name, short_code = "" })), ("table", "brand")));
+            return (string)DataSet("Rectification_Stocks_Load")["Table1"].Single(r => (string)r["Name"] == name)["Brand"];
         }
     }
 }
