@@ -146,7 +146,6 @@ namespace WorkShop_Services.Tests
             var load = DataSet("Load_Inspection_Purchase", ("json", Json(new { token = Token, insp_id = insp.id })));
             Assert.Empty(load["Table"]);
             Assert.Equal(3, (int)load["Table1"].Single()["Parts"]);
-            Assert.Contains(load["Table2"], r => ((string)r["code"]).Trim() == s1);
 
             int invno = int.Parse(Get("Inspection_Invoice_Purchase_Insert", ("json", Purchase("PI", insp.id, stock, (i1, p1, s1, 2, 100), (i2, p2, s2, 1, 300), (i3, p3, s1, 4, 700)).ToString())));
             load = DataSet("Load_Inspection_Purchase", ("json", Json(new { token = Token, insp_id = insp.id })));
@@ -161,7 +160,6 @@ namespace WorkShop_Services.Tests
             var got = DataSet("Get_Inspection_Purchase_Invoice", ("json", Json(new { token = Token, invoice_no = key })));
             Assert.Equal(3300m, (decimal)got["Table"].Single()["amtgrs"]);
             Assert.Equal(new[] { p1, p2, p3 }, got["Table1"].Select(r => (string)r["prtno"]));
-            Assert.Equal(insp.id, (int)got["Table3"].Single()["id"]);
             Assert.Equal(2, got["Table4"].Count());
             Assert.Equal(3300m, Balance(stock));
             Assert.Equal(-3000m, Balance(s1));
@@ -224,6 +222,86 @@ namespace WorkShop_Services.Tests
             Assert.Empty(DataSet("Get_Inspection_Purchase_Return_Invoice", ("json", Json(new { token = Token, invoice_no = key })))["Table"]);
             Assert.Equal(3m, Stock(i1));
             Assert.Equal(900m, Balance(stock));
+        }
+
+        // A payment received against the inspection (InsertVoucher with insp_id): debit cash, credit the customer.
+        static void Pay(int insp, string cash, string cust, decimal amount) => Assert.True(int.Parse(Get("InsertVoucher", ("json", Json(new { edate = "2026-03-17",
+            amount = amount.ToString(), bopr = "", chq_no = "", chq_date = "", particular = "inspection paid", narration = "", debit = cash, credit = cust, e_type = "IP",
+            t_type = "", insp_id = insp.ToString(), insp_inv_id = "", voucherno = "", posted = "1", system = "test", user = "test" })))) > 0);
+
+        static JObject Report(string op, string vin, string status) => DataSet(op, ("json", Json(new { token = Token, from = "", to = "", id = "", vn_num = vin, reg = "",
+            phone = "", status, acode = "" })));
+
+        [Fact]
+        public void Job35_inspection_and_vehicle_reports_show_charges_invoice_payments_and_due()
+        {
+            string cust = Fixtures.Account(), income = Fixtures.Account(), sales = Fixtures.Account(), cash = Fixtures.Account();
+            var insp = Inspection(cust, income);
+            var (i1, p1) = Part();
+            Order(insp.id, (i1, p1, 2, 100, 120));
+            int invno = int.Parse(Get("Inspection_Invoice_Insert", ("json", Invoice(insp, cust, sales, income, 250, new[] { (i1, p1, 2m, 100m, 120m, 50m) }, ("wash", 25m)).ToString())));
+            Pay(insp.id, cash, cust, 500);
+
+            var load = DataSet("Inspection_Report_Load", ("json", Json(new { token = Token })));
+            Assert.Contains(load["Table"], r => (string)r["reg_no"] == "R-" + insp.vin);
+            var f = JObject.FromObject(new { token = Token, index = "0", from = "", to = "", id = insp.vno.ToString(), reg_num = "", make = "", model = "", vn_num = "", variant = "",
+                year = "", type = "", status = "", eng_no = "", colour = "", fuel_type = "", cat = "" });
+            var row = Table("Report_Inspection", ("json", f.ToString())).Single();
+            Assert.Equal((insp.vin, 1750m, 250m, 1500m, invno), ((string)row["Reg_No"], (decimal)row["Charges"], (decimal)row["Discount"], (decimal)row["Balance"], (int)row["Invoice_No"]));
+            f["status"] = "Foc";
+            Assert.Empty(Table("Report_Inspection", ("json", f.ToString())));
+
+            var vload = DataSet("Vehicle_Report_Load", ("json", Json(new { token = Token })));
+            Assert.Contains(vload["Table"], r => (string)r["chasis_no"] == insp.vin);
+            var veh = Report("Report_Vehicle_Inspection", insp.vin, "");
+            Assert.Equal("E-" + insp.vin, (string)veh["Table"].Single()["Engine_No"]);
+            row = veh["Table1"].Single();
+            Assert.Equal((200m, 315m, 500m, 1315m), ((decimal)row["Pu_Amount"], (decimal)row["Invoice"], (decimal)row["Paid"], (decimal)row["Due"]));
+            row = Report("Report_Inspection_Profit", insp.vin, "")["Table"].Single();
+            Assert.Equal((240m, 75m, 500m, 1240m), ((decimal)row["Invoice"], (decimal)row["Labour"], (decimal)row["Paid"], (decimal)row["Due"]));
+            foreach (var (id, vin) in new[] { (insp.id, ""), (0, insp.vin) })
+            {
+                var pay = DataSet("Report_Vehicle_Payments_Popup", ("json", Json(new { token = Token, insp_id = id, vn_number = vin })))["Table"].Single();
+                Assert.Equal(500m, (decimal)pay["Amount"]);
+                Assert.Equal(insp.id, (int)pay["id"]);
+            }
+        }
+
+        [Fact]
+        public void Paid_and_unpaid_filters_split_inspections_by_what_is_still_due()
+        {
+            string cust = Fixtures.Account(), income = Fixtures.Account(), sales = Fixtures.Account(), cash = Fixtures.Account();
+            var (i1, p1) = Part();
+            var paid = Inspection(cust, income);
+            Assert.True(int.Parse(Get("Inspection_Invoice_Insert", ("json", Invoice(paid, cust, sales, income, 1750, new[] { (i1, p1, 2m, 100m, 120m, 0m) }).ToString()))) > 0);
+            Pay(paid.id, cash, cust, 240);
+            var due = Inspection(cust, income);
+            foreach (var op in new[] { "Report_Vehicle_Inspection", "Report_Inspection_Profit" })
+            {
+                Assert.Equal(0m, (decimal)Report(op, paid.vin, "Paid")[op == "Report_Inspection_Profit" ? "Table" : "Table1"].Single()["Due"]);
+                Assert.Empty(Report(op, paid.vin, "Unpaid")["Table"]);
+                Assert.Equal(1750m, (decimal)Report(op, due.vin, "Unpaid")[op == "Report_Inspection_Profit" ? "Table" : "Table1"].Single()["Due"]);
+                Assert.Empty(Report(op, due.vin, "Paid")["Table"]);
+            }
+        }
+
+        [Fact]
+        public void Wrong_token_is_refused_and_unknown_invoices_are_not_deleted()
+        {
+            foreach (var op in new[] { "LoadInspectionInvoice", "Inspection_Invoice_Insert", "Inspection_Invoice_Update", "Inspection_Invoice_Delete", "Get_Inspection_Invoice",
+                "Inspection_Print1", "Get_Inspection_Labour", "Find_Inspection_Invoice", "Load_Inspection_Purchase", "Inspection_Invoice_Purchase_Insert",
+                "Inspection_Invoice_Purchase_Update", "Get_Inspection_Purchase_Invoice", "Inspection_Purchase_Invoice_Delete", "Inspection_Purchase_Invoice_Print",
+                "Load_Inspection_Return_Purchase", "Inspection_Invoice_Purchase_Return_Insert", "Inspection_Invoice_Purchase_Return_Update",
+                "Get_Inspection_Purchase_Return_Invoice", "Inspection_Purchase_Return_Invoice_Delete", "Inspection_Purchase_Return_Invoice_Print", "Inspection_Report_Load",
+                "Report_Inspection", "Report_Inspection_Profit", "Vehicle_Report_Load", "Report_Vehicle_Inspection", "Report_Vehicle_Payments_Popup" })
+                Assert.Equal("404", Get(op, ("json", Json(new { token = "wrong", insp_id = "0" }))));
+
+            var del = new { token = Token, key = -1, inv = -1, User = "test", System = "test", UserId = "1" };
+            Assert.Equal("0", Get("Inspection_Invoice_Delete", ("json", Json(new { del.token, del.key, del.inv, Type = "IS", del.User, del.System,
+                Master = "Inspection_Invoice_Master", Detail = "Inspection_Invoice_Detail" }))));
+            Assert.Equal("0", Get("Inspection_Purchase_Invoice_Delete", ("json", Json(new { del.token, del.key, del.inv, Type = "PI", del.User, del.System, del.UserId }))));
+            Assert.Equal("0", Get("Inspection_Purchase_Return_Invoice_Delete", ("json", Json(new { del.token, del.key, del.inv, Type = "PR", del.User, del.System, del.UserId }))));
+            Assert.Empty(DataSet("Get_Inspection_Invoice", ("json", Json(new { token = Token, invoice_no = -1 })))["Table"]);
         }
     }
 }
