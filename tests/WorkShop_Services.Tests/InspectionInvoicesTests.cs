@@ -11,13 +11,11 @@ namespace WorkShop_Services.Tests
         // An inspection of a new vehicle for customer acode, its charges posted to income (Inspection_Insert); returns its id and number (vno).
         static (int id, int vno, string vin) Inspection(string acode, string income, decimal charges = 1750)
         {
-            string cat = Unique("Cat "), par = Unique("Par "), vin = Unique("VIN");
+            string cat = Unique("Cat "), par = Unique("Par "), vin = Fixtures.Vehicle();
             Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, name = cat, active = "1" })), ("table", "inspection_category")));
             int catId = (int)DataSet("GetInspectionList", ("Token", Token))["Table"].Single(r => (string)r["name"] == cat)["id"];
             Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, name = par, active = "1", cat = catId.ToString(), edate = "2026-01-05" })), ("table", "inspection_parameter")));
             int parId = (int)DataSet("GetInspectionList", ("Token", Token))["Table1"].Single(r => (string)r["name"] == par)["id"];
-            Assert.Equal("1", Get("Vehicle_Add", ("json", Json(new { token = Token, id = "", vin, maker = "Toyota", model = "Corolla", colour = "White", mileage = "12000",
-                fuel_type = "Petrol", year = "2020", engno = "E-" + vin, regno = "R-" + vin, customer = "Owner", phone = "1", mobile = "2", address = "Street", trans = "Auto" }))));
             var ins = new { token = Token, Type = "IN", chasis_no = vin, reg_no = "R-" + vin, model = "Corolla", mileage = "12000", colour = "White", make = "Toyota",
                 fuel_type = "Petrol", variant = "GLi", years = "2020", tr_type = "Auto", eng_no = "E-" + vin, ins_date = "2026-01-05", charges = charges.ToString(), paid = "0",
                 balance = charges.ToString(), customer = "Customer " + vin, contactno = "P-" + vin, comments = "", acode, itype = "Credit", stats = "0", paydate = "",
