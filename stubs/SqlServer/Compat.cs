@@ -10,7 +10,7 @@ namespace SqlServerStandIn;
 
 static class Compat
 {
-    const int Version = 5;
+    const int Version = 6;
     static readonly object gate = new();
 
     public static void Ensure(NpgsqlConnection conn)
@@ -202,6 +202,7 @@ BEGIN PERFORM s::timestamp; RETURN 1; EXCEPTION WHEN others THEN RETURN 0; END $
 -- ISNULL(a, b): the type of a wins, as in SQL Server
 CREATE OR REPLACE FUNCTION tsql.isnull(a text, b text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
 CREATE OR REPLACE FUNCTION tsql.isnull(a text, b numeric) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b::text) $$;
+CREATE OR REPLACE FUNCTION tsql.isnull(a smallint, b integer) RETURNS smallint LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b::smallint) $$;
 CREATE OR REPLACE FUNCTION tsql.isnull(a integer, b integer) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;
 CREATE OR REPLACE FUNCTION tsql.isnull(a integer, b text) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN a IS NOT NULL THEN a WHEN b IS NULL THEN NULL WHEN btrim(b) = '' THEN 0 ELSE b::integer END $$;
 CREATE OR REPLACE FUNCTION tsql.isnull(a bigint, b bigint) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(a, b) $$;

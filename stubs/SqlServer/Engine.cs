@@ -752,7 +752,7 @@ class Engine : IDisposable
             string dt = decl.type ?? "";
             if (pt == "smallint" && dt == "bit") ci.Kind = ColKind.Bit;
             else if (pt == "smallint" && dt == "tinyint") ci.Kind = ColKind.TinyInt;
-            else if (pt == "smallint") ci.Kind = ColKind.SmallInt;
+            else if (pt == "smallint") ci.Kind = dt == "smallint" ? ColKind.SmallInt : ColKind.Bit; // an expression of smallint stems from a bit (bit is stored as smallint)
             else if (pt == "integer") ci.Kind = ColKind.Int;
             else if (pt == "bigint") ci.Kind = dt == "bigint" || rs.Rows.Any(x => x[i] != null && (Convert.ToInt64(x[i]) > int.MaxValue || Convert.ToInt64(x[i]) < int.MinValue)) ? ColKind.BigInt : ColKind.Int;
             else if (pt.StartsWith("numeric"))
