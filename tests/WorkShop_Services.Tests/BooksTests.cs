@@ -110,7 +110,7 @@ namespace WorkShop_Services.Tests
             // from day 1 to day 3: the balance before day 1, then days 1 and 2 (day 3 is not tallied)
             var report = CashReport(0, Day(1), Day(3));
             Assert.Equal(new int?[] { null, vno1, vno2 }, report.Select(r => (int?)r["vno"]));
-            decimal bf = (decimal)report[0]["Closing"];
+            decimal bf = (decimal?)report[0]["Closing"] ?? 0m; // NULL when no tallied day comes before
             Assert.Equal(bf + 300m, (decimal)CashReport(0, Day(2), Day(3))[0]["Closing"]);
             Assert.Equal(bf + 180m, (decimal)CashReport(0, Day(3), "")[0]["Closing"]);
             var lines = CashReport(1, Day(2), Day(3));
