@@ -70,7 +70,9 @@ namespace WorkShop_Services.Tests
             var print = DataSet("Voucher_CashBook_Print", ("json", Json(new { token = Token, id })));
             Assert.Equal(3, print["Table"].Count(r => (int)r["vno"] == vno));
             Assert.Equal(cash, print["Table1"][0]["cash_in_hnd"].ToString().Trim());
-            Assert.Equal(new[] { "Balance B/F", "r500", "r200", "p50" }, CashReport(1, Day(0), Day(0)).Select(r => (string)r["dscr"]));
+            var report1 = CashReport(1, Day(0), Day(0)).Select(r => (string)r["dscr"]).ToList();   // the day's lines come in no set order
+            Assert.Equal("Balance B/F", report1[0]);
+            Assert.Equal(new[] { "p50", "r200", "r500" }, report1.Skip(1).OrderBy(d => d));
 
             // the 200 taken out of the day: it is unbooked again
             Assert.Equal(vno.ToString(), Get("Voucher_CashBook_Update", ("json", Json(Book(Day(0), opening, 500m, 50m, 1, Lines(new JArray(rows[0], rows[2])), id, vno)))));
