@@ -41,6 +41,8 @@ namespace WorkShop_Services.Tests
         static int CashBookId(int vno) => (int)DataSet("Voucher_CashBook_Load", ("token", Token))["Table1"].Single(r => (int)r["vno"] == vno)["id"];
         static JObject CashEntry(int id) => DataSet("Voucher_CashBook_ByEntry", ("json", Json(new { token = Token, id, edate = "" })));
         static JArray CashReport(int index, string from, string to) => Table("Voucher_CashBook_Report", ("json", Json(new { token = Token, index, from, to })));
+        // the summary report's balance brought forward: the row with no voucher
+        static JToken BroughtForward(JArray report) => report.Single(r => (int?)r["vno"] == null);
 
         // A day's cash book: its lines from the day's journal, read back, printed, edited, reported and deleted.
         [Fact]
@@ -51,7 +53,7 @@ namespace WorkShop_Services.Tests
             Journal(cash, sales, 500m, Day(0), "r500");
             Journal(cash, sales, 200m, Day(0), "r200");
             Journal(sales, cash, 50m, Day(0), "p50");
-            var rows = Unbooked(Day(0));
+            var rows = new JArray(Unbooked(Day(0)).OrderBy(r => (int)r["key_pk"]));   // in the journal's order (the query leaves them unordered)
             Assert.Equal(new[] { "r500:500:0", "r200:200:0", "p50:0:50" }, rows.Select(r => $"{r["prtclar"]}:{(decimal)r["debit"]:0}:{(decimal)r["credit"]:0}"));
             Assert.All(rows, r => Assert.Equal(sales, r["code"].ToString().Trim()));
 
@@ -70,9 +72,8 @@ namespace WorkShop_Services.Tests
             var print = DataSet("Voucher_CashBook_Print", ("json", Json(new { token = Token, id })));
             Assert.Equal(3, print["Table"].Count(r => (int)r["vno"] == vno));
             Assert.Equal(cash, print["Table1"][0]["cash_in_hnd"].ToString().Trim());
-            var report1 = CashReport(1, Day(0), Day(0)).Select(r => (string)r["dscr"]).ToList();   // the day's lines come in no set order
-            Assert.Equal("Balance B/F", report1[0]);
-            Assert.Equal(new[] { "p50", "r200", "r500" }, report1.Skip(1).OrderBy(d => d));
+            // the report's lines (and its Balance B/F, a union all) come in no set order
+            Assert.Equal(new[] { "Balance B/F", "p50", "r200", "r500" }, CashReport(1, Day(0), Day(0)).Select(r => (string)r["dscr"]).OrderBy(d => d, StringComparer.Ordinal));
 
             // the 200 taken out of the day: it is unbooked again
             Assert.Equal(vno.ToString(), Get("Voucher_CashBook_Update", ("json", Json(Book(Day(0), opening, 500m, 50m, 1, Lines(new JArray(rows[0], rows[2])), id, vno)))));
@@ -110,14 +111,15 @@ namespace WorkShop_Services.Tests
             Assert.Empty(CashEntry(id3)["Table2"]);
 
             // from day 1 to day 3: the balance before day 1, then days 1 and 2 (day 3 is not tallied)
+            // (the report's rows, the balance a union all with the days, come in no set order)
             var report = CashReport(0, Day(1), Day(3));
-            Assert.Equal(new int?[] { null, vno1, vno2 }, report.Select(r => (int?)r["vno"]));
-            decimal bf = (decimal?)report[0]["Closing"] ?? 0m; // NULL when no tallied day comes before
-            Assert.Equal(bf + 300m, (decimal)CashReport(0, Day(2), Day(3))[0]["Closing"]);
-            Assert.Equal(bf + 180m, (decimal)CashReport(0, Day(3), "")[0]["Closing"]);
+            Assert.Equal(new int?[] { null, vno1, vno2 }, report.Select(r => (int?)r["vno"]).OrderBy(v => v));
+            decimal bf = (decimal?)BroughtForward(report)["Closing"] ?? 0m; // NULL when no tallied day comes before
+            Assert.Equal(bf + 300m, (decimal)BroughtForward(CashReport(0, Day(2), Day(3)))["Closing"]);
+            Assert.Equal(bf + 180m, (decimal)BroughtForward(CashReport(0, Day(3), ""))["Closing"]);
             var lines = CashReport(1, Day(2), Day(3));
-            Assert.Equal(new[] { "Balance B/F", "d2" }, lines.Select(r => (string)r["dscr"]));
-            Assert.Equal(120m, (decimal)lines[1]["credit"]);
+            Assert.Equal(new[] { "Balance B/F", "d2" }, lines.Select(r => (string)r["dscr"]).OrderBy(d => d, StringComparer.Ordinal));
+            Assert.Equal(120m, (decimal)lines.Single(r => (string)r["dscr"] == "d2")["credit"]);
         }
 
         [Fact]

@@ -101,7 +101,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal(new[] { p1, p2 }, got["Table1"].Select(r => (string)r["prtno"]));
             Assert.Equal(new[] { "wash", "align" }, got["Table2"].Select(r => (string)r["descr"]));
             Assert.Equal(insp.id, (int)got["Table3"].Single()["id"]);
-            Assert.Equal(new[] { 25m, 40m }, Table("Get_Inspection_Labour", ("json", Json(new { token = Token, insp_id = insp.id }))).Select(r => (decimal)r["amount"]));
+            Assert.Equal(new[] { 25m, 40m }, Table("Get_Inspection_Labour", ("json", Json(new { token = Token, insp_id = insp.id }))).Select(r => (decimal)r["amount"]).OrderBy(x => x));   // (the query leaves them unordered)
             var print = DataSet("Inspection_Print1", ("json", Json(new { token = Token, invno })));
             Assert.Equal(new[] { 2m, 1m }, print["Table1"].Select(r => (decimal)r["qty"]));
             Assert.Equal(2, print["Table2"].Count());

@@ -103,7 +103,7 @@ namespace WorkShop_Services.Tests
             JArray Lines(string type) => Report("Report_ReOrder2", "Purchase_Order", "Purchase_Order_Detail", new { index = "0", type, acode = party });
             var row = Assert.Single(ReOrder("Pending"));
             Assert.Equal((key, 2, "Pending"), ((int)row["Computrized No"], (int)row["Qty"], (string)row["Status"]));
-            Assert.Equal(new[] { 20m, 30m }, Lines("").Select(r => (decimal)r["NetAmount"]));
+            Assert.Equal(new[] { 20m, 30m }, Lines("").Select(r => (decimal)r["NetAmount"]).OrderBy(x => x));   // ordered by invoice only: its lines in no set order
 
             var upd = Doc("Purchase_Order", "Purchase_Order_Detail", party, (i2, 4, 10));
             upd["key"] = key; upd["inv"] = inv; upd["closed"] = "1";

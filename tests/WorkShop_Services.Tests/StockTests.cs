@@ -88,7 +88,7 @@ namespace WorkShop_Services.Tests
 
             Assert.StartsWith("[", Get("IInventory_Order_Insert", ("type", "CO"), ("json", Json(Order(0, "CO", 1000, OrderLine(11, 2, 12, 1), OrderLine(12, 3, 6, 2))))));
             int entry = DataSet("Order_Load", ("type", "CO"))["Table8"].Max(r => (int)r["entry"]);
-            var lines = Table("Order_Entry", ("entry", entry), ("type", "CO"));
+            var lines = new JArray(Table("Order_Entry", ("entry", entry), ("type", "CO")).OrderBy(l => (int)l["pcode"]));   // (the query leaves the lines unordered)
             Assert.Equal(new[] { 11, 12 }, lines.Select(l => (int)l["pcode"]));
             Assert.Equal(new[] { 24m, 36m }, lines.Select(l => (decimal)l["trade"]));   // pcs_box * to_pcs * qty
             Assert.Equal("B1", (string)lines[0]["bilty"]);
