@@ -84,6 +84,7 @@ class Engine : IDisposable
         b.Ctx.ColumnsOf = ColumnsOf;
         b.Ctx.ColType = ColType;
         b.Ctx.Identity = Identity;
+        b.Ctx.PrimaryKey = PrimaryKey;
         try
         {
             foreach (var batch in ((TSqlScript)frag).Batches)
@@ -680,6 +681,16 @@ class Engine : IDisposable
             while (r.Read()) colTypes[(r.GetString(0), r.GetString(1))] = r.GetString(2);
         }
         return colTypes.TryGetValue((table, col), out var t) ? t : null;
+    }
+
+    readonly Dictionary<string, string> primaryKeys = new();
+    string PrimaryKey(string table)
+    {
+        if (primaryKeys.TryGetValue(table, out var pk)) return pk;
+        using var c = new NpgsqlCommand("SELECT a.attname FROM pg_index i JOIN pg_attribute a ON a.attrelid = i.indrelid AND a.attnum = i.indkey[0] "
+            + "WHERE i.indisprimary AND i.indnatts = 1 AND i.indrelid = to_regclass(@t)", conn, tx);
+        c.Parameters.AddWithValue("t", table);
+        return primaryKeys[table] = c.ExecuteScalar() as string;
     }
 
     Dictionary<string, string> allDeclared;

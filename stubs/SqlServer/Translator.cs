@@ -17,6 +17,7 @@ class TransContext
     public Func<string, List<string>> ColumnsOf; // column names of a PostgreSQL query (for PIVOT)
     public Func<string, string, string> ColType; // declared T-SQL type of table.column (lower case), or null
     public Func<string> Identity; // SCOPE_IDENTITY() before the statement, as a literal
+    public Func<string, string> PrimaryKey; // the one-column primary key of a table (lower case), or null
 }
 
 class Translator
@@ -553,6 +554,13 @@ class Translator
         // the TOP clause sits between SELECT [DISTINCT] and the select list
         string before = EmitRange(qs.FirstTokenIndex, top.FirstTokenIndex - 1);
         string after = EmitRange(top.LastTokenIndex + 1, qs.LastTokenIndex);
+        // TOP without ORDER BY on one table reads it as SQL Server scans it: in the order of its clustered primary key
+        if (qs.OrderByClause == null && qs.GroupByClause == null && qs.UniqueRowFilter != UniqueRowFilter.Distinct
+            && qs.FromClause?.TableReferences.Count == 1 && qs.FromClause.TableReferences[0] is NamedTableReference nt
+            && !Enumerable.Range(top.LastTokenIndex + 1, Math.Max(0, nt.FirstTokenIndex - top.LastTokenIndex - 1))
+                .Any(i => toks[i].Text.ToLowerInvariant() is "max" or "min" or "sum" or "count" or "avg")
+            && ctx.PrimaryKey?.Invoke(nt.SchemaObject.BaseIdentifier.Value.ToLowerInvariant()) is string pk)
+            after += " ORDER BY " + Ident(nt.Alias?.Value ?? nt.SchemaObject.BaseIdentifier.Value) + "." + Ident(pk);
         return before + " " + after + limit;
     }
 
