@@ -10,7 +10,7 @@ namespace SqlServerStandIn;
 
 static class Compat
 {
-    const int Version = 6;
+    const int Version = 7;
     static readonly object gate = new();
 
     public static void Ensure(NpgsqlConnection conn)
@@ -217,15 +217,19 @@ CREATE OR REPLACE FUNCTION tsql.isnull(a boolean, b boolean) RETURNS boolean LAN
 
 -- comparing a string with a number compares numbers, as SQL Server converts the string
 CREATE OR REPLACE FUNCTION tsql.num(s text) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN btrim(s) = '' THEN 0 ELSE btrim(s)::numeric END $$;
+-- and comparing a string with a date compares dates ('' is 1900-01-01)
+CREATE OR REPLACE FUNCTION tsql.dt(s text) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$ SELECT CASE WHEN btrim(s) = '' THEN timestamp '1900-01-01' ELSE btrim(s)::timestamp END $$;
 DO $$
 DECLARE op text; fn text; l text; r text; pair text[];
 BEGIN
-  FOREACH pair SLICE 1 IN ARRAY ARRAY[['text','integer'],['integer','text'],['text','numeric'],['numeric','text']] LOOP
+  FOREACH pair SLICE 1 IN ARRAY ARRAY[['text','integer'],['integer','text'],['text','numeric'],['numeric','text'],
+                                      ['text','date'],['date','text'],['text','timestamp'],['timestamp','text']] LOOP
     l := pair[1]; r := pair[2];
     FOREACH op IN ARRAY ARRAY['=','<>','<','>','<=','>='] LOOP
       fn := 'cmp_' || l || '_' || r || '_' || CASE op WHEN '=' THEN 'eq' WHEN '<>' THEN 'ne' WHEN '<' THEN 'lt' WHEN '>' THEN 'gt' WHEN '<=' THEN 'le' ELSE 'ge' END;
       EXECUTE format('CREATE OR REPLACE FUNCTION tsql.%s(a %s, b %s) RETURNS boolean LANGUAGE sql IMMUTABLE AS $f$ SELECT %s %s %s $f$',
-        fn, l, r, CASE WHEN l = 'text' THEN 'tsql.num(a)' ELSE 'a' END, op, CASE WHEN r = 'text' THEN 'tsql.num(b)' ELSE 'b' END);
+        fn, l, r, CASE WHEN l <> 'text' THEN 'a' WHEN r IN ('date','timestamp') THEN 'tsql.dt(a)' ELSE 'tsql.num(a)' END, op,
+                  CASE WHEN r <> 'text' THEN 'b' WHEN l IN ('date','timestamp') THEN 'tsql.dt(b)' ELSE 'tsql.num(b)' END);
       IF NOT EXISTS (SELECT 1 FROM pg_operator o JOIN pg_namespace n ON n.oid = o.oprnamespace
                      WHERE n.nspname = 'tsql' AND o.oprname = op AND o.oprleft = l::regtype AND o.oprright = r::regtype) THEN
         EXECUTE format('CREATE OPERATOR tsql.%s (LEFTARG = %s, RIGHTARG = %s, FUNCTION = tsql.%s)', op, l, r, fn);
