@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -13,10 +12,6 @@ namespace WorkShop_Services.Tests
         // A month of its own, far from today, so that no other test's cash book closes our days.
         readonly DateTime day0 = new DateTime(2001 + Random.Shared.Next(20), 1 + Random.Shared.Next(12), 1);
         string Day(int days) => day0.AddDays(days).ToString("yyyy-MM-dd");
-
-        static string Journal(string debit, string credit, decimal amount, string date, string particular = "jv", string tType = "Transfer") =>
-            Get("InsertVoucher", ("json", Json(new { edate = date, amount = amount.ToString(CultureInfo.InvariantCulture), bopr = "Cash", chq_no = "", chq_date = "", particular,
-                narration = "n", debit, credit, e_type = "GJ", t_type = tType, insp_id = "", insp_inv_id = "", voucherno = "", posted = "1", system = "test", user = "test" })));
 
         static object Line(string type, string acode, string main, decimal amount, string date, string bank = "", object issued = null) =>
             new { acode, desc = "line " + amount, debit = type == "BP" ? amount : 0, credit = type == "BP" ? 0 : amount, chequeno = Unique("Q"), chequedate = date,
@@ -48,9 +43,9 @@ namespace WorkShop_Services.Tests
             Assert.Contains(Table("List_Accounts"), r => (string)r["Title"] == "A2 " + head);
 
             Assert.Equal(0m, Balance(a));
-            Assert.True(int.Parse(Journal(a, b, 500m, Day(1))) > 0);
+            Assert.True(int.Parse(Fixtures.Journal(a, b, 500m, Day(1))) > 0);
             Assert.Equal(500m, Balance(a));
-            Assert.True(int.Parse(Journal(b, a, 200m, Day(2))) > 0);
+            Assert.True(int.Parse(Fixtures.Journal(b, a, 200m, Day(2))) > 0);
             Assert.Equal(300m, Balance(a));
             Assert.Equal(-300m, Balance(b));
             var info = Table("Account_Info2", ("json", Json(new { token = Token, ac = a }))).Single();
@@ -104,7 +99,7 @@ namespace WorkShop_Services.Tests
         public void Job8_general_journal_insert_list_update_and_delete()
         {
             string dr = Fixtures.Account(), cr = Fixtures.Account();
-            int gj = int.Parse(Journal(dr, cr, 120.25m, Day(5), "first"));
+            int gj = int.Parse(Fixtures.Journal(dr, cr, 120.25m, Day(5), "first"));
             var filter = new { token = Token, records = "", from = Day(0), to = Day(27), entry = "", vouhcherno = "", debit = dr, credit = "", netamount = "" };
             var row = Table("GetGeneralEntries", ("json", Json(filter))).Single();
             Assert.Equal(120.25m, (decimal)row["dramt"]);
@@ -136,7 +131,7 @@ namespace WorkShop_Services.Tests
             string city = Unique("C"), aTitle = Unique("A ");
             Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, id = "", code = city, name = city, head = "" })), ("table", "city")));
             string a = Fixtures.Account(aTitle, city: city), b = Fixtures.Account();
-            Assert.NotEqual("", Journal(a, b, 300m, Day(-10)));
+            Assert.NotEqual("", Fixtures.Journal(a, b, 300m, Day(-10)));
             var inv = new { token = Token, Master = "Sales_Master", Detail = "Sales_Detail", User = "t", System = "t", Type = "SI", edate = Day(5), UserId = "1",
                 remarks = "", invtype = "Credit", vno = "", debit = a, credit = b, days = "10", duedate = Day(15), gross = "1000", disc_amt = "0", disc_per = "0",
                 freight = "0", courier = "0", net_amt = "1000", gst_per = "0", gst_val = "0", gstnet = "1000", it_per = "0", it_val = "0", itnet = "1000", total = "1000",
@@ -146,7 +141,7 @@ namespace WorkShop_Services.Tests
                 Ledger = new[] { new { edate = Day(5), description = "sale", details = "sale", type = "SI", mrd = "", d_acode = a, d_amt = 1000, c_acode = b, c_amt = 1000, per = "p", posted = 1 } } };
             int key = int.Parse(Get("Invoice_Insert", ("json", Json(inv))));
             Assert.True(key > 0);
-            Assert.NotEqual("", Journal(b, a, 130m, Day(35)));
+            Assert.NotEqual("", Fixtures.Journal(b, a, 130m, Day(35)));
             return (a, b, city, key, aTitle);
         }
 
@@ -201,7 +196,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal(1000m, (decimal)due["balance"]);
             Assert.Equal((DateTime.Today - day0.AddDays(15)).Days, (int)due["days"]);
 
-            Assert.NotEqual("", Journal(a, b, 75m, Day(3), "advance", "AD"));
+            Assert.NotEqual("", Fixtures.Journal(a, b, 75m, Day(3), "advance", "AD"));
             var adv = Table("Report_AdvancePayment", ("json", Json(new { token = Token, acode = a, from = Day(0), to = Day(40), sort = "asc" }))).Single();
             Assert.Equal(75m, (decimal)adv["Entry Amount"]);
             Assert.Equal("advance", (string)adv["Particulars"]);
@@ -234,15 +229,15 @@ namespace WorkShop_Services.Tests
         public void A_day_closed_by_the_cash_book_refuses_journal_entries()
         {
             string dr = Fixtures.Account(), cr = Fixtures.Account();
-            Assert.True(int.Parse(Journal(dr, cr, 40m, Day(7))) > 0);
+            Assert.True(int.Parse(Fixtures.Journal(dr, cr, 40m, Day(7))) > 0);
             int key = (int)Table("GetGeneralEntries", ("json", Json(new { token = Token, records = "", from = "", to = "", entry = "", vouhcherno = "", debit = dr, credit = "", netamount = "" }))).Single()["key_pk"];
             var book = new { token = Token, User = "t", System = "t", UserId = "1", edate = Day(7), opening = "0", debit = "40", credit = "0", closing = "40", tally = "1",
                 Child = new[] { new { sno = 1, acode = dr, dscr = "cash", debit = 40, credit = 0, gjno = key } } };
             Assert.True(int.Parse(Get("Voucher_CashBook_Insert", ("json", Json(book)))) > 0);
             Assert.Equal(40m, (decimal)DataSet("GetVouchers", ("json", Json(new { token = Token, id = key })))["Table1"].Single()["debit"]);
 
-            Assert.Equal("-2", Journal(dr, cr, 10m, Day(7)));
-            Assert.True(int.Parse(Journal(dr, cr, 10m, Day(8))) > 0);
+            Assert.Equal("-2", Fixtures.Journal(dr, cr, 10m, Day(7)));
+            Assert.True(int.Parse(Fixtures.Journal(dr, cr, 10m, Day(8))) > 0);
             Assert.Equal(50m, Balance(dr));
         }
 

@@ -15,8 +15,7 @@ namespace WorkShop_Services.Tests
         string Day(int days) => day0.AddDays(days).ToString("yyyy-MM-dd");
 
         static void Journal(string debit, string credit, decimal amount, string date, string particular) =>
-            Assert.True(int.Parse(Get("InsertVoucher", ("json", Json(new { edate = date, amount = amount.ToString(CultureInfo.InvariantCulture), bopr = "Cash", chq_no = "", chq_date = "",
-                particular, narration = "n", debit, credit, e_type = "GJ", t_type = "Transfer", insp_id = "", insp_inv_id = "", voucherno = "", posted = "1", system = "t", user = "t" })))) > 0);
+            Assert.True(int.Parse(Fixtures.Journal(debit, credit, amount, date, particular)) > 0);
 
         // companysetup.cash_in_hnd (IList_Json_Update "CompanySetup"), keeping the other fields as they are
         static void CashInHand(string code)

@@ -48,6 +48,11 @@ namespace WorkShop_Services.Tests
             return vin;
         }
 
+        // A general-journal entry (InsertVoucher, e_type GJ) debiting debit and crediting credit; returns the service's answer (the entry's number, or a code below 1).
+        public static string Journal(string debit, string credit, decimal amount, string date, string particular = "jv", string tType = "Transfer") =>
+            Get("InsertVoucher", ("json", Json(new { edate = date, amount = amount.ToString(System.Globalization.CultureInfo.InvariantCulture), bopr = "Cash", chq_no = "", chq_date = "", particular,
+                narration = "n", debit, credit, e_type = "GJ", t_type = tType, insp_id = "", insp_inv_id = "", voucherno = "", posted = "1", system = "test", user = "test" })));
+
         // A brand (IList_Json_Insert "brand", numbered by the code); returns its code.
         public static string Brand()
         {

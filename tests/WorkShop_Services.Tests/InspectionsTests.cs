@@ -13,8 +13,6 @@ namespace WorkShop_Services.Tests
     // Issue 12: inspection setup (28), inspections (29), inspection images (30), inspection orders (31).
     public class InspectionsTests
     {
-        static readonly string BaseUrl = Environment.GetEnvironmentVariable("SERVICE_URL") ?? "http://127.0.0.1:8080/Service1.svc/";
-
         // A checklist category with one parameter under it, made by the setup operations; returns their ids.
         static (int cat, int par) Checklist()
         {
@@ -90,13 +88,8 @@ namespace WorkShop_Services.Tests
             return ~c;
         }
 
-        static string Post(string op, HttpContent content)
-        {
-            using var http = new HttpClient();
-            return http.PostAsync(BaseUrl + op, content).Result.Content.ReadAsStringAsync().Result.Trim('"');
-        }
         static string Upload(int insp, string name, string id, string token = Token) =>
-            Post("UploadImage", new StringContent(Json(new { token, insp_id = insp.ToString(), name, id, images = Png().Select(b => (int)b) }), Encoding.UTF8, "application/json"));
+            Post("UploadImage", new StringContent(Json(new { token, insp_id = insp.ToString(), name, id, images = Png().Select(b => (int)b) }), Encoding.UTF8, "application/json")).Trim('"');
 
         [Fact]
         public void Job28_setup_lists_categories_parameters_and_the_one_charges_row()
@@ -160,8 +153,8 @@ namespace WorkShop_Services.Tests
             Assert.Equal("1", Upload(id, "front", ""));
             var img = Table("GetInspectionIamgesList", ("json", Json(new { token = Token, inspect_id = id }))).Single();
             Assert.Equal($"images\\Inspection\\{id}\\front.png", (string)img["url"]);
-            using (var http = new HttpClient()) // the service writes the image again as PNG, under the site's images folder
-                Assert.Equal(Png().Take(8), http.GetByteArrayAsync(BaseUrl.Replace("Service1.svc/", "") + $"images/Inspection/{id}/front.png").Result.Take(8));
+            // the service writes the image again as PNG, under the site's images folder
+            Assert.Equal(Png().Take(8), Http.GetByteArrayAsync(BaseUrl.Replace("Service1.svc/", "") + $"images/Inspection/{id}/front.png").Result.Take(8));
 
             int imgId = (int)img["id"];
             Assert.Equal("1", Upload(id, "rear", imgId.ToString()));
@@ -173,7 +166,7 @@ namespace WorkShop_Services.Tests
             Assert.Empty(Table("GetInspectionIamgesList", ("json", Json(new { token = Token, inspect_id = id }))));
             var raw = new ByteArrayContent(Png());
             raw.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
-            Assert.Equal("success", Post("PostImage", raw));
+            Assert.Equal("success", Post("PostImage", raw).Trim('"'));
         }
 
         [Fact]

@@ -12,16 +12,13 @@ namespace WorkShop_Services.Tests
     // Issue 5: service answers, sign-in and rights, setup records, items, vehicles.
     public class SignInTests
     {
-        static readonly string BaseUrl = Environment.GetEnvironmentVariable("SERVICE_URL") ?? "http://127.0.0.1:8080/Service1.svc/";
-        static readonly HttpClient http = new HttpClient();
-
         // IAccess: the one POST, a wrapped body in JSON or XML; the answer is an XML int.
         static int IAccess(string access, int user, string module, bool xml)
         {
             var body = xml
                 ? new StringContent($"<IAccess xmlns=\"http://tempuri.org/\"><access>{access}</access><id>{user}</id><type>{module}</type></IAccess>", Encoding.UTF8, "application/xml")
                 : new StringContent(Json(new { access, id = user, type = module }), Encoding.UTF8, "application/json");
-            return int.Parse(XElement.Parse(http.PostAsync(BaseUrl + "IAccess", body).Result.Content.ReadAsStringAsync().Result).Value);
+            return int.Parse(XElement.Parse(Post("IAccess", body)).Value);
         }
 
         // A brand (IList_Json_Insert "brand", numbered by the code); returns its code.
@@ -67,7 +64,7 @@ namespace WorkShop_Services.Tests
         public void Job1_service_answers()
         {
             Assert.Equal("value", Get("Test"));
-            Assert.Equal("You entered", XElement.Parse(http.GetStringAsync(BaseUrl + "GetData").Result).Value);
+            Assert.Equal("You entered", XElement.Parse(Http.GetStringAsync(BaseUrl + "GetData").Result).Value);
             Assert.False(string.IsNullOrWhiteSpace(Get("App_Version")));
         }
 
