@@ -31,7 +31,7 @@ namespace WorkShop_Services
 
         private DataTable getBalance(string ac)
         {
-            string qu = " select  ac.code,ac.d_limit,sum(isnull(dr.debit,0))-sum(isnull(cr.credit,0)) as Balance from  ac  inner join(select l.d_acode,sum(ISNULL(d_amt,0)) as debit from Ledger l group by l.d_acode)dr on dr.d_acode=ac.code  inner join(select l.c_acode,sum(ISNULL(c_amt,0)) as credit from Ledger l group by l.c_acode)cr on cr.c_acode=ac.code  where ac.type='Child' and d_limit is not null and LTRIM(RTRIM(ac.code))='" + ac.Trim().Replace("'", "''") + "'  group by ac.code,ac.title,ac.d_limit ;";
+            string qu = " select  ac.code,ac.d_limit,sum(isnull(dr.debit,0))-sum(isnull(cr.credit,0)) as Balance from  ac  left join(select l.d_acode,sum(ISNULL(d_amt,0)) as debit from Ledger l group by l.d_acode)dr on dr.d_acode=ac.code  left join(select l.c_acode,sum(ISNULL(c_amt,0)) as credit from Ledger l group by l.c_acode)cr on cr.c_acode=ac.code  where ac.type='Child' and d_limit is not null and LTRIM(RTRIM(ac.code))='" + ac.Trim().Replace("'", "''") + "'  group by ac.code,ac.title,ac.d_limit ;";
             DataTable dt = new DataTable();
             try
             {

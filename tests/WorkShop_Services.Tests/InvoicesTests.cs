@@ -100,7 +100,6 @@ namespace WorkShop_Services.Tests
         {
             string cust = Fixtures.Account(limit: 100), sales = Fixtures.Account();
             int item = Fixtures.Item(50, 1);
-            // the limit counts once the account has both debits and credits in the ledger
             Assert.True(int.Parse(Get("Invoice_Insert", ("json", Doc("Sales_Master", "Sales_Detail", "SI", cust, sales, (item, 10, 5)).ToString()))) > 0);
             Assert.True(int.Parse(Receipt(sales, cust, 10)) > 0);
             Assert.Equal(40m, Balance(cust));
@@ -111,6 +110,47 @@ namespace WorkShop_Services.Tests
             upd["key"] = key; upd["inv"] = (int)Invoices("Sales", cust).Single(r => (int)r["key_pk"] == key)["Cmp-InvNo"];
             Assert.Equal("402", Get("Invoice_Update", ("json", upd.ToString())));
             Assert.Equal(100m, Balance(cust));
+        }
+
+        [Fact]
+        public void A_new_customers_first_invoice_is_held_to_the_credit_limit()
+        {
+            string cust = Fixtures.Account(limit: 100), sales = Fixtures.Account();
+            int item = Fixtures.Item(50, 1);
+            Assert.Equal("402", Get("Invoice_Insert", ("json", Doc("Sales_Master", "Sales_Detail", "SI", cust, sales, (item, 50, 10)).ToString())));
+            Assert.Empty(Invoices("Sales", cust));
+            Assert.Equal(0m, Balance(cust));
+        }
+
+        [Fact]
+        public void An_invoice_within_the_limit_can_be_saved_again_or_lowered()
+        {
+            string cust = Fixtures.Account(limit: 100), sales = Fixtures.Account();
+            int item = Fixtures.Item(50, 1);
+            Assert.True(int.Parse(Receipt(sales, cust, 10)) > 0);
+            var doc = Doc("Sales_Master", "Sales_Detail", "SI", cust, sales, (item, 6, 10));
+            int key = int.Parse(Get("Invoice_Insert", ("json", doc.ToString())));
+            doc["key"] = key; doc["inv"] = (int)Invoices("Sales", cust).Single()["Cmp-InvNo"];
+            Assert.Equal(key.ToString(), Get("Invoice_Update", ("json", doc.ToString())));
+            var lower = Doc("Sales_Master", "Sales_Detail", "SI", cust, sales, (item, 5, 10));
+            lower["key"] = doc["key"]; lower["inv"] = doc["inv"];
+            Assert.Equal(key.ToString(), Get("Invoice_Update", ("json", lower.ToString())));
+            Assert.Equal(40m, Balance(cust));
+        }
+
+        [Fact]
+        public void Find_Invoice_lists_a_customers_invoices_narrowed_by_its_filters()
+        {
+            string cust = Fixtures.Account(), sales = Fixtures.Account();
+            int item = Fixtures.Item(10, 1);
+            int key = int.Parse(Get("Invoice_Insert", ("json", Doc("Sales_Master", "Sales_Detail", "SI", cust, sales, (item, 2, 5), (item, 1, 5)).ToString())));
+            JArray Find(string netamount) => Table("IList_Data_Json", ("table", "Find Invoice"), ("json", Json(new { type = "Sales_Master", record = "top 10", account = cust,
+                from = "", to = "", invoice = "", bookno = "", netamount, warehouse = "", city = "", mode = "" })));
+            var row = Assert.Single(Find(""));
+            Assert.Equal(key, (int)row["key_pk"]);
+            Assert.Equal(3m, (decimal)row["TotalItem"]);
+            Assert.Equal(15m, (decimal)row["Total-Amt-Net"]);
+            Assert.Empty(Find("16"));
         }
 
         [Fact]

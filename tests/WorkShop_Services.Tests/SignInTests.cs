@@ -123,6 +123,27 @@ namespace WorkShop_Services.Tests
         }
 
         [Fact]
+        public void An_employee_or_checklist_parameter_edit_stores_the_category_sent()
+        {
+            foreach (string table in new[] { "employees", "inspection_parameter" })
+            {
+                string name = Unique("E");
+                Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, name, active = 1, cat = 3, edate = "2026-01-05" })), ("table", table)));
+                int id = (int)DataSet("IList_Data", ("table", table), ("token", Token))["Table1"].Single(r => (string)r["name"] == name)["id"];
+                Assert.Equal("1", Get("IList_Json_Update", ("json", Json(new { token = Token, id, name, active = 1, cat = 11, edate = "2026-01-05" })), ("table", table)));
+                Assert.Equal(11, (int)DataSet("IList_Data", ("table", table), ("token", Token))["Table1"].Single(r => (int)r["id"] == id)["cat"]);
+            }
+        }
+
+        [Fact]
+        public void Deleting_an_account_answers_its_own_count()
+        {
+            string code = Fixtures.Account();
+            Assert.Equal("1", Get("Ilist_Json_Delete", ("json", Json(new { token = Token, code, s_user = "test", User = "test", UserId = "1" })), ("table", "ac")));
+            Assert.DoesNotContain(Table("GetAccount", ("token", Token), ("json", "")), r => r["code"].ToString().Trim() == code);
+        }
+
+        [Fact]
         public void Job4_items_are_listed_found_and_filtered()
         {
             string partno = Unique("P");

@@ -508,10 +508,6 @@ namespace WorkShop_Services
                 {
                     // filters
                     o = JObject.Parse(json);
-                    if (System.Convert.ToString(o["type"]) != string.Empty)
-                    {
-                        extra = extra + " and ac.iden='" + sql_text(System.Convert.ToString(o["type"])) + "' ";
-                    }
                     if (System.Convert.ToString(o["from"]).Trim() != string.Empty)
                     {
                         extra = extra + "  and CAST(sm.date AS DATE) >= CAST( '" + sql_text(System.Convert.ToString(o["from"])) + "' AS DATE) ";

@@ -127,7 +127,7 @@ namespace WorkShop_Services
                 string name = SqlText((jsonData["name"]).ToString());
                 int active = Convert.ToInt32((jsonData["active"]).ToString());
                 string edate = SqlText((jsonData["edate"]).ToString());
-                int cat = Convert.ToInt32((jsonData["active"]).ToString());
+                int cat = Convert.ToInt32((jsonData["cat"]).ToString());
                 sql = "Update employees set Name='" + name + "',active=" + active + ",cat=" + cat + ", edate='" + edate + "' where id=" + id + ";";
                 multiquery = IList_execute(sql);
             }
@@ -145,7 +145,7 @@ namespace WorkShop_Services
                 string name = SqlText((jsonData["name"]).ToString());
                 int active = Convert.ToInt32((jsonData["active"]).ToString());
                 string edate = SqlText((jsonData["edate"]).ToString());
-                int cat = Convert.ToInt32((jsonData["active"]).ToString());
+                int cat = Convert.ToInt32((jsonData["cat"]).ToString());
                 sql = "Update inspection_parameter set Name='" + name + "',active=" + active + ",cat=" + cat + ", edate='" + edate + "' where id=" + id + ";";
                 multiquery = IList_execute(sql);
             }
@@ -181,7 +181,7 @@ namespace WorkShop_Services
                 if (multiquery > 0)
                 {
                     sql = " delete from ledger where type='OP' and (d_acode='" + code + "'  or c_acode='" + code + "')";
-                    multiquery = IList_execute(sql);
+                    IList_execute(sql);
                     string xml = " insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values (" + idno + ",'ac','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" +
                        SqlText((jsonData["s_user"]).ToString()) + "','" + SqlText((jsonData["User"]).ToString()) + "','Deleted Entry',''," + SqlNumber(jsonData["UserId"]) + ")";
                     IList_execute(xml);

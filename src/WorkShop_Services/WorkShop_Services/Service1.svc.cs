@@ -93,7 +93,8 @@ namespace WorkShop_Services
                 if (dcl.Rows.Count > 0)
                 {
                     decimal dbl = Convert.ToDecimal(dcl.Rows[0]["d_limit"]);
-                    decimal bal = Convert.ToDecimal(dcl.Rows[0]["balance"]) + Convert.ToDecimal(obj["total"].ToString());
+                    string debit = SqlText(obj["debit"].ToString().Trim());
+                    decimal bal = Convert.ToDecimal(dcl.Rows[0]["balance"]) + Convert.ToDecimal(obj["total"].ToString()) - Convert.ToDecimal(IList_ExecuteScalerValue_String("select isnull(sum(case when rtrim(d_acode)='" + debit + "' then d_amt else 0 end)-sum(case when rtrim(c_acode)='" + debit + "' then c_amt else 0 end),0) from Ledger where type='" + type + "' and ref=" + inv + " and pidno=" + key));
 
                     if (bal > dbl)
                     {
