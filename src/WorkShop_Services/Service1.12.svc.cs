@@ -453,9 +453,8 @@ namespace WorkShop_Services
             {
                 inv_query = " Select invoice_no from Inspection_Purchase_Return_Invoice_Master " +
                             "  where  inspection_id=" + insp_id + " Order By Key_pk desc; select * from Inspection_Purchase_Invoice_Detail where inspection_id="+ insp_id + ";"+
-                            " Select pu.prtno,sum(pu.qty-isnull(pr.qty,0)) as total from Inspection_Purchase_Invoice_Detail pu " +
-                            " left join Inspection_Purchase_Return_Invoice_Detail pr on pu.inspection_id=pr.inspection_id " +
-                            " and pu.prtno=pr.prtno group by pu.inspection_id,pu.prtno ; select ac.code,ac.title from Inspection_Purchase_Invoice_Detail_Party pty " +
+                            " Select pu.prtno,sum(pu.qty)-isnull((select sum(pr.qty) from Inspection_Purchase_Return_Invoice_Detail pr where pu.inspection_id=pr.inspection_id " +
+                            " and pu.prtno=pr.prtno),0) as total from Inspection_Purchase_Invoice_Detail pu where pu.inspection_id=" + insp_id + " group by pu.inspection_id,pu.prtno ; select ac.code,ac.title from Inspection_Purchase_Invoice_Detail_Party pty " +
                             " inner join Inspection_Purchase_Invoice_Master im on im.key_pk=pty.key_fk " +
                             " inner join ac on ac.code=pty.acode " +
                             " where im.inspection_id=" + insp_id + " order by title;";

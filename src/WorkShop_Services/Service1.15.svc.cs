@@ -52,7 +52,7 @@ namespace WorkShop_Services
 
                 string jsonstring = "";
                 String FileRead = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
-                String loc = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath + "images";
+                String loc = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
 
                 String sql = " Select * from inspection_master where id=" + id + "; " +
                              "select distinct im.inspection_master,ic.name from inspection_detail im inner join inspection_category ic on im.inspection_master=ic.id where im.pidno=" + id + " order by im.inspection_master; " +

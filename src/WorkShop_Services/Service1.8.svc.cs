@@ -144,7 +144,7 @@ namespace WorkShop_Services
 
             string jsonString = "";
 
-            string url = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath+"images";
+            string url = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
 
             string cst = " Select * from inspection_master where id=" + id + "; " +
                 "select distinct im.inspection_master,ic.name from inspection_detail im inner join inspection_category ic on im.inspection_master=ic.id where im.pidno=" + id + " ; " +

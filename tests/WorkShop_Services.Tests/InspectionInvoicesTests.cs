@@ -222,6 +222,21 @@ namespace WorkShop_Services.Tests
             Assert.Equal(900m, Balance(stock));
         }
 
+        [Fact]
+        public void Returnable_quantities_are_the_asked_inspections_bought_less_returned_per_part()
+        {
+            string stock = Fixtures.Account(), s1 = Fixtures.Account();
+            var insp = Inspection(Fixtures.Account(), Fixtures.Account());
+            var other = Inspection(Fixtures.Account(), Fixtures.Account());
+            var (i1, p1) = Part(0); var (i2, p2) = Part(0); var (i3, p3) = Part(0);
+            Assert.True(int.Parse(Get("Inspection_Invoice_Purchase_Insert", ("json", Purchase("PI", insp.id, stock, (i1, p1, s1, 4, 10), (i2, p2, s1, 4, 10), (i2, p2, s1, 2, 10)).ToString()))) > 0);
+            Assert.True(int.Parse(Get("Inspection_Invoice_Purchase_Insert", ("json", Purchase("PI", other.id, stock, (i3, p3, s1, 1, 10)).ToString()))) > 0);
+            foreach (var ret in new[] { Purchase("PR", insp.id, stock, (i1, p1, s1, 1, 10), (i2, p2, s1, 1, 10)), Purchase("PR", insp.id, stock, (i1, p1, s1, 1, 10)) })
+                Assert.True(int.Parse(Get("Inspection_Invoice_Purchase_Return_Insert", ("json", ret.ToString()))) > 0);
+            var left = DataSet("Load_Inspection_Return_Purchase", ("json", Json(new { token = Token, insp_id = insp.id })))["Table2"];
+            Assert.Equal(new[] { (p1, 2m), (p2, 5m) }, left.Select(r => ((string)r["prtno"], (decimal)r["total"])).OrderBy(r => r.Item1));
+        }
+
         // A payment received against the inspection (InsertVoucher with insp_id): debit cash, credit the customer.
         static void Pay(int insp, string cash, string cust, decimal amount) => Assert.True(int.Parse(Get("InsertVoucher", ("json", Json(new { edate = "2026-03-17",
             amount = amount.ToString(), bopr = "", chq_no = "", chq_date = "", particular = "inspection paid", narration = "", debit = cash, credit = cust, e_type = "IP",

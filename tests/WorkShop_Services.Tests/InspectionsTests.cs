@@ -147,6 +147,20 @@ namespace WorkShop_Services.Tests
         }
 
         [Fact]
+        public void An_inspections_image_url_names_the_uploaded_file()
+        {
+            int id = NewInspection();
+            Assert.Equal("1", Upload(id, "front", ""));
+            string stored = (string)Table("GetInspectionIamgesList", ("json", Json(new { token = Token, inspect_id = id }))).Single()["url"];
+            foreach (var set in new[] { DataSet("GetInspectionById", ("json", Json(new { token = Token, id }))), DataSet("Inspection_Ledger", ("json", Json(new { token = Token, id, type = "" }))) })
+            {
+                string url = (string)set["Table3"].Single()["url"];
+                Assert.EndsWith(stored, url);
+                Assert.True(File.Exists(url.Replace('\\', Path.DirectorySeparatorChar)), url);
+            }
+        }
+
+        [Fact]
         public void Job30_images_are_uploaded_under_the_site_listed_renamed_and_deleted()
         {
             int id = NewInspection();
