@@ -36,13 +36,13 @@ namespace WorkShop_Services.Tests
         static string Delete(string master, string detail, int key, int inv) => Get("Arrival_Orders_Quotation_Delete", ("jsondata", Json(new { token = Token,
             inv, User = "test", System = "test", key, Type = master, Master = master, Detail = detail })));
 
-        static int QuotationKey(int inv) => (int)DataSet("Quotation_Print1", ("json", Json(new { type = "Quotation_Master", invno = inv,
+        internal static int QuotationKey(int inv) => (int)DataSet("Quotation_Print1", ("json", Json(new { type = "Quotation_Master", invno = inv,
             master = "Quotation_Master", child = "Quotation_Detail" })))["Table2"][0]["key_pk"];
 
         static JToken PendingQuotations(string acode, int key) => DataSet("PendingQuotation", ("acode", acode))["Table1"].SingleOrDefault(r => (int)r["key_pk"] == key);
 
         // A sales invoice made from a quotation (Purchase_Invoice_Insert on Sales_Master with quotation_no); returns its invoice_no.
-        static int Sale(string cust, int quotation, params (int item, decimal qty, decimal rate)[] lines)
+        internal static int Sale(string cust, int quotation, params (int item, decimal qty, decimal rate)[] lines)
         {
             var doc = Doc("Sales_Master", "Sales_Detail", cust, lines);
             decimal total = lines.Sum(l => l.qty * l.rate);
@@ -51,6 +51,19 @@ namespace WorkShop_Services.Tests
                 c_acode = cust, c_amt = total, per = "", posted = 1 } });
             doc["token"] = Token; doc["Type"] = "SI"; doc["quotation_no"] = quotation.ToString(); doc["auth_by"] = "-1"; doc["collection"] = "0"; doc["balance"] = "0";
             return int.Parse(Get("Purchase_Invoice_Insert", ("json", doc.ToString())));
+        }
+
+        [Fact]
+        public void A_quotation_prints_the_name_of_the_user_who_saved_it()
+        {
+            string name = Unique("user");
+            int user = int.Parse(Get("IList_Json_Insert", ("json", Json(new { token = Token, name, pass = "p", role = 0, desig = "", depart = "", active = 1, access = 1 })), ("table", "UserReg")));
+            var doc = Doc("Quotation_Master", "Quotation_Detail", Fixtures.Account(), (Fixtures.Item(), 1, 5));
+            doc["UserId"] = user.ToString();
+            int inv = int.Parse(Get("Quotation_Insert", ("json", doc.ToString())));
+            foreach (var by in new object[] { new { type = "Quotation_Master", invno = inv, idno = QuotationKey(inv), master = "Quotation_Master", child = "Quotation_Detail" },
+                new { type = "Quotation_Master", invno = inv, master = "Quotation_Master", child = "Quotation_Detail" } })
+                Assert.Equal(name, (string)DataSet("Quotation_Print1", ("json", Json(by)))["Table2"].Single()["users"]);
         }
 
         [Fact]

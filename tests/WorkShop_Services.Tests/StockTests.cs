@@ -230,6 +230,27 @@ namespace WorkShop_Services.Tests
         }
 
         [Fact]
+        public void Rectification_sets_a_quotations_sales_only_against_the_item_sold()
+        {
+            string ac = Fixtures.Account();
+            int x = Fixtures.Item(10, 5), y = Fixtures.Item(10, 5);
+            int key = QuotationsTests.QuotationKey(int.Parse(Quotation(ac, "2026-03-05", Line(x, 2, 9, 0), Line(y, 3, 9, 0))));
+            QuotationsTests.Sale(ac, key, (y, 3, 9));
+            Assert.Equal(1, (int)Rect(x)["total_quotation"]);
+            Assert.Equal(JTokenType.Null, Rect(y)["total_quotation"].Type);
+        }
+
+        [Fact]
+        public void Dead_stock_report_lists_only_the_items_its_filters_name()
+        {
+            int a = Fixtures.Item(10, 5), b = Fixtures.Item(10, 5);
+            QuotationsTests.Sale(Fixtures.Account(), 0, (a, 1, 9), (b, 1, 9));   // dated 2026-03-05; sets the items' in-hand quantity
+            var dead = JObject.FromObject(new { index = 1, token = Token, idno = a.ToString(), item = "", origin = "", brand = "", model = "", maker = "", reference = "", days = 30 });
+            var row = Table("Report_HotSellingProducts", ("json", dead.ToString())).Single();
+            Assert.Equal((a, 9m), ((int)row["Item_Id"], (decimal)row["InHand_Qty"]));
+        }
+
+        [Fact]
         public void Quotation_report_filters_on_an_invoice_number_in_every_index()
         {
             var f = new JObject { ["from"] = "2025-01-01", ["to"] = "2025-12-31", ["acode"] = "", ["city"] = "", ["item"] = "", ["origin"] = "", ["brand"] = "",

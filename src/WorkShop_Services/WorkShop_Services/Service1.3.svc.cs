@@ -350,7 +350,7 @@ namespace WorkShop_Services
                  " select qm.key_pk, qm.quotation_no, qd.acitno, sum(qd.qty) as Sales_Qty from Sales_Master qm" +
                  " inner join Sales_Detail qd on qm.key_pk = qd.key_fk" +
                  " where qm.quotation_no is not null group by qm.quotation_no,qm.key_pk,qd.acitno)t2" +
-                 " on t1.key_pk = t2.quotation_no" +
+                 " on t1.key_pk = t2.quotation_no and t1.acitno=t2.acitno" +
                  " where(t1.Quotation_Qty - Isnull(t2.Sales_Qty, 0)) > 0" +
                  " group by t1.acitno)a on a.acitno=p.idno" +
                  " left join (select ad.acitno,sum(ad.qty) as qty from Arrivals_Master am inner join Arrival_Detail ad on am.key_pk=ad.key_fk" +

@@ -501,7 +501,7 @@ namespace WorkShop_Services
                      + " left join reference rf on rf.code = item.reference "
                      +" where im.Inhnd>0 and im.idno not in "
                      +" ( select sd.acitno as Item_Id from Sales_Master sm inner join Sales_Detail sd on sm.key_pk = sd.key_fk "
-                     +" where DATEDIFF(day, sm.clkdate, GETDATE()) <" + System.Convert.ToInt32(jo["days"].ToString()) + whr + " and acitno is not null group by sd.acitno) ";
+                     +" where DATEDIFF(day, sm.clkdate, GETDATE()) <" + System.Convert.ToInt32(jo["days"].ToString()) + " and acitno is not null group by sd.acitno) " + whr;
 
             }
             else

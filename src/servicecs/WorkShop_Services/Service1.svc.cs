@@ -392,7 +392,7 @@ namespace WorkShop_Services
                         + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,null as inv_dscr_p,sm.prtclar,sm.days,convert(varchar,sm.duedate, 105) as duedate "
                         + "  from " + jInput["master"].ToString() + " sm inner join " + jInput["child"].ToString() + " sd on sm.key_pk=sd.key_fk  "
                         + "  inner join ac on ac.code=sm.acode left join City c on c.code=ac.city_code "
-                        + "  left join users u on u.users=sm.usrno__ "
+                        + "  left join users u on u.users=sm.users "
                         + "  left join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad "
                         + "  where sm.key_pk=" + jInput["idno"].ToString() + " order by sn;";
             }
@@ -403,7 +403,7 @@ namespace WorkShop_Services
                         + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,null as inv_dscr_p,sm.prtclar,sm.days,convert(varchar,sm.duedate, 105) as duedate"
                         + "  from " + jInput["master"].ToString() + " sm inner join " + jInput["child"].ToString() + " sd on sm.key_pk=sd.key_fk  "
                         + "  inner join ac on ac.code=sm.acode left join City c on c.code=ac.city_code "
-                        + "  left join users u on u.users=sm.usrno__ "
+                        + "  left join users u on u.users=sm.users "
                         + "  left join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad "
                         + "  where sm.invoice_no=" + jInput["invno"].ToString() + " order by sn;";
             }
