@@ -234,7 +234,7 @@ namespace WorkShop_Services.Tests
             foreach (var ret in new[] { Purchase("PR", insp.id, stock, (i1, p1, s1, 1, 10), (i2, p2, s1, 1, 10)), Purchase("PR", insp.id, stock, (i1, p1, s1, 1, 10)) })
                 Assert.True(int.Parse(Get("Inspection_Invoice_Purchase_Return_Insert", ("json", ret.ToString()))) > 0);
             var left = DataSet("Load_Inspection_Return_Purchase", ("json", Json(new { token = Token, insp_id = insp.id })))["Table2"];
-            Assert.Equal(new[] { (p1, 2m), (p2, 5m) }, left.Select(r => ((string)r["prtno"], (decimal)r["total"])).OrderBy(r => r.Item1));
+            Assert.Equal(new[] { (p1, 2m), (p2, 5m) }.OrderBy(r => r.Item1), left.Select(r => ((string)r["prtno"], (decimal)r["total"])).OrderBy(r => r.Item1));
         }
 
         // A payment received against the inspection (InsertVoucher with insp_id): debit cash, credit the customer.
