@@ -110,7 +110,7 @@ namespace WorkShop_Services
 
 
 
-        int IList_ExecuteScalerValue(string query)
+        int IList_ExecuteScalerValue(string query, params SqlParameter[] parameters)
         {
             int x = 0;
 
@@ -121,6 +121,7 @@ namespace WorkShop_Services
                     con.Open();
 
                     cm = new SqlCommand(query, con);
+                    cm.Parameters.AddRange(parameters);
 
                     x = Convert.ToInt32(cm.ExecuteScalar());
                 }
@@ -145,7 +146,7 @@ namespace WorkShop_Services
         }
 
 
-        string IList_ExecuteScalerValue_String(string query)
+        string IList_ExecuteScalerValue_String(string query, params SqlParameter[] parameters)
         {
             string x ="";
 
@@ -156,6 +157,7 @@ namespace WorkShop_Services
                     con.Open();
 
                     cm = new SqlCommand(query, con);
+                    cm.Parameters.AddRange(parameters);
 
                     x = Convert.ToString(cm.ExecuteScalar());
                 }
@@ -251,7 +253,7 @@ namespace WorkShop_Services
 
 
 
-        public string IList_GetTable(string query)
+        public string IList_GetTable(string query, params SqlParameter[] parameters)
         {
             string data = "";
             dt = new DataTable();
@@ -264,6 +266,7 @@ namespace WorkShop_Services
 
                     using (adp = new SqlDataAdapter(query, con))
                     {
+                        adp.SelectCommand.Parameters.AddRange(parameters);
                         cmd = new SqlCommandBuilder(adp);
                         adp.Fill(dt);
                     }
@@ -295,7 +298,7 @@ namespace WorkShop_Services
         }
 
 
-        public string IList_GetDataSet(string query)
+        public string IList_GetDataSet(string query, params SqlParameter[] parameters)
         {
             string data = "";
 
@@ -309,6 +312,7 @@ namespace WorkShop_Services
 
                     using (adp = new SqlDataAdapter(query, con))
                     {
+                        adp.SelectCommand.Parameters.AddRange(parameters);
                         cmd = new SqlCommandBuilder(adp);
                         adp.Fill(ds);
                     }
