@@ -191,6 +191,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal("404", Get("GetInspectionByVnNumber", ("json", Json(new { token = "wrong", vin = "x" }))));
             Assert.Equal("404", Get("Ilist_Json_Delete", ("json", Json(new { token = "wrong", code = "1" })), ("table", "bank")));
             Assert.Equal("In-Valid", Get("IList_Data_Json", ("table", "Vehicle"), ("json", Json(new { token = "wrong", vin = "x" }))));
+            Assert.Equal("404", Get("IList_Json_Insert", ("json", Json(new { token = "wrong", code = "", name = Unique("B"), short_code = "" })), ("table", "brand")));
         }
 
         [Fact]
