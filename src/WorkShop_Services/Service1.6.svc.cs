@@ -27,7 +27,7 @@ namespace WorkShop_Services
         DataSet ds;
 
 
-        int IList_Lastid(string query)
+        int IList_Lastid(string query, params SqlParameter[] parameters)
         {
             int x = 0;
 
@@ -38,6 +38,7 @@ namespace WorkShop_Services
                     con.Open();
 
                     cm = new SqlCommand(query, con);
+                    cm.Parameters.AddRange(parameters);
 
                     object lastID = cm.ExecuteScalar();
 
@@ -63,7 +64,7 @@ namespace WorkShop_Services
 
         }
 
-        int IList_execute(string query)
+        int IList_execute(string query, params SqlParameter[] parameters)
         {
             int result = 0;
             SqlTransaction tran = null;
@@ -74,6 +75,7 @@ namespace WorkShop_Services
                     con.Open();
                     tran = con.BeginTransaction();
                     cm = new SqlCommand(query, con, tran);
+                    cm.Parameters.AddRange(parameters);
                     result = Convert.ToInt32(cm.ExecuteNonQuery());
 
                     if (result > 0)
