@@ -31,51 +31,52 @@ namespace WorkShop_Services
             if (table == "state")
             {
                 if (o["id"].ToString().Trim()==String.Empty) {
-                    sql = "Insert Into state(Code,Name) values('" + o["code"].ToString() + "','" + o["name"].ToString() + "'); SELECT SCOPE_IDENTITY() AS CODE";
+                    sql = "Insert Into state(Code,Name) values(@code,@name); SELECT SCOPE_IDENTITY() AS CODE";
                 } else
                 {
-                    sql= " Update state set code='"+o["code"].ToString()+"',name='"+o["name"].ToString()+"' where id="+o["id"].ToString();
+                    sql= " Update state set code=@code,name=@name where id=@id";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@code", Convert.ToString(o["code"])), new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@id", Convert.ToString(o["id"])));
             }
             //market
             else if (table == "market")
             {
                 if (o["id"].ToString().Trim() == String.Empty)
                 {
-                    sql = "Insert Into market(Code,Name,city) values('" + o["code"].ToString() + "','" + o["name"].ToString() + "','" + o["head"].ToString() + "'); SELECT SCOPE_IDENTITY() AS CODE";
+                    sql = "Insert Into market(Code,Name,city) values(@code,@name,@head); SELECT SCOPE_IDENTITY() AS CODE";
                 }
                 else
                 {
-                    sql = " Update market set code='" + o["code"].ToString() + "',name='" + o["name"].ToString() + "',city='" + o["head"].ToString() + "' where id=" + o["id"].ToString();
+                    sql = " Update market set code=@code,name=@name,city=@head where id=@id";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@code", Convert.ToString(o["code"])), new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@head", Convert.ToString(o["head"])), new SqlParameter("@id", Convert.ToString(o["id"])));
             }
             //city
             else if (table == "city")
             {
                 if (o["id"].ToString().Trim() == String.Empty)
                 {
-                    sql = "Insert Into city(Code,Name,state) values('" + o["code"].ToString() + "','" + o["name"].ToString() + "','" + o["head"].ToString() + "'); SELECT SCOPE_IDENTITY() AS CODE";
+                    sql = "Insert Into city(Code,Name,state) values(@code,@name,@head); SELECT SCOPE_IDENTITY() AS CODE";
                 }
                 else
                 {
-                    sql = " Update city set code='" + o["code"].ToString() + "',name='" + o["name"].ToString() + "',state='" + o["head"].ToString() + "' where idno=" + o["id"].ToString();
+                    sql = " Update city set code=@code,name=@name,state=@head where idno=@id";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@code", Convert.ToString(o["code"])), new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@head", Convert.ToString(o["head"])), new SqlParameter("@id", Convert.ToString(o["id"])));
             }
             //subhead
             else if (table == "subhead")
             {
                 if (o["action"].ToString().Trim() == "add")
                 {
-                    sql = "insert into ac(code,title,type,parent,nat)  values('" + o["code"].ToString() + "','" + o["name"].ToString() + "','Parent','" + o["head"].ToString() + "','"+ o["nat"].ToString() + "');";
+                    sql = "insert into ac(code,title,type,parent,nat)  values(@code,@name,'Parent',@head,@nat);";
                 }
                 else
                 {
-                    sql = " Update ac set title='" + o["name"].ToString() + "' where rtrim(code)='" + o["code"].ToString().Trim() + "';";
+                    sql = " Update ac set title=@name where rtrim(code)=@code_trim;";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@code", Convert.ToString(o["code"])), new SqlParameter("@code_trim", Convert.ToString(o["code"]).Trim()), new SqlParameter("@name", Convert.ToString(o["name"])),
+                    new SqlParameter("@head", Convert.ToString(o["head"])), new SqlParameter("@nat", Convert.ToString(o["nat"])));
             }
             //maker,Brand,Reference,Origin
             else if (table == "maker" || table == "brand" || table == "reference" || table =="origin")
@@ -84,13 +85,13 @@ namespace WorkShop_Services
                 {
                     sql = " select top 1 cast(code as int) from " + table+ " order by cast (code as Int)  desc ";
                     string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
-                    sql = "insert into " + table + "(code,name,short_code)  values('" +nsql  + "','" + o["name"].ToString() + "','" + o["short_code"].ToString() + "');";
+                    sql = "insert into " + table + "(code,name,short_code)  values('" +nsql  + "',@name,@short_code);";
                 }
                 else
                 {
-                    sql = " Update "+ table + " set name='" + o["name"].ToString() + "',short_code='" + o["short_code"].ToString() + "' where rtrim(code)='" + o["code"].ToString().Trim() + "';";
+                    sql = " Update "+ table + " set name=@name,short_code=@short_code where rtrim(code)=@code;";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@short_code", Convert.ToString(o["short_code"])), new SqlParameter("@code", Convert.ToString(o["code"]).Trim()));
             }
             else if (table == "units")
             {
@@ -103,7 +104,7 @@ namespace WorkShop_Services
                     }
                     sql = " select top 1 cast(code as int) from " + table + " order by cast (code as Int)  desc ";
                     string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
-                    sql = "insert into " + table + "(code,name,short_code,mrk_default)  values('" + nsql + "','" + o["name"].ToString() + "','" + o["short_code"].ToString() + "'," + Convert.ToInt32(o["active"].ToString()) + ");";
+                    sql = "insert into " + table + "(code,name,short_code,mrk_default)  values('" + nsql + "',@name,@short_code," + Convert.ToInt32(o["active"].ToString()) + ");";
                 }
                 else
                 {
@@ -111,9 +112,9 @@ namespace WorkShop_Services
                     {
                         IList_execute("update units set mrk_default=0");
                     }
-                    sql = " Update " + table + " set name='" + o["name"].ToString() + "',short_code='" + o["short_code"].ToString() + "',mrk_default=" + Convert.ToInt32(o["active"].ToString()) + " where rtrim(code)='" + o["code"].ToString().Trim() + "';";
+                    sql = " Update " + table + " set name=@name,short_code=@short_code,mrk_default=" + Convert.ToInt32(o["active"].ToString()) + " where rtrim(code)=@code;";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@short_code", Convert.ToString(o["short_code"])), new SqlParameter("@code", Convert.ToString(o["code"]).Trim()));
             }
 
             //prft_per
@@ -136,9 +137,9 @@ namespace WorkShop_Services
                     {
                         IList_execute("update prft_per set mrk_default=0");
                     }
-                    sql = " Update prft_per set profit=" + Convert.ToDecimal(o["profit"].ToString()) + ",mrk_default=" + Convert.ToInt32(o["active"].ToString()) + " where id=" + o["id"].ToString().Trim() + ";";
+                    sql = " Update prft_per set profit=" + Convert.ToDecimal(o["profit"].ToString()) + ",mrk_default=" + Convert.ToInt32(o["active"].ToString()) + " where id=@id;";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@id", Convert.ToString(o["id"]).Trim()));
             }
 
 
@@ -162,9 +163,9 @@ namespace WorkShop_Services
                     {
                         IList_execute("update labour_estimated set mrk_default=0");
                     }
-                    sql = " Update labour_estimated set charges=" + Convert.ToDecimal(o["profit"].ToString()) + ",mrk_default=" + Convert.ToInt32(o["active"].ToString()) + " where id=" + o["id"].ToString().Trim() + ";";
+                    sql = " Update labour_estimated set charges=" + Convert.ToDecimal(o["profit"].ToString()) + ",mrk_default=" + Convert.ToInt32(o["active"].ToString()) + " where id=@id;";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@id", Convert.ToString(o["id"]).Trim()));
             }
 
             //model
@@ -174,13 +175,13 @@ namespace WorkShop_Services
                 {
                     sql = " select top 1 cast(code as int) from model order by cast (code as Int)  desc ";
                     string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
-                    sql = "insert into model(code,name,maker)  values('" + nsql + "','" + o["name"].ToString() + "','" + o["head"].ToString() + "');";
+                    sql = "insert into model(code,name,maker)  values('" + nsql + "',@name,@head);";
                 }
                 else
                 {
-                    sql = " Update model set name='" + o["name"].ToString() + "',maker='" + o["head"].ToString() + "' where id=" + o["code"].ToString().Trim() + "";
+                    sql = " Update model set name=@name,maker=@head where id=@code";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@head", Convert.ToString(o["head"])), new SqlParameter("@code", Convert.ToString(o["code"]).Trim()));
             }
 
 
@@ -191,34 +192,35 @@ namespace WorkShop_Services
                 {
                     sql = " select top 1 cast(code as int) from " + table + " order by cast (code as Int)  desc ";
                     string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(5, '0').ToString();
-                    sql = "insert into " + table + "(code,name,short_code,reference)  values('" + nsql + "','" + o["name"].ToString() + "','" + o["short_code"].ToString() + "','" + o["head"].ToString() + "');";
+                    sql = "insert into " + table + "(code,name,short_code,reference)  values('" + nsql + "',@name,@short_code,@head);";
                 }
                 else
                 {
-                    sql = " Update " + table + " set name='" + o["name"].ToString() + "',short_code='" + o["short_code"].ToString() + "',reference='" + o["head"].ToString() + "' where rtrim(code)='" + o["code"].ToString().Trim() + "';";
+                    sql = " Update " + table + " set name=@name,short_code=@short_code,reference=@head where rtrim(code)=@code;";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@short_code", Convert.ToString(o["short_code"])), new SqlParameter("@head", Convert.ToString(o["head"])),
+                    new SqlParameter("@code", Convert.ToString(o["code"]).Trim()));
             }
 
 
             //itemlinked
             else if (table == "itemlinked")
             {
-
+                string old_data = "";
                 if (o["id"].ToString().Trim() == String.Empty)
                 {
                     if (o["linkno"].ToString().Trim() != o["partno"].ToString())
                     {
-                        sql = " select * from itemlinked where LTRIM(RTRIM(linkno))='" + o["linkno"].ToString().Trim() + "' ";
-                        count = IList_ExecuteScalerValue(sql);
+                        sql = " select * from itemlinked where LTRIM(RTRIM(linkno))=@linkno ";
+                        count = IList_ExecuteScalerValue(sql, new SqlParameter("@linkno", o["linkno"].ToString().Trim()));
                         if (count <= 0)
                         {
                             return -2;
                         }
                     }
 
-                    sql = "Select idno from itemlinked where rtrim(partno)='" + o["partno"].ToString() + "'";
-                    count = IList_ExecuteScalerValue(sql);
+                    sql = "Select idno from itemlinked where rtrim(partno)=@partno";
+                    count = IList_ExecuteScalerValue(sql, new SqlParameter("@partno", o["partno"].ToString()));
                     if (count > 0)
                     {
                         return -1;
@@ -231,39 +233,43 @@ namespace WorkShop_Services
                     string s_user = o["User"].ToString();
                     string sys_name = o["System"].ToString();
 
-                    sql = "insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + entrynew + ",'Item','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + sys_name + "','" + s_user + "','New Entry','');";
-                    sql = sql + " INSERT INTO [dbo].[itemlinked]   ([idno],[origin],[maker],[model_maker],[model],[brnad],[part],[partno]   ,[linkno],[desc1],[desc2],[desc_cr],[model_cr],[op_qty],[op_cost],[op_amt]   ,[unit],[re_qty],[re_level],[kept_place],[pu_max],[pu_min],[pu_qty],[sa_max],[sa_min]   ,[sa_qty],[item_code],[model_year],[package],[wght_gross],[wght_net],[oem],[misc1],[misc2],[size],[engine_num],[verified],profit_per) values  (" + entrynew + ",'" + o["origin"] + "','" + o["maker"] + "'," + o["model"] + ",(select top 1 code from model where id=" + o["model"] + "),'" + o["brand"] + "','" + o["part"] + "','" + o["partno"] + "'   ,'" + o["linkno"] + "','" + o["desc1"] + "','" + o["desc2"] + "','" + o["desc_cr"] + "','" + o["model_cr"] + "'," + o["op_qty"] + "," + o["op_cost"] + "," + o["op_amount"] + "   ,'" + o["unit"] + "'," + o["re_qty"] + "," + o["re_level"] + ",'" + o["kept_place"] + "'," + o["pu_max"] + "," + o["pu_min"] + "," + o["pu_qty"] + "," + o["sa_max"] + "," + o["sa_min"] + "   ," + o["sa_qty"] + ",'" + o["itemcode"] + "','" + o["modelyear"] + "','" + o["package"] + "'," + o["weight_gross"] + "," + o["weight_net"] + ",'" + o["oem"] + "','" + o["misc1"] + "','" + o["misc2"] + "','" + o["size"] + "','" + o["engine"] + "',0," + Convert.ToDecimal(o["profit"].ToString()) + "); ";
-                    sql = sql + " insert into stock(edate,estatus,product,description,rec,rate,gross_amount,net_amount)   values('" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','OS'," + entrynew + ",'" + o["desc_cr"] + "'," + o["op_qty"] + "," + o["op_cost"] + "," + o["op_amount"] + "," + o["op_amount"] + ");";
+                    sql = "insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + entrynew + ",'Item','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@sys_name,@s_user,'New Entry','');";
+                    sql = sql + " INSERT INTO [dbo].[itemlinked]   ([idno],[origin],[maker],[model_maker],[model],[brnad],[part],[partno]   ,[linkno],[desc1],[desc2],[desc_cr],[model_cr],[op_qty],[op_cost],[op_amt]   ,[unit],[re_qty],[re_level],[kept_place],[pu_max],[pu_min],[pu_qty],[sa_max],[sa_min]   ,[sa_qty],[item_code],[model_year],[package],[wght_gross],[wght_net],[oem],[misc1],[misc2],[size],[engine_num],[verified],profit_per) values  (" + entrynew + ",@origin,@maker,@model,(select top 1 code from model where id=@model),@brand,@part,@partno   ,@linkno,@desc1,@desc2,@desc_cr,@model_cr,@op_qty,@op_cost,@op_amount   ,@unit,@re_qty,@re_level,@kept_place,@pu_max,@pu_min,@pu_qty,@sa_max,@sa_min   ,@sa_qty,@itemcode,@modelyear,@package,@weight_gross,@weight_net,@oem,@misc1,@misc2,@size,@engine,0," + Convert.ToDecimal(o["profit"].ToString()) + "); ";
+                    sql = sql + " insert into stock(edate,estatus,product,description,rec,rate,gross_amount,net_amount)   values('" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','OS'," + entrynew + ",@desc_cr,@op_qty,@op_cost,@op_amount,@op_amount);";
                 }
                 else
                 {
                     if (o["linkno"].ToString().Trim() != o["partno"].ToString())
                     {
-                        sql = " select idno from itemlinked where LTRIM(RTRIM(linkno))='" + o["linkno"].ToString().Trim() + "' and idno!=" + o["id"].ToString();
-                        count = IList_ExecuteScalerValue(sql);
+                        sql = " select idno from itemlinked where LTRIM(RTRIM(linkno))=@linkno and idno!=@id";
+                        count = IList_ExecuteScalerValue(sql, new SqlParameter("@linkno", o["linkno"].ToString().Trim()), new SqlParameter("@id", o["id"].ToString()));
                         if (count <= 0)
                         {
                             return -2;
                         }
                     }
 
-                    string old_data = IList_GetTable("Select * from itemlinked where idno="+o["id"].ToString());
+                    old_data = IList_GetTable("Select * from itemlinked where idno=@id", new SqlParameter("@id", o["id"].ToString()));
                     string s_user = o["User"].ToString();
                     string sys_name = o["System"].ToString();
 
-                    sql = "insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + o["id"] + ",'Item','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + sys_name + "','" + s_user + "','Modified Entry','"+ old_data + "');";
-                    sql = sql + " Update  [dbo].[itemlinked] set   origin='" + o["origin"] + "',maker='" + o["maker"] + "',model_maker=" + o["model"] + ",model=(select top 1 code from model where id=" + o["model"] + "),part='" + o["part"].ToString() + "',brnad='" + o["brand"].ToString() + "',partno='" + o["partno"].ToString() + "'  ,linkno='" + o["linkno"] + "',desc1='" + o["desc1"] + "',desc2='" + o["desc2"] + "',desc_cr='" + o["desc_cr"] + "',model_cr='" + o["model_cr"] + "',op_qty=" + o["op_qty"] + ",op_cost=" + o["op_cost"] + ",op_amt=" + o["op_amount"] + "  ,unit='" + o["unit"] + "',re_qty=" + o["re_qty"] + ",re_level=" + o["re_level"] + ",kept_place='" + o["kept_place"] + "',pu_max=" + o["pu_max"] + ",pu_min=" + o["pu_min"] + ",pu_qty=" + o["pu_qty"] + ",sa_max=" + o["sa_max"] + ",sa_min=" + o["sa_min"] + "  ,sa_qty=" + o["sa_qty"] + ",item_code='" + o["itemcode"] + "',model_year='" + o["modelyear"] + "',package='" + o["package"] + "'  ,wght_gross=" + o["weight_gross"] + ",wght_net=" + o["weight_net"] + ",oem='" + o["oem"] + "',misc1='" + o["misc1"] + "',misc2='" + o["misc2"] + "',  size = '" + o["size"] + "',engine_num = '" + o["engine"] + "',profit_per=" + Convert.ToDecimal(o["profit"].ToString()) + "  where idno=" + o["id"] + "";
-                    sql = sql + " update stock set description='" + o["desc_cr"] + "',rec=" + o["op_qty"] + ",rate=" + o["op_cost"] + ",gross_amount=" + o["op_amount"] + ",net_amount=" + o["op_amount"] + " where product=" + o["id"] + " and estatus='OS';";
+                    sql = "insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@id,'Item','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@sys_name,@s_user,'Modified Entry',@old_data);";
+                    sql = sql + " Update  [dbo].[itemlinked] set   origin=@origin,maker=@maker,model_maker=@model,model=(select top 1 code from model where id=@model),part=@part,brnad=@brand,partno=@partno  ,linkno=@linkno,desc1=@desc1,desc2=@desc2,desc_cr=@desc_cr,model_cr=@model_cr,op_qty=@op_qty,op_cost=@op_cost,op_amt=@op_amount  ,unit=@unit,re_qty=@re_qty,re_level=@re_level,kept_place=@kept_place,pu_max=@pu_max,pu_min=@pu_min,pu_qty=@pu_qty,sa_max=@sa_max,sa_min=@sa_min  ,sa_qty=@sa_qty,item_code=@itemcode,model_year=@modelyear,package=@package  ,wght_gross=@weight_gross,wght_net=@weight_net,oem=@oem,misc1=@misc1,misc2=@misc2,  size = @size,engine_num = @engine,profit_per=" + Convert.ToDecimal(o["profit"].ToString()) + "  where idno=@id";
+                    sql = sql + " update stock set description=@desc_cr,rec=@op_qty,rate=@op_cost,gross_amount=@op_amount,net_amount=@op_amount where product=@id and estatus='OS';";
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, new[] { "origin", "maker", "brand", "part", "partno", "linkno", "desc1", "desc2", "desc_cr", "model_cr", "unit", "kept_place", "itemcode", "modelyear", "package", "oem", "misc1", "misc2", "size", "engine" }
+                    .Select(f => new SqlParameter("@" + f, Convert.ToString(o[f])))
+                    .Concat(new[] { "id", "model", "op_qty", "op_cost", "op_amount", "re_qty", "re_level", "pu_max", "pu_min", "pu_qty", "sa_max", "sa_min", "sa_qty", "weight_gross", "weight_net" }
+                    .Select(f => new SqlParameter("@" + f, Convert.ToString(o[f]).Trim().ToLower() == "null" ? (object)DBNull.Value : Convert.ToString(o[f]))))
+                    .Concat(new[] { new SqlParameter("@sys_name", Convert.ToString(o["System"])), new SqlParameter("@s_user", Convert.ToString(o["User"])), new SqlParameter("@old_data", old_data) }).ToArray());
             }
 
 
             //warehouse
             else if (table == "warehouse")
             {
-                sql = "Insert Into warehouse(Name) values('" + o["data"] + "'); SELECT SCOPE_IDENTITY() AS CODE";
-                count = IList_execute(sql);
+                sql = "Insert Into warehouse(Name) values(@data); SELECT SCOPE_IDENTITY() AS CODE";
+                count = IList_execute(sql, new SqlParameter("@data", Convert.ToString(o["data"])));
             }
 
             //bank
@@ -280,8 +286,8 @@ namespace WorkShop_Services
                 {
                     code = (Convert.ToInt32(code) + 1).ToString().PadLeft(5, '0');
                 }
-                sql = "Insert Into bank(Code,Name) values('" + code + "','" + o["data"] + "');";
-                count = IList_execute(sql);          
+                sql = "Insert Into bank(Code,Name) values('" + code + "',@data);";
+                count = IList_execute(sql, new SqlParameter("@data", Convert.ToString(o["data"])));          
             }
 
             //particulars
@@ -298,8 +304,8 @@ namespace WorkShop_Services
                 {
                     code = (Convert.ToInt32(code) + 1).ToString().PadLeft(5, '0');
                 }
-                sql = "Insert Into Particulars(Code,Name) values('" + code + "','" + o["data"] + "');";
-                count = IList_execute(sql);
+                sql = "Insert Into Particulars(Code,Name) values('" + code + "',@data);";
+                count = IList_execute(sql, new SqlParameter("@data", Convert.ToString(o["data"])));
             }
 
             //Users Registration
@@ -307,8 +313,8 @@ namespace WorkShop_Services
             {
                 int insetresult = 0;
                 string enpass = PasswordHashing.Encrypt(Convert.ToString(o["pass"]));
-                sql = "insert into USERS(USERS_NAME,USERS_PASS,ROLE_ID,DESIGNATION,DEPARTMENT,ISACTIVE,web_Access) values('" + o["name"] + "','" + enpass + "'," + Convert.ToInt32(o["role"].ToString()) + ",'" + o["desig"] + "','" + o["depart"] + "'," + Convert.ToInt32(o["active"].ToString()) + ","+Convert.ToInt32(o["access"].ToString())+"); SELECT SCOPE_IDENTITY() AS CODE";
-                insetresult = IList_ExecuteScalerValue(sql);
+                sql = "insert into USERS(USERS_NAME,USERS_PASS,ROLE_ID,DESIGNATION,DEPARTMENT,ISACTIVE,web_Access) values(@name,'" + enpass + "'," + Convert.ToInt32(o["role"].ToString()) + ",@desig,@depart," + Convert.ToInt32(o["active"].ToString()) + ","+Convert.ToInt32(o["access"].ToString())+"); SELECT SCOPE_IDENTITY() AS CODE";
+                insetresult = IList_ExecuteScalerValue(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@desig", Convert.ToString(o["desig"])), new SqlParameter("@depart", Convert.ToString(o["depart"])));
                 count = insetresult;
             }
 
@@ -316,14 +322,14 @@ namespace WorkShop_Services
             //Role Registration
             else if (table == "RoleReg")
             {
-                string sqlq = "Insert into RoleMaster(Role_Name) values('" + o["name"] + "'); SELECT SCOPE_IDENTITY() AS CODE";
-                int refno = IList_Lastid(sqlq);
+                string sqlq = "Insert into RoleMaster(Role_Name) values(@name); SELECT SCOPE_IDENTITY() AS CODE";
+                int refno = IList_Lastid(sqlq, new SqlParameter("@name", Convert.ToString(o["name"])));
                 DataTable DT= JsonConvert.DeserializeObject(o["detail"].ToString(), typeof(DataTable)) as DataTable;
                 foreach(DataRow  dr in DT.Rows)
                 {
-                    sql = sql + "insert into RoleDetail(role,Module,Can_Access,Can_Add,Can_Edit,Can_Delete,Can_Print,Can_Post,Can_Docx,Can_Special) values("+ refno +",'"+ dr["module"]+"',"+Convert.ToInt32(dr["Access"])+","+Convert.ToInt32(dr["Add"])+","+ Convert.ToInt32(dr["Edit"]) + "," + Convert.ToInt32(dr["Delete"]) + "," + Convert.ToInt32(dr["Print"]) + "," + Convert.ToInt32(dr["Post"]) + "," + Convert.ToInt32(dr["Docx"]) + "," + Convert.ToInt32(dr["Special"]) + ")" ;
+                    sql = sql + "insert into RoleDetail(role,Module,Can_Access,Can_Add,Can_Edit,Can_Delete,Can_Print,Can_Post,Can_Docx,Can_Special) values("+ refno +",@module"+ DT.Rows.IndexOf(dr) +","+Convert.ToInt32(dr["Access"])+","+Convert.ToInt32(dr["Add"])+","+ Convert.ToInt32(dr["Edit"]) + "," + Convert.ToInt32(dr["Delete"]) + "," + Convert.ToInt32(dr["Print"]) + "," + Convert.ToInt32(dr["Post"]) + "," + Convert.ToInt32(dr["Docx"]) + "," + Convert.ToInt32(dr["Special"]) + ")" ;
                 }
-                count = IList_execute(sql);
+                count = IList_execute(sql, DT.Rows.Cast<DataRow>().Select(dr => new SqlParameter("@module" + DT.Rows.IndexOf(dr), Convert.ToString(dr["module"]))).ToArray());
             }
 
 
@@ -341,8 +347,8 @@ namespace WorkShop_Services
                 {
                     code = (Convert.ToInt32(code) + 1).ToString().PadLeft(5, '0');
                 }
-                sql = "Insert Into " + table + "(code,Name,active) values('" + code + "','" + o["name"].ToString() + "'," + Convert.ToInt32(o["active"].ToString()) + ");";
-                count = IList_execute(sql);
+                sql = "Insert Into " + table + "(code,Name,active) values('" + code + "',@name," + Convert.ToInt32(o["active"].ToString()) + ");";
+                count = IList_execute(sql, new SqlParameter("@name", o["name"].ToString()));
             }
 
             //employee_category
@@ -359,8 +365,8 @@ namespace WorkShop_Services
                 {
                     code = (Convert.ToInt32(code) + 1).ToString().PadLeft(5, '0');
                 }
-                sql = "Insert Into " + table + "(code,Name,active) values('" + code + "','" + o["name"].ToString() + "'," + Convert.ToInt32(o["active"].ToString()) + ");";
-                count = IList_execute(sql);
+                sql = "Insert Into " + table + "(code,Name,active) values('" + code + "',@name," + Convert.ToInt32(o["active"].ToString()) + ");";
+                count = IList_execute(sql, new SqlParameter("@name", o["name"].ToString()));
             }
 
 
@@ -384,8 +390,8 @@ namespace WorkShop_Services
                 int categorydetails = Convert.ToInt32(o["cat"].ToString());
                 string edate= o["edate"].ToString();
 
-                sql = "Insert Into employees(code,name,active,cat,edate) values('" + code + "','" + name + "'," + acttt + "," + categorydetails + ",'" + edate + "');";
-                count = IList_execute(sql);
+                sql = "Insert Into employees(code,name,active,cat,edate) values('" + code + "',@name," + acttt + "," + categorydetails + ",@edate);";
+                count = IList_execute(sql, new SqlParameter("@name", name), new SqlParameter("@edate", edate));
             }
 
             //inspection_category
@@ -402,8 +408,8 @@ namespace WorkShop_Services
                 {
                     code = (Convert.ToInt32(code) + 1).ToString().PadLeft(5, '0');
                 }
-                sql = "Insert Into " + table + "(code,Name,active) values('" + code + "','" + o["name"].ToString() + "'," + Convert.ToInt32(o["active"].ToString()) + ");";
-                count = IList_execute(sql);
+                sql = "Insert Into " + table + "(code,Name,active) values('" + code + "',@name," + Convert.ToInt32(o["active"].ToString()) + ");";
+                count = IList_execute(sql, new SqlParameter("@name", o["name"].ToString()));
             }
 
             //inspection_parameter
@@ -425,8 +431,8 @@ namespace WorkShop_Services
                 int acttt = Convert.ToInt32(o["active"].ToString());
                 int categorydetails = Convert.ToInt32(o["cat"].ToString());
                 string edate = o["edate"].ToString();
-                sql = "Insert Into inspection_parameter(code,name,active,cat,edate) values('" + code + "','" + name + "'," + acttt + "," + categorydetails + ",'" + edate + "');";
-                count = IList_execute(sql);
+                sql = "Insert Into inspection_parameter(code,name,active,cat,edate) values('" + code + "',@name," + acttt + "," + categorydetails + ",@edate);";
+                count = IList_execute(sql, new SqlParameter("@name", name), new SqlParameter("@edate", edate));
             }
 
 
@@ -444,8 +450,8 @@ namespace WorkShop_Services
                 {
                     code = (Convert.ToInt32(code) + 1).ToString().PadLeft(5, '0');
                 }
-                sql = "Insert Into inspection_parameter_type(code,Name,active) values('" + code + "','" + o["name"].ToString() + "'," + Convert.ToInt32(o["active"].ToString()) + ");";
-                count = IList_execute(sql);
+                sql = "Insert Into inspection_parameter_type(code,Name,active) values('" + code + "',@name," + Convert.ToInt32(o["active"].ToString()) + ");";
+                count = IList_execute(sql, new SqlParameter("@name", o["name"].ToString()));
             }
 
             //inspection_parameter_op child....
