@@ -40,7 +40,7 @@ namespace WorkShop_Services
 
         [WebGet(ResponseFormat = WebMessageFormat.Json)]
         [OperationContract]
-        int IList_Delete(string table, int id);
+        int IList_Delete(string table, int id, string token);
 
         [WebGet(ResponseFormat = WebMessageFormat.Json)]
         [OperationContract]

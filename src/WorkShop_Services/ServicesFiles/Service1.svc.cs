@@ -294,10 +294,15 @@ namespace WorkShop_Services
             string sql = "insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + entryno + ",'" + SqlText(vtype) + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + SqlText(system) + "','" + SqlText(user) + "','" + SqlText(status) + "','" + SqlText(data) + "')";
             IList_execute(sql);
         }
-        public int IList_Delete(string table, int id)
+        public int IList_Delete(string table, int id, string token)
         {
             int multiquery = 0;
             string sql = "";
+
+            if (token != app_key)
+            {
+                return 404;
+            }
 
             if (table == "city")
             {
