@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 
@@ -218,35 +219,32 @@ namespace WorkShop_Services
             {
                 job = JObject.Parse(json);
                 string token = job["token"] == null ? "" : job["token"].ToString();
-                if (token != "")
+                if (Authorization(token) <= 0)
                 {
-                    if (Authorization(token) <= 0)
-                    {
-                        json = "In-Valid";
-                        return json;
-                    }
+                    json = "In-Valid";
+                    return json;
                 }
             
 
                 if (Convert.ToString(job["type"]) != string.Empty)
                 {
-                    filterString = filterString + " and ac.iden='" + Convert.ToString(job["type"]) + "' ";
+                    filterString = filterString + " and ac.iden=@type ";
                 }
                 if (Convert.ToString(job["from"]).Trim() != string.Empty)
                 {
-                    filterString = filterString + "  and CAST(sm.date AS DATE) >= CAST( '" + Convert.ToString(job["from"]) + "' AS DATE) ";
+                    filterString = filterString + "  and CAST(sm.date AS DATE) >= CAST( @from AS DATE) ";
                 }
                 if (Convert.ToString(job["to"]).Trim() != string.Empty)
                 {
-                    filterString = filterString + "  AND CAST(sm.date AS DATE) <= CAST( '" + Convert.ToString(job["to"]) + "' AS DATE) ";
+                    filterString = filterString + "  AND CAST(sm.date AS DATE) <= CAST( @to AS DATE) ";
                 }
                 if (Convert.ToString(job["invoice"]) != string.Empty)
                 {
-                    filterString = filterString + " and sm.invoice_no=" + Convert.ToString(job["invoice"]) + " ";
+                    filterString = filterString + " and sm.invoice_no=@invoice ";
                 }
                 if (Convert.ToString(job["bookno"]) != string.Empty)
                 {
-                    filterString = filterString + " and sm.mrdminv_no='" + Convert.ToString(job["bookno"]) + "' ";
+                    filterString = filterString + " and sm.mrdminv_no=@bookno ";
                 }
                 if (Convert.ToString(job["netamount"]) != string.Empty)
                 {
@@ -258,19 +256,19 @@ namespace WorkShop_Services
                 }
                 if (Convert.ToString(job["city"]) != string.Empty)
                 {
-                    filterString = filterString + " and  ac.city_code='" + job["city"] + "' ";
+                    filterString = filterString + " and  ac.city_code=@city ";
                 }
                 if (Convert.ToString(job["account"]) != string.Empty)
                 {
-                    filterString = filterString + " and  ac.code='" + Convert.ToString(job["account"]) + "' ";
+                    filterString = filterString + " and  ac.code=@account ";
                 }
                 if (Convert.ToString(job["mode"]) != string.Empty)
                 {
-                    filterString = filterString + " and  sm.invtype='" + Convert.ToString(job["mode"]) + "' ";
+                    filterString = filterString + " and  sm.invtype=@mode ";
                 }
             }
 
-            string master = type;
+            string master = Regex.Replace(Convert.ToString(type), @"[^\w.]", "");
             string detail = "";
             if (type == "Sales")
             {
@@ -297,13 +295,16 @@ namespace WorkShop_Services
                
             }
 
-            query += " Select " + (((JObject)job)["record"]).ToString().Trim() + " sm.key_pk,sm.invoice_no as [Cmp-InvNo],sm.mrdminv_no as [Book-InvNo],Convert(varchar(11) ,sm.date,105) as [Inv-Date],ac.title as [Party-Name],ac.code as [Party-Code],"
+            string record = Regex.Replace((((JObject)job)["record"]).ToString(), @"\D", "");
+            query += " Select " + (record == "" ? "" : "top (@record)") + " sm.key_pk,sm.invoice_no as [Cmp-InvNo],sm.mrdminv_no as [Book-InvNo],Convert(varchar(11) ,sm.date,105) as [Inv-Date],ac.title as [Party-Name],ac.code as [Party-Code],"
                         + "sum(ISNULL(sd.qty,0)) as TotalItem,(ISNULL(sm.ttlamtnet,0))"
                         + "as [Total-Amt-Net],sm.invtype as Type,wh.name as GoDown,CONVERT(varchar(15),CAST(sm.clkdate AS TIME),100) as [ETime] from " + master + " as sm left join ac on ac.code=sm.acode left join warehouse wh on wh.id=sm.warehouse inner join "+ detail +
                         " sd on sm.key_pk=sd.key_fk   where sm.key_pk is not null "
                         + filterString + "  group by sm.key_pk,sm.invoice_no,sm.mrdminv_no ,ac.title,ac.code,sm.invtype,sm.date,ttlamtnet,wh.name,sm.clkdate order by sm.invoice_no desc" ;
             dataString = query;
-            dataString = this.IList_GetTable(dataString);
+            dataString = this.IList_GetTable(dataString, new SqlParameter("@type", Convert.ToString(job["type"])), new SqlParameter("@from", Convert.ToString(job["from"])), new SqlParameter("@to", Convert.ToString(job["to"])),
+                new SqlParameter("@invoice", Convert.ToString(job["invoice"])), new SqlParameter("@bookno", Convert.ToString(job["bookno"])), new SqlParameter("@city", Convert.ToString(job["city"])),
+                new SqlParameter("@account", Convert.ToString(job["account"])), new SqlParameter("@mode", Convert.ToString(job["mode"])), new SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
 
             return dataString;
         }
