@@ -4,6 +4,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Web;
@@ -15,6 +16,8 @@ namespace WorkShop_Services
         public string Stock_Transfer_Insert(string json)
         {
             JObject all = JObject.Parse(json);
+            all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
+            all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
             string chi = (string)all["Child"].ToString();
             DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, (typeof(DataTable)));
             string user = (all["User"].ToString());
@@ -174,6 +177,8 @@ namespace WorkShop_Services
         public string Stock_Transfer_Update(string json)
         {
             JObject all = JObject.Parse(json);
+            all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
+            all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
             string chi = (string)all["Child"].ToString();
             DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, (typeof(DataTable)));
             string user = (all["User"].ToString());
@@ -333,6 +338,8 @@ namespace WorkShop_Services
         {
             int result = 0;
             JObject all = JObject.Parse(jsondata);
+            all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
+            all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
             int inv = Convert.ToInt32(all["inv"].ToString());
             string user = (all["User"].ToString());
             String sys = (all["System"].ToString());
@@ -401,6 +408,7 @@ namespace WorkShop_Services
         public string LoadQuotation(string json)
         {
             var join = JObject.Parse(json);
+            join["Master"] = Regex.Replace(Convert.ToString(join["Master"]), @"[^\w.]", "");
             String _return_result = "";
             String dsQuery = " select id,name from warehouse order by name; select distinct vn_number from Quotation_Master ; select distinct reg_number from Quotation_Master ;  select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; Select  top 1 key_pk,invoice_no from "+ join["Master"] + " Order By Key_pk desc; select count(key_pk) from "+ join["Master"] + "; select  title,code,iden from ac where type='Child'  order by title; select  idno,partno,linkno from itemlinked ;";
             _return_result = IList_GetDataSet(dsQuery);

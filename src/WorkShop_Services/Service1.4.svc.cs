@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -12,6 +13,8 @@ namespace WorkShop_Services
         public string Quotation_Insert(string json)
         {
             JObject array = JObject.Parse(json);
+            array["Master"] = Regex.Replace(Convert.ToString(array["Master"]), @"[^\w.]", "");
+            array["Detail"] = Regex.Replace(Convert.ToString(array["Detail"]), @"[^\w.]", "");
             string JsonStringD = array["Child"].ToString();
             DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(JsonStringD, (typeof(DataTable)));
             string users = array["User"].ToString();
@@ -207,6 +210,8 @@ namespace WorkShop_Services
         public string Quotation_Update(string json)
         {
             JObject array = JObject.Parse(json);
+            array["Master"] = Regex.Replace(Convert.ToString(array["Master"]), @"[^\w.]", "");
+            array["Detail"] = Regex.Replace(Convert.ToString(array["Detail"]), @"[^\w.]", "");
             string JsonStringD = array["Child"].ToString();
             DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(JsonStringD, (typeof(DataTable)));
             string users = array["User"].ToString();
