@@ -154,6 +154,22 @@ namespace WorkShop_Services.Tests
         }
 
         [Fact]
+        public void The_invoice_list_finds_a_book_number_with_an_apostrophe_and_needs_the_token()
+        {
+            string cust = Fixtures.Account(), sales = Fixtures.Account();
+            int item = Fixtures.Item(10, 1);
+            var doc = Doc("Sales_Master", "Sales_Detail", "SI", cust, sales, (item, 1, 5));
+            doc["vno"] = "O'Brien-1";
+            int key = int.Parse(Get("Invoice_Insert", ("json", doc.ToString())));
+            int inv = (int)Assert.Single(Invoices("Sales", cust))["Cmp-InvNo"];
+            var filter = new JObject { ["token"] = Token, ["type"] = "", ["from"] = "2026-01-01", ["to"] = "", ["invoice"] = inv.ToString(), ["bookno"] = "O'Brien-1",
+                ["netamount"] = "", ["warehouse"] = "", ["city"] = "", ["account"] = cust, ["mode"] = "Credit", ["record"] = "top 5" };
+            Assert.Equal(key, (int)Assert.Single(Table("GetInvoice", ("type", "Sales"), ("json", filter.ToString())))["key_pk"]);
+            filter.Remove("token");
+            Assert.Equal("In-Valid", Get("GetInvoice", ("type", "Sales"), ("json", filter.ToString())));
+        }
+
+        [Fact]
         public void Wrong_token_and_unknown_documents_change_nothing()
         {
             string cust = Fixtures.Account(), sales = Fixtures.Account();

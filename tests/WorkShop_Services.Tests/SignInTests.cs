@@ -105,7 +105,7 @@ namespace WorkShop_Services.Tests
 
             Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, id = id.ToString(), code = city, name = city + " new", head = state })), ("table", "city")));
             Assert.Equal(city + " new", (string)DataSet("IList_Data", ("table", "city"), ("token", Token))["Table"].Single(r => (int)r["id"] == id)["name"]);
-            Assert.Equal("1", Get("IList_Delete", ("table", "city"), ("id", id)));
+            Assert.Equal("1", Get("IList_Delete", ("table", "city"), ("id", id), ("token", Token)));
             Assert.DoesNotContain(DataSet("IList_Data", ("table", "city"), ("token", Token))["Table"], r => (int)r["id"] == id);
 
             string bank = Unique("Bank");
@@ -120,6 +120,40 @@ namespace WorkShop_Services.Tests
             Assert.Equal("1", Get("IList_Data_Json", ("table", "Log Insert"), ("json", Json(new { token = Token, User = "tester", System = "pc", desc = note }))));
             Assert.Contains(Table("IList_Data_Json", ("table", "Log"), ("json", Json(new { token = Token, user = "tester", module = "Lg", from = "", to = "", entry = 0 }))),
                 r => (string)r["Reamrks"] == note);
+        }
+
+        [Fact]
+        public void Setup_records_and_items_keep_names_with_an_apostrophe()
+        {
+            string state = "O'Brien " + Unique("S"), city = Unique("C");
+            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, id = "", code = city, name = state })), ("table", "state")));
+            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, id = "", code = city, name = "O'Brien", head = city })), ("table", "city")));
+            int id = (int)DataSet("IList_Data", ("table", "city"), ("token", Token))["Table"].Single(r => (string)r["code"] == city)["id"];
+            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, id = id.ToString(), code = city, name = "O'Brien's", head = city })), ("table", "city")));
+            var row = DataSet("IList_Data", ("table", "city"), ("token", Token))["Table"].Single(r => (int)r["id"] == id);
+            Assert.Equal(("O'Brien's", state), ((string)row["name"], (string)row["State"]));
+
+            string bank = "O'Brien " + Unique("Bank");
+            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, data = bank })), ("table", "bank")));
+            Assert.Contains(Table("IList_Data", ("table", "bank"), ("token", Token)), r => (string)r["NAME"] == bank);
+
+            // an item described with an apostrophe is added and edited (the edit logs the old row, apostrophe and all)
+            string partno = Unique("P");
+            var item = JObject.Parse(ItemJson(Brand(), partno));
+            item["desc_cr"] = "O'Brien bolt";
+            Assert.Equal("3", Get("IList_Json_Insert", ("json", item.ToString()), ("table", "itemlinked")));
+            item["id"] = ((int)Table("GetProduct", ("token", Token)).Single(r => ((string)r["partno"]).Trim() == partno)["idno"]).ToString();
+            Assert.Equal("3", Get("IList_Json_Insert", ("json", item.ToString()), ("table", "itemlinked")));
+        }
+
+        [Fact]
+        public void A_delete_without_the_token_is_refused()
+        {
+            string city = Unique("C");
+            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, id = "", code = city, name = city, head = "" })), ("table", "city")));
+            int id = (int)DataSet("IList_Data", ("table", "city"), ("token", Token))["Table"].Single(r => (string)r["code"] == city)["id"];
+            Assert.Equal("404", Get("IList_Delete", ("table", "city"), ("id", id)));
+            Assert.Contains(DataSet("IList_Data", ("table", "city"), ("token", Token))["Table"], r => (int)r["id"] == id);
         }
 
         [Fact]
@@ -214,7 +248,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal(1, IAccess("rd.Can_Add", user, "hoc", xml: false));
 
             // a user of a deleted role no longer signs in
-            Assert.Equal("2", Get("IList_Delete", ("table", "RoleReg"), ("id", role)));
+            Assert.Equal("2", Get("IList_Delete", ("table", "RoleReg"), ("id", role), ("token", Token)));
             Assert.Equal("[]", Get("Login", ("userno", name), ("password", "second")));
         }
 
