@@ -312,6 +312,7 @@ namespace WorkShop_Services
         public string LoadInvoices(string json)
         {
             JObject job = JObject.Parse(json);
+            job["Master"] = Regex.Replace(Convert.ToString(job["Master"]), @"[^\w.]", "");
             string dataString = "";
 
 
@@ -326,6 +327,7 @@ namespace WorkShop_Services
         public string LoadStockInvoices(string json)
         {
             JObject job = JObject.Parse(json);
+            job["Master"] = Regex.Replace(Convert.ToString(job["Master"]), @"[^\w.]", "");
             string dataString = "";
 
 
@@ -352,8 +354,9 @@ namespace WorkShop_Services
             string dataString = "";
 
 
-            string loadString = "  select " + records.Trim() + " linkno,idno as Idno,desc1 as Description, partno as Partno,br.name as brand,op_qty as Qty,op_cost as Cost,op_amt as Amount  from itemlinked inner join brand br on br.code=brnad order by idno desc;";
-            dataString = this.IList_GetTable(loadString);
+            string record = Regex.Replace(records, @"\D", "");
+            string loadString = "  select " + (record == "" ? "" : "top (@record)") + " linkno,idno as Idno,desc1 as Description, partno as Partno,br.name as brand,op_qty as Qty,op_cost as Cost,op_amt as Amount  from itemlinked inner join brand br on br.code=brnad order by idno desc;";
+            dataString = this.IList_GetTable(loadString, new SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
 
             return dataString;
         }
@@ -394,31 +397,31 @@ namespace WorkShop_Services
                 }
                 if (Convert.ToString(job["from"]) != string.Empty)
                 {
-                    query_filter = query_filter + "  and CAST(date AS DATE) >= CAST( '" + Convert.ToString(job["from"]) + "' AS DATE) ";
+                    query_filter = query_filter + "  and CAST(date AS DATE) >= CAST( @from AS DATE) ";
                 }
                 if (Convert.ToString(job["to"]) != string.Empty)
                 {
-                    query_filter = query_filter + " and CAST(date AS DATE) <= CAST( '" + Convert.ToString(job["to"]) + "' AS DATE) ";
+                    query_filter = query_filter + " and CAST(date AS DATE) <= CAST( @to AS DATE) ";
                 }
                 if (Convert.ToString(job["entry"]) != string.Empty)
                 {
-                    query_filter = query_filter + " and gjno=" + Convert.ToString(job["entry"]) + "";
+                    query_filter = query_filter + " and gjno=@entry";
                 }
                 if (Convert.ToString(job["vouhcherno"]) != string.Empty)
                 {
-                    query_filter = query_filter + " and vchr_no like '%" + Convert.ToString(job["vouhcherno"]) + "%'";
+                    query_filter = query_filter + " and vchr_no like '%' + @vouhcherno + '%'";
                 }
                 if (Convert.ToString(job["debit"]) != string.Empty)
                 {
-                    query_filter = query_filter + " and d_acode='" + Convert.ToString(job["debit"]) + "'";
+                    query_filter = query_filter + " and d_acode=@debit";
                 }
                 if (Convert.ToString(job["credit"]) != string.Empty)
                 {
-                    query_filter = query_filter + " and c_acode='" + Convert.ToString(job["credit"]) + "'";
+                    query_filter = query_filter + " and c_acode=@credit";
                 }
                 if (Convert.ToString(job["netamount"]) != string.Empty)
                 {
-                    query_filter = query_filter + " and dramt=" + Convert.ToString(job["netamount"]) + "";
+                    query_filter = query_filter + " and dramt=@netamount";
                 }
 
             }
@@ -426,12 +429,15 @@ namespace WorkShop_Services
             string loadString = "";
 
 
-            string query = " select " +((JObject)job)["records"].ToString()+ " gj.key_pk,gj.gjno,vchr_no,Convert(varchar(11) ,gj.clkdate,105) as [eDate],d_acode ,gj.dramt,c_acode,gj.prtclar from General_Journal gj  where gj.key_pk>0 " + query_filter + "  order by key_pk desc";
+            string record = Regex.Replace(((JObject)job)["records"].ToString(), @"\D", "");
+            string query = " select " + (record == "" ? "" : "top (@record)") + " gj.key_pk,gj.gjno,vchr_no,Convert(varchar(11) ,gj.clkdate,105) as [eDate],d_acode ,gj.dramt,c_acode,gj.prtclar from General_Journal gj  where gj.key_pk>0 " + query_filter + "  order by key_pk desc";
 
             
 
             loadString = query;
-            dataString = this.IList_GetTable(loadString);
+            dataString = this.IList_GetTable(loadString, new SqlParameter("@from", Convert.ToString(job["from"])), new SqlParameter("@to", Convert.ToString(job["to"])), new SqlParameter("@entry", Convert.ToString(job["entry"])),
+                new SqlParameter("@vouhcherno", Convert.ToString(job["vouhcherno"])), new SqlParameter("@debit", Convert.ToString(job["debit"])), new SqlParameter("@credit", Convert.ToString(job["credit"])),
+                new SqlParameter("@netamount", Convert.ToString(job["netamount"])), new SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
 
             return dataString;
         }

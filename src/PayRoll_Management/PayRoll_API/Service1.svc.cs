@@ -165,7 +165,7 @@ namespace WorkShop_Services
 
         public int Authorization(string key)
         {
-            return key.Trim() == app_key ? 1 : 0;
+            return (key ?? "").Trim() == app_key ? 1 : 0;
         }
 
         public string App_Version()
