@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Data.SqlClient;
 using System.Data;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.ServiceModel.Channels;
@@ -74,14 +75,11 @@ namespace WorkShop_Services
         public string GetBalance(string token,string code)
         {
             string s = "";
-            if (token != "")
+            int valid = Authorization(token);
+            if (valid <= 0)
             {
-                int valid = Authorization(token);
-                if (valid <= 0)
-                {
-                    s = "In-Valid";
-                    return s;
-                }
+                s = "In-Valid";
+                return s;
             }
             string safeCode = code == null ? null : code.Replace("'", "''");
             string sp = " select isnull(isnull(a.debit,0)-ISNULL(b.credit,0),0) as balance     from ac      left join (select d_acode,sum(isnull(d_amt,0)) as debit from Ledger where rtrim(d_acode)='"+safeCode+"' group by d_acode)a on a.d_acode=ac.code      left join (select c_acode,sum(isnull(c_amt,0)) as credit from Ledger where rtrim(c_acode)='"+safeCode+"' group by c_acode)b      on b.c_acode=ac.code       where  rtrim(ac.code)='"+safeCode+"'";
@@ -408,14 +406,11 @@ namespace WorkShop_Services
             string to = jdata["token"].ToString();
             string User = jdata["User"].ToString();
             string System = jdata["System"].ToString();
-            if (to != "")
+            int valid = Authorization(to);
+            if (valid <= 0)
             {
-                int valid = Authorization(to);
-                if (valid <= 0)
-                {
-                    json = "In-Valid";
-                    return json;
-                }
+                json = "In-Valid";
+                return json;
             }
 
             string query = "select id from godown_verify where product=" + product;
@@ -491,13 +486,10 @@ namespace WorkShop_Services
             string type = jdata["type"].ToString();
             string pr = "";
             string stk = "";
-            if (token != "")
+            if (token != app_key)
             {
-                if (token != app_key)
-                {
-                    json = "In-Valid";
-                    return json;
-                }
+                json = "In-Valid";
+                return json;
             }
             pr = " select im.idno,(sum(ISNULL(rec,0))-sum(ISNULL(iss,0))) as Balance from stock st  inner join itemlinked im on im.idno = st.product  where im.idno = " + product + " group by im.idno ";
             stk = " select product,sum(isnull(iss,0)) as remaining from stock where estatus='" + type.Replace("'", "''") + "' and refno=" + doc + " and pidno=" + sno + " and product=" + product + " group by product";
@@ -509,19 +501,16 @@ namespace WorkShop_Services
         {
             JObject jdata = JObject.Parse(json);
             string token = jdata["token"].ToString();
-            if (token != "")
+            int valid = Authorization(token);
+            if (valid <= 0)
             {
-                int valid = Authorization(token);
-                if (valid <= 0)
-                {
-                    json = "In-Valid";
-                    return json;
-                }
+                json = "In-Valid";
+                return json;
             }
             string sp = " select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt, case when sd.line_warehouse is null then sm.warehouse else sd.line_warehouse end as warehouse,sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.o_chgs,sm.prtclar,sm.sglc,sm.auth_by,sm.quotation_no,sm.collection,sm.balance,sm.closed,sd.citmno,sd.prtno,sd.bn " +
-                         ",sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + jdata["Master"].ToString() + " sm inner join " + jdata["Child"].ToString() + " sd on sm.key_pk=sd.key_fk " +
-                          " where  sm.invoice_no=" + jdata["invoice_no"].ToString() + " order by sn;";
-            return IList_GetTable(sp);
+                         ",sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + Regex.Replace(jdata["Master"].ToString(), @"[^\w.]", "") + " sm inner join " + Regex.Replace(jdata["Child"].ToString(), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk " +
+                          " where  sm.invoice_no=@invoice_no order by sn;";
+            return IList_GetTable(sp, new SqlParameter("@invoice_no", jdata["invoice_no"].ToString()));
             
         }
         public string LedgerDropDown(string token)

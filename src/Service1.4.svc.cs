@@ -3,6 +3,7 @@ namespace WorkShop_Services
     using System;
     using System.Data;
     using System.Data.SqlClient;
+    using System.Text.RegularExpressions;
     
 
     using Newtonsoft.Json;
@@ -22,6 +23,8 @@ namespace WorkShop_Services
             string JsonStr = "";
             JObject jsonparam = JObject.Parse(json);
             string key = jsonparam["token"].ToString();
+            string master = Regex.Replace(Convert.ToString(jsonparam["Master"]), @"[^\w.]", "");
+            string child = Regex.Replace(Convert.ToString(jsonparam["Child"]), @"[^\w.]", "");
 
             if (key != app_key)
             {
@@ -37,59 +40,59 @@ namespace WorkShop_Services
                 + " sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.c_code as acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,"
                 + " sm.itp,sm.ita,sm.prtclar,sd.citmno,sd.prtno, sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.qty,sd.rate,sd.amt,"
                 + " sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt "
-                + " from " + jsonparam["Master"] + " sm inner join " + jsonparam["Child"] + " sd on sm.key_pk=sd.key_fk "
+                + " from " + master + " sm inner join " + child + " sd on sm.key_pk=sd.key_fk "
                 + " where sm.key_pk=" + invoiceId + " or sm.invoice_no=" + invoiceNo  + " order by sn;";
                 JsonStr = IList_GetTable(sql);
             }
             else if (table == "Invoice Next")
             {
                 int id = 0;
-                id = Invoice_Next(Convert.ToInt32(jsonparam["id"].ToString()), jsonparam["Master"].ToString(), jsonparam["Child"].ToString());
+                id = Invoice_Next(Convert.ToInt32(jsonparam["id"].ToString()), master, child);
 
                 sql = " select distinct sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt,"
                 + " sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.c_code as acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,"
                 + " sm.itp,sm.ita,sm.prtclar,sd.citmno,sd.prtno, sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.qty,sd.rate,sd.amt,"
                 + " sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt "
-                + " from " + jsonparam["Master"] + " sm inner join " + jsonparam["Child"] + " sd on sm.key_pk=sd.key_fk "
+                + " from " + master + " sm inner join " + child + " sd on sm.key_pk=sd.key_fk "
                 + " where sm.key_pk=" + id + " order by sn";
                 JsonStr = IList_GetTable(sql);
             }
             else if (table == "Invoice Previous")
             {
                 int id = 0;
-                id = Invoice_Previous(Convert.ToInt32(jsonparam["id"].ToString()), jsonparam["Master"].ToString(), jsonparam["Child"].ToString());
+                id = Invoice_Previous(Convert.ToInt32(jsonparam["id"].ToString()), master, child);
 
                 sql = " select distinct sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt,"
                 + " sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.c_code as acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,"
                 + " sm.itp,sm.ita,sm.prtclar,sd.citmno,sd.prtno, sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.qty,sd.rate,sd.amt,"
                 + " sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt "
-                + " from " + jsonparam["Master"] + " sm inner join " + jsonparam["Child"] + " sd on sm.key_pk=sd.key_fk "
+                + " from " + master + " sm inner join " + child + " sd on sm.key_pk=sd.key_fk "
                 + " where sm.key_pk=" + id + " order by sn";
                 JsonStr = IList_GetTable(sql);
             }
             else if (table == "Invoice First")
             {
                 int id = 0;
-                id = Invoice_First(jsonparam["Master"].ToString(), jsonparam["Child"].ToString());
+                id = Invoice_First(master, child);
 
                 sql = " select distinct sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt,"
                 + " sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.c_code as acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,"
                 + " sm.itp,sm.ita,sm.prtclar,sd.citmno,sd.prtno, sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.qty,sd.rate,sd.amt,"
                 + " sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt "
-                + " from " + jsonparam["Master"] + " sm inner join " + jsonparam["Child"] + " sd on sm.key_pk=sd.key_fk "
+                + " from " + master + " sm inner join " + child + " sd on sm.key_pk=sd.key_fk "
                 + " where sm.key_pk=" + id + " order by sn";
                 JsonStr = IList_GetTable(sql);
             }
             else if (table == "Invoice Last")
             {
                 int id = 0;
-                id = Invoice_Last(jsonparam["Master"].ToString(), jsonparam["Child"].ToString());
+                id = Invoice_Last(master, child);
 
                 sql = " select distinct sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt,"
                 + " sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.c_code as acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,"
                 + " sm.itp,sm.ita,sm.prtclar,sd.citmno,sd.prtno, sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.qty,sd.rate,sd.amt,"
                 + " sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt "
-                + " from " + jsonparam["Master"] + " sm inner join " + jsonparam["Child"] + " sd on sm.key_pk=sd.key_fk "
+                + " from " + master + " sm inner join " + child + " sd on sm.key_pk=sd.key_fk "
                 + " where sm.key_pk=" + id + " order by sn";
                 JsonStr = IList_GetTable(sql);
             }
@@ -114,12 +117,14 @@ namespace WorkShop_Services
             string UserId = jsonparam["UserId"].ToString();
             string Type = jsonparam["Type"].ToString();
             string edate = jsonparam["edate"].ToString();
+            string master = Regex.Replace(Convert.ToString(jsonparam["Master"]), @"[^\w.]", "");
+            string detail = Regex.Replace(Convert.ToString(jsonparam["Detail"]), @"[^\w.]", "");
             int id = 0; int result = 0;
             int log = 0; int MaxInv = 0;
             int MaxPk = 0; int MaxEntry = 0;
             SqlTransaction transaction = null;
             //detail------------------------------
-            string sql2 = " insert into " + jsonparam["Detail"] + "(key_fk,citmno,acitno,prtno,invdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) "
+            string sql2 = " insert into " + detail + "(key_fk,citmno,acitno,prtno,invdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) "
                         + "values "
                         + " (@key,@sno,@item,@partno,@desc,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)"
                         + "";
@@ -127,7 +132,7 @@ namespace WorkShop_Services
             string sql3 = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode) "
                         + "values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc_p,@disc,@amount,@acode)";
 
-            string sql4 = " insert into " + jsonparam["Master"] + "(key_pk,usrno__,invtype,clkdate,date,invoice_no,acode,d_code,c_code,prtclar,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,users) values ";
+            string sql4 = " insert into " + master + "(key_pk,usrno__,invtype,clkdate,date,invoice_no,acode,d_code,c_code,prtclar,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,users) values ";
             string sql4a = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@acode,@debit,@credit,@remarks,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@users); ";
             string sql5 = sql4 + sql4a;
 
@@ -144,10 +149,10 @@ namespace WorkShop_Services
                 cm = new SqlCommand("select top 1 isnull(entryno,0)+1 from Ledger order by entryno desc;", con, transaction);
                 MaxEntry = Convert.ToInt32(cm.ExecuteScalar());
 
-                cm = new SqlCommand(" select top 1 invoice_no from "+ jsonparam["Master"] + " order by invoice_no desc;", con, transaction);
+                cm = new SqlCommand(" select top 1 invoice_no from "+ master + " order by invoice_no desc;", con, transaction);
                 MaxInv = Convert.ToInt32(cm.ExecuteScalar())+1;
 
-                cm = new SqlCommand(" select top 1 key_pk from " + jsonparam["Master"] + " order by key_pk desc;", con, transaction);
+                cm = new SqlCommand(" select top 1 key_pk from " + master + " order by key_pk desc;", con, transaction);
                 MaxPk = Convert.ToInt32(cm.ExecuteScalar())+1;
                 
 

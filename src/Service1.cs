@@ -7,6 +7,7 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 namespace WorkShop_Services
 {
@@ -18,7 +19,7 @@ namespace WorkShop_Services
             string token = result["token"].ToString();
             string acode_from = result["from"].ToString().Trim();
             string acode_to = result["to"].ToString().Trim();
-            if (token != "") { if (Authorization(token) <= 0) { json = "In-Valid"; return json; } }
+            if (Authorization(token) <= 0) { json = "In-Valid"; return json; }
             String message = "";
             int rtn = 0;
             string query = "";
@@ -69,15 +70,15 @@ namespace WorkShop_Services
         public string Get_Purchase_Invoice(string json)
         {
             dynamic result = JObject.Parse(json);
-            string token = result["token"].ToString(); string invoice_no = result["invoice_no"].ToString().Trim(); string id = result["id"].ToString().Trim(); string index = result["Master"].ToString(); string order_index = result["Child"].ToString(); string action = result["action"].ToString();
-            if (token != "") { if (Authorization(token) <= 0) { json = "In-Valid"; return json; } }
-            string query; int id_of_inv; query = " select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt, case when sd.line_warehouse is null then sm.warehouse else sd.line_warehouse end as warehouse,sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.o_chgs,sm.prtclar,sm.sglc,sm.auth_by,sm.quotation_no,sm.collection,sm.balance,sm.closed,sd.citmno,sd.prtno,sd.bn ,sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse,sd.arrival_no,sd.arrival_key from " + result["Master"] + " sm inner join " + result["Child"] + " sd on sm.key_pk=sd.key_fk ";
-            if (action == "Get Purchase Invoice") { query += " where sm.key_pk=" + id + " or sm.invoice_no=" + invoice_no + " order by sn;"; }
+            string token = result["token"].ToString(); string invoice_no = result["invoice_no"].ToString().Trim(); string id = result["id"].ToString().Trim(); string index = Regex.Replace(Convert.ToString(result["Master"]), @"[^\w.]", ""); string order_index = Regex.Replace(Convert.ToString(result["Child"]), @"[^\w.]", ""); string action = result["action"].ToString();
+            if (Authorization(token) <= 0) { json = "In-Valid"; return json; }
+            string query; int id_of_inv; query = " select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt, case when sd.line_warehouse is null then sm.warehouse else sd.line_warehouse end as warehouse,sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.o_chgs,sm.prtclar,sm.sglc,sm.auth_by,sm.quotation_no,sm.collection,sm.balance,sm.closed,sd.citmno,sd.prtno,sd.bn ,sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse,sd.arrival_no,sd.arrival_key from " + index + " sm inner join " + order_index + " sd on sm.key_pk=sd.key_fk ";
+            if (action == "Get Purchase Invoice") { query += " where sm.key_pk=@id or sm.invoice_no=@invoice_no order by sn;"; }
             else if (action == "Purchase Invoice Next") { id_of_inv = 0; id_of_inv = Invoice_Next(Convert.ToInt32(id), index, order_index); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
             else if (action == "Purchase Invoice Previous") { id_of_inv = 0; id_of_inv = Invoice_Previous(Convert.ToInt32(id), index, order_index); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
             else if (action == "Purchase Invoice First") { id_of_inv = 0; id_of_inv = Invoice_First(index, order_index); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
             else if (action == "Purchase Invoice Last") { id_of_inv = 0; id_of_inv = Invoice_Last(index, order_index); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
-            return IList_GetTable(query);
+            return IList_GetTable(query, new SqlParameter("@id", id), new SqlParameter("@invoice_no", invoice_no));
         }
 
         //------------------------------------------------------ COA---------------------------------------------------------------//
@@ -87,9 +88,9 @@ namespace WorkShop_Services
             string token = result["token"].ToString();
             string ac = result["ac"].ToString().Trim();
             String query, where = "";
-            if (token != "") { if (Authorization(token) <= 0) { return "In-Valid"; } }
+            if (Authorization(token) <= 0) { return "In-Valid"; }
 
-            if (ac.Trim() != string.Empty) { where = " and ac.code = '" + ac.Trim() + "'"; }
+            if (ac.Trim() != string.Empty) { where = " and ac.code = @ac"; }
 
             query = " select  ac.code,ac.d_limit,ac.person,sum(isnull(dr.debit,0))-sum(isnull(cr.credit,0)) as Balance from " +
                     "  ac " +
@@ -100,7 +101,7 @@ namespace WorkShop_Services
                     "  where ac.type='Child'  " + where + "" +
                     "  group by ac.code,ac.title,ac.d_limit,ac.person ;";
 
-            return IList_GetTable(query);
+            return IList_GetTable(query, new SqlParameter("@ac", ac.Trim()));
         }
 
         #region Save and Get Image Product 
@@ -133,13 +134,13 @@ namespace WorkShop_Services
             string id = result["id"].ToString().Trim();
             string code = result["code"].ToString().Trim();
             string name = result["name"].ToString();
-            if (token != "") { if (Authorization(token) <= 0) { json = "In-Valid"; return json; } }
+            if (Authorization(token) <= 0) { json = "In-Valid"; return json; }
             string query;
             string msg = "";
             try
             { 
-                query = "Delete from inspection_images where id=" + id ;
-                msg = IList_execute(query).ToString();
+                query = "Delete from inspection_images where id=@id";
+                msg = IList_execute(query, new SqlParameter("@id", id)).ToString();
             }
             catch (Exception ex)
             {
@@ -452,18 +453,18 @@ namespace WorkShop_Services
             if (type == "shift")
             {
                 string shift = result["code"].ToString().Trim();
-                query = " select * from shifts_list where rtrim(code)='" + shift + "' order by cast(code as Int);";
-                msg = PayRoll_IList_GetTable(query);
+                query = " select * from shifts_list where rtrim(code)=@code order by cast(code as Int);";
+                msg = PayRoll_IList_GetTable(query, new SqlParameter("@code", shift));
             }
             if (type == "employee_list")
             {
-                query = " select * from employee where rtrim(ecode)='" + result["ecode"].ToString().Trim() + "'";
-                msg = PayRoll_IList_GetTable(query);
+                query = " select * from employee where rtrim(ecode)=@ecode";
+                msg = PayRoll_IList_GetTable(query, new SqlParameter("@ecode", result["ecode"].ToString().Trim()));
             }
             if (type == "getatt")
             {
-                query = " select d.ecode,d.name,d.shift,ds.* from employee as d " + " cross apply(select top 1 * from Attendance " + " where ecode = d.ecode and CAST(attdate AS DATE) = CAST('" + result["date"] + "' AS DATE) " + " order by idno desc) as ds";
-                msg = PayRoll_IList_GetTable(query);
+                query = " select d.ecode,d.name,d.shift,ds.* from employee as d " + " cross apply(select top 1 * from Attendance " + " where ecode = d.ecode and CAST(attdate AS DATE) = CAST(@date AS DATE) " + " order by idno desc) as ds";
+                msg = PayRoll_IList_GetTable(query, new SqlParameter("@date", result["date"].ToString()));
             }
 
             return msg;

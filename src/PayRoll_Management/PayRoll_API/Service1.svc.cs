@@ -66,7 +66,7 @@ namespace WorkShop_Services
             return result;
         }
         
-        public string PayRoll_IList_GetTable(string query)
+        public string PayRoll_IList_GetTable(string query, params SqlParameter[] parameters)
         {
           
             string DT = "";
@@ -80,6 +80,7 @@ namespace WorkShop_Services
                     this.adp = new SqlDataAdapter(query, this.con);
                     using (this.adp)
                     {
+                        this.adp.SelectCommand.Parameters.AddRange(parameters);
                         this.cmd = new SqlCommandBuilder(this.adp);
                         this.adp.Fill(dt);
                     }
