@@ -60,6 +60,19 @@ namespace WorkShop_Services.Tests
             Assert.Equal(300m, Balance(c));
         }
 
+        [Fact]
+        public void Account_calls_without_the_token_are_refused_and_a_code_with_an_apostrophe_finds_nothing()
+        {
+            string a = Fixtures.Account(), c = Fixtures.Account();
+            Assert.True(int.Parse(Fixtures.Journal(a, c, 50m, Day(1))) > 0);
+            Assert.Equal("In-Valid", Get("Account_Transfer", ("json", Json(new { token = "", from = a, to = c }))));
+            Assert.Equal(50m, Balance(a));
+            Assert.Equal("In-Valid", Get("GetBalance", ("token", ""), ("code", a)));
+            Assert.Equal("In-Valid", Get("Account_Info2", ("json", Json(new { token = "", ac = a }))));
+            Assert.Equal("In-Valid", Get("LedgerInvoice", ("json", Json(new { token = "", Master = "Sales_Master", Child = "Sales_Detail", invoice_no = "1" }))));
+            Assert.Empty(Table("Account_Info2", ("json", Json(new { token = Token, ac = "O'Brien" }))));
+        }
+
         static string NewBank(string name)
         {
             Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, data = name })), ("table", "bank")));

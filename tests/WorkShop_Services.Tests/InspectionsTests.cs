@@ -257,6 +257,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal("404", Get("LoadInspection", ("json", "wrong")));
             Assert.Equal("404", Get("Inspection_Orders_Insert", ("json", Order(1, "token", "wrong").ToString())));
             Assert.Equal("404", Upload(1, "x", "", "wrong"));
+            Assert.Equal("In-Valid", Get("DeleteImage", ("json", Json(new { token = "", id = int.MaxValue.ToString(), code = "", name = "rear" }))));
 
             var ins = Insp(Unique("NOVIN"), "C1", "I1", 100m, Checklist());
             Assert.Equal("-2", Get("Inspection_Insert", ("json", ins.ToString())));

@@ -164,6 +164,7 @@ namespace WorkShop_Services.Tests
             doc["key"] = 1; doc["inv"] = 1;
             Assert.Equal("In-Valid", Get("Invoice_Update", ("json", doc.ToString())));
             Assert.Equal("404", Get("Invoice_Delete", ("jsondata", Json(new { token = "wrong", inv = 1, User = "t", System = "t", UserId = "1", key = 1, Type = "SI", Master = "Sales_Master", Detail = "Sales_Detail" }))));
+            Assert.Equal("In-Valid", Get("Get_Purchase_Invoice", ("json", Json(new { token = "", invoice_no = "1", id = "1", Master = "Purchase_Master", Child = "Purchase_Detail", action = "Get Purchase Invoice" }))));
             doc["token"] = Token; doc["key"] = -5; doc["inv"] = -5;
             Assert.Equal("0", Get("Invoice_Update", ("json", doc.ToString())));
             Assert.Equal("0", Delete("SI", "Sales_Master", "Sales_Detail", -5, -5));
@@ -206,6 +207,8 @@ namespace WorkShop_Services.Tests
             int invNo = int.Parse(Get("Purchase_Invoice_Insert", ("json", FromArrival(supplier, purchases, arrivalKey, (i1, 6, 5), (i2, 1, 5)).ToString())));
             var lines = Purchase("Get Purchase Invoice", 0, invNo);
             Assert.Equal(new[] { 6m, 1m }, lines.Select(r => (decimal)r["qty"]));
+            var byNumber = new { token = Token, invoice_no = invNo.ToString(), id = "", Master = "Purchase_Master", Child = "Purchase_Detail", action = "Get Purchase Invoice" };
+            Assert.Equal(new[] { 6m, 1m }, Table("Get_Purchase_Invoice", ("json", Json(byNumber))).Select(r => (decimal)r["qty"]));
             Assert.All(lines, r => Assert.Equal(arrivalKey, (int)r["arrival_no"]));
             int key = (int)lines[0]["key_pk"];
             var left = Assert.Single(Pending(supplier));

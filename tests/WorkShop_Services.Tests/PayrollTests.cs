@@ -94,6 +94,8 @@ namespace WorkShop_Services.Tests
             Assert.Equal("0", Delete("employee_list", new { ecode = "14-999999" }));
             Assert.Equal("0", Update("COA", new { code = Unique("AC"), name = "x", name_urdu = "x" }));
             Assert.Empty(ByJson("employee_list", new { ecode = "14-999999" }));
+            Assert.Empty(ByJson("employee_list", new { ecode = "O'Brien" }));
+            Assert.Empty(ByJson("shift", new { code = "O'Brien" }));
         }
     }
 }

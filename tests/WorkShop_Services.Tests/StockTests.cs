@@ -164,9 +164,11 @@ namespace WorkShop_Services.Tests
         }
 
         [Fact]
-        public void Stock_in_hand_refuses_a_wrong_token_and_reset_of_an_unknown_item_does_nothing()
+        public void Stock_in_hand_and_reset_refuse_a_wrong_or_empty_token_and_reset_of_an_unknown_item_does_nothing()
         {
             Assert.Equal("In-Valid", Get("Stock_In_Hand", ("json", Json(new { token = "wrong", action = "", product = 1, invoice = "", idno = "", type = "VS" }))));
+            Assert.Equal("In-Valid", Get("Stock_In_Hand", ("json", Json(new { token = "", action = "", product = 1, invoice = "", idno = "", type = "VS" }))));
+            Assert.Equal("In-Valid", Get("VerifyStock_Reset", ("json", Json(new { token = "", product = -5, User = "t", System = "t" }))));
             Assert.Equal("0", Get("VerifyStock_Reset", ("json", Json(new { token = Token, product = -5, User = "t", System = "t" }))));
         }
 
