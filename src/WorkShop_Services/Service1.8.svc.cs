@@ -205,10 +205,10 @@ namespace WorkShop_Services
             int Status=0;
             try
             {
-                string folderPath = (System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath + "images" + "\\Inspection\\" + order.insp_id.Trim()).Replace('\\', Path.DirectorySeparatorChar);
+                string folderPath = (System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath + "images" + "\\Inspection\\" + Path.GetFileName(order.insp_id.Trim().Replace('\\', '/'))).Replace('\\', Path.DirectorySeparatorChar);
                 excp(folderPath);
-                string filePath = (folderPath.Trim() + "\\" + order.name + ".png").Replace('\\', Path.DirectorySeparatorChar);
-                string filePath1 = "images" + "\\Inspection\\" + order.insp_id.Trim() + "\\" + order.name + ".png";
+                string filePath = (folderPath.Trim() + "\\" + Path.GetFileName((order.name ?? "").Replace('\\', '/')) + ".png").Replace('\\', Path.DirectorySeparatorChar);
+                string filePath1 = "images" + "\\Inspection\\" + Path.GetFileName(order.insp_id.Trim().Replace('\\', '/')) + "\\" + Path.GetFileName((order.name ?? "").Replace('\\', '/')) + ".png";
                 if (!Directory.Exists(folderPath))
                 {
                     Directory.CreateDirectory(folderPath);
@@ -224,11 +224,11 @@ namespace WorkShop_Services
                 if (order.id == "")
                 {
                     IList_ExecuteScalerValue("insert into inspection_images(inspection_id,url,name) " +
-                    " values(" + order.insp_id + ",'" + filePath1.Replace("'", "''") + "','" + (order.name ?? "").Replace("'", "''") + "');select SCOPE_IDENTITY() as code;");
+                    " values(@insp_id,'" + filePath1.Replace("'", "''") + "','" + (order.name ?? "").Replace("'", "''") + "');select SCOPE_IDENTITY() as code;", new SqlParameter("@insp_id", order.insp_id));
                 }
                 else
                 {
-                    IList_execute("Update inspection_images set name='"+(order.name ?? "").Replace("'", "''")+"',url='"+filePath1.Replace("'", "''")+"' where id="+order.id);
+                    IList_execute("Update inspection_images set name='"+(order.name ?? "").Replace("'", "''")+"',url='"+filePath1.Replace("'", "''")+"' where id=@id", new SqlParameter("@id", order.id));
                 }
                 if (File.Exists(filePath))
                 {
@@ -296,8 +296,8 @@ namespace WorkShop_Services
                 else
                 {
                     int maxcode = IList_ExecuteScalerValue("Select top 1 code from vehicle order by code desc ");
-                    string query = " insert into vehicle(code,vin,maker,model,colour,mileage,fuel_type,years,engno,regno,edate,name,phone,mobile,addres,transmission) values (" + (maxcode + 1) + ",'" + vin + "','" + maker + "','" + model + "','" + colour + "'," + mileage + ",'" + fuel_type + "'," + year + ",'" + engno + "','" + regno + "','" + edate + "','" + customer + "','" + phone + "','" + mobile + "','" + address + "','" + trans + "')";
-                    num = IList_execute(query);
+                    string query = " insert into vehicle(code,vin,maker,model,colour,mileage,fuel_type,years,engno,regno,edate,name,phone,mobile,addres,transmission) values (" + (maxcode + 1) + ",'" + vin + "','" + maker + "','" + model + "','" + colour + "',@mileage,'" + fuel_type + "',@year,'" + engno + "','" + regno + "','" + edate + "','" + customer + "','" + phone + "','" + mobile + "','" + address + "','" + trans + "')";
+                    num = IList_execute(query, new SqlParameter("@mileage", mileage), new SqlParameter("@year", year));
                 }
             }
             else
@@ -310,9 +310,9 @@ namespace WorkShop_Services
                 }
                 else
                 {
-                    string query = " Update vehicle set vin='" + vin + "',maker='" + maker + "',model='" + model + "',colour='" + colour + "',mileage=" + mileage + ",fuel_type='" + fuel_type + "', years=" + year +
+                    string query = " Update vehicle set vin='" + vin + "',maker='" + maker + "',model='" + model + "',colour='" + colour + "',mileage=@mileage,fuel_type='" + fuel_type + "', years=@year" +
                       ",engno='" + engno + "',regno='" + regno + "',name='" + customer + "',phone='" + phone + "',mobile='" + mobile + "',addres='" + address + "',transmission='" + trans + "' where code=" + vcode;
-                    num = IList_execute(query);
+                    num = IList_execute(query, new SqlParameter("@mileage", mileage), new SqlParameter("@year", year));
                 }
             }
             return num;

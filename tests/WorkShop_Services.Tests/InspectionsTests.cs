@@ -161,6 +161,14 @@ namespace WorkShop_Services.Tests
         }
 
         [Fact]
+        public void An_image_named_with_a_slash_is_saved_in_its_inspections_folder()
+        {
+            int id = NewInspection();
+            Assert.Equal("1", Upload(id, "Front/Left", ""));
+            Assert.Equal($"images\\Inspection\\{id}\\Left.png", (string)Table("GetInspectionIamgesList", ("json", Json(new { token = Token, inspect_id = id }))).Single()["url"]);
+        }
+
+        [Fact]
         public void Job30_images_are_uploaded_under_the_site_listed_renamed_and_deleted()
         {
             int id = NewInspection();
