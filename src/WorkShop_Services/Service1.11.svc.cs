@@ -4,6 +4,7 @@ using System;
 using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 using System.Linq;
 using System.Web;
 using System.ServiceModel;
@@ -313,11 +314,13 @@ namespace WorkShop_Services
                 string msg = "";
                 System.Data.DataSet dataSet = new System.Data.DataSet();
                 SqlTransaction transaction = null;
-                string s_query = " insert into " + obj["Master"] + "(key_pk,clkdate,date,invoice_no,prtclar," +
+                string master = Regex.Replace(Convert.ToString(obj["Master"]), @"[^\w.]", "");
+                string detail = Regex.Replace(Convert.ToString(obj["Detail"]), @"[^\w.]", "");
+                string s_query = " insert into " + master + "(key_pk,clkdate,date,invoice_no,prtclar," +
                     "citmno,userno,amtgrs,inspection_id,ent_no) values ";
                 string v_query = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@users,@gross,@inspect_id,@ent_no); ";
                 string y_query = s_query + v_query;
-                string c_query = " insert into " + obj["Detail"] + "(key_fk,acode,c_code,acitno,prtno,bn," +
+                string c_query = " insert into " + detail + "(key_fk,acode,c_code,acitno,prtno,bn," +
                     "invdesc,qty,rate,disc,disc_rate,amount,inspection_id) values " +
                     " (@key,@acode,@c_code,@item,@partno,@brand,@desc,@qty,@rate,@disc,@disc_rate,@amount,@inspect_id); Select Scope_identity() as code;";
                 string s_query_party = " Insert into Inspection_Purchase_Invoice_Detail_Party" +
@@ -330,10 +333,10 @@ namespace WorkShop_Services
                     "  values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@partno,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc,@amount,@acode,@inspect_id)";
 
 
-                string query2 = "select distinct  sm.*  from " + obj["Master"] + " sm" +
-                                " inner join " + obj["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-                string query1 = "select distinct  sd.*  from " + obj["Master"] + " sm " +
-                                " inner join " + obj["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+                string query2 = "select distinct  sm.*  from " + master + " sm" +
+                                " inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+                string query1 = "select distinct  sd.*  from " + master + " sm " +
+                                " inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
 
                 string remarks = obj["remarks"].ToString().Trim();
                 try
@@ -346,11 +349,11 @@ namespace WorkShop_Services
                         {
                             ent = Convert.ToInt32(cm.ExecuteScalar());
                         }
-                        using (cm = new SqlCommand(" select top 1 invoice_no from " + obj["Master"] + " order by invoice_no desc;", con, transaction))
+                        using (cm = new SqlCommand(" select top 1 invoice_no from " + master + " order by invoice_no desc;", con, transaction))
                         {
                             no = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                         }
-                        using (cm = new SqlCommand(" select top 1 key_pk from " + obj["Master"] + " order by key_pk desc;", con, transaction))
+                        using (cm = new SqlCommand(" select top 1 key_pk from " + master + " order by key_pk desc;", con, transaction))
                         {
                             ky = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                         }
