@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 
 namespace WorkShop_Services
 {
@@ -35,24 +36,26 @@ namespace WorkShop_Services
             DataSet ds = new DataSet();
 
             SqlTransaction tr = null;
+            string master = Regex.Replace(Convert.ToString(jdata["Master"]), @"[^\w.]", "");
+            string detail = Regex.Replace(Convert.ToString(jdata["Detail"]), @"[^\w.]", "");
 
             /* File Master Operation */
-            string detsql = " insert into " + jdata["Detail"] + "(key_fk,citmno,acitno,prtno,invdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values  (@key,@sno,@item,@partno,@desc,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)";
+            string detsql = " insert into " + detail + "(key_fk,citmno,acitno,prtno,invdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values  (@key,@sno,@item,@partno,@desc,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)";
 
             string stksql = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode)   values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc_p,@disc,@amount,@acode)";
 
             /*  Main File    */
 
-            string sql10 = "  Update " + jdata["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,acode=@acode,d_code=@debit,c_code=@credit,prtclar=@remarks,  amtgrs=@gross,disc=@disc,dscr_p=@dscr_p,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt,  itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,citmno=@qty where key_pk=@key_pk";
+            string sql10 = "  Update " + master + " set invtype=@invtype,clkdate=@edate,date=@edate,acode=@acode,d_code=@debit,c_code=@credit,prtclar=@remarks,  amtgrs=@gross,disc=@disc,dscr_p=@dscr_p,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt,  itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,citmno=@qty where key_pk=@key_pk";
 
             string ledger = " insert into ledger(edate,description,details,type,ref,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  values(@edate,@desc,@det,@type,@ref,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
 
-            string strsql228 = "select distinct  sm.*  from " + jdata["Master"] + " sm inner join " + jdata["Detail"] + " sd on " +
+            string strsql228 = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on " +
                      "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
-            string strsql229 = "select distinct  sd.*  from " + jdata["Master"] + " sm inner join " + jdata["Detail"] + " sd on " +
+            string strsql229 = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on " +
                      "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
 
-            String deletesql = "Delete from " + jdata["Detail"] + " where key_fk=" + actkey + ";";
+            String deletesql = "Delete from " + detail + " where key_fk=" + actkey + ";";
             String ledgersql = "Delete from Ledger where type=@type and ref=" + Convert.ToInt32(jdata["inv"].ToString()) + " and pidno=" + Convert.ToInt32(jdata["key"].ToString()) + ";";
 
             String deletesql11 = "Delete from inventory_stock where estatus=@type and pidno=" + actkey + " and refno=" + Convert.ToInt32(jdata["inv"].ToString()) + ";";
@@ -263,17 +266,19 @@ namespace WorkShop_Services
             string costype = jdata["Type"].ToString();
 
             DataTable dt = new DataTable();
+            string master = Regex.Replace(Convert.ToString(jdata["Master"]), @"[^\w.]", "");
+            string detail = Regex.Replace(Convert.ToString(jdata["Detail"]), @"[^\w.]", "");
             try
             {
-                string sql = "select distinct  sm.*  from " + jdata["Master"] + " sm inner join " + jdata["Detail"] + " sd on " +
+                string sql = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on " +
                          "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
-                string sql1 = "select distinct  sd.*  from " + jdata["Master"] + " sm inner join " + jdata["Detail"] + " sd on " +
+                string sql1 = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on " +
                          "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
                 string strsql = sql + ";" + sql1;
 
-                String deletesql = "Delete from " + jdata["Detail"] + " where key_fk=" + actkey + ";";
+                String deletesql = "Delete from " + detail + " where key_fk=" + actkey + ";";
                 String ledger = "Delete from Ledger where type=@type and ref=" + invoice + " and pidno=" + actkey + ";";
-                String deletesql1 = "Delete from " + jdata["Master"] + " where key_pk=" + actkey + ";";
+                String deletesql1 = "Delete from " + master + " where key_pk=" + actkey + ";";
 
                 String deletesql11 = "Delete from inventory_stock where estatus=@type and refno=" + invoice + " and pidno=" + actkey + ";";
 
@@ -411,11 +416,18 @@ namespace WorkShop_Services
         public string Tools_Invoice_Print(string json)
         {
             JObject jdata = JObject.Parse(json);
+            string token = jdata["token"].ToString();
+            if (token.Trim() != app_key)
+            {
+                return "404";
+            }
+            string master = Regex.Replace(Convert.ToString(jdata["master"]), @"[^\w.]", "");
+            string child = Regex.Replace(Convert.ToString(jdata["child"]), @"[^\w.]", "");
 
             string sql = "  Select name,address,contactno from companysetup;  select top 1 l_user from Log where type='" + jdata["type"].ToString().Replace("'", "''") + "' and Entry='" + jdata["invno"].ToString().Replace("'", "''") + "' order by id ;";
             sql += "  select sm.key_pk,u.users_name as users,ac.title as Title,sm.invoice_no as Invno,sm.mrdminv_no as Bkno,sm.clkdate as Edate,c.name as City,ac.contactno as Contactno,ac.add1,ac.cell1," +
                 "   sm.expmnininv as Freight,sm.courier as Courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sd.acitno,it.part_no as partno,it.name as desc_cr,sd.qty," +
-                "    sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,sm.dscr_p as inv_dscr_p,sm.prtclar from " + jdata["master"] + " sm inner join " + jdata["child"] + " sd on sm.key_pk=sd.key_fk " +
+                "    sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,sm.dscr_p as inv_dscr_p,sm.prtclar from " + master + " sm inner join " + child + " sd on sm.key_pk=sd.key_fk " +
                 "   left join ac on ac.code=sm.acode left join City c on c.code=ac.city_code " +
                 "  left join users u on u.users=sm.usrno__ " +
                 "  inner join tools it on it.id=sd.acitno" +

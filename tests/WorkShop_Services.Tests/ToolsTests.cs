@@ -92,7 +92,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal(key.ToString(), Change("Inventory_Invoice_Update", doc, key, inv));
             Assert.Equal(new[] { 4m, 1m }, Open("Inventory_Get_Invoice_By_Id", M, D, "Get Invoice", key).Select(l => (decimal)l["qty"]));
 
-            var print = DataSet("Tools_Invoice_Print", ("json", Json(new { type = "TPI", invno = inv, idno = key, master = M, child = D })));
+            var print = DataSet("Tools_Invoice_Print", ("json", Json(new { token = Token, type = "TPI", invno = inv, idno = key, master = M, child = D })));
             Assert.Equal(2, print["Table2"].Count());
             Assert.Equal(supplierName, ((string)print["Table2"][0]["Title"]).Trim());
             Assert.Equal(1200m, (decimal)print["Table2"][0]["rate"] * (decimal)print["Table2"][0]["qty"]);
@@ -233,7 +233,7 @@ namespace WorkShop_Services.Tests
         public void Wrong_token_and_unknown_numbers_change_nothing()
         {
             var bad = Json(new { token = "wrong" });
-            foreach (var op in new[] { "Tools_Stock", "LoadInventoryInvoices", "Report_Tools", "Report_Tools_Load", "LoadInventoryIssued", "Inventory_Issued_Insert", "Inventory_Issued_Update", "Report_Inventory_Load", "Report_Inventory", "Inventory_Invoice_Insert", "Inventory_Invoice_Update", "Insert_Tools", "Update_Tools" })
+            foreach (var op in new[] { "Tools_Stock", "LoadInventoryInvoices", "Report_Tools", "Report_Tools_Load", "LoadInventoryIssued", "Inventory_Issued_Insert", "Inventory_Issued_Update", "Report_Inventory_Load", "Report_Inventory", "Inventory_Invoice_Insert", "Inventory_Invoice_Update", "Insert_Tools", "Update_Tools", "Tools_Invoice_Print" })
                 Assert.Equal("404", Get(op, ("json", bad.Replace("}", ",\"User\":\"\",\"UserId\":\"\",\"System\":\"\"}"))));
             Assert.Equal("404", Get("Inventory_Invoice_Delete", ("jsondata", bad)));
             Assert.Equal("404", Get("Inventory_Issued_Delete", ("jsondata", bad)));
