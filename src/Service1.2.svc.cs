@@ -101,14 +101,11 @@ namespace WorkShop_Services
         public string getVerifyStock(int product,string token)
         {
             String json = "";
-            if (token != "")
+            int valid = Authorization(token);
+            if (valid <= 0)
             {
-                int valid = Authorization(token);
-                if (valid <= 0)
-                {
-                    json = "In-Valid";
-                    return json;
-                }
+                json = "In-Valid";
+                return json;
             }
             var sp = "select product,st.warehouse,(sum(ISNULL(rec,0))-sum(ISNULL(iss,0))) as Balance from stock st  inner join warehouse wh on wh.id = st.warehouse inner join itemlinked im on im.idno = st.product  where im.idno = " + product +" group by product,st.warehouse  ;";
             sp =" select * from godown_verify gd inner join godown_verify_detail gdf on gd.id=gdf.pid where product="+product+" ;  select * from warehouse order by name; "+sp;
@@ -515,13 +512,10 @@ namespace WorkShop_Services
         }
         public string LedgerDropDown(string token)
         {
-            if (token != "")
+            int valid = Authorization(token);
+            if (valid <= 0)
             {
-                int valid = Authorization(token);
-                if (valid <= 0)
-                {
-                    return "In-Valid";
-                }
+                return "In-Valid";
             }
             string sp = "select ac.code,ac.title,ac.d_limit,"+
                 "  case when (sum(debit)-sum(credit))>=0 then sum(debit)-sum(credit) end as Debit,"+

@@ -68,6 +68,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal("In-Valid", Get("Account_Transfer", ("json", Json(new { token = "", from = a, to = c }))));
             Assert.Equal(50m, Balance(a));
             Assert.Equal("In-Valid", Get("GetBalance", ("token", ""), ("code", a)));
+            Assert.Equal("In-Valid", Get("LedgerDropDown", ("token", "")));
             Assert.Equal("In-Valid", Get("Account_Info2", ("json", Json(new { token = "", ac = a }))));
             Assert.Equal("In-Valid", Get("LedgerInvoice", ("json", Json(new { token = "", Master = "Sales_Master", Child = "Sales_Detail", invoice_no = "1" }))));
             Assert.Empty(Table("Account_Info2", ("json", Json(new { token = Token, ac = "O'Brien" }))));

@@ -169,6 +169,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal("In-Valid", Get("Stock_In_Hand", ("json", Json(new { token = "wrong", action = "", product = 1, invoice = "", idno = "", type = "VS" }))));
             Assert.Equal("In-Valid", Get("Stock_In_Hand", ("json", Json(new { token = "", action = "", product = 1, invoice = "", idno = "", type = "VS" }))));
             Assert.Equal("In-Valid", Get("VerifyStock_Reset", ("json", Json(new { token = "", product = -5, User = "t", System = "t" }))));
+            Assert.Equal("In-Valid", Get("getVerifyStock", ("product", 1), ("token", "")));
             Assert.Equal("0", Get("VerifyStock_Reset", ("json", Json(new { token = Token, product = -5, User = "t", System = "t" }))));
         }
 
