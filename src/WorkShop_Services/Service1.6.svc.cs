@@ -63,7 +63,7 @@ namespace WorkShop_Services
 
         }
 
-        int IList_execute(string query)
+        int IList_execute(string query, params SqlParameter[] parameters)
         {
             int result = 0;
             SqlTransaction tran = null;
@@ -74,6 +74,7 @@ namespace WorkShop_Services
                     con.Open();
                     tran = con.BeginTransaction();
                     cm = new SqlCommand(query, con, tran);
+                    cm.Parameters.AddRange(parameters);
                     result = Convert.ToInt32(cm.ExecuteNonQuery());
 
                     if (result > 0)

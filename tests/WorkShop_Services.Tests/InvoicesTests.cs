@@ -167,6 +167,8 @@ namespace WorkShop_Services.Tests
             doc["token"] = Token; doc["key"] = -5; doc["inv"] = -5;
             Assert.Equal("0", Get("Invoice_Update", ("json", doc.ToString())));
             Assert.Equal("0", Delete("SI", "Sales_Master", "Sales_Detail", -5, -5));
+            doc.Remove("token");
+            Assert.Equal("In-Valid", Get("Purchase_Invoice_Insert", ("json", doc.ToString())));
             Assert.Equal("0", Get("Invoice_OnSales_Update", ("json", Json(new { Ledger = ReceiptLedger(sales, cust, 5), User = "t", System = "t", UserId = "1",
                 edate = "2026-01-07", entryno = -5, voucherno = -5, debit = sales, description = "x", amount = "5" }))));
             Assert.Equal("0", Get("Invoice_OnSales_Delete", ("jsondata", Json(new { User = "t", System = "t", key_pk = -5, voucherno = -5, Type = "IOS" }))));
@@ -193,7 +195,7 @@ namespace WorkShop_Services.Tests
         {
             string supplier = Fixtures.Account(), purchases = Fixtures.Account();
             int i1 = Fixtures.Item(), i2 = Fixtures.Item();
-            var arrival = new { Child = new[] { new { sno = 1, item = i1, partno = "", brand = "", maker = "", model = "", desc = "a1", qty = 6, rate = 5, amount = 30 },
+            var arrival = new { token = Token, Child = new[] { new { sno = 1, item = i1, partno = "", brand = "", maker = "", model = "", desc = "a1", qty = 6, rate = 5, amount = 30 },
                 new { sno = 2, item = i2, partno = "", brand = "", maker = "", model = "", desc = "a2", qty = 3, rate = 5, amount = 15 } },
                 User = "test", System = "test", Type = "AR", edate = "2026-01-06", Master = "Arrivals_Master", Detail = "Arrival_Detail", acode = supplier,
                 remarks = "", qty = "9", closed = "0", UserId = "1", gross = "45", disc_amt = "0", disc_per = "0", freight = "0", courier = "0", net_amt = "45",

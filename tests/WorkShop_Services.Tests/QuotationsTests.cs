@@ -16,7 +16,7 @@ namespace WorkShop_Services.Tests
             decimal total = lines.Sum(l => l.qty * l.rate);
             var child = lines.Select((l, i) => new { sno = i + 1, item = l.item, partno = "", brand = "", maker = "", model = "", desc = "line " + (i + 1), sub = "",
                 qty = l.qty, rate = l.rate, amount = l.qty * l.rate, disc_rate = 0, disc_per = 0, disc_amt = 0, net_amt = l.qty * l.rate });
-            return JObject.FromObject(new { Master = master, Detail = detail, Child = child, User = "test", System = "test", Type = master, edate = Day,
+            return JObject.FromObject(new { token = Token, Master = master, Detail = detail, Child = child, User = "test", System = "test", Type = master, edate = Day,
                 warehouse = "", invtype = "Credit", vno = "B1", debit = acode, credit = "", days = "", duedate = "", remarks = "", gross = total.ToString(),
                 disc_amt = "0", disc_per = "0", freight = "0", courier = "0", net_amt = total.ToString(), gst_per = "0", gst_val = "0", gstnet = total.ToString(),
                 it_per = "0", it_val = "0", itnet = total.ToString(), total = total.ToString(), qty = lines.Sum(l => l.qty).ToString(), closed = "0", UserId = "1",
@@ -92,7 +92,7 @@ namespace WorkShop_Services.Tests
             JArray Auth(int index) => Report("Pending_Authorization", "Quotation_Master", "Quotation_Detail", new { index, entry_no = key.ToString() });
             Assert.Empty(Auth(0));
             Assert.Equal(1, (int)Assert.Single(Auth(1))["Items"]);
-            Assert.Equal("1", Get("AuthorizedQuotation", ("json", Json(new { type = "auth", users = "1", Child = new[] { new { key_pk = key } },
+            Assert.Equal("1", Get("AuthorizedQuotation", ("json", Json(new { token = Token, type = "auth", users = "1", Child = new[] { new { key_pk = key } },
                 Table_Master = "Quotation_Master", Table_Child = "Quotation_Detail" }))));
             Assert.Single(Auth(0));
             Assert.Empty(Auth(1));
@@ -128,7 +128,7 @@ namespace WorkShop_Services.Tests
 
             JArray Auth(int index) => Report("Pending_ReOrder_Authorization", "Purchase_Order", "Purchase_Order_Detail", new { index, entry_no = key.ToString() });
             Assert.Equal("Closed", (string)Assert.Single(Auth(1))["Status"]);
-            Assert.Equal("1", Get("AuthorizedQuotation", ("json", Json(new { type = "auth", users = "1", Child = new[] { new { key_pk = key } },
+            Assert.Equal("1", Get("AuthorizedQuotation", ("json", Json(new { token = Token, type = "auth", users = "1", Child = new[] { new { key_pk = key } },
                 Table_Master = "Purchase_Order", Table_Child = "Purchase_Order_Detail" }))));
             Assert.Single(Auth(0));
             Assert.Equal(inv.ToString(), Delete("Purchase_Order", "Purchase_Order_Detail", key, inv));
@@ -191,7 +191,7 @@ namespace WorkShop_Services.Tests
             Sale(cust, other, (i1, 1, 50));
             Assert.Null(PendingQuotations(cust, other));
 
-            Assert.Equal("1", Get("AuthorizedQuotation", ("json", Json(new { type = "closed", users = "1", Child = new[] { new { key_pk = key } },
+            Assert.Equal("1", Get("AuthorizedQuotation", ("json", Json(new { token = Token, type = "closed", users = "1", Child = new[] { new { key_pk = key } },
                 Table_Master = "Quotation_Master", Table_Child = "Quotation_Detail" }))));
             Assert.Null(PendingQuotations(cust, key));
             bool Listed(int closed) => DataSet("GetQuotationLedger", ("json", Json(new { idno = i1, closed })))["Table"].Any(r => (int)r["key_pk"] == key);
@@ -214,6 +214,30 @@ namespace WorkShop_Services.Tests
             Assert.Equal("0", Delete("Quotation_Master", "Quotation_Detail", -1, -1));
             Assert.Equal("0", Get("Order_Delete", ("jsondata", Json(new { inv = -1, User = "test", System = "test", key = -1, Type = "Order",
                 Master = "Order_Master", Detail = "Order_Detail" }))));
+        }
+
+        [Fact]
+        public void Arrivals_and_authorizations_are_refused_without_the_token()
+        {
+            string party = Fixtures.Account();
+            int item = Fixtures.Item();
+            JArray Arrivals() => Report("Report_Arrival", "Arrivals_Master", "Arrival_Detail", new { type = "", acode = party, city = "" });
+            var doc = Doc("Arrivals_Master", "Arrival_Detail", party, (item, 2, 50));
+            doc.Remove("token");
+            Assert.Equal("In-Valid", Get("Arrivals_Insert", ("json", doc.ToString())));
+            Assert.Empty(Arrivals());
+
+            doc["token"] = Token;
+            int inv = int.Parse(Get("Arrivals_Insert", ("json", doc.ToString())));
+            var upd = Doc("Arrivals_Master", "Arrival_Detail", party, (item, 5, 50));
+            upd["key"] = (int)Assert.Single(Arrivals())["Computrized No"]; upd["inv"] = inv; upd.Remove("token");
+            Assert.Equal("In-Valid", Get("Arrivals_Update", ("json", upd.ToString())));
+            Assert.Equal(100m, (decimal)Assert.Single(Arrivals())["Net_Amount"]);
+
+            int key = QuotationKey(int.Parse(Get("Quotation_Insert", ("json", Doc("Quotation_Master", "Quotation_Detail", party, (item, 1, 5)).ToString()))));
+            Assert.Equal("404", Get("AuthorizedQuotation", ("json", Json(new { type = "closed", users = "1", Child = new[] { new { key_pk = key } },
+                Table_Master = "Quotation_Master", Table_Child = "Quotation_Detail" }))));
+            Assert.NotNull(PendingQuotations(party, key));
         }
     }
 }

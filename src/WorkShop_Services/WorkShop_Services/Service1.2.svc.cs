@@ -19,13 +19,10 @@ namespace WorkShop_Services
             JObject dvm = JObject.Parse(json);
 
             string token = dvm["token"] == null ? "" : dvm["token"].ToString();
-            if (token != "")
+            if (Authorization(token) <= 0)
             {
-                if (Authorization(token) <= 0)
-                {
-                    json = "In-Valid";
-                    return json;
-                }
+                json = "In-Valid";
+                return json;
             }
 
             string jsonData = dvm["Child"].ToString();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
@@ -8,6 +9,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 
 namespace WorkShop_Services
 {
@@ -17,23 +19,31 @@ namespace WorkShop_Services
         {
             string Id = "";
             JObject jo = JObject.Parse(json);
+            string tkn = jo["token"] == null ? "" : jo["token"].ToString();
+            if (Authorization(tkn) <= 0)
+            {
+                return 404;
+            }
             string Status = System.Convert.ToString(jo["type"].ToString());
             string User = System.Convert.ToString(jo["users"].ToString());
             string ids = jo["Child"].ToString();
-            string ms = jo["Table_Master"].ToString();
+            string ms = Regex.Replace(jo["Table_Master"].ToString(), @"[^\w.]", "");
             string chi = jo["Table_Child"].ToString();
 
             DataTable dt = (DataTable)JsonConvert.DeserializeObject(ids, typeof(DataTable));
             int ss = 0;
             string gs = "";
+            List<SqlParameter> prm = new List<SqlParameter> { new SqlParameter("@user", User) };
             foreach (DataRow drr in dt.Rows)
             {
+                string k = "@k" + prm.Count;
+                prm.Add(new SqlParameter(k, drr[0].ToString()));
                 if (ss == 0)
                 {
-                    Id = Id + "  key_pk=" + drr[0].ToString();
+                    Id = Id + "  key_pk=" + k;
                     ss = 1;
                 }
-                Id = Id + " or key_pk=" + drr[0].ToString();
+                Id = Id + " or key_pk=" + k;
             }
             if (Status == "closed")
             {
@@ -41,9 +51,9 @@ namespace WorkShop_Services
             }
             else
             {
-                gs = "Update " + ms + " set auth_by=" + User + " where " + Id;
+                gs = "Update " + ms + " set auth_by=@user where " + Id;
             }
-            return IList_execute(gs);
+            return IList_execute(gs, prm.ToArray());
         }
         public string Invoice_OnSales_Insert(string json)
         {
