@@ -12,6 +12,7 @@ using System.Net.Mail;
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 
 
 namespace WorkShop_Services
@@ -30,8 +31,8 @@ public string Report_Quotation(string json)
             string b = DateTime.ParseExact(to, "yyyy-MM-dd",
                   System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
             string query = "";
-            string Master = all["Master"].ToString();
-            string Child = all["Child"].ToString();
+            string Master = Regex.Replace(all["Master"].ToString(), @"[^\w.]", "");
+            string Child = Regex.Replace(all["Child"].ToString(), @"[^\w.]", "");
             string condition = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from + "' AS DATE)  AND CAST(sm.clkdate AS DATE) <= CAST( '" + to + "' AS DATE) ";
             string token = all["token"] == null ? "" : all["token"].ToString();
             int Auth = Authorization(token);
@@ -142,6 +143,13 @@ public string Report_Quotation(string json)
         public string Arrivals_Insert(string json)
         {
             JObject all = JObject.Parse(json);
+            string token = all["token"] == null ? "" : all["token"].ToString();
+            int Auth = Authorization(token);
+            if (Auth <= 0)
+            {
+                json = "In-Valid";
+                return json;
+            }
             String str = all["Child"].ToString();
             DataTable dt_grid = (DataTable)JsonConvert.DeserializeObject(str, (typeof(DataTable)));
             String user = all["User"].ToString();
@@ -156,6 +164,8 @@ public string Report_Quotation(string json)
             String errmsg = "";
             DataSet dataSet = new DataSet();
             SqlTransaction tran = null;
+            all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
+            all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
             String strm = " insert into " + all["Detail"]+"(key_fk,acitno,prtno,bn,maker,model,invdesc,qty,rate,amount) values  (@key,@item,@partno,@brand,@maker,@model,@desc,@qty,@rate,@amount)";
             String str1 = " insert into " + all["Master"]+"(key_pk,clkdate,date,invoice_no,prtclar,citmno,closed,users,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,acode) values ";
             String str2 = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@closed,@users,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@acode); ";

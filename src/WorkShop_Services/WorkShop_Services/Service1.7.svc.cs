@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Text.RegularExpressions;
 
 namespace WorkShop_Services
 {
@@ -11,6 +12,13 @@ namespace WorkShop_Services
         public string Arrivals_Update(string json)
         {
             JObject jarray = JObject.Parse(json);
+            string token = jarray["token"] == null ? "" : jarray["token"].ToString();
+            int auth = Authorization(token);
+            if (auth <= 0)
+            {
+                json = "In-Valid";
+                return json;
+            }
             String x1 = jarray["Child"].ToString();
             DataTable Child_table = (DataTable)JsonConvert.DeserializeObject(x1, (typeof(DataTable)));
 
@@ -25,6 +33,8 @@ namespace WorkShop_Services
             int cnty1 = 0;
             int inv = Convert.ToInt32(jarray["inv"].ToString());
             string ret = "";
+            jarray["Master"] = Regex.Replace(Convert.ToString(jarray["Master"]), @"[^\w.]", "");
+            jarray["Detail"] = Regex.Replace(Convert.ToString(jarray["Detail"]), @"[^\w.]", "");
             string query = "Delete from " + jarray["Detail"] + " where key_fk=" + key + ";";
             DataSet ds = new DataSet();
             SqlTransaction tran = null;
@@ -197,6 +207,7 @@ namespace WorkShop_Services
             }
 
             String mat = "";
+            jarray["Master"] = Regex.Replace(Convert.ToString(jarray["Master"]), @"[^\w.]", "");
             String Query = @" Select distinct  top 1 key_pk,invoice_no from " + jarray["Master"] + @" Order By Key_pk desc; select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; select count(key_pk) from " + jarray["Master"];
             mat = IList_GetDataSet(Query);
             return mat;
@@ -215,8 +226,8 @@ namespace WorkShop_Services
             string d2 = DateTime.ParseExact(to, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
             string qry = "";
             string str = "";
-            String Master = jarray["Master"].ToString();
-            String Child = jarray["Child"].ToString();
+            String Master = Regex.Replace(jarray["Master"].ToString(), @"[^\w.]", "");
+            String Child = Regex.Replace(jarray["Child"].ToString(), @"[^\w.]", "");
             str = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to + "' AS DATE) ";
        
             string token = jarray["token"] == null ? "" : jarray["token"].ToString();
