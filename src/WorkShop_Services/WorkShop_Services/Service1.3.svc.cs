@@ -3,6 +3,7 @@ using System.Linq;
 
 using System.Data.SqlClient;
 using System.Data;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -26,6 +27,8 @@ namespace WorkShop_Services
             string user_id = json["UserId"].ToString();
             int pid = Convert.ToInt32(json["key"].ToString());
             string tp = json["Type"].ToString();
+            json["Master"] = Regex.Replace(Convert.ToString(json["Master"]), @"[^\w.]", "");
+            json["Detail"] = Regex.Replace(Convert.ToString(json["Detail"]), @"[^\w.]", "");
 
             DataTable dt = new DataTable();
 
@@ -129,6 +132,8 @@ namespace WorkShop_Services
             string sys_n = json["System"].ToString();
             int pid = Convert.ToInt32(json["key"].ToString());
             string tp = json["Type"].ToString();
+            json["Master"] = Regex.Replace(Convert.ToString(json["Master"]), @"[^\w.]", "");
+            json["Detail"] = Regex.Replace(Convert.ToString(json["Detail"]), @"[^\w.]", "");
 
             DataTable dt = new DataTable();
 

@@ -11,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using IO = System.IO;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace WorkShop_Services
 {
@@ -29,6 +30,8 @@ namespace WorkShop_Services
 			var Mode = Convert.ToInt32(JSON["index"].ToString());
 			var FromDate = JSON["from"].ToString();
 			var ToDate = JSON["to"].ToString();
+			JSON["Master"] = Regex.Replace(Convert.ToString(JSON["Master"]), @"[^\w.]", "");
+			JSON["Child"] = Regex.Replace(Convert.ToString(JSON["Child"]), @"[^\w.]", "");
 			var FDate = DateTime.ParseExact(FromDate, "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
 			var TDate = DateTime.ParseExact(ToDate, "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
 
@@ -106,6 +109,8 @@ namespace WorkShop_Services
             var FromDate = JSON["from"].ToString();
             var ToDate = JSON["to"].ToString();
             var Type = Convert.ToString(JSON["type"]);
+            JSON["Master"] = Regex.Replace(Convert.ToString(JSON["Master"]), @"[^\w.]", "");
+            JSON["Child"] = Regex.Replace(Convert.ToString(JSON["Child"]), @"[^\w.]", "");
 
             var FDate = DateTime.ParseExact(FromDate, "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
             var TDate = DateTime.ParseExact(ToDate, "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.Data;
 using System.Web.Configuration;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web;
@@ -25,6 +26,8 @@ namespace WorkShop_Services
             string type = master["Type"].ToString();
             string date = master["edate"].ToString();
             string warehouse = master["warehouse"].ToString();
+            master["Master"] = Regex.Replace(Convert.ToString(master["Master"]), @"[^\w.]", "");
+            master["Detail"] = Regex.Replace(Convert.ToString(master["Detail"]), @"[^\w.]", "");
 
 
             int result = 0;
@@ -207,6 +210,8 @@ namespace WorkShop_Services
             string type = master["Type"].ToString();
             string date = master["edate"].ToString();
             string warehouse = master["warehouse"].ToString();
+            master["Master"] = Regex.Replace(Convert.ToString(master["Master"]), @"[^\w.]", "");
+            master["Detail"] = Regex.Replace(Convert.ToString(master["Detail"]), @"[^\w.]", "");
 
             int result = 0;
             int res = 0;
@@ -373,6 +378,8 @@ namespace WorkShop_Services
                 string system = master["System"].ToString();
                 int key = Convert.ToInt32(master["key"].ToString());
                 string type = master["Type"].ToString();
+                master["Master"] = Regex.Replace(Convert.ToString(master["Master"]), @"[^\w.]", "");
+                master["Detail"] = Regex.Replace(Convert.ToString(master["Detail"]), @"[^\w.]", "");
                 DataTable dtr = new DataTable();
                 string master_select = "select distinct  sm.*  from " + master["Master"] + " sm inner join " + master["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key;
                 string detail_select = "select distinct  sd.*  from " + master["Master"] + " sm inner join " + master["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key;

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Net.Mail;
 using System.ServiceModel.Activation;
 using System.Web;
@@ -42,6 +43,8 @@ namespace WorkShop_Services
 
             string edate = obj["edate"].ToString();
             string warehouse = obj["warehouse"].ToString();
+            obj["Master"] = Regex.Replace(Convert.ToString(obj["Master"]), @"[^\w.]", "");
+            obj["Detail"] = Regex.Replace(Convert.ToString(obj["Detail"]), @"[^\w.]", "");
 
             int i = 0, j = 0, ledg = 0, tot = 0;
             int inv = Convert.ToInt32(obj["inv"].ToString());
