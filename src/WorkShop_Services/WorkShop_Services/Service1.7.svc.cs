@@ -298,8 +298,8 @@ namespace WorkShop_Services
             string d2 = DateTime.ParseExact(to, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
             string qry = "";
             string str = "";
-            String Master = jarray["Master"].ToString();
-            String Child = jarray["Child"].ToString();
+            String Master = Regex.Replace(jarray["Master"].ToString(), @"[^\w.]", "");
+            String Child = Regex.Replace(jarray["Child"].ToString(), @"[^\w.]", "");
             str = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to + "' AS DATE) ";
 
             string token = jarray["token"] == null ? "" : jarray["token"].ToString();
@@ -367,8 +367,8 @@ namespace WorkShop_Services
             String to = jarray["to"].ToString();
             string qry = "";
             string str = "";
-            String Master = jarray["Master"].ToString();
-            String Child = jarray["Child"].ToString();
+            String Master = Regex.Replace(jarray["Master"].ToString(), @"[^\w.]", "");
+            String Child = Regex.Replace(jarray["Child"].ToString(), @"[^\w.]", "");
             str = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from.Replace("'", "''") + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to.Replace("'", "''") + "' AS DATE) ";
 
             string token = jarray["token"] == null ? "" : jarray["token"].ToString();
@@ -470,8 +470,8 @@ namespace WorkShop_Services
             String to = jarray["to"].ToString();
             string qry = "";
             string str = "";
-            String Master = jarray["Master"].ToString();
-            String Child = jarray["Child"].ToString();
+            String Master = Regex.Replace(jarray["Master"].ToString(), @"[^\w.]", "");
+            String Child = Regex.Replace(jarray["Child"].ToString(), @"[^\w.]", "");
             str = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from.Replace("'", "''") + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to.Replace("'", "''") + "' AS DATE) ";
 
             string token = jarray["token"] == null ? "" : jarray["token"].ToString();
