@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -9,7 +10,8 @@ namespace WorkShop_Services
     public static class PasswordHashing
     {
         static readonly byte[] salt = Encoding.ASCII.GetBytes("WorkShop_Services");
-        const string passphrase = "WorkShop_Services.USERS_PASS";
+        // The key's passphrase is the site's setting PasswordKey (Web.config), so that each site can keep its own.
+        static readonly string passphrase = ConfigurationManager.AppSettings["PasswordKey"];
 
         static SymmetricAlgorithm Cipher()
         {
