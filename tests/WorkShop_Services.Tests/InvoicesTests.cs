@@ -144,7 +144,7 @@ namespace WorkShop_Services.Tests
             string cust = Fixtures.Account(), sales = Fixtures.Account();
             int item = Fixtures.Item(10, 1);
             int key = int.Parse(Get("Invoice_Insert", ("json", Doc("Sales_Master", "Sales_Detail", "SI", cust, sales, (item, 2, 5), (item, 1, 5)).ToString())));
-            JArray Find(string netamount) => Table("IList_Data_Json", ("table", "Find Invoice"), ("json", Json(new { type = "Sales_Master", record = "top 10", account = cust,
+            JArray Find(string netamount) => Table("IList_Data_Json", ("table", "Find Invoice"), ("json", Json(new { token = Token, type = "Sales_Master", record = "top 10", account = cust,
                 from = "", to = "", invoice = "", bookno = "", netamount, warehouse = "", city = "", mode = "" })));
             var row = Assert.Single(Find(""));
             Assert.Equal(key, (int)row["key_pk"]);
@@ -172,6 +172,17 @@ namespace WorkShop_Services.Tests
             Assert.Equal("0", Get("Invoice_OnSales_Delete", ("jsondata", Json(new { User = "t", System = "t", key_pk = -5, voucherno = -5, Type = "IOS" }))));
             Assert.Equal(0m, Balance(cust));
             Assert.Equal(10m, Stock(item));
+        }
+
+        [Fact]
+        public void Requests_without_the_token_are_refused()
+        {
+            string supplier = Fixtures.Account(), purchases = Fixtures.Account();
+            var doc = Doc("Purchase_Master", "Purchase_Detail", "PI", purchases, supplier, (Fixtures.Item(), 1, 5));
+            doc.Remove("token"); doc["key"] = -5; doc["inv"] = -5;
+            Assert.Equal("In-Valid", Get("Purchase_Invoice_Update", ("json", doc.ToString())));
+            Assert.Equal("In-Valid", Get("IList_Data_Json", ("table", "Find Invoice"), ("json", Json(new { type = "Sales_Master", record = "top 10", account = supplier,
+                from = "", to = "", invoice = "", bookno = "", netamount = "", warehouse = "", city = "", mode = "" }))));
         }
 
         // ---------- job 14: purchase invoices from arrivals ----------

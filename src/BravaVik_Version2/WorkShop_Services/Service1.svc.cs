@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace WorkShop_Services
@@ -34,18 +35,15 @@ namespace WorkShop_Services
             // table calls ------------------------------------------------------------------------- begin
             // validate token
             var token = o["token"] == null ? "" : o["token"].ToString();
-            if (token != "")
+            if (token != app_key)
             {
-                if (token != app_key)
-                {
-                    json = "In-Valid";
-                    return json;
-                }
+                json = "In-Valid";
+                return json;
             }
             if (table == "Validate_Partno")
             {
                 var partno = o["partno"].ToString().Trim();
-                var table_name = o["table"].ToString().Trim();
+                var table_name = Regex.Replace(o["table"].ToString().Trim(), @"[^\w.]", "");
                 var inspection_id = Convert.ToInt32(o["inspect_id"].ToString().Trim());
                 qry = " select prtno from " + table_name + " where inspection_id=" + inspection_id;
                 collection = IList_GetTable(qry);
@@ -155,65 +153,65 @@ namespace WorkShop_Services
                       "sd.citmno,sd.prtno,sd.bn " +
                       ",sd.key_fk,sd.key_pk as sn,sd.acitno,sd.invdesc,sd.subdesc" +
                       ",sd.qty,sd.rate,sd.amt,sd.dscrate,sd.disc" +
-                      ",sd.dscr_p,sd.ntamt from " + o["Master"] + " sm" +
-                      " inner join " + o["Child"] + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + sql_number(o["id"].ToString())
+                      ",sd.dscr_p,sd.ntamt from " + Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", "") + " sm" +
+                      " inner join " + Regex.Replace(Convert.ToString(o["Child"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + sql_number(o["id"].ToString())
                       + " or sm.invoice_no=" + sql_number(o["invoice_no"].ToString()) + " order by sn;";
                 collection = IList_GetTable(qry);
             }
             else if (table == "Invoice Next")
             {
                 var currId = 0;
-                currId = Invoice_Next(Convert.ToInt32(o["id"].ToString()), o["Master"].ToString(), o["Child"].ToString());
+                currId = Invoice_Next(Convert.ToInt32(o["id"].ToString()), Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", ""), o["Child"].ToString());
                 qry = "select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt ,case when sd.line_warehouse is null then sm.warehouse else sd.line_warehouse end as warehouse" +
                ",sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar" +
                ",sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.prtclar,sm.collection,sm.balance" +
                ",sm.closed," +
                "sd.citmno,sd.prtno,sd.bn ,sd.key_fk,sd.key_pk as sn" +
                ",sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate" +
-               ",sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + o["Master"] + " sm" +
-               " inner join " + o["Child"] + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + currId + " order by sn";
+               ",sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", "") + " sm" +
+               " inner join " + Regex.Replace(Convert.ToString(o["Child"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + currId + " order by sn";
                 collection = IList_GetTable(qry);
             }
             else if (table == "Invoice Previous")
             {
                 var currId = 0;
-                currId = Invoice_Previous(Convert.ToInt32(o["id"].ToString()), o["Master"].ToString(), o["Child"].ToString());
+                currId = Invoice_Previous(Convert.ToInt32(o["id"].ToString()), Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", ""), o["Child"].ToString());
                 qry = "select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt" +
                ",sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar" +
                ",sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.prtclar,sm.collection,sm.balance" +
                ",sm.closed," +
                "sd.citmno,sd.prtno,sd.bn,sd.key_fk,sd.key_pk as sn" +
                ",sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate" +
-               ",sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + o["Master"] + " sm" +
-               " inner join " + o["Child"] + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + currId + " order by sn";
+               ",sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", "") + " sm" +
+               " inner join " + Regex.Replace(Convert.ToString(o["Child"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + currId + " order by sn";
                 collection = IList_GetTable(qry);
             }
             else if (table == "Invoice First")
             {
                 var currId = 0;
-                currId = Invoice_First(o["Master"].ToString(), o["Child"].ToString());
+                currId = Invoice_First(Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", ""), o["Child"].ToString());
                 qry = "select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt" +
                ",sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar" +
                ",sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.prtclar,sm.collection,sm.balance" +
                ",sm.closed," +
                "sd.citmno,sd.prtno,sd.bn,sd.key_fk,sd.key_pk as sn" +
                ",sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate" +
-               ",sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + o["Master"] + " sm" +
-               " inner join " + o["Child"] + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + currId + " order by sn";
+               ",sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", "") + " sm" +
+               " inner join " + Regex.Replace(Convert.ToString(o["Child"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + currId + " order by sn";
                 collection = IList_GetTable(qry);
             }
             else if (table == "Invoice Last")
             {
                 var currId = 0;
-                currId = Invoice_Last(o["Master"].ToString(), o["Child"].ToString());
+                currId = Invoice_Last(Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", ""), o["Child"].ToString());
                 qry = "select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt" +
                ",sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar" +
                ",sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.prtclar,sm.collection,sm.balance" +
                ",sm.closed," +
                "sd.citmno,sd.prtno,sd.bn,sd.key_fk,sd.key_pk as sn" +
                ",sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate" +
-               ",sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + o["Master"] + " sm" +
-               " inner join " + o["Child"] + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + currId + " order by sn";
+               ",sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse from " + Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", "") + " sm" +
+               " inner join " + Regex.Replace(Convert.ToString(o["Child"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + currId + " order by sn";
                 collection = IList_GetTable(qry);
             }
             else if (table == "General Current")
@@ -259,8 +257,8 @@ namespace WorkShop_Services
                 ",sd.citmno,sd.prtno,sd.bn " +
                 "" +
                 ",sd.acitno,sd.invdesc,sd.tfq,sd.tflctncd as wh_From,sd.ttlctncd as wh_to" +
-                ",wh1.name as name_from,wh2.name as name_to,sd.remarks as line_remarks from " + o["Master"] + " sm" +
-                " inner join " + o["Child"] + " sd on sm.key_pk=sd.key_fk inner join warehouse as wh1 on wh1.id=sd.tflctncd inner join warehouse as wh2 on wh2.id=sd.ttlctncd   where key_fk=" + sql_number(o["id"].ToString()) + "";
+                ",wh1.name as name_from,wh2.name as name_to,sd.remarks as line_remarks from " + Regex.Replace(Convert.ToString(o["Master"]), @"[^\w.]", "") + " sm" +
+                " inner join " + Regex.Replace(Convert.ToString(o["Child"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk inner join warehouse as wh1 on wh1.id=sd.tflctncd inner join warehouse as wh2 on wh2.id=sd.ttlctncd   where key_fk=" + sql_number(o["id"].ToString()) + "";
                 collection = IList_GetTable(qry);
             }
             else if (table == "Stock_Ledger")
