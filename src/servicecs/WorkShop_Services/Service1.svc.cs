@@ -9,6 +9,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Web.UI.WebControls;
 using System.ServiceModel.Activation;
+using System.Text.RegularExpressions;
 
 namespace WorkShop_Services
 {
@@ -22,17 +23,14 @@ namespace WorkShop_Services
 
             string tok = jInput["token"] == null ? "" : jInput["token"].ToString();
 
-            if (tok != "")
+            if (Authorization(tok) > 0)
             {
-                if (Authorization(tok) > 0)
-                {
 
-                }
-                else
-                {
-                    json = "In-Valid";
-                    return json;
-                }
+            }
+            else
+            {
+                json = "In-Valid";
+                return json;
             }
 
 
@@ -61,13 +59,13 @@ namespace WorkShop_Services
 
             System.Data.DataSet ds = new System.Data.DataSet();
             SqlTransaction transaction = null;
-            string child = " insert into " + jInput["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt,line_warehouse,arrival_no,arrival_key) values " +
+            string child = " insert into " + Regex.Replace(Convert.ToString(jInput["Detail"]), @"[^\w.]", "") + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt,line_warehouse,arrival_no,arrival_key) values " +
                                         " (@key,@sno,@item,@partno,@brand,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount,@warehouse,@arrival_no,@arrival_key)";
 
             string stock = "insert into stock(pidno,cidno,edate,refno,estatus,product,description,subdesc,rec,loose_rec,iss,loose_iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode,warehouse,inv_disc)  " +
                                             " values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@sub,@rec,@loose_rec,@iss,@loose_iss,@rate,@amt,@disc_rate,@disc_p,@disc,@amount,@acode,@warehouse,@inv_disc)";
 
-            string Master = "  Update " + jInput["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,mrdminv_no=@vno,acode=@debit,c_code=@credit,duedate=@duedate,days=@days,prtclar=@remarks, "
+            string Master = "  Update " + Regex.Replace(Convert.ToString(jInput["Master"]), @"[^\w.]", "") + " set invtype=@invtype,clkdate=@edate,date=@edate,mrdminv_no=@vno,acode=@debit,c_code=@credit,duedate=@duedate,days=@days,prtclar=@remarks, "
                             + " warehouse=@warehouse,amtgrs=@gross,disc=@disc,dscr_p=@dscr_p,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt, "
                             + " itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,auth_by=@auth_by,closed=@closed,collection=@collection,balance=@balance where key_pk=@key_pk";
 
@@ -76,10 +74,10 @@ namespace WorkShop_Services
 
 
 
-            string select = "select distinct  sm.*  from " + jInput["Master"] + " sm inner join " + jInput["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + invoice_id + "";
-            string select1 = "select distinct  sd.*  from " + jInput["Master"] + " sm inner join " + jInput["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + invoice_id + "";
+            string select = "select distinct  sm.*  from " + Regex.Replace(Convert.ToString(jInput["Master"]), @"[^\w.]", "") + " sm inner join " + Regex.Replace(Convert.ToString(jInput["Detail"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + invoice_id + "";
+            string select1 = "select distinct  sd.*  from " + Regex.Replace(Convert.ToString(jInput["Master"]), @"[^\w.]", "") + " sm inner join " + Regex.Replace(Convert.ToString(jInput["Detail"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + invoice_id + "";
 
-            string del = "Delete from " + jInput["Detail"] + " where key_fk=" + invoice_id + ";";
+            string del = "Delete from " + Regex.Replace(Convert.ToString(jInput["Detail"]), @"[^\w.]", "") + " where key_fk=" + invoice_id + ";";
             string delL = "Delete from Ledger where type=@etype and ref=" + Convert.ToInt32(jInput["inv"].ToString()) + " and pidno=" + Convert.ToInt32(jInput["key"].ToString()) + ";";
             string delS = "Delete from stock where estatus=@etype and pidno=" + invoice_id + " and refno=" + Convert.ToInt32(jInput["inv"].ToString()) + ";";
             string delallcae = del + delS + delL;
@@ -346,34 +344,34 @@ namespace WorkShop_Services
 
 
             string query = "  Select name,address,contactno from companysetup;"
-                           + "  select top 1 l_user from Log where type='" + jInput["type"].ToString().Replace("'", "''") + "' and Entry=" + jInput["invno"].ToString() + " order by id ;";
+                           + "  select top 1 l_user from Log where type='" + jInput["type"].ToString().Replace("'", "''") + "' and Entry=@invno order by id ;";
 
 
             if (jInput["idno"] != null)
             {
                 query = query + "  select sm.key_pk,u.users_name as users,ac.title as Title,sm.invoice_no as Invno,sm.mrdminv_no as Bkno,sm.clkdate as Edate,c.name as City,ac.contactno as Contactno,ac.add1,ac.cell1, "
                         + "   sm.expmnininv as Freight,sm.courier as Courier,sm.gstp,sm.gsta,sd.acitno,it.partno,it.desc_cr,br.name as Brand,it.model_cr,it.unit,sd.qty, "
-                        + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,sm.dscr_p as inv_dscr_p,sm.prtclar,org.short_code as origin from " + jInput["master"].ToString() + " sm inner join " + jInput["child"].ToString() + " sd on sm.key_pk=sd.key_fk  "
+                        + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,sm.dscr_p as inv_dscr_p,sm.prtclar,org.short_code as origin from " + Regex.Replace(jInput["master"].ToString(), @"[^\w.]", "") + " sm inner join " + Regex.Replace(jInput["child"].ToString(), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  "
                         + "  left join ac on ac.code=sm.acode left join City c on c.code=ac.city_code "
                         + "  left join users u on u.users=sm.usrno__ "
                         + "  left join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad "
                         + "  left join origin org on org.code=it.origin "
-                        + "  where sm.key_pk=" + jInput["idno"].ToString() + " order by sn;";
+                        + "  where sm.key_pk=@idno order by sn;";
             }
             else
             {
                 query = query + "  select sm.key_pk,u.users_name as users,ac.title as Title,sm.invoice_no as Invno,sm.mrdminv_no as Bkno,sm.clkdate as Edate,c.name as City,ac.contactno as Contactno,ac.add1,ac.cell1, "
                         + "   sm.expmnininv as Freight,sm.courier as Courier,sm.gstp,sm.gsta,sd.acitno,it.partno,it.desc_cr,br.name as Brand,it.model_cr,it.unit,sd.qty, "
-                        + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,sm.dscr_p as inv_dscr_p,sm.prtclar,org.short_code as origin from " + jInput["master"].ToString() + " sm inner join " + jInput["child"].ToString() + " sd on sm.key_pk=sd.key_fk  "
+                        + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,sm.dscr_p as inv_dscr_p,sm.prtclar,org.short_code as origin from " + Regex.Replace(jInput["master"].ToString(), @"[^\w.]", "") + " sm inner join " + Regex.Replace(jInput["child"].ToString(), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  "
                         + "  left join ac on ac.code=sm.acode left join City c on c.code=ac.city_code "
                         + "  left join users u on u.users=sm.usrno__ "
                         + "  inner join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad "
                         + "  left join origin org on org.code=it.origin "
-                        + "  where sm.invoice_no=" + jInput["invno"].ToString() + " order by sn;";
+                        + "  where sm.invoice_no=@invno order by sn;";
             }
 
 
-            return IList_GetDataSet(query);
+            return IList_GetDataSet(query, new SqlParameter("@invno", jInput["invno"].ToString()), new SqlParameter("@idno", Convert.ToString(jInput["idno"])));
         }
 
         public string Quotation_Print1(string json)
