@@ -117,7 +117,7 @@ namespace WorkShop_Services.Tests
 
             doc["Child"][0]["return_qty"] = 2; doc["Child"][0]["balance_qty"] = 0;
             Assert.Equal(key.ToString(), Change("Inventory_Issued_Update", doc, key, inv));
-            var print = DataSet("Tools_Issued_Print", ("json", Json(new { type = "TIS", invno = inv, idno = key })))["Table2"].Single();
+            var print = DataSet("Tools_Issued_Print", ("json", Json(new { token = Token, type = "TIS", invno = inv, idno = key })))["Table2"].Single();
             Assert.Equal(name, (string)print["name"]);
             Assert.Equal(2m, (decimal)print["return_qty"]);
 
@@ -240,6 +240,7 @@ namespace WorkShop_Services.Tests
             Assert.Equal("404", Get("Inventory_Item_Get", ("where", ""), ("token", "wrong"), ("partno", "")));
             Assert.Equal("404", Get("Inventory_Get_Invoice_By_Id", ("table", "Get Invoice"), ("json", bad)));
             Assert.Equal("404", Get("Inventory_Issued_Invoice_By_Id", ("table", "Get Invoice"), ("json", bad)));
+            Assert.Equal("404", Get("Tools_Issued_Print", ("json", Json(new { type = "TIS", invno = 1, idno = 1 }))));
 
             // an unknown voucher: nothing updated or deleted, its stock kept
             int t = Tool(Unique("U-"), Category(Unique("Cat")), 3, 1);

@@ -8,6 +8,7 @@ using global::System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data.OleDb;
+using System.Text.RegularExpressions;
 
 namespace WorkShop_Services
 {
@@ -40,14 +41,14 @@ namespace WorkShop_Services
             string msg = "";
             DataSet dataSet = new DataSet();
             SqlTransaction Tran = null;
-            string value = "  Update " + jObject["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,employee=@employee,prtclar=@remarks  where key_pk=@key_pk";
-            string query_detail = " insert into " + jObject["Detail"] + "(key_fk,citmno,acitno,prtno,invdesc,issued_qty,return_qty,loss_qty,balance_qty) "
+            string value = "  Update " + Regex.Replace(Convert.ToString(jObject["Master"]), @"[^\w.]", "") + " set invtype=@invtype,clkdate=@edate,date=@edate,employee=@employee,prtclar=@remarks  where key_pk=@key_pk";
+            string query_detail = " insert into " + Regex.Replace(Convert.ToString(jObject["Detail"]), @"[^\w.]", "") + "(key_fk,citmno,acitno,prtno,invdesc,issued_qty,return_qty,loss_qty,balance_qty) "
             + "values  (@key,@sno,@item,@partno,@desc,@issued_qty,@return_qty,@loss_qty,@balance_qty)"
             ;
             string query_stock = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,iss,damage,employees)   values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@return_qty,@issued_qty,@loss_qty,@employees)";
-            string master = "select distinct  sm.*  from " + jObject["Master"] + " sm inner join " + jObject["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
-            string detail = "select distinct  sd.*  from " + jObject["Master"] + " sm inner join " + jObject["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
-            string delete_detail = "Delete from " + jObject["Detail"] + " where key_fk=" + key + ";";
+            string master = "select distinct  sm.*  from " + Regex.Replace(Convert.ToString(jObject["Master"]), @"[^\w.]", "") + " sm inner join " + Regex.Replace(Convert.ToString(jObject["Detail"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
+            string detail = "select distinct  sd.*  from " + Regex.Replace(Convert.ToString(jObject["Master"]), @"[^\w.]", "") + " sm inner join " + Regex.Replace(Convert.ToString(jObject["Detail"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
+            string delete_detail = "Delete from " + Regex.Replace(Convert.ToString(jObject["Detail"]), @"[^\w.]", "") + " where key_fk=" + key + ";";
             string delete_stock = "Delete from inventory_stock where estatus=@type and pidno=" + key + " and refno=" + Convert.ToInt32(jObject["inv"].ToString()) + ";";
             string update_detail = delete_detail + delete_stock;
             DataTable _table = new DataTable();
@@ -195,8 +196,8 @@ namespace WorkShop_Services
             string system = jObject["System"].ToString();
             int key = Convert.ToInt32(jObject["key"].ToString());
             string type = jObject["Type"].ToString();
-            string master = "select distinct  sm.*  from " + jObject["Master"] + " sm inner join " + jObject["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
-            string detail = "select distinct  sd.*  from " + jObject["Master"] + " sm inner join " + jObject["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
+            string master = "select distinct  sm.*  from " + Regex.Replace(Convert.ToString(jObject["Master"]), @"[^\w.]", "") + " sm inner join " + Regex.Replace(Convert.ToString(jObject["Detail"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
+            string detail = "select distinct  sd.*  from " + Regex.Replace(Convert.ToString(jObject["Master"]), @"[^\w.]", "") + " sm inner join " + Regex.Replace(Convert.ToString(jObject["Detail"]), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
 
             string query = master + ";" + detail;
             SqlTransaction Tran = null;
@@ -204,8 +205,8 @@ namespace WorkShop_Services
             DataTable dvouchar = new DataTable();
             DataTable table = new DataTable();
 
-            string delete_detail = "Delete from " + jObject["Detail"] + " where key_fk=" + key + ";";
-            string delete_master = "Delete from " + jObject["Master"] + " where key_pk=" + key + ";";
+            string delete_detail = "Delete from " + Regex.Replace(Convert.ToString(jObject["Detail"]), @"[^\w.]", "") + " where key_fk=" + key + ";";
+            string delete_master = "Delete from " + Regex.Replace(Convert.ToString(jObject["Master"]), @"[^\w.]", "") + " where key_pk=" + key + ";";
             string delete_stock = "Delete from inventory_stock where estatus=@type and refno=" + inv + " and pidno=" + key + ";";
             string delete = delete_detail + delete_stock + delete_master;
 
@@ -269,12 +270,17 @@ namespace WorkShop_Services
         public string Tools_Issued_Print(string json)
         {
             JObject jObject = JObject.Parse(json);
+            string token = Convert.ToString(jObject["token"]);
+            if (token != app_key)
+            {
+                return "404";
+            }
             string query;
             query = "  Select name,address,contactno from companysetup;" +
-              "  select top 1 l_user from Log where type='" + jObject["type"].ToString().Replace("'", "''") + "' and Entry=" + jObject["invno"].ToString() + " order by id ;";
-            query = query + "  select sm.key_pk,sm.invoice_no,sm.usrno__,sm.clkdate,sd.issued_qty, it.part_no as partno,it.name as desc_cr,  sd.return_qty,sd.loss_qty,sd.balance_qty,emp.name,u.users_name as users from Inventory_Issued sm  inner join Inventory_Issued_Detail sd on sm.key_pk=sd.key_fk    inner join employees emp on emp.id=sm.employee   inner join tools it on it.id=sd.acitno left join users u on u.users=sm.usrno__  where sm.key_pk=" + jObject["idno"].ToString() + " order by sd.key_fk;";
+              "  select top 1 l_user from Log where type='" + jObject["type"].ToString().Replace("'", "''") + "' and Entry=@invno order by id ;";
+            query = query + "  select sm.key_pk,sm.invoice_no,sm.usrno__,sm.clkdate,sd.issued_qty, it.part_no as partno,it.name as desc_cr,  sd.return_qty,sd.loss_qty,sd.balance_qty,emp.name,u.users_name as users from Inventory_Issued sm  inner join Inventory_Issued_Detail sd on sm.key_pk=sd.key_fk    inner join employees emp on emp.id=sm.employee   inner join tools it on it.id=sd.acitno left join users u on u.users=sm.usrno__  where sm.key_pk=@idno order by sd.key_fk;";
 
-            return IList_GetDataSet(query);
+            return IList_GetDataSet(query, new SqlParameter("@invno", jObject["invno"].ToString()), new SqlParameter("@idno", jObject["idno"].ToString()));
 
         }
 
@@ -315,15 +321,15 @@ namespace WorkShop_Services
                           }
                           if (jObject["emp"].ToString() != string.Empty)
                           {
-                              where += " and emp.id=" + jObject["emp"].ToString().Trim() + " ";
+                              where += " and emp.id=@emp ";
                           }
                           if (jObject["partno"].ToString() != string.Empty)
                           {
-                              where += " and t.id=" + jObject["partno"].ToString().Trim();
+                              where += " and t.id=@partno";
                           }
                           if (jObject["cat"].ToString() != string.Empty)
                           {
-                              where += " and tc.id=" + jObject["cat"].ToString().Trim();
+                              where += " and tc.id=@cat";
                           }
                           if (jObject["desc"].ToString() != string.Empty)
                           {
@@ -344,7 +350,7 @@ namespace WorkShop_Services
 
             }
 
-            return IList_GetTable(query);
+            return IList_GetTable(query, new SqlParameter("@emp", jObject["emp"].ToString().Trim()), new SqlParameter("@partno", jObject["partno"].ToString().Trim()), new SqlParameter("@cat", jObject["cat"].ToString().Trim()));
         }
 
         public string Tools_Stock(string json)
@@ -360,18 +366,18 @@ namespace WorkShop_Services
             string where = " where t.id is not null ";
             if (jObject["partno"].ToString() != string.Empty)
             {
-                where += " and t.id=" + jObject["partno"].ToString().Trim();
+                where += " and t.id=@partno";
             }
             if (jObject["cat"].ToString() != string.Empty)
             {
-                where += " and tc.id=" + jObject["cat"].ToString().Trim();
+                where += " and tc.id=@cat";
             }
             if (jObject["desc"].ToString() != string.Empty)
             {
                 where += " and tc.name like '%" + jObject["desc"].ToString().Trim().Replace("'", "''") + "%'";
             }
             query = " select t.id,t.part_no as PartNo,t.name as Part_Description,sum(ISNULL(rec,0))-sum(ISNULL(iss,0))-sum(ISNULL(damage,0)) as Balance ,tc.name as Category,  (select top 1 sd.dscrate from Inventory_Master sm inner join Inventory_Detail sd on sm.key_pk=sd.key_fk where sd.acitno=t.id order by sm.clkdate desc) as Last_Pu_Rate  from tools t inner join tool_category tc on t.cat=tc.id left join inventory_stock st on st.product=t.id" + where + " group by t.id,t.name,t.part_no,tc.name";
-            json_data = IList_GetTable(query);
+            json_data = IList_GetTable(query, new SqlParameter("@partno", jObject["partno"].ToString().Trim()), new SqlParameter("@cat", jObject["cat"].ToString().Trim()));
             return json_data;
         }
 
