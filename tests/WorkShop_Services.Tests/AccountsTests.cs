@@ -165,16 +165,16 @@ namespace WorkShop_Services.Tests
             Assert.Equal(2m, (decimal)inv["qty"]);
             Assert.Equal(a, inv["acode"].ToString().Trim());
 
-            var week = Table("WeeklySheet", ("json", Json(new { ac = new[] { new { code = a } }, from = Day(0), to = Day(40) }))).Single();
+            var week = Table("WeeklySheet", ("json", Json(new { token = Token, ac = new[] { new { code = a } }, from = Day(0), to = Day(40) }))).Single();
             Assert.Equal(new[] { 300m, 1000m, 0m, 130m, 1170m }, new[] { "Opening", "Sales", "other_dr", "other_cr", "Ending_bl" }.Select(k => (decimal)week[k]));
 
             string p1 = day0.ToString("yyyyMM"), p2 = day0.AddDays(35).ToString("yyyyMM");
-            var months = Table("Transaction_Detail", ("json", Json(new { ac = new[] { new { code = a }, new { code = b } }, from = Day(0), to = Day(40), index = "0" })));
+            var months = Table("Transaction_Detail", ("json", Json(new { token = Token, ac = new[] { new { code = a }, new { code = b } }, from = Day(0), to = Day(40), index = "0" })));
             var mine = months.Where(r => (string)r["NAME"] == aTitle).ToList();
             Assert.Equal(300m, (decimal)mine.Single(r => (string)r["Year"] == p1 && (int)r["sno"] == 0)["Opening"]);
             Assert.Equal(1000m, (decimal)mine.Single(r => (string)r["Year"] == p1 && (int)r["sno"] == 1)["Debit"]);
             Assert.Equal(130m, (decimal)mine.Single(r => (string)r["Year"] == p2 && (int)r["sno"] == 1)["Credit"]);
-            var byCity = Table("Transaction_Detail", ("json", Json(new { ac = new[] { new { code = a } }, from = Day(0), to = Day(40), index = "1" })));
+            var byCity = Table("Transaction_Detail", ("json", Json(new { token = Token, ac = new[] { new { code = a } }, from = Day(0), to = Day(40), index = "1" })));
             Assert.Equal(-130m, (decimal)byCity.Single(r => (string)r["NAME"] == city && (string)r["Year"] == p2 && (int)r["sno"] == 1)["Diff"]);
         }
 
@@ -239,6 +239,15 @@ namespace WorkShop_Services.Tests
             Assert.Equal("-2", Fixtures.Journal(dr, cr, 10m, Day(7)));
             Assert.True(int.Parse(Fixtures.Journal(dr, cr, 10m, Day(8))) > 0);
             Assert.Equal(50m, Balance(dr));
+        }
+
+        [Fact]
+        public void Account_reports_without_the_token_are_refused()
+        {
+            string a = Fixtures.Account();
+            Assert.Equal("In-Valid", Get("Aging"));
+            Assert.Equal("In-Valid", Get("WeeklySheet", ("json", Json(new { ac = new[] { new { code = a } }, from = Day(0), to = Day(40) }))));
+            Assert.Equal("In-Valid", Get("Transaction_Detail", ("json", Json(new { ac = new[] { new { code = a } }, from = Day(0), to = Day(40), index = "1" }))));
         }
 
         [Fact]

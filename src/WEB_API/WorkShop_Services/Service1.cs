@@ -49,6 +49,10 @@ namespace WorkShop_Services
                 key = (key == "Both") ? " and  (isnull(a.debit,0)-ISNULL(b.credit,0)!=0)" : (key == "Debit") ? " and (isnull(a.debit,0)-ISNULL(b.credit,0))>0 " : (key == "Credit") ? " and (isnull(a.debit,0)-ISNULL(b.credit,0))<0" : (key == "Nil") ? " and (isnull(a.debit,0)-ISNULL(b.credit,0))=0" : (key == "All") ? "" : "";
                 key2 = (key2 == "Both") ? " and  (isnull(dr.debit,0)-ISNULL(cr.credit,0)!=0)" : (key2 == "Debit") ? " and (isnull(dr.debit,0)-ISNULL(cr.credit,0))>0 " : (key2 == "Credit") ? " and (isnull(a.debit,0)-ISNULL(b.credit,0))<0" : (key2 == "Nil") ? " and (isnull(dr.debit,0)-ISNULL(cr.credit,0))=0" : (key2 == "All") ? "" : "";
             }
+            else
+            {
+                return "In-Valid";
+            }
             if (index == 0)
             {
                 qry = "select ac.Code,ac.Title,city.name as City,market.name as Market "+
@@ -129,6 +133,13 @@ namespace WorkShop_Services
         public string WeeklySheet(string json)
         {
             JObject js = JObject.Parse(json);
+            String token = js["token"] == null ? "" : js["token"].ToString();
+            int val_token = Authorization(token);
+            if (val_token <= 0)
+            {
+                json = "In-Valid";
+                return json;
+            }
 
             DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), (typeof(DataTable)));
             string code = "";
@@ -172,6 +183,13 @@ namespace WorkShop_Services
         public string Transaction_Detail(string json)
         {
             JObject js = JObject.Parse(json);
+            String token = js["token"] == null ? "" : js["token"].ToString();
+            int val_token = Authorization(token);
+            if (val_token <= 0)
+            {
+                json = "In-Valid";
+                return json;
+            }
 
             DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), (typeof(DataTable)));
             string code = "";
