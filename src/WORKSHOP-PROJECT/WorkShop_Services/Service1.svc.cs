@@ -559,9 +559,9 @@ namespace WorkShop_Services
             string databack = "";
 
             string Url_Load = @" select title,code,iden from ac where type='Child'  order by title; select * from tools order by part_no ; " +
-                " Select distinct  top 1 key_pk,invoice_no from " + stuff["Master"] + " Order By Key_pk desc; " +
+                " Select distinct  top 1 key_pk,invoice_no from " + System.Text.RegularExpressions.Regex.Replace(Convert.ToString(stuff["Master"]), @"[^\w.]", "") + " Order By Key_pk desc; " +
                 " select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; " +
-                " select count(key_pk) from " + stuff["Master"] + "";
+                " select count(key_pk) from " + System.Text.RegularExpressions.Regex.Replace(Convert.ToString(stuff["Master"]), @"[^\w.]", "") + "";
             databack = IList_GetDataSet(Url_Load);
 
             return databack;
