@@ -57,7 +57,7 @@ namespace WorkShop_Services.Tests
         public static string Brand()
         {
             string name = Unique("B");
-            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { code = "", name, short_code = "" })), ("table", "brand")));
+            Assert.Equal("1", Get("IList_Json_Insert", ("json", Json(new { token = Token, code = "", name, short_code = "" })), ("table", "brand")));
             return (string)DataSet("Rectification_Stocks_Load")["Table1"].Single(r => (string)r["Name"] == name)["Brand"];
         }
     }
