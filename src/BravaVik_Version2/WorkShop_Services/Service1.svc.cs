@@ -244,12 +244,13 @@ namespace WorkShop_Services
                 {
                     extra = extra + " and sm.key_pk=" + Convert.ToInt32(o1["entry_no"].ToString().Trim()) + "";
                 }
-                qry = " select " + o1["records"].ToString() + " sm.key_pk as [Computrized No],sm.invoice_no as [Reorder.no],"
+                string records = Regex.Replace(o1["records"].ToString(), @"\D", "");
+                qry = " select " + (records == "" ? "" : "top (@records)") + " sm.key_pk as [Computrized No],sm.invoice_no as [Reorder.no],"
                             + "FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Reorder.Date],"
                             + "count(*) as [Items],Case when isnull(sm.closed,0)=0 then ''  else 'Closed'  end as Status" +
                             " from Purchase_Order sm inner join Purchase_Order_Detail sd on sm.key_pk=sd.key_fk  "
                             + "" + extra + "  group by sm.key_pk,sm.invoice_no,sm.clkdate,sm.closed order by [Reorder.no],[Reorder.Date]";
-                return IList_GetTable(qry);
+                return IList_GetTable(qry, new System.Data.SqlClient.SqlParameter("@records", records == "" ? 0 : Convert.ToInt32(records)));
             }
             else if (table == "Get Stock")
             {
@@ -549,13 +550,14 @@ namespace WorkShop_Services
                 if (o["type"].ToString() == "Sales_Return_Master") { table = " Sales_Return_Master"; table_child = " Sales_Return_Detail "; }
                 if (o["type"].ToString() == "Purchase_Master") { table = "Purchase_Master"; table_child = " Purchase_Detail "; }
                 if (o["type"].ToString() == "Purchase_Return_Master") { table = "Purchase_Return_Master"; table_child = " Purchase_Return_Detail "; }
-                qry = " Select " + o["record"].ToString().Trim() + " sm.key_pk,sm.invoice_no as [Cmp-InvNo],"
+                string record = Regex.Replace(o["record"].ToString(), @"\D", "");
+                qry = " Select " + (record == "" ? "" : "top (@record)") + " sm.key_pk,sm.invoice_no as [Cmp-InvNo],"
                     + "sm.mrdminv_no as [Book-InvNo],Convert(varchar(11) ,sm.date,105) as [Inv-Date],ac.title as [Party-Name],"
                     + "ac.code as [Party-Code],sum(ISNULL(sd.qty,0)) as TotalItem,sum(ISNULL(sd.ntamt,0))as [Total-Amt-Net],sm.invtype as Type,wh.name as GoDown from " + table + " "
                     + " as sm left join ac on ac.code=sm.acode left join warehouse wh on wh.id=sm.warehouse "
                     + " inner join " + table_child + " sd on sm.key_pk=sd.key_fk   where sm.key_pk is not null " + extra + "" +
                     "  group by sm.key_pk,sm.invoice_no,sm.mrdminv_no ,ac.title,ac.code,sm.invtype,sm.date ,wh.name order by sm.invoice_no desc";
-                collection = IList_GetTable(qry);
+                collection = IList_GetTable(qry, new System.Data.SqlClient.SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
             }
 
             // --------------------------------------------------------------------------------------- end

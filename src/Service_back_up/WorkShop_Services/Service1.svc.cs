@@ -425,7 +425,7 @@ namespace WorkShop_Services
             }
             if (jObject["id"].ToString() != string.Empty)
             {
-                where += " and sm.vno=" + jObject["id"].ToString().Trim() + " ";
+                where += " and sm.vno=@id ";
             } if (jObject["reg_num"].ToString() != string.Empty)
             {
                 where += " and LTRIM(RTRIM(sm.reg_no))='" + jObject["reg_num"].ToString().Trim().Replace("'", "''") + "'";
@@ -443,7 +443,7 @@ namespace WorkShop_Services
                 where += " and LTRIM(RTRIM( sm.variant))='" + jObject["variant"].ToString().Trim().Replace("'", "''") + "'";
             } if (jObject["year"].ToString() != string.Empty)
             {
-                where += " and sm.years=" + jObject["year"].ToString().Trim() + "";
+                where += " and sm.years=@year";
             } if (jObject["type"].ToString() != string.Empty)
             {
                 where += " and LTRIM(RTRIM(sm.tr_type))='" + jObject["type"].ToString().Trim().Replace("'", "''") + "'";
@@ -465,12 +465,12 @@ namespace WorkShop_Services
                 where += " and LTRIM(RTRIM(sm.fuel_type))='" + jObject["fuel_type"].ToString().Trim().Replace("'", "''") + "'";
             } if (jObject["cat"].ToString() != string.Empty)
             {
-                where += " and ic.id=" + jObject["cat"].ToString().Trim() + "";
+                where += " and ic.id=@cat";
             }
             query = " select distinct sm.id as [Computrized_No],sm.vno as [Inspection_Id],FORMAT(Cast(sm.ins_date as Date), 'dd-MM-yyyy') as [Insp_Date],sm.chasis_no as [Reg_No],sm.customer as Customer,sm.reg_no as [Vn_Number],sm.eng_no as [Eng_No],sm.make as [Make],sm.model as [Model]  ,sm.colour as [Colour],sm.variant as [Vairant],sm.years as [Years],sm.tr_type as [Type],sm.fuel_type as [Fuel_Type],sm.charges as [Charges],sm.paid as [Discount],sm.balance as [Balance],inv.Invoice_No from inspection_master sm   inner join inspection_detail sd on sm.id=sd.pidno  inner join inspection_parameter ip on ip.id=sd.inpection_parameter    inner join inspection_category ic on ic.id=ip.cat  left join (select inspection_id,invoice_no from Inspection_Invoice_Master )inv on inv.inspection_id=sm.id " + where + "   order by insp_date";
             
             
-            return IList_GetTable(query);
+            return IList_GetTable(query, new SqlParameter("@id", jObject["id"].ToString().Trim()), new SqlParameter("@year", jObject["year"].ToString().Trim()), new SqlParameter("@cat", jObject["cat"].ToString().Trim()));
         }
 
     }

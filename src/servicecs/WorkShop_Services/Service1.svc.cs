@@ -380,7 +380,7 @@ namespace WorkShop_Services
 
 
             string query = "  Select name,address,contactno from companysetup;"
-                           + "  select top 1 l_user from Log where type='" + jInput["type"].ToString().Replace("'", "''") + "' and Entry=" + jInput["invno"].ToString() + " order by id ;";
+                           + "  select top 1 l_user from Log where type='" + jInput["type"].ToString().Replace("'", "''") + "' and Entry=@invno order by id ;";
 
 
             if (jInput["idno"] != null)
@@ -388,26 +388,26 @@ namespace WorkShop_Services
                 query = query + "  select sm.key_pk,u.users_name as users,ac.title as Title,sm.invoice_no as Invno,sm.mrdminv_no as Bkno,sm.clkdate as Edate,c.name as City,ac.contactno as Contactno,ac.add1,ac.cell1, "
                         + "   sm.expmnininv as Freight,sm.courier as Courier,sm.gstp,sm.gsta,sd.acitno,it.partno,it.desc_cr,br.name as Brand,it.model_cr,it.unit,sd.qty, "
                         + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,null as inv_dscr_p,sm.prtclar,sm.days,convert(varchar,sm.duedate, 105) as duedate "
-                        + "  from " + jInput["master"].ToString() + " sm inner join " + jInput["child"].ToString() + " sd on sm.key_pk=sd.key_fk  "
+                        + "  from " + Regex.Replace(jInput["master"].ToString(), @"[^\w.]", "") + " sm inner join " + Regex.Replace(jInput["child"].ToString(), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  "
                         + "  inner join ac on ac.code=sm.acode left join City c on c.code=ac.city_code "
                         + "  left join users u on u.users=sm.users "
                         + "  left join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad "
-                        + "  where sm.key_pk=" + jInput["idno"].ToString() + " order by sn;";
+                        + "  where sm.key_pk=@idno order by sn;";
             }
             else
             {
                 query = query + "  select sm.key_pk,u.users_name as users,ac.title as Title,sm.invoice_no as Invno,sm.mrdminv_no as Bkno,sm.clkdate as Edate,c.name as City,ac.contactno as Contactno,ac.add1,ac.cell1, "
                         + "   sm.expmnininv as Freight,sm.courier as Courier,sm.gstp,sm.gsta,sd.acitno,it.partno,it.desc_cr,br.name as Brand,it.model_cr,it.unit,sd.qty, "
                         + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,null as inv_dscr_p,sm.prtclar,sm.days,convert(varchar,sm.duedate, 105) as duedate"
-                        + "  from " + jInput["master"].ToString() + " sm inner join " + jInput["child"].ToString() + " sd on sm.key_pk=sd.key_fk  "
+                        + "  from " + Regex.Replace(jInput["master"].ToString(), @"[^\w.]", "") + " sm inner join " + Regex.Replace(jInput["child"].ToString(), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  "
                         + "  inner join ac on ac.code=sm.acode left join City c on c.code=ac.city_code "
                         + "  left join users u on u.users=sm.users "
                         + "  left join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad "
-                        + "  where sm.invoice_no=" + jInput["invno"].ToString() + " order by sn;";
+                        + "  where sm.invoice_no=@invno order by sn;";
             }
 
 
-            return IList_GetDataSet(query);
+            return IList_GetDataSet(query, new SqlParameter("@invno", jInput["invno"].ToString()), new SqlParameter("@idno", Convert.ToString(jInput["idno"])));
         }
 
         public string Invoice_Print_Batch(string json)
@@ -428,25 +428,25 @@ namespace WorkShop_Services
             {
                 if (a == 0)
                 {
-                    where = where + " where sm.invoice_no=" + row["key"].ToString();
+                    where = where + " where sm.invoice_no=@key" + key_dt.Rows.IndexOf(row);
                     a = 1;
                 }
                 else
                 {
-                    where = where + " or sm.invoice_no=" + row["key"].ToString();
+                    where = where + " or sm.invoice_no=@key" + key_dt.Rows.IndexOf(row);
                 }
 
             }
 
             query = query + "  select sm.key_pk,ac.title as Title,u.users_name as users,sm.invoice_no as Invno,sm.mrdminv_no as Bkno,sm.clkdate as Edate,c.name as City,ac.contactno as Contactno,ac.add1,ac.cell1, "
                     + "   sm.expmnininv as Freight,sm.courier as Courier,sm.gstp,sm.gsta,sd.acitno,it.partno,it.desc_cr,br.name as Brand,it.model_cr,it.unit,sd.qty, "
-                    + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,sm.dscr_p as inv_dscr_p,sm.prtclar from " + jInput["master"].ToString() + " sm inner join " + jInput["child"].ToString() + " sd on sm.key_pk=sd.key_fk  "
+                    + "   sd.rate,sd.key_pk as sn,sd.disc,sd.invdesc,sd.dscr_p,sd.dscrate,sm.disc as in_disc,sm.dscr_p as inv_dscr_p,sm.prtclar from " + Regex.Replace(jInput["master"].ToString(), @"[^\w.]", "") + " sm inner join " + Regex.Replace(jInput["child"].ToString(), @"[^\w.]", "") + " sd on sm.key_pk=sd.key_fk  "
                     + "   left join users u on u.users=sm.usrno__ "
                     + "   inner join ac on ac.code=sm.acode left join City c on c.code=ac.city_code"
                     + "   left join itemlinked it on it.idno=sd.acitno left join brand br on br.code=it.brnad"
                     + where + " order by sm.key_pk,sn";
 
-            return IList_GetDataSet(query);
+            return IList_GetDataSet(query, key_dt.Rows.Cast<DataRow>().Select(row => new SqlParameter("@key" + key_dt.Rows.IndexOf(row), row["key"].ToString())).ToArray());
         }
 
 
