@@ -189,14 +189,14 @@ namespace WorkShop_Services
             else if (table == "Invoice Next")
             {
                 int index = 0;
-                index = Invoice_Next(Convert.ToInt32(sett["id"].ToString()), sett["Master"].ToString(), sett["Child"].ToString());
+                index = Invoice_Next(Convert.ToInt32(sett["id"].ToString()), SqlTable(sett["Master"].ToString()), SqlTable(sett["Child"].ToString()));
                 sql = " select distinct sm.key_pk,sm.invoice_no,sm.clkdate,sm.employee,sm.prtclar,sd.citmno,sd.prtno, sd.acitno,sd.invdesc,sd.issued_qty,sd.return_qty,sd.loss_qty,sd.balance_qty  from " + SqlTable(sett["Master"].ToString()) + " sm inner join " + SqlTable(sett["Child"].ToString()) + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + index + " order by citmno";
                 result = IList_GetTable(sql);
             }
             else if (table == "Invoice Previous")
             {
                 int index = 0;
-                index = Invoice_Previous(Convert.ToInt32(sett["id"].ToString()), sett["Master"].ToString(), sett["Child"].ToString());
+                index = Invoice_Previous(Convert.ToInt32(sett["id"].ToString()), SqlTable(sett["Master"].ToString()), SqlTable(sett["Child"].ToString()));
                 sql = " select distinct sm.key_pk,sm.invoice_no,sm.clkdate,sm.employee,sm.prtclar,sd.citmno,sd.prtno, sd.acitno,sd.invdesc,sd.issued_qty,sd.return_qty,sd.loss_qty,sd.balance_qty  from " + SqlTable(sett["Master"].ToString()) + " sm inner join " + SqlTable(sett["Child"].ToString()) + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + index + " order by citmno";
 
                 result = IList_GetTable(sql);
@@ -205,7 +205,7 @@ namespace WorkShop_Services
             else if (table == "Invoice First")
             {
                 int index = 0;
-                index = Invoice_First(sett["Master"].ToString(), sett["Child"].ToString());
+                index = Invoice_First(SqlTable(sett["Master"].ToString()), SqlTable(sett["Child"].ToString()));
                 sql = " select distinct sm.key_pk,sm.invoice_no,sm.clkdate,sm.employee,sm.prtclar,sd.citmno,sd.prtno, sd.acitno,sd.invdesc,sd.issued_qty,sd.return_qty,sd.loss_qty,sd.balance_qty  from " + SqlTable(sett["Master"].ToString()) + " sm inner join " + SqlTable(sett["Child"].ToString()) + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + index + " order by citmno";
                 result = IList_GetTable(sql);
 
@@ -213,7 +213,7 @@ namespace WorkShop_Services
             else if (table == "Invoice Last")
             {
                 int index = 0;
-                index = Invoice_Last(sett["Master"].ToString(), sett["Child"].ToString());
+                index = Invoice_Last(SqlTable(sett["Master"].ToString()), SqlTable(sett["Child"].ToString()));
                 sql = " select distinct sm.key_pk,sm.invoice_no,sm.clkdate,sm.employee,sm.prtclar,sd.citmno,sd.prtno, sd.acitno,sd.invdesc,sd.issued_qty,sd.return_qty,sd.loss_qty,sd.balance_qty  from " + SqlTable(sett["Master"].ToString()) + " sm inner join " + SqlTable(sett["Child"].ToString()) + " sd on sm.key_pk=sd.key_fk  where sm.key_pk=" + index + " order by citmno";
                 result = IList_GetTable(sql);
             }
