@@ -186,22 +186,14 @@ namespace WorkShop_Services.Tests
             Assert.Equal("0", Delete("SI", "Sales_Master", "Sales_Detail", -5, -5));
             doc.Remove("token");
             Assert.Equal("In-Valid", Get("Purchase_Invoice_Insert", ("json", doc.ToString())));
+            Assert.Equal("In-Valid", Get("Purchase_Invoice_Update", ("json", doc.ToString())));
+            Assert.Equal("In-Valid", Get("IList_Data_Json", ("table", "Find Invoice"), ("json", Json(new { type = "Sales_Master", record = "top 10", account = cust,
+                from = "", to = "", invoice = "", bookno = "", netamount = "", warehouse = "", city = "", mode = "" }))));
             Assert.Equal("0", Get("Invoice_OnSales_Update", ("json", Json(new { Ledger = ReceiptLedger(sales, cust, 5), User = "t", System = "t", UserId = "1",
                 edate = "2026-01-07", entryno = -5, voucherno = -5, debit = sales, description = "x", amount = "5" }))));
             Assert.Equal("0", Get("Invoice_OnSales_Delete", ("jsondata", Json(new { User = "t", System = "t", key_pk = -5, voucherno = -5, Type = "IOS" }))));
             Assert.Equal(0m, Balance(cust));
             Assert.Equal(10m, Stock(item));
-        }
-
-        [Fact]
-        public void Requests_without_the_token_are_refused()
-        {
-            string supplier = Fixtures.Account(), purchases = Fixtures.Account();
-            var doc = Doc("Purchase_Master", "Purchase_Detail", "PI", purchases, supplier, (Fixtures.Item(), 1, 5));
-            doc.Remove("token"); doc["key"] = -5; doc["inv"] = -5;
-            Assert.Equal("In-Valid", Get("Purchase_Invoice_Update", ("json", doc.ToString())));
-            Assert.Equal("In-Valid", Get("IList_Data_Json", ("table", "Find Invoice"), ("json", Json(new { type = "Sales_Master", record = "top 10", account = supplier,
-                from = "", to = "", invoice = "", bookno = "", netamount = "", warehouse = "", city = "", mode = "" }))));
         }
 
         // ---------- job 14: purchase invoices from arrivals ----------
