@@ -46,28 +46,28 @@ namespace WorkShop_Services
             obj["Master"] = Regex.Replace(Convert.ToString(obj["Master"]), @"[^\w.]", "");
             obj["Detail"] = Regex.Replace(Convert.ToString(obj["Detail"]), @"[^\w.]", "");
 
-            int i = 0, j = 0, ledg = 0, tot = 0;
+            int result = 0, affected = 0, entryNo = 0, logged = 0;
             int inv = Convert.ToInt32(obj["inv"].ToString());
             string errMsg = "";
             DataSet ds = new DataSet();
             SqlTransaction tran = null;
 
-            string str1 = " insert into " + obj["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate," +
+            string insertDetail = " insert into " + obj["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate," +
                                                       "dscr_p,disc,ntamt) values  (@key,@sno,@item,@partno,@brand,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)";
 
-            string str2 = "insert into stock(pidno,cidno,edate,refno,estatus,product,description,subdesc,rec,loose_rec,iss,loose_iss,rate,gross_amount," +
+            string insertStock = "insert into stock(pidno,cidno,edate,refno,estatus,product,description,subdesc,rec,loose_rec,iss,loose_iss,rate,gross_amount," +
                           "disc_rate,disc_p,disc,net_amount,acode,inv_disc)   values " +
                           "(@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@sub,@rec,@loose_rec,@iss,@loose_iss,@rate,@amt,@disc_rate,@disc_p,@disc,@amount,@acode,@inv_disc)";
 
-            string str3 = "  Update " + obj["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,mrdminv_no=@vno,acode=@debit,c_code=@credit,duedate=@duedate,days=@days,"
+            string updateMaster = "  Update " + obj["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,mrdminv_no=@vno,acode=@debit,c_code=@credit,duedate=@duedate,days=@days,"
                         + "prtclar=@remarks,  amtgrs=@gross,disc=@disc,dscr_p=@dscr_p,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt,"
                         + "  itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,closed=@closed,collection=@collection,balance=@balance where key_pk=@key_pk";
 
-            string str4 = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)" +
+            string insertLedger = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)" +
                           "  values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
 
 
-            str1 = str1 + ";" + str2;
+            insertDetail = insertDetail + ";" + insertStock;
 
             string fillStr = "select distinct  sm.*  from " + obj["Master"] + " sm " +
                              "inner join " + obj["Detail"] + " sd on sm.key_pk=sd.key_fk" +
@@ -125,11 +125,11 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("type", type);
                         cm.Parameters.AddWithValue("ref", inv.ToString());
                         cm.Parameters.AddWithValue("pidno", key);
-                        ledg = Convert.ToInt32(cm.ExecuteScalar());
+                        entryNo = Convert.ToInt32(cm.ExecuteScalar());
                     }
 
 
-                    using (cm = new SqlCommand(str3, con, tran))
+                    using (cm = new SqlCommand(updateMaster, con, tran))
                     {
                         cm.Parameters.AddWithValue("key_pk", key);
                         cm.Parameters.AddWithValue("invtype", obj["invtype"].ToString());
@@ -158,11 +158,11 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("collection", obj["collection"] == null ? System.DBNull.Value : (object)Convert.ToDecimal(obj["collection"].ToString()));
                         cm.Parameters.AddWithValue("balance", obj["balance"] == null ? System.DBNull.Value : (object)Convert.ToDecimal(obj["balance"].ToString()));
 
-                        j = Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected = Convert.ToInt32(cm.ExecuteNonQuery());
                     }
 
 
-                    if (j > 0)
+                    if (affected > 0)
                     {
 
                         using (cm = new SqlCommand(delString, con, tran))
@@ -172,7 +172,7 @@ namespace WorkShop_Services
                         }
 
 
-                        using (cm = new SqlCommand(str1, con, tran))
+                        using (cm = new SqlCommand(insertDetail, con, tran))
                         {
 
                             cm.Parameters.Add("key", SqlDbType.Int);
@@ -225,15 +225,15 @@ namespace WorkShop_Services
                                 cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
                                 cm.Parameters["inv_disc"].Value = Convert.ToDecimal(obj["disc_per"].ToString());
 
-                                j = j + cm.ExecuteNonQuery();
+                                affected = affected + cm.ExecuteNonQuery();
 
                             }
                         }
 
-                        if (j > 0)
+                        if (affected > 0)
                         {
 
-                            using (cm = new SqlCommand(str4, con, tran))
+                            using (cm = new SqlCommand(insertLedger, con, tran))
                             {
 
                                 cm.Parameters.Add("edate", SqlDbType.DateTime);
@@ -266,15 +266,15 @@ namespace WorkShop_Services
                                     cm.Parameters["pidno"].Value = key;
                                     cm.Parameters["per"].Value = dr["per"];
                                     cm.Parameters["posted"].Value = dr["posted"];
-                                    cm.Parameters["entryno"].Value = ledg == 0 ? System.DBNull.Value : (object)ledg;
+                                    cm.Parameters["entryno"].Value = entryNo == 0 ? System.DBNull.Value : (object)entryNo;
 
 
-                                    j = j + cm.ExecuteNonQuery();
+                                    affected = affected + cm.ExecuteNonQuery();
                                 }
                             }
 
 
-                            if (j > 0)
+                            if (affected > 0)
                             {
 
                                 using (adp = new SqlDataAdapter(fillStr + ";" + fillStrcln, con))
@@ -299,16 +299,16 @@ namespace WorkShop_Services
                                     cm.Parameters.AddWithValue("l_user", user);
                                     cm.Parameters.AddWithValue("data", xml);
                                     cm.Parameters.AddWithValue("users_id", userId);
-                                    tot = cm.ExecuteNonQuery();
+                                    logged = cm.ExecuteNonQuery();
                                 }
 
 
-                                if (tot > 0)
+                                if (logged > 0)
                                 {
 
 
                                     tran.Commit();
-                                    i = key;
+                                    result = key;
 
 
 
@@ -317,7 +317,7 @@ namespace WorkShop_Services
                                 {
 
                                     tran.Rollback();
-                                    i = 0;//fail
+                                    result = 0;//fail
 
                                 }
 
@@ -326,7 +326,7 @@ namespace WorkShop_Services
                             else
                             {
                                 tran.Rollback();
-                                i = 0;//fail
+                                result = 0;//fail
 
 
                             }
@@ -337,7 +337,7 @@ namespace WorkShop_Services
                         {
 
                             tran.Rollback();
-                            i = 0;//fail
+                            result = 0;//fail
 
 
                         }
@@ -346,7 +346,7 @@ namespace WorkShop_Services
                     else
                     {
                         tran.Rollback();
-                        i = 0;//fail
+                        result = 0;//fail
 
                     }
 
@@ -368,7 +368,7 @@ namespace WorkShop_Services
                     con.Close();
                 }
             }
-            return i.ToString();
+            return result.ToString();
         }
 
     }
