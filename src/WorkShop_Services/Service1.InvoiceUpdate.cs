@@ -30,10 +30,9 @@ namespace WorkShop_Services
             }
 
 
-            string Det = obj["Child"].ToString();
-            DataTable Dt = (DataTable)JsonConvert.DeserializeObject(Det, (typeof(DataTable)));
+            DataTable Dt = (DataTable)JsonConvert.DeserializeObject(obj["Child"].ToString(), typeof(DataTable));
 
-            DataTable LedgDt = (DataTable)JsonConvert.DeserializeObject(obj["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable LedgDt = (DataTable)JsonConvert.DeserializeObject(obj["Ledger"].ToString(), typeof(DataTable));
 
             string user = obj["User"].ToString();
             string org = obj["System"].ToString();
@@ -79,9 +78,9 @@ namespace WorkShop_Services
 
             string delDet = "Delete from " + obj["Detail"] + " where key_fk=" + key + ";";
 
-            string dell = "Delete from Ledger where type=@type and ref=" + Convert.ToInt32(obj["inv"].ToString()) +" and pidno=" + Convert.ToInt32(obj["key"].ToString()) + ";";
+            string dell = "Delete from Ledger where type=@type and ref=" + inv +" and pidno=" + key + ";";
 
-            string dels = "Delete from stock where estatus=@type and pidno=" + key + " and refno=" + Convert.ToInt32(obj["inv"].ToString()) + ";";
+            string dels = "Delete from stock where estatus=@type and pidno=" + key + " and refno=" + inv + ";";
 
             string delString = delDet + dels + dell;
 
@@ -158,7 +157,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("collection", obj["collection"] == null ? System.DBNull.Value : (object)Convert.ToDecimal(obj["collection"].ToString()));
                         cm.Parameters.AddWithValue("balance", obj["balance"] == null ? System.DBNull.Value : (object)Convert.ToDecimal(obj["balance"].ToString()));
 
-                        affected = Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected = cm.ExecuteNonQuery();
                     }
 
 
