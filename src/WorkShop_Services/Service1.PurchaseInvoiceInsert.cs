@@ -28,12 +28,12 @@ namespace WorkShop_Services
             string jsonData = dvm["Child"].ToString();
             DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(jsonData, (typeof(DataTable)));
 
-            DataTable dt2 = (DataTable)JsonConvert.DeserializeObject(dvm["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable ledger_table = (DataTable)JsonConvert.DeserializeObject(dvm["Ledger"].ToString(), (typeof(DataTable)));
 
             string session_user = dvm["User"].ToString(), sys = dvm["System"].ToString(), type = dvm["Type"].ToString();
             string edate = dvm["edate"].ToString(), warehousee = dvm["warehouse"].ToString();
 
-            int res = 0, rest = 0, ress = 0, max = 0, maxx = 0, maxxx = 0;
+            int result = 0, logged = 0, affected = 0, key_pk = 0, invoice_no = 0, entry_no = 0;
             string errorm = "";
 
             DataSet dsp = new DataSet();
@@ -63,8 +63,8 @@ namespace WorkShop_Services
             string ledger_In = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) " +
  " values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
 
-            string searchs = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-            string searchss = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+            string master_select = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+            string detail_select = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
 
             string remark = dvm["remarks"].ToString().Trim();
 
@@ -79,30 +79,30 @@ namespace WorkShop_Services
                     cm = new SqlCommand("select top 1 isnull(entryno,0)+1 from Ledger order by entryno desc;", con, trn);
                     using (cm)
                     {
-                        maxxx = Convert.ToInt32(cm.ExecuteScalar());
+                        entry_no = Convert.ToInt32(cm.ExecuteScalar());
                     }
 
                     cm = new SqlCommand(@" select top 1 invoice_no from " + master + " order by invoice_no desc;", con, trn);
                     using (cm)
                     {
-                        maxx = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                        invoice_no = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
 
                     cm = new SqlCommand(@" select top 1 key_pk from " + master + " order by key_pk desc;", con, trn);
                     using (cm)
                     {
-                        max = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                        key_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
 
                     cm = new SqlCommand(sqll_in, con, trn);
                     using (cm)
                     {
-                        cm.Parameters.AddWithValue("key_pk", max);
+                        cm.Parameters.AddWithValue("key_pk", key_pk);
                         cm.Parameters.AddWithValue("userno", dvm["UserId"].ToString());
                         cm.Parameters.AddWithValue("invtype", dvm["invtype"].ToString());
                         cm.Parameters.AddWithValue("edate", dvm["edate"].ToString());
                         cm.Parameters.AddWithValue("date", dvm["edate"].ToString());
-                        cm.Parameters.AddWithValue("invoice", maxx);
+                        cm.Parameters.AddWithValue("invoice", invoice_no);
                         cm.Parameters.AddWithValue("vno", dvm["vno"].ToString());
                         cm.Parameters.AddWithValue("debit", dvm["debit"].ToString());
                         cm.Parameters.AddWithValue("credit", dvm["credit"].ToString());
@@ -131,9 +131,9 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("collection", (dvm["collection"] == null) ? DBNull.Value : (object)Convert.ToDecimal(dvm["collection"].ToString()));
                         cm.Parameters.AddWithValue("balance", (dvm["balance"] == null) ? DBNull.Value : (object)Convert.ToDecimal(dvm["balance"].ToString()));
 
-                        ress = Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected = Convert.ToInt32(cm.ExecuteNonQuery());
                     }
-                    if (ress > 0)
+                    if (affected > 0)
                     {
                         string sqll_ins = sql_in + ";" + stock_A;
 
@@ -170,7 +170,7 @@ namespace WorkShop_Services
 
                             foreach (DataRow dr in dataTable.Rows)
                             {
-                                cm.Parameters["key"].Value = max;
+                                cm.Parameters["key"].Value = key_pk;
                                 cm.Parameters["sno"].Value = Convert.ToInt32(dr["sno"]);
                                 cm.Parameters["item"].Value = Convert.ToInt32(dr["item"]);
                                 cm.Parameters["partno"].Value = Convert.ToString(dr["partno"]);
@@ -194,7 +194,7 @@ namespace WorkShop_Services
 
                                 cm.Parameters["edate"].Value = edate;
 
-                                cm.Parameters["refno"].Value = maxx;
+                                cm.Parameters["refno"].Value = invoice_no;
 
                                 cm.Parameters["type"].Value = type;
 
@@ -206,10 +206,10 @@ namespace WorkShop_Services
                                 cm.Parameters["warehouse"].Value = (warehousee.Trim() != String.Empty) ? (object)warehousee : (dr["warehouse"].ToString() == String.Empty) ? DBNull.Value : (object)Convert.ToInt32(dr["warehouse"]);
                                 cm.Parameters["inv_disc"].Value = Convert.ToDecimal(dvm["disc_per"].ToString());
 
-                                ress = ress + cm.ExecuteNonQuery();
+                                affected = affected + cm.ExecuteNonQuery();
                             }
                         }
-                        if (ress > 0)
+                        if (affected > 0)
                         {
                             cm = new SqlCommand(ledger_In, con, trn);
                             using (cm)
@@ -229,31 +229,31 @@ namespace WorkShop_Services
                                 cm.Parameters.Add("posted", SqlDbType.Int);
                                 cm.Parameters.Add("entryno", SqlDbType.Int);
 
-                                foreach (DataRow dr in dt2.Rows)
+                                foreach (DataRow dr in ledger_table.Rows)
                                 {
                                     cm.Parameters["edate"].Value = dr["edate"];
                                     cm.Parameters["desc"].Value = dr["description"] + ((remark == "") ? "" : "(" + remark + ")");
                                     cm.Parameters["det"].Value = dr["details"] + ((remark == "") ? "" : "(" + remark + ")");
                                     cm.Parameters["type"].Value = dr["type"];
-                                    cm.Parameters["ref"].Value = maxx;
+                                    cm.Parameters["ref"].Value = invoice_no;
                                     cm.Parameters["mrd"].Value = dr["mrd"];
                                     cm.Parameters["d_acode"].Value = dr["d_acode"].ToString().Trim();
                                     cm.Parameters["d_amt"].Value = Convert.ToDecimal(dr["d_amt"]);
                                     cm.Parameters["c_acode"].Value = dr["c_acode"].ToString().Trim();
                                     cm.Parameters["c_amt"].Value = Convert.ToDecimal(dr["c_amt"]);
-                                    cm.Parameters["pidno"].Value = max;
+                                    cm.Parameters["pidno"].Value = key_pk;
                                     cm.Parameters["per"].Value = dr["per"];
                                     cm.Parameters["posted"].Value = dr["posted"];
-                                    cm.Parameters["entryno"].Value = maxxx;
+                                    cm.Parameters["entryno"].Value = entry_no;
 
-                                    ress = ress + cm.ExecuteNonQuery();
+                                    affected = affected + cm.ExecuteNonQuery();
                                 }
                             }
-                            if (ress > 0)
+                            if (affected > 0)
                             {
-                                searchs = searchs + maxx;
-                                searchss = searchss + maxx;
-                                using (adp = new SqlDataAdapter(searchs + ";" + searchss, con))
+                                master_select = master_select + invoice_no;
+                                detail_select = detail_select + invoice_no;
+                                using (adp = new SqlDataAdapter(master_select + ";" + detail_select, con))
                                 {
                                     adp.SelectCommand.Transaction = trn;
                                     cmd = new SqlCommandBuilder(adp);
@@ -266,44 +266,44 @@ namespace WorkShop_Services
                                 cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@edate,@s_user,@l_user,'New Entry',@data)", con, trn);
                                 using (cm)
                                 {
-                                    cm.Parameters.AddWithValue("entry", maxx);
+                                    cm.Parameters.AddWithValue("entry", invoice_no);
                                     cm.Parameters.AddWithValue("type", type);
                                     cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                     cm.Parameters.AddWithValue("s_user", sys);
                                     cm.Parameters.AddWithValue("l_user", session_user);
                                     cm.Parameters.AddWithValue("data", jsons);
-                                    rest = cm.ExecuteNonQuery();
+                                    logged = cm.ExecuteNonQuery();
                                 }
-                                if (rest > 0)
+                                if (logged > 0)
                                 {
                                     trn.Commit();
 
                                     Update_Stock(dataTable);
-                                    res = maxx;
+                                    result = invoice_no;
                                 }
                                 else
                                 {
                                     trn.Rollback();
-                                    res = 0;
+                                    result = 0;
                                 }
                             }
                             else
                             {
                                 trn.Rollback();
-                                res = 0;
+                                result = 0;
                             }
 
                         }
                         else
                         {
                             trn.Rollback();
-                            res = 0;
+                            result = 0;
                         }
                     }
                     else
                     {
                         trn.Rollback();
-                        res = 0;
+                        result = 0;
                     }
                 }
             }
@@ -324,7 +324,7 @@ namespace WorkShop_Services
                 }
             }
 
-            return res.ToString();
+            return result.ToString();
         }
     }
 }
