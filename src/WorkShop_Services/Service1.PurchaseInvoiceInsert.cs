@@ -25,10 +25,9 @@ namespace WorkShop_Services
                 return json;
             }
 
-            string jsonData = dvm["Child"].ToString();
-            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(jsonData, (typeof(DataTable)));
+            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(dvm["Child"].ToString(), typeof(DataTable));
 
-            DataTable ledger_table = (DataTable)JsonConvert.DeserializeObject(dvm["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable ledger_table = (DataTable)JsonConvert.DeserializeObject(dvm["Ledger"].ToString(), typeof(DataTable));
 
             string session_user = dvm["User"].ToString(), sys = dvm["System"].ToString(), type = dvm["Type"].ToString();
             string edate = dvm["edate"].ToString(), warehousee = dvm["warehouse"].ToString();
@@ -57,8 +56,6 @@ namespace WorkShop_Services
            " values ";
 
             string sql_m_in = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@vno,@debit,@credit,@duedate,@days,@remarks,@warehouse,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@auth_by,@closed,@users,@quotation_no,@collection,@balance); ";
-
-            string sqll_in = sql_m + sql_m_in;
 
             string ledger_In = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) " +
  " values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
@@ -94,7 +91,7 @@ namespace WorkShop_Services
                         key_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
 
-                    cm = new SqlCommand(sqll_in, con, trn);
+                    cm = new SqlCommand(sql_m + sql_m_in, con, trn);
                     using (cm)
                     {
                         cm.Parameters.AddWithValue("key_pk", key_pk);
@@ -131,13 +128,11 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("collection", (dvm["collection"] == null) ? DBNull.Value : (object)Convert.ToDecimal(dvm["collection"].ToString()));
                         cm.Parameters.AddWithValue("balance", (dvm["balance"] == null) ? DBNull.Value : (object)Convert.ToDecimal(dvm["balance"].ToString()));
 
-                        affected = Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected = cm.ExecuteNonQuery();
                     }
                     if (affected > 0)
                     {
-                        string sqll_ins = sql_in + ";" + stock_A;
-
-                        cm = new SqlCommand(sqll_ins, con, trn);
+                        cm = new SqlCommand(sql_in + ";" + stock_A, con, trn);
                         using (cm)
                         {
                             cm.Parameters.Add("key", SqlDbType.Int);
