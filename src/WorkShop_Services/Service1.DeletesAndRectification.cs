@@ -41,12 +41,12 @@ namespace WorkShop_Services
 
             DataTable table = new DataTable();
             string d_cmd = "Delete from " + json["Detail"] + " where key_fk=" + pid+";";
-            string d_st = "Delete from Ledger where type=@type and ref=" + inv + " and pidno=" + pid ;
+            string l_cmd = "Delete from Ledger where type=@type and ref=" + inv + " and pidno=" + pid ;
             string m_cmd = "Delete from "+json["Master"] + " where key_pk="+pid +";";
 
-            string stcok = "Delete from stock where estatus=@type and pidno=" + pid + ";";
+            string s_cmd = "Delete from stock where estatus=@type and pidno=" + pid + ";";
 
-            string cmdtext = d_cmd + stcok+ d_st + m_cmd;
+            string cmdtext = d_cmd + s_cmd+ l_cmd + m_cmd;
 
             DataSet ds = new DataSet();
             try
@@ -235,10 +235,10 @@ namespace WorkShop_Services
             string log_data = "";
 
           
-            string d_st = "Delete from Ledger where type=@type and ref=" + inv + " and pidno=" + pid;
+            string l_cmd = "Delete from Ledger where type=@type and ref=" + inv + " and pidno=" + pid;
             string m_cmd = "Delete from General_Journal where key_pk=" + pid + ";";
 
-            string cmdtext =  d_st + m_cmd;
+            string cmdtext =  l_cmd + m_cmd;
 
             DataSet ds = new DataSet();
             try
@@ -434,15 +434,15 @@ namespace WorkShop_Services
        
         private void Update_Stock(DataTable table)
         {
-            string cm = "";
+            string product_inserts = "";
             foreach(DataRow row in table.Rows)
             {
-                cm= cm + " insert into @product(idno) values(" + row["item"] + ");";
+                product_inserts= product_inserts + " insert into @product(idno) values(" + row["item"] + ");";
             }
 
             string cmd1 = " declare @stock table(product int,pu_last numeric(14,2),Inhand numeric(14,2),stock_value numeric(14,2))" +
              " declare @rowid int;declare @count int;declare @pid int;" +
-             "  declare @product table(rowid int identity(1,1),idno int) "+ cm + "    set @rowid="+table.Rows.Count+";set @count=0;" +
+             "  declare @product table(rowid int identity(1,1),idno int) "+ product_inserts + "    set @rowid="+table.Rows.Count+";set @count=0;" +
              " while (@count<>@rowid)begin set @count=@count+1; set @pid=(select p.idno from @product p where p.rowid=@count)" +
              " insert into @stock(product,pu_last,Inhand,stock_value)" +
              " Select top 1 product,rate,cumulative, case when cumulative>0 and qty>=cumulative then cumulative*rate when cumulative>0 and qty<cumulative then qty*rate else 0 end as closing_stock from (" +
