@@ -32,15 +32,15 @@ namespace WorkShop_Services
 
             int result = 0;
             int res = 0;
-            int re1 = 0;
-            int invno1 = 0;
-            int incr = 0;
+            int invoice_no = 0;
+            int key_pk = 0;
+            int logged = 0;
 
             string mess = "";
             DataSet ds = new DataSet();
             SqlTransaction transaction = null;
 
-            string q1 = " insert into " + master["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values  (@key,@sno,@item,@partno,@brand,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)";
+            string detail_insert = " insert into " + master["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values  (@key,@sno,@item,@partno,@brand,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)";
 
             string sql = " insert into " + master["Master"] + "(key_pk,invtype,clkdate,date,invoice_no,mrdminv_no,acode," +
              "c_code,duedate,days,prtclar,warehouse,amtgrs,disc,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,quotation_no,closed,users) " +
@@ -59,17 +59,17 @@ namespace WorkShop_Services
 
                     transaction = con.BeginTransaction();
                     cm = new SqlCommand(" select top 1 " + "invoice_no" + " from " + master["Master"] + "  order by invoice_no desc;", con, transaction);
-                    re1 = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                    invoice_no = Convert.ToInt32(cm.ExecuteScalar()) + 1;
 
                     cm = new SqlCommand(" select top 1 " + "key_pk" + " from " + master["Master"] + " order by invoice_no desc;", con, transaction);
-                    invno1 = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                    key_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1;
 
                     cm = new SqlCommand(J, con, transaction);
-                    cm.Parameters.AddWithValue("key_pk", invno1);
+                    cm.Parameters.AddWithValue("key_pk", key_pk);
                     cm.Parameters.AddWithValue("invtype", master["invtype"].ToString());
                     cm.Parameters.AddWithValue("edate", master["edate"].ToString());
                     cm.Parameters.AddWithValue("date", master["edate"].ToString());
-                    cm.Parameters.AddWithValue("invoice", re1);
+                    cm.Parameters.AddWithValue("invoice", invoice_no);
                     cm.Parameters.AddWithValue("vno", master["vno"].ToString());
                     cm.Parameters.AddWithValue("debit", (master["debit"].ToString() == string.Empty) ? DBNull.Value : (object)master["debit"].ToString());
                     cm.Parameters.AddWithValue("credit", master["credit"].ToString());
@@ -97,7 +97,7 @@ namespace WorkShop_Services
                     res = Convert.ToInt32(cm.ExecuteNonQuery());
                     if (res > 0)
                     {
-                        cm = new SqlCommand(q1, con, transaction);
+                        cm = new SqlCommand(detail_insert, con, transaction);
                         {
                             cm.Parameters.Add("key", SqlDbType.Int);
                             cm.Parameters.Add("sno", SqlDbType.Int);
@@ -116,7 +116,7 @@ namespace WorkShop_Services
 
                             foreach (DataRow row in dt.Rows)
                             {
-                                cm.Parameters["key"].Value = invno1;
+                                cm.Parameters["key"].Value = key_pk;
                                 cm.Parameters["sno"].Value = Convert.ToInt32(row["sno"]);
                                 cm.Parameters["item"].Value = Convert.ToInt32(row["item"]);
                                 cm.Parameters["partno"].Value = Convert.ToString(row["partno"]);
@@ -135,8 +135,8 @@ namespace WorkShop_Services
                         }
                         if (res > 0)
                         {
-                            master_select = master_select + invno1;
-                            detail_select = detail_select + invno1;
+                            master_select = master_select + key_pk;
+                            detail_select = detail_select + key_pk;
                             using (adp = new SqlDataAdapter(master_select + ";" + detail_select, con))
                             {
                                 adp.SelectCommand.Transaction = transaction;
@@ -148,17 +148,17 @@ namespace WorkShop_Services
                             json = JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
 
                             cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@logdate,@s_user,@l_user,'New Entry',@data)", con, transaction);
-                            cm.Parameters.AddWithValue("entry", re1);
+                            cm.Parameters.AddWithValue("entry", invoice_no);
                             cm.Parameters.AddWithValue("type", type);
                             cm.Parameters.AddWithValue("logdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                             cm.Parameters.AddWithValue("s_user", system);
                             cm.Parameters.AddWithValue("l_user", user);
                             cm.Parameters.AddWithValue("data", json);
-                            incr = cm.ExecuteNonQuery();
-                            if (incr > 0)
+                            logged = cm.ExecuteNonQuery();
+                            if (logged > 0)
                             {
                                 transaction.Commit();
-                                result = re1;
+                                result = invoice_no;
                             }
                             else
                             {
@@ -215,7 +215,7 @@ namespace WorkShop_Services
 
             int result = 0;
             int res = 0;
-            int incr = 0;
+            int logged = 0;
             int inv = Convert.ToInt32(master["inv"].ToString());
 
             string delq = "Delete from " + master["Detail"] + " where key_fk=" + key + ";";
@@ -224,8 +224,8 @@ namespace WorkShop_Services
             DataSet ds = new DataSet();
             SqlTransaction transaction = null;
 
-            string q = "  Update " + master["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,mrdminv_no=@vno,acode=@debit,c_code=@credit,duedate=@duedate,days=@days,prtclar=@remarks,  warehouse=@warehouse,amtgrs=@gross,disc=@disc,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt,  itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,closed=@closed where key_pk=@key_pk";
-            string q1 = " insert into " + master["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values  (@key,@sno,@item,@partno,@brand,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)";
+            string master_update = "  Update " + master["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,mrdminv_no=@vno,acode=@debit,c_code=@credit,duedate=@duedate,days=@days,prtclar=@remarks,  warehouse=@warehouse,amtgrs=@gross,disc=@disc,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt,  itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,closed=@closed where key_pk=@key_pk";
+            string detail_insert = " insert into " + master["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values  (@key,@sno,@item,@partno,@brand,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)";
             string master_select = "select distinct  sm.*  from " + master["Master"] + " sm inner join " + master["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key;
             string detail_select = "select distinct  sd.*  from " + master["Master"] + " sm inner join " + master["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key;
 
@@ -235,7 +235,7 @@ namespace WorkShop_Services
                 {
                     con.Open();
                     transaction = con.BeginTransaction();
-                    cm = new SqlCommand(q, con, transaction);
+                    cm = new SqlCommand(master_update, con, transaction);
                     cm.Parameters.AddWithValue("key_pk", key);
                     cm.Parameters.AddWithValue("invtype", master["invtype"].ToString());
                     cm.Parameters.AddWithValue("edate", master["edate"].ToString());
@@ -266,7 +266,7 @@ namespace WorkShop_Services
                         cm = new SqlCommand(delq, con, transaction);
                         cm.ExecuteNonQuery();
 
-                        cm = new SqlCommand(q1, con, transaction);
+                        cm = new SqlCommand(detail_insert, con, transaction);
                         {
                             cm.Parameters.Add("key", SqlDbType.Int);
                             cm.Parameters.Add("sno", SqlDbType.Int);
@@ -322,8 +322,8 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("s_user", system);
                             cm.Parameters.AddWithValue("l_user", user);
                             cm.Parameters.AddWithValue("data", json);
-                            incr = cm.ExecuteNonQuery();
-                            if (incr > 0)
+                            logged = cm.ExecuteNonQuery();
+                            if (logged > 0)
                             {
                                 transaction.Commit();
                                 result = key;
@@ -373,7 +373,7 @@ namespace WorkShop_Services
             {
                 int result = 0;
                 JObject master = JObject.Parse(jsondata);
-                int Data = Convert.ToInt32(master["inv"].ToString());
+                int inv = Convert.ToInt32(master["inv"].ToString());
                 string user = master["User"].ToString();
                 string system = master["System"].ToString();
                 int key = Convert.ToInt32(master["key"].ToString());
@@ -386,7 +386,7 @@ namespace WorkShop_Services
                 string sql = master_select + ";" + detail_select;
                 SqlTransaction transaction = null;
 
-                string first = "";
+                string log_data = "";
                 string delq = "Delete from " + master["Detail"] + " where key_fk=" + key + ";";
                 string delq2 = "Delete from " + master["Master"] + " where key_pk=" + key + ";";
                 string delq3 = delq + ";" + delq2;
@@ -407,23 +407,23 @@ namespace WorkShop_Services
                         {
                             cmd = new SqlCommandBuilder(adp);
                             adp.Fill(ds);
-                            first = JsonConvert.SerializeObject(ds.Tables[0]);
-                            var result3 = new
+                            log_data = JsonConvert.SerializeObject(ds.Tables[0]);
+                            var auditRecord = new
                             {
-                                master1 = first,
+                                master1 = log_data,
                                 master2 = JsonConvert.SerializeObject(ds.Tables[1])
                             };
 
-                            first = JsonConvert.SerializeObject(result3);
+                            log_data = JsonConvert.SerializeObject(auditRecord);
                         }
                         transaction = con.BeginTransaction();
                         cm = new SqlCommand("Insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@logdate,@s_user,@l_user,'Delete Entry',@data)", con, transaction);
-                        cm.Parameters.AddWithValue("entry", Data);
+                        cm.Parameters.AddWithValue("entry", inv);
                         cm.Parameters.AddWithValue("type", type);
                         cm.Parameters.AddWithValue("logdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         cm.Parameters.AddWithValue("s_user", system);
                         cm.Parameters.AddWithValue("l_user", user);
-                        cm.Parameters.AddWithValue("data", first);
+                        cm.Parameters.AddWithValue("data", log_data);
                         cm.ExecuteNonQuery();
 
                         cm = new SqlCommand(delq3, con, transaction);
@@ -432,7 +432,7 @@ namespace WorkShop_Services
                         {
                             transaction.Commit();
                             Update_Stock(dtr);
-                            result = Data;
+                            result = inv;
                         }
                         else
                         {
