@@ -20,7 +20,7 @@ namespace WorkShop_Services
         {
             JObject master = JObject.Parse(json);
             string childData = master["Child"].ToString();
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(childData, (typeof(DataTable)));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(childData, typeof(DataTable));
             string user = master["User"].ToString();
             string system = master["System"].ToString();
             string type = master["Type"].ToString();
@@ -48,7 +48,6 @@ namespace WorkShop_Services
 
             string sql1 = " (@key_pk,@invtype,@edate,@date,@invoice,@vno,@debit,@credit,@duedate,@days,@remarks,@warehouse,@gross,@disc,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@quotation_no,@closed,@users); ";
 
-            string J = sql + sql1;
             string master_select = "select distinct  sm.*  from " + master["Master"] + " sm inner join " + master["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
             string detail_select = "select distinct  sd.*  from " + master["Master"] + " sm inner join " + master["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
             try
@@ -64,7 +63,7 @@ namespace WorkShop_Services
                     cm = new SqlCommand(" select top 1 " + "key_pk" + " from " + master["Master"] + " order by invoice_no desc;", con, transaction);
                     key_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1;
 
-                    cm = new SqlCommand(J, con, transaction);
+                    cm = new SqlCommand(sql + sql1, con, transaction);
                     cm.Parameters.AddWithValue("key_pk", key_pk);
                     cm.Parameters.AddWithValue("invtype", master["invtype"].ToString());
                     cm.Parameters.AddWithValue("edate", master["edate"].ToString());
@@ -92,9 +91,9 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("qty", master["qty"].ToString());
                     cm.Parameters.AddWithValue("quotation_no", (master["quotation_no"] == null) ? DBNull.Value : (object)Convert.ToInt32(master["quotation_no"].ToString()));
                     cm.Parameters.AddWithValue("closed", (master["closed"] == null) ? DBNull.Value : (object)Convert.ToInt32(master["closed"].ToString()));
-                    cm.Parameters.AddWithValue("users", (master["UserId"] != null) ? Convert.ToString(master["UserId"].ToString()) : (object)DBNull.Value);
+                    cm.Parameters.AddWithValue("users", (master["UserId"] != null) ? master["UserId"].ToString() : (object)DBNull.Value);
 
-                    res = Convert.ToInt32(cm.ExecuteNonQuery());
+                    res = cm.ExecuteNonQuery();
                     if (res > 0)
                     {
                         cm = new SqlCommand(detail_insert, con, transaction);
@@ -203,7 +202,7 @@ namespace WorkShop_Services
         {
             JObject master = JObject.Parse(json);
             string childData = master["Child"].ToString();
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(childData, (typeof(DataTable)));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(childData, typeof(DataTable));
             string user = master["User"].ToString();
             string system = master["System"].ToString();
             int key = Convert.ToInt32(master["key"].ToString());
@@ -260,7 +259,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("itp_amt", master["itnet"].ToString());
                     cm.Parameters.AddWithValue("total", master["total"].ToString());
                     cm.Parameters.AddWithValue("closed", (master["closed"] == null) ? DBNull.Value : (object)Convert.ToInt32(master["closed"].ToString()));
-                    res = Convert.ToInt32(cm.ExecuteNonQuery());
+                    res = cm.ExecuteNonQuery();
                     if (res > 0)
                     {
                         cm = new SqlCommand(delq, con, transaction);
