@@ -157,29 +157,29 @@ public string Report_Quotation(string json)
             String type = all["Type"].ToString();
             String edate = all["edate"].ToString();
             int Entry_No = 0;
-            int flag = 0;
+            int affected = 0;
             int result = 0;
             int Log_insert = 0;
-            int Akey_pk = 0;
+            int Invoice_No = 0;
             String errmsg = "";
             DataSet dataSet = new DataSet();
             SqlTransaction tran = null;
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
-            String strm = " insert into " + all["Detail"]+"(key_fk,acitno,prtno,bn,maker,model,invdesc,qty,rate,amount) values  (@key,@item,@partno,@brand,@maker,@model,@desc,@qty,@rate,@amount)";
-            String str1 = " insert into " + all["Master"]+"(key_pk,clkdate,date,invoice_no,prtclar,citmno,closed,users,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,acode) values ";
-            String str2 = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@closed,@users,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@acode); ";
-            String str12 = str1 + str2;
+            String detail_insert = " insert into " + all["Detail"]+"(key_fk,acitno,prtno,bn,maker,model,invdesc,qty,rate,amount) values  (@key,@item,@partno,@brand,@maker,@model,@desc,@qty,@rate,@amount)";
+            String master_insert = " insert into " + all["Master"]+"(key_pk,clkdate,date,invoice_no,prtclar,citmno,closed,users,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,acode) values ";
+            String master_values = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@closed,@users,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@acode); ";
+            String str12 = master_insert + master_values;
 
-            String sql1 = "select distinct  sm.*  from " + all["Master"] + " sm inner join " + all["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-            String sql2 = "select distinct  sd.*  from " + all["Master"] + " sm inner join " + all["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+            String master_select = "select distinct  sm.*  from " + all["Master"] + " sm inner join " + all["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+            String detail_select = "select distinct  sd.*  from " + all["Master"] + " sm inner join " + all["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
             try
             {
                 using (con = new SqlConnection(cs))
                 {
                     con.Open();
                     tran = con.BeginTransaction();
-                    using (cm = new SqlCommand(" select top 1 invoice_no from " + all["Master"] + "  order by invoice_no desc;", con, tran)) { Akey_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1; }
+                    using (cm = new SqlCommand(" select top 1 invoice_no from " + all["Master"] + "  order by invoice_no desc;", con, tran)) { Invoice_No = Convert.ToInt32(cm.ExecuteScalar()) + 1; }
                     using (cm = new SqlCommand(" select top 1 key_pk from " + all["Master"]+ " order by invoice_no desc;", con, tran)) { Entry_No = Convert.ToInt32(cm.ExecuteScalar()) + 1; }
 
 
@@ -190,7 +190,7 @@ public string Report_Quotation(string json)
                         cm.Parameters.AddWithValue("key_pk", Entry_No);
                         cm.Parameters.AddWithValue("edate", all["edate"].ToString());
                         cm.Parameters.AddWithValue("date", all["edate"].ToString());
-                        cm.Parameters.AddWithValue("invoice", Akey_pk);
+                        cm.Parameters.AddWithValue("invoice", Invoice_No);
                         cm.Parameters.AddWithValue("acode", all["acode"].ToString());
                         cm.Parameters.AddWithValue("remarks", all["remarks"].ToString());
                         cm.Parameters.AddWithValue("qty", all["qty"].ToString());
@@ -209,11 +209,11 @@ public string Report_Quotation(string json)
                         cm.Parameters.AddWithValue("itpa", all["it_val"].ToString());
                         cm.Parameters.AddWithValue("itp_amt", all["itnet"].ToString());
                         cm.Parameters.AddWithValue("total", all["total"].ToString());
-                        flag += Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected += Convert.ToInt32(cm.ExecuteNonQuery());
                     }
-                    if (flag > 0)
+                    if (affected > 0)
                     {
-                        using (cm = new SqlCommand(strm, con, tran))
+                        using (cm = new SqlCommand(detail_insert, con, tran))
                         {
                             cm.Parameters.Add("key", System.Data.SqlDbType.Int);
                             cm.Parameters.Add("sno", System.Data.SqlDbType.Int);
@@ -240,14 +240,14 @@ public string Report_Quotation(string json)
                                 cm.Parameters["qty"].Value = Convert.ToDecimal(R["qty"]);
                                 cm.Parameters["rate"].Value = Convert.ToDecimal(R["rate"]);
                                 cm.Parameters["amount"].Value = Convert.ToDecimal(R["amount"]);
-                                flag += cm.ExecuteNonQuery();
+                                affected += cm.ExecuteNonQuery();
                             }
                         }
-                        if (flag > 0)
+                        if (affected > 0)
                         {
-                            sql1 = sql1 + Akey_pk;
-                            sql2 = sql2 + Akey_pk;
-                            using (adp = new SqlDataAdapter(sql1 + ";" + sql2, con))
+                            master_select = master_select + Invoice_No;
+                            detail_select = detail_select + Invoice_No;
+                            using (adp = new SqlDataAdapter(master_select + ";" + detail_select, con))
                             {
                                 adp.SelectCommand.Transaction = tran;
                                 cmd = new SqlCommandBuilder(adp);
@@ -259,7 +259,7 @@ public string Report_Quotation(string json)
                             String data = JsonConvert.SerializeObject(dataSet, Newtonsoft.Json.Formatting.Indented);
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@logdate,@s_user,@l_user,'New Entry',@data)", con, tran))
                             {
-                                cm.Parameters.AddWithValue("entry", Akey_pk);
+                                cm.Parameters.AddWithValue("entry", Invoice_No);
                                 cm.Parameters.AddWithValue("type", type);
                                 cm.Parameters.AddWithValue("logdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", system);
@@ -272,7 +272,7 @@ public string Report_Quotation(string json)
 
 
                                 tran.Commit();
-                                result = Akey_pk;
+                                result = Invoice_No;
                             }
                             else
                             {
