@@ -150,8 +150,7 @@ public string Report_Quotation(string json)
                 json = "In-Valid";
                 return json;
             }
-            String str = all["Child"].ToString();
-            DataTable dt_grid = (DataTable)JsonConvert.DeserializeObject(str, (typeof(DataTable)));
+            DataTable dt_grid = (DataTable)JsonConvert.DeserializeObject(all["Child"].ToString(), typeof(DataTable));
             String user = all["User"].ToString();
             String system = all["System"].ToString();
             String type = all["Type"].ToString();
@@ -169,7 +168,6 @@ public string Report_Quotation(string json)
             String detail_insert = " insert into " + all["Detail"]+"(key_fk,acitno,prtno,bn,maker,model,invdesc,qty,rate,amount) values  (@key,@item,@partno,@brand,@maker,@model,@desc,@qty,@rate,@amount)";
             String master_insert = " insert into " + all["Master"]+"(key_pk,clkdate,date,invoice_no,prtclar,citmno,closed,users,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,acode) values ";
             String master_values = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@closed,@users,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@acode); ";
-            String str12 = master_insert + master_values;
 
             String master_select = "select distinct  sm.*  from " + all["Master"] + " sm inner join " + all["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
             String detail_select = "select distinct  sd.*  from " + all["Master"] + " sm inner join " + all["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
@@ -185,7 +183,7 @@ public string Report_Quotation(string json)
 
 
 
-                    using (cm = new SqlCommand(str12, con, tran))
+                    using (cm = new SqlCommand(master_insert + master_values, con, tran))
                     {
                         cm.Parameters.AddWithValue("key_pk", Entry_No);
                         cm.Parameters.AddWithValue("edate", all["edate"].ToString());
@@ -209,7 +207,7 @@ public string Report_Quotation(string json)
                         cm.Parameters.AddWithValue("itpa", all["it_val"].ToString());
                         cm.Parameters.AddWithValue("itp_amt", all["itnet"].ToString());
                         cm.Parameters.AddWithValue("total", all["total"].ToString());
-                        affected += Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected += cm.ExecuteNonQuery();
                     }
                     if (affected > 0)
                     {
