@@ -28,9 +28,9 @@ namespace WorkShop_Services
             string OType = jarray["Type"].ToString();
             string edate = jarray["edate"].ToString();
 
-            int cnt = 0;
-            int cnty = 0;
-            int cnty1 = 0;
+            int result = 0;
+            int affected = 0;
+            int logged = 0;
             int inv = Convert.ToInt32(jarray["inv"].ToString());
             string ret = "";
             jarray["Master"] = Regex.Replace(Convert.ToString(jarray["Master"]), @"[^\w.]", "");
@@ -38,19 +38,19 @@ namespace WorkShop_Services
             string query = "Delete from " + jarray["Detail"] + " where key_fk=" + key + ";";
             DataSet ds = new DataSet();
             SqlTransaction tran = null;
-            string strqryc = " insert into " + jarray["Detail"] + "(key_fk,acitno,prtno,bn,maker,model,invdesc,qty,rate,amount)"+
+            string detail_insert = " insert into " + jarray["Detail"] + "(key_fk,acitno,prtno,bn,maker,model,invdesc,qty,rate,amount)"+
                           " values " +
                           " (@key,@item,@partno,@brand,@maker,@model,@desc,@qty,@rate,@amount)";
-            string strqrym = "  Update " + jarray["Master"] + " set" +
+            string master_update = "  Update " + jarray["Master"] + " set" +
                             " acode=@acode,clkdate=@edate,date=@edate,prtclar=@remarks, closed=@closed, " +
                             " amtgrs=@gross,disc=@disc,dscr_p=@dscr_p,expmnininv=@expense,courier=@courier," +
                             "amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt, " +
                             " itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total" +
                             " where key_pk=@key_pk";
 
-            string qry_mm = "select distinct " + " sm.* " + " from " + jarray["Master"] +
+            string master_select = "select distinct " + " sm.* " + " from " + jarray["Master"] +
                          " sm inner join " + jarray["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key;
-            string qry_ml = "select distinct " + " sd.* " + " from " + jarray["Master"] +
+            string detail_select = "select distinct " + " sd.* " + " from " + jarray["Master"] +
                           " sm inner join " + jarray["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key;
             
             try
@@ -59,7 +59,7 @@ namespace WorkShop_Services
                     {
                         con.Open();
                         tran = con.BeginTransaction();
-                        using (cm = new SqlCommand(strqrym, con, tran))
+                        using (cm = new SqlCommand(master_update, con, tran))
 
                     {
                         cm.Parameters.AddWithValue("key_pk", key);
@@ -90,9 +90,9 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("itpa", jarray["it_val"].ToString());
                         cm.Parameters.AddWithValue("itp_amt", jarray["itnet"].ToString());
                         cm.Parameters.AddWithValue("total", jarray["total"].ToString());
-                        cnty = Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected = Convert.ToInt32(cm.ExecuteNonQuery());
                     }
-                        if (cnty > 0)
+                        if (affected > 0)
                         {
                              
                             using (cm = new SqlCommand(query, con, tran))
@@ -100,7 +100,7 @@ namespace WorkShop_Services
                             {
                                 cm.ExecuteNonQuery();
                              }
-                            using (cm = new SqlCommand(strqryc, con, tran))
+                            using (cm = new SqlCommand(detail_insert, con, tran))
                             {
                                 cm.Parameters.Add("key", SqlDbType.Int);
                                 cm.Parameters.Add("sno", SqlDbType.Int);
@@ -128,12 +128,12 @@ namespace WorkShop_Services
                                     cm.Parameters["qty"].Value = Convert.ToDecimal(row["qty"]);
                                     cm.Parameters["rate"].Value = Convert.ToDecimal(row["rate"]);
                                     cm.Parameters["amount"].Value = Convert.ToDecimal(row["amount"]);
-                                    cnty += cm.ExecuteNonQuery();
+                                    affected += cm.ExecuteNonQuery();
                                 }
                             }
-                            if (cnty > 0)
+                            if (affected > 0)
                             {
-                                using (adp = new SqlDataAdapter(qry_mm + ";" + qry_ml ,con))
+                                using (adp = new SqlDataAdapter(master_select + ";" + detail_select ,con))
                                 {
                                     adp.SelectCommand.Transaction = tran;
                                     cmd = new SqlCommandBuilder(adp);
@@ -150,30 +150,30 @@ namespace WorkShop_Services
                                     cm.Parameters.AddWithValue("s_user", SysName);
                                     cm.Parameters.AddWithValue("l_user", User);
                                     cm.Parameters.AddWithValue("data", toSerialize);
-                                    cnty1 = cm.ExecuteNonQuery();
+                                    logged = cm.ExecuteNonQuery();
                                 }
-                                if (cnty1 > 0)
+                                if (logged > 0)
                                 {
                                     tran.Commit();
-                                    cnt = key;
+                                    result = key;
                                 }
                                 else
                                 {
                                     tran.Rollback();
-                                    cnt = 0;
+                                    result = 0;
                                 }
 
                             }
                             else
                             {
                                 tran.Rollback();
-                                cnt = 0;
+                                result = 0;
                             }
                         }
                         else
                         {
                             tran.Rollback();
-                            cnt = 0;
+                            result = 0;
                         }
                     }
                
@@ -192,7 +192,7 @@ namespace WorkShop_Services
                     con.Close();
                 }
             }
-            return cnt.ToString();
+            return result.ToString();
         }
 
         public string ReOrder_Load(string json)
