@@ -225,10 +225,10 @@ namespace WorkShop_Services
             string d1 = DateTime.ParseExact(from, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
             string d2 = DateTime.ParseExact(to, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
             string qry = "";
-            string str = "";
+            string condition = "";
             String Master = Regex.Replace(jarray["Master"].ToString(), @"[^\w.]", "");
             String Child = Regex.Replace(jarray["Child"].ToString(), @"[^\w.]", "");
-            str = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to + "' AS DATE) ";
+            condition = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to + "' AS DATE) ";
        
             string token = jarray["token"] == null ? "" : jarray["token"].ToString();
             int auth = Authorization(token);
@@ -239,51 +239,51 @@ namespace WorkShop_Services
             }
             if (jarray["acode"].ToString().ToString() != string.Empty)
             {
-                str = str + " and ac.code='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and ac.code='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["city"].ToString().ToString() != string.Empty)
             {
-                str = str + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["item"].ToString().ToString() != string.Empty)
             {
-                str = str + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["origin"].ToString().ToString() != string.Empty)
             {
-                str = str + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["brand"].ToString().ToString() != string.Empty)
             {
-                str = str + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["model"].ToString().ToString() != string.Empty)
             {
-                str = str + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
             }
             if( jarray["maker"].ToString().ToString() != string.Empty)
             {
-                str = str + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["reference"].ToString().ToString() != string.Empty)
             {
-                str = str + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["partno"].ToString().ToString() != string.Empty)
             {
-                str = str + " and im.idno=" + Convert.ToInt32(jarray["partno"].ToString().Trim());
+                condition = condition + " and im.idno=" + Convert.ToInt32(jarray["partno"].ToString().Trim());
             }
             if (type.Trim() == "Pending")
             {
-                str = str + " and sm.closed=0 ";
+                condition = condition + " and sm.closed=0 ";
             }
             if (type.Trim() == "Closed")
             {
-                str = str + " and sm.closed=1 ";
+                condition = condition + " and sm.closed=1 ";
             }
             qry = @"  select distinct sm.key_pk as [Computrized No],sm.invoice_no as [Invoice.no],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Date],count(*) as [Qty],Case when isnull(sm.closed,0)=0 then 'Pending' else 'Closed' end as Status,sm.prtclar as Remarks   from " + Master +
                       " sm inner join " + Child + @" sd on sm.key_pk=sd.key_fk     left join itemlinked im on im.idno=sd.acitno left join ac on ac.code=sm.acode left join city on city.code=ac.city_code  left  join origin on origin.code=im.origin  left join brand on brand.code=im.brnad left join item on item.code=im.part  left join model on model.id=im.model_maker  left join maker on maker.code=model.maker left join reference rf on rf.code=item.reference "
-                      + str + @" group by sm.key_pk,sm.invoice_no,sm.clkdate,sm.closed,sm.prtclar order by [Invoice.no],[Date]";
+                      + condition + @" group by sm.key_pk,sm.invoice_no,sm.clkdate,sm.closed,sm.prtclar order by [Invoice.no],[Date]";
             return IList_GetTable(qry);
         }
 
@@ -297,10 +297,10 @@ namespace WorkShop_Services
             string d1 = DateTime.ParseExact(from, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
             string d2 = DateTime.ParseExact(to, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
             string qry = "";
-            string str = "";
+            string condition = "";
             String Master = Regex.Replace(jarray["Master"].ToString(), @"[^\w.]", "");
             String Child = Regex.Replace(jarray["Child"].ToString(), @"[^\w.]", "");
-            str = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to + "' AS DATE) ";
+            condition = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to + "' AS DATE) ";
 
             string token = jarray["token"] == null ? "" : jarray["token"].ToString();
             int auth = Authorization(token);
@@ -311,51 +311,51 @@ namespace WorkShop_Services
             }
             if (jarray["acode"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sm.acode='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and sm.acode='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["city"].ToString().ToString() != string.Empty)
             {
-                str = str + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["item"].ToString().ToString() != string.Empty)
             {
-                str = str + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["origin"].ToString().ToString() != string.Empty)
             {
-                str = str + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["brand"].ToString().ToString() != string.Empty)
             {
-                str = str + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["model"].ToString().ToString() != string.Empty)
             {
-                str = str + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["maker"].ToString().ToString() != string.Empty)
             {
-                str = str + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["reference"].ToString().ToString() != string.Empty)
             {
-                str = str + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["partno"].ToString().ToString() != string.Empty)
             {
-                str = str + " and im.idno=" + Convert.ToInt32(jarray["partno"].ToString().Trim());
+                condition = condition + " and im.idno=" + Convert.ToInt32(jarray["partno"].ToString().Trim());
             }
             if (type.Trim() == "Pending")
             {
-                str = str + " and sm.closed=0 ";
+                condition = condition + " and sm.closed=0 ";
             }
             if (type.Trim() == "Closed")
             {
-                str = str + " and sm.closed=1 ";
+                condition = condition + " and sm.closed=1 ";
             }
             qry = @"  select distinct sm.key_pk as [Computrized No],sm.invoice_no as [Invoice.no],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Date],ac.Title,count(*) as [Qty], sm.amtgrs as [Gross_Amount],sm.dscr_p as[Disc_Per],sm.disc as [Discount],sm.expmnininv as [Freight],sm.courier as[Courier],sm.gsta as [Gst_Amount],sm.ita as[IT_Amount],sm.ttlamtnet as[Net_Amount] ,Case when isnull(sm.closed,0)=0 then 'Pending' else 'Closed' end as Status   from " + Master +
                       " sm inner join " + Child + @" sd on sm.key_pk=sd.key_fk     left join itemlinked im on im.idno=sd.acitno inner join ac on ac.code=sm.acode left join city on city.code=ac.city_code  left  join origin on origin.code=im.origin  left join brand on brand.code=im.brnad left join item on item.code=im.part  left join model on model.id=im.model_maker  left join maker on maker.code=model.maker left join reference rf on rf.code=item.reference "
-                      + str + @" group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.closed,sm.amtgrs,sm.dscr_p,sm.disc,sm.expmnininv,sm.courier,sm.gsta,sm.ita,sm.ttlamtnet order by [Invoice.no],[Date]";
+                      + condition + @" group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.closed,sm.amtgrs,sm.dscr_p,sm.disc,sm.expmnininv,sm.courier,sm.gsta,sm.ita,sm.ttlamtnet order by [Invoice.no],[Date]";
             return IList_GetTable(qry);
         }
 
@@ -366,10 +366,10 @@ namespace WorkShop_Services
             String from = jarray["from"].ToString();
             String to = jarray["to"].ToString();
             string qry = "";
-            string str = "";
+            string condition = "";
             String Master = Regex.Replace(jarray["Master"].ToString(), @"[^\w.]", "");
             String Child = Regex.Replace(jarray["Child"].ToString(), @"[^\w.]", "");
-            str = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from.Replace("'", "''") + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to.Replace("'", "''") + "' AS DATE) ";
+            condition = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from.Replace("'", "''") + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to.Replace("'", "''") + "' AS DATE) ";
 
             string token = jarray["token"] == null ? "" : jarray["token"].ToString();
             int auth = Authorization(token);
@@ -380,66 +380,66 @@ namespace WorkShop_Services
             }
             if (jarray["acode"].ToString().ToString() != string.Empty)
             {
-                str = str + " and ac.code='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and ac.code='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["city"].ToString().ToString() != string.Empty)
             {
-                str = str + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["item"].ToString().ToString() != string.Empty)
             {
-                str = str + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["origin"].ToString().ToString() != string.Empty)
             {
-                str = str + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["brand"].ToString().ToString() != string.Empty)
             {
-                str = str + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["model"].ToString().ToString() != string.Empty)
             {
-                str = str + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["maker"].ToString().ToString() != string.Empty)
             {
-                str = str + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["reference"].ToString().ToString() != string.Empty)
             {
-                str = str + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["vn_number"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sm.vn_number='" + jarray["vn_number"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and sm.vn_number='" + jarray["vn_number"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["reg_number"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sm.reg_number='" + jarray["reg_number"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and sm.reg_number='" + jarray["reg_number"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["contact_number"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sm.contactno='" + jarray["contact_number"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and sm.contactno='" + jarray["contact_number"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["quot_no"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sm.invoice_no=" + Convert.ToInt32(jarray["quot_no"].ToString().Trim());
+                condition = condition + " and sm.invoice_no=" + Convert.ToInt32(jarray["quot_no"].ToString().Trim());
             }
             if (jarray["invoice_no"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sm.key_pk in (select quotation_no from Sales_Master where invoice_no=" + Convert.ToInt32(jarray["invoice_no"].ToString().Trim()) + ")";
+                condition = condition + " and sm.key_pk in (select quotation_no from Sales_Master where invoice_no=" + Convert.ToInt32(jarray["invoice_no"].ToString().Trim()) + ")";
             }
             if (jarray["entry_no"] != null)
             {
                 if (jarray["entry_no"].ToString().ToString() != string.Empty)
                 {
-                    str = str + " and sm.key_pk=" + Convert.ToInt32(jarray["entry_no"].ToString().Trim());
+                    condition = condition + " and sm.key_pk=" + Convert.ToInt32(jarray["entry_no"].ToString().Trim());
                 }
             }
             if (Convert.ToInt32(jarray["closed"].ToString()) != -1)
             {
-                str = str + " and sm.closed=" + Convert.ToInt32(jarray["closed"].ToString().Trim());
+                condition = condition + " and sm.closed=" + Convert.ToInt32(jarray["closed"].ToString().Trim());
             }
 
             qry = @" select distinct sm.key_pk as [Computrized.no],sm.invoice_no as [Quot.no],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Quot.Date],ac.title as [Party],count(*) as [Items],sm.contactno as [Contact_Number],sm.Vn_Number,sm.Reg_Number,u.USERS_NAME as [Created By],au.USERS_NAME as [Auth_By]  ,case when sm.closed=0 then '' else 'Closed' end as Status  from " + Master +
@@ -448,15 +448,15 @@ namespace WorkShop_Services
 
             if (type == 0)
             {
-                qry = qry + str + " and sm.auth_by is not null  group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.vn_number,sm.reg_number,sm.contactno,u.USERS_NAME,au.USERS_NAME,sm.closed order by [Quot.no],[Quot.Date]";
+                qry = qry + condition + " and sm.auth_by is not null  group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.vn_number,sm.reg_number,sm.contactno,u.USERS_NAME,au.USERS_NAME,sm.closed order by [Quot.no],[Quot.Date]";
             }
             else if (type == 1)
             {
-                qry = qry + str + " and sm.auth_by is null  group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.vn_number,sm.reg_number,sm.contactno,u.USERS_NAME,au.USERS_NAME,sm.closed  order by [Quot.no],[Quot.Date]";
+                qry = qry + condition + " and sm.auth_by is null  group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.vn_number,sm.reg_number,sm.contactno,u.USERS_NAME,au.USERS_NAME,sm.closed  order by [Quot.no],[Quot.Date]";
             }
             else if (type == 2)
             {
-                qry = qry + str + "   group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.vn_number,sm.reg_number,u.USERS_NAME,au.USERS_NAME,sm.closed,sm.contactno  order by [Quot.no],[Quot.Date]";
+                qry = qry + condition + "   group by sm.key_pk,sm.invoice_no,sm.clkdate,ac.title,sm.vn_number,sm.reg_number,u.USERS_NAME,au.USERS_NAME,sm.closed,sm.contactno  order by [Quot.no],[Quot.Date]";
             }
 
             return IList_GetTable(qry);
@@ -469,10 +469,10 @@ namespace WorkShop_Services
             String from = jarray["from"].ToString();
             String to = jarray["to"].ToString();
             string qry = "";
-            string str = "";
+            string condition = "";
             String Master = Regex.Replace(jarray["Master"].ToString(), @"[^\w.]", "");
             String Child = Regex.Replace(jarray["Child"].ToString(), @"[^\w.]", "");
-            str = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from.Replace("'", "''") + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to.Replace("'", "''") + "' AS DATE) ";
+            condition = " where  CAST(sm.clkdate AS DATE) >= CAST( '" + from.Replace("'", "''") + "' AS DATE) " + " AND CAST(sm.clkdate AS DATE) <= CAST( '" + to.Replace("'", "''") + "' AS DATE) ";
 
             string token = jarray["token"] == null ? "" : jarray["token"].ToString();
             int auth = Authorization(token);
@@ -483,46 +483,46 @@ namespace WorkShop_Services
             }
             if (jarray["item"].ToString().ToString() != string.Empty)
             {
-                str = str + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["origin"].ToString().ToString() != string.Empty)
             {
-                str = str + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["brand"].ToString().ToString() != string.Empty)
             {
-                str = str + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["model"].ToString().ToString() != string.Empty)
             {
-                str = str + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["maker"].ToString().ToString() != string.Empty)
             {
-                str = str + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["reference"].ToString().ToString() != string.Empty)
             {
-                str = str + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
+                condition = condition + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
             }
             if (jarray["quot_no"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sm.invoice_no=" + Convert.ToInt32(jarray["quot_no"].ToString().Trim());
+                condition = condition + " and sm.invoice_no=" + Convert.ToInt32(jarray["quot_no"].ToString().Trim());
             }
             if (jarray["invoice_no"].ToString().ToString() != string.Empty)
             {
-                str = str + " and sales.invoice_no=" + Convert.ToInt32(jarray["invoice_no"].ToString().Trim());
+                condition = condition + " and sales.invoice_no=" + Convert.ToInt32(jarray["invoice_no"].ToString().Trim());
             }
             if (jarray["entry_no"] != null)
             {
                 if (jarray["entry_no"].ToString().ToString() != string.Empty)
                 {
-                    str = str + " and sm.key_pk=" + Convert.ToInt32(jarray["entry_no"].ToString().Trim());
+                    condition = condition + " and sm.key_pk=" + Convert.ToInt32(jarray["entry_no"].ToString().Trim());
                 }
             }
             if (Convert.ToInt32(jarray["closed"].ToString()) != -1)
             {
-                str = str + " and sm.closed=" + Convert.ToInt32(jarray["closed"].ToString().Trim());
+                condition = condition + " and sm.closed=" + Convert.ToInt32(jarray["closed"].ToString().Trim());
             }
 
             qry = @"  select distinct sm.key_pk as [Computrized.no],sm.invoice_no as [Reorder.no],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [Reorder.Date],count(*) as [Items],u.USERS_NAME as [Created By],au.USERS_NAME as [Auth_By]  ,case when sm.closed=0 then '' else 'Closed' end as Status  from " + Master +
@@ -531,15 +531,15 @@ namespace WorkShop_Services
 
             if (type == 0)
             {
-                qry = qry + str + " and sm.auth_by is not null  group by sm.key_pk,sm.invoice_no,sm.clkdate,u.USERS_NAME,au.USERS_NAME,sm.closed order by [Reorder.no],[Reorder.Date]";
+                qry = qry + condition + " and sm.auth_by is not null  group by sm.key_pk,sm.invoice_no,sm.clkdate,u.USERS_NAME,au.USERS_NAME,sm.closed order by [Reorder.no],[Reorder.Date]";
             }
             else if (type == 1)
             {
-                qry = qry + str + " and sm.auth_by is null  group by sm.key_pk,sm.invoice_no,sm.clkdate,u.USERS_NAME,au.USERS_NAME,sm.closed  order by [Reorder.no],[Reorder.Date]";
+                qry = qry + condition + " and sm.auth_by is null  group by sm.key_pk,sm.invoice_no,sm.clkdate,u.USERS_NAME,au.USERS_NAME,sm.closed  order by [Reorder.no],[Reorder.Date]";
             }
             else if (type == 2)
             {
-                qry = qry + str + "   group by sm.key_pk,sm.invoice_no,sm.clkdate,u.USERS_NAME,au.USERS_NAME,sm.closed  order by [Reorder.no],[Reorder.Date]";
+                qry = qry + condition + "   group by sm.key_pk,sm.invoice_no,sm.clkdate,u.USERS_NAME,au.USERS_NAME,sm.closed  order by [Reorder.no],[Reorder.Date]";
             }
 
             return IList_GetTable(qry);
