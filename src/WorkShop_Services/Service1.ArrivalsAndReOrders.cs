@@ -19,8 +19,7 @@ namespace WorkShop_Services
                 json = "In-Valid";
                 return json;
             }
-            String x1 = jarray["Child"].ToString();
-            DataTable Child_table = (DataTable)JsonConvert.DeserializeObject(x1, (typeof(DataTable)));
+            DataTable Child_table = (DataTable)JsonConvert.DeserializeObject(jarray["Child"].ToString(), typeof(DataTable));
 
             string User = jarray["User"].ToString();
             string SysName = jarray["System"].ToString();
@@ -90,7 +89,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("itpa", jarray["it_val"].ToString());
                         cm.Parameters.AddWithValue("itp_amt", jarray["itnet"].ToString());
                         cm.Parameters.AddWithValue("total", jarray["total"].ToString());
-                        affected = Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected = cm.ExecuteNonQuery();
                     }
                         if (affected > 0)
                         {
@@ -206,11 +205,9 @@ namespace WorkShop_Services
                 return json;
             }
 
-            String mat = "";
             jarray["Master"] = Regex.Replace(Convert.ToString(jarray["Master"]), @"[^\w.]", "");
             String Query = @" Select distinct  top 1 key_pk,invoice_no from " + jarray["Master"] + @" Order By Key_pk desc; select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; select count(key_pk) from " + jarray["Master"];
-            mat = IList_GetDataSet(Query);
-            return mat;
+            return IList_GetDataSet(Query);
         }
 
        
@@ -237,39 +234,39 @@ namespace WorkShop_Services
                 json = "In-Valid";
                 return json;
             }
-            if (jarray["acode"].ToString().ToString() != string.Empty)
+            if (jarray["acode"].ToString() != string.Empty)
             {
                 condition = condition + " and ac.code='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["city"].ToString().ToString() != string.Empty)
+            if (jarray["city"].ToString() != string.Empty)
             {
                 condition = condition + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["item"].ToString().ToString() != string.Empty)
+            if (jarray["item"].ToString() != string.Empty)
             {
                 condition = condition + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["origin"].ToString().ToString() != string.Empty)
+            if (jarray["origin"].ToString() != string.Empty)
             {
                 condition = condition + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["brand"].ToString().ToString() != string.Empty)
+            if (jarray["brand"].ToString() != string.Empty)
             {
                 condition = condition + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["model"].ToString().ToString() != string.Empty)
+            if (jarray["model"].ToString() != string.Empty)
             {
                 condition = condition + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if( jarray["maker"].ToString().ToString() != string.Empty)
+            if( jarray["maker"].ToString() != string.Empty)
             {
                 condition = condition + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["reference"].ToString().ToString() != string.Empty)
+            if (jarray["reference"].ToString() != string.Empty)
             {
                 condition = condition + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["partno"].ToString().ToString() != string.Empty)
+            if (jarray["partno"].ToString() != string.Empty)
             {
                 condition = condition + " and im.idno=" + Convert.ToInt32(jarray["partno"].ToString().Trim());
             }
@@ -309,39 +306,39 @@ namespace WorkShop_Services
                 json = "In-Valid";
                 return json;
             }
-            if (jarray["acode"].ToString().ToString() != string.Empty)
+            if (jarray["acode"].ToString() != string.Empty)
             {
                 condition = condition + " and sm.acode='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["city"].ToString().ToString() != string.Empty)
+            if (jarray["city"].ToString() != string.Empty)
             {
                 condition = condition + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["item"].ToString().ToString() != string.Empty)
+            if (jarray["item"].ToString() != string.Empty)
             {
                 condition = condition + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["origin"].ToString().ToString() != string.Empty)
+            if (jarray["origin"].ToString() != string.Empty)
             {
                 condition = condition + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["brand"].ToString().ToString() != string.Empty)
+            if (jarray["brand"].ToString() != string.Empty)
             {
                 condition = condition + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["model"].ToString().ToString() != string.Empty)
+            if (jarray["model"].ToString() != string.Empty)
             {
                 condition = condition + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["maker"].ToString().ToString() != string.Empty)
+            if (jarray["maker"].ToString() != string.Empty)
             {
                 condition = condition + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["reference"].ToString().ToString() != string.Empty)
+            if (jarray["reference"].ToString() != string.Empty)
             {
                 condition = condition + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["partno"].ToString().ToString() != string.Empty)
+            if (jarray["partno"].ToString() != string.Empty)
             {
                 condition = condition + " and im.idno=" + Convert.ToInt32(jarray["partno"].ToString().Trim());
             }
@@ -378,61 +375,61 @@ namespace WorkShop_Services
                 json = "In-Valid";
                 return json;
             }
-            if (jarray["acode"].ToString().ToString() != string.Empty)
+            if (jarray["acode"].ToString() != string.Empty)
             {
                 condition = condition + " and ac.code='" + jarray["acode"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["city"].ToString().ToString() != string.Empty)
+            if (jarray["city"].ToString() != string.Empty)
             {
                 condition = condition + " and city.code='" + jarray["city"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["item"].ToString().ToString() != string.Empty)
+            if (jarray["item"].ToString() != string.Empty)
             {
                 condition = condition + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["origin"].ToString().ToString() != string.Empty)
+            if (jarray["origin"].ToString() != string.Empty)
             {
                 condition = condition + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["brand"].ToString().ToString() != string.Empty)
+            if (jarray["brand"].ToString() != string.Empty)
             {
                 condition = condition + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["model"].ToString().ToString() != string.Empty)
+            if (jarray["model"].ToString() != string.Empty)
             {
                 condition = condition + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["maker"].ToString().ToString() != string.Empty)
+            if (jarray["maker"].ToString() != string.Empty)
             {
                 condition = condition + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["reference"].ToString().ToString() != string.Empty)
+            if (jarray["reference"].ToString() != string.Empty)
             {
                 condition = condition + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["vn_number"].ToString().ToString() != string.Empty)
+            if (jarray["vn_number"].ToString() != string.Empty)
             {
                 condition = condition + " and sm.vn_number='" + jarray["vn_number"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["reg_number"].ToString().ToString() != string.Empty)
+            if (jarray["reg_number"].ToString() != string.Empty)
             {
                 condition = condition + " and sm.reg_number='" + jarray["reg_number"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["contact_number"].ToString().ToString() != string.Empty)
+            if (jarray["contact_number"].ToString() != string.Empty)
             {
                 condition = condition + " and sm.contactno='" + jarray["contact_number"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["quot_no"].ToString().ToString() != string.Empty)
+            if (jarray["quot_no"].ToString() != string.Empty)
             {
                 condition = condition + " and sm.invoice_no=" + Convert.ToInt32(jarray["quot_no"].ToString().Trim());
             }
-            if (jarray["invoice_no"].ToString().ToString() != string.Empty)
+            if (jarray["invoice_no"].ToString() != string.Empty)
             {
                 condition = condition + " and sm.key_pk in (select quotation_no from Sales_Master where invoice_no=" + Convert.ToInt32(jarray["invoice_no"].ToString().Trim()) + ")";
             }
             if (jarray["entry_no"] != null)
             {
-                if (jarray["entry_no"].ToString().ToString() != string.Empty)
+                if (jarray["entry_no"].ToString() != string.Empty)
                 {
                     condition = condition + " and sm.key_pk=" + Convert.ToInt32(jarray["entry_no"].ToString().Trim());
                 }
@@ -481,41 +478,41 @@ namespace WorkShop_Services
                 json = "In-Valid";
                 return json;
             }
-            if (jarray["item"].ToString().ToString() != string.Empty)
+            if (jarray["item"].ToString() != string.Empty)
             {
                 condition = condition + " and item.code='" + jarray["item"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["origin"].ToString().ToString() != string.Empty)
+            if (jarray["origin"].ToString() != string.Empty)
             {
                 condition = condition + " and origin.code='" + jarray["origin"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["brand"].ToString().ToString() != string.Empty)
+            if (jarray["brand"].ToString() != string.Empty)
             {
                 condition = condition + " and brand.code='" + jarray["brand"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["model"].ToString().ToString() != string.Empty)
+            if (jarray["model"].ToString() != string.Empty)
             {
                 condition = condition + " and model.code='" + jarray["model"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["maker"].ToString().ToString() != string.Empty)
+            if (jarray["maker"].ToString() != string.Empty)
             {
                 condition = condition + " and maker.code='" + jarray["maker"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["reference"].ToString().ToString() != string.Empty)
+            if (jarray["reference"].ToString() != string.Empty)
             {
                 condition = condition + " and rf.code='" + jarray["reference"].ToString().Trim().Replace("'", "''") + "'";
             }
-            if (jarray["quot_no"].ToString().ToString() != string.Empty)
+            if (jarray["quot_no"].ToString() != string.Empty)
             {
                 condition = condition + " and sm.invoice_no=" + Convert.ToInt32(jarray["quot_no"].ToString().Trim());
             }
-            if (jarray["invoice_no"].ToString().ToString() != string.Empty)
+            if (jarray["invoice_no"].ToString() != string.Empty)
             {
                 condition = condition + " and sales.invoice_no=" + Convert.ToInt32(jarray["invoice_no"].ToString().Trim());
             }
             if (jarray["entry_no"] != null)
             {
-                if (jarray["entry_no"].ToString().ToString() != string.Empty)
+                if (jarray["entry_no"].ToString() != string.Empty)
                 {
                     condition = condition + " and sm.key_pk=" + Convert.ToInt32(jarray["entry_no"].ToString().Trim());
                 }
