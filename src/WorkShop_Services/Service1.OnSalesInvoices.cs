@@ -17,7 +17,7 @@ namespace WorkShop_Services
     {
         public int AuthorizedQuotation(string json)
         {
-            string Id = "";
+            string condition = "";
             JObject jo = JObject.Parse(json);
             string tkn = jo["token"] == null ? "" : jo["token"].ToString();
             if (Authorization(tkn) <= 0)
@@ -27,12 +27,12 @@ namespace WorkShop_Services
             string Status = System.Convert.ToString(jo["type"].ToString());
             string User = System.Convert.ToString(jo["users"].ToString());
             string ids = jo["Child"].ToString();
-            string ms = Regex.Replace(jo["Table_Master"].ToString(), @"[^\w.]", "");
+            string master = Regex.Replace(jo["Table_Master"].ToString(), @"[^\w.]", "");
             string chi = jo["Table_Child"].ToString();
 
             DataTable dt = (DataTable)JsonConvert.DeserializeObject(ids, typeof(DataTable));
             int ss = 0;
-            string gs = "";
+            string sql = "";
             List<SqlParameter> prm = new List<SqlParameter> { new SqlParameter("@user", User) };
             foreach (DataRow drr in dt.Rows)
             {
@@ -40,20 +40,20 @@ namespace WorkShop_Services
                 prm.Add(new SqlParameter(k, drr[0].ToString()));
                 if (ss == 0)
                 {
-                    Id = Id + "  key_pk=" + k;
+                    condition = condition + "  key_pk=" + k;
                     ss = 1;
                 }
-                Id = Id + " or key_pk=" + k;
+                condition = condition + " or key_pk=" + k;
             }
             if (Status == "closed")
             {
-                gs = "Update " + ms + " set closed=1 where " + Id;
+                sql = "Update " + master + " set closed=1 where " + condition;
             }
             else
             {
-                gs = "Update " + ms + " set auth_by=@user where " + Id;
+                sql = "Update " + master + " set auth_by=@user where " + condition;
             }
-            return IList_execute(gs, prm.ToArray());
+            return IList_execute(sql, prm.ToArray());
         }
         public string Invoice_OnSales_Insert(string json)
         {
@@ -61,20 +61,20 @@ namespace WorkShop_Services
             DataTable dt = (DataTable)JsonConvert.DeserializeObject(jo["Ledger"].ToString(), typeof(DataTable));
             string User = jo["User"].ToString();
             string Systemo = jo["System"].ToString();
-            int gs = 0;
-            int nf = 0;
-            int vcn = 0;
-            int Autonumber = 0;
+            int affected = 0;
+            int key_pk = 0;
+            int voucher_no = 0;
+            int result = 0;
             int entryno = 0;
             string error = "";
             DataSet ds = new DataSet();
             SqlTransaction tran = null;
-            string bs = " insert into voucher_cash(key_pk,userno,userno_edit,clkdate,date,voucher_no,invoice_pk_key,d_code,c_code,description,amount) ";
-            string bs2 = " values (@key_pk,@userno,@userno_edit,@clkdate,@date,@voucher_no,@invoice_pk_key,@d_code,@c_code,@description,@amount);select SCOPE_IDENTITY() as code; ";
-            string ns = bs + bs2;
-            string dp = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  "
+            string insert_voucher = " insert into voucher_cash(key_pk,userno,userno_edit,clkdate,date,voucher_no,invoice_pk_key,d_code,c_code,description,amount) ";
+            string voucher_values = " values (@key_pk,@userno,@userno_edit,@clkdate,@date,@voucher_no,@invoice_pk_key,@d_code,@c_code,@description,@amount);select SCOPE_IDENTITY() as code; ";
+            string ns = insert_voucher + voucher_values;
+            string insert_ledger = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  "
                  + "values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
-            string ff = "select distinct *  from voucher_cash where key_pk=";
+            string select_voucher = "select distinct *  from voucher_cash where key_pk=";
             try
             {
                 using (con = new SqlConnection(cs))
@@ -88,18 +88,18 @@ namespace WorkShop_Services
 
                     using (cm = new SqlCommand(" select top 1 voucher_no from voucher_cash order by voucher_no desc;", con, tran))
                     {
-                        vcn = System.Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                        voucher_no = System.Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
                     using (cm = new SqlCommand(" select top 1 key_pk from voucher_cash  order by key_pk desc;", con, tran))
                     {
-                        nf = System.Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                        key_pk = System.Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
                     using (cm = new SqlCommand(ns, con, tran))
                     {
-                        cm.Parameters.AddWithValue("key_pk", nf);
+                        cm.Parameters.AddWithValue("key_pk", key_pk);
                         cm.Parameters.AddWithValue("userno", jo["UserId"].ToString());
                         cm.Parameters.AddWithValue("userno_edit", jo["UserId"].ToString());
-                        cm.Parameters.AddWithValue("voucher_no", vcn);
+                        cm.Parameters.AddWithValue("voucher_no", voucher_no);
                         cm.Parameters.AddWithValue("clkdate", jo["edate"].ToString());
                         cm.Parameters.AddWithValue("date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         cm.Parameters.AddWithValue("invoice_pk_key", jo["inv_no"].ToString());
@@ -109,11 +109,11 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("amount", Convert.ToDecimal(jo["amount"]));
                         cm.Parameters.AddWithValue("type", jo["inv_type"].ToString());
 
-                        gs = Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected = Convert.ToInt32(cm.ExecuteNonQuery());
                     }
-                    if (gs > 0)
+                    if (affected > 0)
                     {
-                        using (cm = new SqlCommand(dp, con, tran))
+                        using (cm = new SqlCommand(insert_ledger, con, tran))
                         {
                             cm.Parameters.Add("edate", SqlDbType.DateTime);
                             cm.Parameters.Add("desc", SqlDbType.VarChar);
@@ -136,61 +136,61 @@ namespace WorkShop_Services
                                 cm.Parameters["desc"].Value = dr["description"];
                                 cm.Parameters["det"].Value = dr["details"];
                                 cm.Parameters["type"].Value = dr["type"];
-                                cm.Parameters["ref"].Value = vcn;
+                                cm.Parameters["ref"].Value = voucher_no;
                                 cm.Parameters["mrd"].Value = dr["mrd"];
                                 cm.Parameters["d_acode"].Value = dr["d_acode"].ToString().Trim();
                                 cm.Parameters["d_amt"].Value = Convert.ToDecimal(dr["d_amt"]);
                                 cm.Parameters["c_acode"].Value = dr["c_acode"].ToString().Trim();
                                 cm.Parameters["c_amt"].Value = Convert.ToDecimal(dr["c_amt"]);
-                                cm.Parameters["pidno"].Value = nf;
+                                cm.Parameters["pidno"].Value = key_pk;
                                 cm.Parameters["per"].Value = dr["per"];
                                 cm.Parameters["posted"].Value = dr["posted"];
                                 cm.Parameters["entryno"].Value = entryno;
 
-                                gs += cm.ExecuteNonQuery();
+                                affected += cm.ExecuteNonQuery();
                             }
                         }
-                        if (gs > 0)
+                        if (affected > 0)
                         {
-                            ff = ff + nf;
-                            using (adp = new SqlDataAdapter(ff, con))
+                            select_voucher = select_voucher + key_pk;
+                            using (adp = new SqlDataAdapter(select_voucher, con))
                             {
                                 adp.SelectCommand.Transaction = tran;
                                 cmd = new SqlCommandBuilder(adp);
                                 adp.Fill(ds);
                                 ds.Tables[0].TableName = "Master";
                             }
-                            var De = JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
+                            var log_data = JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@Entry,'IOS',@edate,@s_user,@l_user,'New Entry',@data)", con, tran))
                             {
-                                cm.Parameters.AddWithValue("Entry", vcn);
+                                cm.Parameters.AddWithValue("Entry", voucher_no);
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", Systemo);
                                 cm.Parameters.AddWithValue("l_user", User);
-                                cm.Parameters.AddWithValue("data", De);
-                                gs = cm.ExecuteNonQuery();
+                                cm.Parameters.AddWithValue("data", log_data);
+                                affected = cm.ExecuteNonQuery();
                             }
-                            if (gs > 0)
+                            if (affected > 0)
                             {
                                 tran.Commit();
-                                Autonumber = vcn;//Return Voucher No
+                                result = voucher_no;//Return Voucher No
                             }
                             else
                             {
                                 tran.Rollback();
-                                Autonumber = 0;
+                                result = 0;
                             }
                         }
                         else
                         {
                             tran.Rollback();
-                            Autonumber = 0;
+                            result = 0;
                         }
                     }
                     else
                     {
                         tran.Rollback();
-                        Autonumber = 0;
+                        result = 0;
                     }
                 }
             }
@@ -210,7 +210,7 @@ namespace WorkShop_Services
                     con.Close();
                 }
             }
-            return Autonumber.ToString();
+            return result.ToString();
         }
 
         public string Invoice_OnSales_Update(string json)
@@ -219,23 +219,23 @@ namespace WorkShop_Services
             string User = jo["User"].ToString();
             string Systemo = jo["System"].ToString();
             DataTable dt = (DataTable)JsonConvert.DeserializeObject(jo["Ledger"].ToString(), typeof(DataTable));
-            int gs = 0;
-            int ss = 0;
-            int rep = 0;
-            int uh = 0;
+            int ledger_rows = 0;
+            int result = 0;
+            int logged = 0;
+            int voucher_rows = 0;
             string error = "";
             DataSet ds = new DataSet();
             SqlTransaction tran = null;
-            string qf = " update voucher_cash set userno_edit=@userno_edit,clkdate=@clkdate,d_code=@d_code,description=@description,amount=@amount where key_pk=@key_pk and voucher_no=@voucher_no ";
-            string dp = "  Update  Ledger set edate=@edate,per=@per,description=@desc,details=@det,mrd=@mrd,d_acode=@d_acode,d_amt=@d_amt,c_acode=@c_acode,c_amt=@c_amt   where type=@type and pidno=@pidno";
-            string ff = "select distinct *  from voucher_cash where key_pk=@key_pk";
+            string update_voucher = " update voucher_cash set userno_edit=@userno_edit,clkdate=@clkdate,d_code=@d_code,description=@description,amount=@amount where key_pk=@key_pk and voucher_no=@voucher_no ";
+            string update_ledger = "  Update  Ledger set edate=@edate,per=@per,description=@desc,details=@det,mrd=@mrd,d_acode=@d_acode,d_amt=@d_amt,c_acode=@c_acode,c_amt=@c_amt   where type=@type and pidno=@pidno";
+            string select_voucher = "select distinct *  from voucher_cash where key_pk=@key_pk";
             try
             {
                 using (con = new SqlConnection(cs))
                 {
                     con.Open();
                     tran = con.BeginTransaction();
-                    using (cm = new SqlCommand(qf, con, tran))
+                    using (cm = new SqlCommand(update_voucher, con, tran))
                     {
                         cm.Parameters.AddWithValue("key_pk", jo["entryno"].ToString());
                         cm.Parameters.AddWithValue("userno_edit", jo["UserId"].ToString());
@@ -244,12 +244,12 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("d_code", jo["debit"].ToString());
                         cm.Parameters.AddWithValue("description", jo["description"].ToString());
                         cm.Parameters.AddWithValue("amount", Convert.ToDecimal(jo["amount"]));
-                        uh = Convert.ToInt32(cm.ExecuteNonQuery());
+                        voucher_rows = Convert.ToInt32(cm.ExecuteNonQuery());
                     }
 
-                    if (uh > 0)
+                    if (voucher_rows > 0)
                     {
-                        using (cm = new SqlCommand(dp, con, tran))
+                        using (cm = new SqlCommand(update_ledger, con, tran))
                         {
                             cm.Parameters.Add("edate", SqlDbType.DateTime);
                             cm.Parameters.Add("desc", SqlDbType.VarChar);
@@ -278,12 +278,12 @@ namespace WorkShop_Services
                                 cm.Parameters["c_amt"].Value = Convert.ToDecimal(dr["c_amt"]);
                                 cm.Parameters["pidno"].Value = jo["entryno"].ToString();
                                 cm.Parameters["per"].Value = dr["per"];
-                                gs += cm.ExecuteNonQuery();
+                                ledger_rows += cm.ExecuteNonQuery();
                             }
                         }
-                        if (gs > 0)
+                        if (ledger_rows > 0)
                         {
-                            using (adp = new SqlDataAdapter(ff, con))
+                            using (adp = new SqlDataAdapter(select_voucher, con))
                             {
                                 adp.SelectCommand.Transaction = tran;
                                 adp.SelectCommand.Parameters.AddWithValue("key_pk", jo["entryno"].ToString());
@@ -291,37 +291,37 @@ namespace WorkShop_Services
                                 adp.Fill(ds);
                                 ds.Tables[0].TableName = "Master";
                             }
-                            var De = JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
+                            var log_data = JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@Entry,'IOS',@edate,@s_user,@l_user,'Modified Entry',@data)", con, tran))
                             {
                                 cm.Parameters.AddWithValue("Entry", jo["entryno"].ToString());
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", Systemo);
                                 cm.Parameters.AddWithValue("l_user", User);
-                                cm.Parameters.AddWithValue("data", De);
-                                rep = cm.ExecuteNonQuery();
+                                cm.Parameters.AddWithValue("data", log_data);
+                                logged = cm.ExecuteNonQuery();
                             }
-                            if (rep > 0)
+                            if (logged > 0)
                             {
                                 tran.Commit();
-                                ss = 1;
+                                result = 1;
                             }
                             else
                             {
                                 tran.Rollback();
-                                ss = 0;
+                                result = 0;
                             }
                         }
                         else
                         {
                             tran.Rollback();
-                            ss = 0;
+                            result = 0;
                         }
                     }
                     else
                     {
                         tran.Rollback();
-                        ss = 0;
+                        result = 0;
                     }
                 }
             }
@@ -341,11 +341,11 @@ namespace WorkShop_Services
                     con.Close();
                 }
             }
-            return ss.ToString();
+            return result.ToString();
         }
         public int Invoice_OnSales_Delete(string jsondata)
         {
-            int nn = 0;
+            int result = 0;
             JObject jo = JObject.Parse(jsondata);
             string User = jo["User"].ToString();
             string Systemo = jo["System"].ToString();
@@ -356,7 +356,7 @@ namespace WorkShop_Services
             string select1 = "select distinct  *  from voucher_cash where key_pk=" + key_pk;
             string select = select1;
             SqlTransaction tran = null;
-            string raw = "";
+            string log_data = "";
             string dele = "Delete from voucher_cash where key_pk=" + key_pk + ";";
             string dele1 = "Delete from Ledger where type=@type and ref=" + voucher + " and pidno=" + key_pk + ";";
             string fin = dele + dele1;
@@ -370,7 +370,7 @@ namespace WorkShop_Services
                     {
                         cmd = new SqlCommandBuilder(adp);
                         adp.Fill(ds);
-                        raw = JsonConvert.SerializeObject(ds.Tables[0]);
+                        log_data = JsonConvert.SerializeObject(ds.Tables[0]);
                     }
                     tran = con.BeginTransaction();
                     using (cm = new SqlCommand("Insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@Entry,@type,@edate,@s_user,@l_user,'Delete Entry',@data)", con, tran))
@@ -380,7 +380,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         cm.Parameters.AddWithValue("s_user", Systemo);
                         cm.Parameters.AddWithValue("l_user", User);
-                        cm.Parameters.AddWithValue("data", raw);
+                        cm.Parameters.AddWithValue("data", log_data);
                         cm.ExecuteNonQuery();
                     }
                     using (cm = new SqlCommand(fin, con, tran))
@@ -391,12 +391,12 @@ namespace WorkShop_Services
                         {
                             tran.Commit();
                             Update_Stock(dt);
-                            nn = key_pk;
+                            result = key_pk;
                         }
                         else
                         {
                             tran.Rollback();
-                            nn = 0;
+                            result = 0;
                         }
                     }
                 }
@@ -412,7 +412,7 @@ namespace WorkShop_Services
                     con.Close();
                 }
             }
-            return nn;
+            return result;
         }
         public string Report_Aging(string json)
         {
