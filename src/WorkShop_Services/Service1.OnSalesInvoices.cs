@@ -24,8 +24,8 @@ namespace WorkShop_Services
             {
                 return 404;
             }
-            string Status = System.Convert.ToString(jo["type"].ToString());
-            string User = System.Convert.ToString(jo["users"].ToString());
+            string Status = jo["type"].ToString();
+            string User = jo["users"].ToString();
             string ids = jo["Child"].ToString();
             string master = Regex.Replace(jo["Table_Master"].ToString(), @"[^\w.]", "");
             string chi = jo["Table_Child"].ToString();
@@ -71,7 +71,6 @@ namespace WorkShop_Services
             SqlTransaction tran = null;
             string insert_voucher = " insert into voucher_cash(key_pk,userno,userno_edit,clkdate,date,voucher_no,invoice_pk_key,d_code,c_code,description,amount) ";
             string voucher_values = " values (@key_pk,@userno,@userno_edit,@clkdate,@date,@voucher_no,@invoice_pk_key,@d_code,@c_code,@description,@amount);select SCOPE_IDENTITY() as code; ";
-            string ns = insert_voucher + voucher_values;
             string insert_ledger = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  "
                  + "values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
             string select_voucher = "select distinct *  from voucher_cash where key_pk=";
@@ -94,7 +93,7 @@ namespace WorkShop_Services
                     {
                         key_pk = System.Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
-                    using (cm = new SqlCommand(ns, con, tran))
+                    using (cm = new SqlCommand(insert_voucher + voucher_values, con, tran))
                     {
                         cm.Parameters.AddWithValue("key_pk", key_pk);
                         cm.Parameters.AddWithValue("userno", jo["UserId"].ToString());
@@ -109,7 +108,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("amount", Convert.ToDecimal(jo["amount"]));
                         cm.Parameters.AddWithValue("type", jo["inv_type"].ToString());
 
-                        affected = Convert.ToInt32(cm.ExecuteNonQuery());
+                        affected = cm.ExecuteNonQuery();
                     }
                     if (affected > 0)
                     {
@@ -244,7 +243,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("d_code", jo["debit"].ToString());
                         cm.Parameters.AddWithValue("description", jo["description"].ToString());
                         cm.Parameters.AddWithValue("amount", Convert.ToDecimal(jo["amount"]));
-                        voucher_rows = Convert.ToInt32(cm.ExecuteNonQuery());
+                        voucher_rows = cm.ExecuteNonQuery();
                     }
 
                     if (voucher_rows > 0)
@@ -353,8 +352,7 @@ namespace WorkShop_Services
             int voucher = Convert.ToInt32(jo["voucherno"].ToString());
             string Type = jo["Type"].ToString();
             DataTable dt = new DataTable();
-            string select1 = "select distinct  *  from voucher_cash where key_pk=" + key_pk;
-            string select = select1;
+            string select = "select distinct  *  from voucher_cash where key_pk=" + key_pk;
             SqlTransaction tran = null;
             string log_data = "";
             string dele = "Delete from voucher_cash where key_pk=" + key_pk + ";";
@@ -546,7 +544,6 @@ union all
 
         public string PendingQuotation(string acode)
         {
-            string Balance = "";
             string code = SqlText(acode);
             string sqlq = " declare  @id varchar(250); set @id='" + code+"'; "
                   +" select isnull(isnull(a.debit,0)-ISNULL(b.credit,0),0) "
@@ -578,8 +575,7 @@ union all
                           "  having " +
                           "  sum(t1.Quotation_Qty) - sum(ISNULL(t2.Sales_Qty, 0)) > 0 ";
 
-            Balance = IList_GetDataSet(sqlq);
-            return Balance;
+            return IList_GetDataSet(sqlq);
         }
 
         private static string SqlText(string value)
