@@ -1,514 +1,776 @@
 using System;
+using System.Linq;
+using System.ServiceModel;
+using System.Text;
 using System.Data;
 using System.Data.SqlClient;
-using System.Text.RegularExpressions;
-using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-
+using Newtonsoft.Json.Linq;
+using System.Security.Cryptography;
+using System.Net.Sockets;
+using System.Net.NetworkInformation;
+using System.Net.Mail;
 
 namespace WorkShop_Services
 {
     public partial class Service1 : IService1
     {
+        string cs = @"Data Source=.\SQLEXPRESS;Initial Catalog=seed3; User ID=sa; Password=<password>";
+        string payroll_cs = @"Data Source=.\SQLEXPRESS;Initial Catalog=payroll; User ID=sa; Password=<password>";
+        string app_key = "WorkShop_Services-app-key";
 
-        #region "Inventory"
-
-        public int IInventory_Order_Update(string type, string json)
-        {                   //For Order
-            JObject job = JObject.Parse(json);
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(job["Child"].ToString() , (typeof(DataTable)));
-            int i = 0;
-            int j = 0;
-            int k = 0;
-            int entry = Convert.ToInt32(job["Entry"].ToString());
-            int top_id = Convert.ToInt32(job["Customer"].ToString());
-            int top_id_get = 0;
-
-            DataSet dt1 = new DataSet();
-            int top_id1 = 0;
-            DataTable dt2 = new DataTable();
-            dt1.Tables.Add(dt2);
+        SqlConnection con;
+        SqlCommand cm;
+        SqlDataAdapter adp;
+        SqlCommandBuilder cmd;
+        DataTable dt;
+        DataSet ds;
 
 
-           SqlTransaction transaction = null;
+        int IList_Lastid(string query, params SqlParameter[] parameters)
+        {
+            int x = 0;
 
-            string detail_string = "insert into order_detail(Mentry,pcode,bag,ucode,qty,dozen,pcs_rate,pcs_box,unit,scheme,targ,to_pcs,disc,urate,sch_pcs," + 
-                                                         "total_pcs,less,com,to_target) values(@entry,@pcode,@bag,@ucode,@qty,@dozen,@prate,@pbox,@unit,@scheme,@targ,@to_pcs,@disc,@URate,@sch_pcs,@total_pcs,@less,@com,@to_target)";
-            string master_string;
-
-            master_string = "update OrderMaster set zone=@Zone,supervisor=@Supervisor,saleman=@so,town=@town,customer=@cus,"
-                            + "transport=@trans,freight=@freight,extfreight=@ext,"
-                            + "warehouse=@warehouse,com=@com,comamount=@comamount,amount=@amt,remarks=@remarks,bilty=@bilty,edate=@edate,posted=@posted,Refno=@ref where entry=@entry and LTRIM(RTRIM(estatus))=@estatus";
             try
             {
-
                 using (con = new SqlConnection(cs))
                 {
                     con.Open();
-                    transaction = con.BeginTransaction();
-                    using (cm = new SqlCommand(master_string, con, transaction))
-                    {
 
+                    cm = new SqlCommand(query, con);
+                    cm.Parameters.AddRange(parameters);
 
-                       
-                        cm.Parameters.AddWithValue("Zone", Convert.ToInt32(job["Zone"]).ToString());
-                        cm.Parameters.AddWithValue("Supervisor", Convert.ToInt32(job["Supervisor"]).ToString());
-                      
-                        cm.Parameters.AddWithValue("so", Convert.ToInt32(job["Saleman"]).ToString());
-                        cm.Parameters.AddWithValue("town", Convert.ToInt32(job["Town"]).ToString());
-                        cm.Parameters.AddWithValue("cus", Convert.ToInt32(job["Customer"]).ToString());
-                        cm.Parameters.AddWithValue("trans", Convert.ToInt32(job["Transport"]) == -1 ? (Object)(DBNull.Value) : Convert.ToInt32(job["Transport"]).ToString());
+                    object lastID = cm.ExecuteScalar();
 
-                        cm.Parameters.AddWithValue("warehouse", Convert.ToInt32(job["Warehouse"].ToString()));
-                        cm.Parameters.AddWithValue("com", Convert.ToDecimal(job["com"]).ToString());
-                        cm.Parameters.AddWithValue("comamount", Convert.ToDecimal(job["Com_Amount"]).ToString());
-                        cm.Parameters.AddWithValue("freight", Convert.ToDecimal(job["freight"]).ToString());
-                        cm.Parameters.AddWithValue("ext", Convert.ToDecimal(job["extfreight"]).ToString());
-                        cm.Parameters.AddWithValue("bilty", job["Bilty"].ToString());
-                        cm.Parameters.AddWithValue("amt", Convert.ToDecimal(job["NetAmount"]).ToString());
-
-                        cm.Parameters.AddWithValue("remarks", job["Remarks"].ToString());
-                        cm.Parameters.AddWithValue("estatus", job["Estatus"].ToString().Trim());
-                        cm.Parameters.AddWithValue("edate", job["Edate"].ToString());
-                        cm.Parameters.AddWithValue("posted", Convert.ToInt32(job["Posted"]).ToString());
-
-                        cm.Parameters.AddWithValue("ref", Convert.ToInt32(job["ChallanNo"]) == -1 ? (Object)(DBNull.Value) : Convert.ToInt32(job["ChallanNo"].ToString()).ToString());
-
-                        cm.Parameters.AddWithValue("entry", entry);
-
-
-                        k = cm.ExecuteNonQuery();
-
-                       
-                    }
-
-                  
-
-                    if (k > 0)
-                    {
-                       
-
-                        using (cm = new SqlCommand("delete from order_detail where mentry=" + entry + "", con, transaction))
-                        {
-                            top_id1 = cm.ExecuteNonQuery();
-                        }
-                    }
-
-
-                    if (top_id1 > 0)
-                    {
-                       
-                        using (cm = new SqlCommand(detail_string, con, transaction))
-                        {
-
-                            cm.Parameters.Add("entry", SqlDbType.Int);
-                            cm.Parameters.Add("pcode", SqlDbType.Int);
-                            cm.Parameters.Add("bag", SqlDbType.Int);
-                            cm.Parameters.Add("ucode", SqlDbType.Int);
-                            cm.Parameters.Add("qty", SqlDbType.Int);
-                            cm.Parameters.Add("dozen", SqlDbType.Int);
-                            cm.Parameters.Add("prate", SqlDbType.Decimal);
-                            cm.Parameters.Add("pbox", SqlDbType.Int);
-                            cm.Parameters.Add("unit", SqlDbType.VarChar);
-                            cm.Parameters.Add("scheme", SqlDbType.Int);
-                            cm.Parameters.Add("targ", SqlDbType.Int);
-                            cm.Parameters.Add("to_pcs", SqlDbType.Decimal);
-                            cm.Parameters.Add("disc", SqlDbType.Decimal);
-                            cm.Parameters.Add("URate", SqlDbType.Decimal);
-                            cm.Parameters.Add("sch_pcs", SqlDbType.Int);
-                            cm.Parameters.Add("total_pcs", SqlDbType.Int);
-                            cm.Parameters.Add("less", SqlDbType.Decimal);
-                            cm.Parameters.Add("com", SqlDbType.Decimal);
-                            cm.Parameters.Add("to_target", SqlDbType.Decimal);
-
-
-
-                            foreach (DataRow dr in dt.Rows)
-                            {
-                                cm.Parameters[0].Value = entry;
-                                cm.Parameters[1].Value = Convert.ToInt32((dr["pcode"]));
-                                cm.Parameters[2].Value = Convert.ToInt32((dr["bag"]));
-                                cm.Parameters[3].Value = Convert.ToInt32((dr["ucode"]));
-                                cm.Parameters[4].Value = Convert.ToInt32((dr["qty"]));
-                                cm.Parameters[5].Value = Convert.ToInt32((dr["dozen"]));
-                                cm.Parameters[6].Value = Convert.ToDecimal((dr["prate"]));
-                                cm.Parameters[7].Value = Convert.ToInt32((dr["pbox"]));
-                                cm.Parameters[8].Value = dr["unit"];
-                                cm.Parameters[9].Value = Convert.ToInt32((dr["scheme"]));
-                                cm.Parameters[10].Value = Convert.ToInt32((dr["targ"]));
-                                cm.Parameters[11].Value = Convert.ToDecimal((dr["to_pcs"]));
-                                cm.Parameters[12].Value = Convert.ToDecimal((dr["disc"]));
-                                cm.Parameters[13].Value = Convert.ToDecimal((dr["URate"]));
-                                cm.Parameters[14].Value = Convert.ToInt32((dr["sch_pcs"]));
-                                cm.Parameters[15].Value = Convert.ToDecimal((dr["total_pcs"]));
-                                cm.Parameters[16].Value = DBNull.Value;
-                                cm.Parameters[17].Value = dr["com"];
-                                cm.Parameters[18].Value = dr["to_target"];
-                                j += cm.ExecuteNonQuery();
-                            }
-
-                        }
-
-                        if (j > 0)
-                        {
-
-                            using (this.cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,'SV',@edate,@s_user,@l_user,'New Entry',@data)", con, transaction))
-                            {
-                                cm.Parameters.AddWithValue("entry", entry);
-                                cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                                cm.Parameters.AddWithValue("s_user", Convert.ToString(job["s_user"]));
-                                cm.Parameters.AddWithValue("l_user", Convert.ToString(job["l_user"]));
-                                cm.Parameters.AddWithValue("data", json);
-
-                                k = cm.ExecuteNonQuery();
-                            }
-                            if (k > 0)
-                            {
-                                transaction.Commit();
-                                top_id1 = entry;
-                            }
-                            else
-                            {
-                                transaction.Rollback();
-                                top_id1 = 0;
-                            }
-
-                        }
-                        else
-                        {
-                            transaction.Rollback();
-                            top_id1 = 0;
-                        }
-
-                    }
-                    else
-                    {
-                        transaction.Rollback();
-                        top_id1 = 0;
-
-                    }
-
+                    x = (lastID == null) ? 1 : Convert.ToInt32(lastID);
                 }
             }
-            catch (System.Data.SqlClient.SqlException sql)
+
+            catch (Exception ex)
             {
-                excp(sql.Message);
-                transaction.Rollback();
+                excp(ex.Message);
             }
+
             finally
             {
-                if (con.State == System.Data.ConnectionState.Open)
+
+                if (con.State == ConnectionState.Open)
                 {
                     con.Close();
                 }
             }
 
-            return top_id1;
+            return x;
 
         }
 
-        public string GetInvoice(string type, string json)
+        int IList_execute(string query, params SqlParameter[] parameters)
         {
-            string query = "";
-            string dataString = "";
-            string filterString = "";
-            JObject job = null;
-     
-
-            if (json != string.Empty)
+            int result = 0;
+            SqlTransaction tran = null;
+            try
             {
-                job = JObject.Parse(json);
-                string token = job["token"] == null ? "" : job["token"].ToString();
-                if (Authorization(token) <= 0)
+                using (con = new SqlConnection(cs))
                 {
-                    json = "In-Valid";
-                    return json;
+                    con.Open();
+                    tran = con.BeginTransaction();
+                    cm = new SqlCommand(query, con, tran);
+                    cm.Parameters.AddRange(parameters);
+                    result = Convert.ToInt32(cm.ExecuteNonQuery());
+
+                    if (result > 0)
+                    {
+                        tran.Commit();
+                    }
+
+                    else
+                    {
+                        tran.Rollback();
+                        result = 0;
+                    }
                 }
+
+            }
+
+            catch (Exception ex)
+            {
+                result = 0;
+                excp(ex.Message);
+            }
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+
+            return result;
+
+        }
+
+
+
+        int IList_ExecuteScalerValue(string query, params SqlParameter[] parameters)
+        {
+            int x = 0;
+
+            try
+            {
+                using (con = new SqlConnection(cs))
+                {
+                    con.Open();
+
+                    cm = new SqlCommand(query, con);
+                    cm.Parameters.AddRange(parameters);
+
+                    x = Convert.ToInt32(cm.ExecuteScalar());
+                }
+            }
+
+            catch (Exception ex)
+            {
+                x = 0;
+                excp(ex.Message);
+            }
+
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+
+            return x;
+        }
+
+
+        string IList_ExecuteScalerValue_String(string query, params SqlParameter[] parameters)
+        {
+            string x ="";
+
+            try
+            {
+                using (con = new SqlConnection(cs))
+                {
+                    con.Open();
+
+                    cm = new SqlCommand(query, con);
+                    cm.Parameters.AddRange(parameters);
+
+                    x = Convert.ToString(cm.ExecuteScalar());
+                }
+            }
+
+            catch (Exception ex)
+            {
+                x = "";
+                excp(ex.Message);
+            }
+
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+
+            return x;
+        }
+
+        int IList_bulkexecute(SqlCommand cm, string query)
+        {
+            int result = 0;
+
+            try
+            {
+                using (con = new SqlConnection(cs))
+                {
+                    con.Open();
+
+                    cm = new SqlCommand(query, con);
+
+                    result = Convert.ToInt32(cm.ExecuteNonQuery());
+                }
+            }
+
+            catch (Exception ex)
+            {
+                excp(ex.Message);
+            }
+
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+
+            return result;
+
+        }
+
+        int Invoice_Next(int id, string master, string child)
+        {
+            string s3 = "select distinct top 1  sm.key_pk from " + master + " sm where sm.key_pk>" + id + " order by sm.key_pk asc";
+            return IList_ExecuteScalerValue(s3);
+        }
+
+        int Invoice_Previous(int id, string master, string child)
+        {
+            string s3 = "select distinct top 1  sm.key_pk from " + master + " sm   where sm.key_pk < " + id + " order by sm.key_pk desc";
+            return IList_ExecuteScalerValue(s3);
+        }
+        int Invoice_First(string master, string child)
+        {
+            string s3 = "select distinct top 1 sm.key_pk from " + master + " sm order by sm.key_pk asc ";
+            return IList_ExecuteScalerValue(s3);
+        }
+
+        int Invoice_Last(string master, string child)
+        {
+            string s3 = "select distinct top 1 sm.key_pk from " + master + " sm order by sm.key_pk desc ";
+            return IList_ExecuteScalerValue(s3);
+        }
+
+        int General_Next(int id)
+        {
+            string s3 = "select distinct top 1  sm.key_pk from General_Journal sm where sm.key_pk>" + id + " order by sm.key_pk asc";
+            return IList_ExecuteScalerValue(s3);
+        }
+
+        int General_Previous(int id)
+        {
+            string s3 = "select distinct top 1  sm.key_pk from General_Journal sm   where sm.key_pk < " + id + " order by sm.key_pk desc";
+            return IList_ExecuteScalerValue(s3);
+        }
+
+
+
+
+        public string IList_GetTable(string query, params SqlParameter[] parameters)
+        {
+            string data = "";
+            dt = new DataTable();
+
+            try
+            {
+                using (con = new SqlConnection(cs))
+                {
+                    con.Open();
+
+                    using (adp = new SqlDataAdapter(query, con))
+                    {
+                        adp.SelectCommand.Parameters.AddRange(parameters);
+                        cmd = new SqlCommandBuilder(adp);
+                        adp.Fill(dt);
+                    }
+
+                }
+
+
+
+                data = JsonConvert.SerializeObject(dt);
+            }
+
+
+
+            catch (Exception ex)
+            {
+                excp(ex.Message);
+            }
+
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+
+            return data;
+        }
+
+
+        public string IList_GetDataSet(string query, params SqlParameter[] parameters)
+        {
+            string data = "";
+
+            ds = new DataSet();
+
+            try
+            {
+                using (con = new SqlConnection(cs))
+                {
+                    con.Open();
+
+                    using (adp = new SqlDataAdapter(query, con))
+                    {
+                        adp.SelectCommand.Parameters.AddRange(parameters);
+                        cmd = new SqlCommandBuilder(adp);
+                        adp.Fill(ds);
+                    }
+
+                }
+
+
+
+                data = JsonConvert.SerializeObject(ds, Formatting.Indented);
+            }
+
+
+
+            catch (Exception ex)
+            {
+                excp(ex.Message);
+            }
+
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+
+            return data;
+        }
+
+
+
+        public string List_Accounts()
+        {
+            dt = new DataTable();
+
+            string json = string.Empty;
+
+            string query = "SELECT acode,cast(LTRIM(RTRIM(ac.TITLE)) as varchar) +''+ cast( LTRIM(RTRIM(isnull(t.NAME,''))) as varchar) as Title FROM AC left join TOWN t on t.CODE= ac.TOWN  where   SOUL is null and type='Child' and ac.ACTIVE=1 order by title";
+
+            try
+            {
+                using (con = new SqlConnection(cs))
+                {
+                    con.Open();
+
+                    using (adp = new SqlDataAdapter(query, con))
+                    {
+                        cmd = new SqlCommandBuilder(adp);
+                        adp.Fill(dt);
+                    }
+
+                }
+
+
+
+                json = JsonConvert.SerializeObject(dt);
+            }
+
+
+
+            catch (Exception ex)
+            {
+                excp(ex.Message);
+            }
+
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+
+            return json;
+        }
+
+        public string Ledger(int code, string from, string to)
+        {
+            dt = new DataTable();
+
+            string json = string.Empty;
+
+            string query = @"       select l.* from AC_LEDGER("+code+") as l left join Notes n on l.type=estatus and l.Ref=n.refno  where   CAST(edate AS DATE) >= CAST( @from AS DATE)" + "  AND CAST(edate AS DATE) <= CAST( @to AS DATE) ";
+
+            try
+            {
+                using (con = new SqlConnection(cs))
+                {
+                    con.Open();
+
+                    using (adp = new SqlDataAdapter(query, con))
+                    {
+                        adp.SelectCommand.Parameters.AddWithValue("from", from ?? "");
+                        adp.SelectCommand.Parameters.AddWithValue("to", to ?? "");
+                        cmd = new SqlCommandBuilder(adp);
+                        adp.Fill(dt);
+                    }
+
+                }
+
+
+
+                json = JsonConvert.SerializeObject(dt);
+            }
+
+
+
+            catch (Exception ex)
+            {
+                excp(ex.Message);
+            }
+
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+
+            return json;
+        }
+
+
+        /*********ORDER FUNCTIONS**********/
+
+        public string Order_Entry(int entry, string type)
+        {
+            string s1 = " select om.zone,om.supervisor,om.saleman,om.town,om.customer,om.remarks,om.transport,isnull(om.com,0) as com,om.freight,om.extfreight,om.bilty,om.posted,om.edate,om.refno,om.driver,om.vehicle,om.round,od.*, cast( round(od.pcs_box*od.to_pcs*od.qty,0) as decimal(10,2)) as trade ,om.refno,isnull(od.com,0) as comrate,isnull(od.to_target,0) as totarget from OrderMaster om ";
+            string s2 = " inner join order_detail od on om.Entry=od.MEntry where estatus='" + (type ?? "").Replace("'", "''") + "' and om.Entry=" + entry;
+            string query = s1 + s2;
+            return IList_GetTable(query);
+        }
+
+        /*********ORDER FUNCTIONS**********/
+
+
+        private void excp(string msg)
+        {
+            string query = " insert into Excep(msg,edate) values(@msg,@edate)";
+            try
+            {
+                using (con = new SqlConnection(cs))
+                {
+                    con.Open();
+
+
+                    cm = new SqlCommand(query, con);
+                    cm.Parameters.AddWithValue("msg", msg);
+                    cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cm.ExecuteNonQuery();
+
+                }
+
+            }
+
+            catch (Exception)
+            {
+            }
+
+            finally
+            {
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+        }
+
+        //unique_string
+        /// <summary>
+        /// Gets a url-friendly unique string.
+        /// </summary>
+        /// <remarks>
+        /// Although the strings' entropy derive from a cryptographically secure
+        /// random byte generator, the strings themselves are not suited for
+        /// cryptographic purposes.
+        /// </remarks>
+        /// <returns>Random string</returns>
+        private string get_unique_string()
+        {
+            int chars = 25;
+            using (var crypto = new RNGCryptoServiceProvider())
+            {
+                int bits = chars * 6;
+                int bytes = (bits + 7) / 8;
+                var data = new byte[bytes];
+                crypto.GetBytes(data);
+                return Convert.ToBase64String(data);
+            }
+        }
+
+        //***********voucher functions***********
+        #region voucher functions
+
+        public int voucher_insert(string json)
+        {
+            JObject master = JObject.Parse(json);
+
+            DataTable details = (DataTable)JsonConvert.DeserializeObject(Convert.ToString(master["details"]), (typeof(DataTable)));
+
+            string type = Convert.ToString(master["type"]);
+
+            string person = Convert.ToString(master["person"]);
+
+            string edate = Convert.ToString(master["edate"]);
+
+            string maincode = Convert.ToString(master["maincode"]);
+
+            string username = Convert.ToString(master["UserName"]);
+
+            string sysname = Convert.ToString(master["System_Name"]);
+
+            int posted = Convert.ToInt32(master["posted"]);
+
+            int result = 0;
+
+            int result4 = 0;
+
+            int res = 0;
+
+            string remarks = username;
+
+            DataSet ds1 = new DataSet();
+
+
+            DataTable dt1 = new DataTable();
+
+            ds1.Tables.Add(dt1);
+
+
+            SqlTransaction tran = null;
+
+            int ledgerentryno = 0;
+
+            string period = master["period"].ToString();
+
+
+            string query1 = "select  top 1 isnull(Entry,0) from Log where type=@type order by Entry desc";
+            string query00 = "SELECT vm.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=";
+            string query0 = "SELECT vd.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=";
             
+            int newentry = 0;
+            int Mentry = 0;
 
-                if (Convert.ToString(job["type"]) != string.Empty)
-                {
-                    filterString = filterString + " and ac.iden=@type ";
-                }
-                if (Convert.ToString(job["from"]).Trim() != string.Empty)
-                {
-                    filterString = filterString + "  and CAST(sm.date AS DATE) >= CAST( @from AS DATE) ";
-                }
-                if (Convert.ToString(job["to"]).Trim() != string.Empty)
-                {
-                    filterString = filterString + "  AND CAST(sm.date AS DATE) <= CAST( @to AS DATE) ";
-                }
-                if (Convert.ToString(job["invoice"]) != string.Empty)
-                {
-                    filterString = filterString + " and sm.invoice_no=@invoice ";
-                }
-                if (Convert.ToString(job["bookno"]) != string.Empty)
-                {
-                    filterString = filterString + " and sm.mrdminv_no=@bookno ";
-                }
-                if (Convert.ToString(job["netamount"]) != string.Empty)
-                {
-                    filterString = filterString + " and sm.ttlamtnet=" + Convert.ToDecimal(job["netamount"]) + " ";
-                }
-                if (Convert.ToString(job["warehouse"]) != string.Empty)
-                {
-                    filterString = filterString + " and  sm.warehouse=" + Convert.ToInt32(job["warehouse"].ToString()) + " ";
-                }
-                if (Convert.ToString(job["city"]) != string.Empty)
-                {
-                    filterString = filterString + " and  ac.city_code=@city ";
-                }
-                if (Convert.ToString(job["account"]) != string.Empty)
-                {
-                    filterString = filterString + " and  ac.code=@account ";
-                }
-                if (Convert.ToString(job["mode"]) != string.Empty)
-                {
-                    filterString = filterString + " and  sm.invtype=@mode ";
-                }
-            }
-
-            string master = Regex.Replace(Convert.ToString(type), @"[^\w.]", "");
-            string detail = "";
-            if (type == "Sales")
+            try
             {
-                master = "Sales_Master";
-                detail = " Sales_Detail";
-                
-            }
-            if (type == "SalesReturn")
-            {
-                master = " Sales_Return_Master";
-                detail = " Sales_Return_Detail ";
-               
-            }
-            if (type == "Purchase")
-            {
-                master = "Purchase_Master";
-                detail = " Purchase_Detail";
-               
-            }
-            if (type == "PurchaseReturn")
-            {
-                master = "Purchase_Return_Master";
-                detail = " Purchase_Return_Detail ";
-               
-            }
-
-            string record = Regex.Replace((((JObject)job)["record"]).ToString(), @"\D", "");
-            query += " Select " + (record == "" ? "" : "top (@record)") + " sm.key_pk,sm.invoice_no as [Cmp-InvNo],sm.mrdminv_no as [Book-InvNo],Convert(varchar(11) ,sm.date,105) as [Inv-Date],ac.title as [Party-Name],ac.code as [Party-Code],"
-                        + "sum(ISNULL(sd.qty,0)) as TotalItem,(ISNULL(sm.ttlamtnet,0))"
-                        + "as [Total-Amt-Net],sm.invtype as Type,wh.name as GoDown,CONVERT(varchar(15),CAST(sm.clkdate AS TIME),100) as [ETime] from " + master + " as sm left join ac on ac.code=sm.acode left join warehouse wh on wh.id=sm.warehouse inner join "+ detail +
-                        " sd on sm.key_pk=sd.key_fk   where sm.key_pk is not null "
-                        + filterString + "  group by sm.key_pk,sm.invoice_no,sm.mrdminv_no ,ac.title,ac.code,sm.invtype,sm.date,ttlamtnet,wh.name,sm.clkdate order by sm.invoice_no desc" ;
-            dataString = query;
-            dataString = this.IList_GetTable(dataString, new SqlParameter("@type", Convert.ToString(job["type"])), new SqlParameter("@from", Convert.ToString(job["from"])), new SqlParameter("@to", Convert.ToString(job["to"])),
-                new SqlParameter("@invoice", Convert.ToString(job["invoice"])), new SqlParameter("@bookno", Convert.ToString(job["bookno"])), new SqlParameter("@city", Convert.ToString(job["city"])),
-                new SqlParameter("@account", Convert.ToString(job["account"])), new SqlParameter("@mode", Convert.ToString(job["mode"])), new SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
-
-            return dataString;
-        }
-
-        public string LoadInvoices(string json)
-        {
-            JObject job = JObject.Parse(json);
-            job["Master"] = Regex.Replace(Convert.ToString(job["Master"]), @"[^\w.]", "");
-            string dataString = "";
-
-
-            string loadString = " Select code,name from City order by name; select  title,code,iden from ac where type='Child'  order by title; select id,name from warehouse order by name; select  idno,partno,linkno from itemlinked ; Select distinct key_pk,invoice_no from "
-                                + job["Master"] + " Order By Key_pk desc; select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; select count(key_pk) from " + job["Master"];
-
-            dataString = this.IList_GetDataSet(loadString);
-
-            return dataString;
-        }
-
-        public string LoadStockInvoices(string json)
-        {
-            JObject job = JObject.Parse(json);
-            job["Master"] = Regex.Replace(Convert.ToString(job["Master"]), @"[^\w.]", "");
-            string dataString = "";
-
-
-            string loadString = " Select code,name from City order by name; select title,code,iden from ac where parent is null  order by title; select id,name from warehouse order by name; select idno,partno,linkno from itemlinked order by partno; Select distinct key_pk,invoice_no from "
-                                + job["Master"] + " Order By Key_pk;";
-            dataString = this.IList_GetDataSet(loadString);
-
-            return dataString;
-        }
-
-        public string GetLinkedItem()
-        {
-            string dataString = "";
-
-
-            string loadString = " Select code as Code,name as Name,short_code as Short_Code from maker order by Name; Select id,model.code as Code,model.name as Name,maker.name as Maker,isnull(maker.code,'') as maker_code,maker.short_code  from model left join maker on maker.code=model.maker order by model.name; Select code as Code,name as Name from brand order by Name; Select item.code as Code,item.name as Name,rf.name as Reference,isnull(rf.code,'') as Ref_code  from Item left join reference rf on rf.code=item.reference order by name; Select code as Code,name as Name from reference order by name; Select code as Code,name as Name,short_code as Short_Code from origin ; Select top 100 linkno,idno as Idno,desc1 as Description,partno as Partno,op_qty as Qty,op_cost as Cost,op_amt as Amount from itemlinked order by idno desc; Select id,name from warehouse order by name; Select code as Code,name as Name,short_code as Short_Code from units  select name,mrk_default from units order by name; select profit,mrk_default from prft_per order by profit;";
-            dataString = this.IList_GetDataSet(loadString);
-
-            return dataString;
-        }
-
-        public string GetLinkedItemByRecords(string records)
-        {
-            string dataString = "";
-
-
-            string record = Regex.Replace(records, @"\D", "");
-            string loadString = "  select " + (record == "" ? "" : "top (@record)") + " linkno,idno as Idno,desc1 as Description, partno as Partno,br.name as brand,op_qty as Qty,op_cost as Cost,op_amt as Amount  from itemlinked inner join brand br on br.code=brnad order by idno desc;";
-            dataString = this.IList_GetTable(loadString, new SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
-
-            return dataString;
-        }
-
-        public string GeItemByCode(int idno, string token)
-        {
-            if (token != app_key)
-            {
-                return "404";
-            }
-            else
-            {
-                string dataString = "";
-                string loadString = " Select im.*,br.name as brand," +
-
-                                                 "  isnull((select top 1 dscrate from  Purchase_Detail sd    where sd.acitno=im.idno and sd.key_fk=" +
-                                                 "(Select max(key_fk) from Purchase_Detail where acitno=im.idno)),0) as [Pu_Rate] from itemlinked im inner join brand br on br.code=im.brnad where im.idno=" + (idno);
-                dataString = this.IList_GetTable(loadString);
-
-                return dataString;
-
-            }
-
-        }
-
-        public string GetGeneralEntries(string json)
-        {
-            JObject job = null;
-            string query_filter = "";
-            if (json != string.Empty)
-            {
-                job = JObject.Parse(json);
-                string token = job["token"] == null ? "" : job["token"].ToString();
-                if (Authorization(token) <= 0)
+                using (con = new SqlConnection(cs))
                 {
-                    json = "In-Valid";
-                    return json;
-                }
-                if (Convert.ToString(job["from"]) != string.Empty)
-                {
-                    query_filter = query_filter + "  and CAST(date AS DATE) >= CAST( @from AS DATE) ";
-                }
-                if (Convert.ToString(job["to"]) != string.Empty)
-                {
-                    query_filter = query_filter + " and CAST(date AS DATE) <= CAST( @to AS DATE) ";
-                }
-                if (Convert.ToString(job["entry"]) != string.Empty)
-                {
-                    query_filter = query_filter + " and gjno=@entry";
-                }
-                if (Convert.ToString(job["vouhcherno"]) != string.Empty)
-                {
-                    query_filter = query_filter + " and vchr_no like '%' + @vouhcherno + '%'";
-                }
-                if (Convert.ToString(job["debit"]) != string.Empty)
-                {
-                    query_filter = query_filter + " and d_acode=@debit";
-                }
-                if (Convert.ToString(job["credit"]) != string.Empty)
-                {
-                    query_filter = query_filter + " and c_acode=@credit";
-                }
-                if (Convert.ToString(job["netamount"]) != string.Empty)
-                {
-                    query_filter = query_filter + " and dramt=@netamount";
-                }
+                    con.Open();
 
+                    tran = con.BeginTransaction();
+
+                    //check
+                    using (cm = new SqlCommand(query1, con, tran))
+                    {
+                        cm.Parameters.AddWithValue("type", type);
+                        newentry = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                    }
+
+                    using (cm = new SqlCommand(@"select top 1 isnull(entryno,0)+1 from Ledger order by entryno desc;", con, tran))
+                    {
+                        ledgerentryno = Convert.ToInt32(cm.ExecuteScalar());
+                    }
+
+                    //end
+                    cm = new SqlCommand("insert into VoucherMaster(Entry,type,person,edate,sysdate,maincode,entry2,posted) values(@Entry,@type,@person,@edate,@sdate,@maincode,@entryno,@posted); SELECT SCOPE_IDENTITY() AS CODE", con, tran);
+
+                    cm.Parameters.AddWithValue("Entry", newentry);
+                    cm.Parameters.AddWithValue("type", type);
+                    cm.Parameters.AddWithValue("person", person);
+                    cm.Parameters.AddWithValue("maincode", maincode);
+                    cm.Parameters.AddWithValue("edate", edate);
+                    cm.Parameters.AddWithValue("sdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:s"));
+                    cm.Parameters.AddWithValue("entryno", ledgerentryno);
+                    cm.Parameters.AddWithValue("posted", posted);
+
+
+                    Mentry = Convert.ToInt32(cm.ExecuteScalar());
+                                       
+
+                    if (Mentry > 0)
+                    {
+                        cm = new SqlCommand("insert into VoucherDetail(Mentry,acode,description,debit,credit,chequeno,cheqdate,issued,Bank,Chequetitle) values(@Mentry,@acode,@desc,@debit,@credit,@chequeno,@chequedate,@issued,@bank,@chequetitle);", con, tran);
+
+                        cm.Parameters.Add("Mentry", System.Data.SqlDbType.Int);
+                        cm.Parameters.Add("acode", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("desc", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("debit", System.Data.SqlDbType.Money);
+                        cm.Parameters.Add("credit", System.Data.SqlDbType.Money);
+                        cm.Parameters.Add("chequeno", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("chequedate", System.Data.SqlDbType.Date);
+                        cm.Parameters.Add("issued", System.Data.SqlDbType.Int);
+                        cm.Parameters.Add("Bank", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("Chequetitle", System.Data.SqlDbType.VarChar);
+
+                        for (int i = 0; i < details.Rows.Count; ++i)
+                        {
+                            cm.Parameters["Mentry"].Value = Mentry;
+                            cm.Parameters["acode"].Value = details.Rows[i]["acode"];
+                            cm.Parameters["desc"].Value = details.Rows[i]["desc"];
+                            cm.Parameters["debit"].Value = details.Rows[i]["debit"];
+                            cm.Parameters["credit"].Value = details.Rows[i]["credit"];
+                            cm.Parameters["chequeno"].Value = details.Rows[i]["chequeno"];
+                            cm.Parameters["chequedate"].Value = details.Rows[i]["chequedate"];
+                            cm.Parameters["issued"].Value = details.Rows[i]["issued"];
+                            cm.Parameters["Bank"].Value = details.Rows[i]["Bank"];
+                            cm.Parameters["Chequetitle"].Value = details.Rows[i]["Chequetitle"];
+
+                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+
+                        }
+
+                    }
+
+                    else
+                    {
+                        tran.Rollback();
+
+                        return 0;
+                    }
+
+
+                    //insert into ledger
+
+                    if (result > 0)
+                    {
+                        result = 0;
+
+                        cm = new SqlCommand("insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) values(@date,@desc,@det,@type,@ref,@mrd,@d_code,@amount,@c_code,@amount,@pidno,@period,@posted,@entryno);", con, tran);
+
+                        cm.Parameters.Add("date", System.Data.SqlDbType.DateTime);
+                        cm.Parameters.Add("desc", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("det", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("type", System.Data.SqlDbType.NVarChar,2);
+                        cm.Parameters.Add("ref", System.Data.SqlDbType.Int);
+                        cm.Parameters.Add("mrd", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("d_code", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("amount", System.Data.SqlDbType.Money);
+                        cm.Parameters.Add("c_code", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("pidno", System.Data.SqlDbType.Int);
+                        cm.Parameters.Add("period", System.Data.SqlDbType.VarChar);
+                        cm.Parameters.Add("Posted", System.Data.SqlDbType.Int);
+                        cm.Parameters.Add("entryno",System.Data.SqlDbType.Int);
+
+
+                        for (int i = 0; i < details.Rows.Count; ++i)
+                        {
+
+
+                            cm.Parameters["date"].Value = details.Rows[i]["date"];
+                            cm.Parameters["desc"].Value = details.Rows[i]["desc"];
+                            cm.Parameters["det"].Value = details.Rows[i]["det"];
+                            cm.Parameters["type"].Value = details.Rows[i]["type"];
+                            cm.Parameters["mrd"].Value = details.Rows[i]["mrd"];
+                            cm.Parameters["ref"].Value = newentry;
+                            cm.Parameters["d_code"].Value = details.Rows[i]["d_code"];
+                            cm.Parameters["amount"].Value = details.Rows[i]["amount"];
+                            cm.Parameters["c_code"].Value = details.Rows[i]["c_code"];
+                            cm.Parameters["pidno"].Value = Mentry;
+                            cm.Parameters["period"].Value = period;
+                            cm.Parameters["Posted"].Value = details.Rows[i]["Posted"];
+                            cm.Parameters["entryno"].Value =ledgerentryno;
+
+                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+                        }
+
+
+                        if (result > 0)
+                        {
+
+                            query00 = query00+Mentry;
+                            query0 = query0+Mentry;
+                            
+                            DataSet ds1111 = new DataSet();
+
+                            using (adp = new SqlDataAdapter(query00+";"+ query0  , con))
+                            {
+                                adp.SelectCommand.Transaction = tran;
+                                adp.SelectCommand.Parameters.AddWithValue("type", type);
+                                cmd = new SqlCommandBuilder(adp);
+                                adp.Fill(ds1111);
+                                ds1111.Tables[0].TableName = "Master";
+                                ds1111.Tables[1].TableName = "Child";
+
+                            }
+
+                            string json2 = JsonConvert.SerializeObject(ds1111, Formatting.Indented);
+
+                            cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@Entry,@type,@edate,@s_user,@l_user,'New Entry',@data)", con, tran);
+                            cm.Parameters.AddWithValue("Entry", Convert.ToInt32(newentry));
+                            cm.Parameters.AddWithValue("type", type);
+                            cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                            cm.Parameters.AddWithValue("s_user", sysname);
+                            cm.Parameters.AddWithValue("l_user", username);
+                            cm.Parameters.AddWithValue("data", json2);
+                            result4 = cm.ExecuteNonQuery();
+                            if (result4 > 0)
+                            {
+                                tran.Commit();
+                                res = newentry;
+                            }
+
+                            else
+                            {
+                                tran.Rollback();
+                                res = 0;
+                                return 0;
+                            }
+
+                        }
+
+                        else
+                        {
+                            tran.Rollback();
+                            res = 0;
+                            return 0;
+                        }
+                    }
+
+
+
+                    else
+                    {
+                        tran.Rollback();
+                        res = 0;
+                        return 0;
+                    }
+
+                }
             }
-            string dataString = "";
-            string loadString = "";
 
 
-            string record = Regex.Replace(((JObject)job)["records"].ToString(), @"\D", "");
-            string query = " select " + (record == "" ? "" : "top (@record)") + " gj.key_pk,gj.gjno,vchr_no,Convert(varchar(11) ,gj.clkdate,105) as [eDate],d_acode ,gj.dramt,c_acode,gj.prtclar from General_Journal gj  where gj.key_pk>0 " + query_filter + "  order by key_pk desc";
-
-            
-
-            loadString = query;
-            dataString = this.IList_GetTable(loadString, new SqlParameter("@from", Convert.ToString(job["from"])), new SqlParameter("@to", Convert.ToString(job["to"])), new SqlParameter("@entry", Convert.ToString(job["entry"])),
-                new SqlParameter("@vouhcherno", Convert.ToString(job["vouhcherno"])), new SqlParameter("@debit", Convert.ToString(job["debit"])), new SqlParameter("@credit", Convert.ToString(job["credit"])),
-                new SqlParameter("@netamount", Convert.ToString(job["netamount"])), new SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
-
-            return dataString;
-        }
-
-        public string GetGeneralEntriesByCode(int key)
-        {
-            string dataString = "";
-            
-            
-            string loadString = " select * from General_Journal where key_pk= "+ key+"";
-            dataString = this.IList_GetTable(loadString);
-
-            return dataString;
-        }
-
-        public string LoadGeneral(string token)
-        {
-            string dataString = "";
-
-            string loadString = "  select key_pk from General_Journal order by key_pk;";
-            loadString += " SELECT  CODE,NAME FROM Particulars Order By Name;";
-            loadString += " select code,title from ac where type='Child' order by title;";
-            dataString = this.IList_GetDataSet(loadString);
-    
-            return dataString;
-        }
-
-        public string Report_AdvancePayment(string json)
-        {
-            JObject job = JObject.Parse(json);
-
-            string final_string = "";
-            string filter_string = "  ";
-            string token = job["token"] == null ? "" : job["token"].ToString();
-            if (Authorization(token) <= 0)
+            catch (SqlException)
             {
-                json = "In-Valid";
-                return json;
-            }
 
-            if (((JObject)job)["acode"].ToString() != string.Empty)
+
+            }
+            finally
             {
-                filter_string = filter_string + " and ( d_acode='" + ((JObject)job)["acode"].ToString().Trim() + "' or c_acode='" + ((JObject)job)["acode"].ToString().Trim() + "') ";
-            }
-            if (((JObject)job)["from"].ToString() != string.Empty)
-            {
-                filter_string = filter_string + " and  CAST(gj.clkdate AS DATE) >= CAST( '" + ((JObject)job)["from"].ToString() + "' AS DATE) ";
-            }
-            if (((JObject)job)["to"].ToString() != string.Empty)
-            {
-                filter_string = filter_string + " and CAST(gj.clkdate AS DATE) <= CAST( '" + ((JObject)job)["to"].ToString() + "' AS DATE) ";
+
+                if (con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
             }
 
-            final_string = "     select gj.key_pk,gj.gjno as [Entry No],vchr_no as [Voucher No],Convert(varchar(11) ,gj.clkdate,105) as [Entry Date],debit.title as [Debit A/c name],gj.dramt as [Entry Amount],credit.title as [Credit A/c name],gj.prtclar as [Particulars] from General_Journal gj " +
-                                                              " inner join  ac debit on debit.code = gj.d_acode  inner join ac credit on credit.code = gj.c_acode where gj.transaction_type = 'AD' " +
-                                                              filter_string + "  order by gj.clkdate " + ((JObject)job)["sort"] + "; ";
-
-            return this.IList_GetTable(final_string);
-
+            return res;
         }
 
         #endregion
 
-        public string LoadAging()
-        {
-            string dataString = "";
-            string loadString = " select City.code,City.name,state.name as State,isnull(state.code,'') as [State Code] from City left join state on City.state=state.code order By name; select * from state order by name; select market.code,market.name,city.name as City,city.code as [City Code] from market left join city on city.code=market.city order by market.name;";
-            dataString = this.IList_GetDataSet(loadString);
-
-            return dataString;
-        }
 
     }
 }
