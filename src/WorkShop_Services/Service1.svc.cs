@@ -76,7 +76,7 @@ namespace WorkShop_Services
                     tran = con.BeginTransaction();
                     cm = new SqlCommand(query, con, tran);
                     cm.Parameters.AddRange(parameters);
-                    result = Convert.ToInt32(cm.ExecuteNonQuery());
+                    result = cm.ExecuteNonQuery();
 
                     if (result > 0)
                     {
@@ -195,7 +195,7 @@ namespace WorkShop_Services
 
                     cm = new SqlCommand(query, con);
 
-                    result = Convert.ToInt32(cm.ExecuteNonQuery());
+                    result = cm.ExecuteNonQuery();
                 }
             }
 
@@ -518,7 +518,7 @@ namespace WorkShop_Services
         {
             JObject master = JObject.Parse(json);
 
-            DataTable details = (DataTable)JsonConvert.DeserializeObject(Convert.ToString(master["details"]), (typeof(DataTable)));
+            DataTable details = (DataTable)JsonConvert.DeserializeObject(Convert.ToString(master["details"]), typeof(DataTable));
 
             string type = Convert.ToString(master["type"]);
 
@@ -628,7 +628,7 @@ namespace WorkShop_Services
                             cm.Parameters["Bank"].Value = details.Rows[i]["Bank"];
                             cm.Parameters["Chequetitle"].Value = details.Rows[i]["Chequetitle"];
 
-                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+                            result = cm.ExecuteNonQuery();
 
                         }
 
@@ -683,7 +683,7 @@ namespace WorkShop_Services
                             cm.Parameters["Posted"].Value = details.Rows[i]["Posted"];
                             cm.Parameters["entryno"].Value =ledgerentryno;
 
-                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+                            result = cm.ExecuteNonQuery();
                         }
 
 
@@ -709,7 +709,7 @@ namespace WorkShop_Services
                             string json2 = JsonConvert.SerializeObject(ds1111, Formatting.Indented);
 
                             cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@Entry,@type,@edate,@s_user,@l_user,'New Entry',@data)", con, tran);
-                            cm.Parameters.AddWithValue("Entry", Convert.ToInt32(newentry));
+                            cm.Parameters.AddWithValue("Entry", newentry);
                             cm.Parameters.AddWithValue("type", type);
                             cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                             cm.Parameters.AddWithValue("s_user", sysname);
