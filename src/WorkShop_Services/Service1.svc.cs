@@ -29,7 +29,7 @@ namespace WorkShop_Services
 
         int IList_Lastid(string query, params SqlParameter[] parameters)
         {
-            int x = 0;
+            int id = 0;
 
             try
             {
@@ -42,7 +42,7 @@ namespace WorkShop_Services
 
                     object lastID = cm.ExecuteScalar();
 
-                    x = (lastID == null) ? 1 : Convert.ToInt32(lastID);
+                    id = (lastID == null) ? 1 : Convert.ToInt32(lastID);
                 }
             }
 
@@ -60,7 +60,7 @@ namespace WorkShop_Services
                 }
             }
 
-            return x;
+            return id;
 
         }
 
@@ -114,7 +114,7 @@ namespace WorkShop_Services
 
         int IList_ExecuteScalerValue(string query, params SqlParameter[] parameters)
         {
-            int x = 0;
+            int value = 0;
 
             try
             {
@@ -125,13 +125,13 @@ namespace WorkShop_Services
                     cm = new SqlCommand(query, con);
                     cm.Parameters.AddRange(parameters);
 
-                    x = Convert.ToInt32(cm.ExecuteScalar());
+                    value = Convert.ToInt32(cm.ExecuteScalar());
                 }
             }
 
             catch (Exception ex)
             {
-                x = 0;
+                value = 0;
                 excp(ex.Message);
             }
 
@@ -144,13 +144,13 @@ namespace WorkShop_Services
                 }
             }
 
-            return x;
+            return value;
         }
 
 
         string IList_ExecuteScalerValue_String(string query, params SqlParameter[] parameters)
         {
-            string x ="";
+            string value ="";
 
             try
             {
@@ -161,13 +161,13 @@ namespace WorkShop_Services
                     cm = new SqlCommand(query, con);
                     cm.Parameters.AddRange(parameters);
 
-                    x = Convert.ToString(cm.ExecuteScalar());
+                    value = Convert.ToString(cm.ExecuteScalar());
                 }
             }
 
             catch (Exception ex)
             {
-                x = "";
+                value = "";
                 excp(ex.Message);
             }
 
@@ -180,7 +180,7 @@ namespace WorkShop_Services
                 }
             }
 
-            return x;
+            return value;
         }
 
         int IList_bulkexecute(SqlCommand cm, string query)
@@ -219,37 +219,37 @@ namespace WorkShop_Services
 
         int Invoice_Next(int id, string master, string child)
         {
-            string s3 = "select distinct top 1  sm.key_pk from " + master + " sm where sm.key_pk>" + id + " order by sm.key_pk asc";
-            return IList_ExecuteScalerValue(s3);
+            string query = "select distinct top 1  sm.key_pk from " + master + " sm where sm.key_pk>" + id + " order by sm.key_pk asc";
+            return IList_ExecuteScalerValue(query);
         }
 
         int Invoice_Previous(int id, string master, string child)
         {
-            string s3 = "select distinct top 1  sm.key_pk from " + master + " sm   where sm.key_pk < " + id + " order by sm.key_pk desc";
-            return IList_ExecuteScalerValue(s3);
+            string query = "select distinct top 1  sm.key_pk from " + master + " sm   where sm.key_pk < " + id + " order by sm.key_pk desc";
+            return IList_ExecuteScalerValue(query);
         }
         int Invoice_First(string master, string child)
         {
-            string s3 = "select distinct top 1 sm.key_pk from " + master + " sm order by sm.key_pk asc ";
-            return IList_ExecuteScalerValue(s3);
+            string query = "select distinct top 1 sm.key_pk from " + master + " sm order by sm.key_pk asc ";
+            return IList_ExecuteScalerValue(query);
         }
 
         int Invoice_Last(string master, string child)
         {
-            string s3 = "select distinct top 1 sm.key_pk from " + master + " sm order by sm.key_pk desc ";
-            return IList_ExecuteScalerValue(s3);
+            string query = "select distinct top 1 sm.key_pk from " + master + " sm order by sm.key_pk desc ";
+            return IList_ExecuteScalerValue(query);
         }
 
         int General_Next(int id)
         {
-            string s3 = "select distinct top 1  sm.key_pk from General_Journal sm where sm.key_pk>" + id + " order by sm.key_pk asc";
-            return IList_ExecuteScalerValue(s3);
+            string query = "select distinct top 1  sm.key_pk from General_Journal sm where sm.key_pk>" + id + " order by sm.key_pk asc";
+            return IList_ExecuteScalerValue(query);
         }
 
         int General_Previous(int id)
         {
-            string s3 = "select distinct top 1  sm.key_pk from General_Journal sm   where sm.key_pk < " + id + " order by sm.key_pk desc";
-            return IList_ExecuteScalerValue(s3);
+            string query = "select distinct top 1  sm.key_pk from General_Journal sm   where sm.key_pk < " + id + " order by sm.key_pk desc";
+            return IList_ExecuteScalerValue(query);
         }
 
 
@@ -557,9 +557,9 @@ namespace WorkShop_Services
             string period = master["period"].ToString();
 
 
-            string query1 = "select  top 1 isnull(Entry,0) from Log where type=@type order by Entry desc";
-            string query00 = "SELECT vm.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=";
-            string query0 = "SELECT vd.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=";
+            string last_entry_query = "select  top 1 isnull(Entry,0) from Log where type=@type order by Entry desc";
+            string master_query = "SELECT vm.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=";
+            string detail_query = "SELECT vd.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=";
             
             int newentry = 0;
             int Mentry = 0;
@@ -573,7 +573,7 @@ namespace WorkShop_Services
                     tran = con.BeginTransaction();
 
                     //check
-                    using (cm = new SqlCommand(query1, con, tran))
+                    using (cm = new SqlCommand(last_entry_query, con, tran))
                     {
                         cm.Parameters.AddWithValue("type", type);
                         newentry = Convert.ToInt32(cm.ExecuteScalar()) + 1;
@@ -690,23 +690,23 @@ namespace WorkShop_Services
                         if (result > 0)
                         {
 
-                            query00 = query00+Mentry;
-                            query0 = query0+Mentry;
+                            master_query = master_query+Mentry;
+                            detail_query = detail_query+Mentry;
                             
-                            DataSet ds1111 = new DataSet();
+                            DataSet voucher = new DataSet();
 
-                            using (adp = new SqlDataAdapter(query00+";"+ query0  , con))
+                            using (adp = new SqlDataAdapter(master_query+";"+ detail_query  , con))
                             {
                                 adp.SelectCommand.Transaction = tran;
                                 adp.SelectCommand.Parameters.AddWithValue("type", type);
                                 cmd = new SqlCommandBuilder(adp);
-                                adp.Fill(ds1111);
-                                ds1111.Tables[0].TableName = "Master";
-                                ds1111.Tables[1].TableName = "Child";
+                                adp.Fill(voucher);
+                                voucher.Tables[0].TableName = "Master";
+                                voucher.Tables[1].TableName = "Child";
 
                             }
 
-                            string json2 = JsonConvert.SerializeObject(ds1111, Formatting.Indented);
+                            string voucher_json = JsonConvert.SerializeObject(voucher, Formatting.Indented);
 
                             cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@Entry,@type,@edate,@s_user,@l_user,'New Entry',@data)", con, tran);
                             cm.Parameters.AddWithValue("Entry", newentry);
@@ -714,7 +714,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                             cm.Parameters.AddWithValue("s_user", sysname);
                             cm.Parameters.AddWithValue("l_user", username);
-                            cm.Parameters.AddWithValue("data", json2);
+                            cm.Parameters.AddWithValue("data", voucher_json);
                             result4 = cm.ExecuteNonQuery();
                             if (result4 > 0)
                             {
