@@ -16,7 +16,7 @@ namespace WorkShop_Services
         public int IInventory_Order_Update(string type, string json)
         {                   //For Order
             JObject job = JObject.Parse(json);
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(job["Child"].ToString() , (typeof(DataTable)));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(job["Child"].ToString() , typeof(DataTable));
             int i = 0;
             int j = 0;
             int k = 0;
@@ -57,7 +57,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("so", Convert.ToInt32(job["Saleman"]).ToString());
                         cm.Parameters.AddWithValue("town", Convert.ToInt32(job["Town"]).ToString());
                         cm.Parameters.AddWithValue("cus", Convert.ToInt32(job["Customer"]).ToString());
-                        cm.Parameters.AddWithValue("trans", Convert.ToInt32(job["Transport"]) == -1 ? (Object)(DBNull.Value) : Convert.ToInt32(job["Transport"]).ToString());
+                        cm.Parameters.AddWithValue("trans", Convert.ToInt32(job["Transport"]) == -1 ? (Object)DBNull.Value : Convert.ToInt32(job["Transport"]).ToString());
 
                         cm.Parameters.AddWithValue("warehouse", Convert.ToInt32(job["Warehouse"].ToString()));
                         cm.Parameters.AddWithValue("com", Convert.ToDecimal(job["com"]).ToString());
@@ -72,7 +72,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("edate", job["Edate"].ToString());
                         cm.Parameters.AddWithValue("posted", Convert.ToInt32(job["Posted"]).ToString());
 
-                        cm.Parameters.AddWithValue("ref", Convert.ToInt32(job["ChallanNo"]) == -1 ? (Object)(DBNull.Value) : Convert.ToInt32(job["ChallanNo"].ToString()).ToString());
+                        cm.Parameters.AddWithValue("ref", Convert.ToInt32(job["ChallanNo"]) == -1 ? (Object)DBNull.Value : Convert.ToInt32(job["ChallanNo"].ToString()).ToString());
 
                         cm.Parameters.AddWithValue("entry", entry);
 
@@ -126,21 +126,21 @@ namespace WorkShop_Services
                             foreach (DataRow dr in dt.Rows)
                             {
                                 cm.Parameters[0].Value = entry;
-                                cm.Parameters[1].Value = Convert.ToInt32((dr["pcode"]));
-                                cm.Parameters[2].Value = Convert.ToInt32((dr["bag"]));
-                                cm.Parameters[3].Value = Convert.ToInt32((dr["ucode"]));
-                                cm.Parameters[4].Value = Convert.ToInt32((dr["qty"]));
-                                cm.Parameters[5].Value = Convert.ToInt32((dr["dozen"]));
-                                cm.Parameters[6].Value = Convert.ToDecimal((dr["prate"]));
-                                cm.Parameters[7].Value = Convert.ToInt32((dr["pbox"]));
+                                cm.Parameters[1].Value = Convert.ToInt32(dr["pcode"]);
+                                cm.Parameters[2].Value = Convert.ToInt32(dr["bag"]);
+                                cm.Parameters[3].Value = Convert.ToInt32(dr["ucode"]);
+                                cm.Parameters[4].Value = Convert.ToInt32(dr["qty"]);
+                                cm.Parameters[5].Value = Convert.ToInt32(dr["dozen"]);
+                                cm.Parameters[6].Value = Convert.ToDecimal(dr["prate"]);
+                                cm.Parameters[7].Value = Convert.ToInt32(dr["pbox"]);
                                 cm.Parameters[8].Value = dr["unit"];
-                                cm.Parameters[9].Value = Convert.ToInt32((dr["scheme"]));
-                                cm.Parameters[10].Value = Convert.ToInt32((dr["targ"]));
-                                cm.Parameters[11].Value = Convert.ToDecimal((dr["to_pcs"]));
-                                cm.Parameters[12].Value = Convert.ToDecimal((dr["disc"]));
-                                cm.Parameters[13].Value = Convert.ToDecimal((dr["URate"]));
-                                cm.Parameters[14].Value = Convert.ToInt32((dr["sch_pcs"]));
-                                cm.Parameters[15].Value = Convert.ToDecimal((dr["total_pcs"]));
+                                cm.Parameters[9].Value = Convert.ToInt32(dr["scheme"]);
+                                cm.Parameters[10].Value = Convert.ToInt32(dr["targ"]);
+                                cm.Parameters[11].Value = Convert.ToDecimal(dr["to_pcs"]);
+                                cm.Parameters[12].Value = Convert.ToDecimal(dr["disc"]);
+                                cm.Parameters[13].Value = Convert.ToDecimal(dr["URate"]);
+                                cm.Parameters[14].Value = Convert.ToInt32(dr["sch_pcs"]);
+                                cm.Parameters[15].Value = Convert.ToDecimal(dr["total_pcs"]);
                                 cm.Parameters[16].Value = DBNull.Value;
                                 cm.Parameters[17].Value = dr["com"];
                                 cm.Parameters[18].Value = dr["to_target"];
@@ -268,7 +268,7 @@ namespace WorkShop_Services
                 }
             }
 
-            string master = Regex.Replace(Convert.ToString(type), @"[^\w.]", "");
+            string master = Regex.Replace(type, @"[^\w.]", "");
             string detail = "";
             if (type == "Sales")
             {
@@ -295,7 +295,7 @@ namespace WorkShop_Services
                
             }
 
-            string record = Regex.Replace((((JObject)job)["record"]).ToString(), @"\D", "");
+            string record = Regex.Replace(job["record"].ToString(), @"\D", "");
             query += " Select " + (record == "" ? "" : "top (@record)") + " sm.key_pk,sm.invoice_no as [Cmp-InvNo],sm.mrdminv_no as [Book-InvNo],Convert(varchar(11) ,sm.date,105) as [Inv-Date],ac.title as [Party-Name],ac.code as [Party-Code],"
                         + "sum(ISNULL(sd.qty,0)) as TotalItem,(ISNULL(sm.ttlamtnet,0))"
                         + "as [Total-Amt-Net],sm.invtype as Type,wh.name as GoDown,CONVERT(varchar(15),CAST(sm.clkdate AS TIME),100) as [ETime] from " + master + " as sm left join ac on ac.code=sm.acode left join warehouse wh on wh.id=sm.warehouse inner join "+ detail +
@@ -373,7 +373,7 @@ namespace WorkShop_Services
                 string loadString = " Select im.*,br.name as brand," +
 
                                                  "  isnull((select top 1 dscrate from  Purchase_Detail sd    where sd.acitno=im.idno and sd.key_fk=" +
-                                                 "(Select max(key_fk) from Purchase_Detail where acitno=im.idno)),0) as [Pu_Rate] from itemlinked im inner join brand br on br.code=im.brnad where im.idno=" + (idno);
+                                                 "(Select max(key_fk) from Purchase_Detail where acitno=im.idno)),0) as [Pu_Rate] from itemlinked im inner join brand br on br.code=im.brnad where im.idno=" + idno;
                 dataString = this.IList_GetTable(loadString);
 
                 return dataString;
@@ -429,7 +429,7 @@ namespace WorkShop_Services
             string loadString = "";
 
 
-            string record = Regex.Replace(((JObject)job)["records"].ToString(), @"\D", "");
+            string record = Regex.Replace(job["records"].ToString(), @"\D", "");
             string query = " select " + (record == "" ? "" : "top (@record)") + " gj.key_pk,gj.gjno,vchr_no,Convert(varchar(11) ,gj.clkdate,105) as [eDate],d_acode ,gj.dramt,c_acode,gj.prtclar from General_Journal gj  where gj.key_pk>0 " + query_filter + "  order by key_pk desc";
 
             
@@ -478,22 +478,22 @@ namespace WorkShop_Services
                 return json;
             }
 
-            if (((JObject)job)["acode"].ToString() != string.Empty)
+            if (job["acode"].ToString() != string.Empty)
             {
-                filter_string = filter_string + " and ( d_acode='" + ((JObject)job)["acode"].ToString().Trim() + "' or c_acode='" + ((JObject)job)["acode"].ToString().Trim() + "') ";
+                filter_string = filter_string + " and ( d_acode='" + job["acode"].ToString().Trim() + "' or c_acode='" + job["acode"].ToString().Trim() + "') ";
             }
-            if (((JObject)job)["from"].ToString() != string.Empty)
+            if (job["from"].ToString() != string.Empty)
             {
-                filter_string = filter_string + " and  CAST(gj.clkdate AS DATE) >= CAST( '" + ((JObject)job)["from"].ToString() + "' AS DATE) ";
+                filter_string = filter_string + " and  CAST(gj.clkdate AS DATE) >= CAST( '" + job["from"].ToString() + "' AS DATE) ";
             }
-            if (((JObject)job)["to"].ToString() != string.Empty)
+            if (job["to"].ToString() != string.Empty)
             {
-                filter_string = filter_string + " and CAST(gj.clkdate AS DATE) <= CAST( '" + ((JObject)job)["to"].ToString() + "' AS DATE) ";
+                filter_string = filter_string + " and CAST(gj.clkdate AS DATE) <= CAST( '" + job["to"].ToString() + "' AS DATE) ";
             }
 
             final_string = "     select gj.key_pk,gj.gjno as [Entry No],vchr_no as [Voucher No],Convert(varchar(11) ,gj.clkdate,105) as [Entry Date],debit.title as [Debit A/c name],gj.dramt as [Entry Amount],credit.title as [Credit A/c name],gj.prtclar as [Particulars] from General_Journal gj " +
                                                               " inner join  ac debit on debit.code = gj.d_acode  inner join ac credit on credit.code = gj.c_acode where gj.transaction_type = 'AD' " +
-                                                              filter_string + "  order by gj.clkdate " + ((JObject)job)["sort"] + "; ";
+                                                              filter_string + "  order by gj.clkdate " + job["sort"] + "; ";
 
             return this.IList_GetTable(final_string);
 
