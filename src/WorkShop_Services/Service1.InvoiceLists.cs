@@ -301,8 +301,7 @@ namespace WorkShop_Services
                         + "as [Total-Amt-Net],sm.invtype as Type,wh.name as GoDown,CONVERT(varchar(15),CAST(sm.clkdate AS TIME),100) as [ETime] from " + master + " as sm left join ac on ac.code=sm.acode left join warehouse wh on wh.id=sm.warehouse inner join "+ detail +
                         " sd on sm.key_pk=sd.key_fk   where sm.key_pk is not null "
                         + filterString + "  group by sm.key_pk,sm.invoice_no,sm.mrdminv_no ,ac.title,ac.code,sm.invtype,sm.date,ttlamtnet,wh.name,sm.clkdate order by sm.invoice_no desc" ;
-            dataString = query;
-            dataString = this.IList_GetTable(dataString, new SqlParameter("@type", Convert.ToString(job["type"])), new SqlParameter("@from", Convert.ToString(job["from"])), new SqlParameter("@to", Convert.ToString(job["to"])),
+            dataString = this.IList_GetTable(query, new SqlParameter("@type", Convert.ToString(job["type"])), new SqlParameter("@from", Convert.ToString(job["from"])), new SqlParameter("@to", Convert.ToString(job["to"])),
                 new SqlParameter("@invoice", Convert.ToString(job["invoice"])), new SqlParameter("@bookno", Convert.ToString(job["bookno"])), new SqlParameter("@city", Convert.ToString(job["city"])),
                 new SqlParameter("@account", Convert.ToString(job["account"])), new SqlParameter("@mode", Convert.ToString(job["mode"])), new SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
 
@@ -426,7 +425,6 @@ namespace WorkShop_Services
 
             }
             string dataString = "";
-            string loadString = "";
 
 
             string record = Regex.Replace(job["records"].ToString(), @"\D", "");
@@ -434,8 +432,7 @@ namespace WorkShop_Services
 
             
 
-            loadString = query;
-            dataString = this.IList_GetTable(loadString, new SqlParameter("@from", Convert.ToString(job["from"])), new SqlParameter("@to", Convert.ToString(job["to"])), new SqlParameter("@entry", Convert.ToString(job["entry"])),
+            dataString = this.IList_GetTable(query, new SqlParameter("@from", Convert.ToString(job["from"])), new SqlParameter("@to", Convert.ToString(job["to"])), new SqlParameter("@entry", Convert.ToString(job["entry"])),
                 new SqlParameter("@vouhcherno", Convert.ToString(job["vouhcherno"])), new SqlParameter("@debit", Convert.ToString(job["debit"])), new SqlParameter("@credit", Convert.ToString(job["credit"])),
                 new SqlParameter("@netamount", Convert.ToString(job["netamount"])), new SqlParameter("@record", record == "" ? 0 : Convert.ToInt32(record)));
 
