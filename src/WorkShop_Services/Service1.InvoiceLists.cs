@@ -18,14 +18,14 @@ namespace WorkShop_Services
             JObject job = JObject.Parse(json);
             DataTable dt = (DataTable)JsonConvert.DeserializeObject(job["Child"].ToString() , typeof(DataTable));
             int i = 0;
-            int j = 0;
-            int k = 0;
+            int detail_rows = 0;
+            int affected_rows = 0;
             int entry = Convert.ToInt32(job["Entry"].ToString());
             int top_id = Convert.ToInt32(job["Customer"].ToString());
             int top_id_get = 0;
 
             DataSet dt1 = new DataSet();
-            int top_id1 = 0;
+            int result = 0;
             DataTable dt2 = new DataTable();
             dt1.Tables.Add(dt2);
 
@@ -77,25 +77,25 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("entry", entry);
 
 
-                        k = cm.ExecuteNonQuery();
+                        affected_rows = cm.ExecuteNonQuery();
 
                        
                     }
 
                   
 
-                    if (k > 0)
+                    if (affected_rows > 0)
                     {
                        
 
                         using (cm = new SqlCommand("delete from order_detail where mentry=" + entry + "", con, transaction))
                         {
-                            top_id1 = cm.ExecuteNonQuery();
+                            result = cm.ExecuteNonQuery();
                         }
                     }
 
 
-                    if (top_id1 > 0)
+                    if (result > 0)
                     {
                        
                         using (cm = new SqlCommand(detail_string, con, transaction))
@@ -144,12 +144,12 @@ namespace WorkShop_Services
                                 cm.Parameters[16].Value = DBNull.Value;
                                 cm.Parameters[17].Value = dr["com"];
                                 cm.Parameters[18].Value = dr["to_target"];
-                                j += cm.ExecuteNonQuery();
+                                detail_rows += cm.ExecuteNonQuery();
                             }
 
                         }
 
-                        if (j > 0)
+                        if (detail_rows > 0)
                         {
 
                             using (this.cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,'SV',@edate,@s_user,@l_user,'New Entry',@data)", con, transaction))
@@ -160,31 +160,31 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("l_user", Convert.ToString(job["l_user"]));
                                 cm.Parameters.AddWithValue("data", json);
 
-                                k = cm.ExecuteNonQuery();
+                                affected_rows = cm.ExecuteNonQuery();
                             }
-                            if (k > 0)
+                            if (affected_rows > 0)
                             {
                                 transaction.Commit();
-                                top_id1 = entry;
+                                result = entry;
                             }
                             else
                             {
                                 transaction.Rollback();
-                                top_id1 = 0;
+                                result = 0;
                             }
 
                         }
                         else
                         {
                             transaction.Rollback();
-                            top_id1 = 0;
+                            result = 0;
                         }
 
                     }
                     else
                     {
                         transaction.Rollback();
-                        top_id1 = 0;
+                        result = 0;
 
                     }
 
@@ -203,7 +203,7 @@ namespace WorkShop_Services
                 }
             }
 
-            return top_id1;
+            return result;
 
         }
 
