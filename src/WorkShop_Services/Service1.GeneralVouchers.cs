@@ -198,7 +198,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("op_type", jObj["e_type"].ToString());
                         cm.Parameters.AddWithValue("insp_id", jObj["insp_id"].ToString().Trim() == "" ? (object)DBNull.Value : jObj["insp_id"].ToString().Trim());
                         cm.Parameters.AddWithValue("insp_inv", jObj["insp_inv_id"].ToString().Trim() == "" ? (object)DBNull.Value : jObj["insp_inv_id"].ToString().Trim());
-                        result1 = Convert.ToInt32(cm.ExecuteNonQuery());
+                        result1 = cm.ExecuteNonQuery();
                     }
                     if (result1 > 0)
                     {
@@ -215,7 +215,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("c_amt", Convert.ToDecimal(jObj["amount"].ToString()).ToString());
                             cm.Parameters.AddWithValue("idno", jObj["id"].ToString());
                             cm.Parameters.AddWithValue("posted", jObj["posted"].ToString());
-                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+                            result = cm.ExecuteNonQuery();
                         }
                         if (result > 0)
                         {
