@@ -16,8 +16,8 @@ namespace WorkShop_Services
         public string InsertVoucher(string json)
         {
             JObject jObj = JObject.Parse(json);
-            int result = 0, res1 = 0, res = 0, temp = 0, r = 0;
-            string temp1 = "", res3 = "";
+            int result = 0, journalId = 0, res = 0, voucherNo = 0, gjno = 0;
+            string lastVoucherNo = "", res3 = "";
             DataSet ds = new DataSet();
             DataTable dt = new DataTable();
             ds.Tables.Add(dt);
@@ -29,8 +29,8 @@ namespace WorkShop_Services
             string q5 = " select top 1 vchr_no from General_Journal order by key_pk desc ";
             string q6 = " Insert Into Ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,posted) values(@edate,@desc,@details,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@posted) ; SELECT SCOPE_IDENTITY() AS CODE";
             string q7 = "select id from cash_book where cast(edate as date)='"+jObj["edate"].ToString().Replace("'", "''")+"'";
-            int res7 = IList_ExecuteScalerValue(q7);
-            if(res7>0)
+            int cashBookId = IList_ExecuteScalerValue(q7);
+            if(cashBookId>0)
             {
                 return "-2";
             }
@@ -44,23 +44,23 @@ namespace WorkShop_Services
                         tran = con.BeginTransaction();
                         using (cm = new SqlCommand(q1, con, tran))
                         {
-                            r = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                            gjno = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                         }
                         using (cm = new SqlCommand(q5, con, tran))
                         {
-                            temp1 = Convert.ToString(cm.ExecuteScalar());
+                            lastVoucherNo = Convert.ToString(cm.ExecuteScalar());
                         }
-                        if (temp1 != string.Empty)
+                        if (lastVoucherNo != string.Empty)
                         {
-                            temp = Convert.ToInt16(System.Text.RegularExpressions.Regex.Replace(temp1, "[A-Za-z ]", "")) + 1;
+                            voucherNo = Convert.ToInt16(System.Text.RegularExpressions.Regex.Replace(lastVoucherNo, "[A-Za-z ]", "")) + 1;
                         }
                         using (cm = new SqlCommand(q3, con, tran))
                         {
                             cm.Parameters.AddWithValue("entrynat", "DG");
                             cm.Parameters.AddWithValue("clkdate", jObj["edate"].ToString());
                             cm.Parameters.AddWithValue("date", jObj["edate"].ToString());
-                            cm.Parameters.AddWithValue("gjno", r);
-                            cm.Parameters.AddWithValue("vchr_no", "VN " + temp);
+                            cm.Parameters.AddWithValue("gjno", gjno);
+                            cm.Parameters.AddWithValue("vchr_no", "VN " + voucherNo);
                             cm.Parameters.AddWithValue("dramt", Convert.ToDecimal(jObj["amount"].ToString()).ToString());
                             cm.Parameters.AddWithValue("cramt", Convert.ToDecimal(jObj["amount"].ToString()).ToString());
                             cm.Parameters.AddWithValue("bopr", jObj["bopr"].ToString());
@@ -74,9 +74,9 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("t_type", jObj["t_type"].ToString());
                             cm.Parameters.AddWithValue("insp_id", jObj["insp_id"].ToString().Trim()=="" ? (object)DBNull.Value : jObj["insp_id"].ToString().Trim());
                             cm.Parameters.AddWithValue("insp_inv", jObj["insp_inv_id"].ToString().Trim()=="" ? (object)DBNull.Value : jObj["insp_inv_id"].ToString().Trim());
-                            res1 = Convert.ToInt32(cm.ExecuteScalar());
+                            journalId = Convert.ToInt32(cm.ExecuteScalar());
                         }
-                        if (res1 > 0)
+                        if (journalId > 0)
                         {
                             using (cm = new SqlCommand(q6, con, tran))
                             {
@@ -84,13 +84,13 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("desc", jObj["particular"].ToString());
                                 cm.Parameters.AddWithValue("details", jObj["particular"].ToString());
                                 cm.Parameters.AddWithValue("type", "GJ");
-                                cm.Parameters.AddWithValue("ref", r);
+                                cm.Parameters.AddWithValue("ref", gjno);
                                 cm.Parameters.AddWithValue("mrd", jObj["voucherno"].ToString());
                                 cm.Parameters.AddWithValue("d_acode", jObj["debit"].ToString());
                                 cm.Parameters.AddWithValue("c_acode", jObj["credit"].ToString());
                                 cm.Parameters.AddWithValue("d_amt", Convert.ToDecimal(jObj["amount"].ToString()).ToString());
                                 cm.Parameters.AddWithValue("c_amt", Convert.ToDecimal(jObj["amount"].ToString()).ToString());
-                                cm.Parameters.AddWithValue("pidno", res1);
+                                cm.Parameters.AddWithValue("pidno", journalId);
                                 cm.Parameters.AddWithValue("posted", jObj["posted"].ToString());
                                 result = Convert.ToInt32(cm.ExecuteScalar());
                             }
@@ -101,25 +101,25 @@ namespace WorkShop_Services
 
                             da.TableName = "Master";
  
-                            using (adp = new SqlDataAdapter("Select * from General_Journal where key_pk=" + res1, con))
+                            using (adp = new SqlDataAdapter("Select * from General_Journal where key_pk=" + journalId, con))
                             {
                                 adp.SelectCommand.Transaction = tran;
                                 cmd = new SqlCommandBuilder(adp);
                                 adp.Fill(da);
                             }
 
-                            string Romboda = JsonConvert.SerializeObject(da);
-                            using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + r + ",'GJ','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@s_user,@l_user,'New Entry',@data)", con, tran))
+                            string journalJson = JsonConvert.SerializeObject(da);
+                            using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + gjno + ",'GJ','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@s_user,@l_user,'New Entry',@data)", con, tran))
                             {
                                 cm.Parameters.AddWithValue("s_user", "" + jObj["system"]);
                                 cm.Parameters.AddWithValue("l_user", "" + jObj["user"]);
-                                cm.Parameters.AddWithValue("data", Romboda);
+                                cm.Parameters.AddWithValue("data", journalJson);
                                 res = cm.ExecuteNonQuery();
                             }
                             if (res > 0)
                             {
                                 tran.Commit();
-                                res3 = r.ToString();
+                                res3 = gjno.ToString();
                             }
                             else
                             {
@@ -231,7 +231,7 @@ namespace WorkShop_Services
                                 adp.Fill(da);
                             }
 
-                            string Romboda = JsonConvert.SerializeObject(da);
+                            string journalJson = JsonConvert.SerializeObject(da);
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + invno + ",'GJ'," +
                                "'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@s_user,@l_user,'Modifed Entry',@data)", con, tran))
                             {
@@ -286,44 +286,44 @@ namespace WorkShop_Services
 
         public string InvoiceReload(string type)
         {
-            string q1 = "";
+            string query = "";
             if (type == "SI")
             {
-                q1 = "select distinct key_pk,invoice_no from Sales_Master order by invoice_no";
+                query = "select distinct key_pk,invoice_no from Sales_Master order by invoice_no";
             }
             else if (type == "SR")
             {
-                q1 = "select distinct key_pk,invoice_no from Sales_Return_Master order by invoice_no";
+                query = "select distinct key_pk,invoice_no from Sales_Return_Master order by invoice_no";
             }
             else if (type == "PI")
             {
-                q1 = "select distinct key_pk,invoice_no from Purchase_Master order by invoice_no";
+                query = "select distinct key_pk,invoice_no from Purchase_Master order by invoice_no";
             }
             else if (type == "PR")
             {
-                q1 = "select distinct key_pk,invoice_no from Purchase_Return_Master order by invoice_no";
+                query = "select distinct key_pk,invoice_no from Purchase_Return_Master order by invoice_no";
             }
             else if (type=="PO")
             {
-                q1 = "select distinct key_pk,invoice_no from Purchase_Order order by invoice_no";
+                query = "select distinct key_pk,invoice_no from Purchase_Order order by invoice_no";
             }
             else if (type == "SO")
             {
-                q1 = "select distinct key_pk,invoice_no from Order_Master order by invoice_no";
+                query = "select distinct key_pk,invoice_no from Order_Master order by invoice_no";
             }
             else if (type == "QO")
             {
-                q1 = "select distinct key_pk,invoice_no from Quotation_Master order by invoice_no";
+                query = "select distinct key_pk,invoice_no from Quotation_Master order by invoice_no";
             }
             
-            return IList_GetDataSet(q1);
+            return IList_GetDataSet(query);
         }
 
         public string filter_product(string where)
         {
-            string q1 = "select top 1  iteml.idno as [Itemno],iteml.partno as Partno,brand.name as Brand,iteml.desc1 as Description,iteml.model_cr as Models,iteml.vcode as [VendorCode],item.code as Part, maker.code as Maker,brand.code as Brand,origin.code as Origin,iteml.linkno as [LinkNo] from itemlinked iteml   left join origin on origin.code=iteml.origin  left join brand on brand.code=iteml.brnad  left join item on item.code=iteml.partno  left join model on model.id=iteml.model_maker  left join maker on maker.code=model.maker;";
-            q1 +=" Select code as Code,name as Name,short_code as Short_Code from maker order by Name;  select code as Code,name as Name from brand order by Name;  Select item.code as Code,item.name as Name  from Item  order by name; Select code as Code,name as Name,short_code as Short_Code from origin ; select Code,Name from reference; Select * from Model;"; 
-            return IList_GetDataSet(q1);
+            string query = "select top 1  iteml.idno as [Itemno],iteml.partno as Partno,brand.name as Brand,iteml.desc1 as Description,iteml.model_cr as Models,iteml.vcode as [VendorCode],item.code as Part, maker.code as Maker,brand.code as Brand,origin.code as Origin,iteml.linkno as [LinkNo] from itemlinked iteml   left join origin on origin.code=iteml.origin  left join brand on brand.code=iteml.brnad  left join item on item.code=iteml.partno  left join model on model.id=iteml.model_maker  left join maker on maker.code=model.maker;";
+            query +=" Select code as Code,name as Name,short_code as Short_Code from maker order by Name;  select code as Code,name as Name from brand order by Name;  Select item.code as Code,item.name as Name  from Item  order by name; Select code as Code,name as Name,short_code as Short_Code from origin ; select Code,Name from reference; Select * from Model;"; 
+            return IList_GetDataSet(query);
         }
     }
 }
