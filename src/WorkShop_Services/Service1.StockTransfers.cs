@@ -18,10 +18,10 @@ namespace WorkShop_Services
             JObject all = JObject.Parse(json);
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
-            string chi = (string)all["Child"].ToString();
-            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, (typeof(DataTable)));
-            string user = (all["User"].ToString());
-            String sys = (all["System"].ToString());
+            string chi = all["Child"].ToString();
+            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, typeof(DataTable));
+            string user = all["User"].ToString();
+            String sys = all["System"].ToString();
             string type = all["Type"].ToString();
             string lodate = all["edate"].ToString();
 
@@ -65,7 +65,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("vno", all["vno"].ToString());
                         cm.Parameters.AddWithValue("qty", all["qty"].ToString());
                         cm.Parameters.AddWithValue("remarks", all["remarks"].ToString());
-                        ch = Convert.ToInt32(cm.ExecuteNonQuery());
+                        ch = cm.ExecuteNonQuery();
                     }
                     if (ch > 0)
                     {
@@ -98,7 +98,7 @@ namespace WorkShop_Services
                                 cm.Parameters["from"].Value = Convert.ToInt32(dr["from_id"]);
                                 cm.Parameters["to"].Value = Convert.ToInt32(dr["to_id"]);
                                 cm.Parameters["remarks"].Value = Convert.ToString(dr["remarks"]);
-                                cm.Parameters["edate"].Value = lodate; ;
+                                cm.Parameters["edate"].Value = lodate;
                                 cm.Parameters["refno"].Value = ino;
                                 cm.Parameters["type"].Value = type;
                                 cm.Parameters["rec"].Value = Convert.ToDecimal(dr["qty"]);
@@ -179,10 +179,10 @@ namespace WorkShop_Services
             JObject all = JObject.Parse(json);
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
-            string chi = (string)all["Child"].ToString();
-            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, (typeof(DataTable)));
-            string user = (all["User"].ToString());
-            String sys = (all["System"].ToString());
+            string chi = all["Child"].ToString();
+            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, typeof(DataTable));
+            string user = all["User"].ToString();
+            String sys = all["System"].ToString();
             int key = Convert.ToInt32(all["key"].ToString());
             string type = all["Type"].ToString();
             string lodate = all["edate"].ToString();
@@ -218,7 +218,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("vno", all["vno"].ToString());
                         cm.Parameters.AddWithValue("qty", all["qty"].ToString());
                         cm.Parameters.AddWithValue("remarks", all["remarks"].ToString());
-                        ch = Convert.ToInt32(cm.ExecuteNonQuery());
+                        ch = cm.ExecuteNonQuery();
                     }
                     if (ch > 0)
                     {
@@ -258,7 +258,7 @@ namespace WorkShop_Services
                                 cm.Parameters["from"].Value = Convert.ToDecimal(dr["from_id"]);
                                 cm.Parameters["to"].Value = Convert.ToDecimal(dr["to_id"]);
                                 cm.Parameters["remarks"].Value = Convert.ToString(dr["remarks"]);
-                                cm.Parameters["edate"].Value = lodate; ;
+                                cm.Parameters["edate"].Value = lodate;
                                 cm.Parameters["refno"].Value = refno;
                                 cm.Parameters["type"].Value = type;
                                 cm.Parameters["rec"].Value = Convert.ToDecimal(dr["qty"]);
@@ -341,8 +341,8 @@ namespace WorkShop_Services
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
             int inv = Convert.ToInt32(all["inv"].ToString());
-            string user = (all["User"].ToString());
-            String sys = (all["System"].ToString());
+            string user = all["User"].ToString();
+            String sys = all["System"].ToString();
             int key_ = Convert.ToInt32(all["key"].ToString());
             string type = all["Type"].ToString();
 
