@@ -18,8 +18,7 @@ namespace WorkShop_Services
             JObject all = JObject.Parse(json);
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
-            string chi = all["Child"].ToString();
-            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, typeof(DataTable));
+            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(all["Child"].ToString(), typeof(DataTable));
             string user = all["User"].ToString();
             String sys = all["System"].ToString();
             string type = all["Type"].ToString();
@@ -179,8 +178,7 @@ namespace WorkShop_Services
             JObject all = JObject.Parse(json);
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
-            string chi = all["Child"].ToString();
-            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, typeof(DataTable));
+            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(all["Child"].ToString(), typeof(DataTable));
             string user = all["User"].ToString();
             String sys = all["System"].ToString();
             int key = Convert.ToInt32(all["key"].ToString());
