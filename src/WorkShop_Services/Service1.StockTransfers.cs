@@ -24,7 +24,7 @@ namespace WorkShop_Services
             string type = all["Type"].ToString();
             string lodate = all["edate"].ToString();
 
-            int key = 0; int check = 0; int ch = 0; int ino = 0; int kei = 0; int entryno = 0; string result = "";
+            int key = 0; int check = 0; int ch = 0; int ino = 0; int key_pk = 0; int entryno = 0; string result = "";
             DataSet ds = new DataSet();
             SqlTransaction transaction = null;
             string qry = " insert into " + all["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,tfq,tflctncd,ttq,ttlctncd,remarks) values  (@key,@sno,@item,@partno,@brand,@desc,@qty,@from,@qty,@to,@remarks)";
@@ -53,11 +53,11 @@ namespace WorkShop_Services
                     }
                     using (cm = new SqlCommand(" select top 1 key_pk from " + all["Master"] + " order by invoice_no desc;", con, transaction))
                     {
-                        kei = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                        key_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
                     using (cm = new SqlCommand(qry1, con, transaction))
                     {
-                        cm.Parameters.AddWithValue("key_pk", kei);
+                        cm.Parameters.AddWithValue("key_pk", key_pk);
                         cm.Parameters.AddWithValue("edate", all["edate"].ToString());
                         cm.Parameters.AddWithValue("date", all["edate"].ToString());
                         cm.Parameters.AddWithValue("invoice", ino);
@@ -87,7 +87,7 @@ namespace WorkShop_Services
                             cm.Parameters.Add("iss", SqlDbType.Decimal);
                             foreach (DataRow dr in dt_child.Rows)
                             {
-                                cm.Parameters["key"].Value = kei;
+                                cm.Parameters["key"].Value = key_pk;
                                 cm.Parameters["sno"].Value = Convert.ToInt32(dr["sno"]);
                                 cm.Parameters["item"].Value = Convert.ToInt32(dr["item"]);
                                 cm.Parameters["partno"].Value = Convert.ToString(dr["partno"]);
@@ -119,7 +119,7 @@ namespace WorkShop_Services
                                 adp.Fill(ds);
                                 ds.Tables[0].TableName = "Master"; ds.Tables[1].TableName = "Child";
                             }
-                            string n = Newtonsoft.Json.JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
+                            string log_data = Newtonsoft.Json.JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@edate,@s_user,@l_user,'New Entry',@data)", con, transaction))
                             {
                                 cm.Parameters.AddWithValue("entry", ino);
@@ -127,7 +127,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", sys);
                                 cm.Parameters.AddWithValue("l_user", user);
-                                cm.Parameters.AddWithValue("data", n);
+                                cm.Parameters.AddWithValue("data", log_data);
                                 check = cm.ExecuteNonQuery();
                             }
                             if (check > 0)
@@ -277,7 +277,7 @@ namespace WorkShop_Services
                                 ds.Tables[0].TableName = "Master"; ds.Tables[1].TableName = "Child";
                             }
 
-                            string n = Newtonsoft.Json.JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
+                            string log_data = Newtonsoft.Json.JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@edate,@s_user,@l_user,'Modified Entry',@data)", con, transaction))
                             {
                                 cm.Parameters.AddWithValue("entry", refno);
@@ -285,7 +285,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", sys);
                                 cm.Parameters.AddWithValue("l_user", user);
-                                cm.Parameters.AddWithValue("data", n);
+                                cm.Parameters.AddWithValue("data", log_data);
                                 check = cm.ExecuteNonQuery();
                             }
                             if (check > 0)
