@@ -16,7 +16,7 @@ namespace WorkShop_Services
             array["Master"] = Regex.Replace(Convert.ToString(array["Master"]), @"[^\w.]", "");
             array["Detail"] = Regex.Replace(Convert.ToString(array["Detail"]), @"[^\w.]", "");
             string JsonStringD = array["Child"].ToString();
-            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(JsonStringD, (typeof(DataTable)));
+            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(JsonStringD, typeof(DataTable));
             string users = array["User"].ToString();
             string system = array["System"].ToString();
             string type = array["Type"].ToString();
@@ -68,7 +68,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("duedate", array["days"].ToString() == string.Empty ? (object)DBNull.Value : array["duedate"].ToString());
                         cm.Parameters.AddWithValue("days", array["days"].ToString() == string.Empty ? (object)DBNull.Value : Convert.ToInt32(array["days"].ToString()));
                         cm.Parameters.AddWithValue("remarks", array["remarks"].ToString());
-                        cm.Parameters.AddWithValue("warehouse", (string.IsNullOrEmpty(warehouse)) ? (object)DBNull.Value : warehouse);
+                        cm.Parameters.AddWithValue("warehouse", string.IsNullOrEmpty(warehouse) ? (object)DBNull.Value : warehouse);
                         cm.Parameters.AddWithValue("gross", array["gross"].ToString());
                         cm.Parameters.AddWithValue("disc", array["disc_amt"].ToString());
                         cm.Parameters.AddWithValue("expense", array["freight"].ToString());
@@ -84,13 +84,13 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("qty", array["qty"].ToString());
                         cm.Parameters.AddWithValue("quotation_no", array["quotation_no"] == null ? (object)DBNull.Value : Convert.ToInt32(array["quotation_no"].ToString()));
                         cm.Parameters.AddWithValue("closed", array["closed"] == null ? (object)DBNull.Value : Convert.ToInt32(array["closed"].ToString()));
-                        cm.Parameters.AddWithValue("users", array["UserId"] != null ? Convert.ToString(array["UserId"].ToString()) : (object)DBNull.Value);
+                        cm.Parameters.AddWithValue("users", array["UserId"] != null ? array["UserId"].ToString() : (object)DBNull.Value);
                         cm.Parameters.AddWithValue("vn_number", array["vn_number"].ToString());
                         cm.Parameters.AddWithValue("reg_number", array["reg_number"].ToString());
                         cm.Parameters.AddWithValue("name", array["name"].ToString());
                         cm.Parameters.AddWithValue("contactno", array["contact_no"].ToString());
                         cm.Parameters.AddWithValue("email", array["email"].ToString());
-                        insert = Convert.ToInt32(cm.ExecuteNonQuery());
+                        insert = cm.ExecuteNonQuery();
                     }
                     if (insert > 0)
                     {
@@ -213,7 +213,7 @@ namespace WorkShop_Services
             array["Master"] = Regex.Replace(Convert.ToString(array["Master"]), @"[^\w.]", "");
             array["Detail"] = Regex.Replace(Convert.ToString(array["Detail"]), @"[^\w.]", "");
             string JsonStringD = array["Child"].ToString();
-            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(JsonStringD, (typeof(DataTable)));
+            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(JsonStringD, typeof(DataTable));
             string users = array["User"].ToString();
             string system = array["System"].ToString();
             int id = Convert.ToInt32(array["key"].ToString());
@@ -274,7 +274,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("contactno", array["contact_no"].ToString());
                         cm.Parameters.AddWithValue("email", array["email"].ToString());
 
-                        insert = Convert.ToInt32(cm.ExecuteNonQuery());
+                        insert = cm.ExecuteNonQuery();
                     }
                     if (insert > 0)
                     {
