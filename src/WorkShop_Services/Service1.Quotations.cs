@@ -15,8 +15,7 @@ namespace WorkShop_Services
             JObject array = JObject.Parse(json);
             array["Master"] = Regex.Replace(Convert.ToString(array["Master"]), @"[^\w.]", "");
             array["Detail"] = Regex.Replace(Convert.ToString(array["Detail"]), @"[^\w.]", "");
-            string JsonStringD = array["Child"].ToString();
-            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(JsonStringD, typeof(DataTable));
+            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(array["Child"].ToString(), typeof(DataTable));
             string users = array["User"].ToString();
             string system = array["System"].ToString();
             string type = array["Type"].ToString();
@@ -212,8 +211,7 @@ namespace WorkShop_Services
             JObject array = JObject.Parse(json);
             array["Master"] = Regex.Replace(Convert.ToString(array["Master"]), @"[^\w.]", "");
             array["Detail"] = Regex.Replace(Convert.ToString(array["Detail"]), @"[^\w.]", "");
-            string JsonStringD = array["Child"].ToString();
-            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(JsonStringD, typeof(DataTable));
+            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(array["Child"].ToString(), typeof(DataTable));
             string users = array["User"].ToString();
             string system = array["System"].ToString();
             int id = Convert.ToInt32(array["key"].ToString());
