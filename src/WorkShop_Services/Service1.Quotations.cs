@@ -12,29 +12,29 @@ namespace WorkShop_Services
     {
         public string Quotation_Insert(string json)
         {
-            JObject array = JObject.Parse(json);
-            array["Master"] = Regex.Replace(Convert.ToString(array["Master"]), @"[^\w.]", "");
-            array["Detail"] = Regex.Replace(Convert.ToString(array["Detail"]), @"[^\w.]", "");
-            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(array["Child"].ToString(), typeof(DataTable));
-            string users = array["User"].ToString();
-            string system = array["System"].ToString();
-            string type = array["Type"].ToString();
-            string edate = array["edate"].ToString();
-            string warehouse = array["warehouse"].ToString();
+            JObject jObj = JObject.Parse(json);
+            jObj["Master"] = Regex.Replace(Convert.ToString(jObj["Master"]), @"[^\w.]", "");
+            jObj["Detail"] = Regex.Replace(Convert.ToString(jObj["Detail"]), @"[^\w.]", "");
+            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(jObj["Child"].ToString(), typeof(DataTable));
+            string users = jObj["User"].ToString();
+            string system = jObj["System"].ToString();
+            string type = jObj["Type"].ToString();
+            string edate = jObj["edate"].ToString();
+            string warehouse = jObj["warehouse"].ToString();
             int entry = 0, insert = 0, log = 0, id = 0, invoice = 0;
             string res = "";
             DataSet ds = new DataSet();
             SqlTransaction objTran = null;
-            string detail = " insert into " + array["Detail"] + "(key_fk,citmno,acitno,prtno,bn,maker,model,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values " +
+            string detail = " insert into " + jObj["Detail"] + "(key_fk,citmno,acitno,prtno,bn,maker,model,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values " +
      " (@key,@sno,@item,@partno,@brand,@maker,@model,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)" +
      "  ";
-            string master = " insert into " + array["Master"] + "(key_pk,invtype,clkdate,date,invoice_no,mrdminv_no,acode,c_code,duedate,days,prtclar," +
+            string master = " insert into " + jObj["Master"] + "(key_pk,invtype,clkdate,date,invoice_no,mrdminv_no,acode,c_code,duedate,days,prtclar," +
                 "warehouse,amtgrs,disc,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,quotation_no,closed,users,vn_number,reg_number,name,contactno,email) values ";
-            string var = " (@key_pk,@invtype,@edate,@date,@invoice,@vno,@debit,@credit,@duedate,@days,@remarks,@warehouse,@gross,@disc,@expense,@courier,@net" +
+            string values = " (@key_pk,@invtype,@edate,@date,@invoice,@vno,@debit,@credit,@duedate,@days,@remarks,@warehouse,@gross,@disc,@expense,@courier,@net" +
                 ",@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@quotation_no,@closed,@users,@vn_number,@reg_number,@name,@contactno,@email); ";
-            string query = master + var;
-            string sel = "select distinct  sm.*  from " + array["Master"] + " sm inner join " + array["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-            string isel = "select distinct  sd.*  from " + array["Master"] + " sm inner join " + array["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+            string query = master + values;
+            string sel = "select distinct  sm.*  from " + jObj["Master"] + " sm inner join " + jObj["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+            string isel = "select distinct  sd.*  from " + jObj["Master"] + " sm inner join " + jObj["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
             try
             {
 
@@ -44,12 +44,12 @@ namespace WorkShop_Services
                     con.Open();
                     objTran = con.BeginTransaction();
 
-                    using (cm = new SqlCommand(" select top 1 invoice_no from " + array["Master"] + "  order by invoice_no desc;", con, objTran))
+                    using (cm = new SqlCommand(" select top 1 invoice_no from " + jObj["Master"] + "  order by invoice_no desc;", con, objTran))
                     {
                         invoice = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
 
-                    using (cm = new SqlCommand(" select top 1 key_pk from " + array["Master"] + " order by invoice_no desc;", con, objTran))
+                    using (cm = new SqlCommand(" select top 1 key_pk from " + jObj["Master"] + " order by invoice_no desc;", con, objTran))
                     {
                         id = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
@@ -57,38 +57,38 @@ namespace WorkShop_Services
                     using (cm = new SqlCommand(query, con, objTran))
                     {
                         cm.Parameters.AddWithValue("key_pk", id);
-                        cm.Parameters.AddWithValue("invtype", array["invtype"].ToString());
-                        cm.Parameters.AddWithValue("edate", array["edate"].ToString());
-                        cm.Parameters.AddWithValue("date", array["edate"].ToString());
+                        cm.Parameters.AddWithValue("invtype", jObj["invtype"].ToString());
+                        cm.Parameters.AddWithValue("edate", jObj["edate"].ToString());
+                        cm.Parameters.AddWithValue("date", jObj["edate"].ToString());
                         cm.Parameters.AddWithValue("invoice", invoice);
-                        cm.Parameters.AddWithValue("vno", array["vno"].ToString());
-                        cm.Parameters.AddWithValue("debit", array["debit"].ToString());
-                        cm.Parameters.AddWithValue("credit", array["credit"].ToString());
-                        cm.Parameters.AddWithValue("duedate", array["days"].ToString() == string.Empty ? (object)DBNull.Value : array["duedate"].ToString());
-                        cm.Parameters.AddWithValue("days", array["days"].ToString() == string.Empty ? (object)DBNull.Value : Convert.ToInt32(array["days"].ToString()));
-                        cm.Parameters.AddWithValue("remarks", array["remarks"].ToString());
+                        cm.Parameters.AddWithValue("vno", jObj["vno"].ToString());
+                        cm.Parameters.AddWithValue("debit", jObj["debit"].ToString());
+                        cm.Parameters.AddWithValue("credit", jObj["credit"].ToString());
+                        cm.Parameters.AddWithValue("duedate", jObj["days"].ToString() == string.Empty ? (object)DBNull.Value : jObj["duedate"].ToString());
+                        cm.Parameters.AddWithValue("days", jObj["days"].ToString() == string.Empty ? (object)DBNull.Value : Convert.ToInt32(jObj["days"].ToString()));
+                        cm.Parameters.AddWithValue("remarks", jObj["remarks"].ToString());
                         cm.Parameters.AddWithValue("warehouse", string.IsNullOrEmpty(warehouse) ? (object)DBNull.Value : warehouse);
-                        cm.Parameters.AddWithValue("gross", array["gross"].ToString());
-                        cm.Parameters.AddWithValue("disc", array["disc_amt"].ToString());
-                        cm.Parameters.AddWithValue("expense", array["freight"].ToString());
-                        cm.Parameters.AddWithValue("courier", array["courier"].ToString());
-                        cm.Parameters.AddWithValue("net", array["net_amt"].ToString());
-                        cm.Parameters.AddWithValue("gstp", array["gst_per"].ToString());
-                        cm.Parameters.AddWithValue("gsta", array["gst_val"].ToString());
-                        cm.Parameters.AddWithValue("gst_amt", array["gstnet"].ToString());
-                        cm.Parameters.AddWithValue("itp", array["it_per"].ToString());
-                        cm.Parameters.AddWithValue("itpa", array["it_val"].ToString());
-                        cm.Parameters.AddWithValue("itp_amt", array["itnet"].ToString());
-                        cm.Parameters.AddWithValue("total", array["total"].ToString());
-                        cm.Parameters.AddWithValue("qty", array["qty"].ToString());
-                        cm.Parameters.AddWithValue("quotation_no", array["quotation_no"] == null ? (object)DBNull.Value : Convert.ToInt32(array["quotation_no"].ToString()));
-                        cm.Parameters.AddWithValue("closed", array["closed"] == null ? (object)DBNull.Value : Convert.ToInt32(array["closed"].ToString()));
-                        cm.Parameters.AddWithValue("users", array["UserId"] != null ? array["UserId"].ToString() : (object)DBNull.Value);
-                        cm.Parameters.AddWithValue("vn_number", array["vn_number"].ToString());
-                        cm.Parameters.AddWithValue("reg_number", array["reg_number"].ToString());
-                        cm.Parameters.AddWithValue("name", array["name"].ToString());
-                        cm.Parameters.AddWithValue("contactno", array["contact_no"].ToString());
-                        cm.Parameters.AddWithValue("email", array["email"].ToString());
+                        cm.Parameters.AddWithValue("gross", jObj["gross"].ToString());
+                        cm.Parameters.AddWithValue("disc", jObj["disc_amt"].ToString());
+                        cm.Parameters.AddWithValue("expense", jObj["freight"].ToString());
+                        cm.Parameters.AddWithValue("courier", jObj["courier"].ToString());
+                        cm.Parameters.AddWithValue("net", jObj["net_amt"].ToString());
+                        cm.Parameters.AddWithValue("gstp", jObj["gst_per"].ToString());
+                        cm.Parameters.AddWithValue("gsta", jObj["gst_val"].ToString());
+                        cm.Parameters.AddWithValue("gst_amt", jObj["gstnet"].ToString());
+                        cm.Parameters.AddWithValue("itp", jObj["it_per"].ToString());
+                        cm.Parameters.AddWithValue("itpa", jObj["it_val"].ToString());
+                        cm.Parameters.AddWithValue("itp_amt", jObj["itnet"].ToString());
+                        cm.Parameters.AddWithValue("total", jObj["total"].ToString());
+                        cm.Parameters.AddWithValue("qty", jObj["qty"].ToString());
+                        cm.Parameters.AddWithValue("quotation_no", jObj["quotation_no"] == null ? (object)DBNull.Value : Convert.ToInt32(jObj["quotation_no"].ToString()));
+                        cm.Parameters.AddWithValue("closed", jObj["closed"] == null ? (object)DBNull.Value : Convert.ToInt32(jObj["closed"].ToString()));
+                        cm.Parameters.AddWithValue("users", jObj["UserId"] != null ? jObj["UserId"].ToString() : (object)DBNull.Value);
+                        cm.Parameters.AddWithValue("vn_number", jObj["vn_number"].ToString());
+                        cm.Parameters.AddWithValue("reg_number", jObj["reg_number"].ToString());
+                        cm.Parameters.AddWithValue("name", jObj["name"].ToString());
+                        cm.Parameters.AddWithValue("contactno", jObj["contact_no"].ToString());
+                        cm.Parameters.AddWithValue("email", jObj["email"].ToString());
                         insert = cm.ExecuteNonQuery();
                     }
                     if (insert > 0)
@@ -208,30 +208,30 @@ namespace WorkShop_Services
 
         public string Quotation_Update(string json)
         {
-            JObject array = JObject.Parse(json);
-            array["Master"] = Regex.Replace(Convert.ToString(array["Master"]), @"[^\w.]", "");
-            array["Detail"] = Regex.Replace(Convert.ToString(array["Detail"]), @"[^\w.]", "");
-            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(array["Child"].ToString(), typeof(DataTable));
-            string users = array["User"].ToString();
-            string system = array["System"].ToString();
-            int id = Convert.ToInt32(array["key"].ToString());
-            string type = array["Type"].ToString();
-            string edate = array["edate"].ToString();
-            string warehouse = array["warehouse"].ToString();
+            JObject jObj = JObject.Parse(json);
+            jObj["Master"] = Regex.Replace(Convert.ToString(jObj["Master"]), @"[^\w.]", "");
+            jObj["Detail"] = Regex.Replace(Convert.ToString(jObj["Detail"]), @"[^\w.]", "");
+            DataTable dataTable = (DataTable)JsonConvert.DeserializeObject(jObj["Child"].ToString(), typeof(DataTable));
+            string users = jObj["User"].ToString();
+            string system = jObj["System"].ToString();
+            int id = Convert.ToInt32(jObj["key"].ToString());
+            string type = jObj["Type"].ToString();
+            string edate = jObj["edate"].ToString();
+            string warehouse = jObj["warehouse"].ToString();
             int entry = 0, insert = 0, log = 0;
-            var delt = "Delete from " + array["Detail"] + " where key_fk=" + id + ";";
+            var delt = "Delete from " + jObj["Detail"] + " where key_fk=" + id + ";";
             string res = "";
-            int invoice = Convert.ToInt32(array["inv"].ToString());
+            int invoice = Convert.ToInt32(jObj["inv"].ToString());
             DataSet ds = new DataSet();
             SqlTransaction objTran = null;
-            string detail = " insert into " + array["Detail"] + "(key_fk,citmno,acitno,prtno,bn,maker,model,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values " +
+            string detail = " insert into " + jObj["Detail"] + "(key_fk,citmno,acitno,prtno,bn,maker,model,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values " +
      " (@key,@sno,@item,@partno,@brand,@maker,@model,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)" +
      " ";
-            string master = "  Update " + array["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,mrdminv_no=@vno,acode=@debit,c_code=@credit,duedate=@duedate,days=@days,prtclar=@remarks," +
+            string master = "  Update " + jObj["Master"] + " set invtype=@invtype,clkdate=@edate,date=@edate,mrdminv_no=@vno,acode=@debit,c_code=@credit,duedate=@duedate,days=@days,prtclar=@remarks," +
                 " warehouse=@warehouse,amtgrs=@gross,disc=@disc,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt," +
                 " itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,closed=@closed,vn_number=@vn_number,reg_number=@reg_number,name=@name,contactno=@contactno,email=@email where key_pk=@key_pk";
-            string sel = "select distinct  sm.*  from " + array["Master"] + " sm inner join " + array["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + id + "";
-            string isel = "select distinct  sd.*  from " + array["Master"] + " sm inner join " + array["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + id + "";
+            string sel = "select distinct  sm.*  from " + jObj["Master"] + " sm inner join " + jObj["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + id + "";
+            string isel = "select distinct  sd.*  from " + jObj["Master"] + " sm inner join " + jObj["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + id + "";
             DataTable check = new DataTable();
             try
             {
@@ -243,34 +243,34 @@ namespace WorkShop_Services
                     using (cm = new SqlCommand(master, con, objTran))
                     {
                         cm.Parameters.AddWithValue("key_pk", id);
-                        cm.Parameters.AddWithValue("invtype", array["invtype"].ToString());
-                        cm.Parameters.AddWithValue("edate", array["edate"].ToString());
+                        cm.Parameters.AddWithValue("invtype", jObj["invtype"].ToString());
+                        cm.Parameters.AddWithValue("edate", jObj["edate"].ToString());
                         cm.Parameters.AddWithValue("invoice", invoice);
-                        cm.Parameters.AddWithValue("vno", array["vno"].ToString());
-                        cm.Parameters.AddWithValue("debit", array["debit"].ToString());
-                        cm.Parameters.AddWithValue("credit", array["credit"].ToString());
-                        cm.Parameters.AddWithValue("duedate", array["days"].ToString() == string.Empty ? (object)DBNull.Value : array["duedate"].ToString());
-                        cm.Parameters.AddWithValue("days", array["days"].ToString() == string.Empty ? (object)DBNull.Value : Convert.ToInt32(array["days"].ToString()));
-                        cm.Parameters.AddWithValue("remarks", array["remarks"].ToString());
-                        cm.Parameters.AddWithValue("warehouse", array["warehouse"].ToString());
-                        cm.Parameters.AddWithValue("gross", array["gross"].ToString());
-                        cm.Parameters.AddWithValue("disc", array["disc_amt"].ToString());
-                        cm.Parameters.AddWithValue("expense", array["freight"].ToString());
-                        cm.Parameters.AddWithValue("courier", array["courier"].ToString());
-                        cm.Parameters.AddWithValue("net", array["net_amt"].ToString());
-                        cm.Parameters.AddWithValue("gstp", array["gst_per"].ToString());
-                        cm.Parameters.AddWithValue("gsta", array["gst_val"].ToString());
-                        cm.Parameters.AddWithValue("gst_amt", array["gstnet"].ToString());
-                        cm.Parameters.AddWithValue("itp", array["it_per"].ToString());
-                        cm.Parameters.AddWithValue("itpa", array["it_val"].ToString());
-                        cm.Parameters.AddWithValue("itp_amt", array["itnet"].ToString());
-                        cm.Parameters.AddWithValue("total", array["total"].ToString());
-                        cm.Parameters.AddWithValue("closed", array["closed"] == null ? (object)DBNull.Value : Convert.ToInt32(array["closed"].ToString()));
-                        cm.Parameters.AddWithValue("vn_number", array["vn_number"].ToString());
-                        cm.Parameters.AddWithValue("reg_number", array["reg_number"].ToString());
-                        cm.Parameters.AddWithValue("name", array["name"].ToString());
-                        cm.Parameters.AddWithValue("contactno", array["contact_no"].ToString());
-                        cm.Parameters.AddWithValue("email", array["email"].ToString());
+                        cm.Parameters.AddWithValue("vno", jObj["vno"].ToString());
+                        cm.Parameters.AddWithValue("debit", jObj["debit"].ToString());
+                        cm.Parameters.AddWithValue("credit", jObj["credit"].ToString());
+                        cm.Parameters.AddWithValue("duedate", jObj["days"].ToString() == string.Empty ? (object)DBNull.Value : jObj["duedate"].ToString());
+                        cm.Parameters.AddWithValue("days", jObj["days"].ToString() == string.Empty ? (object)DBNull.Value : Convert.ToInt32(jObj["days"].ToString()));
+                        cm.Parameters.AddWithValue("remarks", jObj["remarks"].ToString());
+                        cm.Parameters.AddWithValue("warehouse", jObj["warehouse"].ToString());
+                        cm.Parameters.AddWithValue("gross", jObj["gross"].ToString());
+                        cm.Parameters.AddWithValue("disc", jObj["disc_amt"].ToString());
+                        cm.Parameters.AddWithValue("expense", jObj["freight"].ToString());
+                        cm.Parameters.AddWithValue("courier", jObj["courier"].ToString());
+                        cm.Parameters.AddWithValue("net", jObj["net_amt"].ToString());
+                        cm.Parameters.AddWithValue("gstp", jObj["gst_per"].ToString());
+                        cm.Parameters.AddWithValue("gsta", jObj["gst_val"].ToString());
+                        cm.Parameters.AddWithValue("gst_amt", jObj["gstnet"].ToString());
+                        cm.Parameters.AddWithValue("itp", jObj["it_per"].ToString());
+                        cm.Parameters.AddWithValue("itpa", jObj["it_val"].ToString());
+                        cm.Parameters.AddWithValue("itp_amt", jObj["itnet"].ToString());
+                        cm.Parameters.AddWithValue("total", jObj["total"].ToString());
+                        cm.Parameters.AddWithValue("closed", jObj["closed"] == null ? (object)DBNull.Value : Convert.ToInt32(jObj["closed"].ToString()));
+                        cm.Parameters.AddWithValue("vn_number", jObj["vn_number"].ToString());
+                        cm.Parameters.AddWithValue("reg_number", jObj["reg_number"].ToString());
+                        cm.Parameters.AddWithValue("name", jObj["name"].ToString());
+                        cm.Parameters.AddWithValue("contactno", jObj["contact_no"].ToString());
+                        cm.Parameters.AddWithValue("email", jObj["email"].ToString());
 
                         insert = cm.ExecuteNonQuery();
                     }
