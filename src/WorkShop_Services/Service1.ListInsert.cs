@@ -84,7 +84,7 @@ namespace WorkShop_Services
                 if (o["code"].ToString().Trim() == String.Empty)
                 {
                     sql = " select top 1 cast(code as int) from " + table+ " order by cast (code as Int)  desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString().PadLeft(3, '0');
                     sql = "insert into " + table + "(code,name,short_code)  values('" +nsql  + "',@name,@short_code);";
                 }
                 else
@@ -103,7 +103,7 @@ namespace WorkShop_Services
                         IList_execute("update units set mrk_default=0");
                     }
                     sql = " select top 1 cast(code as int) from " + table + " order by cast (code as Int)  desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString().PadLeft(3, '0');
                     sql = "insert into " + table + "(code,name,short_code,mrk_default)  values('" + nsql + "',@name,@short_code," + Convert.ToInt32(o["active"].ToString()) + ");";
                 }
                 else
@@ -128,7 +128,7 @@ namespace WorkShop_Services
                         IList_execute("update prft_per set mrk_default=0");
                     }
                     sql = " select top 1 id from " + table + " order by id desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString();
                     sql = "insert into prft_per(id,profit,mrk_default)  values('" + nsql + "'," + Convert.ToDecimal(o["profit"].ToString()) + "," + Convert.ToInt32(o["active"].ToString()) + ");";
                 }
                 else
@@ -154,7 +154,7 @@ namespace WorkShop_Services
                         IList_execute("update labour_estimated set mrk_default=0");
                     }
                     sql = " select top 1 id from labour_estimated order by id desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString();
                     sql = "insert into labour_estimated(id,charges,mrk_default)  values('" + nsql + "'," + Convert.ToDecimal(o["profit"].ToString()) + "," + Convert.ToInt32(o["active"].ToString()) + ");";
                 }
                 else
@@ -174,7 +174,7 @@ namespace WorkShop_Services
                 if (o["code"].ToString().Trim() == String.Empty)
                 {
                     sql = " select top 1 cast(code as int) from model order by cast (code as Int)  desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString().PadLeft(3, '0');
                     sql = "insert into model(code,name,maker)  values('" + nsql + "',@name,@head);";
                 }
                 else
@@ -191,7 +191,7 @@ namespace WorkShop_Services
                 if (o["code"].ToString().Trim() == String.Empty)
                 {
                     sql = " select top 1 cast(code as int) from " + table + " order by cast (code as Int)  desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(5, '0').ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString().PadLeft(5, '0');
                     sql = "insert into " + table + "(code,name,short_code,reference)  values('" + nsql + "',@name,@short_code,@head);";
                 }
                 else
@@ -228,7 +228,7 @@ namespace WorkShop_Services
 
 
                     sql = " select top 1 idno from itemlinked order by  idno  desc ";
-                    int entrynew = Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1;
+                    int entrynew = IList_ExecuteScalerValue(sql) + 1;
 
                     string s_user = o["User"].ToString();
                     string sys_name = o["System"].ToString();
