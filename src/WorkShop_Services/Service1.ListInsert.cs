@@ -311,11 +311,9 @@ namespace WorkShop_Services
             //Users Registration
              else if (table == "UserReg")
             {
-                int insetresult = 0;
                 string enpass = PasswordHashing.Encrypt(Convert.ToString(o["pass"]));
                 sql = "insert into USERS(USERS_NAME,USERS_PASS,ROLE_ID,DESIGNATION,DEPARTMENT,ISACTIVE,web_Access) values(@name,'" + enpass + "'," + Convert.ToInt32(o["role"].ToString()) + ",@desig,@depart," + Convert.ToInt32(o["active"].ToString()) + ","+Convert.ToInt32(o["access"].ToString())+"); SELECT SCOPE_IDENTITY() AS CODE";
-                insetresult = IList_ExecuteScalerValue(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@desig", Convert.ToString(o["desig"])), new SqlParameter("@depart", Convert.ToString(o["depart"])));
-                count = insetresult;
+                count = IList_ExecuteScalerValue(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@desig", Convert.ToString(o["desig"])), new SqlParameter("@depart", Convert.ToString(o["depart"])));
             }
 
 
@@ -457,8 +455,7 @@ namespace WorkShop_Services
             //inspection_parameter_op child....
             else if (table == "inspection_parameter_op")
             {
-                string logdata = o["Child"].ToString();
-                DataTable childdata = JsonConvert.DeserializeObject(logdata, typeof(DataTable)) as DataTable;
+                DataTable childdata = JsonConvert.DeserializeObject(o["Child"].ToString(), typeof(DataTable)) as DataTable;
                 int parameter = 0;
                 int type = 0;
                 foreach (DataRow r in childdata.Rows)
