@@ -95,10 +95,10 @@ namespace WorkShop_Services
             }
             else if (table == "units")
             {
-                int att = Convert.ToInt32(o["active"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
                 if (o["code"].ToString().Trim() == String.Empty)
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update units set mrk_default=0");
                     }
@@ -108,7 +108,7 @@ namespace WorkShop_Services
                 }
                 else
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update units set mrk_default=0");
                     }
@@ -120,10 +120,10 @@ namespace WorkShop_Services
             //prft_per
             else if (table == "prft_per")
             {
-                int att = Convert.ToInt32(o["active"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
                 if (o["id"].ToString().Trim() == String.Empty)
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update prft_per set mrk_default=0");
                     }
@@ -133,7 +133,7 @@ namespace WorkShop_Services
                 }
                 else
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update prft_per set mrk_default=0");
                     }
@@ -146,10 +146,10 @@ namespace WorkShop_Services
             //labour_per
             else if (table == "labour_per")
             {
-                int att = Convert.ToInt32(o["active"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
                 if (o["id"].ToString().Trim() == String.Empty)
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update labour_estimated set mrk_default=0");
                     }
@@ -159,7 +159,7 @@ namespace WorkShop_Services
                 }
                 else
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update labour_estimated set mrk_default=0");
                     }
@@ -384,11 +384,11 @@ namespace WorkShop_Services
                 }
 
                 string name = o["name"].ToString();
-                int acttt = Convert.ToInt32(o["active"].ToString());
-                int categorydetails = Convert.ToInt32(o["cat"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
+                int category = Convert.ToInt32(o["cat"].ToString());
                 string edate= o["edate"].ToString();
 
-                sql = "Insert Into employees(code,name,active,cat,edate) values('" + code + "',@name," + acttt + "," + categorydetails + ",@edate);";
+                sql = "Insert Into employees(code,name,active,cat,edate) values('" + code + "',@name," + active + "," + category + ",@edate);";
                 count = IList_execute(sql, new SqlParameter("@name", name), new SqlParameter("@edate", edate));
             }
 
@@ -426,10 +426,10 @@ namespace WorkShop_Services
                 }
 
                 string name = o["name"].ToString();
-                int acttt = Convert.ToInt32(o["active"].ToString());
-                int categorydetails = Convert.ToInt32(o["cat"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
+                int category = Convert.ToInt32(o["cat"].ToString());
                 string edate = o["edate"].ToString();
-                sql = "Insert Into inspection_parameter(code,name,active,cat,edate) values('" + code + "',@name," + acttt + "," + categorydetails + ",@edate);";
+                sql = "Insert Into inspection_parameter(code,name,active,cat,edate) values('" + code + "',@name," + active + "," + category + ",@edate);";
                 count = IList_execute(sql, new SqlParameter("@name", name), new SqlParameter("@edate", edate));
             }
 
