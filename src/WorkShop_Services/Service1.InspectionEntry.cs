@@ -27,9 +27,9 @@ namespace WorkShop_Services {
             int return_value = 0;
             int rowsAffected = 0;
             int rowsAffected2 = 0;
-            int l_id = 0;
-            int l_id2 = 0;
-            int l_id3 = 0;
+            int l_entry_no = 0;
+            int l_vno = 0;
+            int l_inspection_id = 0;
             string reason = "";
 
             DataSet ds = new DataSet();
@@ -62,22 +62,22 @@ namespace WorkShop_Services {
                     transaction = con.BeginTransaction();
 
                     using(cm = new SqlCommand("select top 1 isnull(entryno,0)+1 from Ledger order by entryno desc;", con, transaction)) {
-                        l_id = Convert.ToInt32(cm.ExecuteScalar());
+                        l_entry_no = Convert.ToInt32(cm.ExecuteScalar());
                     }
 
                     using(cm = new SqlCommand("select top 1 isnull(cast( vno as int),0) from inspection_master order by cast( vno as int) desc", con, transaction)) {
                         var vno = cm.ExecuteScalar();
                         if(vno == null || vno == DBNull.Value) {
-                            l_id2 = 1;
+                            l_vno = 1;
                         }
                         else {
-                            l_id2 = Convert.ToInt32(vno) + 1;
+                            l_vno = Convert.ToInt32(vno) + 1;
                         }
                     }
 
                     // CREATE Master 
                     using(cm = new SqlCommand(sql_insert_general_information, con, transaction)) {
-                        cm.Parameters.AddWithValue("vno", l_id2);
+                        cm.Parameters.AddWithValue("vno", l_vno);
                         cm.Parameters.AddWithValue("reg_no", data["reg_no"].ToString());
                         cm.Parameters.AddWithValue("model", data["model"].ToString());
                         cm.Parameters.AddWithValue("mileage", Convert.ToDecimal(data["mileage"].ToString()).ToString());
@@ -102,11 +102,11 @@ namespace WorkShop_Services {
                         cm.Parameters.AddWithValue("stats", Convert.ToInt32(data["stats"].ToString().Trim()));
                         cm.Parameters.AddWithValue("pay_date", Convert.ToString(data["paydate"]).Trim() == string.Empty ? (object)DBNull.Value : data["paydate"].ToString().Trim());
                         cm.Parameters.AddWithValue("created_by", data["l_user"].ToString());
-                        cm.Parameters.AddWithValue("entryno", l_id);
+                        cm.Parameters.AddWithValue("entryno", l_entry_no);
 
-                        l_id3 = Convert.ToInt32(cm.ExecuteScalar());
+                        l_inspection_id = Convert.ToInt32(cm.ExecuteScalar());
                     }
-                    if(l_id3 > 0) {
+                    if(l_inspection_id > 0) {
 
                         using(cm = new SqlCommand(sql_child, con, transaction)) {
                             cm.Parameters.Add("pidno", SqlDbType.Int);
@@ -115,7 +115,7 @@ namespace WorkShop_Services {
                             cm.Parameters.Add("istatus", SqlDbType.VarChar);
                             cm.Parameters.Add("remarks", SqlDbType.VarChar);
                             foreach(DataRow l_row in child.Rows) {
-                                cm.Parameters[0].Value = l_id3;
+                                cm.Parameters[0].Value = l_inspection_id;
                                 cm.Parameters[1].Value = Convert.ToInt32(l_row["inspection_master"]);
                                 cm.Parameters[2].Value = Convert.ToInt32(l_row["inspection_parameter"]);
                                 cm.Parameters[3].Value = Convert.ToString(l_row["istatus"]);
@@ -147,16 +147,16 @@ namespace WorkShop_Services {
                                         cm.Parameters["desc"].Value = l_row["description"];
                                         cm.Parameters["det"].Value = l_row["details"];
                                         cm.Parameters["type"].Value = l_row["type"];
-                                        cm.Parameters["ref"].Value = l_id2;
+                                        cm.Parameters["ref"].Value = l_vno;
                                         cm.Parameters["mrd"].Value = l_row["mrd"];
                                         cm.Parameters["d_acode"].Value = l_row["d_acode"].ToString().Trim();
                                         cm.Parameters["d_amt"].Value = Convert.ToDecimal(l_row["d_amt"]);
                                         cm.Parameters["c_acode"].Value = l_row["c_acode"].ToString().Trim();
                                         cm.Parameters["c_amt"].Value = Convert.ToDecimal(l_row["c_amt"]);
-                                        cm.Parameters["pidno"].Value = l_id3;
+                                        cm.Parameters["pidno"].Value = l_inspection_id;
                                         cm.Parameters["per"].Value = l_row["per"];
                                         cm.Parameters["posted"].Value = l_row["posted"];
-                                        cm.Parameters["entryno"].Value = l_id;
+                                        cm.Parameters["entryno"].Value = l_entry_no;
                                         rowsAffected = rowsAffected + cm.ExecuteNonQuery();
                                     }
                                 }
@@ -164,7 +164,7 @@ namespace WorkShop_Services {
                             if(rowsAffected > 0) {
 
                                 using(cm = new SqlCommand(@"insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(@entry,@type,@edate,@s_user,@l_user,'New Entry','',@users_id)", con, transaction)) {
-                                    cm.Parameters.AddWithValue("entry", l_id2);
+                                    cm.Parameters.AddWithValue("entry", l_vno);
                                     cm.Parameters.AddWithValue("type", type);
                                     cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                     cm.Parameters.AddWithValue("s_user", Convert.ToString(data["s_user"]));
@@ -174,7 +174,7 @@ namespace WorkShop_Services {
                                 }
                                 if(rowsAffected2 > 0) {
                                     transaction.Commit();
-                                    return_value = l_id3;
+                                    return_value = l_inspection_id;
                                 }
                                 else {
                                     transaction.Rollback();
@@ -229,15 +229,15 @@ namespace WorkShop_Services {
             int return_value = 0;
             int rowsAffected = 0;
             int rowsAffected2 = 0;
-            int l_id = Convert.ToInt32(data["id"].ToString());
-            int l_id2 = Convert.ToInt32(data["code"].ToString());
+            int l_inspection_id = Convert.ToInt32(data["id"].ToString());
+            int l_vno = Convert.ToInt32(data["code"].ToString());
             
             string type = data["Type"].ToString();
             int p_entNo = 0;
 
             string reason = "";
             DataSet ds = new DataSet();
-            string ds_query = "";
+            string old_data = "";
             DataTable DT = new DataTable();
             ds.Tables.Add(DT);
 
@@ -249,18 +249,18 @@ namespace WorkShop_Services {
              " where id=@id;";
 
             //----------------------------------------------------------------------
-            string sql_Ledger_Delete = "Delete from Ledger where type=@type and ref=" + l_id2 + " and pidno=" + l_id + ";";
-            string sql_child_delete = "Delete from inspection_detail where pidno=" + l_id + ";";
+            string sql_Ledger_Delete = "Delete from Ledger where type=@type and ref=" + l_vno + " and pidno=" + l_inspection_id + ";";
+            string sql_child_delete = "Delete from inspection_detail where pidno=" + l_inspection_id + ";";
             string sql_delete = sql_Ledger_Delete + ";" + sql_child_delete;
             //----------------------------------------------------------------------
             const string sql_child = " INSERT INTO [dbo].[inspection_detail] " +
                 " (pidno,inspection_master,inpection_parameter,istatus,remarks) values (@pidno,@inspection_master,@inpection_parameter,@istatus,@remarks)";
 
             //----------------------------------------------------------------------
-            string data_bfsql = "select * from inspection_master where id=" + l_id + "; " +
+            string data_bfsql = "select * from inspection_master where id=" + l_inspection_id + "; " +
                 "select cat.id as mt,cat.name mt_name,ip.id as pt,ip.name as pt_name,id.istatus,id.remarks from inspection_detail id " +
                 " inner join inspection_category cat on cat.id = id.inspection_master " +
-                " inner join inspection_parameter ip on ip.id = id.inpection_parameter where id.pidno=" + l_id + "";
+                " inner join inspection_parameter ip on ip.id = id.inpection_parameter where id.pidno=" + l_inspection_id + "";
 
             //----------------------------------------------------------------------
             const string sqlled_insert = " insert into ledger" +
@@ -268,7 +268,7 @@ namespace WorkShop_Services {
                                 " values" +
                                 "(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
             //-----------------------------------------------------------------------
-            string ent_no = "Select key_pk from Inspection_Invoice_Master where inspection_id=" + l_id;
+            string ent_no = "Select key_pk from Inspection_Invoice_Master where inspection_id=" + l_inspection_id;
 
             try {
                 using(con = new SqlConnection(cs)) {
@@ -280,15 +280,15 @@ namespace WorkShop_Services {
                         adp.Fill(ds);
                         ds.Tables[0].TableName = "Child";
                         ds.Tables[1].TableName = "Master";
-                        ds_query = JsonConvert.SerializeObject(ds, Formatting.Indented);
+                        old_data = JsonConvert.SerializeObject(ds, Formatting.Indented);
                     }
 
-                    using(cm = new SqlCommand("select ent_no from inspection_master where id=" + l_id + "", con, transaction)) {
+                    using(cm = new SqlCommand("select ent_no from inspection_master where id=" + l_inspection_id + "", con, transaction)) {
                         p_entNo = Convert.ToInt32(cm.ExecuteScalar());
                     }
 
                     using(cm = new SqlCommand(sql_update_general_information, con, transaction)) {
-                        cm.Parameters.AddWithValue("id", l_id);
+                        cm.Parameters.AddWithValue("id", l_inspection_id);
                         cm.Parameters.AddWithValue("reg_no", data["reg_no"].ToString());
                         cm.Parameters.AddWithValue("model", data["model"].ToString());
                         cm.Parameters.AddWithValue("mileage", Convert.ToDecimal(data["mileage"].ToString()).ToString());
@@ -328,7 +328,7 @@ namespace WorkShop_Services {
                             cm.Parameters.Add("istatus", SqlDbType.VarChar);
                             cm.Parameters.Add("remarks", SqlDbType.VarChar);
                             foreach(DataRow l_row in child.Rows) {
-                                cm.Parameters[0].Value = l_id;
+                                cm.Parameters[0].Value = l_inspection_id;
                                 cm.Parameters[1].Value = Convert.ToInt32(l_row["inspection_master"]);
                                 cm.Parameters[2].Value = Convert.ToInt32(l_row["inspection_parameter"]);
                                 cm.Parameters[3].Value = Convert.ToString(l_row["istatus"]);
@@ -359,13 +359,13 @@ namespace WorkShop_Services {
                                         cm.Parameters["desc"].Value = l_row["description"];
                                         cm.Parameters["det"].Value = l_row["details"];
                                         cm.Parameters["type"].Value = l_row["type"];
-                                        cm.Parameters["ref"].Value = l_id2;
+                                        cm.Parameters["ref"].Value = l_vno;
                                         cm.Parameters["mrd"].Value = l_row["mrd"];
                                         cm.Parameters["d_acode"].Value = l_row["d_acode"].ToString().Trim();
                                         cm.Parameters["d_amt"].Value = Convert.ToDecimal(l_row["d_amt"]);
                                         cm.Parameters["c_acode"].Value = l_row["c_acode"].ToString().Trim();
                                         cm.Parameters["c_amt"].Value = Convert.ToDecimal(l_row["c_amt"]);
-                                        cm.Parameters["pidno"].Value = l_id;
+                                        cm.Parameters["pidno"].Value = l_inspection_id;
                                         cm.Parameters["per"].Value = l_row["per"];
                                         cm.Parameters["posted"].Value = l_row["posted"];
                                         cm.Parameters["entryno"].Value = p_entNo;
@@ -375,12 +375,12 @@ namespace WorkShop_Services {
                             }
                             if(rowsAffected > 0) {
                                 using(cm = new SqlCommand(@"insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(@entry,@type,@edate,@s_user,@l_user,'Modified Entry',@data,@users_id)", con, transaction)) {
-                                    cm.Parameters.AddWithValue("entry", l_id2);
+                                    cm.Parameters.AddWithValue("entry", l_vno);
                                     cm.Parameters.AddWithValue("type", type);
                                     cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                     cm.Parameters.AddWithValue("s_user", Convert.ToString(data["s_user"]));
                                     cm.Parameters.AddWithValue("l_user", Convert.ToString(data["l_user"]));
-                                    cm.Parameters.AddWithValue("data", ds_query);
+                                    cm.Parameters.AddWithValue("data", old_data);
                                     cm.Parameters.AddWithValue("users_id", data["UserId"].ToString());
                                     rowsAffected2 = cm.ExecuteNonQuery();
                                 }
@@ -396,7 +396,7 @@ namespace WorkShop_Services {
                                     if(code > 0) { //update invoice account and its ledger
 
                                         //--------------------------------------------------------------------------------------------------------//
-                                        using(cm = new SqlCommand(@"Update Inspection_Invoice_Master set acode=@acode where inspection_id=" + l_id + ";", con, transaction)) {
+                                        using(cm = new SqlCommand(@"Update Inspection_Invoice_Master set acode=@acode where inspection_id=" + l_inspection_id + ";", con, transaction)) {
                                             cm.Parameters.AddWithValue("acode", data["acode"].ToString().Trim());
                                             rowsAffected2 = cm.ExecuteNonQuery();
                                         }
@@ -408,7 +408,7 @@ namespace WorkShop_Services {
                                         }
                                     }
                                     transaction.Commit();
-                                    return_value = l_id;
+                                    return_value = l_inspection_id;
                                 }
                                 else {
                                     transaction.Rollback();
