@@ -212,7 +212,7 @@ namespace WorkShop_Services
         {
             JObject json_Object = JObject.Parse(json);
             DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(json_Object["Child"].ToString(), typeof(DataTable));
-            int result = 0, RowsAffected_child = 0, RowsAffected_cashbook = 0, master_entry = 0, led_ent_no = 0;
+            int result = 0, RowsAffected_child = 0, RowsAffected_log = 0, master_entry = 0, led_ent_no = 0;
 
             int customer = Convert.ToInt32(json_Object["Customer"].ToString());
             string err_msg = "";
@@ -333,9 +333,9 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("@l_user", Convert.ToString(json_Object["l_user"]));
                                 cm.Parameters.AddWithValue("@data", json ?? "");
 
-                                RowsAffected_cashbook = cm.ExecuteNonQuery();
+                                RowsAffected_log = cm.ExecuteNonQuery();
                             }
-                            if (RowsAffected_cashbook > 0)
+                            if (RowsAffected_log > 0)
                             {
                                 trans.Commit();
 
