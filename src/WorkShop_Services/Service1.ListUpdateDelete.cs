@@ -11,7 +11,7 @@ namespace WorkShop_Services
         public int IList_Json_Update(string json, string table)
         {
             string sql = "";
-            int multiquery = 0;
+            int result = 0;
             JObject jsonData = JObject.Parse(json);
             string tok = jsonData["token"] == null ? "" : jsonData["token"].ToString();
 
@@ -28,7 +28,7 @@ namespace WorkShop_Services
                      + "',rmarks3='" + SqlText(jsonData["remarks3"].ToString()) + "',email='" + SqlText(jsonData["emails"].ToString()) + "',deals='" + SqlText(jsonData["deals"].ToString())
                      + "',contactperson='" + SqlText(jsonData["contactperson"].ToString()) + "',n_code='" + SqlText(jsonData["c_code"].ToString())
                     + "' where code='" + SqlText(jsonData["id"].ToString()) + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
 
             }
             else if (table == "CompanySetup")
@@ -38,12 +38,12 @@ namespace WorkShop_Services
                        + "  image_saving='" + SqlText(jsonData["logo"]) + "',doc_db='" + SqlText(jsonData["doc_db"])
                        + "',cash_in_hnd='" + SqlText(jsonData["cash_in_hnd"].ToString().Trim()) + "'"
                        + "";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "warehouse")
             {
                 sql = "Update warehouse set name='" + SqlText(jsonData["data"]) + "' where id=" + Convert.ToInt32(jsonData["code"].ToString());
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "password")
             {
@@ -54,22 +54,22 @@ namespace WorkShop_Services
                 if (str_id != string.Empty)
                 {
                     sql = "Update USERS set USERS_PASS='" + SqlText(pass) + "' where USERS=" + id;
-                    multiquery = IList_execute(sql);
+                    result = IList_execute(sql);
                 }
                 else
                 {
-                    multiquery = -1;
+                    result = -1;
                 }
             }
             else if (table == "bank")
             {
                 sql = "Update " + table + " set name='" + SqlText(jsonData["data"]) + "' where code='" + SqlText(jsonData["code"]) + "'";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "Particulars")
             {
                 sql = "Update " + table + " set name='" + SqlText(jsonData["data"]) + "' where code='" + SqlText(jsonData["code"]) + "'";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "UserReg")
             {
@@ -78,7 +78,7 @@ namespace WorkShop_Services
                       + ",DESIGNATION='" + SqlText(jsonData["desig"]) + "',DEPARTMENT='" + SqlText(jsonData["depart"]) + "',ISACTIVE=" + Convert.ToInt32(jsonData["active"].ToString())
                       + ",web_Access= " + Convert.ToInt32(jsonData["active"].ToString())
                       + " where users=" + Convert.ToInt32(jsonData["id"].ToString());
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "RoleReg")
             {
@@ -93,17 +93,17 @@ namespace WorkShop_Services
                            " values(" + role + ",'" + SqlText(dr["module"]) + "'," + Convert.ToInt32(dr["Access"]) + "," + Convert.ToInt32(dr["Add"]) + "," + Convert.ToInt32(dr["Edit"]) + "," + Convert.ToInt32(dr["Delete"]) + "," +
                            Convert.ToInt32(dr["Print"]) + "," + Convert.ToInt32(dr["Post"]) + "," + Convert.ToInt32(dr["Docx"]) + "," + Convert.ToInt32(dr["Special"]) + ")";
                 }
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "ReOrder Closed")
             {
                 sql = " update Purchase_Order set closed=" + Convert.ToInt32(jsonData["closed"].ToString()) + "  where key_pk=" + SqlNumber(jsonData["idno"]);
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "Marked Aging")
             {
                 sql = "Update Sales_Master set marked=" + Convert.ToInt32(jsonData["marked"].ToString()) + "  where key_pk=" + SqlNumber(jsonData["idno"]);
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "tool_category")
             {
@@ -111,7 +111,7 @@ namespace WorkShop_Services
                 string name = SqlText(jsonData["name"].ToString());
                 int active = Convert.ToInt32(jsonData["active"].ToString());
                 sql = "Update tool_category set Name='" + name + "',active=" + active + " where LTRIM(RTRIM(code))='" + code + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "employee_category")
             {
@@ -119,7 +119,7 @@ namespace WorkShop_Services
                 string name = SqlText(jsonData["name"].ToString());
                 int active = Convert.ToInt32(jsonData["active"].ToString());
                 sql = "Update employee_category set Name='" + name + "',active=" + active + " where LTRIM(RTRIM(code))='" + code + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "employees")
             {
@@ -129,7 +129,7 @@ namespace WorkShop_Services
                 string edate = SqlText(jsonData["edate"].ToString());
                 int cat = Convert.ToInt32(jsonData["cat"].ToString());
                 sql = "Update employees set Name='" + name + "',active=" + active + ",cat=" + cat + ", edate='" + edate + "' where id=" + id + ";";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "inspection_category")
             {
@@ -137,7 +137,7 @@ namespace WorkShop_Services
                 string name = SqlText(jsonData["name"].ToString());
                 int active = Convert.ToInt32(jsonData["active"].ToString());
                 sql = "Update inspection_category set Name='" + name + "',active=" + active + " where LTRIM(RTRIM(code))='" + code + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "inspection_parameter")
             {
@@ -147,7 +147,7 @@ namespace WorkShop_Services
                 string edate = SqlText(jsonData["edate"].ToString());
                 int cat = Convert.ToInt32(jsonData["cat"].ToString());
                 sql = "Update inspection_parameter set Name='" + name + "',active=" + active + ",cat=" + cat + ", edate='" + edate + "' where id=" + id + ";";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "inspection_parameter_type")
             {
@@ -155,13 +155,13 @@ namespace WorkShop_Services
                 string name = SqlText(jsonData["name"].ToString());
                 int active = Convert.ToInt32(jsonData["active"].ToString());
                 sql = "Update inspection_parameter_type set Name='" + name + "',active=" + active + " where LTRIM(RTRIM(code))='" + code + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
-            return multiquery;
+            return result;
         }
         public int Ilist_Json_Delete(string json, string table)
         {
-            int multiquery = 0;
+            int result = 0;
             JObject jsonData = JObject.Parse(json);
             string tok = jsonData["token"].ToString();
 
@@ -177,55 +177,55 @@ namespace WorkShop_Services
                 sql = "select idno from ac where code='" + code + "'";
                 int idno = IList_ExecuteScalerValue(sql);
                 sql = "  delete from ac where idno=" + idno + " and rtrim(code)='" + code + "';";
-                multiquery = IList_execute(sql);
-                if (multiquery > 0)
+                result = IList_execute(sql);
+                if (result > 0)
                 {
                     sql = " delete from ledger where type='OP' and (d_acode='" + code + "'  or c_acode='" + code + "')";
                     IList_execute(sql);
-                    string xml = " insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values (" + idno + ",'ac','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" +
+                    string log_sql = " insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values (" + idno + ",'ac','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" +
                        SqlText(jsonData["s_user"].ToString()) + "','" + SqlText(jsonData["User"].ToString()) + "','Deleted Entry',''," + SqlNumber(jsonData["UserId"]) + ")";
-                    IList_execute(xml);
+                    IList_execute(log_sql);
                 }
             }
             else if (table == "maker" || table == "brand" || table == "origin" || table == "reference" || table == "part")
             {
                 sql = " delete from  " + table + "  where rtrim(code)='" + SqlText(jsonData["code"].ToString().Trim()) + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "prft_per")
             {
                 sql = "delete from prft_per where id=" + Convert.ToInt32(jsonData["id"].ToString().Trim()) + ";";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "labour_per")
             {
                 sql = "delete from labour_estimated where id=" + Convert.ToInt32(jsonData["id"].ToString().Trim()) + ";";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "item")
             {
                 sql = "delete from item where code='" + SqlText(jsonData["code"].ToString().Trim()) + "'";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "bank")
             {
                 sql = "delete from bank where code='" + SqlText(jsonData["code"].ToString().Trim()) + "'";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "Particulars")
             {
                 sql = "delete from Particulars where code='" + SqlText(jsonData["code"].ToString().Trim()) + "'";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "warehouse")
             {
                 sql = "delete from warehouse where id=" + Convert.ToInt32(jsonData["code"].ToString().Trim());
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "model")
             {
                 sql = "delete from model where id=" + Convert.ToInt32(jsonData["id"].ToString().Trim());
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "itemlinked")
             {
@@ -233,13 +233,13 @@ namespace WorkShop_Services
                 InsertLog(Convert.ToInt32(jsonData["code"].ToString().Trim()), "item", jsonData["System"].ToString(), jsonData["User"].ToString(), "Delete Entry", data);
 
                 sql = "delete from itemlinked where idno=" + Convert.ToInt32(jsonData["code"].ToString().Trim());
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "tool_category")
             {
                 string code = SqlText(jsonData["code"].ToString());
                 sql = "delete from  tool_category  where LTRIM(RTRIM(code))='" + code + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "tools")
             {
@@ -248,46 +248,46 @@ namespace WorkShop_Services
                 string data = IList_GetTable(sql);
                 sql = "delete from inventory_stock where estatus='OP' and product=" + id + ";";
                 sql += "delete from tools  where id=" + id + ";";
-                multiquery = IList_execute(sql);
-                if (multiquery > 0)
+                result = IList_execute(sql);
+                if (result > 0)
                 {
-                    string xml = "Insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + multiquery + ",'TL','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','"
+                    string log_sql = "Insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + result + ",'TL','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','"
                          + SqlText(jsonData["System"].ToString()) + "','" + SqlText(jsonData["User"].ToString()) + "','Delete Entry','" + SqlText(data) + "'," + SqlNumber(jsonData["UserId"]) + ")";
-                    IList_execute(xml);
+                    IList_execute(log_sql);
                 }
             }
             else if (table == "employee_category")
             {
                 string code = SqlText(jsonData["code"].ToString());
                 sql = "delete from employee_category  where LTRIM(RTRIM(code))='" + code + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "employees")
             {
                 string id = SqlNumber(jsonData["id"].ToString());
                 sql = "delete from  employees  where id=" + id;
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "inspection_category")
             {
                 string code = SqlText(jsonData["code"].ToString());
                 sql = "delete from  inspection_category  where LTRIM(RTRIM(code))='" + code + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "inspection_parameter")
             {
                 string id = SqlNumber(jsonData["id"].ToString());
                 sql = sql + "delete from inspection_parameter  where id=" + id + ";";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
             else if (table == "inspection_parameter_type")
             {
                 string code = SqlText(jsonData["code"].ToString());
                 sql = sql + "delete from inspection_parameter_type  where code='" + code + "';";
-                multiquery = IList_execute(sql);
+                result = IList_execute(sql);
             }
 
-            return multiquery;
+            return result;
         }
         private void InsertLog(int entryno, string vtype, string system, string user, string status, string data)
         {
@@ -296,7 +296,7 @@ namespace WorkShop_Services
         }
         public int IList_Delete(string table, int id, string token)
         {
-            int multiquery = 0;
+            int result = 0;
             string sql = "";
 
             if (token != app_key)
@@ -328,8 +328,8 @@ namespace WorkShop_Services
             {
                 sql = "DELETE FROM ADDRES where id=" + id + "; DELETE  FROM AC WHERE acode=" + id;
             }
-            multiquery = IList_execute(sql);
-            return multiquery;
+            result = IList_execute(sql);
+            return result;
         }
         public string IList_Data(string table, string token)
         {
