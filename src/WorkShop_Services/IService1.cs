@@ -1,9 +1,7 @@
 using System;
-using System.Linq;
 using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using System.Web;
 using Accounts;
 namespace WorkShop_Services
 {
