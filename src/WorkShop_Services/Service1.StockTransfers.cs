@@ -18,14 +18,13 @@ namespace WorkShop_Services
             JObject all = JObject.Parse(json);
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
-            string chi = (string)all["Child"].ToString();
-            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, (typeof(DataTable)));
-            string user = (all["User"].ToString());
-            String sys = (all["System"].ToString());
+            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(all["Child"].ToString(), typeof(DataTable));
+            string user = all["User"].ToString();
+            String sys = all["System"].ToString();
             string type = all["Type"].ToString();
             string lodate = all["edate"].ToString();
 
-            int key = 0; int check = 0; int ch = 0; int ino = 0; int kei = 0; int entryno = 0; string result = "";
+            int key = 0; int check = 0; int ch = 0; int ino = 0; int key_pk = 0; int entryno = 0; string result = "";
             DataSet ds = new DataSet();
             SqlTransaction transaction = null;
             string qry = " insert into " + all["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,tfq,tflctncd,ttq,ttlctncd,remarks) values  (@key,@sno,@item,@partno,@brand,@desc,@qty,@from,@qty,@to,@remarks)";
@@ -54,18 +53,18 @@ namespace WorkShop_Services
                     }
                     using (cm = new SqlCommand(" select top 1 key_pk from " + all["Master"] + " order by invoice_no desc;", con, transaction))
                     {
-                        kei = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                        key_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
                     using (cm = new SqlCommand(qry1, con, transaction))
                     {
-                        cm.Parameters.AddWithValue("key_pk", kei);
+                        cm.Parameters.AddWithValue("key_pk", key_pk);
                         cm.Parameters.AddWithValue("edate", all["edate"].ToString());
                         cm.Parameters.AddWithValue("date", all["edate"].ToString());
                         cm.Parameters.AddWithValue("invoice", ino);
                         cm.Parameters.AddWithValue("vno", all["vno"].ToString());
                         cm.Parameters.AddWithValue("qty", all["qty"].ToString());
                         cm.Parameters.AddWithValue("remarks", all["remarks"].ToString());
-                        ch = Convert.ToInt32(cm.ExecuteNonQuery());
+                        ch = cm.ExecuteNonQuery();
                     }
                     if (ch > 0)
                     {
@@ -88,7 +87,7 @@ namespace WorkShop_Services
                             cm.Parameters.Add("iss", SqlDbType.Decimal);
                             foreach (DataRow dr in dt_child.Rows)
                             {
-                                cm.Parameters["key"].Value = kei;
+                                cm.Parameters["key"].Value = key_pk;
                                 cm.Parameters["sno"].Value = Convert.ToInt32(dr["sno"]);
                                 cm.Parameters["item"].Value = Convert.ToInt32(dr["item"]);
                                 cm.Parameters["partno"].Value = Convert.ToString(dr["partno"]);
@@ -98,7 +97,7 @@ namespace WorkShop_Services
                                 cm.Parameters["from"].Value = Convert.ToInt32(dr["from_id"]);
                                 cm.Parameters["to"].Value = Convert.ToInt32(dr["to_id"]);
                                 cm.Parameters["remarks"].Value = Convert.ToString(dr["remarks"]);
-                                cm.Parameters["edate"].Value = lodate; ;
+                                cm.Parameters["edate"].Value = lodate;
                                 cm.Parameters["refno"].Value = ino;
                                 cm.Parameters["type"].Value = type;
                                 cm.Parameters["rec"].Value = Convert.ToDecimal(dr["qty"]);
@@ -120,7 +119,7 @@ namespace WorkShop_Services
                                 adp.Fill(ds);
                                 ds.Tables[0].TableName = "Master"; ds.Tables[1].TableName = "Child";
                             }
-                            string n = Newtonsoft.Json.JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
+                            string log_data = Newtonsoft.Json.JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@edate,@s_user,@l_user,'New Entry',@data)", con, transaction))
                             {
                                 cm.Parameters.AddWithValue("entry", ino);
@@ -128,7 +127,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", sys);
                                 cm.Parameters.AddWithValue("l_user", user);
-                                cm.Parameters.AddWithValue("data", n);
+                                cm.Parameters.AddWithValue("data", log_data);
                                 check = cm.ExecuteNonQuery();
                             }
                             if (check > 0)
@@ -179,10 +178,9 @@ namespace WorkShop_Services
             JObject all = JObject.Parse(json);
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
-            string chi = (string)all["Child"].ToString();
-            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(chi, (typeof(DataTable)));
-            string user = (all["User"].ToString());
-            String sys = (all["System"].ToString());
+            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(all["Child"].ToString(), typeof(DataTable));
+            string user = all["User"].ToString();
+            String sys = all["System"].ToString();
             int key = Convert.ToInt32(all["key"].ToString());
             string type = all["Type"].ToString();
             string lodate = all["edate"].ToString();
@@ -218,7 +216,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("vno", all["vno"].ToString());
                         cm.Parameters.AddWithValue("qty", all["qty"].ToString());
                         cm.Parameters.AddWithValue("remarks", all["remarks"].ToString());
-                        ch = Convert.ToInt32(cm.ExecuteNonQuery());
+                        ch = cm.ExecuteNonQuery();
                     }
                     if (ch > 0)
                     {
@@ -258,7 +256,7 @@ namespace WorkShop_Services
                                 cm.Parameters["from"].Value = Convert.ToDecimal(dr["from_id"]);
                                 cm.Parameters["to"].Value = Convert.ToDecimal(dr["to_id"]);
                                 cm.Parameters["remarks"].Value = Convert.ToString(dr["remarks"]);
-                                cm.Parameters["edate"].Value = lodate; ;
+                                cm.Parameters["edate"].Value = lodate;
                                 cm.Parameters["refno"].Value = refno;
                                 cm.Parameters["type"].Value = type;
                                 cm.Parameters["rec"].Value = Convert.ToDecimal(dr["qty"]);
@@ -279,7 +277,7 @@ namespace WorkShop_Services
                                 ds.Tables[0].TableName = "Master"; ds.Tables[1].TableName = "Child";
                             }
 
-                            string n = Newtonsoft.Json.JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
+                            string log_data = Newtonsoft.Json.JsonConvert.SerializeObject(ds, Newtonsoft.Json.Formatting.Indented);
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@edate,@s_user,@l_user,'Modified Entry',@data)", con, transaction))
                             {
                                 cm.Parameters.AddWithValue("entry", refno);
@@ -287,7 +285,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", sys);
                                 cm.Parameters.AddWithValue("l_user", user);
-                                cm.Parameters.AddWithValue("data", n);
+                                cm.Parameters.AddWithValue("data", log_data);
                                 check = cm.ExecuteNonQuery();
                             }
                             if (check > 0)
@@ -341,8 +339,8 @@ namespace WorkShop_Services
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
             int inv = Convert.ToInt32(all["inv"].ToString());
-            string user = (all["User"].ToString());
-            String sys = (all["System"].ToString());
+            string user = all["User"].ToString();
+            String sys = all["System"].ToString();
             int key_ = Convert.ToInt32(all["key"].ToString());
             string type = all["Type"].ToString();
 

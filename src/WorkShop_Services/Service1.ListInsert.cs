@@ -84,7 +84,7 @@ namespace WorkShop_Services
                 if (o["code"].ToString().Trim() == String.Empty)
                 {
                     sql = " select top 1 cast(code as int) from " + table+ " order by cast (code as Int)  desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString().PadLeft(3, '0');
                     sql = "insert into " + table + "(code,name,short_code)  values('" +nsql  + "',@name,@short_code);";
                 }
                 else
@@ -95,20 +95,20 @@ namespace WorkShop_Services
             }
             else if (table == "units")
             {
-                int att = Convert.ToInt32(o["active"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
                 if (o["code"].ToString().Trim() == String.Empty)
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update units set mrk_default=0");
                     }
                     sql = " select top 1 cast(code as int) from " + table + " order by cast (code as Int)  desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString().PadLeft(3, '0');
                     sql = "insert into " + table + "(code,name,short_code,mrk_default)  values('" + nsql + "',@name,@short_code," + Convert.ToInt32(o["active"].ToString()) + ");";
                 }
                 else
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update units set mrk_default=0");
                     }
@@ -120,20 +120,20 @@ namespace WorkShop_Services
             //prft_per
             else if (table == "prft_per")
             {
-                int att = Convert.ToInt32(o["active"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
                 if (o["id"].ToString().Trim() == String.Empty)
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update prft_per set mrk_default=0");
                     }
                     sql = " select top 1 id from " + table + " order by id desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString();
                     sql = "insert into prft_per(id,profit,mrk_default)  values('" + nsql + "'," + Convert.ToDecimal(o["profit"].ToString()) + "," + Convert.ToInt32(o["active"].ToString()) + ");";
                 }
                 else
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update prft_per set mrk_default=0");
                     }
@@ -146,20 +146,20 @@ namespace WorkShop_Services
             //labour_per
             else if (table == "labour_per")
             {
-                int att = Convert.ToInt32(o["active"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
                 if (o["id"].ToString().Trim() == String.Empty)
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update labour_estimated set mrk_default=0");
                     }
                     sql = " select top 1 id from labour_estimated order by id desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString();
                     sql = "insert into labour_estimated(id,charges,mrk_default)  values('" + nsql + "'," + Convert.ToDecimal(o["profit"].ToString()) + "," + Convert.ToInt32(o["active"].ToString()) + ");";
                 }
                 else
                 {
-                    if (att > 0)
+                    if (active > 0)
                     {
                         IList_execute("update labour_estimated set mrk_default=0");
                     }
@@ -174,7 +174,7 @@ namespace WorkShop_Services
                 if (o["code"].ToString().Trim() == String.Empty)
                 {
                     sql = " select top 1 cast(code as int) from model order by cast (code as Int)  desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(3, '0').ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString().PadLeft(3, '0');
                     sql = "insert into model(code,name,maker)  values('" + nsql + "',@name,@head);";
                 }
                 else
@@ -191,7 +191,7 @@ namespace WorkShop_Services
                 if (o["code"].ToString().Trim() == String.Empty)
                 {
                     sql = " select top 1 cast(code as int) from " + table + " order by cast (code as Int)  desc ";
-                    string nsql = (Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1).ToString().PadLeft(5, '0').ToString();
+                    string nsql = (IList_ExecuteScalerValue(sql) + 1).ToString().PadLeft(5, '0');
                     sql = "insert into " + table + "(code,name,short_code,reference)  values('" + nsql + "',@name,@short_code,@head);";
                 }
                 else
@@ -228,7 +228,7 @@ namespace WorkShop_Services
 
 
                     sql = " select top 1 idno from itemlinked order by  idno  desc ";
-                    int entrynew = Convert.ToInt32(IList_ExecuteScalerValue(sql)) + 1;
+                    int entrynew = IList_ExecuteScalerValue(sql) + 1;
 
                     string s_user = o["User"].ToString();
                     string sys_name = o["System"].ToString();
@@ -311,11 +311,9 @@ namespace WorkShop_Services
             //Users Registration
              else if (table == "UserReg")
             {
-                int insetresult = 0;
                 string enpass = PasswordHashing.Encrypt(Convert.ToString(o["pass"]));
                 sql = "insert into USERS(USERS_NAME,USERS_PASS,ROLE_ID,DESIGNATION,DEPARTMENT,ISACTIVE,web_Access) values(@name,'" + enpass + "'," + Convert.ToInt32(o["role"].ToString()) + ",@desig,@depart," + Convert.ToInt32(o["active"].ToString()) + ","+Convert.ToInt32(o["access"].ToString())+"); SELECT SCOPE_IDENTITY() AS CODE";
-                insetresult = IList_ExecuteScalerValue(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@desig", Convert.ToString(o["desig"])), new SqlParameter("@depart", Convert.ToString(o["depart"])));
-                count = insetresult;
+                count = IList_ExecuteScalerValue(sql, new SqlParameter("@name", Convert.ToString(o["name"])), new SqlParameter("@desig", Convert.ToString(o["desig"])), new SqlParameter("@depart", Convert.ToString(o["depart"])));
             }
 
 
@@ -386,11 +384,11 @@ namespace WorkShop_Services
                 }
 
                 string name = o["name"].ToString();
-                int acttt = Convert.ToInt32(o["active"].ToString());
-                int categorydetails = Convert.ToInt32(o["cat"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
+                int category = Convert.ToInt32(o["cat"].ToString());
                 string edate= o["edate"].ToString();
 
-                sql = "Insert Into employees(code,name,active,cat,edate) values('" + code + "',@name," + acttt + "," + categorydetails + ",@edate);";
+                sql = "Insert Into employees(code,name,active,cat,edate) values('" + code + "',@name," + active + "," + category + ",@edate);";
                 count = IList_execute(sql, new SqlParameter("@name", name), new SqlParameter("@edate", edate));
             }
 
@@ -428,10 +426,10 @@ namespace WorkShop_Services
                 }
 
                 string name = o["name"].ToString();
-                int acttt = Convert.ToInt32(o["active"].ToString());
-                int categorydetails = Convert.ToInt32(o["cat"].ToString());
+                int active = Convert.ToInt32(o["active"].ToString());
+                int category = Convert.ToInt32(o["cat"].ToString());
                 string edate = o["edate"].ToString();
-                sql = "Insert Into inspection_parameter(code,name,active,cat,edate) values('" + code + "',@name," + acttt + "," + categorydetails + ",@edate);";
+                sql = "Insert Into inspection_parameter(code,name,active,cat,edate) values('" + code + "',@name," + active + "," + category + ",@edate);";
                 count = IList_execute(sql, new SqlParameter("@name", name), new SqlParameter("@edate", edate));
             }
 
@@ -457,8 +455,7 @@ namespace WorkShop_Services
             //inspection_parameter_op child....
             else if (table == "inspection_parameter_op")
             {
-                string logdata = o["Child"].ToString();
-                DataTable childdata = JsonConvert.DeserializeObject(logdata, typeof(DataTable)) as DataTable;
+                DataTable childdata = JsonConvert.DeserializeObject(o["Child"].ToString(), typeof(DataTable)) as DataTable;
                 int parameter = 0;
                 int type = 0;
                 foreach (DataRow r in childdata.Rows)
