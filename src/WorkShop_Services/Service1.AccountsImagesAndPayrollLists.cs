@@ -58,7 +58,7 @@ namespace WorkShop_Services
                     cm = new SqlCommand(query, con, transaction);
                     cm.Parameters.AddWithValue("@from", acode_from);
                     cm.Parameters.AddWithValue("@to", acode_to);
-                    rtn = Convert.ToInt32(cm.ExecuteNonQuery());
+                    rtn = cm.ExecuteNonQuery();
                     if (rtn >= 0) { message = "1"; transaction.Commit(); } else { message = "0"; }
                 }
             }
@@ -162,7 +162,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from designation_list order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into designation_list(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -181,7 +181,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from department order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into department(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -200,7 +200,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from qualification_list order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into qualification_list(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -219,7 +219,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from employee_type_list order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into employee_type_list(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -238,7 +238,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from fsettle order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into fsettle(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -257,7 +257,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from shifts_list order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "insert into shifts_list(code,name,shift_start_time,shift_end_time,latetime_start,overtime_start,early_go_time,duty_working_hrs,half_day_start,half_day_end) values(@code,@name,@start,@end,@late,@over,@early,@hours,@hstart,@hend);";
                     parameters.Add(new SqlParameter("@code", code));
                     foreach (string key in new[] { "name", "start", "end", "late", "over", "early" })
@@ -483,7 +483,7 @@ namespace WorkShop_Services
         private int PayRoll_IList_execute(string query, params SqlParameter[] parameters)
         {
             int rtn = 0;
-            try{using (con = new SqlConnection(payroll_cs)) { con.Open(); cm = new SqlCommand(query, con); if (parameters != null) { cm.Parameters.AddRange(parameters); } rtn = Convert.ToInt32(cm.ExecuteNonQuery()); } }
+            try{using (con = new SqlConnection(payroll_cs)) { con.Open(); cm = new SqlCommand(query, con); if (parameters != null) { cm.Parameters.AddRange(parameters); } rtn = cm.ExecuteNonQuery(); } }
             catch (SqlException ex) { }
             finally { if (con.State == ConnectionState.Open) { con.Close(); } }
             return rtn;
