@@ -154,7 +154,7 @@ namespace WorkShop_Services
         #region Employee
         public int PayRoll_IList_Json_Insert(string json, string table)
         {
-            int rtn = 0; string query = "";int cntr=0;
+            int rtn = 0; string query = "";
             dynamic result = JObject.Parse(json);
             List<SqlParameter> parameters = new List<SqlParameter>();
             if (table == "designation")
