@@ -30,8 +30,8 @@ public partial class Service1 : IService1
 
 
          String table = jdat["Child"].ToString();
-         DataTable dt = (DataTable)JsonConvert.DeserializeObject(table, (typeof(DataTable)));
-         DataTable dt1 = (DataTable)JsonConvert.DeserializeObject(jdat["Ledger"].ToString(), (typeof(DataTable)));
+         DataTable dt = (DataTable)JsonConvert.DeserializeObject(table, typeof(DataTable));
+         DataTable dt1 = (DataTable)JsonConvert.DeserializeObject(jdat["Ledger"].ToString(), typeof(DataTable));
 
          String user = jdat["User"].ToString();
          String system = jdat["System"].ToString();
@@ -135,7 +135,7 @@ public partial class Service1 : IService1
                      cm.Parameters.AddWithValue("collection", jdat["collection"] == null ? DBNull.Value :(object)Convert.ToDecimal(jdat["collection"].ToString()));
                      cm.Parameters.AddWithValue("balance", jdat["balance"] == null ? DBNull.Value :(object)Convert.ToDecimal(jdat["balance"].ToString()));
                      
-                     uAffected = Convert.ToInt32(cm.ExecuteNonQuery());
+                     uAffected = cm.ExecuteNonQuery();
                  }
                  if (uAffected > 0)
                  {
@@ -310,7 +310,7 @@ public partial class Service1 : IService1
                  con.Close();
              }
          }
-         return iRet.ToString(); ;
+         return iRet.ToString();
          
      }
 }
