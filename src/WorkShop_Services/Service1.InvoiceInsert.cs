@@ -29,8 +29,7 @@ public partial class Service1 : IService1
          }
 
 
-         String table = jdat["Child"].ToString();
-         DataTable dt = (DataTable)JsonConvert.DeserializeObject(table, typeof(DataTable));
+         DataTable dt = (DataTable)JsonConvert.DeserializeObject(jdat["Child"].ToString(), typeof(DataTable));
          DataTable dt1 = (DataTable)JsonConvert.DeserializeObject(jdat["Ledger"].ToString(), typeof(DataTable));
 
          String user = jdat["User"].ToString();
