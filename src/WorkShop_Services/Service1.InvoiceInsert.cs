@@ -53,19 +53,19 @@ public partial class Service1 : IService1
              return "0";
          }
 
-         String sql1 = " insert into " + jdat["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values " +
+         String detail_insert = " insert into " + jdat["Detail"] + "(key_fk,citmno,acitno,prtno,bn,invdesc,subdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) values " +
             " (@key,@sno,@item,@partno,@brand,@desc,@sub,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)";
 
-         String sql2 = "insert into stock(pidno,cidno,edate,refno,estatus,product,description,subdesc,rec,loose_rec,iss,loose_iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode,inv_disc)" +
+         String stock_insert = "insert into stock(pidno,cidno,edate,refno,estatus,product,description,subdesc,rec,loose_rec,iss,loose_iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode,inv_disc)" +
              "   values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@sub,@rec,@loose_rec,@iss,@loose_iss,@rate,@amt,@disc_rate,@disc_p,@disc,@amount,@acode,@inv_disc)";
 
          String sql = " insert into " + jdat["Master"] + "(key_pk,usrno__,invtype,clkdate,date,invoice_no,mrdminv_no,acode,c_code,duedate,days,prtclar,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,closed,users,collection,balance) values ";
-         String sql3 = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@vno,@debit,@credit,@duedate,@days,@remarks,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@closed,@users,@collection,@balance); ";
-         String sql4 = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) "+
+         String master_values = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@vno,@debit,@credit,@duedate,@days,@remarks,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@closed,@users,@collection,@balance); ";
+         String ledger_insert = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) "+
 		" values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
-         sql = sql + sql3;
-         String s_sql = "select distinct  sm.*  from " + jdat["Master"] + " sm inner join " + jdat["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-         String m_sql = "select distinct  sd.*  from " + jdat["Master"] + " sm inner join " + jdat["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+         sql = sql + master_values;
+         String master_select = "select distinct  sm.*  from " + jdat["Master"] + " sm inner join " + jdat["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+         String detail_select = "select distinct  sd.*  from " + jdat["Master"] + " sm inner join " + jdat["Detail"] + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
          String remarks=jdat["remarks"].ToString().Trim();
          try
          {
@@ -138,7 +138,7 @@ public partial class Service1 : IService1
                  }
                  if (uAffected > 0)
                  {
-                     using (cm = new SqlCommand(sql1 + ";" + sql2, con, V_Trans))
+                     using (cm = new SqlCommand(detail_insert + ";" + stock_insert, con, V_Trans))
                      {
                      cm.Parameters.Add("key", SqlDbType.Int);
                      cm.Parameters.Add("sno", SqlDbType.Int);
@@ -193,7 +193,7 @@ public partial class Service1 : IService1
                      }
                      if(uAffected>0)
                      {
-                     using (cm = new SqlCommand(sql4, con, V_Trans))
+                     using (cm = new SqlCommand(ledger_insert, con, V_Trans))
                      {
 
                         cm.Parameters.Add("edate", SqlDbType.DateTime);
@@ -231,9 +231,9 @@ public partial class Service1 : IService1
                      }
                     if (uAffected > 0)
                     {
-                     s_sql += refno; m_sql += refno;
+                     master_select += refno; detail_select += refno;
 
-                     using (adp = new SqlDataAdapter(s_sql+ ";" + m_sql  , con))
+                     using (adp = new SqlDataAdapter(master_select+ ";" + detail_select  , con))
                      {
                     adp.SelectCommand.Transaction = V_Trans;
 
