@@ -30,7 +30,7 @@ public partial class Service1 : IService1
 
 
          DataTable dt = (DataTable)JsonConvert.DeserializeObject(jdat["Child"].ToString(), typeof(DataTable));
-         DataTable dt1 = (DataTable)JsonConvert.DeserializeObject(jdat["Ledger"].ToString(), typeof(DataTable));
+         DataTable dtledger = (DataTable)JsonConvert.DeserializeObject(jdat["Ledger"].ToString(), typeof(DataTable));
 
          String user = jdat["User"].ToString();
          String system = jdat["System"].ToString();
@@ -40,7 +40,7 @@ public partial class Service1 : IService1
 
          int iRet = 0;
          int uAffected = 0;
-         int uAffected1 = 0;
+         int logAffected = 0;
          int key = 0;
          int refno = 0;
          int entryno = 0;
@@ -210,7 +210,7 @@ public partial class Service1 : IService1
                     cm.Parameters.Add("per", SqlDbType.VarChar);
                     cm.Parameters.Add("posted", SqlDbType.Int);
 			 cm.Parameters.Add("entryno", SqlDbType.Int);
-                    foreach (DataRow drow in dt1.Rows)
+                    foreach (DataRow drow in dtledger.Rows)
                     {
                         cm.Parameters["edate"].Value = drow["edate"];
                         cm.Parameters["desc"].Value = drow["description"]+(remarks=="" ? "":"("+remarks+")");
@@ -254,9 +254,9 @@ public partial class Service1 : IService1
                          cm.Parameters.AddWithValue("l_user", user);
                          cm.Parameters.AddWithValue("users_id", userno);
 
-                         uAffected1 = cm.ExecuteNonQuery();
+                         logAffected = cm.ExecuteNonQuery();
                      }
-                     if (uAffected1 > 0)
+                     if (logAffected > 0)
                      {
                          V_Trans.Commit();
                          iRet = key;
