@@ -116,7 +116,7 @@ namespace WorkShop_Services
         {
             JObject jdata = JObject.Parse(json);
             string formDetail = jdata["Child"].ToString();
-            DataTable ds = (DataTable)JsonConvert.DeserializeObject(formDetail, (typeof(DataTable)));
+            DataTable ds = (DataTable)JsonConvert.DeserializeObject(formDetail, typeof(DataTable));
             string User = jdata["User"].ToString();
             string System = jdata["System"].ToString();
             string Type = jdata["Type"].ToString();
@@ -163,7 +163,7 @@ namespace WorkShop_Services
                         {
                             cm.Parameters.AddWithValue("product", jdata["product"].ToString());
                             cm.Parameters.AddWithValue("edate", jdata["edate"].ToString());
-                            count = Convert.ToInt32(cm.ExecuteNonQuery());
+                            count = cm.ExecuteNonQuery();
                         }
                     }
                     if (key > 0)
