@@ -122,10 +122,10 @@ namespace WorkShop_Services
             string Type = jdata["Type"].ToString();
             string date = jdata["edate"].ToString();
             int product = Convert.ToInt32(jdata["product"].ToString());
-            int i = 0;
+            int qty = 0;
             int res = 0;
             int count = 0;
-            int cou = 0;
+            int log_count = 0;
             int key = jdata["key"].ToString() == "" ? 0 : Convert.ToInt32(jdata["key"].ToString());
             String st = "";
             DataSet head = new DataSet();
@@ -140,7 +140,7 @@ namespace WorkShop_Services
             String sp_del_det = " delete from stock where estatus=@type and product=" + product + " and refno=" + key + ";  delete from godown_verify_detail where pid=" + key + ";";
             String sp_iup = "update itemlinked set verified=1 where idno=" + product;
             #endregion
-            int rec, i_s, i_r;
+            int rec_qty, iss_qty;
             try
             {
                 using (con = new SqlConnection(cs))
@@ -201,9 +201,9 @@ namespace WorkShop_Services
                             {
                                 if (Convert.ToInt32(r["adjust_qty"]) != 0)
                                 {
-                                    i = Convert.ToInt32(r["adjust_qty"].ToString());
-                                    i_s = i>=0 ? i: 0;
-                                    i_r = i < 0 ? i * -1 : 0;
+                                    qty = Convert.ToInt32(r["adjust_qty"].ToString());
+                                    rec_qty = qty>=0 ? qty: 0;
+                                    iss_qty = qty < 0 ? qty * -1 : 0;
                                     cm.Parameters["pid"].Value = key;
                                     cm.Parameters["edate"].Value = date;
                                     cm.Parameters["refno"].Value = key;
@@ -215,8 +215,8 @@ namespace WorkShop_Services
                                     cm.Parameters["amount"].Value = 0;
                                     cm.Parameters["remarks"].Value = r["remarks"].ToString();
                                     cm.Parameters["desc"].Value = "ADJUST QTY";
-                                    cm.Parameters["rec"].Value = i_s;
-                                    cm.Parameters["iss"].Value = i_r;
+                                    cm.Parameters["rec"].Value = rec_qty;
+                                    cm.Parameters["iss"].Value = iss_qty;
                                     cm.Parameters["warehouse"].Value = Convert.ToInt32(r["id"]);
                                     cm.Parameters["stock_qty"].Value = Convert.ToInt32(r["stock_qty"]);
                                     cm.Parameters["adjust_qty"].Value = Convert.ToInt32(r["adjust_qty"]);
@@ -248,9 +248,9 @@ namespace WorkShop_Services
                             {
                                 if (Convert.ToInt32(r["op_qty"].ToString()) != 0)
                                 {
-                                    i = Convert.ToInt32(r["op_qty"].ToString());
-                                    i_s = i >= 0 ? i : 0;
-                                    i_r = i < 0 ? i * -1 : 0;
+                                    qty = Convert.ToInt32(r["op_qty"].ToString());
+                                    rec_qty = qty >= 0 ? qty : 0;
+                                    iss_qty = qty < 0 ? qty * -1 : 0;
                                     cm.Parameters["pid"].Value = key;
                                     cm.Parameters["warehouse"].Value = Convert.ToInt32(r["id"]);
                                     cm.Parameters["stock_qty"].Value = Convert.ToInt32(r["stock_qty"]);
@@ -262,8 +262,8 @@ namespace WorkShop_Services
                                     cm.Parameters["item"].Value = product;
                                     cm.Parameters["remarks"].Value = r["remarks"].ToString();
                                     cm.Parameters["desc"].Value = "OPENING QTY";
-                                    cm.Parameters["rec"].Value = i_s;
-                                    cm.Parameters["iss"].Value = i_r;
+                                    cm.Parameters["rec"].Value = rec_qty;
+                                    cm.Parameters["iss"].Value = iss_qty;
                                     cm.Parameters["rate"].Value = Convert.ToDecimal(r["rate"]);
                                     cm.Parameters["amt"].Value = Convert.ToDecimal(r["amount"]);
                                     cm.Parameters["disc_rate"].Value = Convert.ToDecimal(r["rate"]);
@@ -305,11 +305,11 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("s_user", System);
                                 cm.Parameters.AddWithValue("l_user", User);
                                 cm.Parameters.AddWithValue("data", st);
-                                cou = cm.ExecuteNonQuery();
+                                log_count = cm.ExecuteNonQuery();
                             }
                             #endregion
                             #region Free Resources
-                            if (cou > 0)
+                            if (log_count > 0)
                             {
                                 trans.Commit();
                                 res = key;
