@@ -127,7 +127,7 @@ namespace WorkShop_Services
             int count = 0;
             int log_count = 0;
             int key = jdata["key"].ToString() == "" ? 0 : Convert.ToInt32(jdata["key"].ToString());
-            String st = "";
+            String log_data = "";
             DataSet head = new DataSet();
             SqlTransaction trans = null;
             #region vs
@@ -293,7 +293,7 @@ namespace WorkShop_Services
                                 head.Tables[0].TableName = "Master";
                                 head.Tables[1].TableName = "Child";
                             }
-                            st = JsonConvert.SerializeObject(head, Newtonsoft.Json.Formatting.Indented);
+                            log_data = JsonConvert.SerializeObject(head, Newtonsoft.Json.Formatting.Indented);
                             #endregion
                             #region Log Entry
 
@@ -304,7 +304,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", System);
                                 cm.Parameters.AddWithValue("l_user", User);
-                                cm.Parameters.AddWithValue("data", st);
+                                cm.Parameters.AddWithValue("data", log_data);
                                 log_count = cm.ExecuteNonQuery();
                             }
                             #endregion
@@ -337,7 +337,7 @@ namespace WorkShop_Services
             catch (SqlException sqlEx)
             {
                 excp(sqlEx.Message);
-                st = sqlEx.Message;
+                log_data = sqlEx.Message;
                 trans.Rollback();
             }
             finally
@@ -419,7 +419,7 @@ namespace WorkShop_Services
             #region "VALIDATE"
             String sp_h = "select distinct  *  from godown_verify  where product=" + product;
             String sp_l = "select distinct  sd.*  from godown_verify sm inner join godown_verify_detail sd on sm.id=sd.pid where sm.product=" + product;
-            String st = "";
+            String log_data = "";
             DataSet head = new DataSet();
             #endregion
             SqlTransaction trans = null;
@@ -437,7 +437,7 @@ namespace WorkShop_Services
                         head.Tables[0].TableName = "Master";
                         head.Tables[1].TableName = "Child";
                     }
-                    st = JsonConvert.SerializeObject(head, Newtonsoft.Json.Formatting.Indented);
+                    log_data = JsonConvert.SerializeObject(head, Newtonsoft.Json.Formatting.Indented);
                     using (cm = new SqlCommand(query, con, trans))
                     {
                         if (cm.ExecuteNonQuery() > 0)
@@ -449,7 +449,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", System);
                                 cm.Parameters.AddWithValue("l_user", User);
-                                cm.Parameters.AddWithValue("data", st);
+                                cm.Parameters.AddWithValue("data", log_data);
                                 cm.ExecuteNonQuery();
                             }
                             trans.Commit();
