@@ -87,7 +87,6 @@ namespace WorkShop_Services
         }
         public string GetProduct(string token)
         {
-            string json = "";
             if (token.Trim() != app_key)
             {
                 return "404";
