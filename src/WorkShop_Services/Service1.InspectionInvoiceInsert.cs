@@ -22,9 +22,9 @@ namespace WorkShop_Services
             }
 
             string child = jObj["Child"].ToString();
-            DataTable dtchild = (DataTable)JsonConvert.DeserializeObject(child, (typeof(DataTable)));
-            DataTable dtledger = (DataTable)JsonConvert.DeserializeObject(jObj["Ledger"].ToString(), (typeof(DataTable)));
-            DataTable dtLabour = (DataTable)JsonConvert.DeserializeObject(jObj["labour_table"].ToString(), (typeof(DataTable)));
+            DataTable dtchild = (DataTable)JsonConvert.DeserializeObject(child, typeof(DataTable));
+            DataTable dtledger = (DataTable)JsonConvert.DeserializeObject(jObj["Ledger"].ToString(), typeof(DataTable));
+            DataTable dtLabour = (DataTable)JsonConvert.DeserializeObject(jObj["labour_table"].ToString(), typeof(DataTable));
 
             int inspec_id = Convert.ToInt32(jObj["inspec_id"].ToString());
             int inspec_code = Convert.ToInt32(jObj["inspec_code"].ToString());
@@ -118,7 +118,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("inspection_id", inspec_id);
                             cm.Parameters.AddWithValue("ent_no", entry_no);
 
-                            res1 = Convert.ToInt32(cm.ExecuteNonQuery());
+                            res1 = cm.ExecuteNonQuery();
                         }
                         if (res1 > 0)
                         {
@@ -133,7 +133,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("paid", Convert.ToDecimal(jObj["insp_paid"].ToString()).ToString());
                                 cm.Parameters.AddWithValue("balance", Convert.ToDecimal(jObj["insp_balance"].ToString()).ToString());
 
-                                res1 = Convert.ToInt32(cm.ExecuteNonQuery());
+                                res1 = cm.ExecuteNonQuery();
                             }
 
                             using (cm = new SqlCommand(string.Format(detail, masterTable, detailTable) + ";" + stock, con, tran))
@@ -182,21 +182,21 @@ namespace WorkShop_Services
                                     cm.Parameters["amount"].Value = Convert.ToDecimal(dr["amount"]);
                                     cm.Parameters["profit"].Value = Convert.ToDecimal(dr["profit"]);
                                     cm.Parameters["profit_per"].Value = Convert.ToDecimal(dr["profit_per"]);
-                                    cm.Parameters["inspect_id"].Value =  (inspec_id);
+                                    cm.Parameters["inspect_id"].Value = inspec_id;
                                     cm.Parameters["labour"].Value = Convert.ToDecimal(dr["labour"]);
                                     cm.Parameters["labour_per"].Value = Convert.ToDecimal(dr["labour_per"]);
                                     cm.Parameters["line_total"].Value = Convert.ToDecimal(dr["line_total"]);
                                     cm.Parameters["return_qty"].Value = Convert.ToDecimal(dr["return_qty"]);
                                     cm.Parameters["edate"].Value = Inspect_edate;
-                                    cm.Parameters["refno"].Value = (res);
+                                    cm.Parameters["refno"].Value = res;
                                     cm.Parameters["type"].Value = Type;
-                                    cm.Parameters["rec"].Value = (object)DBNull.Value;
+                                    cm.Parameters["rec"].Value = DBNull.Value;
                                     cm.Parameters["iss"].Value = Convert.ToDecimal(dr["qty"]);
                                     cm.Parameters["amount"].Value = Convert.ToDecimal(dr["amount"]);
                                     cm.Parameters["disc_p"].Value = Convert.ToDecimal(jObj["disc_per"].ToString());
                                     cm.Parameters["disc"].Value = Convert.ToDecimal(jObj["disc_per"].ToString()) * Convert.ToDecimal(dr["amount"]) / 100;
                                     cm.Parameters["net_amount"].Value = Math.Round((Convert.ToDecimal(dr["amount"]) - ((Convert.ToDecimal(jObj["disc_per"].ToString()) * Convert.ToDecimal(dr["amount"]) / 100))), 2);
-                                    cm.Parameters["acode"].Value = Convert.ToString(jObj["debit"].ToString());
+                                    cm.Parameters["acode"].Value = jObj["debit"].ToString();
                                     res1 = cm.ExecuteNonQuery();
                                 }
                             }
@@ -243,47 +243,47 @@ namespace WorkShop_Services
                                     {
                                         if (dr["type"].ToString().Trim() == "IN")
                                         {
-                                            cm.Parameters["edate"].Value = (dr["edate"]);
-                                            cm.Parameters["desc"].Value = (dr["description"]);
-                                            cm.Parameters["det"].Value = (dr["details"]);
-                                            cm.Parameters["type"].Value = (dr["type"]);
-                                            cm.Parameters["ref"].Value = (dr["ref"]);
-                                            cm.Parameters["mrd"].Value = (dr["mrd"]);
+                                            cm.Parameters["edate"].Value = dr["edate"];
+                                            cm.Parameters["desc"].Value = dr["description"];
+                                            cm.Parameters["det"].Value = dr["details"];
+                                            cm.Parameters["type"].Value = dr["type"];
+                                            cm.Parameters["ref"].Value = dr["ref"];
+                                            cm.Parameters["mrd"].Value = dr["mrd"];
                                             cm.Parameters["d_acode"].Value = dr["d_acode"].ToString().Trim();
                                             cm.Parameters["d_amt"].Value = Convert.ToDecimal(dr["d_amt"]);
                                             cm.Parameters["c_acode"].Value = dr["c_acode"].ToString().Trim();
                                             cm.Parameters["c_amt"].Value = Convert.ToDecimal(dr["c_amt"]);
-                                            cm.Parameters["pidno"].Value = (inspec_id);
-                                            cm.Parameters["per"].Value = (dr["per"]);
+                                            cm.Parameters["pidno"].Value = inspec_id;
+                                            cm.Parameters["per"].Value = dr["per"];
                                             cm.Parameters["posted"].Value = dr["posted"];
-                                            cm.Parameters["entryno"].Value = (Convert.ToInt32(entry_no));
+                                            cm.Parameters["entryno"].Value = entry_no;
                                             res1 = res1 + cm.ExecuteNonQuery();
 
                                         }
                                         if (dr["type"].ToString().Trim() == "IS")
                                         {
-                                            cm.Parameters["edate"].Value = (dr["edate"]);
-                                            cm.Parameters["desc"].Value = (dr["description"]);
-                                            cm.Parameters["det"].Value = (dr["details"]);
-                                            cm.Parameters["type"].Value = (dr["type"]);
+                                            cm.Parameters["edate"].Value = dr["edate"];
+                                            cm.Parameters["desc"].Value = dr["description"];
+                                            cm.Parameters["det"].Value = dr["details"];
+                                            cm.Parameters["type"].Value = dr["type"];
                                             cm.Parameters["ref"].Value = res;
-                                            cm.Parameters["mrd"].Value = (dr["mrd"]);
+                                            cm.Parameters["mrd"].Value = dr["mrd"];
                                             cm.Parameters["d_acode"].Value = dr["d_acode"].ToString().Trim();
                                             cm.Parameters["d_amt"].Value = Convert.ToDecimal(dr["d_amt"]);
                                             cm.Parameters["c_acode"].Value = dr["c_acode"].ToString().Trim();
                                             cm.Parameters["c_amt"].Value = Convert.ToDecimal(dr["c_amt"]);
-                                            cm.Parameters["pidno"].Value = (key_pk);
+                                            cm.Parameters["pidno"].Value = key_pk;
                                             cm.Parameters["per"].Value = dr["per"];
                                             cm.Parameters["posted"].Value = dr["posted"];
 
-                                            cm.Parameters["entryno"].Value = (Convert.ToInt32(entry_no));
+                                            cm.Parameters["entryno"].Value = entry_no;
                                             res1 = res1 + cm.ExecuteNonQuery();
                                         }
                                     }
                                 }
                                 if (res1 > 0)
                                 {
-                                    using (this.cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + res + ",@log_type,@log_edate,@s_user,@l_user,'New Entry','')", con, tran))
+                                    using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + res + ",@log_type,@log_edate,@s_user,@l_user,'New Entry','')", con, tran))
                                     {
                                         cm.Parameters.AddWithValue("log_type", Type);
                                         cm.Parameters.AddWithValue("log_edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
