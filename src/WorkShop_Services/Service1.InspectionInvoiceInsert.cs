@@ -32,8 +32,8 @@ namespace WorkShop_Services
             string SysName = jObj["System"].ToString();
             string Type = jObj["Type"].ToString();
             string Inspect_edate = jObj["edate"].ToString();
-            int res = 0;
-            int res1 = 0, res2 = 0, key_pk=0, entry_no=0 ;
+            int invoice_no = 0;
+            int affected = 0, log_affected = 0, key_pk=0, entry_no=0 ;
             string err_msg = "";
             DataSet ds = new DataSet();
             SqlTransaction tran = null;
@@ -76,7 +76,7 @@ namespace WorkShop_Services
                         }
                         using (cm = new SqlCommand(" select top 1 invoice_no from " + masterTable + "  order by invoice_no desc;", con, tran))
                         {
-                            res = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                            invoice_no = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                         }
                         using (cm = new SqlCommand(" select top 1 key_pk from " + masterTable + " order by key_pk desc;", con, tran))
                         {
@@ -89,7 +89,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("invtype", jObj["invtype"].ToString());
                             cm.Parameters.AddWithValue("edate", jObj["edate"].ToString());
                             cm.Parameters.AddWithValue("date", jObj["edate"].ToString());
-                            cm.Parameters.AddWithValue("invoice", res);
+                            cm.Parameters.AddWithValue("invoice", invoice_no);
                             cm.Parameters.AddWithValue("debit", jObj["debit"].ToString());
                             cm.Parameters.AddWithValue("credit", jObj["credit"].ToString());
                             cm.Parameters.AddWithValue("duedate", jObj["days"].ToString() == string.Empty ? (object)DBNull.Value : jObj["duedate"].ToString());
@@ -118,9 +118,9 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("inspection_id", inspec_id);
                             cm.Parameters.AddWithValue("ent_no", entry_no);
 
-                            res1 = cm.ExecuteNonQuery();
+                            affected = cm.ExecuteNonQuery();
                         }
-                        if (res1 > 0)
+                        if (affected > 0)
                         {
                             using (cm = new SqlCommand(ledgerDelete, con, tran))
                             {
@@ -133,7 +133,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("paid", Convert.ToDecimal(jObj["insp_paid"].ToString()).ToString());
                                 cm.Parameters.AddWithValue("balance", Convert.ToDecimal(jObj["insp_balance"].ToString()).ToString());
 
-                                res1 = cm.ExecuteNonQuery();
+                                affected = cm.ExecuteNonQuery();
                             }
 
                             using (cm = new SqlCommand(string.Format(detail, masterTable, detailTable) + ";" + stock, con, tran))
@@ -188,7 +188,7 @@ namespace WorkShop_Services
                                     cm.Parameters["line_total"].Value = Convert.ToDecimal(dr["line_total"]);
                                     cm.Parameters["return_qty"].Value = Convert.ToDecimal(dr["return_qty"]);
                                     cm.Parameters["edate"].Value = Inspect_edate;
-                                    cm.Parameters["refno"].Value = res;
+                                    cm.Parameters["refno"].Value = invoice_no;
                                     cm.Parameters["type"].Value = Type;
                                     cm.Parameters["rec"].Value = DBNull.Value;
                                     cm.Parameters["iss"].Value = Convert.ToDecimal(dr["qty"]);
@@ -197,12 +197,12 @@ namespace WorkShop_Services
                                     cm.Parameters["disc"].Value = Convert.ToDecimal(jObj["disc_per"].ToString()) * Convert.ToDecimal(dr["amount"]) / 100;
                                     cm.Parameters["net_amount"].Value = Math.Round((Convert.ToDecimal(dr["amount"]) - ((Convert.ToDecimal(jObj["disc_per"].ToString()) * Convert.ToDecimal(dr["amount"]) / 100))), 2);
                                     cm.Parameters["acode"].Value = jObj["debit"].ToString();
-                                    res1 = cm.ExecuteNonQuery();
+                                    affected = cm.ExecuteNonQuery();
                                 }
                             }
                             if (dtLabour.Rows.Count > 0)
                             {
-                                res1 = 0;
+                                affected = 0;
                                 using (cm = new SqlCommand(Invoice_lbr, con, tran))
                                 {
                                     cm.Parameters.Add("key_fk", SqlDbType.Int);
@@ -217,11 +217,11 @@ namespace WorkShop_Services
                                         cm.Parameters["amount"].Value = Convert.ToDecimal(dr["amount"]);
                                         cm.Parameters["insp_id"].Value = inspec_id;
 
-                                        res1 = cm.ExecuteNonQuery();
+                                        affected = cm.ExecuteNonQuery();
                                     }
                                 }
                             }
-                            if (res1 > 0)
+                            if (affected > 0)
                             {
                                 using (cm = new SqlCommand(ledgerInsert, con, tran))
                                    {
@@ -257,7 +257,7 @@ namespace WorkShop_Services
                                             cm.Parameters["per"].Value = dr["per"];
                                             cm.Parameters["posted"].Value = dr["posted"];
                                             cm.Parameters["entryno"].Value = entry_no;
-                                            res1 = res1 + cm.ExecuteNonQuery();
+                                            affected = affected + cm.ExecuteNonQuery();
 
                                         }
                                         if (dr["type"].ToString().Trim() == "IS")
@@ -266,7 +266,7 @@ namespace WorkShop_Services
                                             cm.Parameters["desc"].Value = dr["description"];
                                             cm.Parameters["det"].Value = dr["details"];
                                             cm.Parameters["type"].Value = dr["type"];
-                                            cm.Parameters["ref"].Value = res;
+                                            cm.Parameters["ref"].Value = invoice_no;
                                             cm.Parameters["mrd"].Value = dr["mrd"];
                                             cm.Parameters["d_acode"].Value = dr["d_acode"].ToString().Trim();
                                             cm.Parameters["d_amt"].Value = Convert.ToDecimal(dr["d_amt"]);
@@ -277,25 +277,25 @@ namespace WorkShop_Services
                                             cm.Parameters["posted"].Value = dr["posted"];
 
                                             cm.Parameters["entryno"].Value = entry_no;
-                                            res1 = res1 + cm.ExecuteNonQuery();
+                                            affected = affected + cm.ExecuteNonQuery();
                                         }
                                     }
                                 }
-                                if (res1 > 0)
+                                if (affected > 0)
                                 {
-                                    using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + res + ",@log_type,@log_edate,@s_user,@l_user,'New Entry','')", con, tran))
+                                    using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(" + invoice_no + ",@log_type,@log_edate,@s_user,@l_user,'New Entry','')", con, tran))
                                     {
                                         cm.Parameters.AddWithValue("log_type", Type);
                                         cm.Parameters.AddWithValue("log_edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                         cm.Parameters.AddWithValue("s_user", SysName);
                                         cm.Parameters.AddWithValue("l_user", User);
-                                        res2 = cm.ExecuteNonQuery();
+                                        log_affected = cm.ExecuteNonQuery();
                                     }
 
-                                    if (res2 > 0)
+                                    if (log_affected > 0)
                                     {
                                         tran.Commit();
-                                        return Convert.ToString(res);
+                                        return Convert.ToString(invoice_no);
                                     }
                                     else
                                     {
