@@ -110,8 +110,8 @@ namespace WorkShop_Services
             }
 
             string JsonStr1 = jsonparam["Child"].ToString();
-            DataTable ProductT = (DataTable)JsonConvert.DeserializeObject(JsonStr1, (typeof(DataTable)));
-            DataTable Ledger = (DataTable)JsonConvert.DeserializeObject(jsonparam["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable ProductT = (DataTable)JsonConvert.DeserializeObject(JsonStr1, typeof(DataTable));
+            DataTable Ledger = (DataTable)JsonConvert.DeserializeObject(jsonparam["Ledger"].ToString(), typeof(DataTable));
             string S_User = jsonparam["User"].ToString();
             string S_Sys = jsonparam["System"].ToString();
             string UserId = jsonparam["UserId"].ToString();
@@ -185,7 +185,7 @@ namespace WorkShop_Services
                 cm.Parameters.AddWithValue("total", jsonparam["total"].ToString());
                 cm.Parameters.AddWithValue("qty", jsonparam["qty"].ToString());
                 cm.Parameters.AddWithValue("users", jsonparam["UserId"] == null ? (object)DBNull.Value : Convert.ToInt32(jsonparam["UserId"].ToString()));
-                id = Convert.ToInt32(cm.ExecuteNonQuery());
+                id = cm.ExecuteNonQuery();
 
                 if (id > 0)
                 {
