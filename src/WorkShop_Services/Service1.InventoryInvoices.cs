@@ -119,7 +119,7 @@ namespace WorkShop_Services
             string edate = jsonparam["edate"].ToString();
             string master = Regex.Replace(Convert.ToString(jsonparam["Master"]), @"[^\w.]", "");
             string detail = Regex.Replace(Convert.ToString(jsonparam["Detail"]), @"[^\w.]", "");
-            int id = 0; int result = 0;
+            int affected = 0; int result = 0;
             int log = 0; int MaxInv = 0;
             int MaxPk = 0; int MaxEntry = 0;
             SqlTransaction transaction = null;
@@ -185,9 +185,9 @@ namespace WorkShop_Services
                 cm.Parameters.AddWithValue("total", jsonparam["total"].ToString());
                 cm.Parameters.AddWithValue("qty", jsonparam["qty"].ToString());
                 cm.Parameters.AddWithValue("users", jsonparam["UserId"] == null ? (object)DBNull.Value : Convert.ToInt32(jsonparam["UserId"].ToString()));
-                id = cm.ExecuteNonQuery();
+                affected = cm.ExecuteNonQuery();
 
-                if (id > 0)
+                if (affected > 0)
                 {
                     cm = new SqlCommand(sql2 + ";" + sql3, con, transaction);
                     cm.Parameters.Add("key", System.Data.SqlDbType.Int);
@@ -233,10 +233,10 @@ namespace WorkShop_Services
                         cm.Parameters["iss"].Value = Convert.ToDecimal(dr["iss"]);
                         cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
 
-                        id += cm.ExecuteNonQuery();
+                        affected += cm.ExecuteNonQuery();
                     }
 
-                    if (id > 0)
+                    if (affected > 0)
                     {
                         cm = new SqlCommand(sql6, con, transaction);
                         cm.Parameters.Add("edate", System.Data.SqlDbType.DateTime);
@@ -268,9 +268,9 @@ namespace WorkShop_Services
                             cm.Parameters["per"].Value = dr["per"];
                             cm.Parameters["posted"].Value = dr["posted"];
                             cm.Parameters["entryno"].Value = MaxEntry;
-                            id += cm.ExecuteNonQuery();
+                            affected += cm.ExecuteNonQuery();
                         }
-                        if (id > 0)
+                        if (affected > 0)
                         {
                             //log-----------------------                   
                             cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values("
