@@ -124,19 +124,19 @@ namespace WorkShop_Services
             int MaxPk = 0; int MaxEntry = 0;
             SqlTransaction transaction = null;
             //detail------------------------------
-            string sql2 = " insert into " + detail + "(key_fk,citmno,acitno,prtno,invdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) "
+            string detailInsert = " insert into " + detail + "(key_fk,citmno,acitno,prtno,invdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) "
                         + "values "
                         + " (@key,@sno,@item,@partno,@desc,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)"
                         + "";
 
-            string sql3 = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode) "
+            string stockInsert = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode) "
                         + "values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc_p,@disc,@amount,@acode)";
 
-            string sql4 = " insert into " + master + "(key_pk,usrno__,invtype,clkdate,date,invoice_no,acode,d_code,c_code,prtclar,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,users) values ";
-            string sql4a = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@acode,@debit,@credit,@remarks,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@users); ";
-            string sql5 = sql4 + sql4a;
+            string masterColumns = " insert into " + master + "(key_pk,usrno__,invtype,clkdate,date,invoice_no,acode,d_code,c_code,prtclar,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,users) values ";
+            string masterValues = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@acode,@debit,@credit,@remarks,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@users); ";
+            string masterInsert = masterColumns + masterValues;
 
-            string sql6 = " insert into ledger(edate,description,details,type,ref,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) "
+            string ledgerInsert = " insert into ledger(edate,description,details,type,ref,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) "
                         + " values(@edate,@desc,@det,@type,@ref,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
 
             var remarks = jsonparam["remarks"].ToString().Trim();
@@ -157,7 +157,7 @@ namespace WorkShop_Services
                 
 
                 //Master------------------------------
-                cm = new SqlCommand(sql5, con, transaction);
+                cm = new SqlCommand(masterInsert, con, transaction);
                 cm.Parameters.AddWithValue("key_pk", MaxPk);
                 cm.Parameters.AddWithValue("userno", jsonparam["UserId"].ToString());
                 cm.Parameters.AddWithValue("invtype", jsonparam["invtype"].ToString());
@@ -189,7 +189,7 @@ namespace WorkShop_Services
 
                 if (affected > 0)
                 {
-                    cm = new SqlCommand(sql2 + ";" + sql3, con, transaction);
+                    cm = new SqlCommand(detailInsert + ";" + stockInsert, con, transaction);
                     cm.Parameters.Add("key", System.Data.SqlDbType.Int);
                     cm.Parameters.Add("sno", System.Data.SqlDbType.Int);
                     cm.Parameters.Add("item", System.Data.SqlDbType.Int);
@@ -238,7 +238,7 @@ namespace WorkShop_Services
 
                     if (affected > 0)
                     {
-                        cm = new SqlCommand(sql6, con, transaction);
+                        cm = new SqlCommand(ledgerInsert, con, transaction);
                         cm.Parameters.Add("edate", System.Data.SqlDbType.DateTime);
                         cm.Parameters.Add("desc", System.Data.SqlDbType.VarChar);
                         cm.Parameters.Add("det", System.Data.SqlDbType.VarChar);
