@@ -109,8 +109,7 @@ namespace WorkShop_Services
                 return "404";
             }
 
-            string JsonStr1 = jsonparam["Child"].ToString();
-            DataTable ProductT = (DataTable)JsonConvert.DeserializeObject(JsonStr1, typeof(DataTable));
+            DataTable ProductT = (DataTable)JsonConvert.DeserializeObject(jsonparam["Child"].ToString(), typeof(DataTable));
             DataTable Ledger = (DataTable)JsonConvert.DeserializeObject(jsonparam["Ledger"].ToString(), typeof(DataTable));
             string S_User = jsonparam["User"].ToString();
             string S_Sys = jsonparam["System"].ToString();
