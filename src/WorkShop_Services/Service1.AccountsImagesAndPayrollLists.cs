@@ -474,7 +474,7 @@ namespace WorkShop_Services
         private int PayRoll_IList_Lastid(string query)
         {
             int cntr = 0;
-            try {using  (con = new SqlConnection (payroll_cs)) {con.Open(); cm = new SqlCommand(query, con); object k = cm.ExecuteScalar(); cntr = k == null ? 1 : Convert.ToInt32(k); }}
+            try {using  (con = new SqlConnection (payroll_cs)) {con.Open(); cm = new SqlCommand(query, con); object value = cm.ExecuteScalar(); cntr = value == null ? 1 : Convert.ToInt32(value); }}
             catch (SqlException ex) { }
             finally { if (con.State == ConnectionState.Open) { con.Close(); } }
             return cntr;
