@@ -109,9 +109,8 @@ namespace WorkShop_Services
                 return "404";
             }
 
-            string JsonStr1 = jsonparam["Child"].ToString();
-            DataTable ProductT = (DataTable)JsonConvert.DeserializeObject(JsonStr1, (typeof(DataTable)));
-            DataTable Ledger = (DataTable)JsonConvert.DeserializeObject(jsonparam["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable ProductT = (DataTable)JsonConvert.DeserializeObject(jsonparam["Child"].ToString(), typeof(DataTable));
+            DataTable Ledger = (DataTable)JsonConvert.DeserializeObject(jsonparam["Ledger"].ToString(), typeof(DataTable));
             string S_User = jsonparam["User"].ToString();
             string S_Sys = jsonparam["System"].ToString();
             string UserId = jsonparam["UserId"].ToString();
@@ -119,24 +118,24 @@ namespace WorkShop_Services
             string edate = jsonparam["edate"].ToString();
             string master = Regex.Replace(Convert.ToString(jsonparam["Master"]), @"[^\w.]", "");
             string detail = Regex.Replace(Convert.ToString(jsonparam["Detail"]), @"[^\w.]", "");
-            int id = 0; int result = 0;
+            int affected = 0; int result = 0;
             int log = 0; int MaxInv = 0;
             int MaxPk = 0; int MaxEntry = 0;
             SqlTransaction transaction = null;
             //detail------------------------------
-            string sql2 = " insert into " + detail + "(key_fk,citmno,acitno,prtno,invdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) "
+            string detailInsert = " insert into " + detail + "(key_fk,citmno,acitno,prtno,invdesc,qty,rate,amt,dscrate,dscr_p,disc,ntamt) "
                         + "values "
                         + " (@key,@sno,@item,@partno,@desc,@qty,@rate,@amt,@disc_rate,@disc_p,@disc,@amount)"
                         + "";
 
-            string sql3 = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode) "
+            string stockInsert = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,iss,rate,gross_amount,disc_rate,disc_p,disc,net_amount,acode) "
                         + "values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc_p,@disc,@amount,@acode)";
 
-            string sql4 = " insert into " + master + "(key_pk,usrno__,invtype,clkdate,date,invoice_no,acode,d_code,c_code,prtclar,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,users) values ";
-            string sql4a = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@acode,@debit,@credit,@remarks,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@users); ";
-            string sql5 = sql4 + sql4a;
+            string masterColumns = " insert into " + master + "(key_pk,usrno__,invtype,clkdate,date,invoice_no,acode,d_code,c_code,prtclar,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,citmno,users) values ";
+            string masterValues = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@acode,@debit,@credit,@remarks,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@qty,@users); ";
+            string masterInsert = masterColumns + masterValues;
 
-            string sql6 = " insert into ledger(edate,description,details,type,ref,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) "
+            string ledgerInsert = " insert into ledger(edate,description,details,type,ref,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno) "
                         + " values(@edate,@desc,@det,@type,@ref,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
 
             var remarks = jsonparam["remarks"].ToString().Trim();
@@ -157,7 +156,7 @@ namespace WorkShop_Services
                 
 
                 //Master------------------------------
-                cm = new SqlCommand(sql5, con, transaction);
+                cm = new SqlCommand(masterInsert, con, transaction);
                 cm.Parameters.AddWithValue("key_pk", MaxPk);
                 cm.Parameters.AddWithValue("userno", jsonparam["UserId"].ToString());
                 cm.Parameters.AddWithValue("invtype", jsonparam["invtype"].ToString());
@@ -185,11 +184,11 @@ namespace WorkShop_Services
                 cm.Parameters.AddWithValue("total", jsonparam["total"].ToString());
                 cm.Parameters.AddWithValue("qty", jsonparam["qty"].ToString());
                 cm.Parameters.AddWithValue("users", jsonparam["UserId"] == null ? (object)DBNull.Value : Convert.ToInt32(jsonparam["UserId"].ToString()));
-                id = Convert.ToInt32(cm.ExecuteNonQuery());
+                affected = cm.ExecuteNonQuery();
 
-                if (id > 0)
+                if (affected > 0)
                 {
-                    cm = new SqlCommand(sql2 + ";" + sql3, con, transaction);
+                    cm = new SqlCommand(detailInsert + ";" + stockInsert, con, transaction);
                     cm.Parameters.Add("key", System.Data.SqlDbType.Int);
                     cm.Parameters.Add("sno", System.Data.SqlDbType.Int);
                     cm.Parameters.Add("item", System.Data.SqlDbType.Int);
@@ -233,12 +232,12 @@ namespace WorkShop_Services
                         cm.Parameters["iss"].Value = Convert.ToDecimal(dr["iss"]);
                         cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
 
-                        id += cm.ExecuteNonQuery();
+                        affected += cm.ExecuteNonQuery();
                     }
 
-                    if (id > 0)
+                    if (affected > 0)
                     {
-                        cm = new SqlCommand(sql6, con, transaction);
+                        cm = new SqlCommand(ledgerInsert, con, transaction);
                         cm.Parameters.Add("edate", System.Data.SqlDbType.DateTime);
                         cm.Parameters.Add("desc", System.Data.SqlDbType.VarChar);
                         cm.Parameters.Add("det", System.Data.SqlDbType.VarChar);
@@ -268,9 +267,9 @@ namespace WorkShop_Services
                             cm.Parameters["per"].Value = dr["per"];
                             cm.Parameters["posted"].Value = dr["posted"];
                             cm.Parameters["entryno"].Value = MaxEntry;
-                            id += cm.ExecuteNonQuery();
+                            affected += cm.ExecuteNonQuery();
                         }
-                        if (id > 0)
+                        if (affected > 0)
                         {
                             //log-----------------------                   
                             cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values("

@@ -87,7 +87,6 @@ namespace WorkShop_Services
         }
         public string GetProduct(string token)
         {
-            string json = "";
             if (token.Trim() != app_key)
             {
                 return "404";
@@ -116,18 +115,18 @@ namespace WorkShop_Services
         {
             JObject jdata = JObject.Parse(json);
             string formDetail = jdata["Child"].ToString();
-            DataTable ds = (DataTable)JsonConvert.DeserializeObject(formDetail, (typeof(DataTable)));
+            DataTable ds = (DataTable)JsonConvert.DeserializeObject(formDetail, typeof(DataTable));
             string User = jdata["User"].ToString();
             string System = jdata["System"].ToString();
             string Type = jdata["Type"].ToString();
             string date = jdata["edate"].ToString();
             int product = Convert.ToInt32(jdata["product"].ToString());
-            int i = 0;
+            int qty = 0;
             int res = 0;
             int count = 0;
-            int cou = 0;
+            int log_count = 0;
             int key = jdata["key"].ToString() == "" ? 0 : Convert.ToInt32(jdata["key"].ToString());
-            String st = "";
+            String log_data = "";
             DataSet head = new DataSet();
             SqlTransaction trans = null;
             #region vs
@@ -140,7 +139,7 @@ namespace WorkShop_Services
             String sp_del_det = " delete from stock where estatus=@type and product=" + product + " and refno=" + key + ";  delete from godown_verify_detail where pid=" + key + ";";
             String sp_iup = "update itemlinked set verified=1 where idno=" + product;
             #endregion
-            int rec, i_s, i_r;
+            int rec_qty, iss_qty;
             try
             {
                 using (con = new SqlConnection(cs))
@@ -163,7 +162,7 @@ namespace WorkShop_Services
                         {
                             cm.Parameters.AddWithValue("product", jdata["product"].ToString());
                             cm.Parameters.AddWithValue("edate", jdata["edate"].ToString());
-                            count = Convert.ToInt32(cm.ExecuteNonQuery());
+                            count = cm.ExecuteNonQuery();
                         }
                     }
                     if (key > 0)
@@ -201,9 +200,9 @@ namespace WorkShop_Services
                             {
                                 if (Convert.ToInt32(r["adjust_qty"]) != 0)
                                 {
-                                    i = Convert.ToInt32(r["adjust_qty"].ToString());
-                                    i_s = i>=0 ? i: 0;
-                                    i_r = i < 0 ? i * -1 : 0;
+                                    qty = Convert.ToInt32(r["adjust_qty"].ToString());
+                                    rec_qty = qty>=0 ? qty: 0;
+                                    iss_qty = qty < 0 ? qty * -1 : 0;
                                     cm.Parameters["pid"].Value = key;
                                     cm.Parameters["edate"].Value = date;
                                     cm.Parameters["refno"].Value = key;
@@ -215,8 +214,8 @@ namespace WorkShop_Services
                                     cm.Parameters["amount"].Value = 0;
                                     cm.Parameters["remarks"].Value = r["remarks"].ToString();
                                     cm.Parameters["desc"].Value = "ADJUST QTY";
-                                    cm.Parameters["rec"].Value = i_s;
-                                    cm.Parameters["iss"].Value = i_r;
+                                    cm.Parameters["rec"].Value = rec_qty;
+                                    cm.Parameters["iss"].Value = iss_qty;
                                     cm.Parameters["warehouse"].Value = Convert.ToInt32(r["id"]);
                                     cm.Parameters["stock_qty"].Value = Convert.ToInt32(r["stock_qty"]);
                                     cm.Parameters["adjust_qty"].Value = Convert.ToInt32(r["adjust_qty"]);
@@ -248,9 +247,9 @@ namespace WorkShop_Services
                             {
                                 if (Convert.ToInt32(r["op_qty"].ToString()) != 0)
                                 {
-                                    i = Convert.ToInt32(r["op_qty"].ToString());
-                                    i_s = i >= 0 ? i : 0;
-                                    i_r = i < 0 ? i * -1 : 0;
+                                    qty = Convert.ToInt32(r["op_qty"].ToString());
+                                    rec_qty = qty >= 0 ? qty : 0;
+                                    iss_qty = qty < 0 ? qty * -1 : 0;
                                     cm.Parameters["pid"].Value = key;
                                     cm.Parameters["warehouse"].Value = Convert.ToInt32(r["id"]);
                                     cm.Parameters["stock_qty"].Value = Convert.ToInt32(r["stock_qty"]);
@@ -262,8 +261,8 @@ namespace WorkShop_Services
                                     cm.Parameters["item"].Value = product;
                                     cm.Parameters["remarks"].Value = r["remarks"].ToString();
                                     cm.Parameters["desc"].Value = "OPENING QTY";
-                                    cm.Parameters["rec"].Value = i_s;
-                                    cm.Parameters["iss"].Value = i_r;
+                                    cm.Parameters["rec"].Value = rec_qty;
+                                    cm.Parameters["iss"].Value = iss_qty;
                                     cm.Parameters["rate"].Value = Convert.ToDecimal(r["rate"]);
                                     cm.Parameters["amt"].Value = Convert.ToDecimal(r["amount"]);
                                     cm.Parameters["disc_rate"].Value = Convert.ToDecimal(r["rate"]);
@@ -293,7 +292,7 @@ namespace WorkShop_Services
                                 head.Tables[0].TableName = "Master";
                                 head.Tables[1].TableName = "Child";
                             }
-                            st = JsonConvert.SerializeObject(head, Newtonsoft.Json.Formatting.Indented);
+                            log_data = JsonConvert.SerializeObject(head, Newtonsoft.Json.Formatting.Indented);
                             #endregion
                             #region Log Entry
 
@@ -304,12 +303,12 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", System);
                                 cm.Parameters.AddWithValue("l_user", User);
-                                cm.Parameters.AddWithValue("data", st);
-                                cou = cm.ExecuteNonQuery();
+                                cm.Parameters.AddWithValue("data", log_data);
+                                log_count = cm.ExecuteNonQuery();
                             }
                             #endregion
                             #region Free Resources
-                            if (cou > 0)
+                            if (log_count > 0)
                             {
                                 trans.Commit();
                                 res = key;
@@ -337,7 +336,7 @@ namespace WorkShop_Services
             catch (SqlException sqlEx)
             {
                 excp(sqlEx.Message);
-                st = sqlEx.Message;
+                log_data = sqlEx.Message;
                 trans.Rollback();
             }
             finally
@@ -419,7 +418,7 @@ namespace WorkShop_Services
             #region "VALIDATE"
             String sp_h = "select distinct  *  from godown_verify  where product=" + product;
             String sp_l = "select distinct  sd.*  from godown_verify sm inner join godown_verify_detail sd on sm.id=sd.pid where sm.product=" + product;
-            String st = "";
+            String log_data = "";
             DataSet head = new DataSet();
             #endregion
             SqlTransaction trans = null;
@@ -437,7 +436,7 @@ namespace WorkShop_Services
                         head.Tables[0].TableName = "Master";
                         head.Tables[1].TableName = "Child";
                     }
-                    st = JsonConvert.SerializeObject(head, Newtonsoft.Json.Formatting.Indented);
+                    log_data = JsonConvert.SerializeObject(head, Newtonsoft.Json.Formatting.Indented);
                     using (cm = new SqlCommand(query, con, trans))
                     {
                         if (cm.ExecuteNonQuery() > 0)
@@ -449,7 +448,7 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 cm.Parameters.AddWithValue("s_user", System);
                                 cm.Parameters.AddWithValue("l_user", User);
-                                cm.Parameters.AddWithValue("data", st);
+                                cm.Parameters.AddWithValue("data", log_data);
                                 cm.ExecuteNonQuery();
                             }
                             trans.Commit();

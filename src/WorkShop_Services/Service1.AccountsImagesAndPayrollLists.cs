@@ -58,7 +58,7 @@ namespace WorkShop_Services
                     cm = new SqlCommand(query, con, transaction);
                     cm.Parameters.AddWithValue("@from", acode_from);
                     cm.Parameters.AddWithValue("@to", acode_to);
-                    rtn = Convert.ToInt32(cm.ExecuteNonQuery());
+                    rtn = cm.ExecuteNonQuery();
                     if (rtn >= 0) { message = "1"; transaction.Commit(); } else { message = "0"; }
                 }
             }
@@ -70,14 +70,14 @@ namespace WorkShop_Services
         public string Get_Purchase_Invoice(string json)
         {
             dynamic result = JObject.Parse(json);
-            string token = result["token"].ToString(); string invoice_no = result["invoice_no"].ToString().Trim(); string id = result["id"].ToString().Trim(); string index = Regex.Replace(Convert.ToString(result["Master"]), @"[^\w.]", ""); string order_index = Regex.Replace(Convert.ToString(result["Child"]), @"[^\w.]", ""); string action = result["action"].ToString();
+            string token = result["token"].ToString(); string invoice_no = result["invoice_no"].ToString().Trim(); string id = result["id"].ToString().Trim(); string master = Regex.Replace(Convert.ToString(result["Master"]), @"[^\w.]", ""); string child = Regex.Replace(Convert.ToString(result["Child"]), @"[^\w.]", ""); string action = result["action"].ToString();
             if (Authorization(token) <= 0) { json = "In-Valid"; return json; }
-            string query; int id_of_inv; query = " select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt, case when sd.line_warehouse is null then sm.warehouse else sd.line_warehouse end as warehouse,sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.o_chgs,sm.prtclar,sm.sglc,sm.auth_by,sm.quotation_no,sm.collection,sm.balance,sm.closed,sd.citmno,sd.prtno,sd.bn ,sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse,sd.arrival_no,sd.arrival_key from " + index + " sm inner join " + order_index + " sd on sm.key_pk=sd.key_fk ";
+            string query; int id_of_inv; query = " select distinct  sm.key_pk,sm.clkdate,sm.days,sm.duedate,sm.dscr_p as inv_disc,sm.disc as inv_disc_amt, case when sd.line_warehouse is null then sm.warehouse else sd.line_warehouse end as warehouse,sm.mrdminv_no,sm.invtype,sm.invoice_no,sm.acode,sm.prtclar,sm.expmnininv,sm.courier,sm.gstp,sm.gsta,sm.itp,sm.ita,sm.o_chgs,sm.prtclar,sm.sglc,sm.auth_by,sm.quotation_no,sm.collection,sm.balance,sm.closed,sd.citmno,sd.prtno,sd.bn ,sd.key_fk,sd.key_pk as sn,sd.vndrcd,sd.acitno,sd.invdesc,sd.subdesc,sd.qty,sd.rate,sd.amt,sd.dscrate,sd.disc,sd.dscr_p,sd.ntamt,sd.line_warehouse,sd.arrival_no,sd.arrival_key from " + master + " sm inner join " + child + " sd on sm.key_pk=sd.key_fk ";
             if (action == "Get Purchase Invoice") { query += " where sm.key_pk=@id or sm.invoice_no=@invoice_no order by sn;"; }
-            else if (action == "Purchase Invoice Next") { id_of_inv = 0; id_of_inv = Invoice_Next(Convert.ToInt32(id), index, order_index); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
-            else if (action == "Purchase Invoice Previous") { id_of_inv = 0; id_of_inv = Invoice_Previous(Convert.ToInt32(id), index, order_index); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
-            else if (action == "Purchase Invoice First") { id_of_inv = 0; id_of_inv = Invoice_First(index, order_index); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
-            else if (action == "Purchase Invoice Last") { id_of_inv = 0; id_of_inv = Invoice_Last(index, order_index); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
+            else if (action == "Purchase Invoice Next") { id_of_inv = 0; id_of_inv = Invoice_Next(Convert.ToInt32(id), master, child); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
+            else if (action == "Purchase Invoice Previous") { id_of_inv = 0; id_of_inv = Invoice_Previous(Convert.ToInt32(id), master, child); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
+            else if (action == "Purchase Invoice First") { id_of_inv = 0; id_of_inv = Invoice_First(master, child); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
+            else if (action == "Purchase Invoice Last") { id_of_inv = 0; id_of_inv = Invoice_Last(master, child); query += " where sm.key_pk=" + id_of_inv + " order by sn"; }
             return IList_GetTable(query, new SqlParameter("@id", id), new SqlParameter("@invoice_no", invoice_no));
         }
 
@@ -154,7 +154,7 @@ namespace WorkShop_Services
         #region Employee
         public int PayRoll_IList_Json_Insert(string json, string table)
         {
-            int rtn = 0; string query = "";int cntr=0;
+            int rtn = 0; string query = "";
             dynamic result = JObject.Parse(json);
             List<SqlParameter> parameters = new List<SqlParameter>();
             if (table == "designation")
@@ -162,7 +162,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from designation_list order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into designation_list(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -181,7 +181,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from department order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into department(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -200,7 +200,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from qualification_list order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into qualification_list(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -219,7 +219,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from employee_type_list order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into employee_type_list(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -238,7 +238,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from fsettle order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "Insert Into fsettle(Code,Name) values(@code,@name);";
                     parameters.Add(new SqlParameter("@code", code));
                     parameters.Add(new SqlParameter("@name", (object)result["name"].ToString()));
@@ -257,7 +257,7 @@ namespace WorkShop_Services
                 if (result["code"].ToString().Trim() == string.Empty)
                 {
                     query = " select top 1 cast(code as int) from shifts_list order by cast (code as Int)  desc ";
-                    string code = (Convert.ToInt32(PayRoll_IList_ExecuteScalerValue(query)) + 1).ToString().PadLeft(4, '0').ToString();
+                    string code = (PayRoll_IList_ExecuteScalerValue(query) + 1).ToString().PadLeft(4, '0');
                     query = "insert into shifts_list(code,name,shift_start_time,shift_end_time,latetime_start,overtime_start,early_go_time,duty_working_hrs,half_day_start,half_day_end) values(@code,@name,@start,@end,@late,@over,@early,@hours,@hstart,@hend);";
                     parameters.Add(new SqlParameter("@code", code));
                     foreach (string key in new[] { "name", "start", "end", "late", "over", "early" })
@@ -474,7 +474,7 @@ namespace WorkShop_Services
         private int PayRoll_IList_Lastid(string query)
         {
             int cntr = 0;
-            try {using  (con = new SqlConnection (payroll_cs)) {con.Open(); cm = new SqlCommand(query, con); object k = cm.ExecuteScalar(); cntr = k == null ? 1 : Convert.ToInt32(k); }}
+            try {using  (con = new SqlConnection (payroll_cs)) {con.Open(); cm = new SqlCommand(query, con); object value = cm.ExecuteScalar(); cntr = value == null ? 1 : Convert.ToInt32(value); }}
             catch (SqlException ex) { }
             finally { if (con.State == ConnectionState.Open) { con.Close(); } }
             return cntr;
@@ -483,7 +483,7 @@ namespace WorkShop_Services
         private int PayRoll_IList_execute(string query, params SqlParameter[] parameters)
         {
             int rtn = 0;
-            try{using (con = new SqlConnection(payroll_cs)) { con.Open(); cm = new SqlCommand(query, con); if (parameters != null) { cm.Parameters.AddRange(parameters); } rtn = Convert.ToInt32(cm.ExecuteNonQuery()); } }
+            try{using (con = new SqlConnection(payroll_cs)) { con.Open(); cm = new SqlCommand(query, con); if (parameters != null) { cm.Parameters.AddRange(parameters); } rtn = cm.ExecuteNonQuery(); } }
             catch (SqlException ex) { }
             finally { if (con.State == ConnectionState.Open) { con.Close(); } }
             return rtn;
