@@ -261,7 +261,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("id", id);
                     cm.Parameters.AddWithValue("edate", json_Parse["edate"].ToString());
                     cm.Parameters.AddWithValue("tally", Convert.ToInt32(json_Parse["tally"].ToString())); 
-                    RowEffected = Convert.ToInt32(cm.ExecuteNonQuery());
+                    RowEffected = cm.ExecuteNonQuery();
                     if (RowEffected > 0)
                     {
                         cm = new SqlCommand(child_delete, con, tran);

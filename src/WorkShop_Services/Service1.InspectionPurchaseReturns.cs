@@ -126,7 +126,7 @@ namespace WorkShop_Services
                 this.cm.Parameters.AddWithValue("remarks", stuff["remarks"].ToString());
                 this.cm.Parameters.AddWithValue("qty", stuff["qty"].ToString());
                 this.cm.Parameters.AddWithValue("gross", stuff["gross"].ToString());
-                Result = Convert.ToInt32(cm.ExecuteNonQuery()); // Header Master data Update            
+                Result = cm.ExecuteNonQuery(); // Header Master data Update            
                 #endregion
 
                 if (Result > 0)

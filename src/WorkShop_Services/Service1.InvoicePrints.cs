@@ -128,7 +128,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("collection", jInput["collection"] == null ? DBNull.Value : (object)Convert.ToDecimal(jInput["collection"].ToString()));
                         cm.Parameters.AddWithValue("balance", jInput["balance"] == null ? DBNull.Value : (object)Convert.ToDecimal(jInput["balance"].ToString()));
 
-                        res = Convert.ToInt32(cm.ExecuteNonQuery());
+                        res = cm.ExecuteNonQuery();
                         if (res > 0)
                         {
 

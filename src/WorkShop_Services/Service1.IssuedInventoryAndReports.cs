@@ -87,7 +87,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("remarks", jObject["remarks"].ToString());
                     cm.Parameters.AddWithValue("employee", jObject["employee"].ToString());
                     employeeid = Convert.ToInt32(jObject["employee"].ToString());
-                    y = Convert.ToInt32(cm.ExecuteNonQuery());
+                    y = cm.ExecuteNonQuery();
                     if (y > 0)
                     {
                         cm = new SqlCommand(update_detail, con, Tran);

@@ -67,7 +67,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("edate", edate);
                         cm.Parameters.AddWithValue("entryno", entryno);
                         cm.Parameters.AddWithValue("posted", post);
-                        rs = Convert.ToInt32(cm.ExecuteNonQuery());
+                        rs = cm.ExecuteNonQuery();
                     }
                     if (rs > 0)
                     {
@@ -111,7 +111,7 @@ namespace WorkShop_Services
                                 cm.Parameters["Bank"].Value = dt.Rows[i]["Bank"];
                                 cm.Parameters["Chequetitle"].Value = dt.Rows[i]["Chequetitle"];
 
-                                rs = Convert.ToInt32(cm.ExecuteNonQuery());
+                                rs = cm.ExecuteNonQuery();
                             }
                         }
                     }
@@ -154,7 +154,7 @@ namespace WorkShop_Services
                                 cm.Parameters["period"].Value = period;
                                 cm.Parameters["Posted"].Value = dt.Rows[i]["Posted"];
                                 cm.Parameters["entryno"].Value = entryno;
-                                rs = Convert.ToInt32(cm.ExecuteNonQuery());
+                                rs = cm.ExecuteNonQuery();
                             }
                         }
                         if (rs > 0)
@@ -174,7 +174,7 @@ namespace WorkShop_Services
                             string jsonn = JsonConvert.SerializeObject(sp, Newtonsoft.Json.Formatting.Indented);
                             using (this.cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data) values(@entry,@type,@edate,@s_user,@l_user,'Modified Entry',@data)", con, trans))
                             {
-                                this.cm.Parameters.AddWithValue("entry", Convert.ToInt32(voucher_no));
+                                this.cm.Parameters.AddWithValue("entry", voucher_no);
                                 this.cm.Parameters.AddWithValue("type", type);
                                 this.cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                 this.cm.Parameters.AddWithValue("s_user", System_Name);
