@@ -24,12 +24,12 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            DataTable Child = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), (typeof(DataTable)));
-            DataTable Ledger = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable Child = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), typeof(DataTable));
+            DataTable Ledger = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Ledger"].ToString(), typeof(DataTable));
             #endregion
             #region//Common Declaration In Every Voucher
 
-            DataTable Party = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Party"].ToString(), (typeof(DataTable)));
+            DataTable Party = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Party"].ToString(), typeof(DataTable));
 
             String User = stuff["User"];
             String Computer = stuff["System"];
@@ -500,7 +500,7 @@ namespace WorkShop_Services
                     {
                         filter = " and (";
                         filter1 = " and (";
-                        DataTable dt = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), (typeof(DataTable)));
+                        DataTable dt = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), typeof(DataTable));
                         foreach (DataRow dr in dt.Rows)
                         {
                             filter += " ac.code='" + dr[0].ToString().Replace("'", "''") + "' or";

@@ -35,8 +35,8 @@ namespace WorkShop_Services
 
 
             string strachild = jInput["Child"].ToString();
-            System.Data.DataTable dt_Child = (System.Data.DataTable)JsonConvert.DeserializeObject(strachild, (typeof(System.Data.DataTable)));
-            System.Data.DataTable dt_Ledger = (System.Data.DataTable)JsonConvert.DeserializeObject(jInput["Ledger"].ToString(), (typeof(System.Data.DataTable)));
+            System.Data.DataTable dt_Child = (System.Data.DataTable)JsonConvert.DeserializeObject(strachild, typeof(System.Data.DataTable));
+            System.Data.DataTable dt_Ledger = (System.Data.DataTable)JsonConvert.DeserializeObject(jInput["Ledger"].ToString(), typeof(System.Data.DataTable));
 
             string user = jInput["User"].ToString();
             string sys = jInput["System"].ToString();
@@ -420,7 +420,7 @@ namespace WorkShop_Services
 
 
 
-            DataTable key_dt = (DataTable)JsonConvert.DeserializeObject(jInput["table_key"].ToString(), (typeof(DataTable)));
+            DataTable key_dt = (DataTable)JsonConvert.DeserializeObject(jInput["table_key"].ToString(), typeof(DataTable));
 
             string where = "";
             int a = 0;

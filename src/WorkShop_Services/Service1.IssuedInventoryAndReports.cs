@@ -26,7 +26,7 @@ namespace WorkShop_Services
                 return "404";
             }
             string child = jObject["Child"].ToString();
-            DataTable child1 = (DataTable)JsonConvert.DeserializeObject(child, (typeof(DataTable)));
+            DataTable child1 = (DataTable)JsonConvert.DeserializeObject(child, typeof(DataTable));
             string user = jObject["User"].ToString();
             string userid = jObject["UserId"].ToString();
             string system = jObject["System"].ToString();

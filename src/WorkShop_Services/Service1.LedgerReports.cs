@@ -141,7 +141,7 @@ namespace WorkShop_Services
                 return json;
             }
 
-            DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), (typeof(DataTable)));
+            DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), typeof(DataTable));
             string code = "";
             int count = 0; ;
             foreach (DataRow row in acode.Rows)
@@ -191,7 +191,7 @@ namespace WorkShop_Services
                 return json;
             }
 
-            DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), (typeof(DataTable)));
+            DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), typeof(DataTable));
             string code = "";
             string dcode = "";
             string ccode = "";
