@@ -77,7 +77,7 @@ namespace WorkShop_Services
         public string Voucher_CashBook_ByEntry(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            int id = Convert.ToInt32(json_Parse["id"].ToString()); string edate = EscapeSqlLiteral(Convert.ToString(json_Parse["edate"].ToString())), data = "", sql = "";
+            int id = Convert.ToInt32(json_Parse["id"].ToString()); string edate = EscapeSqlLiteral(json_Parse["edate"].ToString()), data = "", sql = "";
             if (id > 0)
             {
                 sql = " select * from cash_book where id=" + id + "; select cb.*,gj.gjno as invoice_no from  cash_book_detail cb  inner join General_Journal gj on gj.key_pk= cb.gjno  where pid=" + id + " and cb.gjno is not null order by sno;  select top 1 id from cash_book where id > " + id;
@@ -90,7 +90,7 @@ namespace WorkShop_Services
         public string Voucher_CashBook_ByDate(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            string edate = EscapeSqlLiteral(Convert.ToString(json_Parse["edate"].ToString())), data = "", sql;
+            string edate = EscapeSqlLiteral(json_Parse["edate"].ToString()), data = "", sql;
             sql = " select c.cash_in_hnd,gj.c_acode as code,gj.gjno,gj.key_pk,gj.prtclar,gj.dramt as debit,0 as credit from companysetup c  inner join General_Journal gj on c.cash_in_hnd=gj.d_acode  where cast(gj.date as date)='" + edate + "' and gj.key_pk not in(select gjno from cash_book_detail where gjno is not null) union all select c.cash_in_hnd,gj.d_acode,gj.gjno,gj.key_pk,gj.prtclar,0,gj.cramt from companysetup c  inner join General_Journal gj on c.cash_in_hnd=gj.c_acode  where cast(gj.date as date)='" + edate + "' and gj.key_pk not in(select gjno from cash_book_detail where gjno is not null) ";
             data = IList_GetTable(sql);
             return data;
@@ -110,7 +110,7 @@ namespace WorkShop_Services
         public string Voucher_CashBook_Valid(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            string id = EscapeSqlLiteral(Convert.ToString(json_Parse["id"].ToString())), data = "", sql = "";
+            string id = EscapeSqlLiteral(json_Parse["id"].ToString()), data = "", sql = "";
             sql = "select top 1 id  from cash_book where id>'" + id + "'";
             data = IList_ExecuteScalerValue_String(sql);
             return data;
@@ -132,7 +132,7 @@ namespace WorkShop_Services
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
             int index = Convert.ToInt32(json_Parse["index"].ToString());
-            string from = EscapeSqlLiteral(Convert.ToString(json_Parse["from"].ToString())), to = EscapeSqlLiteral(Convert.ToString(json_Parse["to"].ToString())), data = "", sql = "";
+            string from = EscapeSqlLiteral(json_Parse["from"].ToString()), to = EscapeSqlLiteral(json_Parse["to"].ToString()), data = "", sql = "";
              if (index == 0)
             {
                 sql = " select id,vno,edate,opening,debit,credit,closing from cash_book where  tally=1 order by id";
@@ -340,7 +340,7 @@ namespace WorkShop_Services
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
             int index = Convert.ToInt32(json_Parse["index"].ToString());
-            string from = EscapeSqlLiteral(Convert.ToString(json_Parse["from"].ToString())), to = EscapeSqlLiteral(Convert.ToString(json_Parse["to"].ToString())), data = "", sql = "", where = " where pb.tally=1";
+            string from = EscapeSqlLiteral(json_Parse["from"].ToString()), to = EscapeSqlLiteral(json_Parse["to"].ToString()), data = "", sql = "", where = " where pb.tally=1";
             if (from != "") { where += " and cast(pb.edate as date)>='" + from + "'"; }
             if (to != "") { where += " and cast(pb.edate as date)<='" + to + "'"; }
             if (index == 0)

@@ -179,7 +179,7 @@ namespace WorkShop_Services
                         this.cm.Parameters["type"].Value = Voucher_Type;
                         this.cm.Parameters["rec"].Value = DBNull.Value;
                         this.cm.Parameters["iss"].Value = Convert.ToDecimal(dr["qty"]);
-                        this.cm.Parameters["amt"].Value = Convert.ToDecimal(Convert.ToDecimal(dr["qty"]) * Convert.ToDecimal(dr["rate"]));
+                        this.cm.Parameters["amt"].Value = Convert.ToDecimal(dr["qty"]) * Convert.ToDecimal(dr["rate"]);
                         this.cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
                         Result += cm.ExecuteNonQuery(); // Detail table Data Insert
 
@@ -200,7 +200,7 @@ namespace WorkShop_Services
                     {
                         this.cm.Parameters["key_fk"].Value = Key; // Foriegn key filed of master              
 
-                        this.cm.Parameters["acode"].Value = Convert.ToString(dr["acode"].ToString().Trim());
+                        this.cm.Parameters["acode"].Value = dr["acode"].ToString().Trim();
                         this.cm.Parameters["gross"].Value = Convert.ToDecimal(dr["gross"].ToString()).ToString("N0");
                         this.cm.Parameters["disc"].Value = Convert.ToDecimal(dr["disc"].ToString()).ToString("N0");
                         this.cm.Parameters["disc_per"].Value = Convert.ToDecimal(dr["disc_per"].ToString());

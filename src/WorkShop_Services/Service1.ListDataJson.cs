@@ -420,11 +420,11 @@ namespace WorkShop_Services
                 }
                 if (maincode != string.Empty)
                 {
-                    qry = qry + " and RTRIM(vm.maincode)='" + sql_text(maincode.ToString().Trim()) + "'";
+                    qry = qry + " and RTRIM(vm.maincode)='" + sql_text(maincode.Trim()) + "'";
                 }
                 if (acode != string.Empty)
                 {
-                    qry = qry + " and RTRIM(vd.acode)='" + sql_text(acode.ToString().Trim()) + "'";
+                    qry = qry + " and RTRIM(vd.acode)='" + sql_text(acode.Trim()) + "'";
                 }
                 if (from != string.Empty && to != string.Empty)
                 {
