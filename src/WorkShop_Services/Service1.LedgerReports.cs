@@ -143,7 +143,7 @@ namespace WorkShop_Services
 
             DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), typeof(DataTable));
             string code = "";
-            int count = 0; ;
+            int count = 0;
             foreach (DataRow row in acode.Rows)
             {
                 if (count == 0)
@@ -195,7 +195,7 @@ namespace WorkShop_Services
             string code = "";
             string dcode = "";
             string ccode = "";
-            int count = 0; ;
+            int count = 0;
             string from = js["from"].ToString();
             string to = js["to"].ToString();
             string f_date = DateTime.ParseExact(from, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");
