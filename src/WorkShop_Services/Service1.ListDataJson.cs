@@ -123,12 +123,12 @@ namespace WorkShop_Services
             else if (table == "Get Linkno")
             {
                 // checking partno related items
-                string partnos1 = "";
-                string q1 = " select linkno from itemlinked i where LTRIM(RTRIM(i.partno))='" + sql_text(o["partno"].ToString().Trim()) + "'";
-                string linkno1 = IList_ExecuteScalerValue_String(q1);
-                if (linkno1.Trim() != "")
+                string linkno_filter = "";
+                string linkno_query = " select linkno from itemlinked i where LTRIM(RTRIM(i.partno))='" + sql_text(o["partno"].ToString().Trim()) + "'";
+                string linkno = IList_ExecuteScalerValue_String(linkno_query);
+                if (linkno.Trim() != "")
                 {
-                    partnos1 = partnos1 + " or LTRIM(RTRIM(p.linkno))='" + sql_text(linkno1.Trim()) + "'";
+                    linkno_filter = linkno_filter + " or LTRIM(RTRIM(p.linkno))='" + sql_text(linkno.Trim()) + "'";
                 }
                 qry = "  select  p.idno as [Itemno],brand.name as Brand,item.name as Part,p.desc1 as Description,p.unit as Unit,p.inhnd as InHand," +
                     " (select top 1 dscrate from  Sales_Detail sd" +
@@ -141,7 +141,7 @@ namespace WorkShop_Services
                     "     left join model on model.id=p.model_maker" +
                     "  left join maker on maker.code=model.maker left join reference rf on rf.code=item.reference" +
                     "     where  p.idno>0 and LTRIM(RTRIM(p.linkno))='" + sql_text(o["linkno"].ToString().Trim()) + "'" +
-                    "" + partnos1;
+                    "" + linkno_filter;
                 collection = IList_GetTable(qry);
             }
             else if (table == "Get Invoice")
