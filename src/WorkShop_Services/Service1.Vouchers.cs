@@ -29,7 +29,7 @@ namespace WorkShop_Services
             string System_Name = Convert.ToString(parse["System_Name"]);
             int post = Convert.ToInt32(parse["posted"]);
 
-            int x = 0;
+            int result = 0;
             int logRs = 0;
             int rs = 0;
             string logUserName = UserName;
@@ -43,10 +43,10 @@ namespace WorkShop_Services
             int Mentry = Convert.ToInt32(parse["idno"]);
             string period = parse["period"].ToString();
 
-            string sqq1 = "SELECT vm.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=" + Mentry;
-            string sqq2 = "SELECT vd.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=" + Mentry;
+            string select_master = "SELECT vm.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=" + Mentry;
+            string select_detail = "SELECT vd.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.idno=" + Mentry;
 
-            string insert_main = "update VoucherMaster set maincode=@mcode,person=@person,edate=@edate,posted=@posted where idno=@idno and  Entry=@entry and type=@type";
+            string update_main = "update VoucherMaster set maincode=@mcode,person=@person,edate=@edate,posted=@posted where idno=@idno and  Entry=@entry and type=@type";
             string delet_dt = " delete  from VoucherDetail  where id not in(select distinct issued from VoucherDetail where issued is not null) and Mentry=" + Mentry + "; delete from ledger where type=@type and ref="+voucher_no+" and pidno="+Mentry;
 
             
@@ -57,7 +57,7 @@ namespace WorkShop_Services
                 {
                     con.Open();
                     trans = con.BeginTransaction();
-                    using (cm = new SqlCommand(insert_main, con, trans))
+                    using (cm = new SqlCommand(update_main, con, trans))
                     {
                         cm.Parameters.AddWithValue("idno", Mentry);
                         cm.Parameters.AddWithValue("Entry", voucher_no);
@@ -162,7 +162,7 @@ namespace WorkShop_Services
                             // For Log Purpose of Modifing the Record
 
                             DataSet sp = new DataSet();
-                            using (adp = new SqlDataAdapter(sqq1+";"+sqq2, con))
+                            using (adp = new SqlDataAdapter(select_master+";"+select_detail, con))
                             {
                                 adp.SelectCommand.Transaction = trans;
                                 adp.SelectCommand.Parameters.AddWithValue("type", type);
@@ -185,26 +185,26 @@ namespace WorkShop_Services
                             if (logRs > 0)
                             {
                                 trans.Commit();
-                                x = voucher_no;
+                                result = voucher_no;
                             }
                             else
                             {
                                 trans.Rollback();
-                                x = 0;
+                                result = 0;
                                 return 0;
                             }
                         }
                         else
                         {
                             trans.Rollback();
-                            x = 0;
+                            result = 0;
                             return 0;
                         }
                     }
                     else
                     {
                         trans.Rollback();
-                        x = 0;
+                        result = 0;
                         return 0;
                     }
                 }
@@ -222,7 +222,7 @@ namespace WorkShop_Services
                 }
             }
 
-            return x;
+            return result;
         }
         public int voucher_delete(string json)
         {
@@ -234,9 +234,9 @@ namespace WorkShop_Services
             string system = parse["System"].ToString();
             int rs = 0;
             string published_status = "";
-            string sqq1 = "SELECT vm.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.Entry=" + mainEntry;
-            string sqq2 = "SELECT vd.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.Entry=" + mainEntry;
-            string All = sqq1 + ";" + sqq2;
+            string select_master = "SELECT vm.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.Entry=" + mainEntry;
+            string select_detail = "SELECT vd.* FROM VoucherMaster VM INNER JOIN VoucherDetail VD ON VM.idno=VD.MEntry WHERE VM.type=@type and vm.Entry=" + mainEntry;
+            string All = select_master + ";" + select_detail;
             string delet_dt = "DELETE  FROM VoucherDetail WHERE Mentry=" + mentry + "; delete from VoucherMaster where idno=" + mentry + ";delete from ledger where type=@type and ref=" + mainEntry + " and pidno=" + mentry;
            
             SqlTransaction trans = null;
@@ -248,7 +248,7 @@ namespace WorkShop_Services
                     con.Open();
                     trans = con.BeginTransaction();
                     cm = new SqlCommand(All, con, trans);
-                    using (adp = new SqlDataAdapter(sqq1 + ";" + sqq2, con))
+                    using (adp = new SqlDataAdapter(select_master + ";" + select_detail, con))
                     {
                         adp.SelectCommand.Transaction = trans;
                         adp.SelectCommand.Parameters.AddWithValue("type", type);
@@ -272,8 +272,8 @@ namespace WorkShop_Services
                     using (cm = new SqlCommand(delet_dt, con, trans))
                     {
                         cm.Parameters.AddWithValue("type", type);
-                        int x = cm.ExecuteNonQuery();
-                        if (x > 0)
+                        int deleted_rows = cm.ExecuteNonQuery();
+                        if (deleted_rows > 0)
                         {
                             trans.Commit();
                             rs = mainEntry;
@@ -307,8 +307,8 @@ namespace WorkShop_Services
 
 
 
-            string sk = "";
-            int nextr = Convert.ToInt32(parse["index"].ToString());
+            string query = "";
+            int index = Convert.ToInt32(parse["index"].ToString());
 
             string from = parse["from"].ToString();
             string to = parse["to"].ToString();
@@ -320,33 +320,33 @@ namespace WorkShop_Services
             string chq = parse["chq"].ToString();
             string amount = Convert.ToDecimal(parse["amount"].ToString()).ToString();
             
-            string sr = "";
+            string filters = "";
 
-            if (from != string.Empty) { sr = sr + " and cast(vm.edate as Date)>='" + from.Replace("'", "''") + "'"; }
-            if (to != string.Empty) { sr = sr + " and cast(vm.edate as Date)<='" + to.Replace("'", "''") + "'"; }
-            if (chq_from != string.Empty) { sr = sr + " and cast(vd.cheqdate as Date)>='" + chq_from.Replace("'", "''") + "'"; }
-            if (chq_to != string.Empty) { sr = sr + " and cast(vd.cheqdate as Date)<='" + chq_to.Replace("'", "''") + "'"; }
-            if (bank != string.Empty) { sr = sr + " and vd.bank='" + bank.Replace("'", "''") + "'"; }
-            if (debit_ac != string.Empty) { sr = sr + " and vm.maincode='" + debit_ac.Trim().Replace("'", "''") + "'"; }
-            if (credit_ac != string.Empty) { sr = sr + " and vd.acode='" + credit_ac.Trim().Replace("'", "''") + "'"; }
-            if (chq != string.Empty) { sr = sr + "and vd.chequeno='" + chq.Replace("'", "''") + "'"; }
-            if (Convert.ToDecimal(amount) != -1) { sr = sr + "and (isnull(vd.debit,0)+isnull(vd.credit,0))=" +Convert.ToDecimal(amount) ; }
+            if (from != string.Empty) { filters = filters + " and cast(vm.edate as Date)>='" + from.Replace("'", "''") + "'"; }
+            if (to != string.Empty) { filters = filters + " and cast(vm.edate as Date)<='" + to.Replace("'", "''") + "'"; }
+            if (chq_from != string.Empty) { filters = filters + " and cast(vd.cheqdate as Date)>='" + chq_from.Replace("'", "''") + "'"; }
+            if (chq_to != string.Empty) { filters = filters + " and cast(vd.cheqdate as Date)<='" + chq_to.Replace("'", "''") + "'"; }
+            if (bank != string.Empty) { filters = filters + " and vd.bank='" + bank.Replace("'", "''") + "'"; }
+            if (debit_ac != string.Empty) { filters = filters + " and vm.maincode='" + debit_ac.Trim().Replace("'", "''") + "'"; }
+            if (credit_ac != string.Empty) { filters = filters + " and vd.acode='" + credit_ac.Trim().Replace("'", "''") + "'"; }
+            if (chq != string.Empty) { filters = filters + "and vd.chequeno='" + chq.Replace("'", "''") + "'"; }
+            if (Convert.ToDecimal(amount) != -1) { filters = filters + "and (isnull(vd.debit,0)+isnull(vd.credit,0))=" +Convert.ToDecimal(amount) ; }
 
-            if (nextr == 0)
+            if (index == 0)
             {
-                sk = " select Convert(varchar(11) ,vm.edate,105) as Date,vm.Entry,vd.Description,Convert(varchar(11) ,vd.cheqdate,105) as ChqDate, "
+                query = " select Convert(varchar(11) ,vm.edate,105) as Date,vm.Entry,vd.Description,Convert(varchar(11) ,vd.cheqdate,105) as ChqDate, "
            + "b.name as Bank,vd.chequeno as Chqno,vd.Chequetitle as ChqTitle,ac2.title as Debit,ac.title as Credit,ISNULL(vd.debit,0)+ISNULL(vd.credit,0) as Amount "
             + " from VoucherMaster vm inner join VoucherDetail vd on vm.idno=vd.MEntry "
             + " inner join ac on ac.code=vd.acode "
             + " inner join ac ac2 on ac2.code=vm.maincode "
             + " inner join Bank b on b.Code=vd.Bank "
             + " where vm.type='BR' and "
-            + "  vd.Id not in(select issued from VoucherDetail where issued is not null) " + sr;
+            + "  vd.Id not in(select issued from VoucherDetail where issued is not null) " + filters;
             }
 
-            if (nextr == 1)
+            if (index == 1)
             {
-                sk = " select BP.Date,BP.Entry,BP.ChqDate,BP.Bank, BP.Chqno,BP.ChqTitle,case when BR.Credit is null then BP.Credit else BR.Credit end as Rec_From,BP.Debit as Paid_To,RT.Credit as Return_From,BP.Amount"
+                query = " select BP.Date,BP.Entry,BP.ChqDate,BP.Bank, BP.Chqno,BP.ChqTitle,case when BR.Credit is null then BP.Credit else BR.Credit end as Rec_From,BP.Debit as Paid_To,RT.Credit as Return_From,BP.Amount"
            + " from ( select vd.Id,vd.issued,Convert(varchar(11) ,vm.edate,105) as Date,vm.Entry,vd.Description,Convert(varchar(11) ,vd.cheqdate,105) as ChqDate,b.name as Bank,vd.chequeno as Chqno,vd.Chequetitle as ChqTitle,ac2.title as Debit,ac.title as Credit,ISNULL(vd.debit,0)+ISNULL(vd.credit,0) as Amount"
             + " from VoucherMaster vm inner join VoucherDetail vd on vm.idno=vd.MEntry "
             + " inner join ac on ac.code=vd.acode"
@@ -368,19 +368,19 @@ namespace WorkShop_Services
             + "   inner join Bank b on b.Code=vd.Bank"
             + "   where vm.type='RT')RT on RT.issued=BP.Id ";
             }
-            if (nextr == 2)
+            if (index == 2)
             {
 
-                sk = " select Convert(varchar(11) ,vm.edate,105) as Date,vm.Entry,vd.Description,Convert(varchar(11) ,vd.cheqdate,105) as ChqDate, b.name as Bank,vd.chequeno as Chqno,vd.Chequetitle as ChqTitle,ac2.title as Debit,ac.title as Credit,ISNULL(vd.debit,0)+ISNULL(vd.credit,0) as Amount "
+                query = " select Convert(varchar(11) ,vm.edate,105) as Date,vm.Entry,vd.Description,Convert(varchar(11) ,vd.cheqdate,105) as ChqDate, b.name as Bank,vd.chequeno as Chqno,vd.Chequetitle as ChqTitle,ac2.title as Debit,ac.title as Credit,ISNULL(vd.debit,0)+ISNULL(vd.credit,0) as Amount "
             + " from VoucherMaster vm inner join VoucherDetail vd on vm.idno=vd.MEntry "
             + " inner join ac on ac.code=vd.acode "
             + " inner join ac ac2 on ac2.code=vm.maincode "
             + " inner join Bank b on b.Code=vd.Bank "
-            + " where vm.type='RT' " + sr;
+            + " where vm.type='RT' " + filters;
             }
 
 
-            json = IList_GetTable(sk);
+            json = IList_GetTable(query);
             return json;
         }
 
@@ -431,20 +431,20 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string Data = "";
-            string ss = "";
+            string query = "";
+            string result = "";
            
             int id = Convert.ToInt32(parse["id"].ToString());
            
 
-            Data = " select *,convert(varchar,cast(date as date), 105) as edate from General_Journal  where key_pk=" + id + " Order by key_pk desc;";
-            Data = Data + " select * from cash_book_detail where gjno=" + id + "";
-            Data = Data + " select * from inspection_master where id in (  select top 1 insp_id from General_Journal where op_type='IP' and key_pk="+ id + "); ";
-            Data = Data + " select * from Inspection_Invoice_Master where key_pk in (  select top 1 insp_inv from General_Journal where op_type='IP' and key_pk=" + id + ") ;";
+            query = " select *,convert(varchar,cast(date as date), 105) as edate from General_Journal  where key_pk=" + id + " Order by key_pk desc;";
+            query = query + " select * from cash_book_detail where gjno=" + id + "";
+            query = query + " select * from inspection_master where id in (  select top 1 insp_id from General_Journal where op_type='IP' and key_pk="+ id + "); ";
+            query = query + " select * from Inspection_Invoice_Master where key_pk in (  select top 1 insp_inv from General_Journal where op_type='IP' and key_pk=" + id + ") ;";
 
-            ss = IList_GetDataSet(Data);
+            result = IList_GetDataSet(query);
 
-            return ss;
+            return result;
         }
 
         public string LoadInspection(string Token)
