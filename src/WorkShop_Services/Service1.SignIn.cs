@@ -69,7 +69,7 @@ namespace WorkShop_Services
         public string PayRoll_IList_GetTable(string query, params SqlParameter[] parameters)
         {
           
-            string DT = "";
+            string json = "";
             dt = new DataTable();
             try
             {
@@ -85,7 +85,7 @@ namespace WorkShop_Services
                         this.adp.Fill(dt);
                     }
                 }
-                DT = JsonConvert.SerializeObject(dt);
+                json = JsonConvert.SerializeObject(dt);
             }
             catch (SqlException)
             {
@@ -96,14 +96,14 @@ namespace WorkShop_Services
                 if (this.con.State == ConnectionState.Open)
                     this.con.Close();
             }
-            return DT;
+            return json;
 
             
         }
 
         public string PayRoll_IList_GetDataSet(string query)
         {
-            string DS = "";
+            string json = "";
             ds = new DataSet();
             try
             {
@@ -118,7 +118,7 @@ namespace WorkShop_Services
                         this.adp.Fill(ds);
                     }
                 }
-                DS = JsonConvert.SerializeObject(ds, Formatting.Indented);
+                json = JsonConvert.SerializeObject(ds, Formatting.Indented);
             }
             catch (SqlException)
             {
@@ -129,7 +129,7 @@ namespace WorkShop_Services
                 if (this.con.State == ConnectionState.Open)
                     this.con.Close();
             }
-            return DS;
+            return json;
         }
 
         public string GetData()
@@ -402,23 +402,23 @@ namespace WorkShop_Services
         public int IAccess(string access, int id, string type)
         {
             
-            int temp1 = 0;
-            string q1 = "select " + access + " from USERS u ";
-            string se = "inner join ROLEMASTER rm on u.ROLE_ID=rm.ROLE_ID ";
-            string se1 = "inner join RoleDetail rd on u.ROLE_ID=rd.Role ";
-            string where1 = "where rd.Module='" + EscapeSqlText(type) + "' and u.USERS=" + id + "";
-            int temp = 0;
+            int result = 0;
+            string selectClause = "select " + access + " from USERS u ";
+            string roleMasterJoin = "inner join ROLEMASTER rm on u.ROLE_ID=rm.ROLE_ID ";
+            string roleDetailJoin = "inner join RoleDetail rd on u.ROLE_ID=rd.Role ";
+            string whereClause = "where rd.Module='" + EscapeSqlText(type) + "' and u.USERS=" + id + "";
+            int accessValue = 0;
             try
             {
                 using (this.con = new SqlConnection(this.cs))
                 {
                     this.con.Open();
-                    this.cm = new SqlCommand(q1 + se + se1 + where1, this.con);
+                    this.cm = new SqlCommand(selectClause + roleMasterJoin + roleDetailJoin + whereClause, this.con);
                     object obj = this.cm.ExecuteScalar();
 
                     if (obj != DBNull.Value)
                     {
-                        temp = Convert.ToInt32(cm.ExecuteScalar());
+                        accessValue = Convert.ToInt32(cm.ExecuteScalar());
                     }
 
                 }
@@ -432,15 +432,15 @@ namespace WorkShop_Services
                 if (this.con.State == System.Data.ConnectionState.Open)
                     this.con.Close();
             }
-            if (temp > 0)
+            if (accessValue > 0)
             {
-                temp1 = 1;
+                result = 1;
             }
             else
             {
-                temp1 = 0;
+                result = 0;
             }
-            return temp1;
+            return result;
 
         }
     }
