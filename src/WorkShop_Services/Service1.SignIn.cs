@@ -134,7 +134,7 @@ namespace WorkShop_Services
 
         public string GetData()
         {
-            return string.Format("You entered");
+            return "You entered";
         }
         public string Login(string username, string password)
         {
