@@ -26,22 +26,22 @@ namespace WorkShop_Services
                 return "404";
             }
             string child = jObject["Child"].ToString();
-            DataTable child1 = (DataTable)JsonConvert.DeserializeObject(child, typeof(DataTable));
+            DataTable child_table = (DataTable)JsonConvert.DeserializeObject(child, typeof(DataTable));
             string user = jObject["User"].ToString();
             string userid = jObject["UserId"].ToString();
             string system = jObject["System"].ToString();
             int key = Convert.ToInt32(jObject["key"].ToString());
             string type = jObject["Type"].ToString();
             string edate = jObject["edate"].ToString();
-            int x = 0;
-            int y = 0;
-            int z = 0;
+            int result = 0;
+            int affected_rows = 0;
+            int log_rows = 0;
             int l_no = 0;
             int inv = Convert.ToInt32(jObject["inv"].ToString());
             string msg = "";
             DataSet dataSet = new DataSet();
             SqlTransaction Tran = null;
-            string value = "  Update " + Regex.Replace(Convert.ToString(jObject["Master"]), @"[^\w.]", "") + " set invtype=@invtype,clkdate=@edate,date=@edate,employee=@employee,prtclar=@remarks  where key_pk=@key_pk";
+            string update_master = "  Update " + Regex.Replace(Convert.ToString(jObject["Master"]), @"[^\w.]", "") + " set invtype=@invtype,clkdate=@edate,date=@edate,employee=@employee,prtclar=@remarks  where key_pk=@key_pk";
             string query_detail = " insert into " + Regex.Replace(Convert.ToString(jObject["Detail"]), @"[^\w.]", "") + "(key_fk,citmno,acitno,prtno,invdesc,issued_qty,return_qty,loss_qty,balance_qty) "
             + "values  (@key,@sno,@item,@partno,@desc,@issued_qty,@return_qty,@loss_qty,@balance_qty)"
             ;
@@ -77,7 +77,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("type", type);
                     l_no = Convert.ToInt32(cm.ExecuteScalar());
 
-                    cm = new SqlCommand(value, con, Tran);
+                    cm = new SqlCommand(update_master, con, Tran);
                     cm.Parameters.AddWithValue("key_pk", key);
                     cm.Parameters.AddWithValue("userno", jObject["UserId"].ToString());
                     cm.Parameters.AddWithValue("invtype", jObject["invtype"].ToString());
@@ -87,8 +87,8 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("remarks", jObject["remarks"].ToString());
                     cm.Parameters.AddWithValue("employee", jObject["employee"].ToString());
                     employeeid = Convert.ToInt32(jObject["employee"].ToString());
-                    y = cm.ExecuteNonQuery();
-                    if (y > 0)
+                    affected_rows = cm.ExecuteNonQuery();
+                    if (affected_rows > 0)
                     {
                         cm = new SqlCommand(update_detail, con, Tran);
                         cm.Parameters.AddWithValue("type", type);
@@ -107,7 +107,7 @@ namespace WorkShop_Services
                         cm.Parameters.Add("refno", SqlDbType.Int);
                         cm.Parameters.Add("type", SqlDbType.VarChar);
                         cm.Parameters.Add("employees", SqlDbType.Int);
-                        foreach (DataRow row in child1.Rows)
+                        foreach (DataRow row in child_table.Rows)
                         {
 
                             cm.Parameters["key"].Value = key;
@@ -124,9 +124,9 @@ namespace WorkShop_Services
                             cm.Parameters["type"].Value = type;
                             cm.Parameters["employees"].Value = employeeid;
 
-                            y = y + cm.ExecuteNonQuery();
+                            affected_rows = affected_rows + cm.ExecuteNonQuery();
                         }
-                        if (y > 0)
+                        if (affected_rows > 0)
                         {
                             cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + inv + ",@type,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@s_user,@l_user,'Modified Entry',@data,@users_id)", con, Tran);
                             cm.Parameters.AddWithValue("type", type);
@@ -134,28 +134,28 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("l_user", user);
                             cm.Parameters.AddWithValue("data", ldata);
                             cm.Parameters.AddWithValue("users_id", userid);
-                            z = cm.ExecuteNonQuery();
-                            if (z > 0)
+                            log_rows = cm.ExecuteNonQuery();
+                            if (log_rows > 0)
                             {
                                 Tran.Commit();
-                                x = key;
+                                result = key;
                             }
                             else
                             {
                                 Tran.Rollback();
-                                x = 0;
+                                result = 0;
                             }
                         }
                         else
                         {
                             Tran.Rollback();
-                            x = 0;
+                            result = 0;
                         }
                     }
                     else
                     {
                         Tran.Rollback();
-                        x = 0;
+                        result = 0;
                     }
 
                 }
@@ -175,14 +175,14 @@ namespace WorkShop_Services
                 }
 
             }
-            return x.ToString();
+            return result.ToString();
 
         }
 
 
         public int Inventory_Issued_Delete(string jsondata)
         {
-            int x = 0;
+            int result = 0;
             JObject jObject = JObject.Parse(jsondata);
 
             string token = jObject["token"].ToString();
@@ -237,16 +237,16 @@ namespace WorkShop_Services
 
                     cm = new SqlCommand(delete, con, Tran);
                     cm.Parameters.AddWithValue("type", type);
-                    int y = cm.ExecuteNonQuery();
-                    if (y > 0)
+                    int deleted_rows = cm.ExecuteNonQuery();
+                    if (deleted_rows > 0)
                     {
                         Tran.Commit();
-                        x = inv;
+                        result = inv;
                     }
                     else
                     {
                         Tran.Rollback();
-                        x = 0;
+                        result = 0;
                     }
 
                 }
@@ -264,7 +264,7 @@ namespace WorkShop_Services
                 }
 
             }
-            return x;
+            return result;
         }
 
         public string Tools_Issued_Print(string json)
