@@ -15,7 +15,7 @@ namespace WorkShop_Services
         {
             String key = "";
             String key2 = "";
-            String subkey= "";
+            String filters= "";
             int index = 0;
             string qry = "";
             if (json != null)
@@ -30,19 +30,19 @@ namespace WorkShop_Services
                 }
                 if (obj["iden"].ToString().Trim() != String.Empty)
                 {
-                    subkey += " and ac.iden='" + SqlText(obj["iden"].ToString().Trim()) + "' ";
+                    filters += " and ac.iden='" + SqlText(obj["iden"].ToString().Trim()) + "' ";
                 }
                 if (obj["city"].ToString().Trim() != String.Empty)
                 {
-                    subkey += " and city.code='" + SqlText(obj["city"].ToString().Trim()) + "' ";
+                    filters += " and city.code='" + SqlText(obj["city"].ToString().Trim()) + "' ";
                 }
                 if (obj["market"].ToString().Trim() != String.Empty)
                 {
-                    subkey += " and market.code='" + SqlText(obj["market"].ToString().Trim()) + "' ";
+                    filters += " and market.code='" + SqlText(obj["market"].ToString().Trim()) + "' ";
                 }
                 if (obj["account"].ToString().Trim() != String.Empty)
                 {
-                    subkey += " and rtrim(ac.code)='" + SqlText(obj["account"].ToString().Trim()) + "' ";
+                    filters += " and rtrim(ac.code)='" + SqlText(obj["account"].ToString().Trim()) + "' ";
                 }
                 index = Convert.ToInt32(obj["index"].ToString());
                 key = obj["status"].ToString();
@@ -64,7 +64,7 @@ namespace WorkShop_Services
                        "     left join (select d_acode,sum(isnull(d_amt,0)) as debit from Ledger group by d_acode)a on a.d_acode=ac.code " +
                        "     left join (select c_acode,sum(isnull(c_amt,0)) as credit from Ledger group by c_acode)b " +
                        "     on b.c_acode=ac.code left join city on city.code=ac.city_code left join market on market.code=ac.market " +
-                       "     where ac.type='Child' " + subkey + key + " order by ac.title";
+                       "     where ac.type='Child' " + filters + key + " order by ac.title";
             }
             else if (index == 1)
             {
@@ -77,7 +77,7 @@ namespace WorkShop_Services
                       "   left join city on city.code=ac.city_code left join market on market.code=ac.market   " +
                       "   inner join(select l.d_acode,sum(ISNULL(d_amt,0)) as debit from Ledger l group by l.d_acode)dr on dr.d_acode=ac.code " +
                       "  inner join(select l.c_acode,sum(ISNULL(c_amt,0)) as credit from Ledger l group by l.c_acode)cr on cr.c_acode=ac.code " +
-                      "  where ac.type='Child' and (dr.debit-cr.credit)>0 " + subkey + "  group by ac.code,city.name,market.name  ;" +
+                      "  where ac.type='Child' and (dr.debit-cr.credit)>0 " + filters + "  group by ac.code,city.name,market.name  ;" +
                       " set @rows=@@ROWCOUNT; while(@rows<>@count) begin set @count=@count+1; set @balance=( select credit from @credit where rowid=@count); " +
                       " set @code=( select acode from @credit where rowid=@count); set @city=( select City from @credit where rowid=@count);" +
                       " set @market=( select market from @credit where rowid=@count); WITH cte AS ( SELECT id,edate,type,d_amt,"+ 
@@ -105,7 +105,7 @@ namespace WorkShop_Services
                       "      left join city on city.code=ac.city_code left join market on market.code=ac.market  " +
                       "        inner join(select l.d_acode,sum(ISNULL(d_amt,0)) as debit from Ledger l group by l.d_acode)dr on dr.d_acode=ac.code " +
                       "      inner join(select l.c_acode,sum(ISNULL(c_amt,0)) as credit from Ledger l group by l.c_acode)cr on cr.c_acode=ac.code " +
-                      "      where ac.type='Child' and (dr.debit-cr.credit)<0 " +subkey + "  group by ac.code,city.name,market.name  ;" +
+                      "      where ac.type='Child' and (dr.debit-cr.credit)<0 " +filters + "  group by ac.code,city.name,market.name  ;" +
                       "     set @rows=@@ROWCOUNT; while(@rows<>@count) begin set @count=@count+1; " +
                       "     set @balance=( select credit from @credit where rowid=@count); " +
                       "     set @code=( select acode from @credit where rowid=@count); " +
@@ -159,8 +159,8 @@ namespace WorkShop_Services
             }
            
 
-            String key = "";
-            key = "declare @from char(10);declare @to char(10);set @from='" + SqlText(js["from"]) + "';set @to='" + SqlText(js["to"]) + "' " +
+            String query = "";
+            query = "declare @from char(10);declare @to char(10);set @from='" + SqlText(js["from"]) + "';set @to='" + SqlText(js["to"]) + "' " +
             " select ac.code,ac.title,isnull(op.Opening,0) as Opening,isnull(si.Sales,0) as Sales,isnull(" +
             " sr.Sales_Return,0) as Sales_Return,Isnull(" +
             " pu.Purchase,0) as Purchase,Isnull(" +
@@ -178,7 +178,7 @@ namespace WorkShop_Services
             " left join(select d_acode,sum(ISNULL(d_amt,0)) as Debit from Ledger  where cast(edate as Date)>=@from and cast(edate as Date)<=@to and (type!='SI' and type!='SR' and type!='PI' and type!='PR') group by d_acode)dr on dr.d_acode=ac.code " +
             " left join(select c_acode,sum(ISNULL(c_amt,0)) as Credit from Ledger  where cast(edate as Date)>=@from and cast(edate as Date)<=@to and ( type!='SI' and type!='SR' and type!='PI' and type!='PR') group by c_acode)cr on cr.c_acode=ac.code)total on total.code=ac.code " +
             " where ac.code is not null and ( " + code + " ) order by title";
-            return IList_GetTable(key);
+            return IList_GetTable(query);
         }
         public string Transaction_Detail(string json)
         {
@@ -243,11 +243,11 @@ namespace WorkShop_Services
             }
 
             int g_by = Convert.ToInt32(js["index"].ToString());
-            String key = "";
+            String query = "";
 
             if (g_by == 0)
             {
-                key = "	 declare @from char(10);declare @to char(10);set @from='" + from + "';set @to='" + to + "';" +
+                query = "	 declare @from char(10);declare @to char(10);set @from='" + from + "';set @to='" + to + "';" +
                       "  declare @table table(code char(34),Title varchar(300),Period char(6))" +
                       "  declare @trans table(code char(34),sno int,Period char(6),Opening numeric(14,2),debit numeric(14,2),credit numeric(14,2))" +
                       "  insert into @table select ac.code,ac.title,nm.Name from ac,NameOfMonth('" + f_date + "','" + t_date + "') nm " +
@@ -268,11 +268,11 @@ namespace WorkShop_Services
                       "  select t1.Title as NAME,t1.Period as Year,sno,isnull(sum(Opening),0) as Opening,isnull(sum(debit),0) as Debit,isnull(sum(credit),0) as Credit" +
                       "  ,isnull(sum(debit),0)-isnull(sum(credit),0) as Diff from @table t1 left join @trans tr on tr.code=t1.code and tr.Period=t1.Period" +
                       "  group by t1.title,t1.Period,sno order by t1.title,t1.Period,sno ";
-                return IList_GetTable(key);
+                return IList_GetTable(query);
             }
             else if (g_by == 1)
             {
-                key = "declare @from char(10);declare @to char(10);set @from='" + from + "';set @to='" + to + "';" +
+                query = "declare @from char(10);declare @to char(10);set @from='" + from + "';set @to='" + to + "';" +
                        "    declare @table table(code char(34),Title varchar(300),Period char(6))" +
                        "    declare @trans table(code char(34),sno int,Period char(6),Opening numeric(14,2),debit numeric(14,2),credit numeric(14,2),city char(10))" +
                        "     declare @ac table(acode char(34),city char(10))" +
@@ -299,12 +299,12 @@ namespace WorkShop_Services
                        "     group by tr.city,t1.Title,t1.Period,sno order by Name,t1.Period,sno ;";
             }
            
-            return IList_GetTable(key);
+            return IList_GetTable(query);
         }
         public string GetLedger(string json)
         {
-            String key = "";
-            String key2 = "";
+            String period_filter = "";
+            String opening_filter = "";
             String sort = "";
             JObject cate = JObject.Parse(json);
             String token = cate["token"] == null ? "" : cate["token"].ToString();
@@ -331,11 +331,11 @@ namespace WorkShop_Services
 
                 if (cate["from"].ToString().Trim() != String.Empty)
                 {
-                    key += " where CAST(t.edate AS DATE) >= CAST( '" + SqlText(cate["from"].ToString().Trim()) + "' AS DATE)  AND CAST(t.edate AS DATE) <= CAST( '" + SqlText(cate["to"].ToString().Trim()) + "' AS DATE)";
+                    period_filter += " where CAST(t.edate AS DATE) >= CAST( '" + SqlText(cate["from"].ToString().Trim()) + "' AS DATE)  AND CAST(t.edate AS DATE) <= CAST( '" + SqlText(cate["to"].ToString().Trim()) + "' AS DATE)";
                 }
                 if (cate["from"].ToString().Trim() != String.Empty)
                 {
-                    key2 += " where CAST(edate AS DATE) < CAST( '" + SqlText(cate["from"].ToString().Trim()) + "' AS DATE)  ";
+                    opening_filter += " where CAST(edate AS DATE) < CAST( '" + SqlText(cate["from"].ToString().Trim()) + "' AS DATE)  ";
                 }
 
                 String query = "";
@@ -352,8 +352,8 @@ namespace WorkShop_Services
                     query = query + " select * from (  select code,null as id,null as edate,null as entryno,'BALANCE BF' as description,null as type,null as ref,null as mrd," +
                           "  case when sum(ISNULL(debit,0))-sum(ISNULL(credit,0))>=0 then  sum(ISNULL(debit,0))-sum(ISNULL(credit,0)) else null end as debit," +
                           "  case when sum(ISNULL(debit,0))-sum(ISNULL(credit,0))<0 then (sum(ISNULL(debit,0))-sum(ISNULL(credit,0)))*-1 else null end as credit,null as opposite,null as pidno from " +
-                          "  @table " + key2 + " group by code" +
-                          "    union all select * from @table t  " + key + " ) a order by a.edate " + sort +
+                          "  @table " + opening_filter + " group by code" +
+                          "    union all select * from @table t  " + period_filter + " ) a order by a.edate " + sort +
                           ",a.entryno " + sort + ",a.id asc";
                 }
                 else
