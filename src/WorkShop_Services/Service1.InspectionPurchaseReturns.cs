@@ -558,11 +558,11 @@ namespace WorkShop_Services
 
             string databack = "";
 
-            string Url_Load = @" select title,code,iden from ac where type='Child'  order by title; select * from tools order by part_no ; " +
+            string query = @" select title,code,iden from ac where type='Child'  order by title; select * from tools order by part_no ; " +
                 " Select distinct  top 1 key_pk,invoice_no from " + System.Text.RegularExpressions.Regex.Replace(Convert.ToString(stuff["Master"]), @"[^\w.]", "") + " Order By Key_pk desc; " +
                 " select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; " +
                 " select count(key_pk) from " + System.Text.RegularExpressions.Regex.Replace(Convert.ToString(stuff["Master"]), @"[^\w.]", "") + "";
-            databack = IList_GetDataSet(Url_Load);
+            databack = IList_GetDataSet(query);
 
             return databack;
 
@@ -578,9 +578,9 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string Url_Load = " " +
+            string query = " " +
                 "  SELECT * FROM tools where part_no  like '%" + (partno ?? "").Replace("'", "''") + "%'";
-            return IList_GetTable(Url_Load);
+            return IList_GetTable(query);
 
         }
         #endregion
