@@ -21,9 +21,9 @@ namespace WorkShop_Services
             int RowEffected = 0, valid = 0, RowEffectedLog = 0, vno = Convert.ToInt32(json_Parse["vno"].ToString()), id = Convert.ToInt32(json_Parse["id"].ToString()); string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;
 
-            string t_insert_after = " delete from cash_book  where id=" + id + ";";
-            string t_insert_after1 = "  delete from cash_book_detail where pid=" + id + ";";
-            string t_insert = t_insert_after1 + t_insert_after;
+            string t_delete_master = " delete from cash_book  where id=" + id + ";";
+            string t_delete_child = "  delete from cash_book_detail where pid=" + id + ";";
+            string t_delete = t_delete_child + t_delete_master;
             string sql = "select distinct  *  from cash_book  where id=" + id;
             string child_sql = "select distinct  *  from cash_book_detail where pid=" + id;
             string LogData = "";
@@ -42,7 +42,7 @@ namespace WorkShop_Services
                         ds.Tables[1].TableName = "Child";
                         LogData = JsonConvert.SerializeObject(ds, Formatting.Indented);//--------------For Log Updated Data 2019.10.27
                     }
-                    cm = new SqlCommand(t_insert, con, tran);
+                    cm = new SqlCommand(t_delete, con, tran);
                     if ((RowEffected = cm.ExecuteNonQuery()) > 0)
                     {
                         cm = NewLogCommand(vno, type, system_nm, users_nm, "Delete Entry", LogData, users, tran);
@@ -164,7 +164,7 @@ namespace WorkShop_Services
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
             string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, typeof(DataTable));
             string users_nm = json_Parse["User"].ToString(), system_nm = json_Parse["System"].ToString(), users = json_Parse["UserId"].ToString(), type = "PB", edate = json_Parse["edate"].ToString();
-            int valid = 0, RowEffectedChild = 0, RowEffectedLog = 0, vno = 0, returns_id = 0; string msg = "";
+            int valid = 0, RowEffectedChild = 0, RowEffectedLog = 0, vno = 0, master_id = 0; string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;
             string t_insert = " insert into partsbook(vno,edate,users,tally) values ", t_insert_value = " (@vno,@edate,@users,@tally);select SCOPE_IDENTITY() as code; ";
             string insert = t_insert + t_insert_value;
@@ -181,8 +181,8 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("edate", json_Parse["edate"].ToString());
                     cm.Parameters.AddWithValue("users", json_Parse["UserId"].ToString());
                     cm.Parameters.AddWithValue("tally", Convert.ToInt32(json_Parse["tally"].ToString()));
-                    returns_id = Convert.ToInt32(cm.ExecuteScalar());
-                    if (returns_id > 0)
+                    master_id = Convert.ToInt32(cm.ExecuteScalar());
+                    if (master_id > 0)
                     {
                         cm = new SqlCommand(t_insert_child, con, tran);
                         cm.Parameters.Add("key", SqlDbType.Int);
@@ -197,7 +197,7 @@ namespace WorkShop_Services
                         cm.Parameters.Add("remarks", SqlDbType.VarChar);
                         foreach (DataRow dr_ch in dt_chield.Rows)
                         {
-                            cm.Parameters["key"].Value = returns_id; cm.Parameters["sno"].Value = Convert.ToInt32(dr_ch["sno"]);
+                            cm.Parameters["key"].Value = master_id; cm.Parameters["sno"].Value = Convert.ToInt32(dr_ch["sno"]);
                             cm.Parameters["partno"].Value = Convert.ToString(dr_ch["partno"]); cm.Parameters["dscr"].Value = Convert.ToString(dr_ch["dscr"]);
                             cm.Parameters["qty"].Value = Convert.ToDecimal(dr_ch["qty"]); cm.Parameters["rate"].Value =Convert.ToDecimal(dr_ch["rate"]);
                             cm.Parameters["v_name"].Value =Convert.ToString(dr_ch["v_name"]);
@@ -362,9 +362,9 @@ namespace WorkShop_Services
             int RowEffected = 0, valid = 0, RowEffectedLog = 0, vno = Convert.ToInt32(json_Parse["vno"].ToString()), id = Convert.ToInt32(json_Parse["id"].ToString()); string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;
 
-            string t_insert_after = " delete from partsbook  where id=" + id + ";";
-            string t_insert_after1 = "  delete from partsbook_detail where pid=" + id + ";";
-            string t_insert = t_insert_after1 + t_insert_after;
+            string t_delete_master = " delete from partsbook  where id=" + id + ";";
+            string t_delete_child = "  delete from partsbook_detail where pid=" + id + ";";
+            string t_delete = t_delete_child + t_delete_master;
             string sql = "select distinct  *  from partsbook  where id=" + id;
             string child_sql = "select distinct  *  from partsbook_detail where pid=" + id;
             string LogData = "";
@@ -382,7 +382,7 @@ namespace WorkShop_Services
                         ds.Tables[1].TableName = "Child";
                         LogData = JsonConvert.SerializeObject(ds, Formatting.Indented);//--------------For Log Updated Data 2019.10.27
                     }
-                    cm = new SqlCommand(t_insert, con, tran);
+                    cm = new SqlCommand(t_delete, con, tran);
                     if ((RowEffected = cm.ExecuteNonQuery()) > 0)
                     {
                         cm = NewLogCommand(vno, type, system_nm, users_nm, "Delete Entry", LogData, users, tran);
