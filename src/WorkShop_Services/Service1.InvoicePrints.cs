@@ -34,8 +34,8 @@ namespace WorkShop_Services
             }
 
 
-            string strachild = jInput["Child"].ToString();
-            System.Data.DataTable dt_Child = (System.Data.DataTable)JsonConvert.DeserializeObject(strachild, typeof(System.Data.DataTable));
+            string child_json = jInput["Child"].ToString();
+            System.Data.DataTable dt_Child = (System.Data.DataTable)JsonConvert.DeserializeObject(child_json, typeof(System.Data.DataTable));
             System.Data.DataTable dt_Ledger = (System.Data.DataTable)JsonConvert.DeserializeObject(jInput["Ledger"].ToString(), typeof(System.Data.DataTable));
 
             string user = jInput["User"].ToString();
@@ -50,7 +50,7 @@ namespace WorkShop_Services
 
 
 
-            int res = 0, i = 0, l = 0, leid = 0;
+            int res = 0, log_rows = 0, result = 0, ledger_entryno = 0;
             int inv = Convert.ToInt32(jInput["inv"].ToString());
             string json1 = "";
 
@@ -80,7 +80,7 @@ namespace WorkShop_Services
             string del = "Delete from " + Regex.Replace(Convert.ToString(jInput["Detail"]), @"[^\w.]", "") + " where key_fk=" + invoice_id + ";";
             string delL = "Delete from Ledger where type=@etype and ref=" + Convert.ToInt32(jInput["inv"].ToString()) + " and pidno=" + Convert.ToInt32(jInput["key"].ToString()) + ";";
             string delS = "Delete from stock where estatus=@etype and pidno=" + invoice_id + " and refno=" + Convert.ToInt32(jInput["inv"].ToString()) + ";";
-            string delallcae = del + delS + delL;
+            string delete_all = del + delS + delL;
 
 
             string remarks = jInput["remarks"].ToString().Trim();
@@ -95,7 +95,7 @@ namespace WorkShop_Services
                     {
                         cm = new SqlCommand("select top 1 isnull(entryno,0) from Ledger where type=@type and ref='" + inv + "' and pidno=" + invoice_id + " order by entryno desc;", con, transaction);
                         cm.Parameters.AddWithValue("type", type);
-                        leid = Convert.ToInt32(cm.ExecuteScalar());
+                        ledger_entryno = Convert.ToInt32(cm.ExecuteScalar());
 
                         cm = new SqlCommand(Master, con, transaction);
                         cm.Parameters.AddWithValue("key_pk", invoice_id);
@@ -132,7 +132,7 @@ namespace WorkShop_Services
                         if (res > 0)
                         {
 
-                            cm = new SqlCommand(delallcae, con, transaction);
+                            cm = new SqlCommand(delete_all, con, transaction);
                             cm.Parameters.AddWithValue("etype", type);
                             cm.ExecuteNonQuery();
 
@@ -237,7 +237,7 @@ namespace WorkShop_Services
                                     cm.Parameters["pidno"].Value = invoice_id;
                                     cm.Parameters["per"].Value = row["per"];
                                     cm.Parameters["posted"].Value = row["posted"];
-                                    cm.Parameters["entryno"].Value = (leid == 0 ? DBNull.Value : (object)leid);
+                                    cm.Parameters["entryno"].Value = (ledger_entryno == 0 ? DBNull.Value : (object)ledger_entryno);
                                     res = res + cm.ExecuteNonQuery();
                                 }
                             }
@@ -275,30 +275,30 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("s_user", sys);
                                 cm.Parameters.AddWithValue("l_user", user);
                                 cm.Parameters.AddWithValue("data", json1);
-                                i = cm.ExecuteNonQuery();
-                                if (i > 0)
+                                log_rows = cm.ExecuteNonQuery();
+                                if (log_rows > 0)
                                 {
                                     transaction.Commit();
                                     Update_Stock(dt_Child);
-                                    l = invoice_id;
+                                    result = invoice_id;
                                 }
                                 else
                                 {
                                     transaction.Rollback();
-                                    l = 0;
+                                    result = 0;
                                 }
                             }
                             else
                             {
                                 transaction.Rollback();
-                                l = 0;
+                                result = 0;
                             }
 
                         }
                         else
                         {
                             transaction.Rollback();
-                            l = 0;
+                            result = 0;
 
                         }
 
@@ -330,7 +330,7 @@ namespace WorkShop_Services
 
 
 
-            return l.ToString();
+            return result.ToString();
 
         }
 
@@ -423,13 +423,13 @@ namespace WorkShop_Services
             DataTable key_dt = (DataTable)JsonConvert.DeserializeObject(jInput["table_key"].ToString(), typeof(DataTable));
 
             string where = "";
-            int a = 0;
+            int count = 0;
             foreach (DataRow row in key_dt.Rows)
             {
-                if (a == 0)
+                if (count == 0)
                 {
                     where = where + " where sm.invoice_no=@key" + key_dt.Rows.IndexOf(row);
-                    a = 1;
+                    count = 1;
                 }
                 else
                 {
