@@ -21,9 +21,9 @@ namespace WorkShop_Services
             int RowEffected = 0, valid = 0, RowEffectedLog = 0, vno = Convert.ToInt32(json_Parse["vno"].ToString()), id = Convert.ToInt32(json_Parse["id"].ToString()); string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;
 
-            string t_insert_after = " delete from cash_book  where id=" + id + ";";
-            string t_insert_after1 = "  delete from cash_book_detail where pid=" + id + ";";
-            string t_insert = t_insert_after1 + t_insert_after;
+            string t_delete_master = " delete from cash_book  where id=" + id + ";";
+            string t_delete_child = "  delete from cash_book_detail where pid=" + id + ";";
+            string t_delete = t_delete_child + t_delete_master;
             string sql = "select distinct  *  from cash_book  where id=" + id;
             string child_sql = "select distinct  *  from cash_book_detail where pid=" + id;
             string LogData = "";
@@ -42,7 +42,7 @@ namespace WorkShop_Services
                         ds.Tables[1].TableName = "Child";
                         LogData = JsonConvert.SerializeObject(ds, Formatting.Indented);//--------------For Log Updated Data 2019.10.27
                     }
-                    cm = new SqlCommand(t_insert, con, tran);
+                    cm = new SqlCommand(t_delete, con, tran);
                     if ((RowEffected = cm.ExecuteNonQuery()) > 0)
                     {
                         cm = NewLogCommand(vno, type, system_nm, users_nm, "Delete Entry", LogData, users, tran);
@@ -77,7 +77,7 @@ namespace WorkShop_Services
         public string Voucher_CashBook_ByEntry(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            int id = Convert.ToInt32(json_Parse["id"].ToString()); string edate = EscapeSqlLiteral(Convert.ToString(json_Parse["edate"].ToString())), data = "", sql = "";
+            int id = Convert.ToInt32(json_Parse["id"].ToString()); string edate = EscapeSqlLiteral(json_Parse["edate"].ToString()), data = "", sql = "";
             if (id > 0)
             {
                 sql = " select * from cash_book where id=" + id + "; select cb.*,gj.gjno as invoice_no from  cash_book_detail cb  inner join General_Journal gj on gj.key_pk= cb.gjno  where pid=" + id + " and cb.gjno is not null order by sno;  select top 1 id from cash_book where id > " + id;
@@ -90,7 +90,7 @@ namespace WorkShop_Services
         public string Voucher_CashBook_ByDate(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            string edate = EscapeSqlLiteral(Convert.ToString(json_Parse["edate"].ToString())), data = "", sql;
+            string edate = EscapeSqlLiteral(json_Parse["edate"].ToString()), data = "", sql;
             sql = " select c.cash_in_hnd,gj.c_acode as code,gj.gjno,gj.key_pk,gj.prtclar,gj.dramt as debit,0 as credit from companysetup c  inner join General_Journal gj on c.cash_in_hnd=gj.d_acode  where cast(gj.date as date)='" + edate + "' and gj.key_pk not in(select gjno from cash_book_detail where gjno is not null) union all select c.cash_in_hnd,gj.d_acode,gj.gjno,gj.key_pk,gj.prtclar,0,gj.cramt from companysetup c  inner join General_Journal gj on c.cash_in_hnd=gj.c_acode  where cast(gj.date as date)='" + edate + "' and gj.key_pk not in(select gjno from cash_book_detail where gjno is not null) ";
             data = IList_GetTable(sql);
             return data;
@@ -110,7 +110,7 @@ namespace WorkShop_Services
         public string Voucher_CashBook_Valid(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            string id = EscapeSqlLiteral(Convert.ToString(json_Parse["id"].ToString())), data = "", sql = "";
+            string id = EscapeSqlLiteral(json_Parse["id"].ToString()), data = "", sql = "";
             sql = "select top 1 id  from cash_book where id>'" + id + "'";
             data = IList_ExecuteScalerValue_String(sql);
             return data;
@@ -132,7 +132,7 @@ namespace WorkShop_Services
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
             int index = Convert.ToInt32(json_Parse["index"].ToString());
-            string from = EscapeSqlLiteral(Convert.ToString(json_Parse["from"].ToString())), to = EscapeSqlLiteral(Convert.ToString(json_Parse["to"].ToString())), data = "", sql = "";
+            string from = EscapeSqlLiteral(json_Parse["from"].ToString()), to = EscapeSqlLiteral(json_Parse["to"].ToString()), data = "", sql = "";
              if (index == 0)
             {
                 sql = " select id,vno,edate,opening,debit,credit,closing from cash_book where  tally=1 order by id";
@@ -162,9 +162,9 @@ namespace WorkShop_Services
         public string Voucher_PartsBook_Insert(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, (typeof(DataTable)));
+            string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, typeof(DataTable));
             string users_nm = json_Parse["User"].ToString(), system_nm = json_Parse["System"].ToString(), users = json_Parse["UserId"].ToString(), type = "PB", edate = json_Parse["edate"].ToString();
-            int valid = 0, RowEffectedChild = 0, RowEffectedLog = 0, vno = 0, returns_id = 0; string msg = "";
+            int valid = 0, RowEffectedChild = 0, RowEffectedLog = 0, vno = 0, master_id = 0; string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;
             string t_insert = " insert into partsbook(vno,edate,users,tally) values ", t_insert_value = " (@vno,@edate,@users,@tally);select SCOPE_IDENTITY() as code; ";
             string insert = t_insert + t_insert_value;
@@ -175,14 +175,14 @@ namespace WorkShop_Services
                 {
                     con.Open(); tran = con.BeginTransaction();
                     cm = new SqlCommand(" select top 1 vno from partsbook order by vno desc;", con, tran);
-                    vno = (Convert.ToInt32(cm.ExecuteScalar())) + 1;
+                    vno = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     cm = new SqlCommand(insert, con, tran);
                     cm.Parameters.AddWithValue("vno", vno);
                     cm.Parameters.AddWithValue("edate", json_Parse["edate"].ToString());
                     cm.Parameters.AddWithValue("users", json_Parse["UserId"].ToString());
                     cm.Parameters.AddWithValue("tally", Convert.ToInt32(json_Parse["tally"].ToString()));
-                    returns_id = Convert.ToInt32(cm.ExecuteScalar());
-                    if (returns_id > 0)
+                    master_id = Convert.ToInt32(cm.ExecuteScalar());
+                    if (master_id > 0)
                     {
                         cm = new SqlCommand(t_insert_child, con, tran);
                         cm.Parameters.Add("key", SqlDbType.Int);
@@ -197,7 +197,7 @@ namespace WorkShop_Services
                         cm.Parameters.Add("remarks", SqlDbType.VarChar);
                         foreach (DataRow dr_ch in dt_chield.Rows)
                         {
-                            cm.Parameters["key"].Value = returns_id; cm.Parameters["sno"].Value = Convert.ToInt32(dr_ch["sno"]);
+                            cm.Parameters["key"].Value = master_id; cm.Parameters["sno"].Value = Convert.ToInt32(dr_ch["sno"]);
                             cm.Parameters["partno"].Value = Convert.ToString(dr_ch["partno"]); cm.Parameters["dscr"].Value = Convert.ToString(dr_ch["dscr"]);
                             cm.Parameters["qty"].Value = Convert.ToDecimal(dr_ch["qty"]); cm.Parameters["rate"].Value =Convert.ToDecimal(dr_ch["rate"]);
                             cm.Parameters["v_name"].Value =Convert.ToString(dr_ch["v_name"]);
@@ -232,7 +232,7 @@ namespace WorkShop_Services
         public string Voucher_PartsBook_Update(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, (typeof(DataTable)));
+            string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, typeof(DataTable));
             string users_nm = json_Parse["User"].ToString(), system_nm = json_Parse["System"].ToString(), users = json_Parse["UserId"].ToString(), type = "PB", edate = json_Parse["edate"].ToString();
             int RowEffected = 0, valid = 0, RowEffectedLog = 0, vno = Convert.ToInt32(json_Parse["vno"].ToString()), id = Convert.ToInt32(json_Parse["id"].ToString()); string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;
@@ -261,7 +261,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("id", id);
                     cm.Parameters.AddWithValue("edate", json_Parse["edate"].ToString());
                     cm.Parameters.AddWithValue("tally", Convert.ToInt32(json_Parse["tally"].ToString())); 
-                    RowEffected = Convert.ToInt32(cm.ExecuteNonQuery());
+                    RowEffected = cm.ExecuteNonQuery();
                     if (RowEffected > 0)
                     {
                         cm = new SqlCommand(child_delete, con, tran);
@@ -340,7 +340,7 @@ namespace WorkShop_Services
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
             int index = Convert.ToInt32(json_Parse["index"].ToString());
-            string from = EscapeSqlLiteral(Convert.ToString(json_Parse["from"].ToString())), to = EscapeSqlLiteral(Convert.ToString(json_Parse["to"].ToString())), data = "", sql = "", where = " where pb.tally=1";
+            string from = EscapeSqlLiteral(json_Parse["from"].ToString()), to = EscapeSqlLiteral(json_Parse["to"].ToString()), data = "", sql = "", where = " where pb.tally=1";
             if (from != "") { where += " and cast(pb.edate as date)>='" + from + "'"; }
             if (to != "") { where += " and cast(pb.edate as date)<='" + to + "'"; }
             if (index == 0)
@@ -362,9 +362,9 @@ namespace WorkShop_Services
             int RowEffected = 0, valid = 0, RowEffectedLog = 0, vno = Convert.ToInt32(json_Parse["vno"].ToString()), id = Convert.ToInt32(json_Parse["id"].ToString()); string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;
 
-            string t_insert_after = " delete from partsbook  where id=" + id + ";";
-            string t_insert_after1 = "  delete from partsbook_detail where pid=" + id + ";";
-            string t_insert = t_insert_after1 + t_insert_after;
+            string t_delete_master = " delete from partsbook  where id=" + id + ";";
+            string t_delete_child = "  delete from partsbook_detail where pid=" + id + ";";
+            string t_delete = t_delete_child + t_delete_master;
             string sql = "select distinct  *  from partsbook  where id=" + id;
             string child_sql = "select distinct  *  from partsbook_detail where pid=" + id;
             string LogData = "";
@@ -382,7 +382,7 @@ namespace WorkShop_Services
                         ds.Tables[1].TableName = "Child";
                         LogData = JsonConvert.SerializeObject(ds, Formatting.Indented);//--------------For Log Updated Data 2019.10.27
                     }
-                    cm = new SqlCommand(t_insert, con, tran);
+                    cm = new SqlCommand(t_delete, con, tran);
                     if ((RowEffected = cm.ExecuteNonQuery()) > 0)
                     {
                         cm = NewLogCommand(vno, type, system_nm, users_nm, "Delete Entry", LogData, users, tran);

@@ -24,12 +24,12 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            DataTable Child = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), (typeof(DataTable)));
-            DataTable Ledger = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable Child = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), typeof(DataTable));
+            DataTable Ledger = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Ledger"].ToString(), typeof(DataTable));
             #endregion
             #region//Common Declaration In Every Voucher
 
-            DataTable Party = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Party"].ToString(), (typeof(DataTable)));
+            DataTable Party = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Party"].ToString(), typeof(DataTable));
 
             String User = stuff["User"];
             String Computer = stuff["System"];
@@ -126,7 +126,7 @@ namespace WorkShop_Services
                 this.cm.Parameters.AddWithValue("remarks", stuff["remarks"].ToString());
                 this.cm.Parameters.AddWithValue("qty", stuff["qty"].ToString());
                 this.cm.Parameters.AddWithValue("gross", stuff["gross"].ToString());
-                Result = Convert.ToInt32(cm.ExecuteNonQuery()); // Header Master data Update            
+                Result = cm.ExecuteNonQuery(); // Header Master data Update            
                 #endregion
 
                 if (Result > 0)
@@ -171,7 +171,7 @@ namespace WorkShop_Services
                         this.cm.Parameters["qty"].Value = Convert.ToDecimal(dr["qty"]);
                         this.cm.Parameters["rate"].Value = Convert.ToDecimal(dr["rate"]);
                         this.cm.Parameters["disc"].Value = Convert.ToDecimal(dr["disc"]);
-                        this.cm.Parameters["disc_rate"].Value = Convert.ToDecimal(dr["disc_rate"]); ;
+                        this.cm.Parameters["disc_rate"].Value = Convert.ToDecimal(dr["disc_rate"]);
                         this.cm.Parameters["amount"].Value = Convert.ToDecimal(dr["amount"]);
                         this.cm.Parameters["inspect_id"].Value = Convert.ToInt32(stuff["inspect_id"].ToString());
                         this.cm.Parameters["edate"].Value = edate;
@@ -179,7 +179,7 @@ namespace WorkShop_Services
                         this.cm.Parameters["type"].Value = Voucher_Type;
                         this.cm.Parameters["rec"].Value = DBNull.Value;
                         this.cm.Parameters["iss"].Value = Convert.ToDecimal(dr["qty"]);
-                        this.cm.Parameters["amt"].Value = Convert.ToDecimal(Convert.ToDecimal(dr["qty"]) * Convert.ToDecimal(dr["rate"]));
+                        this.cm.Parameters["amt"].Value = Convert.ToDecimal(dr["qty"]) * Convert.ToDecimal(dr["rate"]);
                         this.cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
                         Result += cm.ExecuteNonQuery(); // Detail table Data Insert
 
@@ -200,7 +200,7 @@ namespace WorkShop_Services
                     {
                         this.cm.Parameters["key_fk"].Value = Key; // Foriegn key filed of master              
 
-                        this.cm.Parameters["acode"].Value = Convert.ToString(dr["acode"].ToString().Trim());
+                        this.cm.Parameters["acode"].Value = dr["acode"].ToString().Trim();
                         this.cm.Parameters["gross"].Value = Convert.ToDecimal(dr["gross"].ToString()).ToString("N0");
                         this.cm.Parameters["disc"].Value = Convert.ToDecimal(dr["disc"].ToString()).ToString("N0");
                         this.cm.Parameters["disc_per"].Value = Convert.ToDecimal(dr["disc_per"].ToString());
@@ -236,7 +236,7 @@ namespace WorkShop_Services
 
                             this.cm.Parameters["edate"].Value = dr["edate"];
                             this.cm.Parameters["desc"].Value = dr["description"] + (remarks == "" ? "" : "(" + remarks + ")");
-                            this.cm.Parameters["det"].Value = dr["details"] + (remarks == "" ? "" : "(" + remarks + ")"); ;
+                            this.cm.Parameters["det"].Value = dr["details"] + (remarks == "" ? "" : "(" + remarks + ")");
                             this.cm.Parameters["type"].Value = dr["type"];
                             this.cm.Parameters["ref"].Value = MasterKey;
                             this.cm.Parameters["mrd"].Value = dr["mrd"];
@@ -454,7 +454,7 @@ namespace WorkShop_Services
 
             #region//Query Statements
             string Query1 = " select sm.* from " + Table1 + " sm  ";
-            string Query2 = " select sd.* from " + Table2 + " sd  "; ;
+            string Query2 = " select sd.* from " + Table2 + " sd  ";
             string Query3 = " select  * from inspection_invoice_labour  ";
             string Query4 = " select im.* from inspection_master im inner join Inspection_Purchase_Return_Invoice_Master inv on inv.inspection_id=im.id ";
             string Query5 = " select im.*,ac.title from Inspection_Purchase_Return_Invoice_Detail_Party im inner join ac on ac.code = im.acode ";
@@ -500,7 +500,7 @@ namespace WorkShop_Services
                     {
                         filter = " and (";
                         filter1 = " and (";
-                        DataTable dt = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), (typeof(DataTable)));
+                        DataTable dt = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), typeof(DataTable));
                         foreach (DataRow dr in dt.Rows)
                         {
                             filter += " ac.code='" + dr[0].ToString().Replace("'", "''") + "' or";
@@ -558,11 +558,11 @@ namespace WorkShop_Services
 
             string databack = "";
 
-            string Url_Load = @" select title,code,iden from ac where type='Child'  order by title; select * from tools order by part_no ; " +
+            string query = @" select title,code,iden from ac where type='Child'  order by title; select * from tools order by part_no ; " +
                 " Select distinct  top 1 key_pk,invoice_no from " + System.Text.RegularExpressions.Regex.Replace(Convert.ToString(stuff["Master"]), @"[^\w.]", "") + " Order By Key_pk desc; " +
                 " select USERS,USERS_NAME from USERS where ISACTIVE=1 ORDER BY USERS_NAME; " +
                 " select count(key_pk) from " + System.Text.RegularExpressions.Regex.Replace(Convert.ToString(stuff["Master"]), @"[^\w.]", "") + "";
-            databack = IList_GetDataSet(Url_Load);
+            databack = IList_GetDataSet(query);
 
             return databack;
 
@@ -578,9 +578,9 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string Url_Load = " " +
+            string query = " " +
                 "  SELECT * FROM tools where part_no  like '%" + (partno ?? "").Replace("'", "''") + "%'";
-            return IList_GetTable(Url_Load);
+            return IList_GetTable(query);
 
         }
         #endregion
