@@ -257,7 +257,7 @@ namespace WorkShop_Services
         public string Load_Inspection_Purchase(string json)
         {
             JObject obj = JObject.Parse(json);
-            string token = Convert.ToString(obj["token"].ToString());
+            string token = obj["token"].ToString();
             if (token != app_key)
             {
                 return "404";
@@ -369,7 +369,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("gross", obj["gross"].ToString());
                             cm.Parameters.AddWithValue("inspect_id", obj["inspect_id"].ToString());
                             cm.Parameters.AddWithValue("ent_no", ent);
-                            st_ = Convert.ToInt32(cm.ExecuteNonQuery());
+                            st_ = cm.ExecuteNonQuery();
                         }
 
                         if (st_ > 0)
@@ -417,7 +417,7 @@ namespace WorkShop_Services
                                     cm.Parameters["type"].Value = typ;
                                     cm.Parameters["rec"].Value = Convert.ToDecimal(dr["qty"]);
                                     cm.Parameters["iss"].Value = DBNull.Value;
-                                    cm.Parameters["amt"].Value = Convert.ToDecimal(Convert.ToDecimal(dr["qty"]) * Convert.ToDecimal(dr["rate"]));
+                                    cm.Parameters["amt"].Value = Convert.ToDecimal(dr["qty"]) * Convert.ToDecimal(dr["rate"]);
 
                                     cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
                                     st_ = cm.ExecuteNonQuery();
@@ -437,7 +437,7 @@ namespace WorkShop_Services
                                 foreach (System.Data.DataRow dr in party.Rows)
                                 {
                                     cm.Parameters["key_fk"].Value = ky;
-                                    cm.Parameters["acode"].Value = Convert.ToString(dr["acode"].ToString());
+                                    cm.Parameters["acode"].Value = dr["acode"].ToString();
                                     cm.Parameters["gross"].Value = Convert.ToDecimal(dr["gross"].ToString()).ToString("N0");
                                     cm.Parameters["disc"].Value = Convert.ToDecimal(dr["disc"].ToString()).ToString("N0");
                                     cm.Parameters["disc_per"].Value = Convert.ToDecimal(dr["disc_per"].ToString());

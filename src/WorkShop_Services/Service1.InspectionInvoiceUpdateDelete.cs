@@ -22,7 +22,7 @@ namespace WorkShop_Services
 
             if (key != app_key)
             {
-                return 404.ToString();
+                return "404";
             }
             string str = jo["Child"].ToString();
             DataTable dt = (DataTable)JsonConvert.DeserializeObject(str, (typeof(DataTable)));
@@ -105,7 +105,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("total", jo["total"].ToString());
                         cm.Parameters.AddWithValue("qty", jo["qty"].ToString());
                         cm.Parameters.AddWithValue("inspection_id", inspeciton_id);
-                        result_child = Convert.ToInt32(cm.ExecuteNonQuery());
+                        result_child = cm.ExecuteNonQuery();
                     }
                     if (result_child > 0)
                     {
@@ -120,7 +120,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("charges", Convert.ToDecimal(jo["insp_charges"].ToString()).ToString());
                             cm.Parameters.AddWithValue("paid", Convert.ToDecimal(jo["insp_paid"].ToString()).ToString());
                             cm.Parameters.AddWithValue("balance", Convert.ToDecimal(jo["insp_balance"].ToString()).ToString());
-                            result_child = Convert.ToInt32(cm.ExecuteNonQuery());
+                            result_child = cm.ExecuteNonQuery();
                         }
                         using (cm = new SqlCommand(child_Sql + ";" + insert_Stock, con, transaction))
                         {
@@ -180,7 +180,7 @@ namespace WorkShop_Services
                                 cm.Parameters["disc_p"].Value = Convert.ToDecimal(jo["disc_per"].ToString());
                                 cm.Parameters["disc"].Value = Convert.ToDecimal(jo["disc_per"].ToString()) * Convert.ToDecimal(row["amount"]) / 100;
                                 cm.Parameters["net_amount"].Value = Math.Round(Convert.ToDecimal(row["amount"]) - Convert.ToDecimal(jo["disc_per"].ToString()) * Convert.ToDecimal(row["amount"]) / 100, 2);
-                                cm.Parameters["acode"].Value = Convert.ToString(jo["debit"].ToString());
+                                cm.Parameters["acode"].Value = jo["debit"].ToString();
                                 result_child = cm.ExecuteNonQuery();
                             }
                         }
@@ -328,7 +328,7 @@ namespace WorkShop_Services
 
             if (key != app_key)
             {
-                return 404.ToString();
+                return "404";
             }
 
             string user = jo["User"].ToString();

@@ -91,7 +91,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("total_labour_per", Convert.ToDecimal(jsonObj["labour_per"].ToString()));
                         cm.Parameters.AddWithValue("total_labour", Convert.ToDecimal(jsonObj["labour"].ToString()));
                       
-                        z = Convert.ToInt32(cm.ExecuteNonQuery());
+                        z = cm.ExecuteNonQuery();
                     }
 
                     if (z > 0)
@@ -152,9 +152,9 @@ namespace WorkShop_Services
                                 cm.Parameters["itype"].Value = Convert.ToString(DR["itype"]);
                                 cm.Parameters["cat_id"].Value = Convert.ToInt32(DR["category"].ToString()) == 0 ? (object)DBNull.Value : Convert.ToInt32(DR["category"].ToString());
                                 cm.Parameters["approved_by"].Value = Convert.ToInt32(DR["approved_by"].ToString()) == 0 ? (object)DBNull.Value : Convert.ToInt32(DR["approved_by"].ToString());
-                                cm.Parameters["approved_date"].Value = Convert.ToString(DR["approved_date"].ToString().Trim()) == "" ? (object)DBNull.Value : Convert.ToString(DR["approved_date"].ToString());
+                                cm.Parameters["approved_date"].Value = DR["approved_date"].ToString().Trim() == "" ? (object)DBNull.Value : DR["approved_date"].ToString();
                                 cm.Parameters["req_by"].Value = Convert.ToInt32(DR["req_by"].ToString()) == 0 ? (object)DBNull.Value : Convert.ToInt32(DR["req_by"].ToString());
-                                cm.Parameters["req_date"].Value = Convert.ToString(DR["req_date"].ToString()) == "" ? (object)DBNull.Value : Convert.ToString(DR["req_date"].ToString());
+                                cm.Parameters["req_date"].Value = DR["req_date"].ToString() == "" ? (object)DBNull.Value : DR["req_date"].ToString();
                                 
                                 z = cm.ExecuteNonQuery();                           
 
@@ -435,12 +435,12 @@ namespace WorkShop_Services
         public string LoadPendingInspection(string json)
         {
             JObject jsonObj = JObject.Parse(json);
-            string ServiceToken = System.Convert.ToString(jsonObj["token"].ToString());
+            string ServiceToken = jsonObj["token"].ToString();
             if (ServiceToken != app_key)
             {
                 return "404";
             }
-            string type = Convert.ToString(jsonObj["type"].ToString());
+            string type = jsonObj["type"].ToString();
             string mStr = "";
             string mQry = "";
             
@@ -488,7 +488,7 @@ namespace WorkShop_Services
         public string LoadInspectionInvoice(string json)
         {
             JObject jsonObj = JObject.Parse(json);
-            string ServiceToken = System.Convert.ToString(jsonObj["token"].ToString());
+            string ServiceToken = jsonObj["token"].ToString();
             int inspec_id = Convert.ToInt32(jsonObj["insp_id"].ToString());
             if (ServiceToken != app_key)
             {

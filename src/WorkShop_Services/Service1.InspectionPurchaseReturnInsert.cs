@@ -108,7 +108,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("ent_no", entryNo);
 
                         // master
-                        L = Convert.ToInt32(cm.ExecuteNonQuery());
+                        L = cm.ExecuteNonQuery();
                     }
 
 
@@ -157,7 +157,7 @@ namespace WorkShop_Services
                                 cm.Parameters["type"].Value = Type;
                                 cm.Parameters["rec"].Value = DBNull.Value;
                                 cm.Parameters["iss"].Value = Convert.ToDecimal(row["qty"]);
-                                cm.Parameters["amt"].Value = Convert.ToDecimal(Convert.ToDecimal(row["qty"]) * Convert.ToDecimal(row["rate"]));
+                                cm.Parameters["amt"].Value = Convert.ToDecimal(row["qty"]) * Convert.ToDecimal(row["rate"]);
                                 cm.Parameters["acode"].Value = Convert.ToString(row["acode"]);
                                 // Detail
 
@@ -180,7 +180,7 @@ namespace WorkShop_Services
                             {
 
                                 cm.Parameters["key_fk"].Value = ids;
-                                cm.Parameters["acode"].Value = Convert.ToString(row["acode"].ToString());
+                                cm.Parameters["acode"].Value = row["acode"].ToString();
                                 cm.Parameters["gross"].Value = Convert.ToDecimal(row["gross"].ToString()).ToString("N0");
                                 cm.Parameters["disc"].Value = Convert.ToDecimal(row["disc"].ToString()).ToString("N0");
                                 cm.Parameters["disc_per"].Value = Convert.ToDecimal(row["disc_per"].ToString());

@@ -87,7 +87,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("remarks", data["remarks"].ToString());
                     cm.Parameters.AddWithValue("qty", data["qty"].ToString());
                     cm.Parameters.AddWithValue("gross", data["gross"].ToString());                    
-                    inv_sav = Convert.ToInt32(cm.ExecuteNonQuery());
+                    inv_sav = cm.ExecuteNonQuery();
                     if (inv_sav > 0)
                     {
                         cm = new SqlCommand(delete_queries, this.con, Tran);
@@ -134,7 +134,7 @@ namespace WorkShop_Services
                             cm.Parameters["type"].Value = type;
                             cm.Parameters["rec"].Value = Convert.ToDecimal(row["qty"]);
                             cm.Parameters["iss"].Value = DBNull.Value;
-                            cm.Parameters["amt"].Value = Convert.ToDecimal(Convert.ToDecimal(row["qty"]) * Convert.ToDecimal(row["rate"]));
+                            cm.Parameters["amt"].Value = Convert.ToDecimal(row["qty"]) * Convert.ToDecimal(row["rate"]);
                             cm.Parameters["acode"].Value = Convert.ToString(row["acode"]); //IN Stock Table acode means CUstomer COde
                             inv_sav = inv_sav + cm.ExecuteNonQuery();
                         }
@@ -150,7 +150,7 @@ namespace WorkShop_Services
                         foreach (DataRow row in Pt.Rows)
                         {
                             cm.Parameters["key_fk"].Value = key_pk;
-                            cm.Parameters["acode"].Value = Convert.ToString(row["acode"].ToString().Trim());
+                            cm.Parameters["acode"].Value = row["acode"].ToString().Trim();
                             cm.Parameters["gross"].Value = Convert.ToDecimal(row["gross"].ToString()).ToString("N0");
                             cm.Parameters["disc"].Value = Convert.ToDecimal(row["disc"].ToString()).ToString("N0");
                             cm.Parameters["disc_per"].Value = Convert.ToDecimal(row["disc_per"].ToString());
@@ -441,7 +441,7 @@ namespace WorkShop_Services
         public string Load_Inspection_Return_Purchase(string json)
         {
             JObject data = JObject.Parse(json);
-            string return_key = Convert.ToString((data["token"].ToString()));
+            string return_key = data["token"].ToString();
 
             if (return_key != this.app_key)
             {

@@ -227,7 +227,7 @@ namespace WorkShop_Services
                              " inner join ac ac2 on ac2.code=im.acode  " +
                              " inner join ac on ac.code = gj.d_acode  " +
                              " inner join ac ac1 on ac1.code = gj.c_acode  " +
-                             " where im.chasis_no='" + SqlLiteral(Convert.ToString(jObj["vn_number"].ToString().Trim())) + "';";
+                             " where im.chasis_no='" + SqlLiteral(jObj["vn_number"].ToString().Trim()) + "';";
                 }
                 return IList_GetDataSet(sql);
             }
@@ -369,7 +369,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("closing", jObj["closing"].ToString());
                             cm.Parameters.AddWithValue("users", jObj["UserId"].ToString());
                             cm.Parameters.AddWithValue("tally", Convert.ToInt32(jObj["tally"].ToString()));
-                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+                            result = cm.ExecuteNonQuery();
 
 
                         }
@@ -529,7 +529,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("credit", jObj["credit"].ToString());
                             cm.Parameters.AddWithValue("closing", jObj["closing"].ToString());
                             cm.Parameters.AddWithValue("tally", Convert.ToInt32(jObj["tally"].ToString()));
-                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+                            result = cm.ExecuteNonQuery();
 
 
                         }

@@ -269,20 +269,20 @@ namespace WorkShop_Services
                 return 404;
             }
             int vcode = jargs["id"].ToString().Trim() == "" ? 0 : Convert.ToInt32(jargs["id"].ToString());
-            string vin = Convert.ToString(jargs["vin"].ToString()).Replace("'", "''");
-            string maker = Convert.ToString(jargs["maker"].ToString()).Replace("'", "''");
-            string model = Convert.ToString(jargs["model"].ToString()).Replace("'", "''");
-            string colour = Convert.ToString(jargs["colour"].ToString()).Replace("'", "''");
-            string mileage = Convert.ToString(jargs["mileage"].ToString());
-            string fuel_type = Convert.ToString(jargs["fuel_type"].ToString()).Replace("'", "''");
-            string year = Convert.ToString(jargs["year"].ToString());
-            string engno = Convert.ToString(jargs["engno"].ToString()).Replace("'", "''");
-            string regno = Convert.ToString(jargs["regno"].ToString()).Replace("'", "''");
-            string customer = Convert.ToString(jargs["customer"].ToString()).Replace("'", "''");
-            string phone = Convert.ToString(jargs["phone"].ToString()).Replace("'", "''");
-            string mobile = Convert.ToString(jargs["mobile"].ToString()).Replace("'", "''");
-            string address = Convert.ToString(jargs["address"].ToString()).Replace("'", "''");
-            string trans = Convert.ToString(jargs["trans"].ToString()).Replace("'", "''");
+            string vin = jargs["vin"].ToString().Replace("'", "''");
+            string maker = jargs["maker"].ToString().Replace("'", "''");
+            string model = jargs["model"].ToString().Replace("'", "''");
+            string colour = jargs["colour"].ToString().Replace("'", "''");
+            string mileage = jargs["mileage"].ToString();
+            string fuel_type = jargs["fuel_type"].ToString().Replace("'", "''");
+            string year = jargs["year"].ToString();
+            string engno = jargs["engno"].ToString().Replace("'", "''");
+            string regno = jargs["regno"].ToString().Replace("'", "''");
+            string customer = jargs["customer"].ToString().Replace("'", "''");
+            string phone = jargs["phone"].ToString().Replace("'", "''");
+            string mobile = jargs["mobile"].ToString().Replace("'", "''");
+            string address = jargs["address"].ToString().Replace("'", "''");
+            string trans = jargs["trans"].ToString().Replace("'", "''");
             string edate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             int num = 0;
             if (vcode == 0)
@@ -426,7 +426,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("total_profit", Convert.ToDecimal(jargs["profit"].ToString()));
                     cm.Parameters.AddWithValue("gross", Convert.ToDecimal(jargs["gross"].ToString()));
                     cm.Parameters.AddWithValue("disc", Convert.ToDecimal(jargs["disc_amt"].ToString()));
-                    cm.Parameters.AddWithValue("dscr_p", Convert.ToDecimal(Convert.ToDecimal(jargs["disc_per"].ToString())));
+                    cm.Parameters.AddWithValue("dscr_p", Convert.ToDecimal(jargs["disc_per"].ToString()));
                     cm.Parameters.AddWithValue("expense", Convert.ToDecimal(jargs["freight"].ToString()));
                     cm.Parameters.AddWithValue("courier", Convert.ToDecimal(jargs["courier"].ToString()));
                     cm.Parameters.AddWithValue("net", Convert.ToDecimal(jargs["net_amt"].ToString()));
@@ -441,7 +441,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("total_labour_per", Convert.ToDecimal(jargs["labour_per"].ToString()));
                     cm.Parameters.AddWithValue("total_labour", Convert.ToDecimal(jargs["labour"].ToString()));
 
-                    Status = Convert.ToInt32(cm.ExecuteNonQuery());
+                    Status = cm.ExecuteNonQuery();
                     if (Status > 0)
                     {
                         cm = new SqlCommand(Qry1, con, tr);
@@ -494,9 +494,9 @@ namespace WorkShop_Services
                             cm.Parameters["itype"].Value = Convert.ToString(dr["itype"]);
                             cm.Parameters["cat_id"].Value = Convert.ToInt32(dr["category"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["category"].ToString());
                             cm.Parameters["approved_by"].Value = Convert.ToInt32(dr["approved_by"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["approved_by"].ToString());
-                            cm.Parameters["approved_date"].Value = (Convert.ToString(dr["approved_date"].ToString().Trim())) == "" ? (object)DBNull.Value : Convert.ToString(dr["approved_date"].ToString());
+                            cm.Parameters["approved_date"].Value = dr["approved_date"].ToString().Trim() == "" ? (object)DBNull.Value : dr["approved_date"].ToString();
                             cm.Parameters["req_by"].Value = Convert.ToInt32(dr["req_by"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["req_by"].ToString());
-                            cm.Parameters["req_date"].Value = (Convert.ToString(dr["req_date"].ToString())) == "" ? (object)DBNull.Value : Convert.ToString(dr["req_date"].ToString());
+                            cm.Parameters["req_date"].Value = dr["req_date"].ToString() == "" ? (object)DBNull.Value : dr["req_date"].ToString();
                             Status = cm.ExecuteNonQuery();
                         }
                         if (Status > 0)

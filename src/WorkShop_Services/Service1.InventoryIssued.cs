@@ -278,7 +278,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("remarks", sett["remarks"].ToString());
                         cm.Parameters.AddWithValue("employee", sett["employee"].ToString());
                         emp = Convert.ToInt32(sett["employee"].ToString());
-                        result = Convert.ToInt32(cm.ExecuteNonQuery());
+                        result = cm.ExecuteNonQuery();
                     }
                     if (result > 0)
                     {

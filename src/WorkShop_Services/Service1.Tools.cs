@@ -107,7 +107,7 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("total", jdata["total"].ToString());
                     cm.Parameters.AddWithValue("qty", jdata["qty"].ToString());
 
-                    k2 = Convert.ToInt32(cm.ExecuteNonQuery());
+                    k2 = cm.ExecuteNonQuery();
                     if (k2 > 0)
                     {
                         cm = new SqlCommand(finalsql, con, tr);
