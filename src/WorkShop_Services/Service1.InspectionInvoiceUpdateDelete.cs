@@ -25,9 +25,9 @@ namespace WorkShop_Services
                 return "404";
             }
             string str = jo["Child"].ToString();
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(str, (typeof(DataTable)));
-            DataTable Ledger_dt = (DataTable)JsonConvert.DeserializeObject(jo["Ledger"].ToString(), (typeof(DataTable)));
-            DataTable labour_dt = (DataTable)JsonConvert.DeserializeObject(jo["labour_table"].ToString(), (typeof(DataTable)));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(str, typeof(DataTable));
+            DataTable Ledger_dt = (DataTable)JsonConvert.DeserializeObject(jo["Ledger"].ToString(), typeof(DataTable));
+            DataTable labour_dt = (DataTable)JsonConvert.DeserializeObject(jo["labour_table"].ToString(), typeof(DataTable));
 
             int inspeciton_id = Convert.ToInt32(jo["inspec_id"].ToString());
             string user = jo["User"].ToString();

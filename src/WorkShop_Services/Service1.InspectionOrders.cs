@@ -21,7 +21,7 @@ namespace WorkShop_Services
                 return "404";
             }
             string data = jsonObj["Child"].ToString();
-            DataTable child = (DataTable)JsonConvert.DeserializeObject(data, (typeof(DataTable)));
+            DataTable child = (DataTable)JsonConvert.DeserializeObject(data, typeof(DataTable));
             string s_User = jsonObj["User"].ToString();
             string s_System = jsonObj["System"].ToString();
             string UserId = jsonObj["UserId"].ToString();
@@ -329,7 +329,7 @@ namespace WorkShop_Services
                 if (jsonObj["Child"] != null)
                 {
                     string data = jsonObj["Child"].ToString();
-                    DataTable PC = (DataTable)JsonConvert.DeserializeObject(data, (typeof(DataTable)));
+                    DataTable PC = (DataTable)JsonConvert.DeserializeObject(data, typeof(DataTable));
                     if (PC.Rows.Count > 0)
                     {
                         filter = " and (";

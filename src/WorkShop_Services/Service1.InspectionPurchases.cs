@@ -21,9 +21,9 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            DataTable Ch = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), (typeof(DataTable)));
-            DataTable LD = (DataTable)JsonConvert.DeserializeObject(data["Ledger"].ToString(), (typeof(DataTable)));
-            DataTable Pt = (DataTable)JsonConvert.DeserializeObject(data["Party"].ToString(), (typeof(DataTable)));
+            DataTable Ch = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), typeof(DataTable));
+            DataTable LD = (DataTable)JsonConvert.DeserializeObject(data["Ledger"].ToString(), typeof(DataTable));
+            DataTable Pt = (DataTable)JsonConvert.DeserializeObject(data["Party"].ToString(), typeof(DataTable));
             string session = data["User"].ToString();
             string compname = data["System"].ToString();
 
@@ -94,7 +94,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("type", type);
                         cm.ExecuteNonQuery();
 
-                        cm = new SqlCommand((invoice_sql + ";" + stock_inv_sql), this.con, Tran);
+                        cm = new SqlCommand(invoice_sql + ";" + stock_inv_sql, this.con, Tran);
                         cm.Parameters.Add("key", System.Data.SqlDbType.Int);
                         cm.Parameters.Add("acode", System.Data.SqlDbType.VarChar);
                         cm.Parameters.Add("c_code", System.Data.SqlDbType.VarChar);
@@ -402,7 +402,7 @@ namespace WorkShop_Services
                     {
                         params1 = " and (";
                         params2 = " and (";
-                        DataTable Ch = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), (typeof(DataTable)));
+                        DataTable Ch = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), typeof(DataTable));
                         foreach (DataRow row in Ch.Rows)
                         {
                             params1 = params1 + " ac.code='" + row[0].ToString().Replace("'", "''") + "' or";

@@ -317,7 +317,7 @@ namespace WorkShop_Services
             {
 
                 string ch = jObj["Child"].ToString();
-                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(ch, (typeof(DataTable)));
+                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(ch, typeof(DataTable));
                 //# json------------Log_Entry-----------
                 String users = jObj["User"].ToString();
                 String sys = jObj["System"].ToString();
@@ -472,7 +472,7 @@ namespace WorkShop_Services
             else
             {
                 string ch = jObj["Child"].ToString();
-                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(ch, (typeof(DataTable)));
+                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(ch, typeof(DataTable));
                 //# json------------Log_Entry-----------
                 String users = jObj["User"].ToString();
                 String sys = jObj["System"].ToString();

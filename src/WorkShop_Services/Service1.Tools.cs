@@ -21,8 +21,8 @@ namespace WorkShop_Services
             }
 
             string pr = jdata["Child"].ToString();
-            DataTable pr1 = (DataTable)JsonConvert.DeserializeObject(pr, (typeof(DataTable)));
-            DataTable pr2 = (DataTable)JsonConvert.DeserializeObject(jdata["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable pr1 = (DataTable)JsonConvert.DeserializeObject(pr, typeof(DataTable));
+            DataTable pr2 = (DataTable)JsonConvert.DeserializeObject(jdata["Ledger"].ToString(), typeof(DataTable));
 
             string User = jdata["User"].ToString(), UserId = jdata["UserId"].ToString(), System = jdata["System"].ToString();
             int actkey = Convert.ToInt32(jdata["key"].ToString());
