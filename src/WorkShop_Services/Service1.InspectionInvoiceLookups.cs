@@ -23,8 +23,8 @@ namespace WorkShop_Services
         public string Get_Inspection_Pending_Orders(string json)
         {
             JObject obj = JObject.Parse(json);
-            string jk = obj["token"].ToString().Trim();
-            if (jk != app_key)
+            string token = obj["token"].ToString().Trim();
+            if (token != app_key)
             {
                 return "404";
             }
@@ -78,8 +78,8 @@ namespace WorkShop_Services
         public string Get_Inspection_Pending_PartNo(string json)
         {
             JObject obj = JObject.Parse(json);
-            string jk = obj["token"].ToString().Trim();
-            if (jk != app_key)
+            string token = obj["token"].ToString().Trim();
+            if (token != app_key)
             {
                 return "404";
             }
@@ -115,8 +115,8 @@ namespace WorkShop_Services
         public string Get_Inspection_Pending_Refresh(string json)
         {
             JObject obj = JObject.Parse(json);
-            string jk = obj["token"].ToString().Trim();
-            if (jk != app_key)
+            string token = obj["token"].ToString().Trim();
+            if (token != app_key)
             {
                 return "404";
             }
@@ -141,8 +141,8 @@ namespace WorkShop_Services
         public string Inspection_Print1(string json)
         {
             JObject obj = JObject.Parse(json);
-            string jk = obj["token"].ToString().Trim();
-            if (jk != app_key)
+            string token = obj["token"].ToString().Trim();
+            if (token != app_key)
             {
                 return "404";
             }
@@ -172,8 +172,8 @@ namespace WorkShop_Services
         public string Get_Inspection_Invoice(string json)
         {
             JObject obj = JObject.Parse(json);
-            string jk = obj["token"].ToString().Trim();
-            if (jk != app_key)
+            string token = obj["token"].ToString().Trim();
+            if (token != app_key)
             {
                 return "404";
             }
@@ -217,8 +217,8 @@ namespace WorkShop_Services
         public string Find_Inspection_Invoice(string json)
         {
             JObject obj = JObject.Parse(json);
-            string jk = obj["token"].ToString().Trim();
-            if (jk != app_key)
+            string token = obj["token"].ToString().Trim();
+            if (token != app_key)
             {
                 return "404";
             }
@@ -305,12 +305,12 @@ namespace WorkShop_Services
                 System.Data.DataTable led = (System.Data.DataTable)JsonConvert.DeserializeObject(obj["Ledger"].ToString(), typeof(System.Data.DataTable));
                 System.Data.DataTable party = (System.Data.DataTable)JsonConvert.DeserializeObject(obj["Party"].ToString(), typeof(System.Data.DataTable));
                 string usr = obj["User"].ToString();
-                string log = obj["System"].ToString();
+                string system = obj["System"].ToString();
                 string usri = obj["UserId"].ToString();
                 string typ = obj["Type"].ToString();
                 string entry_date = obj["edate"].ToString();
-                int stts = 0, n = 0, st_ = 0;
-                int no = 0, ky=0, ent=0;
+                int result = 0, log_rows = 0, rows = 0;
+                int invoice_no = 0, key_pk=0, ent=0;
                 string msg = "";
                 System.Data.DataSet dataSet = new System.Data.DataSet();
                 SqlTransaction transaction = null;
@@ -319,8 +319,8 @@ namespace WorkShop_Services
                 string s_query = " insert into " + master + "(key_pk,clkdate,date,invoice_no,prtclar," +
                     "citmno,userno,amtgrs,inspection_id,ent_no) values ";
                 string v_query = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@users,@gross,@inspect_id,@ent_no); ";
-                string y_query = s_query + v_query;
-                string c_query = " insert into " + detail + "(key_fk,acode,c_code,acitno,prtno,bn," +
+                string master_query = s_query + v_query;
+                string detail_query = " insert into " + detail + "(key_fk,acode,c_code,acitno,prtno,bn," +
                     "invdesc,qty,rate,disc,disc_rate,amount,inspection_id) values " +
                     " (@key,@acode,@c_code,@item,@partno,@brand,@desc,@qty,@rate,@disc,@disc_rate,@amount,@inspect_id); Select Scope_identity() as code;";
                 string s_query_party = " Insert into Inspection_Purchase_Invoice_Detail_Party" +
@@ -351,30 +351,30 @@ namespace WorkShop_Services
                         }
                         using (cm = new SqlCommand(" select top 1 invoice_no from " + master + " order by invoice_no desc;", con, transaction))
                         {
-                            no = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                            invoice_no = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                         }
                         using (cm = new SqlCommand(" select top 1 key_pk from " + master + " order by key_pk desc;", con, transaction))
                         {
-                            ky = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                            key_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                         }
-                        using (cm = new SqlCommand(y_query, con, transaction))
+                        using (cm = new SqlCommand(master_query, con, transaction))
                         {
-                            cm.Parameters.AddWithValue("key_pk", ky);
+                            cm.Parameters.AddWithValue("key_pk", key_pk);
                             cm.Parameters.AddWithValue("users", obj["UserId"].ToString());
                             cm.Parameters.AddWithValue("edate", obj["edate"].ToString());
                             cm.Parameters.AddWithValue("date", obj["edate"].ToString());
-                            cm.Parameters.AddWithValue("invoice", no);
+                            cm.Parameters.AddWithValue("invoice", invoice_no);
                             cm.Parameters.AddWithValue("remarks", obj["remarks"].ToString());
                             cm.Parameters.AddWithValue("qty", obj["qty"].ToString());
                             cm.Parameters.AddWithValue("gross", obj["gross"].ToString());
                             cm.Parameters.AddWithValue("inspect_id", obj["inspect_id"].ToString());
                             cm.Parameters.AddWithValue("ent_no", ent);
-                            st_ = cm.ExecuteNonQuery();
+                            rows = cm.ExecuteNonQuery();
                         }
 
-                        if (st_ > 0)
+                        if (rows > 0)
                         {
-                            using (cm = new SqlCommand(c_query + ";" + s_query_stk, con, transaction))
+                            using (cm = new SqlCommand(detail_query + ";" + s_query_stk, con, transaction))
                             {
                                 cm.Parameters.Add("key", SqlDbType.Int);
                                 cm.Parameters.Add("acode", SqlDbType.VarChar);
@@ -398,7 +398,7 @@ namespace WorkShop_Services
                                 cm.Parameters.Add("amt", SqlDbType.Decimal);
                                 foreach (System.Data.DataRow dr in det.Rows)
                                 {
-                                    cm.Parameters["key"].Value = ky;
+                                    cm.Parameters["key"].Value = key_pk;
                                     cm.Parameters["item"].Value = Convert.ToInt32(dr["item"]) == 0 ? (object)DBNull.Value : Convert.ToInt32(dr["item"]);
                                     cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
                                     cm.Parameters["c_code"].Value = Convert.ToString(obj["credit"]);
@@ -413,20 +413,20 @@ namespace WorkShop_Services
                                     cm.Parameters["inspect_id"].Value = Convert.ToInt32(obj["inspect_id"].ToString());
 
                                     cm.Parameters["edate"].Value = entry_date;
-                                    cm.Parameters["refno"].Value = no;
+                                    cm.Parameters["refno"].Value = invoice_no;
                                     cm.Parameters["type"].Value = typ;
                                     cm.Parameters["rec"].Value = Convert.ToDecimal(dr["qty"]);
                                     cm.Parameters["iss"].Value = DBNull.Value;
                                     cm.Parameters["amt"].Value = Convert.ToDecimal(dr["qty"]) * Convert.ToDecimal(dr["rate"]);
 
                                     cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
-                                    st_ = cm.ExecuteNonQuery();
+                                    rows = cm.ExecuteNonQuery();
                                 }
                             }
 
                             using (cm = new SqlCommand(s_query_party, con, transaction))
                             {
-                                st_ = 0;
+                                rows = 0;
                                 cm.Parameters.Add("key_fk", SqlDbType.Int);
                                 cm.Parameters.Add("acode", SqlDbType.VarChar);
                                 cm.Parameters.Add("gross", SqlDbType.Decimal);
@@ -436,16 +436,16 @@ namespace WorkShop_Services
 
                                 foreach (System.Data.DataRow dr in party.Rows)
                                 {
-                                    cm.Parameters["key_fk"].Value = ky;
+                                    cm.Parameters["key_fk"].Value = key_pk;
                                     cm.Parameters["acode"].Value = dr["acode"].ToString();
                                     cm.Parameters["gross"].Value = Convert.ToDecimal(dr["gross"].ToString()).ToString("N0");
                                     cm.Parameters["disc"].Value = Convert.ToDecimal(dr["disc"].ToString()).ToString("N0");
                                     cm.Parameters["disc_per"].Value = Convert.ToDecimal(dr["disc_per"].ToString());
                                     cm.Parameters["net_amount"].Value = Convert.ToDecimal(dr["net_amount"].ToString()).ToString("N0");
-                                    st_ = cm.ExecuteNonQuery();
+                                    rows = cm.ExecuteNonQuery();
                                 }
                             }
-                            if (st_ > 0)
+                            if (rows > 0)
                             {
                                 using (cm = new SqlCommand(s_query_led, con, transaction))
                                 {
@@ -471,62 +471,62 @@ namespace WorkShop_Services
                                         cm.Parameters["desc"].Value = dr["description"] + (remarks == "" ? "" : "(" + remarks + ")");
                                         cm.Parameters["det"].Value = dr["details"] + (remarks == "" ? "" : "(" + remarks + ")");
                                         cm.Parameters["type"].Value = dr["type"];
-                                        cm.Parameters["ref"].Value = no;
+                                        cm.Parameters["ref"].Value = invoice_no;
                                         cm.Parameters["mrd"].Value = dr["mrd"];
                                         cm.Parameters["d_acode"].Value = dr["d_acode"].ToString().Trim();
                                         cm.Parameters["d_amt"].Value = Convert.ToDecimal(dr["d_amt"]);
                                         cm.Parameters["c_acode"].Value = dr["c_acode"].ToString().Trim();
                                         cm.Parameters["c_amt"].Value = Convert.ToDecimal(dr["c_amt"]);
-                                        cm.Parameters["pidno"].Value = ky;
+                                        cm.Parameters["pidno"].Value = key_pk;
                                         cm.Parameters["per"].Value = dr["per"];
                                         cm.Parameters["posted"].Value = dr["posted"];
                                         cm.Parameters["entryno"].Value = ent;
-                                        st_ += cm.ExecuteNonQuery();
+                                        rows += cm.ExecuteNonQuery();
 
 
                                     }
                                 }
-                                if (st_ > 0)
+                                if (rows > 0)
                                 {
                                     using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(@log_entry,@log_type,@log_date,@s_user,@l_user,'New Entry','',@users_id)", con, transaction))
                                     {
-                                        cm.Parameters.AddWithValue("log_entry", no);
+                                        cm.Parameters.AddWithValue("log_entry", invoice_no);
                                         cm.Parameters.AddWithValue("log_type", typ);
                                         cm.Parameters.AddWithValue("log_date", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                                        cm.Parameters.AddWithValue("s_user", log);
+                                        cm.Parameters.AddWithValue("s_user", system);
                                         cm.Parameters.AddWithValue("l_user", usr);
                                         cm.Parameters.AddWithValue("users_id", usri);
-                                        n = cm.ExecuteNonQuery();
+                                        log_rows = cm.ExecuteNonQuery();
                                     }
-                                    if (n > 0)
+                                    if (log_rows > 0)
                                     {
                                         transaction.Commit();
-                                        stts = no;
+                                        result = invoice_no;
                                     }
                                     else
                                     {
-                                        transaction.Rollback(); stts = 0;
+                                        transaction.Rollback(); result = 0;
                                     }
                                 }
                                 else
                                 {
-                                    transaction.Rollback(); stts = 0;
+                                    transaction.Rollback(); result = 0;
                                 }
                             }
                             else
                             {
-                                transaction.Rollback(); stts = 0;
+                                transaction.Rollback(); result = 0;
                             }
                         }
                         else
                         {
-                            transaction.Rollback(); stts = 0;
+                            transaction.Rollback(); result = 0;
                         }
                     }
                 }
-                catch (SqlException invale)
+                catch (SqlException ex)
                 {
-                    excp(invale.Message); msg = invale.Message;
+                    excp(ex.Message); msg = ex.Message;
                 }
                 finally
                 {
@@ -535,7 +535,7 @@ namespace WorkShop_Services
                         con.Close();
                     }
                 }
-                return stts.ToString();
+                return result.ToString();
             }
         }
         #endregion
