@@ -30,41 +30,41 @@ namespace WorkShop_Services
             /// Party Parameters   ///
 
             string user = jsonResult["User"].ToString();
-            string System1 = jsonResult["System"].ToString();
+            string system = jsonResult["System"].ToString();
             string UserId = jsonResult["UserId"].ToString();
             string Type = jsonResult["Type"].ToString();
             string cdate = jsonResult["edate"].ToString();
 
-            int c = 0;
-            int L = 0;
-            int e1 = 0;
-            int i = 0;
-            int ids = 0;
+            int result = 0;
+            int rows = 0;
+            int log_rows = 0;
+            int invoice_no = 0;
+            int key_pk = 0;
             int entryNo = 0;
             string exc = "";
             DataSet ds = new DataSet();
 
             SqlTransaction transaction = null;
-            string table = "Inspection_Purchase_Return_Invoice_Master";
-            string table1 = " Inspection_Purchase_Return_Invoice_Detail";
-            string table2 = " Inspection_Purchase_Return_Invoice_Detail_Party ";
+            string master_table = "Inspection_Purchase_Return_Invoice_Master";
+            string detail_table = " Inspection_Purchase_Return_Invoice_Detail";
+            string party_table = " Inspection_Purchase_Return_Invoice_Detail_Party ";
 
             #region Insert
-            string insert = " insert into " + table + "(key_pk,clkdate,date,invoice_no,prtclar,citmno,userno,amtgrs,inspection_id,ent_no) values ";
+            string master_insert = " insert into " + master_table + "(key_pk,clkdate,date,invoice_no,prtclar,citmno,userno,amtgrs,inspection_id,ent_no) values ";
 
-            string __event__ = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@users,@gross,@inspect_id,@ent_no); ";
-            string query = insert + __event__;
-            string insert_1 = " insert into " + table1 + "(key_fk,acode,c_code,acitno,prtno,bn,invdesc,qty,rate,disc,disc_rate,amount,inspection_id) values " +
+            string master_values = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@users,@gross,@inspect_id,@ent_no); ";
+            string query = master_insert + master_values;
+            string detail_insert = " insert into " + detail_table + "(key_fk,acode,c_code,acitno,prtno,bn,invdesc,qty,rate,disc,disc_rate,amount,inspection_id) values " +
                         " (@key,@acode,@c_code,@item,@partno,@brand,@desc,@qty,@rate,@disc,@disc_rate,@amount,@inspect_id); Select Scope_identity() as code;";
-            string insert_2 = " Insert into " + table2 + "(key_fk,acode,gross,disc,disc_per,net_amount) values (@key_fk,@acode,@gross,@disc,@disc_per,@net_amount)";
-            string Insert_3 = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
-            string Insert_4 = "  insert into stock(pidno,cidno,edate,refno,estatus,product,partno,description,rec,iss,rate,gross_amount,disc_rate,disc,net_amount,acode,inspect_id)   values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@partno,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc,@amount,@acode,@inspect_id)";
+            string party_insert = " Insert into " + party_table + "(key_fk,acode,gross,disc,disc_per,net_amount) values (@key_fk,@acode,@gross,@disc,@disc_per,@net_amount)";
+            string ledger_insert = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
+            string stock_insert = "  insert into stock(pidno,cidno,edate,refno,estatus,product,partno,description,rec,iss,rate,gross_amount,disc_rate,disc,net_amount,acode,inspect_id)   values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@partno,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc,@amount,@acode,@inspect_id)";
 
             #endregion
             #region select
 
-            string sl_main = "select distinct  sm.*  from " + table + " sm inner join " + table1 + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-            string sl_chld = "select distinct  sd.*  from " + table + " sm inner join " + table1 + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+            string sl_main = "select distinct  sm.*  from " + master_table + " sm inner join " + detail_table + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
+            string sl_chld = "select distinct  sd.*  from " + master_table + " sm inner join " + detail_table + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
 
             #endregion
             
@@ -84,23 +84,23 @@ namespace WorkShop_Services
                     }
 
 
-                    using (cm = new SqlCommand(" select top 1 invoice_no from " + table + " order by invoice_no desc;", con, transaction))
+                    using (cm = new SqlCommand(" select top 1 invoice_no from " + master_table + " order by invoice_no desc;", con, transaction))
                     {
-                        i = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                        invoice_no = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
 
-                    using (cm = new SqlCommand(" select top 1 key_pk from " + table + " order by key_pk desc;", con, transaction))
+                    using (cm = new SqlCommand(" select top 1 key_pk from " + master_table + " order by key_pk desc;", con, transaction))
                     {
-                        ids = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                        key_pk = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     }
 
                     using (cm = new SqlCommand(query, con, transaction))
                     {
-                        cm.Parameters.AddWithValue("key_pk", ids);
+                        cm.Parameters.AddWithValue("key_pk", key_pk);
                         cm.Parameters.AddWithValue("users", jsonResult["UserId"].ToString());
                         cm.Parameters.AddWithValue("edate", jsonResult["edate"].ToString());
                         cm.Parameters.AddWithValue("date", jsonResult["edate"].ToString());
-                        cm.Parameters.AddWithValue("invoice", i);
+                        cm.Parameters.AddWithValue("invoice", invoice_no);
                         cm.Parameters.AddWithValue("remarks", jsonResult["remarks"].ToString());
                         cm.Parameters.AddWithValue("qty", jsonResult["qty"].ToString());
                         cm.Parameters.AddWithValue("gross", jsonResult["gross"].ToString());
@@ -108,13 +108,13 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("ent_no", entryNo);
 
                         // master
-                        L = cm.ExecuteNonQuery();
+                        rows = cm.ExecuteNonQuery();
                     }
 
 
-                    if (L > 0)
+                    if (rows > 0)
                     {
-                        using (cm = new SqlCommand(insert_1 + ";" + Insert_4, con, transaction))
+                        using (cm = new SqlCommand(detail_insert + ";" + stock_insert, con, transaction))
                         {
                             cm.Parameters.Add("key", SqlDbType.Int);
                             cm.Parameters.Add("acode", SqlDbType.VarChar);
@@ -139,7 +139,7 @@ namespace WorkShop_Services
                             foreach (DataRow row in child.Rows)
                             {
 
-                                cm.Parameters["key"].Value = ids;
+                                cm.Parameters["key"].Value = key_pk;
                                 cm.Parameters["item"].Value = Convert.ToInt32(row["item"]) == 0 ? (object)DBNull.Value : Convert.ToInt32(row["item"]);
                                 cm.Parameters["acode"].Value = Convert.ToString(row["acode"]);
                                 cm.Parameters["c_code"].Value = Convert.ToString(jsonResult["credit"]);
@@ -153,7 +153,7 @@ namespace WorkShop_Services
                                 cm.Parameters["amount"].Value = Convert.ToDecimal(row["amount"]);
                                 cm.Parameters["inspect_id"].Value = Convert.ToInt32(jsonResult["inspect_id"].ToString());
                                 cm.Parameters["edate"].Value = cdate;
-                                cm.Parameters["refno"].Value = i;
+                                cm.Parameters["refno"].Value = invoice_no;
                                 cm.Parameters["type"].Value = Type;
                                 cm.Parameters["rec"].Value = DBNull.Value;
                                 cm.Parameters["iss"].Value = Convert.ToDecimal(row["qty"]);
@@ -161,13 +161,13 @@ namespace WorkShop_Services
                                 cm.Parameters["acode"].Value = Convert.ToString(row["acode"]);
                                 // Detail
 
-                                L = cm.ExecuteNonQuery();
+                                rows = cm.ExecuteNonQuery();
 
                             }
                         }
-                        using (cm = new SqlCommand(insert_2, con, transaction))
+                        using (cm = new SqlCommand(party_insert, con, transaction))
                         {
-                            L = 0;
+                            rows = 0;
                             cm.Parameters.Add("key_fk", SqlDbType.Int);
                             cm.Parameters.Add("acode", SqlDbType.VarChar);
                             cm.Parameters.Add("gross", SqlDbType.Decimal);
@@ -179,7 +179,7 @@ namespace WorkShop_Services
                             foreach (DataRow row in Party.Rows)
                             {
 
-                                cm.Parameters["key_fk"].Value = ids;
+                                cm.Parameters["key_fk"].Value = key_pk;
                                 cm.Parameters["acode"].Value = row["acode"].ToString();
                                 cm.Parameters["gross"].Value = Convert.ToDecimal(row["gross"].ToString()).ToString("N0");
                                 cm.Parameters["disc"].Value = Convert.ToDecimal(row["disc"].ToString()).ToString("N0");
@@ -188,15 +188,15 @@ namespace WorkShop_Services
 
                                 // Detail Child
 
-                                L = cm.ExecuteNonQuery();
+                                rows = cm.ExecuteNonQuery();
 
                             }
                         }
 
 
-                        if (L > 0)
+                        if (rows > 0)
                         {
-                            using (cm = new SqlCommand(Insert_3, con, transaction))
+                            using (cm = new SqlCommand(ledger_insert, con, transaction))
                             {
 
                                 cm.Parameters.Add("edate", SqlDbType.DateTime);
@@ -222,64 +222,64 @@ namespace WorkShop_Services
                                     cm.Parameters["desc"].Value = row["description"] + (remarks == "" ? "" : "(" + remarks + ")");
                                     cm.Parameters["det"].Value = row["details"] + (remarks == "" ? "" : "(" + remarks + ")");
                                     cm.Parameters["type"].Value = row["type"];
-                                    cm.Parameters["ref"].Value = i;
+                                    cm.Parameters["ref"].Value = invoice_no;
                                     cm.Parameters["mrd"].Value = row["mrd"];
                                     cm.Parameters["d_acode"].Value = row["d_acode"].ToString().Trim();
                                     cm.Parameters["d_amt"].Value = Convert.ToDecimal(row["d_amt"]);
                                     cm.Parameters["c_acode"].Value = row["c_acode"].ToString().Trim();
                                     cm.Parameters["c_amt"].Value = Convert.ToDecimal(row["c_amt"]);
-                                    cm.Parameters["pidno"].Value = ids;
+                                    cm.Parameters["pidno"].Value = key_pk;
                                     cm.Parameters["per"].Value = row["per"];
                                     cm.Parameters["posted"].Value = row["posted"];
                                     cm.Parameters["entryno"].Value = entryNo;
                                     #endregion
 
-                                    L += cm.ExecuteNonQuery();
+                                    rows += cm.ExecuteNonQuery();
 
                                 }
                             }
 
-                            if (L > 0)
+                            if (rows > 0)
                             {
                                 using (this.cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(@entry,@type,@edate,@s_user,@l_user,'New Entry','',@users_id)", con, transaction))
                                 {
-                                    cm.Parameters.AddWithValue("entry", i);
+                                    cm.Parameters.AddWithValue("entry", invoice_no);
                                     cm.Parameters.AddWithValue("type", Type);
                                     cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                                    cm.Parameters.AddWithValue("s_user", System1);
+                                    cm.Parameters.AddWithValue("s_user", system);
                                     cm.Parameters.AddWithValue("l_user", user);
                                     cm.Parameters.AddWithValue("users_id", UserId);
-                                    e1 = cm.ExecuteNonQuery();
+                                    log_rows = cm.ExecuteNonQuery();
                                 }
-                                if (e1 > 0)
+                                if (log_rows > 0)
                                 {
                                     transaction.Commit();
-                                    c = i;
+                                    result = invoice_no;
                                 }
                                 else
                                 {
                                     transaction.Rollback();
-                                    c = 0;
+                                    result = 0;
                                 }
                             }
                             else
                             {
                                 transaction.Rollback();
-                                c = 0;
+                                result = 0;
                             }
                         }
 
                         else
                         {
                             transaction.Rollback();
-                            c = 0;
+                            result = 0;
                         }
 
                     }
                     else
                     {
                         transaction.Rollback();
-                        c = 0;
+                        result = 0;
                     }
 
                 }
@@ -302,7 +302,7 @@ namespace WorkShop_Services
                     con.Close();
                 }
             }
-            return c.ToString();
+            return result.ToString();
         }
 
     }
