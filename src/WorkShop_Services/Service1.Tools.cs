@@ -21,16 +21,16 @@ namespace WorkShop_Services
             }
 
             string pr = jdata["Child"].ToString();
-            DataTable pr1 = (DataTable)JsonConvert.DeserializeObject(pr, typeof(DataTable));
-            DataTable pr2 = (DataTable)JsonConvert.DeserializeObject(jdata["Ledger"].ToString(), typeof(DataTable));
+            DataTable child = (DataTable)JsonConvert.DeserializeObject(pr, typeof(DataTable));
+            DataTable ledgerrows = (DataTable)JsonConvert.DeserializeObject(jdata["Ledger"].ToString(), typeof(DataTable));
 
             string User = jdata["User"].ToString(), UserId = jdata["UserId"].ToString(), System = jdata["System"].ToString();
             int actkey = Convert.ToInt32(jdata["key"].ToString());
-            string costype = jdata["Type"].ToString();
+            string entrytype = jdata["Type"].ToString();
 
             string date = jdata["edate"].ToString();
 
-            int k = 0, k1 = 0, k2 = 0, k3 = 0;
+            int result = 0, logrows = 0, rows = 0, entryno = 0;
             int invoice = Convert.ToInt32(jdata["inv"].ToString());
             string logresult = "";
             DataSet ds = new DataSet();
@@ -46,25 +46,25 @@ namespace WorkShop_Services
 
             /*  Main File    */
 
-            string sql10 = "  Update " + master + " set invtype=@invtype,clkdate=@edate,date=@edate,acode=@acode,d_code=@debit,c_code=@credit,prtclar=@remarks,  amtgrs=@gross,disc=@disc,dscr_p=@dscr_p,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt,  itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,citmno=@qty where key_pk=@key_pk";
+            string mastersql = "  Update " + master + " set invtype=@invtype,clkdate=@edate,date=@edate,acode=@acode,d_code=@debit,c_code=@credit,prtclar=@remarks,  amtgrs=@gross,disc=@disc,dscr_p=@dscr_p,expmnininv=@expense,courier=@courier,amtnet=@net,gstp=@gstp,gsta=@gsta,amtnetwgst=@gst_amt,  itp=@itp,ita=@itpa,na_w_itax=@itp_amt,ttlamtnet=@total,citmno=@qty where key_pk=@key_pk";
 
             string ledger = " insert into ledger(edate,description,details,type,ref,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  values(@edate,@desc,@det,@type,@ref,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
 
-            string strsql228 = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on " +
+            string mastersel = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on " +
                      "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
-            string strsql229 = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on " +
+            string childsel = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on " +
                      "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
 
             String deletesql = "Delete from " + detail + " where key_fk=" + actkey + ";";
             String ledgersql = "Delete from Ledger where type=@type and ref=" + Convert.ToInt32(jdata["inv"].ToString()) + " and pidno=" + Convert.ToInt32(jdata["key"].ToString()) + ";";
 
-            String deletesql11 = "Delete from inventory_stock where estatus=@type and pidno=" + actkey + " and refno=" + Convert.ToInt32(jdata["inv"].ToString()) + ";";
+            String deletestock = "Delete from inventory_stock where estatus=@type and pidno=" + actkey + " and refno=" + Convert.ToInt32(jdata["inv"].ToString()) + ";";
 
-            String finalsql = deletesql + deletesql11 + ledgersql;
+            String finalsql = deletesql + deletestock + ledgersql;
 
             DataTable logtable11 = new DataTable();
-            string loginst = jdata["remarks"].ToString().Trim();
-            string logper = "";
+            string remarks = jdata["remarks"].ToString().Trim();
+            string logdata = "";
             try
             {
                 using (con = new SqlConnection(cs))
@@ -72,18 +72,18 @@ namespace WorkShop_Services
                     con.Open();
                     tr = con.BeginTransaction();
                     cm = new SqlCommand("select top 1 isnull(entryno,0) from Ledger where type=@type and ref='" + invoice + "' and pidno=" + actkey + " order by entryno desc;", con, tr);
-                    cm.Parameters.AddWithValue("type", costype);
-                    k3 = Convert.ToInt32(cm.ExecuteScalar());
+                    cm.Parameters.AddWithValue("type", entrytype);
+                    entryno = Convert.ToInt32(cm.ExecuteScalar());
 
-                    adp = new SqlDataAdapter(strsql228 + ";" + strsql229, con);
+                    adp = new SqlDataAdapter(mastersel + ";" + childsel, con);
                     adp.SelectCommand.Transaction = tr;
                     cmd = new SqlCommandBuilder(adp);
                     adp.Fill(ds);
                     ds.Tables[0].TableName = "Master";
                     ds.Tables[1].TableName = "Child";
-                    logper = JsonConvert.SerializeObject(ds, Formatting.Indented);
+                    logdata = JsonConvert.SerializeObject(ds, Formatting.Indented);
 
-                    cm = new SqlCommand(sql10, con, tr);
+                    cm = new SqlCommand(mastersql, con, tr);
                     cm.Parameters.AddWithValue("key_pk", actkey);
                     cm.Parameters.AddWithValue("invtype", jdata["invtype"].ToString());
                     cm.Parameters.AddWithValue("edate", jdata["edate"].ToString());
@@ -107,11 +107,11 @@ namespace WorkShop_Services
                     cm.Parameters.AddWithValue("total", jdata["total"].ToString());
                     cm.Parameters.AddWithValue("qty", jdata["qty"].ToString());
 
-                    k2 = cm.ExecuteNonQuery();
-                    if (k2 > 0)
+                    rows = cm.ExecuteNonQuery();
+                    if (rows > 0)
                     {
                         cm = new SqlCommand(finalsql, con, tr);
-                        cm.Parameters.AddWithValue("type", costype);
+                        cm.Parameters.AddWithValue("type", entrytype);
                         cm.ExecuteNonQuery();
 
                         cm = new SqlCommand(detsql + ";" + stksql, con, tr);
@@ -134,7 +134,7 @@ namespace WorkShop_Services
                         cm.Parameters.Add("iss", SqlDbType.Decimal);
                         cm.Parameters.Add("acode", SqlDbType.VarChar);
 
-                        foreach (DataRow dr in pr1.Rows)
+                        foreach (DataRow dr in child.Rows)
                         {
                             cm.Parameters["key"].Value = actkey;
                             cm.Parameters["sno"].Value = Convert.ToInt32(dr["sno"]);
@@ -150,15 +150,15 @@ namespace WorkShop_Services
                             cm.Parameters["amount"].Value = Convert.ToDecimal(dr["net_amt"]);
                             cm.Parameters["edate"].Value = date;
                             cm.Parameters["refno"].Value = invoice;
-                            cm.Parameters["type"].Value = costype;
+                            cm.Parameters["type"].Value = entrytype;
                             cm.Parameters["rec"].Value = Convert.ToDecimal(dr["rec"]);
                             cm.Parameters["iss"].Value = Convert.ToDecimal(dr["iss"]);
                             cm.Parameters["acode"].Value = Convert.ToString(dr["acode"]);
 
-                            k2 += cm.ExecuteNonQuery();
+                            rows += cm.ExecuteNonQuery();
                         }
 
-                        if (k2 > 0)
+                        if (rows > 0)
                         {
                             cm = new SqlCommand(ledger, con, tr);
                             cm.Parameters.Add("edate", SqlDbType.DateTime);
@@ -174,61 +174,61 @@ namespace WorkShop_Services
                             cm.Parameters.Add("per", SqlDbType.VarChar);
                             cm.Parameters.Add("posted", SqlDbType.Int);
                             cm.Parameters.Add("entryno", SqlDbType.Int);
-                            foreach (DataRow rws in pr2.Rows)
+                            foreach (DataRow row in ledgerrows.Rows)
                             {
-                                cm.Parameters["edate"].Value = rws["edate"];
-                                cm.Parameters["desc"].Value = rws["description"] + (loginst == "" ? "" : "(" + loginst + ")");
-                                cm.Parameters["det"].Value = rws["details"] + (loginst == "" ? "" : "(" + loginst + ")");
-                                cm.Parameters["type"].Value = rws["type"];
+                                cm.Parameters["edate"].Value = row["edate"];
+                                cm.Parameters["desc"].Value = row["description"] + (remarks == "" ? "" : "(" + remarks + ")");
+                                cm.Parameters["det"].Value = row["details"] + (remarks == "" ? "" : "(" + remarks + ")");
+                                cm.Parameters["type"].Value = row["type"];
                                 cm.Parameters["ref"].Value = invoice;
-                                cm.Parameters["d_acode"].Value = rws["d_acode"].ToString().Trim();
-                                cm.Parameters["d_amt"].Value = Convert.ToDecimal(rws["d_amt"]);
-                                cm.Parameters["c_acode"].Value = rws["c_acode"].ToString().Trim();
-                                cm.Parameters["c_amt"].Value = Convert.ToDecimal(rws["c_amt"]);
+                                cm.Parameters["d_acode"].Value = row["d_acode"].ToString().Trim();
+                                cm.Parameters["d_amt"].Value = Convert.ToDecimal(row["d_amt"]);
+                                cm.Parameters["c_acode"].Value = row["c_acode"].ToString().Trim();
+                                cm.Parameters["c_amt"].Value = Convert.ToDecimal(row["c_amt"]);
                                 cm.Parameters["pidno"].Value = actkey;
-                                cm.Parameters["per"].Value = rws["per"];
-                                cm.Parameters["posted"].Value = rws["posted"];
-                                cm.Parameters["entryno"].Value = k3 == 0 ? (object)DBNull.Value : k3;
+                                cm.Parameters["per"].Value = row["per"];
+                                cm.Parameters["posted"].Value = row["posted"];
+                                cm.Parameters["entryno"].Value = entryno == 0 ? (object)DBNull.Value : entryno;
 
-                                k2 += cm.ExecuteNonQuery();
+                                rows += cm.ExecuteNonQuery();
                             }
 
-                            if (k2 > 0)
+                            if (rows > 0)
                             {
                                 cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + invoice + ",@type,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@s_user,@l_user,'Modified Entry',@data,@users_id)", con, tr);
-                                cm.Parameters.AddWithValue("type", costype);
+                                cm.Parameters.AddWithValue("type", entrytype);
                                 cm.Parameters.AddWithValue("s_user", System);
                                 cm.Parameters.AddWithValue("l_user", User);
-                                cm.Parameters.AddWithValue("data", logper);
+                                cm.Parameters.AddWithValue("data", logdata);
                                 cm.Parameters.AddWithValue("users_id", UserId);
-                                k1 = cm.ExecuteNonQuery();
-                                if (k1 > 0)
+                                logrows = cm.ExecuteNonQuery();
+                                if (logrows > 0)
                                 {
                                     tr.Commit();
-                                    k = actkey;
+                                    result = actkey;
                                 }
                                 else
                                 {
-                                    tr.Rollback(); k = 0;
+                                    tr.Rollback(); result = 0;
                                 }
                             }
                             else
                             {
                                 tr.Rollback();
-                                k = 0;
+                                result = 0;
 
                             }
                         }
                         else
                         {
                             tr.Rollback();
-                            k = 0;
+                            result = 0;
                         }
                     }
                     else
                     {
                         tr.Rollback();
-                        k = 0;
+                        result = 0;
                     }
                 }
             }
@@ -248,12 +248,12 @@ namespace WorkShop_Services
                     con.Close();
                 }
             }
-            return k.ToString();
+            return result.ToString();
         }
 
         public int Inventory_Invoice_Delete(string jsondata)
         {
-            int k = 0;
+            int result = 0;
             JObject jdata = JObject.Parse(jsondata);
             string token = jdata["token"].ToString();
             if (token.Trim() != app_key)
@@ -263,27 +263,27 @@ namespace WorkShop_Services
             int invoice = Convert.ToInt32(jdata["inv"].ToString());
             string User = jdata["User"].ToString(), UserId = jdata["UserId"].ToString(), System = jdata["System"].ToString();
             int actkey = Convert.ToInt32(jdata["key"].ToString());
-            string costype = jdata["Type"].ToString();
+            string entrytype = jdata["Type"].ToString();
 
             DataTable dt = new DataTable();
             string master = Regex.Replace(Convert.ToString(jdata["Master"]), @"[^\w.]", "");
             string detail = Regex.Replace(Convert.ToString(jdata["Detail"]), @"[^\w.]", "");
             try
             {
-                string sql = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on " +
+                string mastersel = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on " +
                          "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
-                string sql1 = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on " +
+                string childsel = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on " +
                          "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
-                string strsql = sql + ";" + sql1;
+                string strsql = mastersel + ";" + childsel;
 
                 String deletesql = "Delete from " + detail + " where key_fk=" + actkey + ";";
                 String ledger = "Delete from Ledger where type=@type and ref=" + invoice + " and pidno=" + actkey + ";";
-                String deletesql1 = "Delete from " + master + " where key_pk=" + actkey + ";";
+                String deletemaster = "Delete from " + master + " where key_pk=" + actkey + ";";
 
-                String deletesql11 = "Delete from inventory_stock where estatus=@type and refno=" + invoice + " and pidno=" + actkey + ";";
+                String deletestock = "Delete from inventory_stock where estatus=@type and refno=" + invoice + " and pidno=" + actkey + ";";
 
-                String finalsql = deletesql + deletesql11 + ledger + deletesql1;
-                string logper = "";
+                String finalsql = deletesql + deletestock + ledger + deletemaster;
+                string logdata = "";
                 SqlTransaction tr = null;
                 DataSet ds = new DataSet();
                 using (con = new SqlConnection(cs))
@@ -292,27 +292,27 @@ namespace WorkShop_Services
                     adp = new SqlDataAdapter(strsql, con);
                     cmd = new SqlCommandBuilder(adp);
                     adp.Fill(ds);
-                    logper = JsonConvert.SerializeObject(ds.Tables[0]);
-                    dynamic d1 = new { Master = logper, Child = JsonConvert.SerializeObject(ds.Tables[1]) };
-                    logper = JsonConvert.SerializeObject(d1);
+                    logdata = JsonConvert.SerializeObject(ds.Tables[0]);
+                    dynamic logobject = new { Master = logdata, Child = JsonConvert.SerializeObject(ds.Tables[1]) };
+                    logdata = JsonConvert.SerializeObject(logobject);
 
                     tr = con.BeginTransaction();
                     cm = new SqlCommand("Insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + invoice + ",@type,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@s_user,@l_user,'Delete Entry',@data,@users_id)", con, tr);
-                    cm.Parameters.AddWithValue("type", costype);
+                    cm.Parameters.AddWithValue("type", entrytype);
                     cm.Parameters.AddWithValue("s_user", System);
                     cm.Parameters.AddWithValue("l_user", User);
-                    cm.Parameters.AddWithValue("data", logper);
+                    cm.Parameters.AddWithValue("data", logdata);
                     cm.Parameters.AddWithValue("users_id", UserId);
                     cm.ExecuteNonQuery();
 
                     cm = new SqlCommand(finalsql, con, tr);
-                    cm.Parameters.AddWithValue("type", costype);
-                    int kk = cm.ExecuteNonQuery();
-                    if (kk > 0)
+                    cm.Parameters.AddWithValue("type", entrytype);
+                    int rows = cm.ExecuteNonQuery();
+                    if (rows > 0)
                     {
-                        tr.Commit(); k = invoice;
+                        tr.Commit(); result = invoice;
                     }
-                    else { tr.Rollback(); k = 0; }
+                    else { tr.Rollback(); result = 0; }
                 }
 
             }
@@ -327,7 +327,7 @@ namespace WorkShop_Services
                     con.Close();
                 }
             }
-            return k;
+            return result;
         }
         /* Tools Operation */
         public int Insert_Tools(string json)
@@ -341,8 +341,8 @@ namespace WorkShop_Services
                 return 404;
             }
 
-            string sql12 = " select top 1 isnull(code,0) from tools  order by CAST(code AS INT) desc";
-            string code = IList_ExecuteScalerValue_String(sql12);
+            string sql = " select top 1 isnull(code,0) from tools  order by CAST(code AS INT) desc";
+            string code = IList_ExecuteScalerValue_String(sql);
             if (code == string.Empty)
             {
                 code = "00001";
@@ -361,14 +361,14 @@ namespace WorkShop_Services
             int cat = Convert.ToInt32(jdata["cat"].ToString());
 
 
-            sql12 = " Insert Into tools(code,part_no,name,op_qty,cat,active,rate,amount,edate)  values('"
+            sql = " Insert Into tools(code,part_no,name,op_qty,cat,active,rate,amount,edate)  values('"
                      + code + "','" + partno + "','" + name + "'," + qty + "," + cat + "," + active + "," + rate + "," + amount + ",'" + date + "');(select SCOPE_IDENTITY());";
-            retResult = IList_ExecuteScalerValue(sql12);
+            retResult = IList_ExecuteScalerValue(sql);
             if (retResult > 0)
             {
-                sql12 = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,rate,gross_amount,disc_rate,disc,net_amount)   values ("
+                sql = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,rate,gross_amount,disc_rate,disc,net_amount)   values ("
                         + retResult + "," + retResult + ",'" + date + "','" + code + "','OP','" + retResult + "','OPENING QTY'," + qty + "," + rate + "," + amount + ",0,0," + amount + ")";
-                IList_execute(sql12);
+                IList_execute(sql);
             }
             string logsql = "Insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + retResult + ",'TL','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + System + "','" + User + "','New Entry','','"+UserId+"')";
             IList_execute(logsql);
@@ -387,7 +387,7 @@ namespace WorkShop_Services
                 return 404;
             }
 
-            string sql12 = "";
+            string sql = "";
             string id = jdata["id"].ToString().Replace("'", "''");
             string name = jdata["name"].ToString().Replace("'", "''");
             string partno = jdata["partno"].ToString().Replace("'", "''");
@@ -398,18 +398,18 @@ namespace WorkShop_Services
             int active = Convert.ToInt32(jdata["active"].ToString());
             int cat = Convert.ToInt32(jdata["cat"].ToString());
 
-            sql12 = "select * from tools where id='" + id + "'";
-            String data1 = IList_GetTable(sql12);
+            sql = "select * from tools where id='" + id + "'";
+            String olddata = IList_GetTable(sql);
 
-            sql12 = " Update tools set Name='" + name + "',part_no='" + partno + "',op_qty=" + qty + ",rate=" + rate + ", amount=" + amount + ",active=" + active + ",cat=" + cat + ",edate='" + date + "' where id='" + id + "'";
-            retResult = IList_execute(sql12);
+            sql = " Update tools set Name='" + name + "',part_no='" + partno + "',op_qty=" + qty + ",rate=" + rate + ", amount=" + amount + ",active=" + active + ",cat=" + cat + ",edate='" + date + "' where id='" + id + "'";
+            retResult = IList_execute(sql);
             if (retResult > 0)
             {
-                sql12 = " Update inventory_stock set edate='" + date + "',rec="+qty+",rate="+rate+",gross_amount="+amount+",net_amount="+amount+" where estatus='OP' and product='"+id+"'";
-                IList_execute(sql12);
+                sql = " Update inventory_stock set edate='" + date + "',rec="+qty+",rate="+rate+",gross_amount="+amount+",net_amount="+amount+" where estatus='OP' and product='"+id+"'";
+                IList_execute(sql);
             }
 
-            string logsql = "Insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + retResult + ",'TL','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + System + "','" + User + "','Modified Entry','"+(data1 ?? "").Replace("'", "''")+"','"+UserId+"')";
+            string logsql = "Insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + retResult + ",'TL','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + System + "','" + User + "','Modified Entry','"+(olddata ?? "").Replace("'", "''")+"','"+UserId+"')";
             IList_execute(logsql);
             return retResult;
         }
