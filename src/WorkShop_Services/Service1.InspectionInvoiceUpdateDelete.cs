@@ -24,8 +24,7 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string str = jo["Child"].ToString();
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(str, typeof(DataTable));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(jo["Child"].ToString(), typeof(DataTable));
             DataTable Ledger_dt = (DataTable)JsonConvert.DeserializeObject(jo["Ledger"].ToString(), typeof(DataTable));
             DataTable labour_dt = (DataTable)JsonConvert.DeserializeObject(jo["labour_table"].ToString(), typeof(DataTable));
 

@@ -20,8 +20,7 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string data = jsonObj["Child"].ToString();
-            DataTable child = (DataTable)JsonConvert.DeserializeObject(data, typeof(DataTable));
+            DataTable child = (DataTable)JsonConvert.DeserializeObject(jsonObj["Child"].ToString(), typeof(DataTable));
             string s_User = jsonObj["User"].ToString();
             string s_System = jsonObj["System"].ToString();
             string UserId = jsonObj["UserId"].ToString();
@@ -43,7 +42,6 @@ namespace WorkShop_Services
             string Order_Master = " select distinct  sm.*  from Inspection_Orders_Master sm inner join Inspection_Order_Detail sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
             string Order_Child = " select distinct  sd.*  from Inspection_Orders_Master sm inner join Inspection_Order_Detail sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
             string delete_query = " Delete from Inspection_Order_Detail where key_fk=" + key + ";";            
-            string delstr = delete_query;
             String Log_Data = "";
             DataTable dt = new DataTable();
             
@@ -96,7 +94,7 @@ namespace WorkShop_Services
 
                     if (z > 0)
                     {
-                        using (cm = new SqlCommand(delstr, con, trans))
+                        using (cm = new SqlCommand(delete_query, con, trans))
                         {                                  
                             cm.ExecuteNonQuery();                           
                         }

@@ -316,8 +316,7 @@ namespace WorkShop_Services
             else
             {
 
-                string ch = jObj["Child"].ToString();
-                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(ch, typeof(DataTable));
+                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(jObj["Child"].ToString(), typeof(DataTable));
                 //# json------------Log_Entry-----------
                 String users = jObj["User"].ToString();
                 String sys = jObj["System"].ToString();
@@ -471,8 +470,7 @@ namespace WorkShop_Services
             }
             else
             {
-                string ch = jObj["Child"].ToString();
-                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(ch, typeof(DataTable));
+                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(jObj["Child"].ToString(), typeof(DataTable));
                 //# json------------Log_Entry-----------
                 String users = jObj["User"].ToString();
                 String sys = jObj["System"].ToString();

@@ -227,8 +227,7 @@ namespace WorkShop_Services
             string token = sett["token"].ToString();
             if (token != app_key)
             { return "404"; }
-            var data = JsonConvert.DeserializeObject(sett["Child"].ToString(), typeof(DataTable));
-            DataTable items2 = (DataTable)data;
+            DataTable items2 = (DataTable)JsonConvert.DeserializeObject(sett["Child"].ToString(), typeof(DataTable));
             string users = sett["User"].ToString();
             string systemname = sett["System"].ToString();
             string userid = sett["UserId"].ToString();

@@ -20,8 +20,7 @@ namespace WorkShop_Services
                 return "404";
             }
 
-            string pr = jdata["Child"].ToString();
-            DataTable child = (DataTable)JsonConvert.DeserializeObject(pr, typeof(DataTable));
+            DataTable child = (DataTable)JsonConvert.DeserializeObject(jdata["Child"].ToString(), typeof(DataTable));
             DataTable ledgerrows = (DataTable)JsonConvert.DeserializeObject(jdata["Ledger"].ToString(), typeof(DataTable));
 
             string User = jdata["User"].ToString(), UserId = jdata["UserId"].ToString(), System = jdata["System"].ToString();
