@@ -55,9 +55,9 @@ namespace WorkShop_Services
                      "sm.key_pk=sd.key_fk where sd.key_fk=" + actkey;
 
             String deletesql = "Delete from " + detail + " where key_fk=" + actkey + ";";
-            String ledgersql = "Delete from Ledger where type=@type and ref=" + Convert.ToInt32(jdata["inv"].ToString()) + " and pidno=" + Convert.ToInt32(jdata["key"].ToString()) + ";";
+            String ledgersql = "Delete from Ledger where type=@type and ref=" + invoice + " and pidno=" + actkey + ";";
 
-            String deletestock = "Delete from inventory_stock where estatus=@type and pidno=" + actkey + " and refno=" + Convert.ToInt32(jdata["inv"].ToString()) + ";";
+            String deletestock = "Delete from inventory_stock where estatus=@type and pidno=" + actkey + " and refno=" + invoice + ";";
 
             String finalsql = deletesql + deletestock + ledgersql;
 
