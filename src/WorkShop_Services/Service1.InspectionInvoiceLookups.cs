@@ -312,7 +312,6 @@ namespace WorkShop_Services
                 int result = 0, log_rows = 0, rows = 0;
                 int invoice_no = 0, key_pk=0, ent=0;
                 string msg = "";
-                System.Data.DataSet dataSet = new System.Data.DataSet();
                 SqlTransaction transaction = null;
                 string master = Regex.Replace(Convert.ToString(obj["Master"]), @"[^\w.]", "");
                 string detail = Regex.Replace(Convert.ToString(obj["Detail"]), @"[^\w.]", "");
@@ -331,12 +330,6 @@ namespace WorkShop_Services
 
                 string s_query_stk = "  insert into stock(pidno,cidno,edate,refno,estatus,product,partno,description,rec,iss,rate,gross_amount,disc_rate,disc,net_amount,acode,inspect_id) " +
                     "  values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@partno,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc,@amount,@acode,@inspect_id)";
-
-
-                string query2 = "select distinct  sm.*  from " + master + " sm" +
-                                " inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-                string query1 = "select distinct  sd.*  from " + master + " sm " +
-                                " inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
 
                 string remarks = obj["remarks"].ToString().Trim();
                 try

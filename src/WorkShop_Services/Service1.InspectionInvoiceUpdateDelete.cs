@@ -56,7 +56,6 @@ namespace WorkShop_Services
             string Ledger_del = "Delete from Ledger where type='IN' and ref=" + inspec_id + " and pidno=" + inspeciton_id +";";
             string inspec_sql = @"Update [inspection_master] set [charges]=@charges,[paid]=@paid,[balance]=@balance where id=@id;";
             string del_sql = child_del + stock_sql + labour_Sql + type_Ledger_del + Ledger_del;
-            DataTable ldt = new DataTable();
             string edit_remarks = jo["remarks"].ToString().Trim();
             string data = "";
             try
@@ -349,7 +348,6 @@ namespace WorkShop_Services
             string labour_sql = " Delete from inspection_invoice_labour where key_fk=" + iD + ";";
             string Ledger_del = "Delete from Ledger where type=@type and ref=" + inv + " and pidno=" + iD + ";";
             string del_sql = labour_sql + ";" + child_del + ";" + stock_sql + ";" + master_del + ";"+ Ledger_del;
-            DataTable ldt = new DataTable();
             try
             {
                 using (con = new SqlConnection(cs))

@@ -43,7 +43,6 @@ namespace WorkShop_Services
             string Order_Child = " select distinct  sd.*  from Inspection_Orders_Master sm inner join Inspection_Order_Detail sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
             string delete_query = " Delete from Inspection_Order_Detail where key_fk=" + key + ";";            
             String Log_Data = "";
-            DataTable dt = new DataTable();
             
             try
             {
@@ -236,7 +235,6 @@ namespace WorkShop_Services
             string child_delete = " Delete from Inspection_Order_Detail where key_fk=" + key + ";";            
             string delstr = child_delete + ";" + delete_query;
             
-            DataTable dt = new DataTable();
             
 
             try
@@ -331,7 +329,6 @@ namespace WorkShop_Services
                     if (PC.Rows.Count > 0)
                     {
                         filter = " and (";
-                        int count = 0;
                         foreach (DataRow dr in PC.Rows)
                         {
                                                         

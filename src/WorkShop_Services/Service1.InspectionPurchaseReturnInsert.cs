@@ -42,7 +42,6 @@ namespace WorkShop_Services
             int key_pk = 0;
             int entryNo = 0;
             string exc = "";
-            DataSet ds = new DataSet();
 
             SqlTransaction transaction = null;
             string master_table = "Inspection_Purchase_Return_Invoice_Master";
@@ -59,12 +58,6 @@ namespace WorkShop_Services
             string party_insert = " Insert into " + party_table + "(key_fk,acode,gross,disc,disc_per,net_amount) values (@key_fk,@acode,@gross,@disc,@disc_per,@net_amount)";
             string ledger_insert = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
             string stock_insert = "  insert into stock(pidno,cidno,edate,refno,estatus,product,partno,description,rec,iss,rate,gross_amount,disc_rate,disc,net_amount,acode,inspect_id)   values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@partno,@desc,@rec,@iss,@rate,@amt,@disc_rate,@disc,@amount,@acode,@inspect_id)";
-
-            #endregion
-            #region select
-
-            string sl_main = "select distinct  sm.*  from " + master_table + " sm inner join " + detail_table + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-            string sl_chld = "select distinct  sd.*  from " + master_table + " sm inner join " + detail_table + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
 
             #endregion
             

@@ -286,7 +286,6 @@ namespace WorkShop_Services
             string Delete_ledger = "Delete from Ledger where type=@type and ref=" + inv_no + " and pidno=" + key_pk + ";";
             string Delete_Party = "Delete from Inspection_Purchase_Invoice_Detail_Party where key_fk=" + key_pk + ";";
             string Del_out_queries = "" + Del_det_sql + ";" + Delete_stock + ";" + Delete_Party + ";" + Delete_ledger + ";" + Del_mst_sql + "";
-            DataTable RetInv = new DataTable();
             string log_data = "";
             try
             {

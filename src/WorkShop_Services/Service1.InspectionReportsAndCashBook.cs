@@ -51,7 +51,6 @@ namespace WorkShop_Services
                 }
 
                 string jsonstring = "";
-                String FileRead = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
                 String loc = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
 
                 String sql = " Select * from inspection_master where id=" + id + "; " +
@@ -325,8 +324,6 @@ namespace WorkShop_Services
                 String date = jObj["edate"].ToString();
 
                 int result = 0, res = 0, res1 = 0, your_id = 0, vno = 0;
-                String r_id = "";
-                DataSet ds = new DataSet();
                 SqlTransaction tran = null;
 
                 //--------------------Master Query--------------
@@ -478,7 +475,6 @@ namespace WorkShop_Services
                 String type = "CB";
                 String date = jObj["edate"].ToString();
                 int result = 0, res = 0, res1 = 0, vno = Convert.ToInt32(jObj["vno"].ToString()), id = Convert.ToInt32(jObj["id"].ToString());
-                String r_id = "";
                 DataSet ds = new DataSet();
                 SqlTransaction tran = null;
 

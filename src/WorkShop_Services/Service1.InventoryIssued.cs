@@ -236,19 +236,15 @@ namespace WorkShop_Services
             int entry = 0;
             int result = 0;
             int y = 0;
-            int invoice_no = 0;
             int key_pk = 0;
             int invoice2 = 0;
             string error = "";
-            DataSet ds = new DataSet();
             SqlTransaction stran = null;
             string sql = " insert into " + SqlTable(sett["Master"].ToString()) + "(key_pk,usrno__,invtype,clkdate,date,invoice_no,prtclar,employee) values ";
             string sql1 = " (@key_pk,@userno,@invtype,@edate,@date,@invoice,@remarks,@employee); ";
             string sql2 = sql + sql1;
             string sql3 = " insert into " + SqlTable(sett["Detail"].ToString()) + "(key_fk,citmno,acitno,prtno,invdesc,issued_qty,return_qty,loss_qty,balance_qty) values  (@key,@sno,@item,@partno,@desc,@issued_qty,@return_qty,@loss_qty,@balance_qty)";
             string stock = "insert into inventory_stock(pidno,cidno,edate,refno,estatus,product,description,rec,iss,damage,employees)   values (@key,(select SCOPE_IDENTITY()),@edate,@refno,@type,@item,@desc,@return_qty,@issued_qty,@loss_qty,@employees)";
-            string command = "select distinct  sm.*  from " + SqlTable(sett["Master"].ToString()) + " sm inner join " + SqlTable(sett["Detail"].ToString()) + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
-            string command2 = "select distinct  sd.*  from " + SqlTable(sett["Master"].ToString()) + " sm inner join " + SqlTable(sett["Detail"].ToString()) + " sd on sm.key_pk=sd.key_fk where sd.key_fk=";
             string remarks = sett["remarks"].ToString().Trim();
             int emp = 0;
             try

@@ -61,7 +61,6 @@ namespace WorkShop_Services
 
             String finalsql = deletesql + deletestock + ledgersql;
 
-            DataTable logtable11 = new DataTable();
             string remarks = jdata["remarks"].ToString().Trim();
             string logdata = "";
             try
@@ -264,7 +263,6 @@ namespace WorkShop_Services
             int actkey = Convert.ToInt32(jdata["key"].ToString());
             string entrytype = jdata["Type"].ToString();
 
-            DataTable dt = new DataTable();
             string master = Regex.Replace(Convert.ToString(jdata["Master"]), @"[^\w.]", "");
             string detail = Regex.Replace(Convert.ToString(jdata["Detail"]), @"[^\w.]", "");
             try
