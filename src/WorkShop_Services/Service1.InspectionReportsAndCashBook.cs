@@ -323,15 +323,15 @@ namespace WorkShop_Services
                 String type = "CB";
                 String date = jObj["edate"].ToString();
 
-                int result = 0, res = 0, res1 = 0, your_id = 0, vno = 0;
+                int result = 0, res = 0, log_rows = 0, id = 0, vno = 0;
                 SqlTransaction tran = null;
 
                 //--------------------Master Query--------------
-                string jQuery = " insert into cash_book(id,vno,edate,opening,debit,credit,closing,users,tally) values ";
-                string mQuery = " (@id,@vno,@edate,@opening,@debit,@credit,@closing,@users,@tally); ";
-                string qu = jQuery + mQuery;
+                string master_insert = " insert into cash_book(id,vno,edate,opening,debit,credit,closing,users,tally) values ";
+                string master_values = " (@id,@vno,@edate,@opening,@debit,@credit,@closing,@users,@tally); ";
+                string master_query = master_insert + master_values;
                 //---------------Child Query----------------
-                string q = " insert into cash_book_detail(pid,sno,acode,dscr,debit,credit,gjno) values " +
+                string child_query = " insert into cash_book_detail(pid,sno,acode,dscr,debit,credit,gjno) values " +
                     " (@key,@sno,@acode,@dscr,@debit,@credit,@gjno)";
 
                 try
@@ -345,7 +345,7 @@ namespace WorkShop_Services
                         //----------------Getting Last Id---------
                         using (cm = new SqlCommand(" select top 1 id from cash_book order by id desc;", con, tran))
                         {
-                            your_id = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                            id = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                         }
 
                         using (cm = new SqlCommand(" select top 1 vno from cash_book order by vno desc;", con, tran))
@@ -354,9 +354,9 @@ namespace WorkShop_Services
 
                         }
                         //-------Inser-----
-                        using (cm = new SqlCommand(qu, con, tran))
+                        using (cm = new SqlCommand(master_query, con, tran))
                         {
-                            cm.Parameters.AddWithValue("id", your_id);
+                            cm.Parameters.AddWithValue("id", id);
                             cm.Parameters.AddWithValue("vno", vno);
                             cm.Parameters.AddWithValue("edate", jObj["edate"].ToString());
                             cm.Parameters.AddWithValue("opening", jObj["opening"].ToString());
@@ -373,7 +373,7 @@ namespace WorkShop_Services
                         if (result > 0)
                         {
 
-                            using (cm = new SqlCommand(q, con, tran))
+                            using (cm = new SqlCommand(child_query, con, tran))
                             {
                                 cm.Parameters.Add("key", SqlDbType.Int);
                                 cm.Parameters.Add("sno", SqlDbType.Int);
@@ -386,7 +386,7 @@ namespace WorkShop_Services
                                 foreach (DataRow item in childTable.Rows)
                                 {
 
-                                    cm.Parameters["key"].Value = your_id;
+                                    cm.Parameters["key"].Value = id;
                                     cm.Parameters["sno"].Value = Convert.ToInt32(item["sno"]);
                                     cm.Parameters["acode"].Value = Convert.ToString(item["acode"]);
                                     cm.Parameters["dscr"].Value = Convert.ToString(item["dscr"]);
@@ -409,10 +409,10 @@ namespace WorkShop_Services
                                     cm.Parameters.AddWithValue("s_user", sys);
                                     cm.Parameters.AddWithValue("l_user", users);
                                     cm.Parameters.AddWithValue("users_id", u_id);
-                                    res1 = cm.ExecuteNonQuery();
+                                    log_rows = cm.ExecuteNonQuery();
                                 }
 
-                                if (res1 > 0)
+                                if (log_rows > 0)
                                 {
                                     tran.Commit();
                                     res = vno;
@@ -474,23 +474,23 @@ namespace WorkShop_Services
                 String u_id = jObj["UserId"].ToString();
                 String type = "CB";
                 String date = jObj["edate"].ToString();
-                int result = 0, res = 0, res1 = 0, vno = Convert.ToInt32(jObj["vno"].ToString()), id = Convert.ToInt32(jObj["id"].ToString());
+                int result = 0, res = 0, log_rows = 0, vno = Convert.ToInt32(jObj["vno"].ToString()), id = Convert.ToInt32(jObj["id"].ToString());
                 DataSet ds = new DataSet();
                 SqlTransaction tran = null;
 
                 //--------------------Master Query--------------
-                string jQuery = " update cash_book set edate=@edate,opening=@opening,debit=@debit,credit=@credit,closing=@closing,tally=@tally where id=@id";
+                string master_query = " update cash_book set edate=@edate,opening=@opening,debit=@debit,credit=@credit,closing=@closing,tally=@tally where id=@id";
 
 
                 //---------------Child Query for Insert--------------------
-                string q = " insert into cash_book_detail(pid,sno,acode,dscr,debit,credit,gjno) values " +
+                string child_query = " insert into cash_book_detail(pid,sno,acode,dscr,debit,credit,gjno) values " +
                             " (@key,@sno,@acode,@dscr,@debit,@credit,@gjno)";
 
                 //---------------Child Query For Delete----------------
                 string del = " delete from cash_book_detail where pid=" + id;
                 //---------------Query For Log-----------
-                string qu = "select distinct  *  from cash_book  where id=" + id;
-                string qr = "select distinct  *  from cash_book_detail where pid=" + id;
+                string master_select = "select distinct  *  from cash_book  where id=" + id;
+                string child_select = "select distinct  *  from cash_book_detail where pid=" + id;
                 string log = "";
                 try
                 {
@@ -502,7 +502,7 @@ namespace WorkShop_Services
 
 
                         //---------------Log----------------
-                        using (adp = new SqlDataAdapter(qu + ";" + qr, con))
+                        using (adp = new SqlDataAdapter(master_select + ";" + child_select, con))
                         {
                             adp.SelectCommand.Transaction = tran;
                             cmd = new SqlCommandBuilder(adp);
@@ -513,7 +513,7 @@ namespace WorkShop_Services
                         }
 
                         //-----------Update-----------
-                        using (cm = new SqlCommand(jQuery, con, tran))
+                        using (cm = new SqlCommand(master_query, con, tran))
                         {
 
                             cm.Parameters.AddWithValue("id", id);
@@ -535,7 +535,7 @@ namespace WorkShop_Services
                             {
                                 cm.ExecuteNonQuery();
                             }
-                            using (cm = new SqlCommand(q, con, tran))
+                            using (cm = new SqlCommand(child_query, con, tran))
                             {
                                 cm.Parameters.Add("key", SqlDbType.Int);
                                 cm.Parameters.Add("sno", SqlDbType.Int);
@@ -571,10 +571,10 @@ namespace WorkShop_Services
                                     cm.Parameters.AddWithValue("l_user", users);
                                     cm.Parameters.AddWithValue("data", log);
                                     cm.Parameters.AddWithValue("users_id", u_id);
-                                    res1 = cm.ExecuteNonQuery();
+                                    log_rows = cm.ExecuteNonQuery();
                                 }
 
-                                if (res1 > 0)
+                                if (log_rows > 0)
                                 {
                                     tran.Commit();
                                     res = vno;
