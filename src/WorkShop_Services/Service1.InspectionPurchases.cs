@@ -21,9 +21,9 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            DataTable Ch = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), typeof(DataTable));
-            DataTable LD = (DataTable)JsonConvert.DeserializeObject(data["Ledger"].ToString(), typeof(DataTable));
-            DataTable Pt = (DataTable)JsonConvert.DeserializeObject(data["Party"].ToString(), typeof(DataTable));
+            DataTable child = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), typeof(DataTable));
+            DataTable ledger_rows = (DataTable)JsonConvert.DeserializeObject(data["Ledger"].ToString(), typeof(DataTable));
+            DataTable party_rows = (DataTable)JsonConvert.DeserializeObject(data["Party"].ToString(), typeof(DataTable));
             string session = data["User"].ToString();
             string compname = data["System"].ToString();
 
@@ -34,9 +34,9 @@ namespace WorkShop_Services
             int inv_no = Convert.ToInt32(data["inv"].ToString());
             int key_pk = Convert.ToInt32(data["key"].ToString());
             string type = data["Type"].ToString();
-            int profile_no = 0;
+            int entry_no = 0;
 
-            string title = "";
+            string error = "";
 
             DataSet ds_old = new DataSet();
             SqlTransaction Tran = null;
@@ -46,7 +46,7 @@ namespace WorkShop_Services
             string update_invoice = " Update " + master + "  set clkdate=@edate,date=@date, prtclar=@remarks,citmno=@qty,amtgrs=@gross where key_pk=@key_pk ";
 
             string invoice_sql = " insert into " + detail + "(key_fk,acode,c_code,acitno,prtno,bn,invdesc,qty,rate,disc,disc_rate,amount,inspection_id) values  (@key,@acode,@c_code,@item,@partno,@brand,@desc,@qty,@rate,@disc,@disc_rate,@amount,@inspect_id); Select Scope_identity() as code;";
-            string Party = " Insert into Inspection_Purchase_Invoice_Detail_Party(key_fk,acode,gross,disc,disc_per,net_amount) values (@key_fk,@acode,@gross,@disc,@disc_per,@net_amount)";
+            string party_sql = " Insert into Inspection_Purchase_Invoice_Detail_Party(key_fk,acode,gross,disc,disc_per,net_amount) values (@key_fk,@acode,@gross,@disc,@disc_per,@net_amount)";
             string ledger = " insert into ledger(edate,description,details,type,ref,mrd,d_acode,d_amt,c_acode,c_amt,pidno,per,posted,entryno)  values(@edate,@desc,@det,@type,@ref,@mrd,@d_acode,@d_amt,@c_acode,@c_amt,@pidno,@per,@posted,@entryno);";
             string ds_old_sql = "select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key_pk + "";
             string ds_old1_sql = "select distinct  sd.*  from " + master + " sm inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key_pk + "" ;
@@ -67,7 +67,7 @@ namespace WorkShop_Services
                     Tran = con.BeginTransaction();
 
                     cm = new SqlCommand("select ent_no from Inspection_Purchase_Invoice_Master where key_pk=" + key_pk + "", this.con, Tran);
-                    profile_no = Convert.ToInt32(cm.ExecuteScalar());
+                    entry_no = Convert.ToInt32(cm.ExecuteScalar());
 
                     using (adp = new SqlDataAdapter(ds_old_sql + ";" + ds_old1_sql, con))
                     {
@@ -114,7 +114,7 @@ namespace WorkShop_Services
                         cm.Parameters.Add("rec", System.Data.SqlDbType.Decimal);
                         cm.Parameters.Add("iss", System.Data.SqlDbType.Decimal);
                         cm.Parameters.Add("amt", System.Data.SqlDbType.Decimal);
-                        foreach (DataRow row in Ch.Rows)
+                        foreach (DataRow row in child.Rows)
                         {
                             cm.Parameters["key"].Value = key_pk;
                             cm.Parameters["item"].Value = Convert.ToInt32(row["item"]) == 0 ? DBNull.Value : (object)Convert.ToInt32(row["item"]);
@@ -139,7 +139,7 @@ namespace WorkShop_Services
                             inv_sav = inv_sav + cm.ExecuteNonQuery();
                         }
 
-                        cm = new SqlCommand(Party, this.con, Tran);
+                        cm = new SqlCommand(party_sql, this.con, Tran);
                         inv_sav = 0;
                         cm.Parameters.Add("key_fk", System.Data.SqlDbType.Int);
                         cm.Parameters.Add("acode", System.Data.SqlDbType.VarChar);
@@ -147,7 +147,7 @@ namespace WorkShop_Services
                         cm.Parameters.Add("disc", System.Data.SqlDbType.Decimal);
                         cm.Parameters.Add("disc_per", System.Data.SqlDbType.Decimal);
                         cm.Parameters.Add("net_amount", System.Data.SqlDbType.Decimal);
-                        foreach (DataRow row in Pt.Rows)
+                        foreach (DataRow row in party_rows.Rows)
                         {
                             cm.Parameters["key_fk"].Value = key_pk;
                             cm.Parameters["acode"].Value = row["acode"].ToString().Trim();
@@ -177,7 +177,7 @@ namespace WorkShop_Services
                             cm.Parameters.Add("per", System.Data.SqlDbType.VarChar);
                             cm.Parameters.Add("posted", System.Data.SqlDbType.Int);
                             cm.Parameters.Add("entryno", System.Data.SqlDbType.Int);
-                            foreach (DataRow row in LD.Rows)
+                            foreach (DataRow row in ledger_rows.Rows)
                             {
                                 
                                 cm.Parameters["edate"].Value = row["edate"];
@@ -193,7 +193,7 @@ namespace WorkShop_Services
                                 cm.Parameters["pidno"].Value = key_pk;
                                 cm.Parameters["per"].Value = row["per"];
                                 cm.Parameters["posted"].Value = row["posted"];
-                                cm.Parameters["entryno"].Value = profile_no;
+                                cm.Parameters["entryno"].Value = entry_no;
                                 inv_sav = inv_sav + cm.ExecuteNonQuery();
 
                             }
@@ -237,10 +237,10 @@ namespace WorkShop_Services
                     }
                 }
             }
-            catch (SqlException sql)
+            catch (SqlException ex)
             {
-                excp(sql.Message);
-                title = sql.Message;
+                excp(ex.Message);
+                error = ex.Message;
                 return_key = "0";
                 Tran.Rollback();
             }
@@ -275,7 +275,7 @@ namespace WorkShop_Services
             int return_inv = 0;
             int log_sav = 0;
             int inv_no = Convert.ToInt32(data["inv"].ToString());
-            string title = "";
+            string error = "";
             DataSet ds_old = new DataSet();
             SqlTransaction Tran = null;
             string ds_old_sql = " select distinct  sm.*  from " + master + " sm inner join " + detail + " sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key_pk + "";
@@ -328,10 +328,10 @@ namespace WorkShop_Services
                     }
                 }
             }
-            catch (SqlException sql)
+            catch (SqlException ex)
             {
-                excp(sql.Message);
-                title = sql.Message;
+                excp(ex.Message);
+                error = ex.Message;
                 return_key = "0";
                 Tran.Rollback();
             }
@@ -386,35 +386,35 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string params1 = " ";
-            string params2 = " ";
+            string party_filter = " ";
+            string detail_filter = " ";
 
             if (data["idno"] != null)
             {
                 if (Convert.ToInt32(data["idno"].ToString()) > 0)
                 {
 
-                    params1 = params1 + " and im.key_pk=" + data["idno"].ToString() + "";
-                    params2 = params2 + " and im.key_fk=" + data["idno"].ToString() + "";
+                    party_filter = party_filter + " and im.key_pk=" + data["idno"].ToString() + "";
+                    detail_filter = detail_filter + " and im.key_fk=" + data["idno"].ToString() + "";
 
                     if (data["Child"] != null)
                     {
-                        params1 = " and (";
-                        params2 = " and (";
-                        DataTable Ch = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), typeof(DataTable));
-                        foreach (DataRow row in Ch.Rows)
+                        party_filter = " and (";
+                        detail_filter = " and (";
+                        DataTable child = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), typeof(DataTable));
+                        foreach (DataRow row in child.Rows)
                         {
-                            params1 = params1 + " ac.code='" + row[0].ToString().Replace("'", "''") + "' or";
+                            party_filter = party_filter + " ac.code='" + row[0].ToString().Replace("'", "''") + "' or";
                         }
-                        params1 = params1.Substring(0, params1.Length - 3);
-                        params1 = params1 + " )";
+                        party_filter = party_filter.Substring(0, party_filter.Length - 3);
+                        party_filter = party_filter + " )";
 
-                        foreach (DataRow row in Ch.Rows)
+                        foreach (DataRow row in child.Rows)
                         {
-                            params2 = params2 + " im.acode='" + row[0].ToString().Replace("'", "''") + "' or";
+                            detail_filter = detail_filter + " im.acode='" + row[0].ToString().Replace("'", "''") + "' or";
                         }
-                        params2 = params2.Substring(0, params2.Length - 3);
-                        params2 = params2 + " )";
+                        detail_filter = detail_filter.Substring(0, detail_filter.Length - 3);
+                        detail_filter = detail_filter + " )";
                     }
                 }
             }
@@ -423,16 +423,16 @@ namespace WorkShop_Services
                 {
                     int insp_key;
                     int.TryParse(data["insp_id"].ToString(), out insp_key);
-                    params1 += " and im.inspection_id="+ insp_key +"";
-                    params2 += " and im.inspection_id=" + insp_key + "";
+                    party_filter += " and im.inspection_id="+ insp_key +"";
+                    detail_filter += " and im.inspection_id=" + insp_key + "";
 
                 }
             }
             int log_entry;
             int.TryParse(data["invno"].ToString(), out log_entry);
             string sql = " Select name,address,contactno from companysetup; Select top 1 l_user from Log where type='" + data["type"].ToString().Replace("'", "''") + "' and Entry=" + log_entry + " order by id ;";
-            sql = sql + " select im.key_pk as keys,im.invoice_no,im.clkdate,ac.code,ac.title,ip.gross as inv_gross,ip.disc as inv_disc,  ip.disc_per as inv_disc_per,ip.net_amount as inv_net_amount,ac.add1,c.name,ac.cell1  from  " + "Inspection_Purchase_Invoice_Master" + " im  inner join   Inspection_Purchase_Invoice_Detail_Party ip on im.key_pk=ip.key_fk  inner join ac on ac.code=ip.acode left join City c on c.code=ac.city_code  where im.key_pk is not null " + params1 + " order by ip.key_pk;";//Party query
-            sql = sql + " select im.acode,ip.gross as inv_gross,ip.disc as inv_disc,ip.disc_per as inv_disc_per,ip.net_amount as inv_net_amount,im.*  from " + "Inspection_Purchase_Invoice_Detail " + " im inner join Inspection_Purchase_Invoice_Detail_Party ip on im.acode = ip.acode and ip.key_fk=im.key_fk  where im.key_fk is not null " + params2;//Detail Query
+            sql = sql + " select im.key_pk as keys,im.invoice_no,im.clkdate,ac.code,ac.title,ip.gross as inv_gross,ip.disc as inv_disc,  ip.disc_per as inv_disc_per,ip.net_amount as inv_net_amount,ac.add1,c.name,ac.cell1  from  " + "Inspection_Purchase_Invoice_Master" + " im  inner join   Inspection_Purchase_Invoice_Detail_Party ip on im.key_pk=ip.key_fk  inner join ac on ac.code=ip.acode left join City c on c.code=ac.city_code  where im.key_pk is not null " + party_filter + " order by ip.key_pk;";//Party query
+            sql = sql + " select im.acode,ip.gross as inv_gross,ip.disc as inv_disc,ip.disc_per as inv_disc_per,ip.net_amount as inv_net_amount,im.*  from " + "Inspection_Purchase_Invoice_Detail " + " im inner join Inspection_Purchase_Invoice_Detail_Party ip on im.acode = ip.acode and ip.key_fk=im.key_fk  where im.key_fk is not null " + detail_filter;//Detail Query
 
             return IList_GetDataSet(sql);
         }
@@ -446,7 +446,7 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string sql = "";
+            string result = "";
             int insp_id = Convert.ToInt32(data["insp_id"].ToString());
 
             string inv_query = " Select invoice_no from Inspection_Purchase_Return_Invoice_Master" +
@@ -462,8 +462,8 @@ namespace WorkShop_Services
                             " where im.inspection_id=" + insp_id + " order by title;";
 
             }
-            sql = IList_GetDataSet(inv_query);
-            return sql;
+            result = IList_GetDataSet(inv_query);
+            return result;
 
         }
     }
