@@ -26,7 +26,7 @@ namespace WorkShop_Services
             string UserId = jsonObj["UserId"].ToString();
             string type = jsonObj["Type"].ToString();
             string edate = jsonObj["edate"].ToString();
-            int key_pk = 0, z = 0, message = 0;
+            int key_pk = 0, rows = 0, log_rows = 0;
             int inspec_id = Convert.ToInt32(jsonObj["inspec_id"].ToString());
             int inv = Convert.ToInt32(jsonObj["inv"].ToString());
             int key = Convert.ToInt32(jsonObj["key"].ToString());
@@ -88,10 +88,10 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("total_labour_per", Convert.ToDecimal(jsonObj["labour_per"].ToString()));
                         cm.Parameters.AddWithValue("total_labour", Convert.ToDecimal(jsonObj["labour"].ToString()));
                       
-                        z = cm.ExecuteNonQuery();
+                        rows = cm.ExecuteNonQuery();
                     }
 
-                    if (z > 0)
+                    if (rows > 0)
                     {
                         using (cm = new SqlCommand(delete_query, con, trans))
                         {                                  
@@ -153,11 +153,11 @@ namespace WorkShop_Services
                                 cm.Parameters["req_by"].Value = Convert.ToInt32(DR["req_by"].ToString()) == 0 ? (object)DBNull.Value : Convert.ToInt32(DR["req_by"].ToString());
                                 cm.Parameters["req_date"].Value = DR["req_date"].ToString() == "" ? (object)DBNull.Value : DR["req_date"].ToString();
                                 
-                                z = cm.ExecuteNonQuery();                           
+                                rows = cm.ExecuteNonQuery();                           
 
                             }
                         }
-                        if (z > 0)
+                        if (rows > 0)
                         {
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(@log_inv,@log_type,@log_edate,@log_system,@log_user,'Modified Entry',@log_data,@log_userid)", con, trans))
                             {
@@ -168,9 +168,9 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("log_user", s_User);
                                 cm.Parameters.AddWithValue("log_data", Log_Data);
                                 cm.Parameters.AddWithValue("log_userid", UserId);
-                                message = cm.ExecuteNonQuery();
+                                log_rows = cm.ExecuteNonQuery();
                             }
-                            if (message > 0)
+                            if (log_rows > 0)
                             {
                                 trans.Commit();
                                 key_pk = key;
@@ -192,10 +192,10 @@ namespace WorkShop_Services
                     { trans.Rollback(); key_pk = 0; }
                 }
             }
-            catch (SqlException sql)
+            catch (SqlException ex)
             {
-                excp(sql.Message);
-                ErrorMessage = sql.Message;
+                excp(ex.Message);
+                ErrorMessage = ex.Message;
                 trans.Rollback();
             }
             finally
@@ -220,7 +220,7 @@ namespace WorkShop_Services
             string s_User = jsonObj["User"].ToString();
             string s_System = jsonObj["System"].ToString();
             string UserId = jsonObj["UserId"].ToString();
-            int key_pk = 0, message = 0;
+            int key_pk = 0;
             int key = Convert.ToInt32(jsonObj["key"].ToString());
             int inv = Convert.ToInt32(jsonObj["inv"].ToString());
             string type = jsonObj["Type"].ToString();
@@ -278,10 +278,10 @@ namespace WorkShop_Services
                     
                 }
             }
-            catch (SqlException sql)
+            catch (SqlException ex)
             {
-                excp(sql.Message);
-                ErrorMessage = sql.Message;
+                excp(ex.Message);
+                ErrorMessage = ex.Message;
                 trans.Rollback();
             }
             finally
@@ -325,11 +325,11 @@ namespace WorkShop_Services
                 if (jsonObj["Child"] != null)
                 {
                     string data = jsonObj["Child"].ToString();
-                    DataTable PC = (DataTable)JsonConvert.DeserializeObject(data, typeof(DataTable));
-                    if (PC.Rows.Count > 0)
+                    DataTable child = (DataTable)JsonConvert.DeserializeObject(data, typeof(DataTable));
+                    if (child.Rows.Count > 0)
                     {
                         filter = " and (";
-                        foreach (DataRow dr in PC.Rows)
+                        foreach (DataRow dr in child.Rows)
                         {
                                                         
                             filter = filter + " ins_detail.key_pk ='" + dr[0].ToString().Replace("'", "''") + "'or";
