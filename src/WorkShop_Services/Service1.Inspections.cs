@@ -28,7 +28,7 @@ namespace WorkShop_Services
             }
 
             int code = 0;
-            int tn = 0;
+            int rows = 0;
             string UserId = jargs["UserId"].ToString();
             string User = jargs["User"].ToString();
             string System = jargs["System"].ToString();
@@ -78,8 +78,8 @@ namespace WorkShop_Services
 
                     cm = new SqlCommand(query, con, tr);
                     cm.Parameters.AddWithValue("type", Type);
-                    tn = this.cm.ExecuteNonQuery();
-                    if (tn > 0)
+                    rows = this.cm.ExecuteNonQuery();
+                    if (rows > 0)
                     {
                         tr.Commit();
                         code = Leid;
@@ -169,9 +169,9 @@ namespace WorkShop_Services
             string jsonString = "";
           
             
-            string cst = " select distinct im.* from inspection_master im ";
-            string cst1 = " select distinct cat.id,cat.name as Cat,ip.id,ip.name as Child,id.istatus,id.remarks,im.comments  from inspection_master im ";
-            string cst2 = " inner join inspection_detail id on im.id=id.pidno " +
+            string master_select = " select distinct im.* from inspection_master im ";
+            string child_select = " select distinct cat.id,cat.name as Cat,ip.id,ip.name as Child,id.istatus,id.remarks,im.comments  from inspection_master im ";
+            string joins = " inner join inspection_detail id on im.id=id.pidno " +
 
                 " inner join inspection_category cat on cat.id = id.inspection_master " +
                 " inner join inspection_parameter ip on ip.id = id.inpection_parameter" +
@@ -179,7 +179,7 @@ namespace WorkShop_Services
                 "" +
                 " where im.id=" + Refno + "" + ""; 
             
-            string querycst = cst + cst2 + ";" + cst1 + cst2;
+            string querycst = master_select + joins + ";" + child_select + joins;
 
             jsonString = IList_GetDataSet(querycst);
 
@@ -208,12 +208,12 @@ namespace WorkShop_Services
                 string folderPath = (System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath + "images" + "\\Inspection\\" + Path.GetFileName(order.insp_id.Trim().Replace('\\', '/'))).Replace('\\', Path.DirectorySeparatorChar);
                 excp(folderPath);
                 string filePath = (folderPath.Trim() + "\\" + Path.GetFileName((order.name ?? "").Replace('\\', '/')) + ".png").Replace('\\', Path.DirectorySeparatorChar);
-                string filePath1 = "images" + "\\Inspection\\" + Path.GetFileName(order.insp_id.Trim().Replace('\\', '/')) + "\\" + Path.GetFileName((order.name ?? "").Replace('\\', '/')) + ".png";
+                string relativePath = "images" + "\\Inspection\\" + Path.GetFileName(order.insp_id.Trim().Replace('\\', '/')) + "\\" + Path.GetFileName((order.name ?? "").Replace('\\', '/')) + ".png";
                 if (!Directory.Exists(folderPath))
                 {
                     Directory.CreateDirectory(folderPath);
                 }
-                excp(filePath1);
+                excp(relativePath);
 
                 using (var ms = new MemoryStream(order.images))
                 {
@@ -224,11 +224,11 @@ namespace WorkShop_Services
                 if (order.id == "")
                 {
                     IList_ExecuteScalerValue("insert into inspection_images(inspection_id,url,name) " +
-                    " values(@insp_id,'" + filePath1.Replace("'", "''") + "','" + (order.name ?? "").Replace("'", "''") + "');select SCOPE_IDENTITY() as code;", new SqlParameter("@insp_id", order.insp_id));
+                    " values(@insp_id,'" + relativePath.Replace("'", "''") + "','" + (order.name ?? "").Replace("'", "''") + "');select SCOPE_IDENTITY() as code;", new SqlParameter("@insp_id", order.insp_id));
                 }
                 else
                 {
-                    IList_execute("Update inspection_images set name='"+(order.name ?? "").Replace("'", "''")+"',url='"+filePath1.Replace("'", "''")+"' where id=@id", new SqlParameter("@id", order.id));
+                    IList_execute("Update inspection_images set name='"+(order.name ?? "").Replace("'", "''")+"',url='"+relativePath.Replace("'", "''")+"' where id=@id", new SqlParameter("@id", order.id));
                 }
                 if (File.Exists(filePath))
                 {
@@ -340,13 +340,13 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string jsonString = "";
-            jsonString = "Update inspection_charges set charges=" + Convert.ToDecimal(jargs["charges"].ToString());
-            int Status = IList_execute(jsonString);
+            string query = "";
+            query = "Update inspection_charges set charges=" + Convert.ToDecimal(jargs["charges"].ToString());
+            int Status = IList_execute(query);
             if (Status <= 0)
             {
-                jsonString = "Insert into inspection_charges(charges) values(" + Convert.ToDecimal(jargs["charges"].ToString()) + ")";
-                Status = IList_execute(jsonString);
+                query = "Insert into inspection_charges(charges) values(" + Convert.ToDecimal(jargs["charges"].ToString()) + ")";
+                Status = IList_execute(query);
             }
             return Status.ToString();
         }
@@ -387,7 +387,7 @@ namespace WorkShop_Services
 
             int ID = 0;
             int Status = 0;
-            int s = 0;
+            int log_rows = 0;
             int Invoice = 0;
             int key_fk = 0;
             int inspect_id = Convert.ToInt32(jargs["inspec_id"].ToString());
@@ -396,12 +396,12 @@ namespace WorkShop_Services
             DataSet ds = new DataSet();
 
             SqlTransaction tr = null;
-            string Qry1 = " insert into Inspection_Order_Detail(key_fk,acitno,prtno,bn,invdesc,unit,qty,pu_rate,pu_amount,sa_rate,sa_amount,labour_per,labour_amount,profit_per,profit,line_total,inspection_id,itype,cat_id,approved_by,approved_date,req_by,req_date) values  (@key,@item,@partno,@brand,@desc,@unit,@qty,@pu_rate,@pu_amount,@sa_rate,@sa_amount,@labour_per,@labour_amount,@profit_per,@profit,@line_total,@inspect_id,@itype,@cat_id,@approved_by,@approved_date,@req_by,@req_date); Select Scope_identity() as code;";
+            string detail_query = " insert into Inspection_Order_Detail(key_fk,acitno,prtno,bn,invdesc,unit,qty,pu_rate,pu_amount,sa_rate,sa_amount,labour_per,labour_amount,profit_per,profit,line_total,inspection_id,itype,cat_id,approved_by,approved_date,req_by,req_date) values  (@key,@item,@partno,@brand,@desc,@unit,@qty,@pu_rate,@pu_amount,@sa_rate,@sa_amount,@labour_per,@labour_amount,@profit_per,@profit,@line_total,@inspect_id,@itype,@cat_id,@approved_by,@approved_date,@req_by,@req_date); Select Scope_identity() as code;";
 
-            string Qry4 = " insert into Inspection_Orders_Master(key_pk,clkdate,date,invoice_no,prtclar,citmno,users,total_pu,total_profit_per,total_profit,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,total_labour_per,total_labour,inspection_id) values ";
-            string Qry5 = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@users,@total_pu,@total_profit_per,@total_profit,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@total_labour_per,@total_labour,@inspect_id); ";
+            string master_insert = " insert into Inspection_Orders_Master(key_pk,clkdate,date,invoice_no,prtclar,citmno,users,total_pu,total_profit_per,total_profit,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,total_labour_per,total_labour,inspection_id) values ";
+            string master_values = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@users,@total_pu,@total_profit_per,@total_profit,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@total_labour_per,@total_labour,@inspect_id); ";
 
-            string Qry = Qry4 + Qry5;
+            string master_query = master_insert + master_values;
             try
             {
                 using (this.con = new SqlConnection(cs))
@@ -412,7 +412,7 @@ namespace WorkShop_Services
                     Invoice =Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     cm = new SqlCommand(" select top 1 key_pk from Inspection_Orders_Master order by invoice_no desc;", con, tr);
                     key_fk=Convert.ToInt32(cm.ExecuteScalar()) + 1;
-                    cm = new SqlCommand(Qry, con, tr);
+                    cm = new SqlCommand(master_query, con, tr);
                     cm.Parameters.AddWithValue("inspect_id", inspect_id);
                     cm.Parameters.AddWithValue("key_pk", key_fk);
                     cm.Parameters.AddWithValue("edate", jargs["edate"].ToString());
@@ -444,7 +444,7 @@ namespace WorkShop_Services
                     Status = cm.ExecuteNonQuery();
                     if (Status > 0)
                     {
-                        cm = new SqlCommand(Qry1, con, tr);
+                        cm = new SqlCommand(detail_query, con, tr);
                         cm.Parameters.Add("key", SqlDbType.Int);
                         cm.Parameters.Add("sno", SqlDbType.Int);
                         cm.Parameters.Add("item", SqlDbType.Int);
@@ -507,8 +507,8 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("s_user", System);
                             cm.Parameters.AddWithValue("l_user", User);
                             cm.Parameters.AddWithValue("users_id", UserId);
-                            s = cm.ExecuteNonQuery();
-                            if (s > 0)
+                            log_rows = cm.ExecuteNonQuery();
+                            if (log_rows > 0)
                             {
                                 tr.Commit();
                                 ID = Invoice;
