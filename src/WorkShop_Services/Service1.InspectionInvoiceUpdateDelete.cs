@@ -17,10 +17,10 @@ namespace WorkShop_Services
         public string Inspection_Invoice_Update(string json)
         {
             JObject jo = JObject.Parse(json);
-            string key = jo["token"].ToString().Trim();
+            string token = jo["token"].ToString().Trim();
 
 
-            if (key != app_key)
+            if (token != app_key)
             {
                 return "404";
             }
@@ -28,13 +28,13 @@ namespace WorkShop_Services
             DataTable Ledger_dt = (DataTable)JsonConvert.DeserializeObject(jo["Ledger"].ToString(), typeof(DataTable));
             DataTable labour_dt = (DataTable)JsonConvert.DeserializeObject(jo["labour_table"].ToString(), typeof(DataTable));
 
-            int inspeciton_id = Convert.ToInt32(jo["inspec_id"].ToString());
+            int inspection_id = Convert.ToInt32(jo["inspec_id"].ToString());
             string user = jo["User"].ToString();
             string system = jo["System"].ToString();
             string log_type = jo["Type"].ToString();
             string log_date = jo["edate"].ToString();
             int result = 0, result_child = 0, result_log = 0;
-            int code1 = Convert.ToInt32(jo["ent_no"].ToString());
+            int entry_no = Convert.ToInt32(jo["ent_no"].ToString());
             int inv = Convert.ToInt32(jo["inv"].ToString());
             int key_fk = Convert.ToInt32(jo["key"].ToString());
             string excp_msg = "";
@@ -52,8 +52,8 @@ namespace WorkShop_Services
             string type_Ledger_del = "Delete from Ledger where type=@type and ref=" + inv + " and pidno=" + key_fk + ";";
             string labour_Sql = "Delete from inspection_invoice_labour where key_fk=" + key_fk + ";";
             string labour_insert = " Insert into inspection_invoice_labour(key_fk,descr,amount,insp_id)  values(@key_fk,@descr,@amount,@insp_id)";
-            int inspec_id = Convert.ToInt32(jo["inspec_code"].ToString());
-            string Ledger_del = "Delete from Ledger where type='IN' and ref=" + inspec_id + " and pidno=" + inspeciton_id +";";
+            int inspec_code = Convert.ToInt32(jo["inspec_code"].ToString());
+            string Ledger_del = "Delete from Ledger where type='IN' and ref=" + inspec_code + " and pidno=" + inspection_id +";";
             string inspec_sql = @"Update [inspection_master] set [charges]=@charges,[paid]=@paid,[balance]=@balance where id=@id;";
             string del_sql = child_del + stock_sql + labour_Sql + type_Ledger_del + Ledger_del;
             string edit_remarks = jo["remarks"].ToString().Trim();
@@ -102,7 +102,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("itp_amt", jo["itnet"].ToString());
                         cm.Parameters.AddWithValue("total", jo["total"].ToString());
                         cm.Parameters.AddWithValue("qty", jo["qty"].ToString());
-                        cm.Parameters.AddWithValue("inspection_id", inspeciton_id);
+                        cm.Parameters.AddWithValue("inspection_id", inspection_id);
                         result_child = cm.ExecuteNonQuery();
                     }
                     if (result_child > 0)
@@ -114,7 +114,7 @@ namespace WorkShop_Services
                         }
                         using (cm = new SqlCommand(inspec_sql, con, transaction))
                         {
-                            cm.Parameters.AddWithValue("id", inspeciton_id);
+                            cm.Parameters.AddWithValue("id", inspection_id);
                             cm.Parameters.AddWithValue("charges", Convert.ToDecimal(jo["insp_charges"].ToString()).ToString());
                             cm.Parameters.AddWithValue("paid", Convert.ToDecimal(jo["insp_paid"].ToString()).ToString());
                             cm.Parameters.AddWithValue("balance", Convert.ToDecimal(jo["insp_balance"].ToString()).ToString());
@@ -164,7 +164,7 @@ namespace WorkShop_Services
                                 cm.Parameters["amount"].Value = Convert.ToDecimal(row["amount"]);
                                 cm.Parameters["profit"].Value = Convert.ToDecimal(row["profit"]);
                                 cm.Parameters["profit_per"].Value = Convert.ToDecimal(row["profit_per"]);
-                                cm.Parameters["inspect_id"].Value = inspeciton_id;
+                                cm.Parameters["inspect_id"].Value = inspection_id;
                                 cm.Parameters["labour"].Value = Convert.ToDecimal(row["labour"]);
                                 cm.Parameters["labour_per"].Value = Convert.ToDecimal(row["labour_per"]);
                                 cm.Parameters["line_total"].Value = Convert.ToDecimal(row["line_total"]);
@@ -196,7 +196,7 @@ namespace WorkShop_Services
                                     cm.Parameters["key_fk"].Value = key_fk;
                                     cm.Parameters["descr"].Value = Convert.ToString(row["descr"]);
                                     cm.Parameters["amount"].Value = Convert.ToDecimal(row["amount"]);
-                                    cm.Parameters["insp_id"].Value = inspeciton_id;
+                                    cm.Parameters["insp_id"].Value = inspection_id;
                                     result_child = cm.ExecuteNonQuery();
                                 }
                             }
@@ -234,10 +234,10 @@ namespace WorkShop_Services
                                         cm.Parameters["d_amt"].Value = Convert.ToDecimal(row["d_amt"]);
                                         cm.Parameters["c_acode"].Value = row["c_acode"].ToString().Trim();
                                         cm.Parameters["c_amt"].Value = Convert.ToDecimal(row["c_amt"]);
-                                        cm.Parameters["pidno"].Value = inspeciton_id;
+                                        cm.Parameters["pidno"].Value = inspection_id;
                                         cm.Parameters["per"].Value = row["per"];
                                         cm.Parameters["posted"].Value = row["posted"];
-                                        cm.Parameters["entryno"].Value = code1;
+                                        cm.Parameters["entryno"].Value = entry_no;
                                         result_child += cm.ExecuteNonQuery();
                                     }
                                     if (row["type"].ToString().Trim() == "IS")
@@ -255,7 +255,7 @@ namespace WorkShop_Services
                                         cm.Parameters["pidno"].Value = key_fk;
                                         cm.Parameters["per"].Value = row["per"];
                                         cm.Parameters["posted"].Value = row["posted"];
-                                        cm.Parameters["entryno"].Value = (code1 == 0 ? (object)DBNull.Value : code1);
+                                        cm.Parameters["entryno"].Value = (entry_no == 0 ? (object)DBNull.Value : entry_no);
                                         result_child += cm.ExecuteNonQuery();
                                     }
                                 }
@@ -321,10 +321,10 @@ namespace WorkShop_Services
         public string Inspection_Invoice_Delete(string json)
         {
             JObject jo = JObject.Parse(json);
-            string key = jo["token"].ToString().Trim();
+            string token = jo["token"].ToString().Trim();
 
 
-            if (key != app_key)
+            if (token != app_key)
             {
                 return "404";
             }
