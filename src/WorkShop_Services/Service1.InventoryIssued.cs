@@ -26,32 +26,39 @@ namespace WorkShop_Services
             string master = SqlTable(sett["Master"].ToString());
             string child = SqlTable(sett["Child"].ToString());
             string filter = "";
+            string dates2 = "";
             string item_filter = "";
             if (index == 0 || index == 4)
             {
                 if (sett["partno"].ToString() != string.Empty)
                 {
                     item_filter = item_filter + " and im.id=" + SqlNumber(sett["partno"].ToString());
+                    dates2 = dates2 + " and im.id=" + sett["partno"].ToString().Trim();
                 }
                 if (sett["category"].ToString() != string.Empty)
                 {
                     item_filter = item_filter + " and cat.id=" + SqlNumber(sett["category"].ToString());
+                    dates2 = dates2 + " and cat.id=" + sett["category"].ToString().Trim();
                 }
                 if (sett["desc"].ToString() != string.Empty)
                 {
                     item_filter = item_filter + " and cat.name like '%" + sett["desc"].ToString().Trim().Replace("'", "''") + "%'";
+                    dates2 = dates2 + " and im.id=" + sett["partno"].ToString().Trim();
                 }
                 if (sett["from"].ToString() != string.Empty)
                 {
                     filter = " And  CAST(sm.clkdate AS DATE) >= CAST( '" + sett["from"].ToString().Replace("'", "''") + "' AS DATE)   ";
+                    dates2 = " And  CAST(sm.clkdate AS DATE) >= CAST( ''" + sett["from"].ToString() + "'' AS DATE)   ";
                 }
                 if (sett["to"].ToString() != string.Empty)
                 {
                     filter = filter + " And CAST(sm.clkdate AS DATE) <= CAST( '" + sett["to"].ToString().Replace("'", "''") + "' AS DATE) ";
+                    dates2 = dates2 + " And CAST(sm.clkdate AS DATE) <= CAST( ''" + sett["to"].ToString() + "'' AS DATE) ";
                 }
                 if (sett["acode"].ToString() != string.Empty)
                 {
                     filter = filter + " and ac.code='" + sett["acode"].ToString().Trim().Replace("'", "''") + "'";
+                    dates2 = dates2 + " and ac.code=''" + sett["acode"].ToString().Trim() + "'' ";
                 }
                 sqlstr = "   WITH GroupedData AS(   select sd.key_fk,count(*) as [Qty],sum(sd.amt) as [Amount],sum(sd.disc) as [DiscAmount] from " + master + " sm inner join " + child + "  sd on sm.key_pk=sd.key_fk   left join ac on ac.code=sm.acode left join tools im on im.id=sd.acitno left  join tool_category cat on cat.id=im.cat  where sd.key_fk is not null "+item_filter +" group by sd.key_fk) (  select sm.key_pk as [Computrized_No],sm.invoice_no as [Invno],FORMAT(Cast( sm.clkdate as Date), 'dd-MM-yyyy') as [InvDate],   ac.title as [Party],gd.Qty,gd.Amount,(sm.disc+gd.DiscAmount) as [DiscAmount],(sm.expmnininv+sm.courier) as [Charges],   sm.gsta as [GstAmount],sm.ita as [VatAmount],(gd.Amount-(sm.disc+gd.DiscAmount)+gsta+ita+sm.expmnininv+sm.courier) as[Net_Amount] from GroupedData gd  inner join " + master + " sm on sm.key_pk=gd.key_fk  left join ac on ac.code=sm.acode  where  sm.key_pk is not null "  + filter + " ) order by [Invno],[InvDate] ";
             }
