@@ -51,7 +51,6 @@ namespace WorkShop_Services
                 }
 
                 string jsonstring = "";
-                String FileRead = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
                 String loc = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
 
                 String sql = " Select * from inspection_master where id=" + id + "; " +
@@ -227,7 +226,7 @@ namespace WorkShop_Services
                              " inner join ac ac2 on ac2.code=im.acode  " +
                              " inner join ac on ac.code = gj.d_acode  " +
                              " inner join ac ac1 on ac1.code = gj.c_acode  " +
-                             " where im.chasis_no='" + SqlLiteral(Convert.ToString(jObj["vn_number"].ToString().Trim())) + "';";
+                             " where im.chasis_no='" + SqlLiteral(jObj["vn_number"].ToString().Trim()) + "';";
                 }
                 return IList_GetDataSet(sql);
             }
@@ -316,8 +315,7 @@ namespace WorkShop_Services
             else
             {
 
-                string ch = jObj["Child"].ToString();
-                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(ch, (typeof(DataTable)));
+                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(jObj["Child"].ToString(), typeof(DataTable));
                 //# json------------Log_Entry-----------
                 String users = jObj["User"].ToString();
                 String sys = jObj["System"].ToString();
@@ -325,17 +323,15 @@ namespace WorkShop_Services
                 String type = "CB";
                 String date = jObj["edate"].ToString();
 
-                int result = 0, res = 0, res1 = 0, your_id = 0, vno = 0;
-                String r_id = "";
-                DataSet ds = new DataSet();
+                int result = 0, res = 0, log_rows = 0, id = 0, vno = 0;
                 SqlTransaction tran = null;
 
                 //--------------------Master Query--------------
-                string jQuery = " insert into cash_book(id,vno,edate,opening,debit,credit,closing,users,tally) values ";
-                string mQuery = " (@id,@vno,@edate,@opening,@debit,@credit,@closing,@users,@tally); ";
-                string qu = jQuery + mQuery;
+                string master_insert = " insert into cash_book(id,vno,edate,opening,debit,credit,closing,users,tally) values ";
+                string master_values = " (@id,@vno,@edate,@opening,@debit,@credit,@closing,@users,@tally); ";
+                string master_query = master_insert + master_values;
                 //---------------Child Query----------------
-                string q = " insert into cash_book_detail(pid,sno,acode,dscr,debit,credit,gjno) values " +
+                string child_query = " insert into cash_book_detail(pid,sno,acode,dscr,debit,credit,gjno) values " +
                     " (@key,@sno,@acode,@dscr,@debit,@credit,@gjno)";
 
                 try
@@ -349,7 +345,7 @@ namespace WorkShop_Services
                         //----------------Getting Last Id---------
                         using (cm = new SqlCommand(" select top 1 id from cash_book order by id desc;", con, tran))
                         {
-                            your_id = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                            id = Convert.ToInt32(cm.ExecuteScalar()) + 1;
                         }
 
                         using (cm = new SqlCommand(" select top 1 vno from cash_book order by vno desc;", con, tran))
@@ -358,9 +354,9 @@ namespace WorkShop_Services
 
                         }
                         //-------Inser-----
-                        using (cm = new SqlCommand(qu, con, tran))
+                        using (cm = new SqlCommand(master_query, con, tran))
                         {
-                            cm.Parameters.AddWithValue("id", your_id);
+                            cm.Parameters.AddWithValue("id", id);
                             cm.Parameters.AddWithValue("vno", vno);
                             cm.Parameters.AddWithValue("edate", jObj["edate"].ToString());
                             cm.Parameters.AddWithValue("opening", jObj["opening"].ToString());
@@ -369,7 +365,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("closing", jObj["closing"].ToString());
                             cm.Parameters.AddWithValue("users", jObj["UserId"].ToString());
                             cm.Parameters.AddWithValue("tally", Convert.ToInt32(jObj["tally"].ToString()));
-                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+                            result = cm.ExecuteNonQuery();
 
 
                         }
@@ -377,7 +373,7 @@ namespace WorkShop_Services
                         if (result > 0)
                         {
 
-                            using (cm = new SqlCommand(q, con, tran))
+                            using (cm = new SqlCommand(child_query, con, tran))
                             {
                                 cm.Parameters.Add("key", SqlDbType.Int);
                                 cm.Parameters.Add("sno", SqlDbType.Int);
@@ -390,7 +386,7 @@ namespace WorkShop_Services
                                 foreach (DataRow item in childTable.Rows)
                                 {
 
-                                    cm.Parameters["key"].Value = your_id;
+                                    cm.Parameters["key"].Value = id;
                                     cm.Parameters["sno"].Value = Convert.ToInt32(item["sno"]);
                                     cm.Parameters["acode"].Value = Convert.ToString(item["acode"]);
                                     cm.Parameters["dscr"].Value = Convert.ToString(item["dscr"]);
@@ -413,10 +409,10 @@ namespace WorkShop_Services
                                     cm.Parameters.AddWithValue("s_user", sys);
                                     cm.Parameters.AddWithValue("l_user", users);
                                     cm.Parameters.AddWithValue("users_id", u_id);
-                                    res1 = cm.ExecuteNonQuery();
+                                    log_rows = cm.ExecuteNonQuery();
                                 }
 
-                                if (res1 > 0)
+                                if (log_rows > 0)
                                 {
                                     tran.Commit();
                                     res = vno;
@@ -471,32 +467,30 @@ namespace WorkShop_Services
             }
             else
             {
-                string ch = jObj["Child"].ToString();
-                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(ch, (typeof(DataTable)));
+                DataTable childTable = (DataTable)JsonConvert.DeserializeObject(jObj["Child"].ToString(), typeof(DataTable));
                 //# json------------Log_Entry-----------
                 String users = jObj["User"].ToString();
                 String sys = jObj["System"].ToString();
                 String u_id = jObj["UserId"].ToString();
                 String type = "CB";
                 String date = jObj["edate"].ToString();
-                int result = 0, res = 0, res1 = 0, vno = Convert.ToInt32(jObj["vno"].ToString()), id = Convert.ToInt32(jObj["id"].ToString());
-                String r_id = "";
+                int result = 0, res = 0, log_rows = 0, vno = Convert.ToInt32(jObj["vno"].ToString()), id = Convert.ToInt32(jObj["id"].ToString());
                 DataSet ds = new DataSet();
                 SqlTransaction tran = null;
 
                 //--------------------Master Query--------------
-                string jQuery = " update cash_book set edate=@edate,opening=@opening,debit=@debit,credit=@credit,closing=@closing,tally=@tally where id=@id";
+                string master_query = " update cash_book set edate=@edate,opening=@opening,debit=@debit,credit=@credit,closing=@closing,tally=@tally where id=@id";
 
 
                 //---------------Child Query for Insert--------------------
-                string q = " insert into cash_book_detail(pid,sno,acode,dscr,debit,credit,gjno) values " +
+                string child_query = " insert into cash_book_detail(pid,sno,acode,dscr,debit,credit,gjno) values " +
                             " (@key,@sno,@acode,@dscr,@debit,@credit,@gjno)";
 
                 //---------------Child Query For Delete----------------
                 string del = " delete from cash_book_detail where pid=" + id;
                 //---------------Query For Log-----------
-                string qu = "select distinct  *  from cash_book  where id=" + id;
-                string qr = "select distinct  *  from cash_book_detail where pid=" + id;
+                string master_select = "select distinct  *  from cash_book  where id=" + id;
+                string child_select = "select distinct  *  from cash_book_detail where pid=" + id;
                 string log = "";
                 try
                 {
@@ -508,7 +502,7 @@ namespace WorkShop_Services
 
 
                         //---------------Log----------------
-                        using (adp = new SqlDataAdapter(qu + ";" + qr, con))
+                        using (adp = new SqlDataAdapter(master_select + ";" + child_select, con))
                         {
                             adp.SelectCommand.Transaction = tran;
                             cmd = new SqlCommandBuilder(adp);
@@ -519,7 +513,7 @@ namespace WorkShop_Services
                         }
 
                         //-----------Update-----------
-                        using (cm = new SqlCommand(jQuery, con, tran))
+                        using (cm = new SqlCommand(master_query, con, tran))
                         {
 
                             cm.Parameters.AddWithValue("id", id);
@@ -529,7 +523,7 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("credit", jObj["credit"].ToString());
                             cm.Parameters.AddWithValue("closing", jObj["closing"].ToString());
                             cm.Parameters.AddWithValue("tally", Convert.ToInt32(jObj["tally"].ToString()));
-                            result = Convert.ToInt32(cm.ExecuteNonQuery());
+                            result = cm.ExecuteNonQuery();
 
 
                         }
@@ -541,7 +535,7 @@ namespace WorkShop_Services
                             {
                                 cm.ExecuteNonQuery();
                             }
-                            using (cm = new SqlCommand(q, con, tran))
+                            using (cm = new SqlCommand(child_query, con, tran))
                             {
                                 cm.Parameters.Add("key", SqlDbType.Int);
                                 cm.Parameters.Add("sno", SqlDbType.Int);
@@ -577,10 +571,10 @@ namespace WorkShop_Services
                                     cm.Parameters.AddWithValue("l_user", users);
                                     cm.Parameters.AddWithValue("data", log);
                                     cm.Parameters.AddWithValue("users_id", u_id);
-                                    res1 = cm.ExecuteNonQuery();
+                                    log_rows = cm.ExecuteNonQuery();
                                 }
 
-                                if (res1 > 0)
+                                if (log_rows > 0)
                                 {
                                     tran.Commit();
                                     res = vno;

@@ -21,21 +21,21 @@ namespace WorkShop_Services
         public string Inspection_Delete(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString();
+            string token = jargs["token"].ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
 
             int code = 0;
-            int tn = 0;
-            string UserId = (jargs["UserId"]).ToString();
-            string User = (jargs["User"]).ToString();
-            string System = (jargs["System"]).ToString();
+            int rows = 0;
+            string UserId = jargs["UserId"].ToString();
+            string User = jargs["User"].ToString();
+            string System = jargs["System"].ToString();
 
-            int Leid = Convert.ToInt32((jargs["id"]).ToString());
-            int Refno = Convert.ToInt32((jargs["code"]).ToString());
-            string Type= (jargs["Type"]).ToString();
+            int Leid = Convert.ToInt32(jargs["id"].ToString());
+            int Refno = Convert.ToInt32(jargs["code"].ToString());
+            string Type= jargs["Type"].ToString();
 
             string result = "";
 
@@ -78,8 +78,8 @@ namespace WorkShop_Services
 
                     cm = new SqlCommand(query, con, tr);
                     cm.Parameters.AddWithValue("type", Type);
-                    tn = this.cm.ExecuteNonQuery();
-                    if (tn > 0)
+                    rows = this.cm.ExecuteNonQuery();
+                    if (rows > 0)
                     {
                         tr.Commit();
                         code = Leid;
@@ -112,22 +112,22 @@ namespace WorkShop_Services
         public string GetInspectionByVnNumber(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString();
+            string token = jargs["token"].ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
             string jsonString = "";
             string cst = "";
-            if (((jargs["vin"]).ToString()) != "")
+            if (jargs["vin"].ToString() != "")
             {
                 cst = " select * from vehicle " +
-                " where LTRIM(RTRIM(vin))='" + (jargs["vin"]).ToString().Replace("'", "''") + "' ";
+                " where LTRIM(RTRIM(vin))='" + jargs["vin"].ToString().Replace("'", "''") + "' ";
             }
             else
             {
                 cst = " select top 1 * from inspection_master " +
-                " where LTRIM(RTRIM(chasis_no))='" + (jargs["chasisno"]).ToString().Replace("'", "''") + "' order by id desc";
+                " where LTRIM(RTRIM(chasis_no))='" + jargs["chasisno"].ToString().Replace("'", "''") + "' order by id desc";
             }
             jsonString = IList_GetTable(cst);
             return jsonString;
@@ -135,12 +135,12 @@ namespace WorkShop_Services
         public string GetInspectionById(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString();
+            string token = jargs["token"].ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
-            int id = Convert.ToInt32((jargs["id"]).ToString());
+            int id = Convert.ToInt32(jargs["id"].ToString());
 
             string jsonString = "";
 
@@ -159,19 +159,19 @@ namespace WorkShop_Services
         public string Inspection_Print(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString();
+            string token = jargs["token"].ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
-            int Refno = Convert.ToInt32((jargs["id"]).ToString());
+            int Refno = Convert.ToInt32(jargs["id"].ToString());
             
             string jsonString = "";
           
             
-            string cst = " select distinct im.* from inspection_master im ";
-            string cst1 = " select distinct cat.id,cat.name as Cat,ip.id,ip.name as Child,id.istatus,id.remarks,im.comments  from inspection_master im ";
-            string cst2 = " inner join inspection_detail id on im.id=id.pidno " +
+            string master_select = " select distinct im.* from inspection_master im ";
+            string child_select = " select distinct cat.id,cat.name as Cat,ip.id,ip.name as Child,id.istatus,id.remarks,im.comments  from inspection_master im ";
+            string joins = " inner join inspection_detail id on im.id=id.pidno " +
 
                 " inner join inspection_category cat on cat.id = id.inspection_master " +
                 " inner join inspection_parameter ip on ip.id = id.inpection_parameter" +
@@ -179,7 +179,7 @@ namespace WorkShop_Services
                 "" +
                 " where im.id=" + Refno + "" + ""; 
             
-            string querycst = cst + cst2 + ";" + cst1 + cst2;
+            string querycst = master_select + joins + ";" + child_select + joins;
 
             jsonString = IList_GetDataSet(querycst);
 
@@ -208,12 +208,12 @@ namespace WorkShop_Services
                 string folderPath = (System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath + "images" + "\\Inspection\\" + Path.GetFileName(order.insp_id.Trim().Replace('\\', '/'))).Replace('\\', Path.DirectorySeparatorChar);
                 excp(folderPath);
                 string filePath = (folderPath.Trim() + "\\" + Path.GetFileName((order.name ?? "").Replace('\\', '/')) + ".png").Replace('\\', Path.DirectorySeparatorChar);
-                string filePath1 = "images" + "\\Inspection\\" + Path.GetFileName(order.insp_id.Trim().Replace('\\', '/')) + "\\" + Path.GetFileName((order.name ?? "").Replace('\\', '/')) + ".png";
+                string relativePath = "images" + "\\Inspection\\" + Path.GetFileName(order.insp_id.Trim().Replace('\\', '/')) + "\\" + Path.GetFileName((order.name ?? "").Replace('\\', '/')) + ".png";
                 if (!Directory.Exists(folderPath))
                 {
                     Directory.CreateDirectory(folderPath);
                 }
-                excp(filePath1);
+                excp(relativePath);
 
                 using (var ms = new MemoryStream(order.images))
                 {
@@ -224,11 +224,11 @@ namespace WorkShop_Services
                 if (order.id == "")
                 {
                     IList_ExecuteScalerValue("insert into inspection_images(inspection_id,url,name) " +
-                    " values(@insp_id,'" + filePath1.Replace("'", "''") + "','" + (order.name ?? "").Replace("'", "''") + "');select SCOPE_IDENTITY() as code;", new SqlParameter("@insp_id", order.insp_id));
+                    " values(@insp_id,'" + relativePath.Replace("'", "''") + "','" + (order.name ?? "").Replace("'", "''") + "');select SCOPE_IDENTITY() as code;", new SqlParameter("@insp_id", order.insp_id));
                 }
                 else
                 {
-                    IList_execute("Update inspection_images set name='"+(order.name ?? "").Replace("'", "''")+"',url='"+filePath1.Replace("'", "''")+"' where id=@id", new SqlParameter("@id", order.id));
+                    IList_execute("Update inspection_images set name='"+(order.name ?? "").Replace("'", "''")+"',url='"+relativePath.Replace("'", "''")+"' where id=@id", new SqlParameter("@id", order.id));
                 }
                 if (File.Exists(filePath))
                 {
@@ -249,13 +249,13 @@ namespace WorkShop_Services
         public string GetInspectionIamgesList(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString();
+            string token = jargs["token"].ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
             string jsonString = "";
-            int id = Convert.ToInt32((jargs["inspect_id"]).ToString());
+            int id = Convert.ToInt32(jargs["inspect_id"].ToString());
             string cst = "select img.*,c.image_base_url from inspection_images img,companysetup c where img.inspection_id=" + id;
             jsonString = IList_GetTable(cst);
             return jsonString;
@@ -263,26 +263,26 @@ namespace WorkShop_Services
         public int Vehicle_Add(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString();
+            string token = jargs["token"].ToString();
             if (token.Trim() != app_key)
             {
                 return 404;
             }
-            int vcode = (jargs["id"]).ToString().Trim() == "" ? 0 : Convert.ToInt32((jargs["id"]).ToString());
-            string vin = Convert.ToString((jargs["vin"]).ToString()).Replace("'", "''");
-            string maker = Convert.ToString((jargs["maker"]).ToString()).Replace("'", "''");
-            string model = Convert.ToString((jargs["model"]).ToString()).Replace("'", "''");
-            string colour = Convert.ToString((jargs["colour"]).ToString()).Replace("'", "''");
-            string mileage = Convert.ToString((jargs["mileage"]).ToString());
-            string fuel_type = Convert.ToString((jargs["fuel_type"]).ToString()).Replace("'", "''");
-            string year = Convert.ToString((jargs["year"]).ToString());
-            string engno = Convert.ToString((jargs["engno"]).ToString()).Replace("'", "''");
-            string regno = Convert.ToString((jargs["regno"]).ToString()).Replace("'", "''");
-            string customer = Convert.ToString((jargs["customer"]).ToString()).Replace("'", "''");
-            string phone = Convert.ToString((jargs["phone"]).ToString()).Replace("'", "''");
-            string mobile = Convert.ToString((jargs["mobile"]).ToString()).Replace("'", "''");
-            string address = Convert.ToString((jargs["address"]).ToString()).Replace("'", "''");
-            string trans = Convert.ToString((jargs["trans"]).ToString()).Replace("'", "''");
+            int vcode = jargs["id"].ToString().Trim() == "" ? 0 : Convert.ToInt32(jargs["id"].ToString());
+            string vin = jargs["vin"].ToString().Replace("'", "''");
+            string maker = jargs["maker"].ToString().Replace("'", "''");
+            string model = jargs["model"].ToString().Replace("'", "''");
+            string colour = jargs["colour"].ToString().Replace("'", "''");
+            string mileage = jargs["mileage"].ToString();
+            string fuel_type = jargs["fuel_type"].ToString().Replace("'", "''");
+            string year = jargs["year"].ToString();
+            string engno = jargs["engno"].ToString().Replace("'", "''");
+            string regno = jargs["regno"].ToString().Replace("'", "''");
+            string customer = jargs["customer"].ToString().Replace("'", "''");
+            string phone = jargs["phone"].ToString().Replace("'", "''");
+            string mobile = jargs["mobile"].ToString().Replace("'", "''");
+            string address = jargs["address"].ToString().Replace("'", "''");
+            string trans = jargs["trans"].ToString().Replace("'", "''");
             string edate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             int num = 0;
             if (vcode == 0)
@@ -320,7 +320,7 @@ namespace WorkShop_Services
         public string GetInspectionCharges(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString();
+            string token = jargs["token"].ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
@@ -335,30 +335,30 @@ namespace WorkShop_Services
         public string UpdateInspectionCharges(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString();
+            string token = jargs["token"].ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
-            string jsonString = "";
-            jsonString = "Update inspection_charges set charges=" + Convert.ToDecimal((jargs["charges"]).ToString());
-            int Status = IList_execute(jsonString);
+            string query = "";
+            query = "Update inspection_charges set charges=" + Convert.ToDecimal(jargs["charges"].ToString());
+            int Status = IList_execute(query);
             if (Status <= 0)
             {
-                jsonString = "Insert into inspection_charges(charges) values(" + Convert.ToDecimal((jargs["charges"]).ToString()) + ")";
-                Status = IList_execute(jsonString);
+                query = "Insert into inspection_charges(charges) values(" + Convert.ToDecimal(jargs["charges"].ToString()) + ")";
+                Status = IList_execute(query);
             }
             return Status.ToString();
         }
         public string LoadInspectionOrders(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString().Trim();
+            string token = jargs["token"].ToString().Trim();
             if (token != app_key)
             {
                 return "404";
             }
-            int id = Convert.ToInt32((jargs["id"]).ToString());
+            int id = Convert.ToInt32(jargs["id"].ToString());
             string jsonString = "";
             string que = " Select invoice_no from Inspection_Orders_Master " +
                 " where inspection_id=" + id + 
@@ -372,36 +372,36 @@ namespace WorkShop_Services
         public string Inspection_Orders_Insert(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = (jargs["token"]).ToString().Trim();
+            string token = jargs["token"].ToString().Trim();
             if (token != app_key)
             {
                 return "404";
             }
-            string tableData = (jargs["Child"]).ToString();
-            string System = (jargs["System"]).ToString();
-            string User = (jargs["User"]).ToString();
-            string UserId = (jargs["UserId"]).ToString();
-            string Type = (jargs["Type"]).ToString();
-            string edate = (jargs["edate"]).ToString();
+            string tableData = jargs["Child"].ToString();
+            string System = jargs["System"].ToString();
+            string User = jargs["User"].ToString();
+            string UserId = jargs["UserId"].ToString();
+            string Type = jargs["Type"].ToString();
+            string edate = jargs["edate"].ToString();
             DataTable dt = JsonConvert.DeserializeObject<DataTable>(tableData);
 
             int ID = 0;
             int Status = 0;
-            int s = 0;
+            int log_rows = 0;
             int Invoice = 0;
             int key_fk = 0;
-            int inspect_id = Convert.ToInt32((jargs["inspec_id"]).ToString());
+            int inspect_id = Convert.ToInt32(jargs["inspec_id"].ToString());
             string result = "";
 
             DataSet ds = new DataSet();
 
             SqlTransaction tr = null;
-            string Qry1 = " insert into Inspection_Order_Detail(key_fk,acitno,prtno,bn,invdesc,unit,qty,pu_rate,pu_amount,sa_rate,sa_amount,labour_per,labour_amount,profit_per,profit,line_total,inspection_id,itype,cat_id,approved_by,approved_date,req_by,req_date) values  (@key,@item,@partno,@brand,@desc,@unit,@qty,@pu_rate,@pu_amount,@sa_rate,@sa_amount,@labour_per,@labour_amount,@profit_per,@profit,@line_total,@inspect_id,@itype,@cat_id,@approved_by,@approved_date,@req_by,@req_date); Select Scope_identity() as code;";
+            string detail_query = " insert into Inspection_Order_Detail(key_fk,acitno,prtno,bn,invdesc,unit,qty,pu_rate,pu_amount,sa_rate,sa_amount,labour_per,labour_amount,profit_per,profit,line_total,inspection_id,itype,cat_id,approved_by,approved_date,req_by,req_date) values  (@key,@item,@partno,@brand,@desc,@unit,@qty,@pu_rate,@pu_amount,@sa_rate,@sa_amount,@labour_per,@labour_amount,@profit_per,@profit,@line_total,@inspect_id,@itype,@cat_id,@approved_by,@approved_date,@req_by,@req_date); Select Scope_identity() as code;";
 
-            string Qry4 = " insert into Inspection_Orders_Master(key_pk,clkdate,date,invoice_no,prtclar,citmno,users,total_pu,total_profit_per,total_profit,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,total_labour_per,total_labour,inspection_id) values ";
-            string Qry5 = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@users,@total_pu,@total_profit_per,@total_profit,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@total_labour_per,@total_labour,@inspect_id); ";
+            string master_insert = " insert into Inspection_Orders_Master(key_pk,clkdate,date,invoice_no,prtclar,citmno,users,total_pu,total_profit_per,total_profit,amtgrs,disc,dscr_p,expmnininv,courier,amtnet,gstp,gsta,amtnetwgst,itp,ita,na_w_itax,ttlamtnet,total_labour_per,total_labour,inspection_id) values ";
+            string master_values = " (@key_pk,@edate,@date,@invoice,@remarks,@qty,@users,@total_pu,@total_profit_per,@total_profit,@gross,@disc,@dscr_p,@expense,@courier,@net,@gstp,@gsta,@gst_amt,@itp,@itpa,@itp_amt,@total,@total_labour_per,@total_labour,@inspect_id); ";
 
-            string Qry = Qry4 + Qry5;
+            string master_query = master_insert + master_values;
             try
             {
                 using (this.con = new SqlConnection(cs))
@@ -409,42 +409,42 @@ namespace WorkShop_Services
                     this.con.Open();
                     tr = this.con.BeginTransaction();
                     cm = new SqlCommand(" select top 1 invoice_no from Inspection_Orders_Master order by invoice_no desc;", con, tr);
-                    Invoice =(Convert.ToInt32(cm.ExecuteScalar())) + 1;
+                    Invoice =Convert.ToInt32(cm.ExecuteScalar()) + 1;
                     cm = new SqlCommand(" select top 1 key_pk from Inspection_Orders_Master order by invoice_no desc;", con, tr);
-                    key_fk=(Convert.ToInt32(cm.ExecuteScalar())) + 1;
-                    cm = new SqlCommand(Qry, con, tr);
+                    key_fk=Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                    cm = new SqlCommand(master_query, con, tr);
                     cm.Parameters.AddWithValue("inspect_id", inspect_id);
                     cm.Parameters.AddWithValue("key_pk", key_fk);
-                    cm.Parameters.AddWithValue("edate", (jargs["edate"]).ToString());
-                    cm.Parameters.AddWithValue("date", (jargs["edate"]).ToString());
+                    cm.Parameters.AddWithValue("edate", jargs["edate"].ToString());
+                    cm.Parameters.AddWithValue("date", jargs["edate"].ToString());
                     cm.Parameters.AddWithValue("invoice", Invoice);
-                    cm.Parameters.AddWithValue("remarks", (jargs["remarks"]).ToString());
-                    cm.Parameters.AddWithValue("qty", Convert.ToDecimal((jargs["qty"]).ToString()));
-                    cm.Parameters.AddWithValue("users", Convert.ToDecimal((jargs["UserId"]).ToString()));
-                    cm.Parameters.AddWithValue("total_pu", Convert.ToDecimal((jargs["purchase"]).ToString()));
-                    cm.Parameters.AddWithValue("total_profit_per", Convert.ToDecimal((jargs["profit_per"]).ToString()));
-                    cm.Parameters.AddWithValue("total_profit", Convert.ToDecimal((jargs["profit"]).ToString()));
-                    cm.Parameters.AddWithValue("gross", Convert.ToDecimal((jargs["gross"]).ToString()));
-                    cm.Parameters.AddWithValue("disc", Convert.ToDecimal((jargs["disc_amt"]).ToString()));
-                    cm.Parameters.AddWithValue("dscr_p", Convert.ToDecimal(Convert.ToDecimal((jargs["disc_per"]).ToString())));
-                    cm.Parameters.AddWithValue("expense", Convert.ToDecimal((jargs["freight"]).ToString()));
-                    cm.Parameters.AddWithValue("courier", Convert.ToDecimal((jargs["courier"]).ToString()));
-                    cm.Parameters.AddWithValue("net", Convert.ToDecimal((jargs["net_amt"]).ToString()));
-                    cm.Parameters.AddWithValue("gstp", Convert.ToDecimal((jargs["gst_per"]).ToString()));
-                    cm.Parameters.AddWithValue("gsta", Convert.ToDecimal((jargs["gst_val"]).ToString()));
-                    cm.Parameters.AddWithValue("gst_amt", Convert.ToDecimal((jargs["gstnet"]).ToString()));
-                    cm.Parameters.AddWithValue("itp", Convert.ToDecimal((jargs["it_per"]).ToString()));
-                    cm.Parameters.AddWithValue("itpa", Convert.ToDecimal((jargs["it_val"]).ToString()));
-                    cm.Parameters.AddWithValue("itp_amt", Convert.ToDecimal((jargs["itnet"]).ToString()));
-                    cm.Parameters.AddWithValue("total", Convert.ToDecimal((jargs["total"]).ToString()));
+                    cm.Parameters.AddWithValue("remarks", jargs["remarks"].ToString());
+                    cm.Parameters.AddWithValue("qty", Convert.ToDecimal(jargs["qty"].ToString()));
+                    cm.Parameters.AddWithValue("users", Convert.ToDecimal(jargs["UserId"].ToString()));
+                    cm.Parameters.AddWithValue("total_pu", Convert.ToDecimal(jargs["purchase"].ToString()));
+                    cm.Parameters.AddWithValue("total_profit_per", Convert.ToDecimal(jargs["profit_per"].ToString()));
+                    cm.Parameters.AddWithValue("total_profit", Convert.ToDecimal(jargs["profit"].ToString()));
+                    cm.Parameters.AddWithValue("gross", Convert.ToDecimal(jargs["gross"].ToString()));
+                    cm.Parameters.AddWithValue("disc", Convert.ToDecimal(jargs["disc_amt"].ToString()));
+                    cm.Parameters.AddWithValue("dscr_p", Convert.ToDecimal(jargs["disc_per"].ToString()));
+                    cm.Parameters.AddWithValue("expense", Convert.ToDecimal(jargs["freight"].ToString()));
+                    cm.Parameters.AddWithValue("courier", Convert.ToDecimal(jargs["courier"].ToString()));
+                    cm.Parameters.AddWithValue("net", Convert.ToDecimal(jargs["net_amt"].ToString()));
+                    cm.Parameters.AddWithValue("gstp", Convert.ToDecimal(jargs["gst_per"].ToString()));
+                    cm.Parameters.AddWithValue("gsta", Convert.ToDecimal(jargs["gst_val"].ToString()));
+                    cm.Parameters.AddWithValue("gst_amt", Convert.ToDecimal(jargs["gstnet"].ToString()));
+                    cm.Parameters.AddWithValue("itp", Convert.ToDecimal(jargs["it_per"].ToString()));
+                    cm.Parameters.AddWithValue("itpa", Convert.ToDecimal(jargs["it_val"].ToString()));
+                    cm.Parameters.AddWithValue("itp_amt", Convert.ToDecimal(jargs["itnet"].ToString()));
+                    cm.Parameters.AddWithValue("total", Convert.ToDecimal(jargs["total"].ToString()));
 
-                    cm.Parameters.AddWithValue("total_labour_per", Convert.ToDecimal((jargs["labour_per"]).ToString()));
-                    cm.Parameters.AddWithValue("total_labour", Convert.ToDecimal((jargs["labour"]).ToString()));
+                    cm.Parameters.AddWithValue("total_labour_per", Convert.ToDecimal(jargs["labour_per"].ToString()));
+                    cm.Parameters.AddWithValue("total_labour", Convert.ToDecimal(jargs["labour"].ToString()));
 
-                    Status = Convert.ToInt32(cm.ExecuteNonQuery());
+                    Status = cm.ExecuteNonQuery();
                     if (Status > 0)
                     {
-                        cm = new SqlCommand(Qry1, con, tr);
+                        cm = new SqlCommand(detail_query, con, tr);
                         cm.Parameters.Add("key", SqlDbType.Int);
                         cm.Parameters.Add("sno", SqlDbType.Int);
                         cm.Parameters.Add("item", SqlDbType.Int);
@@ -492,11 +492,11 @@ namespace WorkShop_Services
                             cm.Parameters["line_total"].Value = Convert.ToDecimal(dr["line_total"].ToString());
                             cm.Parameters["inspect_id"].Value = inspect_id;
                             cm.Parameters["itype"].Value = Convert.ToString(dr["itype"]);
-                            cm.Parameters["cat_id"].Value = (Convert.ToInt32(dr["category"].ToString())) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["category"].ToString());
-                            cm.Parameters["approved_by"].Value = (Convert.ToInt32(dr["approved_by"].ToString())) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["approved_by"].ToString());
-                            cm.Parameters["approved_date"].Value = (Convert.ToString(dr["approved_date"].ToString().Trim())) == "" ? (object)DBNull.Value : Convert.ToString(dr["approved_date"].ToString());
-                            cm.Parameters["req_by"].Value = (Convert.ToInt32(dr["req_by"].ToString())) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["req_by"].ToString());
-                            cm.Parameters["req_date"].Value = (Convert.ToString(dr["req_date"].ToString())) == "" ? (object)DBNull.Value : Convert.ToString(dr["req_date"].ToString());
+                            cm.Parameters["cat_id"].Value = Convert.ToInt32(dr["category"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["category"].ToString());
+                            cm.Parameters["approved_by"].Value = Convert.ToInt32(dr["approved_by"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["approved_by"].ToString());
+                            cm.Parameters["approved_date"].Value = dr["approved_date"].ToString().Trim() == "" ? (object)DBNull.Value : dr["approved_date"].ToString();
+                            cm.Parameters["req_by"].Value = Convert.ToInt32(dr["req_by"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["req_by"].ToString());
+                            cm.Parameters["req_date"].Value = dr["req_date"].ToString() == "" ? (object)DBNull.Value : dr["req_date"].ToString();
                             Status = cm.ExecuteNonQuery();
                         }
                         if (Status > 0)
@@ -507,8 +507,8 @@ namespace WorkShop_Services
                             cm.Parameters.AddWithValue("s_user", System);
                             cm.Parameters.AddWithValue("l_user", User);
                             cm.Parameters.AddWithValue("users_id", UserId);
-                            s = cm.ExecuteNonQuery();
-                            if (s > 0)
+                            log_rows = cm.ExecuteNonQuery();
+                            if (log_rows > 0)
                             {
                                 tr.Commit();
                                 ID = Invoice;

@@ -20,14 +20,13 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            string data = jsonObj["Child"].ToString();
-            DataTable child = (DataTable)JsonConvert.DeserializeObject(data, (typeof(DataTable)));
+            DataTable child = (DataTable)JsonConvert.DeserializeObject(jsonObj["Child"].ToString(), typeof(DataTable));
             string s_User = jsonObj["User"].ToString();
             string s_System = jsonObj["System"].ToString();
             string UserId = jsonObj["UserId"].ToString();
             string type = jsonObj["Type"].ToString();
             string edate = jsonObj["edate"].ToString();
-            int key_pk = 0, z = 0, message = 0;
+            int key_pk = 0, rows = 0, log_rows = 0;
             int inspec_id = Convert.ToInt32(jsonObj["inspec_id"].ToString());
             int inv = Convert.ToInt32(jsonObj["inv"].ToString());
             int key = Convert.ToInt32(jsonObj["key"].ToString());
@@ -43,9 +42,7 @@ namespace WorkShop_Services
             string Order_Master = " select distinct  sm.*  from Inspection_Orders_Master sm inner join Inspection_Order_Detail sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
             string Order_Child = " select distinct  sd.*  from Inspection_Orders_Master sm inner join Inspection_Order_Detail sd on sm.key_pk=sd.key_fk where sd.key_fk=" + key + "";
             string delete_query = " Delete from Inspection_Order_Detail where key_fk=" + key + ";";            
-            string delstr = delete_query;
             String Log_Data = "";
-            DataTable dt = new DataTable();
             
             try
             {
@@ -91,12 +88,12 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("total_labour_per", Convert.ToDecimal(jsonObj["labour_per"].ToString()));
                         cm.Parameters.AddWithValue("total_labour", Convert.ToDecimal(jsonObj["labour"].ToString()));
                       
-                        z = Convert.ToInt32(cm.ExecuteNonQuery());
+                        rows = cm.ExecuteNonQuery();
                     }
 
-                    if (z > 0)
+                    if (rows > 0)
                     {
-                        using (cm = new SqlCommand(delstr, con, trans))
+                        using (cm = new SqlCommand(delete_query, con, trans))
                         {                                  
                             cm.ExecuteNonQuery();                           
                         }
@@ -152,15 +149,15 @@ namespace WorkShop_Services
                                 cm.Parameters["itype"].Value = Convert.ToString(DR["itype"]);
                                 cm.Parameters["cat_id"].Value = Convert.ToInt32(DR["category"].ToString()) == 0 ? (object)DBNull.Value : Convert.ToInt32(DR["category"].ToString());
                                 cm.Parameters["approved_by"].Value = Convert.ToInt32(DR["approved_by"].ToString()) == 0 ? (object)DBNull.Value : Convert.ToInt32(DR["approved_by"].ToString());
-                                cm.Parameters["approved_date"].Value = Convert.ToString(DR["approved_date"].ToString().Trim()) == "" ? (object)DBNull.Value : Convert.ToString(DR["approved_date"].ToString());
+                                cm.Parameters["approved_date"].Value = DR["approved_date"].ToString().Trim() == "" ? (object)DBNull.Value : DR["approved_date"].ToString();
                                 cm.Parameters["req_by"].Value = Convert.ToInt32(DR["req_by"].ToString()) == 0 ? (object)DBNull.Value : Convert.ToInt32(DR["req_by"].ToString());
-                                cm.Parameters["req_date"].Value = Convert.ToString(DR["req_date"].ToString()) == "" ? (object)DBNull.Value : Convert.ToString(DR["req_date"].ToString());
+                                cm.Parameters["req_date"].Value = DR["req_date"].ToString() == "" ? (object)DBNull.Value : DR["req_date"].ToString();
                                 
-                                z = cm.ExecuteNonQuery();                           
+                                rows = cm.ExecuteNonQuery();                           
 
                             }
                         }
-                        if (z > 0)
+                        if (rows > 0)
                         {
                             using (cm = new SqlCommand("insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(@log_inv,@log_type,@log_edate,@log_system,@log_user,'Modified Entry',@log_data,@log_userid)", con, trans))
                             {
@@ -171,9 +168,9 @@ namespace WorkShop_Services
                                 cm.Parameters.AddWithValue("log_user", s_User);
                                 cm.Parameters.AddWithValue("log_data", Log_Data);
                                 cm.Parameters.AddWithValue("log_userid", UserId);
-                                message = cm.ExecuteNonQuery();
+                                log_rows = cm.ExecuteNonQuery();
                             }
-                            if (message > 0)
+                            if (log_rows > 0)
                             {
                                 trans.Commit();
                                 key_pk = key;
@@ -195,10 +192,10 @@ namespace WorkShop_Services
                     { trans.Rollback(); key_pk = 0; }
                 }
             }
-            catch (SqlException sql)
+            catch (SqlException ex)
             {
-                excp(sql.Message);
-                ErrorMessage = sql.Message;
+                excp(ex.Message);
+                ErrorMessage = ex.Message;
                 trans.Rollback();
             }
             finally
@@ -223,7 +220,7 @@ namespace WorkShop_Services
             string s_User = jsonObj["User"].ToString();
             string s_System = jsonObj["System"].ToString();
             string UserId = jsonObj["UserId"].ToString();
-            int key_pk = 0, message = 0;
+            int key_pk = 0;
             int key = Convert.ToInt32(jsonObj["key"].ToString());
             int inv = Convert.ToInt32(jsonObj["inv"].ToString());
             string type = jsonObj["Type"].ToString();
@@ -238,7 +235,6 @@ namespace WorkShop_Services
             string child_delete = " Delete from Inspection_Order_Detail where key_fk=" + key + ";";            
             string delstr = child_delete + ";" + delete_query;
             
-            DataTable dt = new DataTable();
             
 
             try
@@ -282,10 +278,10 @@ namespace WorkShop_Services
                     
                 }
             }
-            catch (SqlException sql)
+            catch (SqlException ex)
             {
-                excp(sql.Message);
-                ErrorMessage = sql.Message;
+                excp(ex.Message);
+                ErrorMessage = ex.Message;
                 trans.Rollback();
             }
             finally
@@ -329,12 +325,11 @@ namespace WorkShop_Services
                 if (jsonObj["Child"] != null)
                 {
                     string data = jsonObj["Child"].ToString();
-                    DataTable PC = (DataTable)JsonConvert.DeserializeObject(data, (typeof(DataTable)));
-                    if (PC.Rows.Count > 0)
+                    DataTable child = (DataTable)JsonConvert.DeserializeObject(data, typeof(DataTable));
+                    if (child.Rows.Count > 0)
                     {
                         filter = " and (";
-                        int count = 0;
-                        foreach (DataRow dr in PC.Rows)
+                        foreach (DataRow dr in child.Rows)
                         {
                                                         
                             filter = filter + " ins_detail.key_pk ='" + dr[0].ToString().Replace("'", "''") + "'or";
@@ -435,12 +430,12 @@ namespace WorkShop_Services
         public string LoadPendingInspection(string json)
         {
             JObject jsonObj = JObject.Parse(json);
-            string ServiceToken = System.Convert.ToString(jsonObj["token"].ToString());
+            string ServiceToken = jsonObj["token"].ToString();
             if (ServiceToken != app_key)
             {
                 return "404";
             }
-            string type = Convert.ToString(jsonObj["type"].ToString());
+            string type = jsonObj["type"].ToString();
             string mStr = "";
             string mQry = "";
             
@@ -488,7 +483,7 @@ namespace WorkShop_Services
         public string LoadInspectionInvoice(string json)
         {
             JObject jsonObj = JObject.Parse(json);
-            string ServiceToken = System.Convert.ToString(jsonObj["token"].ToString());
+            string ServiceToken = jsonObj["token"].ToString();
             int inspec_id = Convert.ToInt32(jsonObj["insp_id"].ToString());
             if (ServiceToken != app_key)
             {
