@@ -162,7 +162,7 @@ namespace WorkShop_Services
         public string Voucher_PartsBook_Insert(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, typeof(DataTable));
+            string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, (typeof(DataTable)));
             string users_nm = json_Parse["User"].ToString(), system_nm = json_Parse["System"].ToString(), users = json_Parse["UserId"].ToString(), type = "PB", edate = json_Parse["edate"].ToString();
             int valid = 0, RowEffectedChild = 0, RowEffectedLog = 0, vno = 0, master_id = 0; string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;
@@ -175,7 +175,7 @@ namespace WorkShop_Services
                 {
                     con.Open(); tran = con.BeginTransaction();
                     cm = new SqlCommand(" select top 1 vno from partsbook order by vno desc;", con, tran);
-                    vno = Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                    vno = (Convert.ToInt32(cm.ExecuteScalar())) + 1;
                     cm = new SqlCommand(insert, con, tran);
                     cm.Parameters.AddWithValue("vno", vno);
                     cm.Parameters.AddWithValue("edate", json_Parse["edate"].ToString());
@@ -232,7 +232,7 @@ namespace WorkShop_Services
         public string Voucher_PartsBook_Update(string json)
         {
             JObject json_Parse = JObject.Parse(json); var token = json_Parse["token"].ToString(); if (token != app_key) { return "404"; }
-            string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, typeof(DataTable));
+            string chield_nm = json_Parse["Child"].ToString(); DataTable dt_chield = (DataTable)JsonConvert.DeserializeObject(chield_nm, (typeof(DataTable)));
             string users_nm = json_Parse["User"].ToString(), system_nm = json_Parse["System"].ToString(), users = json_Parse["UserId"].ToString(), type = "PB", edate = json_Parse["edate"].ToString();
             int RowEffected = 0, valid = 0, RowEffectedLog = 0, vno = Convert.ToInt32(json_Parse["vno"].ToString()), id = Convert.ToInt32(json_Parse["id"].ToString()); string msg = "";
             DataSet ds = new DataSet(); SqlTransaction tran = null;

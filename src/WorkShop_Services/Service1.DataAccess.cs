@@ -518,7 +518,7 @@ namespace WorkShop_Services
         {
             JObject master = JObject.Parse(json);
 
-            DataTable details = (DataTable)JsonConvert.DeserializeObject(Convert.ToString(master["details"]), typeof(DataTable));
+            DataTable details = (DataTable)JsonConvert.DeserializeObject(Convert.ToString(master["details"]), (typeof(DataTable)));
 
             string type = Convert.ToString(master["type"]);
 

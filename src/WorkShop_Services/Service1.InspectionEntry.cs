@@ -16,8 +16,8 @@ namespace WorkShop_Services {
             if(token.Trim() != this.app_key) {
                 return "404";
             }
-            DataTable child = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), typeof(DataTable));
-            DataTable ledger = (DataTable)JsonConvert.DeserializeObject(data["Ledger"].ToString(), typeof(DataTable));
+            DataTable child = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), (typeof(DataTable)));
+            DataTable ledger = (DataTable)JsonConvert.DeserializeObject(data["Ledger"].ToString(), (typeof(DataTable)));
             string type = data["Type"].ToString();
             string check_query = "select code from vehicle where LTRIM(RTRIM(vin))='" + data["chasis_no"].ToString().Trim().Replace("'", "''") + "'";
             var count = IList_ExecuteScalerValue(check_query);
@@ -169,7 +169,7 @@ namespace WorkShop_Services {
                                     cm.Parameters.AddWithValue("edate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                     cm.Parameters.AddWithValue("s_user", Convert.ToString(data["s_user"]));
                                     cm.Parameters.AddWithValue("l_user", Convert.ToString(data["l_user"]));
-                                    cm.Parameters.AddWithValue("users_id", data["UserId"].ToString());
+                                    cm.Parameters.AddWithValue("users_id", (data["UserId"]).ToString());
                                     rowsAffected2 = cm.ExecuteNonQuery();
                                 }
                                 if(rowsAffected2 > 0) {
@@ -219,8 +219,8 @@ namespace WorkShop_Services {
             if(token.Trim() != this.app_key) {
                 return "404";
             }
-            DataTable child = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), typeof(DataTable));
-            DataTable ledger = (DataTable)JsonConvert.DeserializeObject(data["Ledger"].ToString(), typeof(DataTable));
+            DataTable child = (DataTable)JsonConvert.DeserializeObject(data["Child"].ToString(), (typeof(DataTable)));
+            DataTable ledger = (DataTable)JsonConvert.DeserializeObject(data["Ledger"].ToString(), (typeof(DataTable)));
             string check_query = "select code from vehicle where LTRIM(RTRIM(vin))='" + data["chasis_no"].ToString().Trim().Replace("'", "''") + "'";
             var count = IList_ExecuteScalerValue(check_query);
             if(count == 0) { // No Data 
@@ -308,9 +308,9 @@ namespace WorkShop_Services {
                         cm.Parameters.AddWithValue("contactno", data["contactno"].ToString());
                         cm.Parameters.AddWithValue("comments", data["comments"].ToString());
 
-                        cm.Parameters.AddWithValue("acode", data["acode"].ToString().Trim());
-                        cm.Parameters.AddWithValue("itype", data["itype"].ToString().Trim());
-                        cm.Parameters.AddWithValue("stats", Convert.ToInt32(data["stats"].ToString().Trim()));
+                        cm.Parameters.AddWithValue("acode", (data["acode"]).ToString().Trim());
+                        cm.Parameters.AddWithValue("itype", (data["itype"]).ToString().Trim());
+                        cm.Parameters.AddWithValue("stats", Convert.ToInt32((data["stats"]).ToString().Trim()));
                         cm.Parameters.AddWithValue("pay_date", data["paydate"].ToString().Trim() == string.Empty ? (object)DBNull.Value : data["paydate"].ToString().Trim());
 
                         rowsAffected = cm.ExecuteNonQuery();
@@ -381,14 +381,14 @@ namespace WorkShop_Services {
                                     cm.Parameters.AddWithValue("s_user", Convert.ToString(data["s_user"]));
                                     cm.Parameters.AddWithValue("l_user", Convert.ToString(data["l_user"]));
                                     cm.Parameters.AddWithValue("data", old_data);
-                                    cm.Parameters.AddWithValue("users_id", data["UserId"].ToString());
+                                    cm.Parameters.AddWithValue("users_id", (data["UserId"]).ToString());
                                     rowsAffected2 = cm.ExecuteNonQuery();
                                 }
                                 if(rowsAffected2 > 0) {
 
                                     int code = 0;
                                     using(cm = new SqlCommand(ent_no, con, transaction)) {
-                                        var l_ent_no = cm.ExecuteScalar();
+                                        var l_ent_no = (cm.ExecuteScalar());
                                         if(l_ent_no != null) {
                                             code = Convert.ToInt32(l_ent_no);
                                         }

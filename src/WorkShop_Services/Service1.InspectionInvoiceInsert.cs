@@ -22,9 +22,9 @@ namespace WorkShop_Services
             }
 
             string child = jObj["Child"].ToString();
-            DataTable dtchild = (DataTable)JsonConvert.DeserializeObject(child, typeof(DataTable));
-            DataTable dtledger = (DataTable)JsonConvert.DeserializeObject(jObj["Ledger"].ToString(), typeof(DataTable));
-            DataTable dtLabour = (DataTable)JsonConvert.DeserializeObject(jObj["labour_table"].ToString(), typeof(DataTable));
+            DataTable dtchild = (DataTable)JsonConvert.DeserializeObject(child, (typeof(DataTable)));
+            DataTable dtledger = (DataTable)JsonConvert.DeserializeObject(jObj["Ledger"].ToString(), (typeof(DataTable)));
+            DataTable dtLabour = (DataTable)JsonConvert.DeserializeObject(jObj["labour_table"].ToString(), (typeof(DataTable)));
 
             int inspec_id = Convert.ToInt32(jObj["inspec_id"].ToString());
             int inspec_code = Convert.ToInt32(jObj["inspec_code"].ToString());
@@ -182,7 +182,7 @@ namespace WorkShop_Services
                                     cm.Parameters["amount"].Value = Convert.ToDecimal(dr["amount"]);
                                     cm.Parameters["profit"].Value = Convert.ToDecimal(dr["profit"]);
                                     cm.Parameters["profit_per"].Value = Convert.ToDecimal(dr["profit_per"]);
-                                    cm.Parameters["inspect_id"].Value = inspec_id;
+                                    cm.Parameters["inspect_id"].Value =  (inspec_id);
                                     cm.Parameters["labour"].Value = Convert.ToDecimal(dr["labour"]);
                                     cm.Parameters["labour_per"].Value = Convert.ToDecimal(dr["labour_per"]);
                                     cm.Parameters["line_total"].Value = Convert.ToDecimal(dr["line_total"]);
@@ -243,18 +243,18 @@ namespace WorkShop_Services
                                     {
                                         if (dr["type"].ToString().Trim() == "IN")
                                         {
-                                            cm.Parameters["edate"].Value = dr["edate"];
-                                            cm.Parameters["desc"].Value = dr["description"];
-                                            cm.Parameters["det"].Value = dr["details"];
-                                            cm.Parameters["type"].Value = dr["type"];
-                                            cm.Parameters["ref"].Value = dr["ref"];
-                                            cm.Parameters["mrd"].Value = dr["mrd"];
+                                            cm.Parameters["edate"].Value = (dr["edate"]);
+                                            cm.Parameters["desc"].Value = (dr["description"]);
+                                            cm.Parameters["det"].Value = (dr["details"]);
+                                            cm.Parameters["type"].Value = (dr["type"]);
+                                            cm.Parameters["ref"].Value = (dr["ref"]);
+                                            cm.Parameters["mrd"].Value = (dr["mrd"]);
                                             cm.Parameters["d_acode"].Value = dr["d_acode"].ToString().Trim();
                                             cm.Parameters["d_amt"].Value = Convert.ToDecimal(dr["d_amt"]);
                                             cm.Parameters["c_acode"].Value = dr["c_acode"].ToString().Trim();
                                             cm.Parameters["c_amt"].Value = Convert.ToDecimal(dr["c_amt"]);
-                                            cm.Parameters["pidno"].Value = inspec_id;
-                                            cm.Parameters["per"].Value = dr["per"];
+                                            cm.Parameters["pidno"].Value = (inspec_id);
+                                            cm.Parameters["per"].Value = (dr["per"]);
                                             cm.Parameters["posted"].Value = dr["posted"];
                                             cm.Parameters["entryno"].Value = entry_no;
                                             affected = affected + cm.ExecuteNonQuery();
@@ -262,17 +262,17 @@ namespace WorkShop_Services
                                         }
                                         if (dr["type"].ToString().Trim() == "IS")
                                         {
-                                            cm.Parameters["edate"].Value = dr["edate"];
-                                            cm.Parameters["desc"].Value = dr["description"];
-                                            cm.Parameters["det"].Value = dr["details"];
-                                            cm.Parameters["type"].Value = dr["type"];
+                                            cm.Parameters["edate"].Value = (dr["edate"]);
+                                            cm.Parameters["desc"].Value = (dr["description"]);
+                                            cm.Parameters["det"].Value = (dr["details"]);
+                                            cm.Parameters["type"].Value = (dr["type"]);
                                             cm.Parameters["ref"].Value = invoice_no;
-                                            cm.Parameters["mrd"].Value = dr["mrd"];
+                                            cm.Parameters["mrd"].Value = (dr["mrd"]);
                                             cm.Parameters["d_acode"].Value = dr["d_acode"].ToString().Trim();
                                             cm.Parameters["d_amt"].Value = Convert.ToDecimal(dr["d_amt"]);
                                             cm.Parameters["c_acode"].Value = dr["c_acode"].ToString().Trim();
                                             cm.Parameters["c_amt"].Value = Convert.ToDecimal(dr["c_amt"]);
-                                            cm.Parameters["pidno"].Value = key_pk;
+                                            cm.Parameters["pidno"].Value = (key_pk);
                                             cm.Parameters["per"].Value = dr["per"];
                                             cm.Parameters["posted"].Value = dr["posted"];
 

@@ -24,12 +24,12 @@ namespace WorkShop_Services
             {
                 return "404";
             }
-            DataTable Child = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), typeof(DataTable));
-            DataTable Ledger = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Ledger"].ToString(), typeof(DataTable));
+            DataTable Child = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), (typeof(DataTable)));
+            DataTable Ledger = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Ledger"].ToString(), (typeof(DataTable)));
             #endregion
             #region//Common Declaration In Every Voucher
 
-            DataTable Party = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Party"].ToString(), typeof(DataTable));
+            DataTable Party = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Party"].ToString(), (typeof(DataTable)));
 
             String User = stuff["User"];
             String Computer = stuff["System"];
@@ -171,7 +171,7 @@ namespace WorkShop_Services
                         this.cm.Parameters["qty"].Value = Convert.ToDecimal(dr["qty"]);
                         this.cm.Parameters["rate"].Value = Convert.ToDecimal(dr["rate"]);
                         this.cm.Parameters["disc"].Value = Convert.ToDecimal(dr["disc"]);
-                        this.cm.Parameters["disc_rate"].Value = Convert.ToDecimal(dr["disc_rate"]);
+                        this.cm.Parameters["disc_rate"].Value = Convert.ToDecimal(dr["disc_rate"]); ;
                         this.cm.Parameters["amount"].Value = Convert.ToDecimal(dr["amount"]);
                         this.cm.Parameters["inspect_id"].Value = Convert.ToInt32(stuff["inspect_id"].ToString());
                         this.cm.Parameters["edate"].Value = edate;
@@ -236,7 +236,7 @@ namespace WorkShop_Services
 
                             this.cm.Parameters["edate"].Value = dr["edate"];
                             this.cm.Parameters["desc"].Value = dr["description"] + (remarks == "" ? "" : "(" + remarks + ")");
-                            this.cm.Parameters["det"].Value = dr["details"] + (remarks == "" ? "" : "(" + remarks + ")");
+                            this.cm.Parameters["det"].Value = dr["details"] + (remarks == "" ? "" : "(" + remarks + ")"); ;
                             this.cm.Parameters["type"].Value = dr["type"];
                             this.cm.Parameters["ref"].Value = MasterKey;
                             this.cm.Parameters["mrd"].Value = dr["mrd"];
@@ -454,7 +454,7 @@ namespace WorkShop_Services
 
             #region//Query Statements
             string Query1 = " select sm.* from " + Table1 + " sm  ";
-            string Query2 = " select sd.* from " + Table2 + " sd  ";
+            string Query2 = " select sd.* from " + Table2 + " sd  "; ;
             string Query3 = " select  * from inspection_invoice_labour  ";
             string Query4 = " select im.* from inspection_master im inner join Inspection_Purchase_Return_Invoice_Master inv on inv.inspection_id=im.id ";
             string Query5 = " select im.*,ac.title from Inspection_Purchase_Return_Invoice_Detail_Party im inner join ac on ac.code = im.acode ";
@@ -500,7 +500,7 @@ namespace WorkShop_Services
                     {
                         filter = " and (";
                         filter1 = " and (";
-                        DataTable dt = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), typeof(DataTable));
+                        DataTable dt = (DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(stuff["Child"].ToString(), (typeof(DataTable)));
                         foreach (DataRow dr in dt.Rows)
                         {
                             filter += " ac.code='" + dr[0].ToString().Replace("'", "''") + "' or";

@@ -94,7 +94,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("type", type);
                         cm.ExecuteNonQuery();
 
-                        cm = new SqlCommand(invoice_sql + ";" + stock_inv_sql, this.con, Tran);
+                        cm = new SqlCommand((invoice_sql + ";" + stock_inv_sql), this.con, Tran);
                         cm.Parameters.Add("key", System.Data.SqlDbType.Int);
                         cm.Parameters.Add("acode", System.Data.SqlDbType.VarChar);
                         cm.Parameters.Add("c_code", System.Data.SqlDbType.VarChar);

@@ -21,7 +21,7 @@ namespace WorkShop_Services
         public string Inspection_Delete(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString();
+            string token = (jargs["token"]).ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
@@ -29,13 +29,13 @@ namespace WorkShop_Services
 
             int code = 0;
             int rows = 0;
-            string UserId = jargs["UserId"].ToString();
-            string User = jargs["User"].ToString();
-            string System = jargs["System"].ToString();
+            string UserId = (jargs["UserId"]).ToString();
+            string User = (jargs["User"]).ToString();
+            string System = (jargs["System"]).ToString();
 
-            int Leid = Convert.ToInt32(jargs["id"].ToString());
-            int Refno = Convert.ToInt32(jargs["code"].ToString());
-            string Type= jargs["Type"].ToString();
+            int Leid = Convert.ToInt32((jargs["id"]).ToString());
+            int Refno = Convert.ToInt32((jargs["code"]).ToString());
+            string Type= (jargs["Type"]).ToString();
 
             string result = "";
 
@@ -112,22 +112,22 @@ namespace WorkShop_Services
         public string GetInspectionByVnNumber(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString();
+            string token = (jargs["token"]).ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
             string jsonString = "";
             string cst = "";
-            if (jargs["vin"].ToString() != "")
+            if (((jargs["vin"]).ToString()) != "")
             {
                 cst = " select * from vehicle " +
-                " where LTRIM(RTRIM(vin))='" + jargs["vin"].ToString().Replace("'", "''") + "' ";
+                " where LTRIM(RTRIM(vin))='" + (jargs["vin"]).ToString().Replace("'", "''") + "' ";
             }
             else
             {
                 cst = " select top 1 * from inspection_master " +
-                " where LTRIM(RTRIM(chasis_no))='" + jargs["chasisno"].ToString().Replace("'", "''") + "' order by id desc";
+                " where LTRIM(RTRIM(chasis_no))='" + (jargs["chasisno"]).ToString().Replace("'", "''") + "' order by id desc";
             }
             jsonString = IList_GetTable(cst);
             return jsonString;
@@ -135,12 +135,12 @@ namespace WorkShop_Services
         public string GetInspectionById(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString();
+            string token = (jargs["token"]).ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
-            int id = Convert.ToInt32(jargs["id"].ToString());
+            int id = Convert.ToInt32((jargs["id"]).ToString());
 
             string jsonString = "";
 
@@ -159,12 +159,12 @@ namespace WorkShop_Services
         public string Inspection_Print(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString();
+            string token = (jargs["token"]).ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
-            int Refno = Convert.ToInt32(jargs["id"].ToString());
+            int Refno = Convert.ToInt32((jargs["id"]).ToString());
             
             string jsonString = "";
           
@@ -249,13 +249,13 @@ namespace WorkShop_Services
         public string GetInspectionIamgesList(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString();
+            string token = (jargs["token"]).ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
             }
             string jsonString = "";
-            int id = Convert.ToInt32(jargs["inspect_id"].ToString());
+            int id = Convert.ToInt32((jargs["inspect_id"]).ToString());
             string cst = "select img.*,c.image_base_url from inspection_images img,companysetup c where img.inspection_id=" + id;
             jsonString = IList_GetTable(cst);
             return jsonString;
@@ -263,12 +263,12 @@ namespace WorkShop_Services
         public int Vehicle_Add(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString();
+            string token = (jargs["token"]).ToString();
             if (token.Trim() != app_key)
             {
                 return 404;
             }
-            int vcode = jargs["id"].ToString().Trim() == "" ? 0 : Convert.ToInt32(jargs["id"].ToString());
+            int vcode = (jargs["id"]).ToString().Trim() == "" ? 0 : Convert.ToInt32((jargs["id"]).ToString());
             string vin = jargs["vin"].ToString().Replace("'", "''");
             string maker = jargs["maker"].ToString().Replace("'", "''");
             string model = jargs["model"].ToString().Replace("'", "''");
@@ -320,7 +320,7 @@ namespace WorkShop_Services
         public string GetInspectionCharges(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString();
+            string token = (jargs["token"]).ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
@@ -335,7 +335,7 @@ namespace WorkShop_Services
         public string UpdateInspectionCharges(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString();
+            string token = (jargs["token"]).ToString();
             if (token.Trim() != app_key)
             {
                 return "404";
@@ -353,12 +353,12 @@ namespace WorkShop_Services
         public string LoadInspectionOrders(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString().Trim();
+            string token = (jargs["token"]).ToString().Trim();
             if (token != app_key)
             {
                 return "404";
             }
-            int id = Convert.ToInt32(jargs["id"].ToString());
+            int id = Convert.ToInt32((jargs["id"]).ToString());
             string jsonString = "";
             string que = " Select invoice_no from Inspection_Orders_Master " +
                 " where inspection_id=" + id + 
@@ -372,17 +372,17 @@ namespace WorkShop_Services
         public string Inspection_Orders_Insert(string json)
         {
             JObject jargs = JObject.Parse(json);
-            string token = jargs["token"].ToString().Trim();
+            string token = (jargs["token"]).ToString().Trim();
             if (token != app_key)
             {
                 return "404";
             }
-            string tableData = jargs["Child"].ToString();
-            string System = jargs["System"].ToString();
-            string User = jargs["User"].ToString();
-            string UserId = jargs["UserId"].ToString();
-            string Type = jargs["Type"].ToString();
-            string edate = jargs["edate"].ToString();
+            string tableData = (jargs["Child"]).ToString();
+            string System = (jargs["System"]).ToString();
+            string User = (jargs["User"]).ToString();
+            string UserId = (jargs["UserId"]).ToString();
+            string Type = (jargs["Type"]).ToString();
+            string edate = (jargs["edate"]).ToString();
             DataTable dt = JsonConvert.DeserializeObject<DataTable>(tableData);
 
             int ID = 0;
@@ -390,7 +390,7 @@ namespace WorkShop_Services
             int log_rows = 0;
             int Invoice = 0;
             int key_fk = 0;
-            int inspect_id = Convert.ToInt32(jargs["inspec_id"].ToString());
+            int inspect_id = Convert.ToInt32((jargs["inspec_id"]).ToString());
             string result = "";
 
             DataSet ds = new DataSet();
@@ -409,37 +409,37 @@ namespace WorkShop_Services
                     this.con.Open();
                     tr = this.con.BeginTransaction();
                     cm = new SqlCommand(" select top 1 invoice_no from Inspection_Orders_Master order by invoice_no desc;", con, tr);
-                    Invoice =Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                    Invoice =(Convert.ToInt32(cm.ExecuteScalar())) + 1;
                     cm = new SqlCommand(" select top 1 key_pk from Inspection_Orders_Master order by invoice_no desc;", con, tr);
-                    key_fk=Convert.ToInt32(cm.ExecuteScalar()) + 1;
+                    key_fk=(Convert.ToInt32(cm.ExecuteScalar())) + 1;
                     cm = new SqlCommand(master_query, con, tr);
                     cm.Parameters.AddWithValue("inspect_id", inspect_id);
                     cm.Parameters.AddWithValue("key_pk", key_fk);
-                    cm.Parameters.AddWithValue("edate", jargs["edate"].ToString());
-                    cm.Parameters.AddWithValue("date", jargs["edate"].ToString());
+                    cm.Parameters.AddWithValue("edate", (jargs["edate"]).ToString());
+                    cm.Parameters.AddWithValue("date", (jargs["edate"]).ToString());
                     cm.Parameters.AddWithValue("invoice", Invoice);
-                    cm.Parameters.AddWithValue("remarks", jargs["remarks"].ToString());
-                    cm.Parameters.AddWithValue("qty", Convert.ToDecimal(jargs["qty"].ToString()));
-                    cm.Parameters.AddWithValue("users", Convert.ToDecimal(jargs["UserId"].ToString()));
-                    cm.Parameters.AddWithValue("total_pu", Convert.ToDecimal(jargs["purchase"].ToString()));
-                    cm.Parameters.AddWithValue("total_profit_per", Convert.ToDecimal(jargs["profit_per"].ToString()));
-                    cm.Parameters.AddWithValue("total_profit", Convert.ToDecimal(jargs["profit"].ToString()));
-                    cm.Parameters.AddWithValue("gross", Convert.ToDecimal(jargs["gross"].ToString()));
-                    cm.Parameters.AddWithValue("disc", Convert.ToDecimal(jargs["disc_amt"].ToString()));
+                    cm.Parameters.AddWithValue("remarks", (jargs["remarks"]).ToString());
+                    cm.Parameters.AddWithValue("qty", Convert.ToDecimal((jargs["qty"]).ToString()));
+                    cm.Parameters.AddWithValue("users", Convert.ToDecimal((jargs["UserId"]).ToString()));
+                    cm.Parameters.AddWithValue("total_pu", Convert.ToDecimal((jargs["purchase"]).ToString()));
+                    cm.Parameters.AddWithValue("total_profit_per", Convert.ToDecimal((jargs["profit_per"]).ToString()));
+                    cm.Parameters.AddWithValue("total_profit", Convert.ToDecimal((jargs["profit"]).ToString()));
+                    cm.Parameters.AddWithValue("gross", Convert.ToDecimal((jargs["gross"]).ToString()));
+                    cm.Parameters.AddWithValue("disc", Convert.ToDecimal((jargs["disc_amt"]).ToString()));
                     cm.Parameters.AddWithValue("dscr_p", Convert.ToDecimal(jargs["disc_per"].ToString()));
-                    cm.Parameters.AddWithValue("expense", Convert.ToDecimal(jargs["freight"].ToString()));
-                    cm.Parameters.AddWithValue("courier", Convert.ToDecimal(jargs["courier"].ToString()));
-                    cm.Parameters.AddWithValue("net", Convert.ToDecimal(jargs["net_amt"].ToString()));
-                    cm.Parameters.AddWithValue("gstp", Convert.ToDecimal(jargs["gst_per"].ToString()));
-                    cm.Parameters.AddWithValue("gsta", Convert.ToDecimal(jargs["gst_val"].ToString()));
-                    cm.Parameters.AddWithValue("gst_amt", Convert.ToDecimal(jargs["gstnet"].ToString()));
-                    cm.Parameters.AddWithValue("itp", Convert.ToDecimal(jargs["it_per"].ToString()));
-                    cm.Parameters.AddWithValue("itpa", Convert.ToDecimal(jargs["it_val"].ToString()));
-                    cm.Parameters.AddWithValue("itp_amt", Convert.ToDecimal(jargs["itnet"].ToString()));
-                    cm.Parameters.AddWithValue("total", Convert.ToDecimal(jargs["total"].ToString()));
+                    cm.Parameters.AddWithValue("expense", Convert.ToDecimal((jargs["freight"]).ToString()));
+                    cm.Parameters.AddWithValue("courier", Convert.ToDecimal((jargs["courier"]).ToString()));
+                    cm.Parameters.AddWithValue("net", Convert.ToDecimal((jargs["net_amt"]).ToString()));
+                    cm.Parameters.AddWithValue("gstp", Convert.ToDecimal((jargs["gst_per"]).ToString()));
+                    cm.Parameters.AddWithValue("gsta", Convert.ToDecimal((jargs["gst_val"]).ToString()));
+                    cm.Parameters.AddWithValue("gst_amt", Convert.ToDecimal((jargs["gstnet"]).ToString()));
+                    cm.Parameters.AddWithValue("itp", Convert.ToDecimal((jargs["it_per"]).ToString()));
+                    cm.Parameters.AddWithValue("itpa", Convert.ToDecimal((jargs["it_val"]).ToString()));
+                    cm.Parameters.AddWithValue("itp_amt", Convert.ToDecimal((jargs["itnet"]).ToString()));
+                    cm.Parameters.AddWithValue("total", Convert.ToDecimal((jargs["total"]).ToString()));
 
-                    cm.Parameters.AddWithValue("total_labour_per", Convert.ToDecimal(jargs["labour_per"].ToString()));
-                    cm.Parameters.AddWithValue("total_labour", Convert.ToDecimal(jargs["labour"].ToString()));
+                    cm.Parameters.AddWithValue("total_labour_per", Convert.ToDecimal((jargs["labour_per"]).ToString()));
+                    cm.Parameters.AddWithValue("total_labour", Convert.ToDecimal((jargs["labour"]).ToString()));
 
                     Status = cm.ExecuteNonQuery();
                     if (Status > 0)
@@ -492,10 +492,10 @@ namespace WorkShop_Services
                             cm.Parameters["line_total"].Value = Convert.ToDecimal(dr["line_total"].ToString());
                             cm.Parameters["inspect_id"].Value = inspect_id;
                             cm.Parameters["itype"].Value = Convert.ToString(dr["itype"]);
-                            cm.Parameters["cat_id"].Value = Convert.ToInt32(dr["category"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["category"].ToString());
-                            cm.Parameters["approved_by"].Value = Convert.ToInt32(dr["approved_by"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["approved_by"].ToString());
+                            cm.Parameters["cat_id"].Value = (Convert.ToInt32(dr["category"].ToString())) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["category"].ToString());
+                            cm.Parameters["approved_by"].Value = (Convert.ToInt32(dr["approved_by"].ToString())) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["approved_by"].ToString());
                             cm.Parameters["approved_date"].Value = dr["approved_date"].ToString().Trim() == "" ? (object)DBNull.Value : dr["approved_date"].ToString();
-                            cm.Parameters["req_by"].Value = Convert.ToInt32(dr["req_by"].ToString()) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["req_by"].ToString());
+                            cm.Parameters["req_by"].Value = (Convert.ToInt32(dr["req_by"].ToString())) == 0 ? DBNull.Value : (object)Convert.ToInt32(dr["req_by"].ToString());
                             cm.Parameters["req_date"].Value = dr["req_date"].ToString() == "" ? (object)DBNull.Value : dr["req_date"].ToString();
                             Status = cm.ExecuteNonQuery();
                         }

@@ -211,7 +211,7 @@ namespace WorkShop_Services
         public string IInventory_Order_Insert(string type, string json)
         {
             JObject json_Object = JObject.Parse(json);
-            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(json_Object["Child"].ToString(), typeof(DataTable));
+            DataTable dt_child = (DataTable)JsonConvert.DeserializeObject(json_Object["Child"].ToString(), (typeof(DataTable)));
             int result = 0, RowsAffected_child = 0, RowsAffected_log = 0, master_entry = 0, led_ent_no = 0;
 
             int customer = Convert.ToInt32(json_Object["Customer"].ToString());
@@ -257,7 +257,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("so", Convert.ToInt32(json_Object["Saleman"]).ToString());
                         cm.Parameters.AddWithValue("town", Convert.ToInt32(json_Object["Town"]).ToString());
                         cm.Parameters.AddWithValue("cus", Convert.ToInt32(json_Object["Customer"]).ToString());
-                        cm.Parameters.AddWithValue("trans", Convert.ToInt32(json_Object["Transport"]) != -1 ? (object)Convert.ToInt32(json_Object["Transport"]).ToString() : System.DBNull.Value);
+                        cm.Parameters.AddWithValue("trans", (Convert.ToInt32(json_Object["Transport"])) != -1 ? (object)Convert.ToInt32(json_Object["Transport"]).ToString() : System.DBNull.Value);
                         cm.Parameters.AddWithValue("warehouse", Convert.ToInt32(json_Object["Warehouse"].ToString()));
                         cm.Parameters.AddWithValue("com", Convert.ToDecimal(json_Object["com"]).ToString());
                         cm.Parameters.AddWithValue("comamount", Convert.ToDecimal(json_Object["Com_Amount"]).ToString());
@@ -270,7 +270,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("edate", json_Object["Edate"].ToString());
                         cm.Parameters.AddWithValue("sysdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         cm.Parameters.AddWithValue("posted", Convert.ToInt32(json_Object["Posted"]).ToString());
-                        cm.Parameters.AddWithValue("ref", Convert.ToInt32(json_Object["ChallanNo"]) != -1 ? (object)Convert.ToInt32(json_Object["ChallanNo"].ToString()).ToString() : System.DBNull.Value);
+                        cm.Parameters.AddWithValue("ref", (Convert.ToInt32(json_Object["ChallanNo"])) != -1 ? (object)Convert.ToInt32(json_Object["ChallanNo"].ToString()).ToString() : System.DBNull.Value);
                         cm.Parameters.AddWithValue("entry", led_ent_no);
 
                         master_entry = Convert.ToInt32(cm.ExecuteScalar());

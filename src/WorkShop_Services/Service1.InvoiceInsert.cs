@@ -309,7 +309,7 @@ public partial class Service1 : IService1
                  con.Close();
              }
          }
-         return iRet.ToString();
+         return iRet.ToString(); ;
          
      }
 }

@@ -16,7 +16,7 @@ namespace WorkShop_Services
         public int IInventory_Order_Update(string type, string json)
         {                   //For Order
             JObject job = JObject.Parse(json);
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(job["Child"].ToString() , typeof(DataTable));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(job["Child"].ToString() , (typeof(DataTable)));
             int i = 0;
             int detail_rows = 0;
             int affected_rows = 0;
@@ -57,7 +57,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("so", Convert.ToInt32(job["Saleman"]).ToString());
                         cm.Parameters.AddWithValue("town", Convert.ToInt32(job["Town"]).ToString());
                         cm.Parameters.AddWithValue("cus", Convert.ToInt32(job["Customer"]).ToString());
-                        cm.Parameters.AddWithValue("trans", Convert.ToInt32(job["Transport"]) == -1 ? (Object)DBNull.Value : Convert.ToInt32(job["Transport"]).ToString());
+                        cm.Parameters.AddWithValue("trans", Convert.ToInt32(job["Transport"]) == -1 ? (Object)(DBNull.Value) : Convert.ToInt32(job["Transport"]).ToString());
 
                         cm.Parameters.AddWithValue("warehouse", Convert.ToInt32(job["Warehouse"].ToString()));
                         cm.Parameters.AddWithValue("com", Convert.ToDecimal(job["com"]).ToString());
@@ -72,7 +72,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("edate", job["Edate"].ToString());
                         cm.Parameters.AddWithValue("posted", Convert.ToInt32(job["Posted"]).ToString());
 
-                        cm.Parameters.AddWithValue("ref", Convert.ToInt32(job["ChallanNo"]) == -1 ? (Object)DBNull.Value : Convert.ToInt32(job["ChallanNo"].ToString()).ToString());
+                        cm.Parameters.AddWithValue("ref", Convert.ToInt32(job["ChallanNo"]) == -1 ? (Object)(DBNull.Value) : Convert.ToInt32(job["ChallanNo"].ToString()).ToString());
 
                         cm.Parameters.AddWithValue("entry", entry);
 
@@ -126,21 +126,21 @@ namespace WorkShop_Services
                             foreach (DataRow dr in dt.Rows)
                             {
                                 cm.Parameters[0].Value = entry;
-                                cm.Parameters[1].Value = Convert.ToInt32(dr["pcode"]);
-                                cm.Parameters[2].Value = Convert.ToInt32(dr["bag"]);
-                                cm.Parameters[3].Value = Convert.ToInt32(dr["ucode"]);
-                                cm.Parameters[4].Value = Convert.ToInt32(dr["qty"]);
-                                cm.Parameters[5].Value = Convert.ToInt32(dr["dozen"]);
-                                cm.Parameters[6].Value = Convert.ToDecimal(dr["prate"]);
-                                cm.Parameters[7].Value = Convert.ToInt32(dr["pbox"]);
+                                cm.Parameters[1].Value = Convert.ToInt32((dr["pcode"]));
+                                cm.Parameters[2].Value = Convert.ToInt32((dr["bag"]));
+                                cm.Parameters[3].Value = Convert.ToInt32((dr["ucode"]));
+                                cm.Parameters[4].Value = Convert.ToInt32((dr["qty"]));
+                                cm.Parameters[5].Value = Convert.ToInt32((dr["dozen"]));
+                                cm.Parameters[6].Value = Convert.ToDecimal((dr["prate"]));
+                                cm.Parameters[7].Value = Convert.ToInt32((dr["pbox"]));
                                 cm.Parameters[8].Value = dr["unit"];
-                                cm.Parameters[9].Value = Convert.ToInt32(dr["scheme"]);
-                                cm.Parameters[10].Value = Convert.ToInt32(dr["targ"]);
-                                cm.Parameters[11].Value = Convert.ToDecimal(dr["to_pcs"]);
-                                cm.Parameters[12].Value = Convert.ToDecimal(dr["disc"]);
-                                cm.Parameters[13].Value = Convert.ToDecimal(dr["URate"]);
-                                cm.Parameters[14].Value = Convert.ToInt32(dr["sch_pcs"]);
-                                cm.Parameters[15].Value = Convert.ToDecimal(dr["total_pcs"]);
+                                cm.Parameters[9].Value = Convert.ToInt32((dr["scheme"]));
+                                cm.Parameters[10].Value = Convert.ToInt32((dr["targ"]));
+                                cm.Parameters[11].Value = Convert.ToDecimal((dr["to_pcs"]));
+                                cm.Parameters[12].Value = Convert.ToDecimal((dr["disc"]));
+                                cm.Parameters[13].Value = Convert.ToDecimal((dr["URate"]));
+                                cm.Parameters[14].Value = Convert.ToInt32((dr["sch_pcs"]));
+                                cm.Parameters[15].Value = Convert.ToDecimal((dr["total_pcs"]));
                                 cm.Parameters[16].Value = DBNull.Value;
                                 cm.Parameters[17].Value = dr["com"];
                                 cm.Parameters[18].Value = dr["to_target"];
@@ -372,7 +372,7 @@ namespace WorkShop_Services
                 string loadString = " Select im.*,br.name as brand," +
 
                                                  "  isnull((select top 1 dscrate from  Purchase_Detail sd    where sd.acitno=im.idno and sd.key_fk=" +
-                                                 "(Select max(key_fk) from Purchase_Detail where acitno=im.idno)),0) as [Pu_Rate] from itemlinked im inner join brand br on br.code=im.brnad where im.idno=" + idno;
+                                                 "(Select max(key_fk) from Purchase_Detail where acitno=im.idno)),0) as [Pu_Rate] from itemlinked im inner join brand br on br.code=im.brnad where im.idno=" + (idno);
                 dataString = this.IList_GetTable(loadString);
 
                 return dataString;

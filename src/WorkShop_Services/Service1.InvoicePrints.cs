@@ -36,7 +36,7 @@ namespace WorkShop_Services
 
             string child_json = jInput["Child"].ToString();
             System.Data.DataTable dt_Child = (System.Data.DataTable)JsonConvert.DeserializeObject(child_json, typeof(System.Data.DataTable));
-            System.Data.DataTable dt_Ledger = (System.Data.DataTable)JsonConvert.DeserializeObject(jInput["Ledger"].ToString(), typeof(System.Data.DataTable));
+            System.Data.DataTable dt_Ledger = (System.Data.DataTable)JsonConvert.DeserializeObject(jInput["Ledger"].ToString(), (typeof(System.Data.DataTable)));
 
             string user = jInput["User"].ToString();
             string sys = jInput["System"].ToString();
@@ -224,12 +224,12 @@ namespace WorkShop_Services
                                 foreach (DataRow row in dt_Ledger.Rows)
                                 {
                                     cm.Parameters["edate"].Value = row["edate"];
-                                    cm.Parameters["desc"].Value = row["description"] + (remarks == "" ? "" : "(" + remarks + ")");
+                                    cm.Parameters["desc"].Value = row["description"] + (remarks == "" ? "" : "(" + remarks + ")"); ;
                                     cm.Parameters["det"].Value = row["details"] + (remarks == "" ? "" : "(" + remarks + ")");
                                     cm.Parameters["type"].Value = row["type"];
                                     cm.Parameters["ref"].Value = inv;
                                     cm.Parameters["mrd"].Value = row["mrd"];
-                                    cm.Parameters["d_acode"].Value = row["d_acode"].ToString().Trim();
+                                    cm.Parameters["d_acode"].Value = row["d_acode"].ToString().Trim(); ;
                                     cm.Parameters["d_amt"].Value = Convert.ToDecimal(row["d_amt"]);
                                     cm.Parameters["c_acode"].Value = row["c_acode"].ToString().Trim();
                                     cm.Parameters["c_amt"].Value = Convert.ToDecimal(row["c_amt"]);
@@ -420,7 +420,7 @@ namespace WorkShop_Services
 
 
 
-            DataTable key_dt = (DataTable)JsonConvert.DeserializeObject(jInput["table_key"].ToString(), typeof(DataTable));
+            DataTable key_dt = (DataTable)JsonConvert.DeserializeObject(jInput["table_key"].ToString(), (typeof(DataTable)));
 
             string where = "";
             int count = 0;

@@ -32,7 +32,7 @@ namespace WorkShop_Services
 
             DataTable Dt = (DataTable)JsonConvert.DeserializeObject(obj["Child"].ToString(), typeof(DataTable));
 
-            DataTable LedgDt = (DataTable)JsonConvert.DeserializeObject(obj["Ledger"].ToString(), typeof(DataTable));
+            DataTable LedgDt = (DataTable)JsonConvert.DeserializeObject(obj["Ledger"].ToString(), (typeof(DataTable)));
 
             string user = obj["User"].ToString();
             string org = obj["System"].ToString();

@@ -158,7 +158,7 @@ namespace WorkShop_Services
                         result = 0;
                     }
 
-                }
+                };
 
             }
             catch (SqlException ex)
@@ -224,7 +224,7 @@ namespace WorkShop_Services
                         SerDe_Data<string, string> json1 = new SerDe_Data<string, string>(msg, JsonConvert.SerializeObject(dataSet.Tables[1]));
                         msg = JsonConvert.SerializeObject(json1);
 
-                    }
+                    };
                     Tran = con.BeginTransaction();
 
                     cm = new SqlCommand("Insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + inv + ",@type,'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',@s_user,@l_user,'Delete Entry',@data,@users_id)", con, Tran);
@@ -249,7 +249,7 @@ namespace WorkShop_Services
                         result = 0;
                     }
 
-                }
+                };
 
             }
             catch (SqlException ex)

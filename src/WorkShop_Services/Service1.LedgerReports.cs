@@ -141,9 +141,9 @@ namespace WorkShop_Services
                 return json;
             }
 
-            DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), typeof(DataTable));
+            DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), (typeof(DataTable)));
             string code = "";
-            int count = 0;
+            int count = 0; ;
             foreach (DataRow row in acode.Rows)
             {
                 if (count == 0)
@@ -191,11 +191,11 @@ namespace WorkShop_Services
                 return json;
             }
 
-            DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), typeof(DataTable));
+            DataTable acode = (DataTable)JsonConvert.DeserializeObject(js["ac"].ToString(), (typeof(DataTable)));
             string code = "";
             string dcode = "";
             string ccode = "";
-            int count = 0;
+            int count = 0; ;
             string from = js["from"].ToString();
             string to = js["to"].ToString();
             string f_date = DateTime.ParseExact(from, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("MM-dd-yyyy");

@@ -36,19 +36,19 @@ namespace WorkShop_Services
                 sql = "Update companysetup Set name='" + SqlText(jsonData["name"]) + "',address='" + SqlText(jsonData["address"]) + "',stregno='" + SqlText(jsonData["stno"]) + "',ntnno='" + SqlText(jsonData["ntno"])
                        + "', yearstart='" + SqlText(jsonData["ystart"]) + "',yearend='" + SqlText(jsonData["yend"]) + "', contactno='" + SqlText(jsonData["contactno"]) + "',"
                        + "  image_saving='" + SqlText(jsonData["logo"]) + "',doc_db='" + SqlText(jsonData["doc_db"])
-                       + "',cash_in_hnd='" + SqlText(jsonData["cash_in_hnd"].ToString().Trim()) + "'"
+                       + "',cash_in_hnd='" + SqlText((jsonData["cash_in_hnd"]).ToString().Trim()) + "'"
                        + "";
                 result = IList_execute(sql);
             }
             else if (table == "warehouse")
             {
-                sql = "Update warehouse set name='" + SqlText(jsonData["data"]) + "' where id=" + Convert.ToInt32(jsonData["code"].ToString());
+                sql = "Update warehouse set name='" + SqlText(jsonData["data"]) + "' where id=" + Convert.ToInt32((jsonData["code"]).ToString());
                 result = IList_execute(sql);
             }
             else if (table == "password")
             {
-                int id = Convert.ToInt32(jsonData["id"].ToString());
-                string pass = PasswordHashing.Encrypt(jsonData["pass"].ToString());
+                int id = Convert.ToInt32((jsonData["id"]).ToString());
+                string pass = PasswordHashing.Encrypt((jsonData["pass"]).ToString());
                 sql = " SELECT u.USERS FROM USERS u where u.USERS=" + id + " and u.USERS_PASS='" + SqlText(pass) + "' ";
                 string str_id = IList_ExecuteScalerValue_String(sql);
                 if (str_id != string.Empty)
@@ -73,20 +73,20 @@ namespace WorkShop_Services
             }
             else if (table == "UserReg")
             {
-                string pass = PasswordHashing.Encrypt(jsonData["pass"].ToString());
-                sql = "Update USERS set USERS_NAME='" + SqlText(jsonData["name"]) + "',USERS_PASS='" + SqlText(pass) + "',ROLE_ID=" + Convert.ToInt32(jsonData["role"].ToString())
+                string pass = PasswordHashing.Encrypt((jsonData["pass"]).ToString());
+                sql = "Update USERS set USERS_NAME='" + SqlText(jsonData["name"]) + "',USERS_PASS='" + SqlText(pass) + "',ROLE_ID=" + Convert.ToInt32((jsonData["role"]).ToString())
                       + ",DESIGNATION='" + SqlText(jsonData["desig"]) + "',DEPARTMENT='" + SqlText(jsonData["depart"]) + "',ISACTIVE=" + Convert.ToInt32(jsonData["active"].ToString())
                       + ",web_Access= " + Convert.ToInt32(jsonData["active"].ToString())
-                      + " where users=" + Convert.ToInt32(jsonData["id"].ToString());
+                      + " where users=" + Convert.ToInt32((jsonData["id"]).ToString());
                 result = IList_execute(sql);
             }
             else if (table == "RoleReg")
             {
-                string roleno1 = "Update  RoleMaster set Role_Name='" + SqlText(jsonData["name"]) + "' where role_id=" + Convert.ToInt32(jsonData["role"].ToString());
+                string roleno1 = "Update  RoleMaster set Role_Name='" + SqlText(jsonData["name"]) + "' where role_id=" + Convert.ToInt32((jsonData["role"]).ToString());
                 int role = IList_execute(roleno1);
-                role = Convert.ToInt32(jsonData["role"].ToString());
-                DataTable dt = (DataTable)JsonConvert.DeserializeObject(jsonData["detail"].ToString(), typeof(DataTable));
-                sql = "Delete from RoleDetail where role=" + Convert.ToInt32(jsonData["role"].ToString());
+                role = Convert.ToInt32((jsonData["role"]).ToString());
+                DataTable dt = (DataTable)JsonConvert.DeserializeObject((jsonData["detail"]).ToString(), (typeof(DataTable)));
+                sql = "Delete from RoleDetail where role=" + Convert.ToInt32((jsonData["role"]).ToString());
                 foreach (DataRow dr in dt.Rows)
                 {
                     sql += "insert into RoleDetail(role,Module,Can_Access,Can_Add,Can_Edit,Can_Delete,Can_Print,Can_Post,Can_Docx,Can_Special)" +
@@ -97,63 +97,63 @@ namespace WorkShop_Services
             }
             else if (table == "ReOrder Closed")
             {
-                sql = " update Purchase_Order set closed=" + Convert.ToInt32(jsonData["closed"].ToString()) + "  where key_pk=" + SqlNumber(jsonData["idno"]);
+                sql = " update Purchase_Order set closed=" + Convert.ToInt32((jsonData["closed"]).ToString()) + "  where key_pk=" + SqlNumber(jsonData["idno"]);
                 result = IList_execute(sql);
             }
             else if (table == "Marked Aging")
             {
-                sql = "Update Sales_Master set marked=" + Convert.ToInt32(jsonData["marked"].ToString()) + "  where key_pk=" + SqlNumber(jsonData["idno"]);
+                sql = "Update Sales_Master set marked=" + Convert.ToInt32((jsonData["marked"]).ToString()) + "  where key_pk=" + SqlNumber(jsonData["idno"]);
                 result = IList_execute(sql);
             }
             else if (table == "tool_category")
             {
-                string code = SqlText(jsonData["code"].ToString());
-                string name = SqlText(jsonData["name"].ToString());
-                int active = Convert.ToInt32(jsonData["active"].ToString());
+                string code = SqlText((jsonData["code"]).ToString());
+                string name = SqlText((jsonData["name"]).ToString());
+                int active = Convert.ToInt32((jsonData["active"]).ToString());
                 sql = "Update tool_category set Name='" + name + "',active=" + active + " where LTRIM(RTRIM(code))='" + code + "';";
                 result = IList_execute(sql);
             }
             else if (table == "employee_category")
             {
-                string code = SqlText(jsonData["code"].ToString());
-                string name = SqlText(jsonData["name"].ToString());
-                int active = Convert.ToInt32(jsonData["active"].ToString());
+                string code = SqlText((jsonData["code"]).ToString());
+                string name = SqlText((jsonData["name"]).ToString());
+                int active = Convert.ToInt32((jsonData["active"]).ToString());
                 sql = "Update employee_category set Name='" + name + "',active=" + active + " where LTRIM(RTRIM(code))='" + code + "';";
                 result = IList_execute(sql);
             }
             else if (table == "employees")
             {
-                string id = SqlNumber(jsonData["id"].ToString());
-                string name = SqlText(jsonData["name"].ToString());
-                int active = Convert.ToInt32(jsonData["active"].ToString());
-                string edate = SqlText(jsonData["edate"].ToString());
-                int cat = Convert.ToInt32(jsonData["cat"].ToString());
+                string id = SqlNumber((jsonData["id"]).ToString());
+                string name = SqlText((jsonData["name"]).ToString());
+                int active = Convert.ToInt32((jsonData["active"]).ToString());
+                string edate = SqlText((jsonData["edate"]).ToString());
+                int cat = Convert.ToInt32((jsonData["cat"]).ToString());
                 sql = "Update employees set Name='" + name + "',active=" + active + ",cat=" + cat + ", edate='" + edate + "' where id=" + id + ";";
                 result = IList_execute(sql);
             }
             else if (table == "inspection_category")
             {
-                string code = SqlText(jsonData["code"].ToString());
-                string name = SqlText(jsonData["name"].ToString());
-                int active = Convert.ToInt32(jsonData["active"].ToString());
+                string code = SqlText((jsonData["code"]).ToString());
+                string name = SqlText((jsonData["name"]).ToString());
+                int active = Convert.ToInt32((jsonData["active"]).ToString());
                 sql = "Update inspection_category set Name='" + name + "',active=" + active + " where LTRIM(RTRIM(code))='" + code + "';";
                 result = IList_execute(sql);
             }
             else if (table == "inspection_parameter")
             {
-                string id = SqlNumber(jsonData["id"].ToString());
-                string name = SqlText(jsonData["name"].ToString());
-                int active = Convert.ToInt32(jsonData["active"].ToString());
-                string edate = SqlText(jsonData["edate"].ToString());
-                int cat = Convert.ToInt32(jsonData["cat"].ToString());
+                string id = SqlNumber((jsonData["id"]).ToString());
+                string name = SqlText((jsonData["name"]).ToString());
+                int active = Convert.ToInt32((jsonData["active"]).ToString());
+                string edate = SqlText((jsonData["edate"]).ToString());
+                int cat = Convert.ToInt32((jsonData["cat"]).ToString());
                 sql = "Update inspection_parameter set Name='" + name + "',active=" + active + ",cat=" + cat + ", edate='" + edate + "' where id=" + id + ";";
                 result = IList_execute(sql);
             }
             else if (table == "inspection_parameter_type")
             {
-                string code = SqlText(jsonData["code"].ToString());
-                string name = SqlText(jsonData["name"].ToString());
-                int active = Convert.ToInt32(jsonData["active"].ToString());
+                string code = SqlText((jsonData["code"]).ToString());
+                string name = SqlText((jsonData["name"]).ToString());
+                int active = Convert.ToInt32((jsonData["active"]).ToString());
                 sql = "Update inspection_parameter_type set Name='" + name + "',active=" + active + " where LTRIM(RTRIM(code))='" + code + "';";
                 result = IList_execute(sql);
             }
@@ -163,7 +163,7 @@ namespace WorkShop_Services
         {
             int result = 0;
             JObject jsonData = JObject.Parse(json);
-            string tok = jsonData["token"].ToString();
+            string tok = (jsonData["token"]).ToString();
 
             if (tok != app_key)
             {
@@ -173,7 +173,7 @@ namespace WorkShop_Services
 
             if (table == "ac")
             {
-                string code = SqlText(jsonData["code"].ToString().Trim());
+                string code = SqlText((jsonData["code"]).ToString().Trim());
                 sql = "select idno from ac where code='" + code + "'";
                 int idno = IList_ExecuteScalerValue(sql);
                 sql = "  delete from ac where idno=" + idno + " and rtrim(code)='" + code + "';";
@@ -183,67 +183,67 @@ namespace WorkShop_Services
                     sql = " delete from ledger where type='OP' and (d_acode='" + code + "'  or c_acode='" + code + "')";
                     IList_execute(sql);
                     string log_sql = " insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values (" + idno + ",'ac','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" +
-                       SqlText(jsonData["s_user"].ToString()) + "','" + SqlText(jsonData["User"].ToString()) + "','Deleted Entry',''," + SqlNumber(jsonData["UserId"]) + ")";
+                       SqlText((jsonData["s_user"]).ToString()) + "','" + SqlText((jsonData["User"]).ToString()) + "','Deleted Entry',''," + SqlNumber(jsonData["UserId"]) + ")";
                     IList_execute(log_sql);
                 }
             }
             else if (table == "maker" || table == "brand" || table == "origin" || table == "reference" || table == "part")
             {
-                sql = " delete from  " + table + "  where rtrim(code)='" + SqlText(jsonData["code"].ToString().Trim()) + "';";
+                sql = " delete from  " + table + "  where rtrim(code)='" + SqlText((jsonData["code"]).ToString().Trim()) + "';";
                 result = IList_execute(sql);
             }
             else if (table == "prft_per")
             {
-                sql = "delete from prft_per where id=" + Convert.ToInt32(jsonData["id"].ToString().Trim()) + ";";
+                sql = "delete from prft_per where id=" + Convert.ToInt32((jsonData["id"]).ToString().Trim()) + ";";
                 result = IList_execute(sql);
             }
             else if (table == "labour_per")
             {
-                sql = "delete from labour_estimated where id=" + Convert.ToInt32(jsonData["id"].ToString().Trim()) + ";";
+                sql = "delete from labour_estimated where id=" + Convert.ToInt32((jsonData["id"]).ToString().Trim()) + ";";
                 result = IList_execute(sql);
             }
             else if (table == "item")
             {
-                sql = "delete from item where code='" + SqlText(jsonData["code"].ToString().Trim()) + "'";
+                sql = "delete from item where code='" + SqlText((jsonData["code"]).ToString().Trim()) + "'";
                 result = IList_execute(sql);
             }
             else if (table == "bank")
             {
-                sql = "delete from bank where code='" + SqlText(jsonData["code"].ToString().Trim()) + "'";
+                sql = "delete from bank where code='" + SqlText((jsonData["code"]).ToString().Trim()) + "'";
                 result = IList_execute(sql);
             }
             else if (table == "Particulars")
             {
-                sql = "delete from Particulars where code='" + SqlText(jsonData["code"].ToString().Trim()) + "'";
+                sql = "delete from Particulars where code='" + SqlText((jsonData["code"]).ToString().Trim()) + "'";
                 result = IList_execute(sql);
             }
             else if (table == "warehouse")
             {
-                sql = "delete from warehouse where id=" + Convert.ToInt32(jsonData["code"].ToString().Trim());
+                sql = "delete from warehouse where id=" + Convert.ToInt32((jsonData["code"]).ToString().Trim());
                 result = IList_execute(sql);
             }
             else if (table == "model")
             {
-                sql = "delete from model where id=" + Convert.ToInt32(jsonData["id"].ToString().Trim());
+                sql = "delete from model where id=" + Convert.ToInt32((jsonData["id"]).ToString().Trim());
                 result = IList_execute(sql);
             }
             else if (table == "itemlinked")
             {
-                string data = IList_GetTable("select * from itemlinked where idno=" + Convert.ToInt32(jsonData["code"].ToString().Trim()));
-                InsertLog(Convert.ToInt32(jsonData["code"].ToString().Trim()), "item", jsonData["System"].ToString(), jsonData["User"].ToString(), "Delete Entry", data);
+                string data = IList_GetTable("select * from itemlinked where idno=" + Convert.ToInt32((jsonData["code"]).ToString().Trim()));
+                InsertLog(Convert.ToInt32((jsonData["code"]).ToString().Trim()), "item", (jsonData["System"]).ToString(), (jsonData["User"].ToString()), "Delete Entry", data);
 
-                sql = "delete from itemlinked where idno=" + Convert.ToInt32(jsonData["code"].ToString().Trim());
+                sql = "delete from itemlinked where idno=" + Convert.ToInt32((jsonData["code"]).ToString().Trim());
                 result = IList_execute(sql);
             }
             else if (table == "tool_category")
             {
-                string code = SqlText(jsonData["code"].ToString());
+                string code = SqlText((jsonData["code"]).ToString());
                 sql = "delete from  tool_category  where LTRIM(RTRIM(code))='" + code + "';";
                 result = IList_execute(sql);
             }
             else if (table == "tools")
             {
-                string id = SqlNumber(jsonData["id"].ToString());
+                string id = SqlNumber((jsonData["id"]).ToString());
                 sql = "select * from tools where id=" + id;
                 string data = IList_GetTable(sql);
                 sql = "delete from inventory_stock where estatus='OP' and product=" + id + ";";
@@ -252,37 +252,37 @@ namespace WorkShop_Services
                 if (result > 0)
                 {
                     string log_sql = "Insert into Log(Entry,type,edate,s_user,l_user,remarks,data,users_id) values(" + result + ",'TL','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','"
-                         + SqlText(jsonData["System"].ToString()) + "','" + SqlText(jsonData["User"].ToString()) + "','Delete Entry','" + SqlText(data) + "'," + SqlNumber(jsonData["UserId"]) + ")";
+                         + SqlText((jsonData["System"]).ToString()) + "','" + SqlText((jsonData["User"]).ToString()) + "','Delete Entry','" + SqlText(data) + "'," + SqlNumber(jsonData["UserId"]) + ")";
                     IList_execute(log_sql);
                 }
             }
             else if (table == "employee_category")
             {
-                string code = SqlText(jsonData["code"].ToString());
+                string code = SqlText((jsonData["code"]).ToString());
                 sql = "delete from employee_category  where LTRIM(RTRIM(code))='" + code + "';";
                 result = IList_execute(sql);
             }
             else if (table == "employees")
             {
-                string id = SqlNumber(jsonData["id"].ToString());
+                string id = SqlNumber((jsonData["id"]).ToString());
                 sql = "delete from  employees  where id=" + id;
                 result = IList_execute(sql);
             }
             else if (table == "inspection_category")
             {
-                string code = SqlText(jsonData["code"].ToString());
+                string code = SqlText((jsonData["code"]).ToString());
                 sql = "delete from  inspection_category  where LTRIM(RTRIM(code))='" + code + "';";
                 result = IList_execute(sql);
             }
             else if (table == "inspection_parameter")
             {
-                string id = SqlNumber(jsonData["id"].ToString());
+                string id = SqlNumber((jsonData["id"]).ToString());
                 sql = sql + "delete from inspection_parameter  where id=" + id + ";";
                 result = IList_execute(sql);
             }
             else if (table == "inspection_parameter_type")
             {
-                string code = SqlText(jsonData["code"].ToString());
+                string code = SqlText((jsonData["code"]).ToString());
                 sql = sql + "delete from inspection_parameter_type  where code='" + code + "';";
                 result = IList_execute(sql);
             }

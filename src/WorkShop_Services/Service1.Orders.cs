@@ -20,7 +20,7 @@ namespace WorkShop_Services
         {
             JObject master = JObject.Parse(json);
             string childData = master["Child"].ToString();
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(childData, typeof(DataTable));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(childData, (typeof(DataTable)));
             string user = master["User"].ToString();
             string system = master["System"].ToString();
             string type = master["Type"].ToString();
@@ -202,7 +202,7 @@ namespace WorkShop_Services
         {
             JObject master = JObject.Parse(json);
             string childData = master["Child"].ToString();
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(childData, typeof(DataTable));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(childData, (typeof(DataTable)));
             string user = master["User"].ToString();
             string system = master["System"].ToString();
             int key = Convert.ToInt32(master["key"].ToString());

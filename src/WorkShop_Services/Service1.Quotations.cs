@@ -67,7 +67,7 @@ namespace WorkShop_Services
                         cm.Parameters.AddWithValue("duedate", jObj["days"].ToString() == string.Empty ? (object)DBNull.Value : jObj["duedate"].ToString());
                         cm.Parameters.AddWithValue("days", jObj["days"].ToString() == string.Empty ? (object)DBNull.Value : Convert.ToInt32(jObj["days"].ToString()));
                         cm.Parameters.AddWithValue("remarks", jObj["remarks"].ToString());
-                        cm.Parameters.AddWithValue("warehouse", string.IsNullOrEmpty(warehouse) ? (object)DBNull.Value : warehouse);
+                        cm.Parameters.AddWithValue("warehouse", (string.IsNullOrEmpty(warehouse)) ? (object)DBNull.Value : warehouse);
                         cm.Parameters.AddWithValue("gross", jObj["gross"].ToString());
                         cm.Parameters.AddWithValue("disc", jObj["disc_amt"].ToString());
                         cm.Parameters.AddWithValue("expense", jObj["freight"].ToString());

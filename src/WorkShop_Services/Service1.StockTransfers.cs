@@ -97,7 +97,7 @@ namespace WorkShop_Services
                                 cm.Parameters["from"].Value = Convert.ToInt32(dr["from_id"]);
                                 cm.Parameters["to"].Value = Convert.ToInt32(dr["to_id"]);
                                 cm.Parameters["remarks"].Value = Convert.ToString(dr["remarks"]);
-                                cm.Parameters["edate"].Value = lodate;
+                                cm.Parameters["edate"].Value = lodate; ;
                                 cm.Parameters["refno"].Value = ino;
                                 cm.Parameters["type"].Value = type;
                                 cm.Parameters["rec"].Value = Convert.ToDecimal(dr["qty"]);
@@ -256,7 +256,7 @@ namespace WorkShop_Services
                                 cm.Parameters["from"].Value = Convert.ToDecimal(dr["from_id"]);
                                 cm.Parameters["to"].Value = Convert.ToDecimal(dr["to_id"]);
                                 cm.Parameters["remarks"].Value = Convert.ToString(dr["remarks"]);
-                                cm.Parameters["edate"].Value = lodate;
+                                cm.Parameters["edate"].Value = lodate; ;
                                 cm.Parameters["refno"].Value = refno;
                                 cm.Parameters["type"].Value = type;
                                 cm.Parameters["rec"].Value = Convert.ToDecimal(dr["qty"]);
@@ -339,8 +339,8 @@ namespace WorkShop_Services
             all["Master"] = Regex.Replace(Convert.ToString(all["Master"]), @"[^\w.]", "");
             all["Detail"] = Regex.Replace(Convert.ToString(all["Detail"]), @"[^\w.]", "");
             int inv = Convert.ToInt32(all["inv"].ToString());
-            string user = all["User"].ToString();
-            String sys = all["System"].ToString();
+            string user = (all["User"].ToString());
+            String sys = (all["System"].ToString());
             int key_ = Convert.ToInt32(all["key"].ToString());
             string type = all["Type"].ToString();
 

@@ -115,7 +115,7 @@ namespace WorkShop_Services
         {
             JObject jdata = JObject.Parse(json);
             string formDetail = jdata["Child"].ToString();
-            DataTable ds = (DataTable)JsonConvert.DeserializeObject(formDetail, typeof(DataTable));
+            DataTable ds = (DataTable)JsonConvert.DeserializeObject(formDetail, (typeof(DataTable)));
             string User = jdata["User"].ToString();
             string System = jdata["System"].ToString();
             string Type = jdata["Type"].ToString();

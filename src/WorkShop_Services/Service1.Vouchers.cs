@@ -20,7 +20,7 @@ namespace WorkShop_Services
         public int voucher_update(string json)
         {
             JObject parse = JObject.Parse(json);
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(Convert.ToString(parse["details"]), typeof(DataTable));
+            DataTable dt = (DataTable)JsonConvert.DeserializeObject(Convert.ToString(parse["details"]), (typeof(DataTable)));
             string type = Convert.ToString(parse["type"]);
             string maincode = Convert.ToString(parse["person"]);
             string edate = Convert.ToString(parse["edate"]);
