@@ -233,6 +233,7 @@ namespace WorkShop_Services
                 InsertLog(Convert.ToInt32((jsonData["code"]).ToString().Trim()), "item", (jsonData["System"]).ToString(), (jsonData["User"].ToString()), "Delete Entry", data);
 
                 sql = "delete from itemlinked where idno=" + Convert.ToInt32((jsonData["code"]).ToString().Trim());
+                sql += ";set nocount on; delete from stock where estatus='OS' and product=" + Convert.ToInt32((jsonData["code"]).ToString().Trim()) + "; set nocount off;";
                 result = IList_execute(sql);
             }
             else if (table == "tool_category")

@@ -274,6 +274,12 @@ namespace WorkShop_Services.Tests
             Assert.Equal(6m, (decimal)opening["rec"]);
             Assert.Equal(33m, (decimal)opening["gross_amount"]);
             Assert.Equal(6m, (decimal)Table("GeItemByCode", ("idno", idno), ("token", Token)).Single()["op_qty"]);
+
+            // a deleted item takes its opening stock with it: the next item gets its number and nothing in hand
+            int gone = BrandedItem(Unique("P"), 3, 10);
+            Assert.Equal("1", Get("Ilist_Json_Delete", ("json", Json(new { token = Token, code = gone, System = "test", User = "test" })), ("table", "itemlinked")));
+            Assert.Equal(gone, BrandedItem(Unique("P"), 0, 0));
+            Assert.Equal(0m, (decimal)DataSet("Stock_In_Hand", ("json", Json(new { token = Token, action = "", product = gone, invoice = "", idno = "", type = "" })))["Table"].Single()["Balance"]);
         }
 
         [Fact]
